@@ -1,0 +1,79 @@
+namespace EvleRia
+{
+    /// <summary>
+    /// Newtonsoft writes property names exactly as declared, so renaming any property here changes
+    /// the JSON field sent to the service.
+    /// </summary>
+    public class LoginInfo
+    {
+        public string username { get; set; }
+        public string password { get; set; }
+        public string ma_dvcs { get; set; }
+    }
+    public class LoginResult
+    {
+        public string token { get; set; }
+    }
+    public class MInvData
+    {
+        public int editmode { get; set; }
+        public Datum[] data { get; set; }
+    }
+    public class MInvData2
+    {
+        public Datum[] data { get; set; }
+    }
+    public class MInvData3
+    {
+        public Datum3[] data { get; set; }
+    }
+    public class Datum3
+    {
+        public string inv_InvoiceAuth_id { get; set; }
+        public string inv_invoiceIssuedDate { get; set; }
+        public Datum1[] data { get; set; }
+    }
+    public class Detail
+    {
+        public Datum1[] data { get; set; }
+    }
+    public class InvoiceInfo
+    {
+        public string code { get; set; }
+        /// <summary>
+        /// Declared as object so that any JSON shape in message deserializes: a string, or a JToken
+        /// for objects and arrays.
+        /// </summary>
+        public object message { get; set; }
+        public Data data { get; set; }
+        public bool ok { get; set; }
+    }
+
+    public class Data
+    {
+        public string id { get; set; }
+        /// <summary>
+        /// As a float, shdon holds whole numbers exactly only up to 16,777,216. Larger values come
+        /// back rounded.
+        /// </summary>
+        public float shdon { get; set; }
+        public string khieu { get; set; }
+        public int is_tthdon { get; set; }
+    }
+    public class CancelInvoiceObj
+    {
+       public string inv_InvoiceAuth_id { get; set; }
+       public string ngayvb { get; set; }
+       public string ghi_chu { get; set; }
+    }
+    public class XMLInvoice
+    {
+        public string code { get; set; }
+        public object message { get; set; }
+        public XMLData data { get; set; }
+    }
+    public class XMLData
+    {
+        public string data { get; set; }
+    }
+}

@@ -1,0 +1,639 @@
+using Infragistics.Documents.Excel;
+using Infragistics.Windows.DataPresenter;
+using GarviDor;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows;
+using System.Windows.Media;
+
+namespace GarriLio
+{
+	/// <summary>
+	/// Writes a master grid and its detail grid side by side into one worksheet: master columns
+	/// first, then detail columns, each shifted right by the row's outline level.
+	/// </summary>
+	public class GridViewExporter2
+	{
+		public Workbook excelWorkbook;
+
+		public Worksheet excelWorksheet;
+
+		public int excelWorksheetCounter;
+
+		private int levelGroup = -1;
+
+		private List<Field> lstFieldVisible;
+
+		private List<Field> lstFieldVisible2;
+
+		/// <summary>
+		/// Keyed by field across both grids; a field is added once per export, so calling Export
+		/// twice on the same instance throws on the duplicate key.
+		/// </summary>
+		private Dictionary<Field, string> fieldFormats;
+
+		public GridViewExporter2()
+		{
+			fieldFormats = new Dictionary<Field, string>();
+		}
+
+		public void Export(XamDataGrid xamDataGrid, XamDataGrid xamDataGrid2, string sRelationKey, string FileName, bool isShowAll)
+		{
+			try
+			{
+				// Only the first field layout of each grid is read, and hidden fields are left out
+				// of every column count below.
+				lstFieldVisible = xamDataGrid.FieldLayouts[0].Fields.Where((Field b) => b.Visibility == Visibility.Visible).ToList();
+				lstFieldVisible2 = xamDataGrid2.FieldLayouts[0].Fields.Where((Field b) => b.Visibility == Visibility.Visible).ToList();
+				foreach (Field item in lstFieldVisible)
+				{
+					if (item.Tag == null)
+					{
+						fieldFormats.Add(item, null);
+					}
+					else
+					{
+						// A null entry means no alignment or number format for that field.
+						fieldFormats.Add(item, BrowseHelper.GetExcelFormatString(item.Tag.ToString()));
+					}
+				}
+				foreach (Field item2 in lstFieldVisible2)
+				{
+					if (item2.Tag == null)
+					{
+						fieldFormats.Add(item2, null);
+					}
+					else
+					{
+						fieldFormats.Add(item2, BrowseHelper.GetExcelFormatString(item2.Tag.ToString()));
+					}
+				}
+				// Row index of the next worksheet row; every Make method reads it and advances it.
+				excelWorksheetCounter = 0;
+				if (FileName.EndsWith(".xlsx"))
+				{
+					excelWorkbook = new Workbook(WorkbookFormat.Excel2007);
+				}
+				else
+				{
+					excelWorkbook = new Workbook();
+				}
+				excelWorksheet = excelWorkbook.Worksheets.Add("GridViewExporter");
+				IWorkbookFont font = excelWorkbook.Styles.NormalStyle.StyleFormat.Font;
+				font.Name = GridViewExporter.FontName;
+				font.Height = GridViewExporter.FontSize;
+				// With no master records no header row comes from the record loop, so the headers
+				// are written here at level zero.
+				if (xamDataGrid.Records.Count == 0)
+				{
+					WorksheetRow worksheetRow = excelWorksheet.Rows[excelWorksheetCounter];
+					for (int i = 0; i < lstFieldVisible.Count; i++)
+					{
+						if (!lstFieldVisible[i].IsExpandableResolved)
+						{
+							worksheetRow = FormatHeaderCells(worksheetRow, 0, i);
+							worksheetRow.Cells[i].Value = ((FieldItem)lstFieldVisible[i]).Label.ToString();
+							// Cell width in pixels is scaled by 35 into Excel width units, e.g. 80
+							// px gives 2800.
+							worksheetRow.Worksheet.Columns[i].Width = Convert.ToInt32(Math.Floor(lstFieldVisible[i].CellWidthResolved)) * 35;
+						}
+					}
+					int num = 0;
+					int j = 0;
+					// Detail columns start right after the last visible master column, e.g. 5
+					// master fields put the first detail field in column 5.
+					int num2 = lstFieldVisible.Count;
+					for (; j < lstFieldVisible2.Count; j++, num2++)
+					{
+						if (!lstFieldVisible2[j].IsExpandableResolved)
+						{
+							worksheetRow = FormatHeaderCells(worksheetRow, num, num2);
+							worksheetRow.Cells[num2 + num].Value = ((FieldItem)lstFieldVisible2[j]).Label.ToString();
+							worksheetRow.Worksheet.Columns[num2 + num].Width = Convert.ToInt32(Math.Floor(lstFieldVisible2[j].CellWidthResolved)) * 35;
+						}
+					}
+				}
+				ExportXamDataGridRecords(xamDataGrid.Records, xamDataGrid2.Records, sRelationKey, isShowAll);
+				excelWorkbook.Save(FileName);
+				// The file is opened with its associated program only if the save produced it.
+				if (File.Exists(FileName))
+				{
+					Process.Start(FileName);
+				}
+				excelWorksheetCounter = 0;
+			}
+			catch (Exception ex)
+			{
+				// Any failure, including a bad file name or save error, is logged and the export
+				// stops without rethrowing.
+				ErrorLog.CatchMessage(ex);
+			}
+		}
+
+		private void ExportXamDataGridRecords(RecordCollectionBase records, RecordCollectionBase records2, string sRelationKey, bool isShowAll)
+		{
+			foreach (Record item in records)
+			{
+				DataRecord dataRecord = item as DataRecord;
+				// The header row is written once, before the first master record, using the first
+				// detail record for its column names when there is one.
+				if (dataRecord != null && item.Index == 0)
+				{
+					if (records2.Count > 0)
+					{
+						MakeWorkSheetHeaderRow(item, records2[0], isShowAll);
+					}
+					else
+					{
+						MakeWorkSheetHeaderRow(item, null, isShowAll);
+					}
+				}
+				// Filtered-out records are exported only when isShowAll is set; non-data records
+				// always go through.
+				if (!(dataRecord == null || isShowAll || !dataRecord.IsFilteredOut.GetValueOrDefault()))
+				{
+					continue;
+				}
+				MakeWorkSheetRow(item, records2, sRelationKey, isShowAll);
+			}
+			MakeWorkSheetSummaryRow(records, isShowAll);
+		}
+
+		/// <summary>
+		/// A row counts as empty when none of the master-width cells hold a value; detail columns
+		/// are not checked.
+		/// </summary>
+		private bool CheckEmptyRow(WorksheetRow excelWorkSheetRow)
+		{
+			for (int i = 0; i < lstFieldVisible.Count; i++)
+			{
+				if (excelWorkSheetRow.Cells[i].Value != null)
+				{
+					return false;
+				}
+			}
+			return true;
+		}
+
+		private WorksheetRow MakeWorkSheetSummaryRow(RecordCollectionBase records, bool isShowAll)
+		{
+			int num = 0;
+			if (records.Count > 0)
+			{
+				// The summary row takes the outline level of the last record in the collection.
+				num = GetHierarchichalLevel(records[records.Count - 1]);
+			}
+			WorksheetRow worksheetRow = excelWorksheet.Rows[excelWorksheetCounter];
+			if (records.GetType() == typeof(GroupByRecordCollection))
+			{
+				num++;
+			}
+			// Moves to a fresh row if the current one already holds data, so the summary never
+			// overwrites a record.
+			if (!CheckEmptyRow(worksheetRow))
+			{
+				excelWorksheetCounter++;
+				worksheetRow = excelWorksheet.Rows[excelWorksheetCounter];
+			}
+			if (records.SummaryResults.Records.ParentRecord != null)
+			{
+				worksheetRow.Hidden = !records.SummaryResults.Records.ParentRecord.IsExpanded;
+			}
+			worksheetRow.OutlineLevel = num;
+			// levelGroup keeps the deepest level seen so far; a shallower summary is shifted to
+			// that deeper column offset.
+			if (levelGroup < num)
+			{
+				levelGroup = num;
+			}
+			else if (levelGroup > num)
+			{
+				num = levelGroup;
+			}
+			for (int i = 0; i < records.SummaryResults.Count; i++)
+			{
+				if (records.SummaryResults[i].SourceField == null)
+				{
+					continue;
+				}
+				if (!isShowAll)
+				{
+					for (int j = 0; j < lstFieldVisible.Count; j++)
+					{
+						if (!lstFieldVisible[j].IsExpandableResolved && ((FieldItem)lstFieldVisible[j]).Name.Equals(((FieldItem)records.SummaryResults[i].SourceField).Name))
+						{
+							worksheetRow = FormatSummaryCells(worksheetRow, num, j);
+							// The raw value is written when the summary format is a plain
+							// placeholder like "{0:N2}", so Excel keeps a number; otherwise the
+							// display text is written.
+							worksheetRow.Cells[j + num].Value = ((records.SummaryResults[i].Value != null && records.SummaryResults[i].SummaryDefinition.StringFormat.StartsWith("{") && records.SummaryResults[i].SummaryDefinition.StringFormat.EndsWith("}")) ? records.SummaryResults[i].Value : records.SummaryResults[i].DisplayText);
+							if (!string.IsNullOrEmpty(fieldFormats[lstFieldVisible[j]]))
+							{
+								string value = fieldFormats[lstFieldVisible[j]];
+								if (value.Equals("HL"))
+								{
+									worksheetRow.Cells[j + num].CellFormat.Alignment = HorizontalCellAlignment.Left;
+								}
+								else if (value.Equals("HC"))
+								{
+									worksheetRow.Cells[j + num].CellFormat.Alignment = HorizontalCellAlignment.Center;
+								}
+								else if (value.Equals("HR"))
+								{
+									worksheetRow.Cells[j + num].CellFormat.Alignment = HorizontalCellAlignment.Right;
+								}
+								else if (lstFieldVisible[j].Settings.EditorStyle != null && lstFieldVisible[j].Settings.EditorStyle.TargetType.Name.Equals("XamNumericEditor"))
+								{
+									// Cuts the .NET pattern out of "{0:...}", e.g. "{0:#,##0.00}"
+									// gives "#,##0.00", which is used as the Excel number format.
+									worksheetRow.Cells[j + num].CellFormat.FormatString = value.Substring(value.IndexOf("{0:") + 3, value.Length - value.IndexOf("{0:") - 3 - 1);
+								}
+							}
+							break;
+						}
+					}
+					continue;
+				}
+				DataView dataView = records.DataPresenter.DataSource as DataView;
+				int num2 = 0;
+				// With isShowAll every data table column is written, so the summary is placed by
+				// the column's position in the table, not in the visible list.
+				while (num2 < dataView.Table.Columns.Count)
+				{
+					if (dataView.Table.Columns[num2].ColumnName.Equals(((FieldItem)records.SummaryResults[i].SourceField).Name))
+					{
+						worksheetRow = FormatSummaryCells(worksheetRow, num, num2);
+						worksheetRow.Cells[num2 + num].Value = ((records.SummaryResults[i].Value != null && records.SummaryResults[i].SummaryDefinition.StringFormat.StartsWith("{") && records.SummaryResults[i].SummaryDefinition.StringFormat.EndsWith("}")) ? records.SummaryResults[i].Value : records.SummaryResults[i].DisplayText);
+						IEnumerable<Field> enumerable = from p in lstFieldVisible
+						where ((FieldItem)p).Name == dataView.Table.Columns[num2].ColumnName
+						select p;
+						if (enumerable.Count() == 1)
+						{
+							Field field = enumerable.First();
+							if (!string.IsNullOrEmpty(fieldFormats[field]))
+							{
+								string value2 = fieldFormats[field];
+								if (value2.Equals("HL"))
+								{
+									worksheetRow.Cells[num2 + num].CellFormat.Alignment = HorizontalCellAlignment.Left;
+								}
+								else if (value2.Equals("HC"))
+								{
+									worksheetRow.Cells[num2 + num].CellFormat.Alignment = HorizontalCellAlignment.Center;
+								}
+								else if (value2.Equals("HR"))
+								{
+									worksheetRow.Cells[num2 + num].CellFormat.Alignment = HorizontalCellAlignment.Right;
+								}
+								else if (field.Settings.EditorStyle != null && field.Settings.EditorStyle.TargetType.Name.Equals("XamNumericEditor"))
+								{
+									worksheetRow.Cells[num2 + num].CellFormat.FormatString = value2.Substring(value2.IndexOf("{0:") + 3, value2.Length - value2.IndexOf("{0:") - 3 - 1);
+									string text = worksheetRow.Cells[num2 + num].ToString();
+									// Takes the column letters between the first and last '$' of
+									// the cell's text, e.g. "$C$12" gives "C".
+									string text2 = text.Substring(text.IndexOf('$') + 1, text.LastIndexOf('$') - (text.IndexOf('$') + 1));
+									WorksheetCell worksheetCell = worksheetRow.Cells[num2 + num];
+									string[] obj = new string[6] { "=SUM(", text2, "1:", text2, null, null };
+									int index = worksheetRow.Index;
+									obj[4] = index.ToString();
+									obj[5] = ")";
+									// Replaces the summary value with a SUM from row 1 down to
+									// this row's 0-based index, e.g. "=SUM(C1:C12)" on index 12.
+									worksheetCell.ApplyFormula(string.Concat(obj));
+								}
+							}
+						}
+						break;
+					}
+					num2++;
+				}
+			}
+			return worksheetRow;
+		}
+
+		private WorksheetRow MakeWorkSheetHeaderRow(Record record, Record record2, bool isShowAll)
+		{
+			int hierarchichalLevel = GetHierarchichalLevel(record);
+			WorksheetRow worksheetRow = excelWorksheet.Rows[excelWorksheetCounter];
+			excelWorksheet.DisplayOptions.PanesAreFrozen = true;
+			// Freezes the header row plus one row per outline level above it.
+			excelWorksheet.DisplayOptions.FrozenPaneSettings.FrozenRows = 1 + hierarchichalLevel;
+			worksheetRow.OutlineLevel = hierarchichalLevel;
+			if (hierarchichalLevel == 0)
+			{
+				worksheetRow.Hidden = false;
+			}
+			else
+			{
+				// A nested header row is hidden when its parent record is collapsed.
+				worksheetRow.Hidden = !((DataRecord)record.ParentDataRecord).IsExpanded;
+			}
+			if (!isShowAll)
+			{
+				for (int i = 0; i < lstFieldVisible.Count; i++)
+				{
+					if (!lstFieldVisible[i].IsExpandableResolved)
+					{
+						worksheetRow = FormatHeaderCells(worksheetRow, hierarchichalLevel, i);
+						worksheetRow.Cells[i + hierarchichalLevel].Value = ((FieldItem)lstFieldVisible[i]).Label.ToString();
+						worksheetRow.Worksheet.Columns[i + hierarchichalLevel].Width = Convert.ToInt32(Math.Floor(lstFieldVisible[i].CellWidthResolved)) * 35;
+					}
+				}
+				int j = 0;
+				int num = lstFieldVisible.Count;
+				for (; j < lstFieldVisible2.Count; j++, num++)
+				{
+					if (!lstFieldVisible2[j].IsExpandableResolved)
+					{
+						worksheetRow = FormatHeaderCells(worksheetRow, hierarchichalLevel, num);
+						worksheetRow.Cells[num + hierarchichalLevel].Value = ((FieldItem)lstFieldVisible2[j]).Label.ToString();
+						worksheetRow.Worksheet.Columns[num + hierarchichalLevel].Width = Convert.ToInt32(Math.Floor(lstFieldVisible2[j].CellWidthResolved)) * 35;
+					}
+				}
+			}
+			else
+			{
+				// With isShowAll the headers are the raw column names of the underlying tables,
+				// not the grid labels.
+				DataRowView dataRowView = (record as DataRecord).DataItem as DataRowView;
+				for (int k = 0; k < dataRowView.DataView.Table.Columns.Count; k++)
+				{
+					worksheetRow = FormatHeaderCells(worksheetRow, hierarchichalLevel, k);
+					worksheetRow.Cells[k + hierarchichalLevel].Value = dataRowView.DataView.Table.Columns[k].ColumnName.ToString();
+				}
+				if (record2 != null)
+				{
+					DataRowView dataRowView2 = (record2 as DataRecord).DataItem as DataRowView;
+					int num2 = 0;
+					int num3 = dataRowView.DataView.Table.Columns.Count;
+					for (; num2 < dataRowView2.DataView.Table.Columns.Count; num2++, num3++)
+					{
+						worksheetRow = FormatHeaderCells(worksheetRow, hierarchichalLevel, num3);
+						worksheetRow.Cells[num3 + hierarchichalLevel].Value = dataRowView2.DataView.Table.Columns[num2].ColumnName.ToString();
+					}
+				}
+			}
+			excelWorksheetCounter++;
+			return worksheetRow;
+		}
+
+		private WorksheetRow FormatHeaderCells(WorksheetRow excelWorkSheetRow, int level, int i)
+		{
+			excelWorkSheetRow.Cells[i + level].CellFormat.FillPatternForegroundColor = Colors.LightGray;
+			excelWorkSheetRow.Cells[i + level].CellFormat.FillPattern = FillPatternStyle.Solid;
+			return excelWorkSheetRow;
+		}
+
+		private WorksheetRow FormatSummaryCells(WorksheetRow excelWorkSheetRow, int level, int i)
+		{
+			excelWorkSheetRow.Cells[i + level].CellFormat.Font.Bold = ExcelDefaultableBoolean.True;
+			return excelWorkSheetRow;
+		}
+
+		private WorksheetRow MakeWorkSheetRow(Record record, RecordCollectionBase records2, string sRelationKey, bool isShowAll)
+		{
+			int hierarchichalLevel = GetHierarchichalLevel(record);
+			DataRecord dataRecord = record as DataRecord;
+			WorksheetRow worksheetRow = excelWorksheet.Rows[excelWorksheetCounter];
+			if (!CheckEmptyRow(worksheetRow))
+			{
+				excelWorksheetCounter++;
+				worksheetRow = excelWorksheet.Rows[excelWorksheetCounter];
+			}
+			if (record != null && hierarchichalLevel > 0)
+			{
+				worksheetRow.Hidden = !((DataRecord)record.ParentDataRecord).IsExpanded;
+				// The outline level is only set for nested records; top-level rows keep the
+				// default.
+				worksheetRow.OutlineLevel = hierarchichalLevel;
+			}
+			if (record.GetType() == typeof(DataRecord) && dataRecord != null)
+			{
+				// Builds a DataTable.Select filter from each ';'-separated key, e.g. "ID;Line"
+				// gives " 1=1  AND ID = '7' AND Line = '2'"; single quotes are doubled.
+				string text = " 1=1 ";
+				string[] array = sRelationKey.Split(';');
+				foreach (string text2 in array)
+				{
+					if ((record as DataRecord).DataItem == null)
+					{
+						continue;
+					}
+					text += $" AND {text2} = '{((record as DataRecord).DataItem as DataRowView)[text2].ToString().Replace("'", "''")}'";
+				}
+				DataRow[] array2 = (records2.DataPresenter.DataSource as DataView).Table.Select(text);
+				// A master record with no detail rows is still written once, with only its master
+				// columns.
+				if (array2.Length == 0)
+				{
+					for (int j = 0; j < lstFieldVisible.Count; j++)
+					{
+						if (dataRecord.Cells[lstFieldVisible[j].Index].Field.IsExpandableResolved)
+						{
+							continue;
+						}
+						if (dataRecord.Cells[lstFieldVisible[j].Index].Field.DataType.Equals(typeof(string)))
+						{
+							worksheetRow.Cells[j + hierarchichalLevel].Value = dataRecord.Cells[lstFieldVisible[j].Index].Value.ToString().Trim();
+						}
+						else
+						{
+							worksheetRow.Cells[j + hierarchichalLevel].Value = dataRecord.Cells[lstFieldVisible[j].Index].Value;
+						}
+						if (lstFieldVisible[j].Settings.EditorStyle != null && lstFieldVisible[j].Settings.EditorStyle.TargetType.Name.Equals("DateTextBox"))
+						{
+							worksheetRow.Cells[j + hierarchichalLevel].CellFormat.FormatString = Thread.CurrentThread.CurrentCulture.DateTimeFormat.ShortDatePattern;
+						}
+						else
+						{
+							if (string.IsNullOrEmpty(fieldFormats[lstFieldVisible[j]]))
+							{
+								continue;
+							}
+							string value = fieldFormats[lstFieldVisible[j]];
+							if (value.Equals("HL"))
+							{
+								worksheetRow.Cells[j + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Left;
+							}
+							else if (value.Equals("HC"))
+							{
+								worksheetRow.Cells[j + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Center;
+							}
+							else if (value.Equals("HR"))
+							{
+								worksheetRow.Cells[j + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Right;
+							}
+							else if (lstFieldVisible[j].Settings.EditorStyle != null && lstFieldVisible[j].Settings.EditorStyle.TargetType.Name.Equals("XamNumericEditor"))
+							{
+								worksheetRow.Cells[j + hierarchichalLevel].CellFormat.FormatString = value.Substring(value.IndexOf("{0:") + 3, value.Length - value.IndexOf("{0:") - 3 - 1);
+							}
+						}
+					}
+				}
+				// Each matching detail row gets its own worksheet row, with the master values
+				// repeated in front of it.
+				for (int k = 0; k < array2.Length; k++)
+				{
+					if (!isShowAll)
+					{
+						for (int l = 0; l < lstFieldVisible.Count; l++)
+						{
+							if (dataRecord.Cells[lstFieldVisible[l].Index].Field.IsExpandableResolved)
+							{
+								continue;
+							}
+							if (dataRecord.Cells[lstFieldVisible[l].Index].Field.DataType.Equals(typeof(string)))
+							{
+								worksheetRow.Cells[l + hierarchichalLevel].Value = dataRecord.Cells[lstFieldVisible[l].Index].Value.ToString().Trim();
+							}
+							else
+							{
+								worksheetRow.Cells[l + hierarchichalLevel].Value = dataRecord.Cells[lstFieldVisible[l].Index].Value;
+							}
+							if (lstFieldVisible[l].Settings.EditorStyle != null && lstFieldVisible[l].Settings.EditorStyle.TargetType.Name.Equals("DateTextBox"))
+							{
+								worksheetRow.Cells[l + hierarchichalLevel].CellFormat.FormatString = Thread.CurrentThread.CurrentCulture.DateTimeFormat.ShortDatePattern;
+							}
+							else
+							{
+								if (string.IsNullOrEmpty(fieldFormats[lstFieldVisible[l]]))
+								{
+									continue;
+								}
+								string value2 = fieldFormats[lstFieldVisible[l]];
+								if (value2.Equals("HL"))
+								{
+									worksheetRow.Cells[l + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Left;
+								}
+								else if (value2.Equals("HC"))
+								{
+									worksheetRow.Cells[l + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Center;
+								}
+								else if (value2.Equals("HR"))
+								{
+									worksheetRow.Cells[l + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Right;
+								}
+								else if (lstFieldVisible[l].Settings.EditorStyle != null && lstFieldVisible[l].Settings.EditorStyle.TargetType.Name.Equals("XamNumericEditor"))
+								{
+									worksheetRow.Cells[l + hierarchichalLevel].CellFormat.FormatString = value2.Substring(value2.IndexOf("{0:") + 3, value2.Length - value2.IndexOf("{0:") - 3 - 1);
+								}
+							}
+						}
+						int num = lstFieldVisible.Count;
+						int num2 = 0;
+						for (; num2 < lstFieldVisible2.Count; num++, num2++)
+						{
+							if (records2.DataPresenter.FieldLayouts[0].Fields[((FieldItem)lstFieldVisible2[num2]).Name].IsExpandableResolved)
+							{
+								continue;
+							}
+							if (array2[k].Table.Columns[((FieldItem)lstFieldVisible2[num2]).Name].DataType.Equals(typeof(string)))
+							{
+								worksheetRow.Cells[num + hierarchichalLevel].Value = array2[k][((FieldItem)lstFieldVisible2[num2]).Name].ToString().Trim();
+							}
+							else
+							{
+								worksheetRow.Cells[num + hierarchichalLevel].Value = array2[k][((FieldItem)lstFieldVisible2[num2]).Name];
+							}
+							if (lstFieldVisible2[num2].Settings.EditorStyle != null && lstFieldVisible2[num2].Settings.EditorStyle.TargetType.Name.Equals("DateTextBox"))
+							{
+								worksheetRow.Cells[num + hierarchichalLevel].CellFormat.FormatString = Thread.CurrentThread.CurrentCulture.DateTimeFormat.ShortDatePattern;
+							}
+							else
+							{
+								if (string.IsNullOrEmpty(fieldFormats[lstFieldVisible2[num2]]))
+								{
+									continue;
+								}
+								string value3 = fieldFormats[lstFieldVisible2[num2]];
+								if (value3.Equals("HL"))
+								{
+									worksheetRow.Cells[num + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Left;
+								}
+								else if (value3.Equals("HC"))
+								{
+									worksheetRow.Cells[num + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Center;
+								}
+								else if (value3.Equals("HR"))
+								{
+									worksheetRow.Cells[num + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Right;
+								}
+								else if (lstFieldVisible2[num2].Settings.EditorStyle != null && lstFieldVisible2[num2].Settings.EditorStyle.TargetType.Name.Equals("XamNumericEditor"))
+								{
+									worksheetRow.Cells[num + hierarchichalLevel].CellFormat.FormatString = value3.Substring(value3.IndexOf("{0:") + 3, value3.Length - value3.IndexOf("{0:") - 3 - 1);
+								}
+							}
+						}
+					}
+					else
+					{
+						DataRowView dataRowView = dataRecord.DataItem as DataRowView;
+						for (int m = 0; m < dataRowView.DataView.Table.Columns.Count; m++)
+						{
+							worksheetRow.Cells[m + hierarchichalLevel].Value = dataRowView[dataRowView.DataView.Table.Columns[m].ColumnName];
+						}
+						int num3 = dataRowView.DataView.Table.Columns.Count;
+						int num4 = 0;
+						while (num4 < (records2.DataPresenter.DataSource as DataView).Table.Columns.Count)
+						{
+							worksheetRow.Cells[num3 + hierarchichalLevel].Value = array2[k][num4];
+							num3++;
+							num4++;
+						}
+					}
+					// The counter is not advanced after the last detail row; the advance at the
+					// end of the method does that.
+					if (k >= array2.Length - 1)
+					{
+						continue;
+					}
+					excelWorksheetCounter++;
+					worksheetRow = excelWorksheet.Rows[excelWorksheetCounter];
+					// Skips a row that already holds data so an earlier write is not overwritten.
+					if (!CheckEmptyRow(worksheetRow))
+					{
+						excelWorksheetCounter++;
+						worksheetRow = excelWorksheet.Rows[excelWorksheetCounter];
+					}
+				}
+			}
+			excelWorksheetCounter++;
+			return worksheetRow;
+		}
+
+		private WorksheetRow FormatGroupByRecordCells(WorksheetRow excelWorkSheetRow, int level, int i)
+		{
+			excelWorkSheetRow.Cells[i + level].CellFormat.BottomBorderColor = Colors.Black;
+			excelWorkSheetRow.Cells[i + level].CellFormat.LeftBorderColor = Colors.LightBlue;
+			excelWorkSheetRow.Cells[i + level].CellFormat.BottomBorderStyle = CellBorderLineStyle.Thin;
+			excelWorkSheetRow.Cells[i + level].CellFormat.FillPatternForegroundColor = Colors.LightBlue;
+			excelWorkSheetRow.Cells[i + level].CellFormat.FillPattern = FillPatternStyle.Solid;
+			return excelWorkSheetRow;
+		}
+
+		private int GetHierarchichalLevel(Record record)
+		{
+			int num = 0;
+			// Counts one level per group-by or parent data record on the way up to the root.
+			while (record.ParentDataRecord != null || record.ParentRecord != null)
+			{
+				if (record.ParentRecord.GetType() == typeof(GroupByRecord))
+				{
+					num++;
+					record = record.ParentRecord;
+				}
+				else
+				{
+					num++;
+					record = record.ParentDataRecord;
+				}
+			}
+			return num;
+		}
+	}
+}

@@ -1,0 +1,696 @@
+using EvleRia;
+using DalnoLio;
+using GarriLio;
+using SysLib;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Forms;
+
+namespace SMPHHD
+{
+    public partial class EInvoiceProcessor : StartupBase
+    {
+        public static DataSet PrepareDataTax(DataSet ds, int st)
+        {
+            // dsSource0 supplies ma_ct for each stt_rec. The nested loop is O(headers × source
+            // rows) and keeps the first match. Headers with no match keep a DBNull ma_ct.
+            DataSet ds2 = dsSource0;
+            if (!ds.Tables[0].Columns.Contains("ma_ct"))
+            {
+                DataColumn dataColumn = new DataColumn("ma_ct", typeof(string));
+                ds.Tables[0].Columns.Add(dataColumn);
+            }
+            for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
+            {
+                for (int j = 0; j < ds2.Tables[0].Rows.Count; j++)
+                {
+                    if (ds.Tables[0].Rows[i]["stt_rec"].ToString().Trim().Equals(ds2.Tables[0].Rows[j]["stt_rec"].ToString().Trim()))
+                    {
+                        ds.Tables[0].Rows[i]["ma_ct"] = ds2.Tables[0].Rows[j]["ma_ct"];
+                        break;
+                    }
+                }
+            }
+            // ma_ct is added only so IsNhieuts can classify the voucher. It is removed again
+            // before the method returns.
+            ds.AcceptChanges();
+            // Adds any missing per-rate total columns with default 0, so rates an invoice doesn't
+            // use stay 0 rather than DBNull.
+            if (!ds.Tables[0].Columns.Contains("t_thuefree"))
+            {
+                DataColumn dataColumn2 = new DataColumn("t_thuefree", typeof(decimal));
+                dataColumn2.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn2);
+            }
+            if (!ds.Tables[0].Columns.Contains("t_thue0"))
+            {
+                DataColumn dataColumn3 = new DataColumn("t_thue0", typeof(decimal));
+                dataColumn3.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn3);
+            }
+            if (!ds.Tables[0].Columns.Contains("t_thue5"))
+            {
+                DataColumn dataColumn4 = new DataColumn("t_thue5", typeof(decimal));
+                dataColumn4.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn4);
+            }
+            if (!ds.Tables[0].Columns.Contains("t_thue35"))
+            {
+                DataColumn dataColumn5 = new DataColumn("t_thue35", typeof(decimal));
+                dataColumn5.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn5);
+            }
+            if (!ds.Tables[0].Columns.Contains("t_thue07"))
+            {
+                DataColumn dataColumn6 = new DataColumn("t_thue07", typeof(decimal));
+                dataColumn6.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn6);
+            }
+            if (!ds.Tables[0].Columns.Contains("t_thue8"))
+            {
+                DataColumn dataColumn7 = new DataColumn("t_thue8", typeof(decimal));
+                dataColumn7.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn7);
+            }
+            if (!ds.Tables[0].Columns.Contains("t_thue8_vnpt"))
+            {
+                DataColumn dataColumn8 = new DataColumn("t_thue8_vnpt", typeof(decimal));
+                dataColumn8.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn8);
+            }
+            if (!ds.Tables[0].Columns.Contains("t_thue10_vnpt"))
+            {
+                DataColumn dataColumn9 = new DataColumn("t_thue10_vnpt", typeof(decimal));
+                dataColumn9.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn9);
+            }
+            if (!ds.Tables[1].Columns.Contains("thue_suati"))
+            {
+                DataColumn dataColumn10 = new DataColumn("thue_suati", typeof(decimal));
+                dataColumn10.DefaultValue = 0;
+                ds.Tables[1].Columns.Add(dataColumn10);
+            }
+            if (!ds.Tables[0].Columns.Contains("t_tienfree"))
+            {
+                DataColumn dataColumn11 = new DataColumn("t_tienfree", typeof(decimal));
+                dataColumn11.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn11);
+            }
+            if (!ds.Tables[0].Columns.Contains("t_tien0"))
+            {
+                DataColumn dataColumn12 = new DataColumn("t_tien0", typeof(decimal));
+                dataColumn12.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn12);
+            }
+            if (!ds.Tables[0].Columns.Contains("t_tien5"))
+            {
+                DataColumn dataColumn13 = new DataColumn("t_tien5", typeof(decimal));
+                dataColumn13.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn13);
+            }
+            if (!ds.Tables[0].Columns.Contains("t_tien35"))
+            {
+                DataColumn dataColumn14 = new DataColumn("t_tien35", typeof(decimal));
+                dataColumn14.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn14);
+            }
+            if (!ds.Tables[0].Columns.Contains("t_tien07"))
+            {
+                DataColumn dataColumn15 = new DataColumn("t_tien07", typeof(decimal));
+                dataColumn15.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn15);
+            }
+            if (!ds.Tables[0].Columns.Contains("t_tien8"))
+            {
+                DataColumn dataColumn16 = new DataColumn("t_tien8", typeof(decimal));
+                dataColumn16.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn16);
+            }
+            if (!ds.Tables[0].Columns.Contains("t_tien8_vnpt"))
+            {
+                DataColumn dataColumn17 = new DataColumn("t_tien8_vnpt", typeof(decimal));
+                dataColumn17.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn17);
+            }
+            if (!ds.Tables[0].Columns.Contains("t_tien10_vnpt"))
+            {
+                DataColumn dataColumn18 = new DataColumn("t_tien10_vnpt", typeof(decimal));
+                dataColumn18.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn18);
+            }
+
+            // For each invoice header, either the whole header total goes into one rate bucket,
+            // or, for vouchers IsNhieuts accepts, the per-line rates are summed into the buckets.
+            for (int k = 0; k < ds.Tables[0].Rows.Count; k++)
+            {
+                string text = ds.Tables[0].Rows[k]["ma_nt"].ToString().Trim();
+                string text2 = ds.Tables[0].Rows[k]["ma_ct"].ToString().Trim();
+                string text3 = ds.Tables[0].Rows[k]["stt_rec"].ToString().Trim();
+                if (!IsNhieuts(text2))
+                {
+                    decimal num = Sys.Data.ToDec(ds.Tables[0].Rows[k]["thue_suat"]);
+                    // M_TACHGOP_3507 == 0 merges rate 3.5 into the 5 bucket. A nonzero value gives
+                    // 3.5 and 7 their own t_thue35 and t_thue07 buckets.
+                    if (M_TACHGOP_3507 == 0)
+                    {
+                        if (num == decimal.Zero)
+                        {
+                            ds.Tables[0].Rows[k]["t_thue0"] = ds.Tables[0].Rows[k]["t_thue"];
+                            ds.Tables[0].Rows[k]["t_tien0"] = ds.Tables[0].Rows[k]["t_tien"];
+                        }
+                        else if (num == 5 || num == 3.5m)
+                        {
+                            ds.Tables[0].Rows[k]["t_thue5"] = ds.Tables[0].Rows[k]["t_thue"];
+                            ds.Tables[0].Rows[k]["t_tien5"] = ds.Tables[0].Rows[k]["t_tien"];
+                        }
+                        else if (num == 8)
+                        {
+                            ds.Tables[0].Rows[k]["t_thue8"] = ds.Tables[0].Rows[k]["t_thue"];
+                            ds.Tables[0].Rows[k]["t_tien8"] = ds.Tables[0].Rows[k]["t_tien"];
+                            ds.Tables[0].Rows[k]["t_thue8_vnpt"] = ds.Tables[0].Rows[k]["t_thue"];
+                            ds.Tables[0].Rows[k]["t_tien8_vnpt"] = ds.Tables[0].Rows[k]["t_tien"];
+                        }
+                        else if (num == 10 || num == 7)
+                        {
+                            ds.Tables[0].Rows[k]["t_thue8"] = ds.Tables[0].Rows[k]["t_thue"];
+                            ds.Tables[0].Rows[k]["t_tien8"] = ds.Tables[0].Rows[k]["t_tien"];
+                            ds.Tables[0].Rows[k]["t_thue10_vnpt"] = ds.Tables[0].Rows[k]["t_thue"];
+                            ds.Tables[0].Rows[k]["t_tien10_vnpt"] = ds.Tables[0].Rows[k]["t_tien"];
+                        }
+                        else
+                        {
+                            // Any rate not listed, including -1 and -2, lands in the free bucket.
+                            ds.Tables[0].Rows[k]["t_thuefree"] = ds.Tables[0].Rows[k]["t_thue"];
+                            ds.Tables[0].Rows[k]["t_tienfree"] = ds.Tables[0].Rows[k]["t_tien"];
+                        }
+                    }
+                    else
+                    {
+                        if (num == decimal.Zero)
+                        {
+                            ds.Tables[0].Rows[k]["t_thue0"] = ds.Tables[0].Rows[k]["t_thue"];
+                            ds.Tables[0].Rows[k]["t_tien0"] = ds.Tables[0].Rows[k]["t_tien"];
+                        }
+                        else if (num == 3.5m)
+                        {
+                            ds.Tables[0].Rows[k]["t_thue35"] = ds.Tables[0].Rows[k]["t_thue"];
+                            ds.Tables[0].Rows[k]["t_tien35"] = ds.Tables[0].Rows[k]["t_tien"];
+                        }
+                        else if (num == 5)
+                        {
+                            ds.Tables[0].Rows[k]["t_thue5"] = ds.Tables[0].Rows[k]["t_thue"];
+                            ds.Tables[0].Rows[k]["t_tien5"] = ds.Tables[0].Rows[k]["t_tien"];
+                        }
+                        else if (num == 7)
+                        {
+                            ds.Tables[0].Rows[k]["t_thue07"] = ds.Tables[0].Rows[k]["t_thue"];
+                            ds.Tables[0].Rows[k]["t_tien07"] = ds.Tables[0].Rows[k]["t_tien"];
+                        }
+                        else if (num == 8)
+                        {
+                            ds.Tables[0].Rows[k]["t_thue8"] = ds.Tables[0].Rows[k]["t_thue"];
+                            ds.Tables[0].Rows[k]["t_tien8"] = ds.Tables[0].Rows[k]["t_tien"];
+                            ds.Tables[0].Rows[k]["t_thue8_vnpt"] = ds.Tables[0].Rows[k]["t_thue"];
+                            ds.Tables[0].Rows[k]["t_tien8_vnpt"] = ds.Tables[0].Rows[k]["t_tien"];
+                        }
+                        else if (num == 10 || num == 7)
+                        {
+                            ds.Tables[0].Rows[k]["t_thue8"] = ds.Tables[0].Rows[k]["t_thue"];
+                            ds.Tables[0].Rows[k]["t_tien8"] = ds.Tables[0].Rows[k]["t_tien"];
+                            ds.Tables[0].Rows[k]["t_thue10_vnpt"] = ds.Tables[0].Rows[k]["t_thue"];
+                            ds.Tables[0].Rows[k]["t_tien10_vnpt"] = ds.Tables[0].Rows[k]["t_tien"];
+                        }
+                        else
+                        {
+                            ds.Tables[0].Rows[k]["t_thuefree"] = ds.Tables[0].Rows[k]["t_thue"];
+                            ds.Tables[0].Rows[k]["t_tienfree"] = ds.Tables[0].Rows[k]["t_tien"];
+                        }
+                    }
+
+                    int num2 = 0;
+                    // Walks every detail row of Tables[1] whose "key" equals this invoice's
+                    // stt_rec; rows for other invoices are skipped without being modified.
+                    while (num2 < ds.Tables[1].Rows.Count)
+                    {
+                        if (!text3.Equals(ds.Tables[1].Rows[num2]["key"].ToString().Trim()))
+                        {
+                            num2++;
+                            continue;
+                        }
+
+                        if (ds.Tables[1].Columns.Contains("thue_suati"))
+                        {
+                            ds.Tables[1].Rows[num2]["thue_suati"] = num;
+                        }
+
+                        if (ds.Tables[1].Columns.Contains("thue"))
+                        {
+                            decimal value = 0m;
+                            decimal value2 = 0m;
+                            decimal d = 0m;
+                            // Uses M_ROUND by default. M_ROUND_NT is used only when the invoice
+                            // currency differs from BaseCurrencyCode and M_RELEASED_FC is "1".
+                            // int.Parse throws if the setting is not an integer.
+                            int round = int.Parse(SysObj.GetSysVar("M_ROUND").ToString().Trim());
+                            if ((BaseCurrencyCode != text.Trim()) && M_RELEASED_FC == "1") round = int.Parse(SysObj.GetSysVar("M_ROUND_NT").ToString().Trim());
+                            if (ds.Tables[1].Columns.Contains("tien"))
+                                decimal.TryParse(ds.Tables[1].Rows[num2]["tien"].ToString(), out value);
+                            if (ds.Tables[1].Columns.Contains("ck"))
+                                decimal.TryParse(ds.Tables[1].Rows[num2]["ck"].ToString(), out value2);
+                            // Line tax is (tien - ck) * rate / 100, rounded to the chosen
+                            // precision. Example: tien 1,000,000, ck 100,000, rate 8, round 0
+                            // gives 900,000 * 0.08 = 72,000.
+                            d = SysFunc.Round((value - value2) * (num / 100), round);
+                            // Rates -1 and -2 are not percentages, so lines with them carry zero
+                            // tax instead of a negative amount.
+                            if (num == -1m || num == -2m) d = decimal.Zero;
+                            // For Partner 5 a nonzero km_ck makes the line tax zero and sets its
+                            // thue_suati to 0, so the rate sent with the line agrees with the
+                            // zeroed tax.
+                            if (EInfo.Partner == 5)
+                            {
+                                if (ds.Tables[1].Columns.Contains("km_ck"))
+                                {
+                                    decimal kmck = 0m;
+                                    decimal.TryParse(ds.Tables[1].Rows[num2]["km_ck"].ToString().Trim(), out kmck);
+                                    if (kmck != decimal.Zero)
+                                    {
+                                        d = decimal.Zero;
+                                        ds.Tables[1].Rows[num2]["thue_suati"] = 0;
+                                    }
+                                }
+                            }
+
+                            ds.Tables[1].Rows[num2]["thue"] = d;
+                        }
+
+                        num2++;
+                    }
+
+                    ds.Tables[1].AcceptChanges();
+                    // The rounding difference is reconciled for every partner except 5. For
+                    // Partner 5 the header t_thue and the sum of line tax can differ.
+                    if (EInfo.Partner != 5)
+                    {
+                        // x.Field<string>("key") is compared untrimmed here, but the loop above
+                        // trims key. A key with padding is recalculated above yet left out of the
+                        // copy.
+                        DataTable dataTable = ds.Tables[1].Clone();
+                        (from x in ds.Tables[1].AsEnumerable()
+                         where x.Field<string>("key") == text3
+                         select x).CopyToDataTable(dataTable, LoadOption.PreserveChanges);
+                        // num3 is the header tax total and num4 the sum of the recalculated line
+                        // taxes. Any gap between them comes from rounding each line separately.
+                        decimal num3 = Sys.Data.ToDec(ds.Tables[0].Rows[k]["t_thue"]);
+                        decimal num4 = decimal.Zero;
+                        for (int l = 0; l < dataTable.Rows.Count; l++)
+                        {
+                            decimal value3 = 0m;
+                            decimal.TryParse(dataTable.Rows[l]["thue"].ToString(), out value3);
+                            num4 += value3;
+                        }
+
+                        // The whole difference goes onto the last detail line, so the line taxes
+                        // add up exactly to t_thue. Example: header 100, lines 33 + 33 + 33 = 99,
+                        // so the last line becomes 34. If the invoice has no detail lines,
+                        // Rows.Count - 1 is -1 and indexing throws.
+                        if (num3 != num4)
+                        {
+                            decimal value4 = 0m;
+                            decimal.TryParse(dataTable.Rows[dataTable.Rows.Count - 1]["thue"].ToString(), out value4);
+                            dataTable.Rows[dataTable.Rows.Count - 1]["thue"] = value4 + (num3 - num4);
+                        }
+
+                        dataTable.AcceptChanges();
+                        // The write-back depends on the rows keeping the same order. The copy was
+                        // filtered from Tables[1] in row order, so the m-th matching row in
+                        // Tables[1] receives the m-th copied value.
+                        int m = 0;
+                        for (int r = 0; r < ds.Tables[1].Rows.Count && m < dataTable.Rows.Count; r++)
+                        {
+                            if (text3.Equals(ds.Tables[1].Rows[r]["key"].ToString().Trim()))
+                            {
+                                ds.Tables[1].Rows[r]["thue"] = dataTable.Rows[m]["thue"];
+                                m++;
+                            }
+                        }
+                    }
+                }
+                else
+                {
+                    decimal num = Sys.Data.ToDec(ds.Tables[0].Rows[k]["thue_suat"]);
+                    DataTable dataTable2 = ds.Tables[1].Clone();
+                    (from x in ds.Tables[1].AsEnumerable()
+                     where x.Field<string>("key") == text3
+                     select x).CopyToDataTable(dataTable2, LoadOption.PreserveChanges);
+                    // flag stays true only when every detail line has the header's rate. In that
+                    // case a single bucket is filled from line sums. Otherwise each line is spread
+                    // by its own rate.
+                    bool flag = true;
+                    for (int n = 0; n < dataTable2.Rows.Count; n++)
+                    {
+                        if (dataTable2.Columns.Contains("thue_suati"))
+                        {
+                            decimal value5 = 0m;
+                            decimal.TryParse(dataTable2.Rows[n]["thue_suati"].ToString().Trim(), out value5);
+                            if (num != value5)
+                            {
+                                flag = false;
+                                break;
+                            }
+                        }
+                    }
+
+                    if (flag)
+                    {
+                        ds.Tables[0].Rows[k]["thue_suat"] = num;
+                        // Sum over decimal? skips nulls and returns 0 when nothing matches, so
+                        // .Value does not throw.
+                        decimal? num5 = (from p in ds.Tables[1].AsEnumerable()
+                                         where p.Field<string>("key") == text3
+                                         select p).Sum((DataRow p) => p.Field<decimal?>("thue"));
+                        decimal? num6 = (from p in ds.Tables[1].AsEnumerable()
+                                         where p.Field<string>("key") == text3
+                                         select p).Sum((DataRow p) => p.Field<decimal?>("tien"));
+                        decimal value6 = 0m;
+                        // Header t_tien becomes the line tien minus ck. ck is subtracted only when
+                        // M_IN_TIEN_HANG is "1" and Partner is not 4. The per-rate t_tien buckets
+                        // below still use the gross sum num6.
+                        if (EInfo.Partner != 4 && SysObj.GetOption("M_IN_TIEN_HANG").ToString().Trim()
+                            .Equals("1"))
+                            value6 = (from p in ds.Tables[1].AsEnumerable()
+                                      where p.Field<string>("key") == text3
+                                      select p).Sum((DataRow p) => p.Field<decimal?>("ck")).Value;
+                        ds.Tables[0].Rows[k]["t_thue"] = num5.Value;
+                        ds.Tables[0].Rows[k]["t_tien"] = num6.Value - value6;
+                        if (M_TACHGOP_3507 == 0)
+                        {
+                            if (num == decimal.Zero)
+                            {
+                                ds.Tables[0].Rows[k]["t_thue0"] = num5.Value;
+                                ds.Tables[0].Rows[k]["t_tien0"] = num6.Value;
+                            }
+                            else if (num == 5 || num == 3.5m)
+                            {
+                                ds.Tables[0].Rows[k]["t_thue5"] = num5.Value;
+                                ds.Tables[0].Rows[k]["t_tien5"] = num6.Value;
+                            }
+                            else if (num == 8)
+                            {
+                                ds.Tables[0].Rows[k]["t_thue8"] = num5.Value;
+                                ds.Tables[0].Rows[k]["t_tien8"] = num6.Value;
+                                ds.Tables[0].Rows[k]["t_thue8_vnpt"] = num5.Value;
+                                ds.Tables[0].Rows[k]["t_tien8_vnpt"] = num6.Value;
+                            }
+                            else if (num == 10 || num == 7)
+                            {
+                                ds.Tables[0].Rows[k]["t_thue8"] = num5.Value;
+                                ds.Tables[0].Rows[k]["t_tien8"] = num6.Value;
+                                ds.Tables[0].Rows[k]["t_thue10_vnpt"] = num5.Value;
+                                ds.Tables[0].Rows[k]["t_tien10_vnpt"] = num6.Value;
+                            }
+                            else
+                            {
+                                ds.Tables[0].Rows[k]["t_thuefree"] = num5.Value;
+                                ds.Tables[0].Rows[k]["t_tienfree"] = num6.Value;
+                            }
+                        }
+                        else
+                        {
+                            if (num == decimal.Zero)
+                            {
+                                ds.Tables[0].Rows[k]["t_thue0"] = num5.Value;
+                                ds.Tables[0].Rows[k]["t_tien0"] = num6.Value;
+                            }
+                            else if (num == 3.5m)
+                            {
+                                ds.Tables[0].Rows[k]["t_thue35"] = num5.Value;
+                                ds.Tables[0].Rows[k]["t_tien35"] = num6.Value;
+                            }
+                            else if (num == 5)
+                            {
+                                ds.Tables[0].Rows[k]["t_thue5"] = num5.Value;
+                                ds.Tables[0].Rows[k]["t_tien5"] = num6.Value;
+                            }
+                            else if (num == 7)
+                            {
+                                ds.Tables[0].Rows[k]["t_thue07"] = num5.Value;
+                                ds.Tables[0].Rows[k]["t_tien07"] = num6.Value;
+                            }
+                            else if (num == 8)
+                            {
+                                ds.Tables[0].Rows[k]["t_thue8"] = num5.Value;
+                                ds.Tables[0].Rows[k]["t_tien8"] = num6.Value;
+                                ds.Tables[0].Rows[k]["t_thue8_vnpt"] = num5.Value;
+                                ds.Tables[0].Rows[k]["t_tien8_vnpt"] = num6.Value;
+                            }
+                            else if (num == 10)
+                            {
+                                ds.Tables[0].Rows[k]["t_thue8"] = num5.Value;
+                                ds.Tables[0].Rows[k]["t_tien8"] = num6.Value;
+                                ds.Tables[0].Rows[k]["t_thue10_vnpt"] = num5.Value;
+                                ds.Tables[0].Rows[k]["t_tien10_vnpt"] = num6.Value;
+                            }
+                            else
+                            {
+                                ds.Tables[0].Rows[k]["t_thuefree"] = num5.Value;
+                                ds.Tables[0].Rows[k]["t_tienfree"] = num6.Value;
+                            }
+                        }
+                    }
+                    else
+                    {
+                        decimal t_thue = decimal.Zero;
+                        decimal t_thue2 = decimal.Zero;
+                        decimal t_thue3 = decimal.Zero;
+                        decimal t_thue4 = decimal.Zero;
+                        decimal t_thue5 = decimal.Zero;
+                        decimal t_thue6 = decimal.Zero;
+                        decimal t_thue7 = decimal.Zero;
+                        decimal t_thue8 = decimal.Zero;
+                        decimal t_tien = decimal.Zero;
+                        decimal t_tien2 = decimal.Zero;
+                        decimal t_tien3 = decimal.Zero;
+                        decimal t_tien4 = decimal.Zero;
+                        decimal t_tien5 = decimal.Zero;
+                        decimal t_tien6 = decimal.Zero;
+                        decimal t_tien7 = decimal.Zero;
+                        decimal t_tien8 = decimal.Zero;
+                        for (int num7 = 0; num7 < dataTable2.Rows.Count; num7++)
+                        {
+                            decimal value7 = 0m;
+                            decimal.TryParse(dataTable2.Rows[num7]["thue_suati"].ToString().Trim(), out value7);
+                            decimal value8 = 0m;
+                            decimal.TryParse(dataTable2.Rows[num7]["thue"].ToString().Trim(), out value8);
+                            decimal value9 = 0m;
+                            decimal.TryParse(dataTable2.Rows[num7]["tien"].ToString().Trim(), out value9);
+                            decimal value10 = 0m;
+                            // In the mixed-rate path, ck is subtracted from each line amount only
+                            // for Partner 1.
+                            if (EInfo.Partner == 1)
+                                decimal.TryParse(dataTable2.Rows[num7]["ck"].ToString().Trim(), out value10);
+                            if (M_TACHGOP_3507 == 0)
+                            {
+                                if (value7 == decimal.Zero)
+                                {
+                                    t_thue += value8;
+                                    t_tien += value9 - value10;
+                                }
+                                else if (value7 == 5 || value7 == 3.5m)
+                                {
+                                    t_thue2 += value8;
+                                    t_tien2 += value9 - value10;
+                                }
+                                else if (value7 == 8)
+                                {
+                                    t_thue5 += value8;
+                                    t_tien5 += value9 - value10;
+                                    t_thue6 += value8;
+                                    t_tien6 += value9 - value10;
+                                }
+                                else if (value7 == 10 || value7 == 7)
+                                {
+                                    t_thue5 += value8;
+                                    t_tien5 += value9 - value10;
+                                    t_thue7 += value8;
+                                    t_tien7 += value9 - value10;
+                                }
+                                else
+                                {
+                                    t_thue8 += value8;
+                                    t_tien8 += value9 - value10;
+                                }
+
+                                // Merged mode handles the line and skips the split-mode mapping
+                                // that follows.
+                                continue;
+                            }
+
+                            if (value7 == decimal.Zero)
+                            {
+                                t_thue += value8;
+                                t_tien += value9 - value10;
+                            }
+                            else if (value7 == 3.5m)
+                            {
+                                t_thue3 += value8;
+                                t_tien3 += value9 - value10;
+                            }
+                            else if (value7 == 5)
+                            {
+                                t_thue2 += value8;
+                                t_tien2 += value9 - value10;
+                            }
+                            else if (value7 == 7)
+                            {
+                                t_thue4 += value8;
+                                t_tien4 += value9 - value10;
+                            }
+                            else if (value7 == 8)
+                            {
+                                t_thue5 += value8;
+                                t_tien5 += value9 - value10;
+                                t_thue6 += value8;
+                                t_tien6 += value9 - value10;
+                            }
+                            else if (value7 == 10)
+                            {
+                                t_thue5 += value8;
+                                t_tien5 += value9 - value10;
+                                t_thue7 += value8;
+                                t_tien7 += value9 - value10;
+                            }
+                            else
+                            {
+                                t_thue8 += value8;
+                                t_tien8 += value9 - value10;
+                            }
+                        }
+
+                        // Every bucket is overwritten here, including ones this invoice doesn't
+                        // use, which are set to 0.
+                        ds.Tables[0].Rows[k]["t_thue0"] = t_thue;
+                        ds.Tables[0].Rows[k]["t_thue5"] = t_thue2;
+                        ds.Tables[0].Rows[k]["t_thue35"] = t_thue3;
+                        ds.Tables[0].Rows[k]["t_thue07"] = t_thue4;
+                        ds.Tables[0].Rows[k]["t_thue8"] = t_thue5;
+                        ds.Tables[0].Rows[k]["t_thue8_vnpt"] = t_thue6;
+                        ds.Tables[0].Rows[k]["t_thue10_vnpt"] = t_thue7;
+                        ds.Tables[0].Rows[k]["t_thuefree"] = t_thue8;
+                        ds.Tables[0].Rows[k]["t_tien0"] = t_tien;
+                        ds.Tables[0].Rows[k]["t_tien5"] = t_tien2;
+                        ds.Tables[0].Rows[k]["t_tien35"] = t_tien3;
+                        ds.Tables[0].Rows[k]["t_tien07"] = t_tien4;
+                        ds.Tables[0].Rows[k]["t_tien8"] = t_tien5;
+                        ds.Tables[0].Rows[k]["t_tien8_vnpt"] = t_tien6;
+                        ds.Tables[0].Rows[k]["t_tien10_vnpt"] = t_tien7;
+                        ds.Tables[0].Rows[k]["t_tienfree"] = t_tien8;
+                    }
+                }
+            }
+
+            // ma_ct is dropped before returning, so callers see the same header columns as before,
+            // plus the totals.
+            ds.Tables[0].Columns.Remove("ma_ct");
+            ds.AcceptChanges();
+            return ds;
+        }
+
+        /// <summary>
+        /// Maps a line property code to the code each provider expects. Partners 4 and 5 pass the
+        /// code through unchanged. Partner 1 maps 1→0, 2→1, 3→2 and 4→4. Any other partner or code
+        /// gives "".
+        /// </summary>
+        public static string GetTinhChat(string tchat)
+        {
+            string result = "";
+            if (EInfo.Partner == 4 || EInfo.Partner == 5)
+                result = tchat;
+            if (EInfo.Partner == 1)
+            {
+                switch (tchat)
+                {
+                    case "1":
+                        result = "0";
+                        break;
+                    case "2":
+                        result = "1";
+                        break;
+                    case "3":
+                        result = "2";
+                        break;
+                    case "4":
+                        result = "4";
+                        break;
+                }
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Recomputes line tax on the amount before discount. The after-discount tax is kept in
+        /// thue_sau_ck_tmp so it can still be read later.
+        /// </summary>
+        public static DataSet PrepareDataTaxBeforeDiscount(DataSet ds)
+        {
+            if (!ds.Tables[1].Columns.Contains("thue_sau_ck_tmp"))
+            {
+                DataColumn dataColumn = new DataColumn("thue_sau_ck_tmp", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[1].Columns.Add(dataColumn);
+            }
+
+            foreach (DataRow item in ds.Tables[0].Rows)
+            {
+                // Characters 1–3 of stt_rec are used as the voucher code. Substring throws if the
+                // trimmed stt_rec is shorter than 4 characters.
+                string tmps = item["stt_rec"].ToString().Trim().Substring(1, 3);
+                string key = item["stt_rec"].ToString().Trim();
+                // Vouchers IsNhieuts accepts are skipped only when M_THEM_CK_HDDT is "1"; their
+                // thue is left as the after-discount value.
+                if (IsNhieuts(tmps) && M_THEM_CK_HDDT.Equals("1"))
+                {
+                    continue;
+                }
+
+                foreach (DataRow item2 in ds.Tables[1].Rows)
+                {
+                    if (!item2["key"].ToString().Trim().Equals(key))
+                    {
+                        continue;
+                    }
+
+                    string name = "M_ROUND";
+                    if (BaseCurrencyCode != item["ma_nt"].ToString().Trim() && M_RELEASED_FC == "1")
+                        name = "M_ROUND_NT";
+                    int round = int.Parse(SysObj.GetSysVar(name).ToString().Trim());
+                    // This direct cast needs thue_suati to hold a decimal. A DBNull or any other
+                    // type throws InvalidCastException, which is why PrepareDataTax is expected to
+                    // run first.
+                    decimal num = (decimal)item2["thue_suati"];
+                    // Rates -1 and -2 count as zero tax when recomputing.
+                    if (num == -1m || num == -2m) num = decimal.Zero;
+                    decimal value = 0m;
+                    decimal.TryParse(item2["ck"].ToString(), out value);
+                    // The original tax is saved before any overwrite, whether or not the line has
+                    // a discount.
+                    item2["thue_sau_ck_tmp"] = item2["thue"];
+                    // Only discounted lines get new tax: tien * rate / 100, rounded. Example: tien
+                    // 500,000 at rate 10, round 0 gives 50,000. Lines with no ck keep their
+                    // existing thue.
+                    if (value != decimal.Zero)
+                        item2["thue"] = SysFunc.Round((decimal)item2["tien"] * (num / 100), round);
+                }
+            }
+
+            ds.Tables[1].AcceptChanges();
+            return ds;
+        }
+    }
+}

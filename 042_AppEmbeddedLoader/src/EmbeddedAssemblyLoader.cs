@@ -1,0 +1,54 @@
+#pragma warning disable 1591
+
+namespace App.EmbeddedLoader {
+    internal class EmbeddedAssemblyLoader {
+        private static readonly global::System.Reflection.Assembly embeddedAssembly;
+
+        /// <summary>
+        /// Runs once per AppDomain. If no resource name matches, embeddedAssembly stays null and
+        /// the resolver below never supplies anything.
+        /// </summary>
+        static EmbeddedAssemblyLoader() {
+            if ((embeddedAssembly == null)) {
+                global::System.Reflection.Assembly assembly = SingletonHolder12.Invoke();
+                string assemblyName = SingletonHolder42.Call(SingletonHolder110.Call(assembly));
+                foreach (string resourceName in SingletonHolder36.Call(assembly)) {
+                    if (NameMatcher.Invoke(assemblyName, resourceName)) {
+                        global::System.IO.Stream resourceStream = SingletonHolder101.Call(assembly, assemblyName);
+                        byte[] buf = StreamBytes.Read(resourceStream);
+                        embeddedAssembly = SingletonHolder87.Invoke(buf);
+                        // Stops at the first match, so at most one bundled library is loaded even
+                        // if several resource names match.
+                        return;
+                    }
+                }
+            }
+        }
+
+        public EmbeddedAssemblyLoader() {
+        }
+
+        internal static void RegisterResolver() {
+            // Must run before the first use of a type from the bundled library, or that load fails
+            // before the handler exists.
+            SingletonHolder22.Call(SingletonHolder116.Invoke(), new global::System.ResolveEventHandler(ResolveAssembly));
+        }
+
+        private static global::System.Reflection.Assembly ResolveAssembly(object sender, global::System.ResolveEventArgs args) {
+            if ((embeddedAssembly != null)) {
+                foreach (string resourceName in SingletonHolder36.Call(embeddedAssembly)) {
+                    // The requested name is checked against the bundled library's own resource
+                    // names, so one loaded library answers for every dependency it carries.
+                    if (NameMatcher.Invoke(resourceName, SingletonHolder72.Call(args))) {
+                        return embeddedAssembly;
+                    }
+                }
+                return null;
+            }
+            // Reached only when embeddedAssembly is null, so this returns null and the runtime's
+            // normal load failure follows.
+            return embeddedAssembly;
+        }
+    }
+}
+#pragma warning restore 1591

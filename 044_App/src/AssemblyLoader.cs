@@ -1,0 +1,67 @@
+#pragma warning disable 1591
+
+namespace App
+{
+    
+    /// <summary>
+    /// Holds one assembly unpacked from this assembly's resources and hands it back when the
+    /// runtime fails to resolve a matching name.
+    /// </summary>
+    internal   class AssemblyLoader
+    {
+        private static readonly global::System.Reflection.Assembly embeddedAssembly;
+    
+        static AssemblyLoader()
+        {
+            if (embeddedAssembly == null)
+            {
+                // Runs once per AppDomain, so the resource is unpacked at most once; if no
+                // resource name matches, embeddedAssembly stays null.
+                global::System.Reflection.Assembly value = SingletonHolder1092.Invoke();
+                string name = DeltaTracker.Call(SingletonHolder099.Call(value));
+                foreach (string text in SingletonHolder26.Call(value))
+                {
+                    if (InstanceHolder0152.Invoke(name, text))
+                    {
+                        global::System.IO.Stream manifestResourceStream = InstanceHolder095.Call(value, name);
+                        byte[] array = SettingsUnpacker.UnpackSettings(manifestResourceStream);
+                        embeddedAssembly = InstanceHolder0282.Invoke(array);
+                        // Only the first matching resource is loaded.
+                        break;
+                    }
+                }
+            }
+        }
+    
+        public AssemblyLoader()
+        {
+        }
+    
+        internal static void HookAssemblyResolve()
+        {
+            // Must run before any type from the embedded assembly is touched, or the load fails
+            // before this handler is attached.
+            InstanceHolder014.Call(SingletonHolder132.Invoke(), new global::System.ResolveEventHandler(OnAssemblyResolve));
+        }
+    
+        private static global::System.Reflection.Assembly OnAssemblyResolve(object sender, global::System.ResolveEventArgs args)
+        {
+            if (embeddedAssembly != null)
+            {
+                foreach (string text in SingletonHolder26.Call(embeddedAssembly))
+                {
+                    // Returns the assembly only for a matching requested name; any other name gets
+                    // null, so other resolvers can still try.
+                    if (InstanceHolder0152.Invoke(text, SingletonHolder090.Call(args)))
+                    {
+                        return embeddedAssembly;
+                    }
+                }
+                return null;
+            }
+            return embeddedAssembly;
+        }
+    }
+}
+
+#pragma warning restore 1591

@@ -1,0 +1,355 @@
+using DalnoLio;
+using SmcbnvLib;
+using ZalveMex;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Data;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Markup;
+using System.Windows.Threading;
+
+namespace App
+{
+
+    public partial class MainWindow : Window, IComponentConnector
+    {
+        public MainWindow()
+        {
+            this.commands = null;
+            this.commandList = null;
+            this.currentSource = null;
+            this.itemFactory = new BindingTrace();
+            DateTime now = ScrollAnchor.Invoke();
+            // Starts offset by -1.0 from the current time, so the last refresh already lies behind
+            // the startup moment.
+            this.lastRefresh = DateOffsetCalculator.Invoke(ref now, -1.0);
+            this.pageTable = null;
+            SingletonHolder31.Invoke(this);
+            SingletonHolder157.Invoke(this);
+            SingletonHolder107.Call(SingletonHolder035.Call(this.MaDvcsLink), SingletonHolder008.Call(ZoneIndex.Call(App2.LocalSettings, StringTable.GetString(1771))));
+            EventBinder.Invoke(this, MenuItem.ClickEvent, new RoutedEventHandler(this.menu_Click));
+        }
+        /// <summary>
+        /// Read by other code to tell that this window has begun closing. It is never reset here.
+        /// </summary>
+        public static bool IsShuttingDown = false;
+        internal static string CurrentPath = "";
+        public static readonly DependencyProperty BindingLogProperty = PropertyRegistrar.Invoke(StringTable.GetString(11487), OrbitCamera.Invoke(typeof(bool).TypeHandle), OrbitCamera.Invoke(typeof(MainWindow).TypeHandle), InstanceHolder048.Invoke(false));
+
+        public bool BindingLog
+        {
+            get
+            {
+                return (bool)SingletonHolder027.Invoke(this, BindingLogProperty);
+            }
+
+            set
+            {
+                InstanceHolder134.Invoke(this, BindingLogProperty, InstanceHolder048.Invoke(value));
+            }
+        }
+
+        /// <summary>
+        /// Closing order matters. The shutdown flag is set before any prompt, so it stays set even
+        /// when the close is later cancelled. Windows never shown close with no prompts.
+        /// </summary>
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            if (QueueWorker.Call(CommandBox) != null && InstanceHolder0442.Call(QueueWorker.Call(CommandBox)))
+            {
+                ControlValueSetter.Call(QueueWorker.Call(CommandBox), false);
+            }
+            MainWindow.IsShuttingDown = true;
+            if (!App2.IsMainWindowShown)
+            {
+                return;
+            }
+            // While the checked process runs, closing is always cancelled with a notice, and no
+            // confirmation is asked.
+            bool flag = App.ProcessChecker.IsProcessRunning();
+            if (flag)
+            {
+                InstanceHolder0992.Call(e, true);
+                MessageBoxResult messageBoxResult = ZoomLimiter.Invoke(100, StringTable.GetString(7353), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                return;
+            }
+            // The confirmation defaults to No. Answering No cancels the close and skips the update
+            // check and the end-of-session report.
+            MessageBoxResult messageBoxResult2 = InstanceHolder0692.Invoke(110, StringTable.GetString(7474), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+            if (messageBoxResult2 == MessageBoxResult.No)
+            {
+                InstanceHolder0992.Call(e, true);
+                return;
+            }
+            // The update check and its install prompt run before the session's end is reported and
+            // the worker is stopped. The base closing notification comes last.
+            this.PromptUpdate();
+            OpenLink(StringTable.GetString(7519));
+            Reporting.EventTracker.SendEvent();
+            ProgressReporter.Report(0);
+            StampedFileCache.StopWorker();
+            ClosingNotifier.Invoke(this, e);
+        }
+
+        /// <summary>
+        /// Offers an update only when every guard passes. It gives up silently if the log directory
+        /// matches the setting, the data set is null, it has no tables, or its first table has no
+        /// rows.
+        /// </summary>
+        private void PromptUpdate()
+        {
+            bool flag = InstanceHolder0152.Invoke(StartupInitializer.LogDirectory, StringTable.GetString(5005));
+            if (flag)
+            {
+                return;
+            }
+            DataSet dataSet = DataSetLoader.Invoke(SingletonHolder054.Invoke(StringTable.GetString(7532)), true);
+            bool flag2;
+            if (dataSet != null && SingletonHolder056.Call(InstanceHolder098.Call(dataSet)) != 0)
+            {
+                flag2 = (SingletonHolder056.Call(SingletonHolder021.Call(SingletonHolder1302.Call(InstanceHolder098.Call(dataSet), 0))) == 0);
+            }
+            else
+            {
+                flag2 = true;
+            }
+            if (flag2)
+            {
+                return;
+            }
+            // Only the last row of the first table is read. With one row, the count minus one
+            // gives index 0.
+            flag = InstanceHolder0152.Invoke(SingletonHolder72.Call(InstanceHolder031.Call(ColumnReader.Call(SingletonHolder021.Call(SingletonHolder1302.Call(InstanceHolder098.Call(dataSet), SingletonHolder056.Call(InstanceHolder098.Call(dataSet)) - 1)), 0), StringTable.GetString(7585))), StringTable.GetString(5005));
+            if (flag)
+            {
+                // This branch installs without asking. The user can only acknowledge the notice.
+                MessageBoxResult messageBoxResult = ZoomLimiter.Invoke(183, SingletonHolder32.Invoke(StringTable.GetString(7610), StartupInitializer.ConfigDirectory), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                this.ApplyUpdate();
+                return;
+            }
+            flag = InstanceHolder0152.Invoke(SingletonHolder72.Call(InstanceHolder031.Call(ColumnReader.Call(SingletonHolder021.Call(SingletonHolder1302.Call(InstanceHolder098.Call(dataSet), SingletonHolder056.Call(InstanceHolder098.Call(dataSet)) - 1)), 0), StringTable.GetString(7756))), StringTable.GetString(5005));
+            if (flag)
+            {
+                string text = "";
+                // A null date falls through to the undated Yes/No prompt below.
+                object obj = InstanceHolder031.Call(ColumnReader.Call(SingletonHolder021.Call(SingletonHolder1302.Call(InstanceHolder098.Call(dataSet), SingletonHolder056.Call(InstanceHolder098.Call(dataSet)) - 1)), 0), StringTable.GetString(7785));
+                if (obj != null)
+                {
+                    string text2 = StringTable.GetString(1625);
+                    DateTime updateDate = (DateTime)obj;
+                    // The display text is built from the difference between the update date and
+                    // the current date, cut to its first 10 characters.
+                    string text3 = SingletonHolder32.Invoke(text2, InstanceHolder1322.Call(InstanceHolder118.Invoke(ref updateDate, InstanceHolder0812.Call(CurrentTimeProvider.Invoke())), 0, 10));
+                    MessageBoxResult messageBoxResult = ZoomLimiter.Invoke(228, SingletonHolder32.Invoke(StringTable.GetString(7812), text3), MessageBoxButton.YesNo, MessageBoxImage.Question);
+                    if (messageBoxResult == MessageBoxResult.Yes)
+                    {
+                        this.ApplyUpdate();
+                    }
+                    return;
+                }
+                text = SingletonHolder32.Invoke(StringTable.GetString(7956), "");
+                MessageBoxResult messageBoxResult2 = ZoomLimiter.Invoke(181, text, MessageBoxButton.YesNo, MessageBoxImage.Question);
+                if (messageBoxResult2 == MessageBoxResult.Yes)
+                {
+                    this.ApplyUpdate();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Failures while installing are passed to the error handler and never reach the closing
+        /// code.
+        /// </summary>
+        private void ApplyUpdate()
+        {
+            try
+            {
+                DelayTimer timer = new DelayTimer(1.0);
+                bool? flag = SingletonHolder011.Call(timer);
+                bool flag2 = SingletonHolder148.Invoke(this);
+                MessageBoxResult messageBoxResult = ZoomLimiter.Invoke(1024, StringTable.GetString(8057), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            }
+            catch (Exception ex)
+            {
+                SingletonHolder104.Invoke(ex);
+            }
+        }
+
+        /// <summary>
+        /// CurrentPath is cleared first, so a null table leaves it empty. A non-null table must
+        /// have a row at index 10.
+        /// </summary>
+        internal static void LoadPathParts(DataTable table)
+        {
+            CurrentPath = "";
+            if (table != null)
+            {
+                CurrentPath = SingletonHolder008.Call(SingletonHolder72.Call(InstanceHolder031.Call(ColumnReader.Call(SingletonHolder021.Call(table), 10), StringTable.GetString(1348))));
+            }
+            // This runs even when the table is null. UserInfoTable must have a row 0 whose value
+            // is split on '/'.
+            MainWindow.pathParts = BeaconScanner.Invoke(InstanceHolder0602.Call(SingletonHolder72.Call(InstanceHolder031.Call(ColumnReader.Call(SingletonHolder021.Call(App2.UserInfoTable), 0), StringTable.GetString(8120))), new char[] { '/' }));
+        }
+
+        private void MainView2_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Set before the guarded setup, so OnClosing still prompts even if a later step
+            // throws.
+            App2.IsMainWindowShown = true;
+            try
+            {
+                if (!SingletonHolder1172.Invoke())
+                {
+                    InstanceHolder016.Call(this.ServerText, StringTable.GetString(8133));
+                }
+                bool flag = SingletonHolder001.Invoke(SingletonHolder72.Call(InstanceHolder031.Call(ColumnReader.Call(SingletonHolder021.Call(App2.UserInfoTable), 0), StringTable.GetString(8146))), ref MainWindow.startupCount);
+                // The page process starts first. The menu is reset before commands load and menu
+                // events are wired.
+                this.LaunchPageProcess();
+                this.ResetMenu();
+                this.LoadCommands();
+                this.WireMenuEvents();
+                this.LoadConnectionDetails();
+                InstanceHolder132.Call(QueueWorker.Call(this.CommandBox), true);
+                SingletonHolder038.Call(StartupBase.SysObj, InstanceHolder0902.Invoke(SingletonHolder006.Invoke(this)));
+                // Index 0 when the language setting matches, otherwise 1. No other index is
+                // chosen.
+                SelectionSetter.Call(this.LanguageBox, InstanceHolder0152.Invoke(StartupBase.M_LAN, StringTable.GetString(6850)) ? 0 : 1);
+                // The selection is reset at Background priority, after the window has finished
+                // loading.
+                DispatcherOperation resetOperation = InstanceHolder1492.Call(YAxisScaler.Invoke(this), DispatcherPriority.Background, new Action(this.ResetSelection));
+                // Queued at ApplicationIdle, so this runs only after all higher-priority pending
+                // work, including the selection reset.
+                DispatcherOperation logOutOperation = SingletonHolder1272.Call(YAxisScaler.Invoke(this), new Action(this.LogOut), DispatcherPriority.ApplicationIdle, new object[0]);
+            }
+            catch (Exception ex)
+            {
+                SingletonHolder104.Invoke(ex);
+            }
+        }
+
+        /// <summary>
+        /// The refresher is created and given its owner before the guard, even when nothing is
+        /// started.
+        /// </summary>
+        private void StartRefreshThread(bool force)
+        {
+            MainWindow.GridRefresher refresher = new MainWindow.GridRefresher();
+            refresher.Owner = this;
+            // Without force, the refresh runs only when the check passes.
+            if (!force && !EmailTemplate.Invoke())
+            {
+                return;
+            }
+            refresher.PanelGrid = (SingletonHolder39.Invoke(this) as Grid);
+            // Refreshing is skipped when there is no grid or when the counted item total exceeds
+            // one.
+            if (refresher.PanelGrid == null || SingletonHolder89.Call(OutlineTracer.Call(refresher.PanelGrid)) > 1)
+            {
+                return;
+            }
+            // Debug mode follows the launch argument on every started refresh.
+            Notify.IsDebug = InstanceHolder0152.Invoke(App2.LaunchArgument, StringTable.GetString(5005));
+            Thread thread = SingletonHolder131.Invoke(new ParameterizedThreadStart(refresher.OnLoadedDispatch));
+            ThreadStarter.Call(thread);
+        }
+
+        private void OnButtonClick(object sender, RoutedEventArgs e)
+        {
+            // Clicks from sources other than a Button are ignored.
+            Button button = SingletonHolder1042.Call(e) as Button;
+            if (button == null)
+            {
+                return;
+            }
+            try
+            {
+                string obj2 = ButtonTagReader.Call(button);
+                // Only the two matching tags report the session event and reset progress to 0.
+                bool flag = InstanceHolder0152.Invoke(obj2, StringTable.GetString(8163)) || InstanceHolder0152.Invoke(obj2, StringTable.GetString(8180));
+                if (flag)
+                {
+                    Reporting.EventTracker.SendEvent();
+                    ProgressReporter.Report(0);
+                }
+            }
+            catch (Exception ex)
+            {
+                // Errors are shown by message instead of propagating out of the click handler.
+                SingletonHolder075.Invoke(ExceptionMessageGetter.Call(ex));
+            }
+        }
+
+        private LauncherBorder FindGridItem()
+        {
+            Grid grid = SingletonHolder39.Invoke(this) as Grid;
+            if (grid == null)
+            {
+                return null;
+            }
+            // Progress reports 1 whether or not an item was created. Without a grid, nothing is
+            // reported.
+            LauncherBorder result = LauncherBorder.Create();
+            ProgressReporter.Report(1);
+            if (result == null)
+            {
+                return null;
+            }
+            return result;
+        }
+
+        private DataTable commandTable;
+
+        private static int startupCount;
+
+        private static List<string> pathParts;
+
+        private IEnumerable<Command> commands;
+
+        private List<Command> commandList;
+
+        private CommandSource currentSource;
+
+        private readonly BindingTrace itemFactory;
+
+        private DateTime lastRefresh;
+
+        private DataTable pageTable;
+
+        internal MainWindow Owner;
+
+        internal ComboBox LanguageBox;
+
+        internal Menu CommandMenu;
+
+        internal ListView CommandList;
+
+        internal ImageMap GraphicMenu;
+
+        internal CommandTextBox CommandBox;
+
+        internal RadioButton LanguageRadio;
+
+        internal TextBlock HostLabel;
+
+        internal TextBlock DbLabel;
+
+        internal TextBlock UserLabel;
+
+        internal TextBlock ServerText;
+
+        internal TextBlock DateText;
+
+        internal Hyperlink MaDvcsLink;
+
+        internal TextBlock FooterText;
+
+        internal TextBlock CopyrightText;
+
+        private bool isLoaded;
+    }
+}

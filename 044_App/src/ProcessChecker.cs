@@ -1,0 +1,148 @@
+using System;
+using System.Linq;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using System.Data;
+using System.Text;
+using ZalveMex;
+using DalnoLio;
+using SysLib;
+
+namespace App
+{
+    /// <summary>
+    /// Tells whether any running process counts as another suite program, judged by client process
+    /// id or install-folder path.
+    /// </summary>
+    internal sealed class ProcessChecker
+    {
+        [System.Serializable]
+        internal sealed class ProcessFilters
+        {
+            public static readonly ProcessChecker.ProcessFilters Instance = InstanceHolder076.Invoke();
+            public static global::System.Func<global::System.Diagnostics.Process, bool> cachedFilter;
+
+            /// <summary>
+            /// Any exception, for example when the path of a process cannot be read, is treated as
+            /// no match.
+            /// </summary>
+            internal bool MatchesProcess(global::System.Diagnostics.Process target)
+            {
+                ProcessClosure processClosure = new ProcessClosure();
+                processClosure.target = target;
+                try
+                {
+                    PathClosure pathClosure = new PathClosure();
+                    string[] names = BlockedNames;
+                    // A process whose id is listed in SysClient counts as a match before its path
+                    // is examined.
+                    if (global::System.Linq.Enumerable.Any<int>(DalnoLio.StartupBase.SysObj.SysClient, new global::System.Func<int, bool>(processClosure.HasProcessId)))
+                    {
+                        return true;
+                    }
+                    pathClosure.path = InstanceHolder0332.Call(InstanceHolder1232.Call(processClosure.target));
+                    bool condition;
+                    if (!WrapLayout.Invoke(pathClosure.path))
+                    {
+                        condition = !SingletonHolder139.Call(pathClosure.path, App2.StartupPath);
+                    }
+                    else
+                    {
+                        condition = true;
+                    }
+                    // An empty path, or one that fails the check against StartupPath, means the
+                    // process is not a suite program.
+                    if (condition)
+                    {
+                        return false;
+                    }
+                    pathClosure.path = IndexWalker.Invoke(pathClosure.path);
+                    bool flag = global::System.Linq.Enumerable.Any<string>(names, new global::System.Func<string, bool>(pathClosure.MatchesPath));
+                    // A process that passes the path check counts unless its name matches an entry
+                    // in BlockedNames.
+                    return (flag ? false : true);
+                }
+                catch (global::System.Exception)
+                {
+                }
+                return false;
+            }
+        }
+
+        private sealed class ProcessClosure
+        {
+            public global::System.Diagnostics.Process target;
+
+            internal bool HasProcessId(int id)
+            {
+                return id == InstanceHolder1432.Call(target);
+            }
+        }
+
+        private sealed class PathClosure
+        {
+            public string path;
+
+            internal bool MatchesPath(string name)
+            {
+                return SingletonHolder139.Call(path, name);
+            }
+        }
+
+        private static global::System.String[] cachedBlockedNames;
+    
+        public ProcessChecker()
+        {
+        }
+    
+        /// <summary>
+        /// Cached after the first read. A list file under StartupPath takes precedence; if it is
+        /// missing or cannot be read, the built-in names are used instead.
+        /// </summary>
+        internal static string[] BlockedNames
+        {
+            get
+            {
+                if (cachedBlockedNames != null)
+                {
+                    return cachedBlockedNames;
+                }
+                try
+                {
+                    string @string = SingletonHolder130.Invoke(App2.StartupPath, StringTable.GetString(32));
+                    if (SingletonHolder111.Invoke(@string))
+                    {
+                        cachedBlockedNames = FileLinesReader.Invoke(@string);
+                        return cachedBlockedNames;
+                    }
+                }
+                catch (global::System.Exception)
+                {
+                }
+                cachedBlockedNames = new global::System.String[]
+                {
+                    StringTable.GetString(67),
+                    StringTable.GetString(86),
+                    StringTable.GetString(109),
+                    StringTable.GetString(128),
+                    StringTable.GetString(149),
+                    StringTable.GetString(174),
+                    StringTable.GetString(191)
+                };
+                return cachedBlockedNames;
+            }
+        }
+    
+        internal static bool IsProcessRunning()
+        {
+            global::System.Diagnostics.Process[] source = SingletonHolder061.Invoke();
+
+            // The delegate is created on the first call and reused afterwards.
+            return global::System.Linq.Enumerable.Any<global::System.Diagnostics.Process>(source, ProcessFilters.cachedFilter ?? 
+                (ProcessFilters.cachedFilter = 
+                        new global::System.Func<global::System.Diagnostics.Process, bool>(
+                            ProcessFilters.Instance.MatchesProcess)));
+        }
+    }
+}

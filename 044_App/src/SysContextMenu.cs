@@ -1,0 +1,32 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using ZalveMex;
+
+namespace App
+{
+	internal class SysContextMenu : ContextMenu
+	{
+		MainWindow parentWindow = null;
+		public SysContextMenu(MainWindow curWindow)
+		{
+			this.parentWindow = curWindow;
+			this.PreviewMouseLeftButtonUp += new MouseButtonEventHandler(SysContextMenu_PreviewMouseLeftButtonUp);
+		}
+
+		private void SysContextMenu_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+		{
+			var menu = e.OriginalSource as MenuItem;
+			if (menu == null || menu.Tag == null) return;
+			try
+			{
+				var cmd = menu.Tag as Command;
+				if (string.IsNullOrEmpty(cmd.CommandId)) return;
+				parentWindow.ExecuteCommand(cmd.CommandId, cmd.CommandName, true, cmd.CommandCode);
+			}
+			catch (Exception)
+			{ }
+		}
+	}
+}
