@@ -205,6 +205,18 @@ namespace ZalveMex
         Copy,
         Delete,
         Change,
-        Print
+        Print,
+        Insert = Add,
+        New = Add,
+        Update = Edit,
+        ChangeCode = Change,
+        Save,
+        Load,
+        DsView,
+        DsAdd,
+        DsUpdate,
+        ASelect,
+        AQuit,
+        CopyMau
     }
 }

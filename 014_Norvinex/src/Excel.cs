@@ -2,10 +2,6 @@ using System;
 using System.IO;
 using System.Data;
 
-#region usings
-using SmExcel;
-#endregion
-
 namespace Norvinex
 {
     /// <summary>

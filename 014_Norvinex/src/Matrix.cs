@@ -73,8 +73,8 @@ namespace Norvinex
             }
 
             // Ties in probability keep insertion order, because every entry in one call has the
-            // same SeriesId.
-            return result.OrderByDescending(c => c.Probability).ThenBy(c => c.SeriesId).Take(30).ToArray();
+            // same Class.
+            return result.OrderByDescending(c => c.Probability).ThenBy(c => c.Class).Take(30).ToArray();
         }
 
         /// <summary>
@@ -112,7 +112,7 @@ namespace Norvinex
                 result.Add(new ResultInfo((byte)seriusId, i, probability));
             }
 
-            return result.OrderByDescending(c => c.Probability).ThenBy(c => c.SeriesId).Take(30).ToArray();
+            return result.OrderByDescending(c => c.Probability).ThenBy(c => c.Class).Take(30).ToArray();
         }
 
         /// <summary>

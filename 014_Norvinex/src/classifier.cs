@@ -66,7 +66,7 @@ namespace Norvinex
                             features.Add(tokens.Select(t => ushort.Parse(t)).ToArray());
                         }
                     }
-                    classifier.befDiv_ = Matrix.FromJagged(features.ToArray());
+                    classifier.befDiv_ = new Matrix(features.ToArray());
                 }
 
                 target = Path.Combine(classifier.dataPath_, "vaft_features.csv");
@@ -83,7 +83,7 @@ namespace Norvinex
                             features.Add(tokens.Select(t => ushort.Parse(t)).ToArray());
                         }
                     }
-                    classifier.aftDiv_ = Matrix.FromJagged(features.ToArray());
+                    classifier.aftDiv_ = new Matrix(features.ToArray());
                 }
             }
             catch (Exception) { }
