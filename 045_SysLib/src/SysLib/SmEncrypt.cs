@@ -16,7 +16,7 @@ namespace SysLib {
         private static readonly int _allCharLen = _allChar.Length;
 
         //字符加密的密匙
-        private static readonly string  cDESkey= "8(i#~@L]/`Iy'u*$?5_<>$7$G_AQ_U9aUk{3<+iMu?& kfv`Y0^qb-Gzc(?[S%g";
+        internal static readonly string  cDESkey= "8(i#~@L]/`Iy'u*$?5_<>$7$G_AQ_U9aUk{3<+iMu?& kfv`Y0^qb-Gzc(?[S%g";
 
         private static readonly string[] ck = new string[] { "!@t", "ashep^rdyj695-@s7*", "MD@$", ")shfl5s7f63#lkts#f$", "13fl#f$pqo", "zlqodi", "#_=vk^w~","pld2_!X@#", "39^fldg-=sdv", "2!0fl$*g!Lgf", "phb@_k", "8ds_sh@", "t", "sfs7~jfl&d", "tn0E@"};
         #endregion

@@ -4,7 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Windows;
-using SysReport;
+
 using System.Web.Services;
 using System.Collections;
 using System.Collections.Generic;

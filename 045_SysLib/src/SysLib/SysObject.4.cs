@@ -114,16 +114,16 @@ namespace SysLib
                 SetUserData(this, SQLStr, row["STA_Value"]);
                 switch (SQLStr)
                 {
-                    case "Invented":
+                    case "INVENTED":
                         Invented = Convert.ToInt32(row["STA_Value"].ToString());
                         break;
-                    case "Typed":
+                    case "TYPED":
                         Typed = Convert.ToInt32(row["STA_Value"].ToString());
                         break;
-                    case "Changed":
+                    case "CHANGED":
                         Changed = Convert.ToInt32(row["STA_Value"].ToString());
                         break;
-                    case "Deleted":
+                    case "DELETED":
                         Deleted = Convert.ToInt32(row["STA_Value"].ToString());
                         break;
                 }
@@ -157,7 +157,7 @@ namespace SysLib
                     // DateTime.MinValue rather than being parsed, and the continue skips the raw
                     // store below so the date is not overwritten.
                     case "D":
-                        if (string.IsNullOrEmpty(row["STA_Value"].ToString())) time = DateTime.MinValue; else time = Sys.StrToDate(row["STA_Value"].ToString(), SysCultureInfo);
+                        if (string.IsNullOrEmpty(row["STA_Value"].ToString())) time = DateTime.MinValue; else time = DateTime.Parse(row["STA_Value"].ToString(), SysCultureInfo);
                         SetData(this, SQLStr, (object)time);
                         continue;
                 }

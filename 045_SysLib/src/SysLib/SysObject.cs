@@ -36,6 +36,7 @@ namespace SysLib
         public SysObject()
         {
             // Dates in this culture use day/month/year with "/" as the separator.
+            SysEnv.Current = this;
             SysCultureInfo = new CultureInfo("vi-VN", true);
             SysCultureInfo.DateTimeFormat.ShortDatePattern = "dd/MM/yyyy";
             SysCultureInfo.DateTimeFormat.DateSeparator = "/";
@@ -193,7 +194,7 @@ namespace SysLib
                             if (obj == null) return;
                             // Expects the first item of the menu returned by GetMenu to be a
                             // MenuItem. It is disabled while logging is on.
-                            MenuItem mi = (obj as Menu).Items[0] as MenuItem;
+                            MenuItem mi = (obj as System.Windows.Controls.Menu).Items[0] as MenuItem;
                             mi.IsEnabled = !isEnableSqlLog;
                         })
                     );

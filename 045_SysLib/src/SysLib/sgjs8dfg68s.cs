@@ -16,7 +16,4 @@ namespace SysLib {
             return text;
         }
     }
-    public class ReportObject : SysReport.ClsReport {
-        public ReportObject(System.Windows.Window form) : base(form) { }
-    }
 }

@@ -1,0 +1,5 @@
+namespace SysLib {
+    public class ReportObject : SysReport.ClsReport {
+        public ReportObject(System.Windows.Window form) : base(form) { }
+    }
+}
