@@ -46,11 +46,11 @@ namespace ZalsaNex
          }
          catch (SqlException sqlException)
          {
-            SqlErrorProvider.SqlExceptionHandler(sqlException);
+            ErrorLog.CatchMessage(sqlException);
          }
          catch (Exception exception)
          {
-            ErrorProvider.ExceptionHandler(exception);
+            ErrorLog.CatchMessage(exception);
          }
          return dtTable;
       }
@@ -71,11 +71,11 @@ namespace ZalsaNex
          }
          catch (SqlException sqlException)
          {
-            SqlErrorProvider.SqlExceptionHandler(sqlException);
+            ErrorLog.CatchMessage(sqlException);
          }
          catch (Exception exception)
          {
-            ErrorProvider.ExceptionHandler(exception);
+            ErrorLog.CatchMessage(exception);
          }
 
 
@@ -139,7 +139,7 @@ namespace ZalsaNex
          }
          catch (SqlException sqlException)
          {
-            SqlErrorProvider.SqlExceptionHandler(sqlException);
+            ErrorLog.CatchMessage(sqlException);
          }
 
 
