@@ -1,4 +1,3 @@
-using SmVisionGen4.Forms;
 using System.Windows;
 using System.Windows.Controls;
 

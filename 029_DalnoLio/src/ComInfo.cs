@@ -1,10 +1,7 @@
 using System;
 using System.Data;
 using System.Windows;
-using Smdmdoc4;
-using ZalsaNex;
 using ZalveMex;
-using SmLang4;
 using GarviDor;
 
 namespace DalnoLio

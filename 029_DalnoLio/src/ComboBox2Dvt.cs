@@ -1,6 +1,5 @@
 using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.Editors;
-using Infragistics.Windows.Resources;
 using System;
 using System.Data;
 using System.Linq;

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Data.SqlClient;
 using System.Data;
-using Sm.Kd;
 
 namespace DalnoLio
 {

@@ -1,6 +1,4 @@
 using System;
-using Sm.Kd;
-using LorlaNor;
 using System.Windows;
 using System.Windows.Controls;
 using System.Data.OleDb;

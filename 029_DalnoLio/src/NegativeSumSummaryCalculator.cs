@@ -4,16 +4,6 @@ using System;
 
 namespace DalnoLio
 {
-    public enum NegativeSumType
-    {
-        ABS = 0,
-        Negative = 1,
-        NegativeAndInverse=2,
-        Positive = 3,
-        Inverse=4
-    }
-
-
     public class NegativeSumSummaryCalculator : SumSummaryCalculator
     {
         public override object EndCalculation(SummaryResult summaryResult)

@@ -134,7 +134,7 @@ namespace DalnoLio
             
             return setting;
         }
-        private static string Encrypt(string password)
+        internal static string Encrypt(string password)
         {
             if (Setting.Level == 0) 
                 password = password.ToLower();

@@ -118,7 +118,7 @@ namespace LorlaNor
         }
         public static string ReadEng(double number)
         {
-            EnglishNumberReader edn = new EnglishNumberReader("", " Dollar ", "Cent", "", 1, true, " Only");
+            EnglishNumberReader edn = new EnglishNumberReader("", "", " Dollar ", "Cent", 1, true, " Only");
             return edn.Read(number);
         }
         /// <summary>
@@ -678,7 +678,7 @@ namespace LorlaNor
             {
                 substr1 = formatinput.Substring(0, formatinput.IndexOf("{0:"));
                 substr2 = formatinput.Substring(formatinput.IndexOf("}") + 1, formatinput.Length - formatinput.IndexOf("}") - 1);
-                finalformat = formatinput.Substring(formatinput.IndexOf("{0:") + 3, formatinput.IndexOf("}") - formatinput.IndexOf("{0:") - 4);//lay format ngay
+                finalformat = formatinput.Substring(formatinput.IndexOf("{0:") + 3, formatinput.IndexOf("}") - formatinput.IndexOf("{0:") - 3);//lay format ngay
             }
 
             string suffix;
@@ -719,7 +719,7 @@ namespace LorlaNor
             {
                 substr1 = formatinput.Substring(0, formatinput.IndexOf("{0:"));
                 substr2 = formatinput.Substring(formatinput.IndexOf("}") + 1, formatinput.Length - formatinput.IndexOf("}") - 1);
-                finalformat = formatinput.Substring(formatinput.IndexOf("{0:") + 3, formatinput.IndexOf("}") - formatinput.IndexOf("{0:") - 4);//lay format ngay
+                finalformat = formatinput.Substring(formatinput.IndexOf("{0:") + 3, formatinput.IndexOf("}") - formatinput.IndexOf("{0:") - 3);//lay format ngay
             }
 
             string suffix;

@@ -1,0 +1,36 @@
+using System;
+using System.Windows.Controls;
+using Infragistics.Windows.Editors;
+
+namespace DalnoLio
+{
+    /// <summary>Cell editor that hosts a control (an AutoCompleteTextBox) inside a grid cell.</summary>
+    public class ControlHostEditor : ValueEditor
+    {
+        public override bool CanEditType(Type type) { return true; }
+        public override bool CanRenderType(Type type) { return true; }
+    }
+
+    /// <summary>Numeric entry box.</summary>
+    public class NumericTextBox : XamNumericEditor
+    {
+        public void ShowCal()
+        {
+        }
+    }
+
+    /// <summary>Exchange-rate entry box; the rate is set through RateF.</summary>
+    public class ExRateTextBox : XamNumericEditor
+    {
+        public decimal RateF
+        {
+            get { return Sys.Data.ToDec(Value); }
+            set { Value = value; }
+        }
+    }
+
+    /// <summary>Read-only box showing a summary value that can be copied.</summary>
+    public class ExSummaryTextBoxCopy : TextBox
+    {
+    }
+}

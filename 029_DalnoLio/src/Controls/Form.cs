@@ -1,0 +1,101 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using Infragistics.Windows.DataPresenter;
+
+namespace DalnoLio
+{
+    /// <summary>Base window of the product's screens: Enter moves to the next control, Escape closes.</summary>
+    public class Form : Window
+    {
+        /// <summary>Closed without confirming; the caller reads it after ShowDialog.</summary>
+        public bool IsCancel { get; set; } = true;
+        public bool IsReadOnly { get; set; }
+        public bool IsOnCanceling { get; set; }
+        public bool EscToClose { get; set; } = true;
+        /// <summary>Id of the screen in the language files.</summary>
+        public string LanguageID { get; set; }
+
+        /// <summary>Sets the captions for the language; the screen's own EditLanguage does the work.</summary>
+        public void ChangeLanguage(string lan, DependencyObject root)
+        {
+            EditLanguage();
+        }
+
+        public virtual void EditLanguage()
+        {
+        }
+
+        public virtual void MultiRecordAction(BasicGridView grid, string action)
+        {
+        }
+
+        public virtual bool OnCanFocus(Cell cell)
+        {
+            return true;
+        }
+
+        /// <summary>Whether Enter on this element moves focus to the next control.</summary>
+        protected virtual bool IsEnterToPassObject(object sender)
+        {
+            return sender is TextBox || sender is ComboBox || sender is CheckBox;
+        }
+
+        protected override void OnPreviewKeyDown(KeyEventArgs e)
+        {
+            base.OnPreviewKeyDown(e);
+            if (e.Handled || Keyboard.Modifiers != ModifierKeys.None) return;
+            if (e.Key == Key.Escape && EscToClose)
+            {
+                e.Handled = true;
+                Close();
+            }
+            else if (e.Key == Key.Enter && IsEnterToPassObject(e.OriginalSource))
+            {
+                UIElement element = e.OriginalSource as UIElement;
+                if (element != null && element.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next))) e.Handled = true;
+            }
+        }
+
+        /// <summary>Nearest visual ancestor of type T.</summary>
+        public static T FindParent<T>(DependencyObject child) where T : DependencyObject
+        {
+            DependencyObject parent = child == null ? null : VisualTreeHelper.GetParent(child);
+            while (parent != null && !(parent is T)) parent = VisualTreeHelper.GetParent(parent);
+            return parent as T;
+        }
+
+        /// <summary>First visual descendant of type T with the given name (any name when null).</summary>
+        public static T FindChild<T>(DependencyObject parent, string childName) where T : DependencyObject
+        {
+            if (parent == null) return null;
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                DependencyObject child = VisualTreeHelper.GetChild(parent, i);
+                T found = child as T;
+                if (found != null && (childName == null || (child as FrameworkElement)?.Name == childName)) return found;
+                found = FindChild<T>(child, childName);
+                if (found != null) return found;
+            }
+            return null;
+        }
+
+        /// <summary>Nearest ancestor of type T, following the visual parent or else the templated parent.</summary>
+        public static T FindParentOrTemplateParentOf<T>(DependencyObject child) where T : DependencyObject
+        {
+            DependencyObject parent = child;
+            while (parent != null)
+            {
+                parent = (parent is Visual ? VisualTreeHelper.GetParent(parent) : null) ?? (parent as FrameworkElement)?.TemplatedParent;
+                if (parent is T) return (T)parent;
+            }
+            return null;
+        }
+    }
+
+    /// <summary>Window of a list's add/edit/view form.</summary>
+    public class FormList : Form
+    {
+    }
+}

@@ -1,0 +1,113 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using Infragistics.Windows.Controls;
+using Infragistics.Windows.DataPresenter;
+
+namespace DalnoLio
+{
+    /// <summary>A Grid whose rows are given as one text, e.g. RowHeights="25,0,0,25,*".</summary>
+    public class GridLayout : Grid
+    {
+        public static readonly DependencyProperty RowHeightsProperty = DependencyProperty.Register("RowHeights", typeof(string), typeof(GridLayout),
+            new PropertyMetadata(null, (d, e) => ((GridLayout)d).SetRows((string)e.NewValue)));
+
+        public string RowHeights
+        {
+            get { return (string)GetValue(RowHeightsProperty); }
+            set { SetValue(RowHeightsProperty, value); }
+        }
+
+        void SetRows(string heights)
+        {
+            RowDefinitions.Clear();
+            if (string.IsNullOrEmpty(heights)) return;
+            GridLengthConverter converter = new GridLengthConverter();
+            foreach (string h in heights.Split(','))
+                RowDefinitions.Add(new RowDefinition { Height = (GridLength)converter.ConvertFromInvariantString(h.Trim()) });
+        }
+    }
+
+    /// <summary>Attached FormVisibleState: the element shows only while its value is true.</summary>
+    public static class VisibleAssist
+    {
+        public static readonly DependencyProperty FormVisibleStateProperty = DependencyProperty.RegisterAttached("FormVisibleState", typeof(bool), typeof(VisibleAssist),
+            new PropertyMetadata(true, (d, e) => { if (d is UIElement) ((UIElement)d).Visibility = (bool)e.NewValue ? Visibility.Visible : Visibility.Collapsed; }));
+
+        public static bool GetFormVisibleState(DependencyObject obj) { return (bool)obj.GetValue(FormVisibleStateProperty); }
+        public static void SetFormVisibleState(DependencyObject obj, bool value) { obj.SetValue(FormVisibleStateProperty, value); }
+    }
+
+    public class ExTabControl : XamTabControl
+    {
+    }
+
+    public class ExTabItem : TabItemEx
+    {
+    }
+
+    /// <summary>Button of a list tool bar.</summary>
+    public class ToolBarButton : Button
+    {
+    }
+
+    public class ExButton : Button
+    {
+    }
+
+    /// <summary>Date entry box.</summary>
+    public class DateTextBox : Infragistics.Windows.Editors.XamDateTimeEditor
+    {
+    }
+
+    /// <summary>Entry box with an input mask.</summary>
+    public class MaskedTextBox : Infragistics.Windows.Editors.XamMaskedEditor
+    {
+    }
+
+    /// <summary>Resource a form binds its controls' enabled state to.</summary>
+    public class EditModeBindingObject : INotifyPropertyChanged
+    {
+        bool isEditMode;
+        public bool IsEditMode
+        {
+            get { return isEditMode; }
+            set { isEditMode = value; if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs("IsEditMode")); }
+        }
+        public event PropertyChangedEventHandler PropertyChanged;
+    }
+
+    /// <summary>Resource holding a code (Text) and a flag (Value) that XAML triggers bind to.</summary>
+    public class CodeValueBindingObject : INotifyPropertyChanged
+    {
+        string text;
+        bool value;
+        public string Text
+        {
+            get { return text; }
+            set { text = value; if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs("Text")); }
+        }
+        public bool Value
+        {
+            get { return value; }
+            set { this.value = value; if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs("Value")); }
+        }
+        public event PropertyChangedEventHandler PropertyChanged;
+    }
+
+    /// <summary>Summary row definition of the browse grids.</summary>
+    public class ExSummaryDefinition : SummaryDefinition
+    {
+    }
+
+    /// <summary>Summary that adds nothing up: the row shows the definition's StringFormat text, fixed when the summary is built.</summary>
+    public class ValueSummaryCalculator : SummaryCalculator
+    {
+        public override string Name { get { return "Value"; } }
+        public override string DisplayName { get { return "Value"; } }
+        public override bool CanProcessDataType(System.Type dataType) { return true; }
+        public override void BeginCalculation(SummaryResult summaryResult) { }
+        public override void Aggregate(object dataValue, SummaryResult summaryResult, Record record) { }
+        public override object EndCalculation(SummaryResult summaryResult) { return null; }
+    }
+}

@@ -1,0 +1,429 @@
+// Stand-in for the Infragistics WPF DataPresenter (XamDataGrid and its records, fields and layouts),
+// written from its callers in this tree. It keeps the data it is given and builds records and fields
+// from the data source; it renders nothing of its own.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Infragistics.Windows.DataPresenter.Events;
+
+namespace Infragistics.Windows.DataPresenter
+{
+    public enum RecordType { DataRecord, GroupByField, GroupByFieldLayout, ExpandableFieldRecord, SummaryRecord, FilterRecord }
+    public enum AllowFieldMoving { Default, No, Yes, WithinLogicalRow }
+    public enum AllowFieldFixing { Default, No, Near, Far, NearOrFar }
+    public enum FixedFieldLocation { Scrollable, FixedNear, FixedFar }
+    public enum GroupByAreaLocation { Default, AboveDataArea, BelowDataArea, None }
+    public enum CellContainerGenerationMode { Recycle, Virtualize, PreLoad, LazyLoad }
+    public enum LabelClickAction { Default, Nothing, SelectField, SortByOneFieldOnly, SortByMultipleFields }
+
+    /// <summary>The grid's common base: holds the data source, the layouts and the records built from it.</summary>
+    public class DataPresenterBase : Control
+    {
+        public static readonly DependencyProperty DataSourceProperty = DependencyProperty.Register("DataSource", typeof(IEnumerable), typeof(DataPresenterBase),
+            new FrameworkPropertyMetadata(null, (d, e) => ((DataPresenterBase)d).OnDataSourceChanged(e.OldValue as IEnumerable, e.NewValue as IEnumerable)));
+
+        public DataPresenterBase()
+        {
+            FieldLayouts = new FieldLayoutCollection(this);
+            FieldSettings = new FieldSettings();
+            FieldLayoutSettings = new FieldLayoutSettings();
+            Records = new RecordCollection(this);
+            RecordManager = new RecordManager(this);
+        }
+
+        public IEnumerable DataSource
+        {
+            get { return (IEnumerable)GetValue(DataSourceProperty); }
+            set { SetValue(DataSourceProperty, value); }
+        }
+
+        public FieldLayoutCollection FieldLayouts { get; private set; }
+        public FieldSettings FieldSettings { get; set; }
+        public FieldLayoutSettings FieldLayoutSettings { get; set; }
+        public RecordCollection Records { get; private set; }
+        public RecordManager RecordManager { get; private set; }
+
+        void OnDataSourceChanged(IEnumerable oldSource, IEnumerable newSource)
+        {
+            if (oldSource is IBindingList ob) ob.ListChanged -= OnListChanged;
+            else if (oldSource is INotifyCollectionChanged oc) oc.CollectionChanged -= OnCollectionChanged;
+            if (newSource is IBindingList nb) nb.ListChanged += OnListChanged;
+            else if (newSource is INotifyCollectionChanged nc) nc.CollectionChanged += OnCollectionChanged;
+            RebuildRecords();
+        }
+
+        void OnListChanged(object sender, ListChangedEventArgs e) { RebuildRecords(); }
+        void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e) { RebuildRecords(); }
+
+        /// <summary>Makes one data record per item of the data source, keeping the records of items seen before.</summary>
+        internal void RebuildRecords()
+        {
+            var old = Records.OfType<DataRecord>().Where(r => r.DataItem != null).GroupBy(r => r.DataItem).ToDictionary(g => g.Key, g => g.First());
+            var list = new List<Record>();
+            if (DataSource != null)
+            {
+                var layout = EnsureLayout(DataSource);
+                foreach (var item in DataSource)
+                {
+                    DataRecord rec;
+                    if (item == null || !old.TryGetValue(item, out rec)) rec = new DataRecord(this, layout, item);
+                    rec.Index = list.Count;
+                    list.Add(rec);
+                }
+            }
+            if (ActiveRecord != null && !list.Contains(ActiveRecord)) { ActiveRecord = null; ActiveCell = null; }
+            Records.Reset(list);
+        }
+
+        /// <summary>The first field layout, with a field for each property of the source's items when fields are generated.</summary>
+        FieldLayout EnsureLayout(IEnumerable source)
+        {
+            FieldLayout layout;
+            bool added = false;
+            if (FieldLayouts.Count == 0) { layout = new FieldLayout(); added = true; }
+            else layout = FieldLayouts[0];
+            var auto = layout.Settings.AutoGenerateFields ?? FieldLayoutSettings.AutoGenerateFields ?? true;
+            if (auto)
+            {
+                PropertyDescriptorCollection props = null;
+                if (source is ITypedList tl) props = tl.GetItemProperties(null);
+                else { var first = source.Cast<object>().FirstOrDefault(); if (first != null) props = TypeDescriptor.GetProperties(first); }
+                if (props != null)
+                    foreach (PropertyDescriptor p in props)
+                        if (!layout.Fields.Contains(p.Name)) layout.Fields.Add(new Field(p.Name) { DataType = p.PropertyType });
+            }
+            if (added)
+            {
+                FieldLayouts.Add(layout);
+                OnFieldLayoutInitialized(new FieldLayoutInitializedEventArgs(layout));
+            }
+            return layout;
+        }
+
+        Record activeRecord;
+        public Record ActiveRecord
+        {
+            get { return activeRecord; }
+            set
+            {
+                if (activeRecord == value) return;
+                var args = new RecordActivatingEventArgs(value);
+                OnRecordActivating(args);
+                if (args.Cancel) return;
+                activeRecord = value;
+                if (activeCell != null && activeCell.Record != value) activeCell = null;
+                OnRecordActivated(new RecordActivatedEventArgs(value));
+            }
+        }
+
+        Cell activeCell;
+        public Cell ActiveCell
+        {
+            get { return activeCell; }
+            set
+            {
+                if (activeCell == value) return;
+                if (activeCell != null)
+                {
+                    var d = new CellDeactivatingEventArgs(activeCell);
+                    OnCellDeactivating(d);
+                    if (d.Cancel) return;
+                }
+                if (value != null)
+                {
+                    var a = new CellActivatingEventArgs(value);
+                    OnCellActivating(a);
+                    if (a.Cancel) return;
+                }
+                activeCell = value;
+                if (value != null)
+                {
+                    ActiveRecord = value.Record;
+                    OnCellActivated(new CellActivatedEventArgs(value));
+                }
+            }
+        }
+
+        /// <summary>The scroll position of the data area.</summary>
+        public GridScrollInfo ScrollInfo { get; } = new GridScrollInfo();
+
+        FilterRecord filterRecord;
+        /// <summary>The records shown: the filter row first when record filtering is on, then the data records.</summary>
+        public Record[] GetRecordsInView(bool includeRecordsWithoutPresenters)
+        {
+            var list = new List<Record>();
+            if (FieldSettings.AllowRecordFiltering == true && FieldLayouts.Count > 0)
+            {
+                if (filterRecord == null || filterRecord.FieldLayout != FieldLayouts[0]) filterRecord = new FilterRecord(this, FieldLayouts[0]);
+                list.Add(filterRecord);
+            }
+            list.AddRange(Records);
+            return list.ToArray();
+        }
+
+        public Field ActiveField { get { return activeCell != null ? activeCell.Field : null; } }
+
+        /// <summary>Carries out the commands that change the grid's state; the visual ones do nothing here.</summary>
+        public bool ExecuteCommand(RoutedCommand command)
+        {
+            var recs = Records;
+            if (command == DataPresenterCommands.RecordFirstOverall && recs.Count > 0) ActiveRecord = recs[0];
+            else if (command == DataPresenterCommands.RecordLastOverall && recs.Count > 0) ActiveRecord = recs[recs.Count - 1];
+            else if (command == DataPresenterCommands.RecordNext && ActiveRecord != null && ActiveRecord.Index + 1 < recs.Count) ActiveRecord = recs[ActiveRecord.Index + 1];
+            else if (command == DataPresenterCommands.RecordPrevious && ActiveRecord != null && ActiveRecord.Index > 0) ActiveRecord = recs[ActiveRecord.Index - 1];
+            else if (command == DataPresenterCommands.StartEditMode && ActiveCell != null) OnEditModeStarting(new EditModeStartingEventArgs(ActiveCell));
+            else if ((command == DataPresenterCommands.EndEditModeAndAcceptChanges || command == DataPresenterCommands.EndEditModeAndDiscardChanges) && ActiveCell != null)
+                OnEditModeEnded(new EditModeEndedEventArgs(ActiveCell, null, command == DataPresenterCommands.EndEditModeAndAcceptChanges, EditModeEndingReason.Unknown));
+            return true;
+        }
+
+        public event EventHandler<FieldLayoutInitializedEventArgs> FieldLayoutInitialized;
+        public event EventHandler<RecordActivatingEventArgs> RecordActivating;
+        public event EventHandler<RecordActivatedEventArgs> RecordActivated;
+        public event EventHandler<CellActivatingEventArgs> CellActivating;
+        public event EventHandler<CellActivatedEventArgs> CellActivated;
+        public event EventHandler<CellDeactivatingEventArgs> CellDeactivating;
+        public event EventHandler<EditModeStartingEventArgs> EditModeStarting;
+        public event EventHandler<EditModeEndedEventArgs> EditModeEnded;
+        public event EventHandler<RecordsDeletingEventArgs> RecordsDeleting;
+        public event EventHandler<RecordsDeletedEventArgs> RecordsDeleted;
+        public event EventHandler<SelectedItemsChangedEventArgs> SelectedItemsChanged;
+        public event EventHandler<SortingEventArgs> Sorting;
+        public event EventHandler<SortedEventArgs> Sorted;
+
+        protected virtual void OnFieldLayoutInitialized(FieldLayoutInitializedEventArgs e) { FieldLayoutInitialized?.Invoke(this, e); }
+        protected virtual void OnRecordActivating(RecordActivatingEventArgs e) { RecordActivating?.Invoke(this, e); }
+        protected virtual void OnRecordActivated(RecordActivatedEventArgs e) { RecordActivated?.Invoke(this, e); }
+        protected virtual void OnCellActivating(CellActivatingEventArgs e) { CellActivating?.Invoke(this, e); }
+        protected virtual void OnCellActivated(CellActivatedEventArgs e) { CellActivated?.Invoke(this, e); }
+        protected virtual void OnCellDeactivating(CellDeactivatingEventArgs e) { CellDeactivating?.Invoke(this, e); }
+        protected virtual void OnEditModeStarting(EditModeStartingEventArgs e) { EditModeStarting?.Invoke(this, e); }
+        protected virtual void OnEditModeEnded(EditModeEndedEventArgs e) { EditModeEnded?.Invoke(this, e); }
+        protected virtual void OnRecordsDeleting(RecordsDeletingEventArgs e) { RecordsDeleting?.Invoke(this, e); }
+        protected virtual void OnRecordsDeleted(RecordsDeletedEventArgs e) { RecordsDeleted?.Invoke(this, e); }
+        protected virtual void OnSorting(SortingEventArgs e) { Sorting?.Invoke(this, e); }
+        protected virtual void OnSorted(SortedEventArgs e) { Sorted?.Invoke(this, e); }
+        protected virtual void OnSelectedItemsChanged(SelectedItemsChangedEventArgs e) { SelectedItemsChanged?.Invoke(this, e); }
+    }
+
+    public class XamDataGrid : DataPresenterBase
+    {
+        public static readonly DependencyProperty GroupByAreaLocationProperty = DependencyProperty.Register("GroupByAreaLocation", typeof(GroupByAreaLocation), typeof(XamDataGrid), new PropertyMetadata(GroupByAreaLocation.Default));
+        public GroupByAreaLocation GroupByAreaLocation { get { return (GroupByAreaLocation)GetValue(GroupByAreaLocationProperty); } set { SetValue(GroupByAreaLocationProperty, value); } }
+        public ScrollingMode ScrollingMode { get; set; }
+        public bool IsGroupByAreaExpanded { get; set; }
+        public CellContainerGenerationMode CellContainerGenerationMode { get; set; }
+    }
+
+    public class GridScrollInfo
+    {
+        public double HorizontalOffset { get; private set; }
+        public double VerticalOffset { get; private set; }
+        public void SetHorizontalOffset(double offset) { HorizontalOffset = offset; }
+        public void SetVerticalOffset(double offset) { VerticalOffset = offset; }
+    }
+
+    public enum ScrollingMode { Deferred, DeferredWithScrollTips, Immediate }
+
+    /// <summary>Commands the grid carries out through ExecuteCommand.</summary>
+    public static class DataPresenterCommands
+    {
+        static RoutedCommand C(string name) { return new RoutedCommand(name, typeof(DataPresenterCommands)); }
+        public static readonly RoutedCommand StartEditMode = C("StartEditMode");
+        public static readonly RoutedCommand EndEditModeAndAcceptChanges = C("EndEditModeAndAcceptChanges");
+        public static readonly RoutedCommand EndEditModeAndDiscardChanges = C("EndEditModeAndDiscardChanges");
+        public static readonly RoutedCommand RecordFirstOverall = C("RecordFirstOverall");
+        public static readonly RoutedCommand RecordLastOverall = C("RecordLastOverall");
+        public static readonly RoutedCommand RecordNext = C("RecordNext");
+        public static readonly RoutedCommand RecordPrevious = C("RecordPrevious");
+    }
+
+    public class RecordManager
+    {
+        readonly DataPresenterBase owner;
+        internal RecordManager(DataPresenterBase owner) { this.owner = owner; }
+
+        /// <summary>The data records that pass every record filter of their layout.</summary>
+        public IEnumerable<DataRecord> GetFilteredInDataRecords()
+        {
+            return owner.Records.OfType<DataRecord>().Where(r => r.FieldLayout == null || r.FieldLayout.RecordFilters.All(f => f.Matches(r)));
+        }
+    }
+
+    public class RecordCollectionBase : ReadOnlyObservableCollection<Record>
+    {
+        internal RecordCollectionBase() : base(new ObservableCollection<Record>()) { SummaryResults = new SummaryResultCollection(this); }
+        public DataPresenterBase DataPresenter { get; protected set; }
+        public Record ParentRecord { get; internal set; }
+        public SummaryResultCollection SummaryResults { get; private set; }
+        internal void Reset(IEnumerable<Record> records)
+        {
+            var items = (ObservableCollection<Record>)Items;
+            items.Clear();
+            foreach (var r in records) items.Add(r);
+        }
+    }
+
+    public class RecordCollection : RecordCollectionBase
+    {
+        internal RecordCollection(DataPresenterBase owner) { DataPresenter = owner; }
+    }
+
+    public abstract class Record : DependencyObject
+    {
+        internal Record(DataPresenterBase presenter, FieldLayout layout) { DataPresenter = presenter; FieldLayout = layout; }
+        public DataPresenterBase DataPresenter { get; private set; }
+        public FieldLayout FieldLayout { get; internal set; }
+        public int Index { get; internal set; } = -1;
+        public abstract RecordType RecordType { get; }
+        public bool IsDeleted { get; internal set; }
+        public bool IsActive
+        {
+            get { return DataPresenter != null && DataPresenter.ActiveRecord == this; }
+            set { if (DataPresenter != null) { if (value) DataPresenter.ActiveRecord = this; else if (IsActive) DataPresenter.ActiveRecord = null; } }
+        }
+        public bool IsSelected { get; set; }
+        public bool IsExpanded { get; set; } = true;
+        public Record ParentRecord { get; internal set; }
+        public DataRecord ParentDataRecord { get { for (var r = ParentRecord; r != null; r = r.ParentRecord) if (r is DataRecord d) return d; return null; } }
+        public virtual bool HasChildren { get { return ChildRecords.Count > 0; } }
+        public virtual string Description { get; set; }
+        public object Tag { get; set; }
+        /// <summary>The records under this one; only group records fill it here.</summary>
+        public RecordCollection ChildRecords { get { return childRecords ?? (childRecords = new RecordCollection(DataPresenter) { ParentRecord = this }); } }
+        RecordCollection childRecords;
+    }
+
+    /// <summary>A group of records that share one value of a grouped field.</summary>
+    public class GroupByRecord : Record
+    {
+        internal GroupByRecord(DataPresenterBase presenter, FieldLayout layout) : base(presenter, layout) { }
+        public object Value { get; internal set; }
+        public override RecordType RecordType { get { return RecordType.GroupByField; } }
+    }
+
+    public class DataRecord : Record
+    {
+        internal DataRecord(DataPresenterBase presenter, FieldLayout layout, object item) : base(presenter, layout)
+        {
+            DataItem = item;
+            Cells = new CellCollection(this);
+        }
+        public object DataItem { get; private set; }
+        public CellCollection Cells { get; private set; }
+        public override RecordType RecordType { get { return RecordType.DataRecord; } }
+        public bool IsAddRecord { get { return false; } }
+        public int DataItemIndex { get { return DataPresenter == null || DataPresenter.DataSource == null || DataItem == null ? -1 : DataPresenter.DataSource.Cast<object>().ToList().IndexOf(DataItem); } }
+        public bool IsFilteredOut { get { return FieldLayout != null && !FieldLayout.RecordFilters.All(f => f.Matches(this)); } }
+
+        /// <summary>Reads a field's value from the data item (a DataRowView column or a property).</summary>
+        public object GetCellValue(Field field)
+        {
+            if (DataItem == null || field == null) return null;
+            var p = TypeDescriptor.GetProperties(DataItem)[field.Name];
+            return p == null ? null : p.GetValue(DataItem);
+        }
+
+        public void SetCellValue(Field field, object value)
+        {
+            if (DataItem == null || field == null) return;
+            var p = TypeDescriptor.GetProperties(DataItem)[field.Name];
+            if (p == null) return;
+            if (value != null && value != DBNull.Value && !p.PropertyType.IsInstanceOfType(value))
+            {
+                var t = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
+                value = Convert.ChangeType(value, t);
+            }
+            p.SetValue(DataItem, value);
+            if (DataItem is IEditableObject eo && DataItem is System.Data.DataRowView) eo.EndEdit();
+        }
+    }
+
+    /// <summary>The filter row; its cells carry the record filter of their field.</summary>
+    public class FilterRecord : DataRecord
+    {
+        internal FilterRecord(DataPresenterBase presenter, FieldLayout layout) : base(presenter, layout, null) { Cells = new FilterCellCollection(this); }
+        public new FilterCellCollection Cells { get; private set; }
+        public override RecordType RecordType { get { return RecordType.FilterRecord; } }
+    }
+
+    public class CellCollection : IEnumerable<Cell>
+    {
+        internal readonly DataRecord record;
+        readonly Dictionary<Field, Cell> cells = new Dictionary<Field, Cell>();
+        internal CellCollection(DataRecord record) { this.record = record; }
+        IList<Field> Fields { get { return record.FieldLayout != null ? (IList<Field>)record.FieldLayout.Fields : new Field[0]; } }
+        public int Count { get { return Fields.Count; } }
+        public Cell this[int index] { get { return this[Fields[index]]; } }
+        public Cell this[string name]
+        {
+            get
+            {
+                var f = record.FieldLayout.Fields[name];
+                if (f == null) throw new ArgumentException("No field named " + name);
+                return this[f];
+            }
+        }
+        public Cell this[Field field]
+        {
+            get
+            {
+                Cell c;
+                if (!cells.TryGetValue(field, out c)) cells[field] = c = CreateCell(field);
+                return c;
+            }
+        }
+        internal virtual Cell CreateCell(Field field) { return new Cell(record, field); }
+        public IEnumerator<Cell> GetEnumerator() { return Fields.Select(f => this[f]).GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+
+    public class FilterCellCollection : CellCollection
+    {
+        internal FilterCellCollection(FilterRecord record) : base(record) { }
+        internal override Cell CreateCell(Field field) { return new FilterCell((FilterRecord)record, field); }
+        public new FilterCell this[int index] { get { return (FilterCell)base[index]; } }
+    }
+
+    public class Cell
+    {
+        internal Cell(DataRecord record, Field field) { Record = record; Field = field; }
+        public DataRecord Record { get; private set; }
+        public Field Field { get; private set; }
+        public DataPresenterBase DataPresenter { get { return Record.DataPresenter; } }
+        public virtual object Value
+        {
+            get { return Record.GetCellValue(Field); }
+            set { Record.SetCellValue(Field, value); IsDataChanged = true; }
+        }
+        /// <summary>True once the value was changed through the cell.</summary>
+        public bool IsDataChanged { get; private set; }
+        public bool IsActive
+        {
+            get { return DataPresenter != null && DataPresenter.ActiveCell == this; }
+            set { if (DataPresenter != null && value) DataPresenter.ActiveCell = this; }
+        }
+    }
+
+    public class FilterCell : Cell
+    {
+        internal FilterCell(FilterRecord record, Field field) : base(record, field) { }
+        public RecordFilter RecordFilter
+        {
+            get
+            {
+                var filters = Record.FieldLayout.RecordFilters;
+                var rf = filters[Field.Name];
+                if (rf == null) filters.Add(rf = new RecordFilter(Field));
+                return rf;
+            }
+        }
+    }
+}
