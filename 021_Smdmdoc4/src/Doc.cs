@@ -6,7 +6,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Windows;
 using DalnoLio;
-using DalnoLio.Sys;
+using static DalnoLio.Sys;
 
 namespace Smdmdoc4
 {

@@ -1,5 +1,5 @@
 using DalnoLio;
-using DalnoLio.Sys;
+using static DalnoLio.Sys;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -49,11 +49,11 @@ namespace TorriLix
                         continue;
                     }
                     // Only the first placeholder on a line is replaced. A code without a para_ or
-                    // sys_ prefix reuses val from the previous line, which is "" if none came
-                    // before.
+                    // sys_ prefix becomes empty text, as unknown codes do on a row line.
                     string code = codes[0].Groups["code"].Value;
                     if (code.StartsWith("para_", StringComparison.OrdinalIgnoreCase)) val = Ult.GetPara(para, code.Substring(5));
                     else if (code.StartsWith("sys_", StringComparison.OrdinalIgnoreCase)) val = Ult.GetSys(code.Substring(4));
+                    else val = "";
                     code = "{" + code + "}";
                     contents.Add(line.Replace(code, val));
                 }

@@ -1,5 +1,5 @@
 using DalnoLio;
-using DalnoLio.Sys;
+using static DalnoLio.Sys;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -32,7 +32,7 @@ namespace TT133gltctm1
             txtStt.Focus();
             if (IsReadOnly == true)
             {
-                grdMain.ButtonType = ZalveMex.FormButtonType.OK;
+                grdMain.ButtonType = (int)ZalveMex.FormButtonType.OK;
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     grdMain.pnlButton.btnOk.Focus();

@@ -1,4 +1,5 @@
 using System;
+using System.Windows;
 using System.Windows.Controls;
 using Infragistics.Windows.Editors;
 
@@ -14,6 +15,18 @@ namespace DalnoLio
     /// <summary>Numeric entry box.</summary>
     public class NumericTextBox : XamNumericEditor
     {
+        public static readonly DependencyProperty nValueProperty = DependencyProperty.Register("nValue", typeof(decimal), typeof(NumericTextBox),
+            new FrameworkPropertyMetadata(0m, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((NumericTextBox)d).Value = e.NewValue));
+
+        /// <summary>Value as a number; blank or unreadable entry reads as 0.</summary>
+        public decimal nValue { get { return (decimal)GetValue(nValueProperty); } set { SetValue(nValueProperty, value); } }
+
+        protected override void OnValueChanged(object previousValue, object currentValue)
+        {
+            base.OnValueChanged(previousValue, currentValue);
+            nValue = Sys.Data.ToDec(currentValue);
+        }
+
         public void ShowCal()
         {
         }
