@@ -1,4 +1,3 @@
-using EvleRia.PortalService;
 using EvreDex.Crypto;
 using System;
 using System.Collections.Generic;

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using DalnoLio;
+using EvreDex.Crypto;
 using EvreDex.EInvoice;
 using Microsoft.VisualBasic;
 

@@ -10,7 +10,7 @@ namespace EvleRia
         /// Static readonly fields are set once, when the class is first used, so values changed in
         /// settings later are not seen until the program restarts.
         /// </summary>
-        public static readonly ComInfo Reg = Sys.RegInfo.LoadReginfo(StartupBase.SysObj.M_ma_dvcs);
+        public static readonly ComInfo Reg = Sys.RegInfo.LoadReginfo(StartupBase.SysObj.DvcsCode);
         public static readonly string M_NUM_SEPARATOR = Sys.Option["M_NUM_SEPARATOR"].ToString().Trim();
         public static readonly string M_NUM_POINT = Sys.Option["M_NUM_POINT"].ToString().Trim();
 

@@ -117,7 +117,7 @@ namespace EvleRia
                         // throws and ends up as a "-200" row.
                         string mau_so_hddt = d.khieu.Substring(0, 1);
                         string seri_hddt = d.khieu.Substring(1, d.khieu.Length - 1);
-                        int so_ct_hddt = d.shdon;
+                        int so_ct_hddt = (int)d.shdon;
                         string ma_hddt = d.id;
                         DataRow dr = result.Tables[1].NewRow();
                         dr["ma_hddt"] = ma_hddt;
@@ -261,7 +261,7 @@ namespace EvleRia
                         {
                             string mau_so_hddt = d.khieu.Substring(0, 1);
                             string seri_hddt = d.khieu.Substring(1, d.khieu.Length - 1);
-                            int so_ct_hddt = d.shdon;
+                            int so_ct_hddt = (int)d.shdon;
                             string ma_hddt = d.id;
                             DataRow dr = result.Tables[1].NewRow();
                             dr["ma_hddt"] = ma_hddt;
@@ -283,7 +283,7 @@ namespace EvleRia
                         {
                             string mau_so_hddt = d.khieu.Substring(0, 1);
                             string seri_hddt = d.khieu.Substring(1, d.khieu.Length - 1);
-                            int so_ct_hddt = d.shdon;
+                            int so_ct_hddt = (int)d.shdon;
                             string ma_hddt = d.id;
                             DataRow dr = result.Tables[1].NewRow();
                             dr["ma_hddt"] = ma_hddt;
@@ -360,7 +360,7 @@ namespace EvleRia
                         {
                             string mau_so_hddt = d.khieu.Substring(0, 1);
                             string seri_hddt = d.khieu.Substring(1, d.khieu.Length - 1);
-                            int so_ct_hddt = d.shdon;
+                            int so_ct_hddt = (int)d.shdon;
                             string ma_hddt = d.id;
                             DataRow dr = result.Tables[1].NewRow();
                             dr["ma_hddt"] = ma_hddt;
@@ -382,7 +382,7 @@ namespace EvleRia
                         {
                             string mau_so_hddt = d.khieu.Substring(0, 1);
                             string seri_hddt = d.khieu.Substring(1, d.khieu.Length - 1);
-                            int so_ct_hddt = d.shdon;
+                            int so_ct_hddt = (int)d.shdon;
                             string ma_hddt = d.id;
                             DataRow dr = result.Tables[1].NewRow();
                             dr["ma_hddt"] = ma_hddt;
@@ -472,7 +472,7 @@ namespace EvleRia
                     {
                         string mau_so_hddt = d.khieu.Substring(0, 1);
                         string seri_hddt = d.khieu.Substring(1, d.khieu.Length - 1);
-                        int so_ct_hddt = d.shdon;
+                        int so_ct_hddt = (int)d.shdon;
                         string ma_hddt = d.id;
                         int tthdon = d.is_tthdon;
 

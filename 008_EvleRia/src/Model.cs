@@ -27,6 +27,48 @@ namespace EvleRia
     {
         public Datum3[] data { get; set; }
     }
+    /// <summary>
+    /// One invoice of the M-Invoice TT78 request. GenerateInvoicesXML fills each property from
+    /// the master column of the same name (named by the template), so the names are the JSON
+    /// fields of the service.
+    /// </summary>
+    public class Datum
+    {
+        public string khieu { get; set; }
+        public string tdlap { get; set; }
+        public string dvtte { get; set; }
+        public decimal tgia { get; set; }
+        public string htttoan { get; set; }
+        public string mnmua { get; set; }
+        public string mst { get; set; }
+        public string tnmua { get; set; }
+        public string ten { get; set; }
+        public string dchi { get; set; }
+        public string email { get; set; }
+        public decimal tgtcthue { get; set; }
+        public decimal tgtthue { get; set; }
+        public decimal tgtttbso { get; set; }
+        public string tgtttbchu { get; set; }
+        public Detail[] details { get; set; }
+    }
+    /// <summary>
+    /// One line of an M-Invoice TT78 invoice; stt_rec0 goes out as "stt".
+    /// </summary>
+    public class Datum1
+    {
+        public string stt_rec0 { get; set; }
+        public string tchat { get; set; }
+        public string ma { get; set; }
+        public string ten { get; set; }
+        public string mdvtinh { get; set; }
+        public decimal sluong { get; set; }
+        public decimal dgia { get; set; }
+        public decimal thtien { get; set; }
+        public string tsuat { get; set; }
+        public decimal tthue { get; set; }
+        public decimal tgtien { get; set; }
+        public int IsPromotion { get; set; }
+    }
     public class Datum3
     {
         public string inv_InvoiceAuth_id { get; set; }

@@ -12,7 +12,6 @@ using System.Windows.Forms;
 using System.Data;
 using System.Text.RegularExpressions;
 using System.Threading;
-using EvreDex.EInvoice.Util;
 using System.Web;
 
 namespace EvleRia

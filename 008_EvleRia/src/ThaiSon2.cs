@@ -66,8 +66,10 @@ namespace EvleRia
 
         #region Invoice Methods
 
-        private static string xmlInvoice = string.Empty;
-        private static string xmlCancelInvoice = string.Empty;
+        // The templates map the provider's elements (Master, Detail; Invoice for a cancellation)
+        // to the voucher's columns.
+        private static string xmlInvoice = Path.Combine(Path.GetDirectoryName(typeof(DalnoLio.StartupBase).Assembly.Location), @"Template\Invoice\ThaiSon\Invoices.xml");
+        private static string xmlCancelInvoice = Path.Combine(Path.GetDirectoryName(typeof(DalnoLio.StartupBase).Assembly.Location), @"Template\Invoice\ThaiSon\CancelInvoice.xml");
 
         public static DataSet XuatHoaDonDienTu(string url, string userName, string password, string xmlData, string stt_rec)
         {
@@ -339,7 +341,7 @@ namespace EvleRia
         /// <param name="password">Password to login</param>
         /// <param name="dsData">Thông tin doanh nghiệp xuất HĐ, thông tin hóa đơn và danh sách hàng hóa</param>
         /// <returns>Trả về dữ liệu Soap</returns>
-        private static string CreateSoapData(string userName, string password, DataSet dsData, string ActionNode)
+        internal static string CreateSoapData(string userName, string password, DataSet dsData, string ActionNode)
         {
             string soapData = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:inv=\"http://thaison.vn/inv\"> <soapenv:Header>" +
                               CreateAuthenticationData(userName, password) + "</soapenv:Header><soapenv:Body><inv:" + ActionNode + ">" +
@@ -355,7 +357,7 @@ namespace EvleRia
         /// <param name="password">Password to login</param>
         /// <param name="dsData">Thông tin doanh nghiệp xuất HĐ, thông tin hóa đơn và danh sách hàng hóa</param>
         /// <returns>Trả về dữ liệu Soap</returns>
-        private static string CreateSoapCancelInvoice(string userName, string password, DataSet dsData)
+        internal static string CreateSoapCancelInvoice(string userName, string password, DataSet dsData)
         {
             string soapData = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:inv=\"http://thaison.vn/inv\"><soapenv:Header>       " +
                               CreateAuthenticationData(userName, password) + " \n</soapenv:Header><soapenv:Body><inv:HuyHoaDon><inv:hoaDonHuy>" + CreateCancelInvoiceInfo(dsData.Tables[0]) +
