@@ -5,8 +5,6 @@ using System.Data;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Threading;
-using iTextSharp.text;
-using iTextSharp.text.pdf;
 using System.Drawing.Printing;
 using System.Globalization;
 
@@ -17,7 +15,6 @@ using DalnoLio;
 using LorlaNor;
 using SysLib;
 using GarviDor;
-using DevExpress.XtraPrinting.Export.Pdf;
 using DevExpress.XtraEditors.Controls;
 using App.Instances;
 
@@ -68,9 +65,9 @@ namespace SysReport
                             // Every layout in the batch is given the same shared data set, which
                             // is prepared again for each layout.
                             reportData.Data = Session.reportData;
-                            Session.owner.PrepareData(reportData.Data);
+                            Session.owner.PrepareReportData(reportData.Data);
                             if (MainLocker.Invoke(PrintOptionSource.Invoke()))
-                                Session.owner.ApplyPrintOption(report.PrintingSystem, ResourceStringReader.ReadCompressedString(86));
+                                Session.owner.AddWatermark(report.PrintingSystem, ResourceStringReader.ReadCompressedString(86));
                             report.DataSource = reportData.Data;
                             ClsReport.MergeSharedFilters(report);
 
@@ -82,7 +79,7 @@ namespace SysReport
                             for (int i = 0; i < fieldNames.Length; i++)
                                 fieldNames[i] = fieldNames[i].Split(new char[] { ':' })[0];
 
-                            StCommonFunc.ExecQuery(report, Session.exportFolder, OuterManifest.Invoke(ResourceStringReader.ReadCompressedString(3650), fieldNames),
+                            SetReportParameters(report, Session.exportFolder, OuterManifest.Invoke(ResourceStringReader.ReadCompressedString(3650), fieldNames),
                                 Session.reportNames, Session.reportTable, true, Session.sourcePath, ComInfoRef);
 
                             DevExpress.XtraReports.UI.Band targetBand = null;

@@ -26,7 +26,7 @@ namespace SysReport
                     // state.
                     FrontDepot.Invoke(InitialStateProvider.Invoke());
                     DataSet reportData = ReportDataSet;
-                    Printer.LogDataSource(reportData);
+                    Printer.PrepareReportData(reportData);
                     // Paths are split only on '|'. An empty ReportPaths gives no iterations unless
                     // the splitter returns empty entries.
                     string[] aaa = PathListSplitter.Call(ReportPaths, new char[] { '|' });

@@ -28,7 +28,7 @@ namespace SysReport
                 try
                 {
                     DataSet ds = Data;
-                    Owner.LoadRepSource(ds);
+                    Owner.PrepareReportData(ds);
                     string[] arr = FileList.Split(new char[] { '|' });
 
                     for (int i = 0; i < arr.Length; i++)
@@ -64,8 +64,8 @@ namespace SysReport
                             // The layout is loaded after DataSource is set and the shared filters
                             // are merged.
                             session.Report.LoadLayout(arr[i]);
-                            DevServices.CalPerform(session.Report, ProviderName, ConnectionString, FileList, Table, true, Language, PrinterInfo);
-                            session.PrintTool.PreviewForm.Load += Owner.RepForm_Load;
+                            SetReportParameters(session.Report, ProviderName, ConnectionString, FileList, Table, true, Language, PrinterInfo);
+                            session.PrintTool.PreviewForm.Load += Owner.PreviewForm_Load;
                             session.Report.CreateDocument(false);
                             // In this mode a second copy is printed from a layout snapshot of the
                             // report as it stands after the calculation step.
@@ -91,7 +91,8 @@ namespace SysReport
                                 ds.Tables[ResourceStringReader.ReadCompressedString(8)].Rows[0][ResourceStringReader.ReadCompressedString(56)] = 2;
                                 session.Report.CreateDocument(false);
                             }
-                            session.Report.Watermark.Text = Tag;
+                            // The document is written to the PDF file that ExportPdf was given.
+                            session.Report.ExportToPdf(Tag);
                         }
                     }
                 }
@@ -119,7 +120,7 @@ namespace SysReport
             internal void OnFormClosed(object sender, FormClosedEventArgs e)
             {
                 System.Windows.Forms.Form frm = sender as System.Windows.Forms.Form;
-                frm.KeyDown -= Job.Owner.RepForm_KeyDown;
+                frm.KeyDown -= Job.Owner.PreviewForm_KeyDown;
                 frm.Dispose();
                 PrintTool.Dispose();
                 PrintTool = null;

@@ -166,9 +166,9 @@ public partial class ClsReport: MarshalByRefObject
 
     public static void SetControlsFontFamily(object parent_control, string titleReport, string refReport, string filePath, DataTable dtReport, bool isFirst, string lang)
     {
-        ComInfo commI = new ComInfo("");
+        ComInfo commI = Lib.GetComInfo("");
         Res.InitializeStrings();
-        microsoft.XRDevExpress.prtSetup_VerticalProperty(parent_control, titleReport, refReport, filePath, dtReport, isFirst, lang, commI);
+        SetReportParameters(parent_control, titleReport, refReport, filePath, dtReport, isFirst, lang, commI);
     }
 
 

@@ -257,22 +257,5 @@ namespace SysReport
 				this.Subreport.ReportSource.DataSource = this.Owner.State.Data;
 			}
 		}
-		internal sealed partial class PreviewContext
-		{
-			public DataSet Data;
-			public ClsReport Host;
-			public string PageList;
-			public string SignatureType;
-			public string StatusText;
-			public string ReportName;
-			public string BandLayout;
-			public DataTable ParameterTable;
-			public ComInfo ConnectionInfo;
-			public bool IsPreview;
-			public bool IsSilent;
-			public string ExportFormat;
-			public PrintDocumentEventHandler PrintDocumentHandler;
-			public EventHandler CompletedHandler;
-		}
 	}
 }

@@ -18,13 +18,28 @@ namespace SysReport
     {
         internal sealed partial class PreviewContext
         {
+            public DataSet Data;
+            public ClsReport Host;
+            public string PageList;
+            public string SignatureType;
+            public string StatusText;
+            public string ReportName;
+            public string BandLayout;
+            public DataTable ParameterTable;
+            public DalnoLio.ComInfo ConnectionInfo;
+            public bool IsPreview;
+            public bool IsSilent;
+            public string ExportFormat;
+            public PrintDocumentEventHandler PrintDocumentHandler;
+            public EventHandler CompletedHandler;
+
             internal void PrintReports()
             {
                 try
                 {
-                    Sm.StdMtdSM.InitModule(Sm.StartupSM.Sys);
+                    Res.InitializeStrings();
                     DataSet ds = Data;
-                    Host.RecalculateSummaryValues(ds);
+                    Host.PrepareReportData(ds);
                     string[] ReportFile = PageList.Split('|');
                     for (int i = 0; i < ReportFile.Length; i++)
                     {
@@ -58,11 +73,11 @@ namespace SysReport
                             // name from StatusText on each print.
                             job.PrintTool.PrintingSystem.StartPrint += PrintDocumentHandler ?? (PrintDocumentHandler = new PrintDocumentEventHandler(OnPrintPage));
                             job.PrintTool.PreviewForm.KeyPreview = true;
-                            job.PrintTool.PreviewForm.KeyDown += new KeyEventHandler(Host.ReportPrintTool_KeyDown);
+                            job.PrintTool.PreviewForm.KeyDown += new KeyEventHandler(Host.PreviewForm_KeyDown);
                             job.ReportDocument.LoadLayout(ReportFile[i]);
-                            Sm.StdMtdSM.SetProperties(job.ReportDocument, ReportName, BandLayout, PageList, ParameterTable, true, SignatureType, ConnectionInfo);
-                            job.PrintTool.PrintingSystem.AddCommandHandler(Sm.StdMtdSM.ProcessParameters(ReportName, job.ReportDocument, ds, ReportFile[i]));
-                            job.PrintTool.PreviewForm.Load += new EventHandler(Host.ReportPrintTool_Load);
+                            SetReportParameters(job.ReportDocument, ReportName, BandLayout, PageList, ParameterTable, true, SignatureType, ConnectionInfo);
+                            job.PrintTool.PrintingSystem.AddCommandHandler(new ExportCommandHandler(ReportName, job.ReportDocument, ds, ReportFile[i]));
+                            job.PrintTool.PreviewForm.Load += new EventHandler(Host.PreviewForm_Load);
                             // Cached like the print handler, so each preview form's Load adds the
                             // font button through the same delegate.
                             job.PrintTool.PreviewForm.Load += CompletedHandler ?? (CompletedHandler = new EventHandler(AddFontButton));
@@ -150,7 +165,7 @@ namespace SysReport
                 Form form = sender as Form;
                 // A new delegate over the same target and method compares equal, so this removes
                 // the handler added when the job was built.
-                form.KeyDown -= new KeyEventHandler(Context.Host.ReportPrintTool_KeyDown);
+                form.KeyDown -= new KeyEventHandler(Context.Host.PreviewForm_KeyDown);
                 form.Dispose();
                 PrintTool.Dispose();
                 PrintTool = null;
@@ -201,7 +216,7 @@ namespace SysReport
                 fontDialog.ShowColor = false;
                 fontDialog.ShowApply = true;
                 fontDialog.ShowEffects = true;
-                string fontSetting = Sm.StdMtdSM.GetUserOption().SysFontSize;
+                string fontSetting = Properties.Settings.Default.ReportFont;
                 float fFontSize = 10f;
                 // The option is stored as "name;size". A missing ';' makes index 1 throw, and a
                 // failed parse leaves the size at 0 rather than 10, because TryParse writes 0 on
@@ -218,15 +233,14 @@ namespace SysReport
                         System.Windows.MessageBox.Show("Font not support. Please try again!");
                     else
                     {
-                        DalnoLio.Sys.UserOption uOption = Sm.StdMtdSM.GetUserOption();
                         string fKeyValue = "SysFontSize";
                         string fontName = fontDialog.Font.Name;
                         string separator = ";";
                         float fontSize = fontDialog.Font.SizeInPoints;
                         // Saved as "name;size", for example "Arial;10", the form that the parsing
                         // above reads back.
-                        uOption.AppOption(fKeyValue, string.Concat(fontName, separator, fontSize.ToString()));
-                        Sm.StdMtdSM.InitFontOption();
+                        Properties.Settings.Default.ReportFont = string.Concat(fontName, separator, fontSize.ToString());
+                        Properties.Settings.Default.Save();
                         // After the new font is saved, the preview is closed and the whole run is
                         // started again with the same context, so the report is rebuilt with the
                         // new font.

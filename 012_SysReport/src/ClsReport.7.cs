@@ -64,7 +64,7 @@ namespace SysReport {
                     context.Builder = this;
                     Cursor.Current = Cursors.WaitCursor;
                     context.Data = ReportData;
-                    Host.InitReportData(context.Data);
+                    Host.PrepareReportData(context.Data);
                     string[] reportFiles = ReportNames.Split('|');
                     for (int idx = 0; idx < reportFiles.Length; idx++) {
                         if (File.Exists(reportFiles[idx])) {
@@ -116,10 +116,10 @@ namespace SysReport {
                             for (int k = 0; k < paperNames.Length; k++)
                                 paperNames[k] = paperNames[k].Split(':')[0];
 
-                            Report_Orientation_PaperSize_Margin_SetPrintParameter(
+                            SetReportParameters(
                                 state.Report
                               , OutputPath
-                              , ClsReport.ConvertStringToPaperKind(ResourceStringReader.ReadCompressedString(3650), paperNames)
+                              , string.Join(ResourceStringReader.ReadCompressedString(3650), paperNames)
                               , ReportNames
                               , SourceTable
                               , true
@@ -174,7 +174,7 @@ namespace SysReport {
 
                             // The band found above is passed on and may be null when no band name
                             // is set or none matches.
-                            state.PrintTool.PrintingSystem.AddCommandHandler(new ReportCommandHandler(OutputPath, state.Report, state.Context.Data, reportFiles[idx], band));
+                            state.PrintTool.PrintingSystem.AddCommandHandler(new ExportCommandHandler(OutputPath, state.Report, state.Context.Data, reportFiles[idx], band));
                             state.Report.RequestParameters = false;
                             state.Report.ExportOptions.Xlsx.ExportMode = XlsxExportMode.SingleFile;
                             // When this setup mode is selected, the layout is round-tripped

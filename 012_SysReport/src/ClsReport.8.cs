@@ -25,7 +25,7 @@ namespace SysReport
                 Form TForm = sender as Form;
                 // The handler is removed before the form is disposed, so the owner's KeyDown
                 // method no longer references this form.
-                TForm.KeyDown -= new System.Windows.Forms.KeyEventHandler(Context.Builder.Owner.PreviewForm_KeyDown);
+                TForm.KeyDown -= new System.Windows.Forms.KeyEventHandler(Context.Builder.Host.PreviewForm_KeyDown);
                 TForm.Dispose();
                 PrintTool.Dispose();
                 PrintTool = null;
@@ -76,7 +76,7 @@ namespace SysReport
                 Fd.ShowColor = true;
                 Fd.ShowEffects = true;
 
-                string TUserValue = DalnoLio.Sys.UserOptionCollection.GetReportFont().UserValue;
+                string TUserValue = Properties.Settings.Default.ReportFont;
                 // The saved value is split on ';' with the font name first and the size second; a
                 // value with no ';' makes TOption[1] throw.
                 string[] TOption = TUserValue.Split(';');
@@ -93,18 +93,18 @@ namespace SysReport
                     // Only a font whose Style text matches this resource string is saved; any
                     // other style shows a warning and changes nothing.
                     if (Fd.Font.Style.ToString() != ResourceStringReader.ReadCompressedString(6062))
-                        DalnoLio.Controls.PopPublic.Instance.ShowWarning(ResourceStringReader.ReadCompressedString(6077));
+                        System.Windows.MessageBox.Show(ResourceStringReader.ReadCompressedString(6077));
                     else
                     {
-                        DalnoLio.Sys.UserOption TOption2 = DalnoLio.Sys.UserOptionCollection.GetReportFont();
                         string TPropertyName = ResourceStringReader.ReadCompressedString(6158);
                         string TReportUserValue = Fd.Font.Name;
                         string TTitleName = ResourceStringReader.ReadCompressedString(3965);
                         float TFloat = Fd.Font.Size;
-                        new Data.BulkCopySingleUser().SetBulkCopySingle(TOption2, TPropertyName, Conversion.GetAdmString(TReportUserValue, TTitleName, Conversion.GetTypeString(ref TFloat)));
+                        Properties.Settings.Default.ReportFont = Conversion.GetAdmString(TReportUserValue, TTitleName, Conversion.GetTypeString(ref TFloat));
+                        Properties.Settings.Default.Save();
                         // The preview is closed and ShowReport is called with the same Context
                         // values, so the report opens again with the newly saved font.
-                        Act.Kernel.CBNum.DisposeComponent();
+                        Act.DisposeAllForms();
                         PreviewForm.Close();
                         Context.Host.ShowReport(Context.ReportNames, Context.ReportData, Context.OutputPath, Context.HasMultipleNames, Context.ExportEnabled, Context.SourceTable, Context.LanguageCode, Context.PreviewTitle, Context.PageSetupMode, Context.BandSettings, Context.ColumnWidths, Context.BandName);
                     }
@@ -146,7 +146,7 @@ namespace SysReport
             internal void OnPollTick(object sender, EventArgs e)
             {
                 PrintHandler.Report.CreateDocument();
-                if (PrintHandler.Context.Builder.ServerName.Trim() == ResourceStringReader.ReadCompressedString(125) || PrintHandler.Context.Builder.ServerName.Trim().ToUpper() == ResourceStringReader.ReadCompressedString(132))
+                if (PrintHandler.Context.Builder.LanguageCode.Trim() == ResourceStringReader.ReadCompressedString(125) || PrintHandler.Context.Builder.LanguageCode.Trim().ToUpper() == ResourceStringReader.ReadCompressedString(132))
                     Thread.CurrentThread.CurrentCulture = DalnoLio.StartupBase.SysObj.SysCultureInfo;
                 // The timer is stopped inside the tick, so this handler runs one time per timer.
                 PollTimer.Stop();
@@ -213,7 +213,7 @@ namespace SysReport
 
                 TSetup.Report = new XtraReport();
                 LoadDataSet = Data.Data;
-                TConnectionIndex = DalnoLio.StartupBase.SysObj.GetConnectionIndex();
+                TConnectionIndex = DalnoLio.StartupBase.SysObj.AvailableConnectionNo();
                 // The connection at this index is marked as in use before the adapter takes it.
                 DalnoLio.StartupBase.SysObj.QConnectStatus[TConnectionIndex] = 1;
                 TAdapter = new SqlDataAdapter(Data.SelectCommand, DalnoLio.StartupBase.SysObj.QConnection[TConnectionIndex]);
@@ -238,7 +238,7 @@ namespace SysReport
                 TSetup.PrintTool.PreviewForm.KeyPreview = true;
                 TSetup.PrintTool.PreviewForm.KeyDown += new System.Windows.Forms.KeyEventHandler(Data.Owner.PreviewForm_KeyDown);
                 TSetup.Report.DataMember = Data.TableName;
-                ReportEx.SetReport(TSetup.Report, Data.FilterText, Data.SortText, Data.TableName, Data.Table, true, Data.ServerName, ComSettings);
+                SetReportParameters(TSetup.Report, Data.FilterText, Data.SortText, Data.TableName, Data.Table, true, Data.ServerName, ComSettings);
                 TSetup.PrintTool.PreviewForm.Load += new EventHandler(Data.Owner.PreviewForm_Load);
                 TSetup.PrintTool.PreviewForm.Load += new EventHandler(TSetup.OnPreviewLoaded);
                 TSetup.Report.ShowPrintMarginsWarning = true;

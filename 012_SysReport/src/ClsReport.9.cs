@@ -184,7 +184,7 @@ namespace SysReport {
                         SetReportParameters(xrpb, job.exportFolder, job.fileNamePattern, aReportFile[r],
                             job.reportTable, true, job.sourcePath, comInfo);
 
-                        job.owner.RefreshReportData(reportData);
+                        job.owner.PrepareReportData(reportData);
 
                         if (Properties.Settings.Default.ShowWatermark) {
                             job.owner.AddWatermark(xrpb.PrintingSystem, ResourceStringReader.ReadCompressedString(86));

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Drawing.Printing;
@@ -6,10 +7,11 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Management;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
-using DevExpress.XtraReports.Design;
 using DevExpress.XtraReports.UI;
 using DevExpress.XtraReports.UserDesigner;
 using DevExpress.XtraVerticalGrid;
@@ -22,20 +24,190 @@ using DevExpress.XtraEditors.Repository;
 using System.ComponentModel;
 using DevExpress.XtraPrinting;
 using System.Windows.Forms;
-using DevExpress.XtraReports.Extensions;
-using DevExpress.XtraReports.Templates;
 using DevExpress.XtraPrinting.Preview;
 using DevExpress.XtraReports.Parameters;
-using DevExpress.XtraBars.Ribbon;
-using DevExpress.XtraReports.Serialization;
 using App.Instances;
 using MessageBox = System.Windows.MessageBox;
+using Form = System.Windows.Forms.Form;
 using TextAlignment = DevExpress.XtraPrinting.TextAlignment;
 
 namespace SysReport
 {
     public partial class ClsReport : MarshalByRefObject
     {
+        #region Main body
+        /// <summary>The launcher's main window; every job runs on its dispatcher.</summary>
+        private readonly Window ownerWindow;
+
+        /// <summary>Cleared when a print or count starts.</summary>
+        internal bool PrintSuccess;
+
+        /// <summary>The data set the last report was built from; the designer's property grid offers its tables.</summary>
+        private DataSet designDataSet;
+
+        /// <summary>Property-grid fields that always get a plain text editor, besides the one fixed name in MatchesFilter.</summary>
+        private readonly string[] excludedPaths = new string[0];
+
+        /// <summary>The language ApplyCellAlignment lays out for ("" or "Ms").</summary>
+        private static string defaultLanguage = "";
+
+        /// <summary>The script references every report gets: this assembly, whose public statics (GetMau, GetLan,
+        /// GetPathTemplateReport, ...) report scripts call.</summary>
+        private static readonly string[] sharedFilters = { typeof(ClsReport).Assembly.Location };
+
+        public ClsReport(Window form)
+        {
+            ownerWindow = form;
+        }
+
+        [DllImport("user32.dll")]
+        internal static extern IntPtr GetForegroundWindow();
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        internal static extern bool SetForegroundWindow(IntPtr hWnd);
+
+        /// <summary>Prints or previews each layout of the '|'-separated list (PreviewContext.PrintReports).</summary>
+        public void Run(string filePath, DataSet dataSource, string titleReport, bool isPreview, bool isSilent, string refReport, DataTable dtReport, string lang, string printerName, string pre_show)
+        {
+            PreviewContext context = new PreviewContext();
+            context.Host = this;
+            context.PageList = filePath;
+            context.Data = dataSource;
+            context.ReportName = titleReport;
+            context.IsPreview = isPreview;
+            context.IsSilent = isSilent;
+            context.BandLayout = refReport;
+            context.ParameterTable = dtReport;
+            context.SignatureType = lang;
+            context.StatusText = printerName;
+            context.ExportFormat = pre_show;
+            context.ConnectionInfo = Lib.GetComInfo("");
+            ownerWindow.Dispatcher.Invoke(DispatcherPriority.Background, new Action(context.PrintReports));
+        }
+
+        /// <summary>Previews, or prints at once, each layout of the '|'-separated list (PreviewContext2.GenerateReports).</summary>
+        public void ShowReport(string filePath, DataSet dataSource, string titleReport, bool isPrint, bool isExport, DataTable dtReport, string lang, string printerName, string pre_show, string subReports, string columnWidths, string bandtypeforadd)
+        {
+            PreviewContext2 context = new PreviewContext2();
+            context.Host = this;
+            context.ReportNames = filePath;
+            context.ReportData = dataSource;
+            context.OutputPath = titleReport;
+            context.HasMultipleNames = isPrint;
+            context.ExportEnabled = isExport;
+            context.SourceTable = dtReport;
+            context.LanguageCode = lang;
+            context.PreviewTitle = printerName;
+            context.PageSetupMode = pre_show;
+            context.BandSettings = subReports;
+            context.ColumnWidths = columnWidths;
+            context.BandName = bandtypeforadd;
+            context.ComSettings = Lib.GetComInfo("");
+            ownerWindow.Dispatcher.Invoke(DispatcherPriority.Background, new Action(context.GenerateReports));
+        }
+
+        /// <summary>Previews a report over the rows that the select command reads (ReportLoader.Load).</summary>
+        internal static void ShowReportPreview(ClsReport owner, string tableName, DataSet dataSource, string filterText, string selectCommand, bool showPreview, string sortText, DataTable dtReport, string lang, string printerName)
+        {
+            ReportLoader loader = new ReportLoader();
+            loader.Data = new ReportData2();
+            loader.Data.Owner = owner;
+            loader.Data.TableName = tableName;
+            loader.Data.Data = dataSource;
+            loader.Data.FilterText = filterText;
+            loader.Data.SelectCommand = selectCommand;
+            loader.Data.ShowPreview = showPreview;
+            loader.Data.SortText = sortText;
+            loader.Data.Table = dtReport;
+            loader.Data.ServerName = lang;
+            loader.Data.Title = printerName;
+            loader.ComSettings = Lib.GetComInfo("");
+            owner.ownerWindow.Dispatcher.Invoke(DispatcherPriority.Background, new Action(loader.Load));
+        }
+
+        /// <summary>
+        /// Fills what a report layout asks for by name into its parameters: the company information (ComInfo's
+        /// M_TEN_CTY, M_DIA_CHI, ...), the report strings of Res (ReportPreparer, M_PAGE_F_REP, M_RSFONT, M_RTFONT),
+        /// the given titleReport, refReport, filePath and lang, and the columns of dtReport's first row (these win).
+        /// A parameter that nothing names keeps its value; a control that is not a report has no parameters.
+        /// </summary>
+        internal static void SetReportParameters(object parent_control, string titleReport, string refReport, string filePath, DataTable dtReport, bool isFirst, string lang, ComInfo ci)
+        {
+            XtraReport report = parent_control as XtraReport;
+            if (report == null) return;
+            Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            foreach (PropertyInfo property in typeof(ComInfo).GetProperties())
+                values[property.Name] = property.GetValue(ci, null);
+            values["ReportPreparer"] = Res.ReportPreparer;
+            values["M_PAGE_F_REP"] = Res.M_PAGE_F_REP;
+            values["M_RSFONT"] = Res.M_RSFONT;
+            values["M_RTFONT"] = Res.M_RTFONT;
+            values["titleReport"] = titleReport;
+            values["refReport"] = refReport;
+            values["filePath"] = filePath;
+            values["lang"] = lang;
+            if (dtReport != null && dtReport.Rows.Count > 0)
+                foreach (DataColumn column in dtReport.Columns)
+                    values[column.ColumnName] = dtReport.Rows[0][column];
+            object value;
+            foreach (Parameter parameter in report.Parameters)
+                if (values.TryGetValue(parameter.Name, out value))
+                    parameter.Value = value;
+        }
+
+        /// <summary>Keeps the data set a report is built from, so the designer's property grid can offer its tables.</summary>
+        internal void PrepareReportData(DataSet data)
+        {
+            designDataSet = data;
+        }
+
+        /// <summary>Puts the text on every page of the printing system as its watermark.</summary>
+        internal void AddWatermark(PrintingSystem printingSystem, string text)
+        {
+            printingSystem.Watermark.Text = text;
+        }
+
+        /// <summary>Escape closes the preview window.</summary>
+        internal void PreviewForm_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.Escape) (sender as Form).Close();
+        }
+
+        /// <summary>Escape closes the design window.</summary>
+        private void OnDesignFormKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.Escape) (sender as Form).Close();
+        }
+
+        /// <summary>Raises the preview window above the others once it is shown.</summary>
+        internal void PreviewForm_Shown(object sender, EventArgs e)
+        {
+            PreviewRefresher refresher = new PreviewRefresher();
+            refresher.previewForm = sender as PrintPreviewFormEx;
+            refresher.RefreshPreview();
+        }
+
+        /// <summary>Brings the loaded preview window to the front after the dispatcher's pending work.</summary>
+        internal void PreviewForm_Load(object sender, EventArgs e)
+        {
+            DeferredPreviewRefresher refresher = new DeferredPreviewRefresher();
+            refresher.previewForm = sender as PrintPreviewFormEx;
+            refresher.QueueDeferredRefresh();
+        }
+
+        /// <summary>Cached handlers of the preview windows; their bodies are ClsReport's statics.</summary>
+        internal sealed partial class HandlerCache
+        {
+            internal static readonly HandlerCache Instance = new HandlerCache();
+            internal static EventHandler FormResizedHandler;
+
+            internal void MaximizeOnShown(object sender, EventArgs e) => ClsReport.MaximizeOnShown(sender, e);
+
+            internal void MaximizeOnLoad(object sender, EventArgs e) => ClsReport.MaximizeOnLoad(sender, e);
+        }
+        #endregion
+
         /// <summary>
         /// Runs once per design form: it unsubscribes itself after wiring OnDesignFormKeyDown, so
         /// later key presses go only to that handler.
@@ -86,11 +258,11 @@ namespace SysReport
 
                         XtraReport report = new XtraReport();
                         report.LoadLayout(file[i]);
-                        ConfigXtraReport(report, titleReport, refReport, file[i], dtReport, true, lang, _ci);
+                        SetReportParameters(report, titleReport, refReport, file[i], dtReport, true, lang, _ci);
 
                         DataSet data = dataSource;
                         PrepareReportData(data);
-                        if (Ctype.ToBoolean(ParDataDesign.ENABLE_ALL_FIELD)) ApplyPrintingOption(report.PrintingSystem, ResourceStringReader.ReadCompressedString(86));
+                        if (Properties.Settings.Default.ShowWatermark) AddWatermark(report.PrintingSystem, ResourceStringReader.ReadCompressedString(86));
 
                         report.DataSource = data;
                         MergeSharedFilters(report);
@@ -198,7 +370,7 @@ namespace SysReport
         {
             string txtPrintPDF = Convert.ToString(DalnoLio.StartupBase.SysObj.GetSetting(ResourceStringReader.ReadCompressedString(164)));
 
-            if (Ctype.ToBoolean(txtPrintPDF.ToUpper())) return true;
+            if (Sys.Data.ToBool(txtPrintPDF.ToUpper())) return true;
 
             string[] s = txtPrintPDF.Split(';');
 

@@ -290,6 +290,84 @@ namespace SysReport
         }
 
         /// <summary>
+        /// Exports the report in the command's format to a file the user names (the title is the proposed name).
+        /// The controls of every band are first laid on one row grid, so that the exported rows line up, and the
+        /// pages are widened to their widest bricks; afterwards the controls' visibility is put back and the
+        /// document is built again for the preview.
+        /// </summary>
+        public virtual void HandleCommand(PrintingSystemCommand command, object[] args, IPrintControl control, ref bool handled)
+        {
+            if (!CanHandleCommand(command, control)) return;
+            handled = true;
+            string extension = command == PrintingSystemCommand.ExportPdf ? ".pdf" : command == PrintingSystemCommand.ExportHtm ? ".htm"
+                : command == PrintingSystemCommand.ExportMht ? ".mht" : command == PrintingSystemCommand.ExportRtf ? ".rtf"
+                : command == PrintingSystemCommand.ExportXls ? ".xls" : ".xlsx";
+            string path;
+            using (System.Windows.Forms.SaveFileDialog dialog = new System.Windows.Forms.SaveFileDialog())
+            {
+                dialog.FileName = title + extension;
+                dialog.Filter = "*" + extension + "|*" + extension;
+                if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
+                path = dialog.FileName;
+            }
+
+            Dictionary<string, bool> visible = new Dictionary<string, bool>();
+            CollectVisibility(report.Bands, visible);
+            foreach (XRControl item in report.Bands)
+                if (item is Band band) ArrangeControls(report, band, band.Controls, RowGrid(band), 0, true, 0);
+            report.CreateDocument(false);
+            BrickSizeAdjuster adjuster = new BrickSizeAdjuster();
+            adjuster.report = report;
+            adjuster.AdjustBrickSizes(report, EventArgs.Empty);
+            switch (command)
+            {
+                case PrintingSystemCommand.ExportPdf: report.ExportToPdf(path); break;
+                case PrintingSystemCommand.ExportHtm: report.ExportToHtml(path); break;
+                case PrintingSystemCommand.ExportMht: report.ExportToMht(path); break;
+                case PrintingSystemCommand.ExportRtf: report.ExportToRtf(path); break;
+                case PrintingSystemCommand.ExportXls: report.ExportToXls(path); break;
+                default: report.ExportToXlsx(path); break;
+            }
+            RestoreVisibility(visible, report.Bands);
+            report.CreateDocument(false);
+        }
+
+        /// <summary>
+        /// The row grid of a band for ArrangeControls: for every rounded Y from 0 to the lowest bottom of the band's
+        /// controls (nested ones in band coordinates), the top of the grid row it falls in, the rows starting at
+        /// the controls' tops.
+        /// </summary>
+        internal static float[] RowGrid(Band band)
+        {
+            List<float> tops = new List<float> { 0 };
+            float height = band.HeightF;
+            CollectTops(band.Controls, 0, tops, ref height);
+            tops.Sort();
+            float[] grid = new float[(int)Math.Ceiling(height) + 1];
+            for (int y = 0, row = 0; y < grid.Length; y++)
+            {
+                while (row + 1 < tops.Count && tops[row + 1] <= y) row++;
+                grid[y] = tops[row];
+            }
+            return grid;
+        }
+
+        private static void CollectTops(XRControlCollection controls, float offset, List<float> tops, ref float height)
+        {
+            foreach (XRControl ctrl in controls)
+            {
+                float top = (float)Math.Round(offset + ctrl.TopF);
+                if (!tops.Contains(top)) tops.Add(top);
+                height = Math.Max(height, top + ctrl.HeightF);
+                CollectTops(ctrl.Controls, top, tops, ref height);
+            }
+        }
+
+        /// <summary>A control that shows text is laid on the grid only when its text comes from the data (it has a
+        /// binding); fixed captions stay where they are designed.</summary>
+        private bool getType(XtraReport report, XRControl ctrl, Band band) => ctrl.DataBindings.Count > 0;
+
+        /// <summary>
         /// Widens pages so that a brick wider than a page-level brick at the same location fits.
         /// The page height only grows.
         /// </summary>

@@ -1,7 +1,7 @@
 namespace SysReport
 {
     using App.Instances;
-    using DalnoLio.StartupBase;
+    using static DalnoLio.StartupBase;
     using System;
     using System.Diagnostics;
 
@@ -48,12 +48,12 @@ namespace SysReport
                     SysObj.UserInfo.Rows[0][ResourceStringReader.ReadCompressedString(5410)]).Trim();
             // The user's page format wins; an empty or missing user value falls back to the system
             // value.
-            if (Convert.ToString(SysObj.UserVar[ResourceStringReader.ReadCompressedString(5425)]) == "")
-                M_PAGE_F_REP = Convert.ToString(SysObj.SysVar[ResourceStringReader.ReadCompressedString(5460)]);
+            if (Convert.ToString(SysObj.GetData(ResourceStringReader.ReadCompressedString(5425))) == "")
+                M_PAGE_F_REP = Convert.ToString(SysObj.GetSysVar(ResourceStringReader.ReadCompressedString(5460)));
             else
-                M_PAGE_F_REP = Convert.ToString(SysObj.UserVar[ResourceStringReader.ReadCompressedString(5425)]);
-            M_RSFONT = Convert.ToString(SysObj.SysVar[ResourceStringReader.ReadCompressedString(5485)]);
-            M_RTFONT = Convert.ToString(SysObj.SysVar[ResourceStringReader.ReadCompressedString(5502)]);
+                M_PAGE_F_REP = Convert.ToString(SysObj.GetData(ResourceStringReader.ReadCompressedString(5425)));
+            M_RSFONT = Convert.ToString(SysObj.GetSysVar(ResourceStringReader.ReadCompressedString(5485)));
+            M_RTFONT = Convert.ToString(SysObj.GetSysVar(ResourceStringReader.ReadCompressedString(5502)));
         }
     }
 }

@@ -79,6 +79,7 @@ namespace DevExpress.XtraPrinting
         private readonly List<ICommandHandler> commandHandlers = new List<ICommandHandler>();
 
         public PageList Pages { get; } = new PageList();
+        public Drawing.Watermark Watermark { get; } = new Drawing.Watermark();
 
         public event PrintDocumentEventHandler StartPrint;
         public event PrintDocumentEventHandler EndPrint;
@@ -140,6 +141,15 @@ namespace DevExpress.XtraPrinting
             }
             return sb.ToString();
         }
+    }
+}
+
+namespace DevExpress.XtraPrinting.Drawing
+{
+    /// <summary>The text a printing system puts on every page; it is kept, not drawn.</summary>
+    public class Watermark
+    {
+        public string Text { get; set; } = "";
     }
 }
 
