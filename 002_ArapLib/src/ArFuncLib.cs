@@ -3,7 +3,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Windows;
 
-using DalnoLio.Sys;
+using static DalnoLio.Sys;
 
 using Sql = DalnoLio.Sql;
 using ExMessageBox = DalnoLio.ExMessageBox;
@@ -25,9 +25,7 @@ namespace ArapLib
         /// <returns>Số dư đẩu kỳ</returns>
         public static double GetSdkh13(string ma_kh, string tk)
         {
-            // This overload only queries when M_CDKH13 is "1", so tk is always blanked before the
-            // call.
-            if (Option.M_CDKH13 != "1") return 0;
+            if (Option.M_CDKH13 == "0") return 0;
             // A null ma_kh throws NullReferenceException here; only an empty or blank code returns
             // 0.
             if (string.IsNullOrEmpty(ma_kh.Trim())) return 0;

@@ -312,7 +312,7 @@ namespace SmqsLib
                 so_ct = so_ct.Substring(strExpr1.Length);
 
             //Cat expr2
-            if (loai_qs == "1")
+            if (loai_qs == "" || loai_qs == "1")
             {
                 // The fixed suffix is removed only when it actually ends the string.
                 if (strExpr2 != "" && so_ct.EndsWith(strExpr2))

@@ -25,5 +25,12 @@ namespace DalnoLio
         public void SetMessageDefaultButton(MessageBoxResult result)
         {
         }
+
+        /// <summary>Size of the message text.</summary>
+        public void SetSize(double width, double height)
+        {
+            txt.Width = width;
+            txt.Height = height;
+        }
     }
 }
