@@ -1,11 +1,9 @@
 using System.Windows;
-using Infragistics.Windows.Automation;
 using System;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Brush = System.Windows.Media.Brush;
 using CultureInfo = System.Globalization.CultureInfo;
-using Infragistics.Windows.Selection;
 using System.Runtime.CompilerServices;
 
 namespace Infragistics.Windows.DataPresenter

@@ -2,7 +2,7 @@ using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.Editors;
 using Smdmlog4;
 using DalnoLio;
-using DalnoLio.Sys;
+using static DalnoLio.Sys;
 using ZalveMex;
 using GarviDor;
 using GarriLio.SM.FormBrowse;
@@ -996,7 +996,7 @@ namespace GarriLio
         public static void CallFeedback()
         {
             StartupBase.SysObj.SynchroFile(".", "TallaVia.exe");
-            var regInfo = RegInfo.LoadReginfo(StartupBase.SysObj.M_ma_dvcs.Trim());
+            var regInfo = RegInfo.LoadReginfo(StartupBase.SysObj.DvcsCode.Trim());
             if (!regInfo.IsDemo)
             {
                 string[] str = { StartupBase.Menu_Id };

@@ -331,7 +331,7 @@ namespace GarriLio
                                 // The current cell value is prefilled only when the active cell's
                                 // field is updatable.
                                 if (frame.frmBrw.CanUpdateValueFields.Any(x=>x==cell.Field.Name)) txtValue = cell.Value.ToString();
-                                FrmSetValue FSetValue = new FrmSetValue(StartupBase.SysObj, sLabel, txtValue);
+                                FrmSetValue FSetValue = new FrmSetValue(sLabel, txtValue);
 
                                 FSetValue.cbField.ItemsProvider = new Infragistics.Windows.Editors.ComboBoxItemsProvider();
 

@@ -1,7 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
-using DalnoLio.Sys;
+using DalnoLio;
 
 namespace GarriLio
 {

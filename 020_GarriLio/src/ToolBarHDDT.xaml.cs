@@ -71,7 +71,7 @@ namespace GarriLio
             {
                 // Failures from sending keys, starting the calculator or opening feedback are
                 // reported here instead of escaping the click handler.
-                ex.CatchMessage();
+                ErrorLog.CatchMessage(ex);
             }
         }
 

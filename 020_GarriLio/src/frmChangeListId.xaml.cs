@@ -229,7 +229,7 @@ namespace GarriLio
             SqlCommand oCmd = new SqlCommand("select [value] as tablekey from dmdm where ma_dm=@ma_dm");
             oCmd.Parameters.Add("@ma_dm", SqlDbType.Char).Value = this.ListId;
             DataTable dTable = Sql.ExcuteReader(oCmd).Tables[0];
-            DataTable listInfo = ListFunc.GetSqlTableFieldList(StartupBase.SysObj, this.ListId);
+            DataTable listInfo = ListFunc.GetSqlTableFieldList(this.ListId);
             // Limits the new code to the defined length of the list's key column.
             this.txtNewValue.MaxLength = ListFunc.GetLengthColumn(listInfo, dTable.Rows[0]["tablekey"].ToString().Trim());
 

@@ -92,7 +92,7 @@ namespace EvbeVel
         /// Only the first registered handler is run. Its filled arguments are kept as the single
         /// entry that SwitchDataSet reads later.
         /// </summary>
-        internal static void GenReport(string filename)
+        public static void GenReport(string filename)
         {
             if (!(list.Any() && IsSmQuickReport(filename))) return;
             QuickReportArgs args = new QuickReportArgs();
@@ -114,7 +114,7 @@ namespace EvbeVel
         /// Replaces the report data with a set holding a one-row "tbInfo" parameter table followed
         /// by the data table. On any exception the original set is returned unchanged.
         /// </summary>
-        internal static DataSet SwitchDataSet(string filename, DataSet ds, string title)
+        public static DataSet SwitchDataSet(string filename, DataSet ds, string title)
         {
             try
             {
@@ -223,7 +223,7 @@ namespace EvbeVel
         /// list. This happens only when a handler is registered and the option is "1". Errors are
         /// ignored.
         /// </summary>
-        public static void AddQuickReport(DataTable dt)
+        public static void AddQuickReport(DataTable dt, string ma_file)
         {
             try
             {
@@ -243,7 +243,7 @@ namespace EvbeVel
                 // These report codes use the "SmQuickReport_1" template instead of
                 // "SmQuickReport".
                 List<string> lisReport = new List<string>() { "GLBK2", "GLTH2TK", "GLCD3", "CAKUTV", "COHDBK1", "COHDTH1" };
-                if (lisReport.Any(x => x == ReportManager.SqlTableObjectMa_File))
+                if (lisReport.Any(x => x == ma_file))
                 {
                     newRow["report"] = "SmQuickReport_1";
                 }
@@ -263,7 +263,7 @@ namespace EvbeVel
                 // Titles come back indexed [currency, language]: 0 is VND or Vietnamese, 1 is
                 // foreign currency or English. An empty slot falls back to Title for Vietnamese
                 // and Title2 for English.
-                string[,] title = GetListTitleQuicReport(ReportManager.SqlTableObjectMa_File, "");
+                string[,] title = GetListTitleQuicReport(ma_file, "");
                 if (string.IsNullOrEmpty(title[0, 0])) title[0, 0] = args["Title"].ToString();
                 if (string.IsNullOrEmpty(title[1, 0])) title[1, 0] = args["Title"].ToString();
                 if (string.IsNullOrEmpty(title[0, 1])) title[0, 1] = args["Title2"].ToString();

@@ -110,7 +110,7 @@ namespace EvbeVel
                 if (!tbl.Columns.Contains("stt_rec") || !tbl.Columns.Contains("ma_dvcs"))
                     return true;
 
-                string ma_dvcs = DalnoLio.StartupBase.SysObj.M_ma_dvcs.Trim();
+                string ma_dvcs = DalnoLio.StartupBase.SysObj.DvcsCode.Trim();
                 // Rows with a blank stt_rec are ignored; any remaining row from another unit
                 // blocks printing.
                 var issue = tbl.DefaultView.Cast<DataRowView>()

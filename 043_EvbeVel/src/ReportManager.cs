@@ -859,7 +859,7 @@ namespace EvbeVel
                 DataSet ds = Sql.ExcuteReader(cmd);
 
                 dt = ds.Tables[0];
-                QuickReport.AddQuickReport(dt);
+                QuickReport.AddQuickReport(dt, SqlTableObjectMa_File);
                 dtdmbcuser = ds.Tables[1];
                 // When the user has no saved choice, an in-memory choice is made: the first
                 // template with default = 1, otherwise the first row. It is not written to the

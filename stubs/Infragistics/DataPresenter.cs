@@ -44,7 +44,7 @@ namespace Infragistics.Windows.DataPresenter
             set { SetValue(DataSourceProperty, value); }
         }
 
-        public FieldLayoutCollection FieldLayouts { get; private set; }
+        public FieldLayoutCollection FieldLayouts { get; }
         public FieldSettings FieldSettings { get; set; }
         public FieldLayoutSettings FieldLayoutSettings { get; set; }
         public RecordCollection Records { get; private set; }
@@ -180,8 +180,33 @@ namespace Infragistics.Windows.DataPresenter
             else if (command == DataPresenterCommands.RecordPrevious && ActiveRecord != null && ActiveRecord.Index > 0) ActiveRecord = recs[ActiveRecord.Index - 1];
             else if (command == DataPresenterCommands.StartEditMode && ActiveCell != null) OnEditModeStarting(new EditModeStartingEventArgs(ActiveCell));
             else if ((command == DataPresenterCommands.EndEditModeAndAcceptChanges || command == DataPresenterCommands.EndEditModeAndDiscardChanges) && ActiveCell != null)
+            {
                 OnEditModeEnded(new EditModeEndedEventArgs(ActiveCell, null, command == DataPresenterCommands.EndEditModeAndAcceptChanges, EditModeEndingReason.Unknown));
+                if (command == DataPresenterCommands.EndEditModeAndAcceptChanges && ActiveRecord is DataRecord && RecordUpdated != null)
+                    RecordUpdated(this, new RecordUpdatedEventArgs((DataRecord)ActiveRecord));
+            }
+            else if (command == DataPresenterCommands.DeleteSelectedDataRecords) DeleteSelectedDataRecords();
             return true;
+        }
+
+        /// <summary>The records selected; nothing is drawn here, so only code selects them.</summary>
+        public Infragistics.Windows.Selection.SelectedItemHolder SelectedItems { get; } = new Infragistics.Windows.Selection.SelectedItemHolder();
+
+        /// <summary>Asks RecordsDeleting, then removes the selected data records' items from the data source and raises RecordsDeleted.</summary>
+        void DeleteSelectedDataRecords()
+        {
+            var recs = SelectedItems.Records.OfType<DataRecord>().ToList();
+            if (recs.Count == 0) return;
+            var args = new RecordsDeletingEventArgs(recs);
+            OnRecordsDeleting(args);
+            if (args.Cancel) return;
+            SelectedItems.Records.Clear();
+            foreach (var r in recs)
+            {
+                r.IsDeleted = true;
+                if (DataSource is IList list) list.Remove(r.DataItem);
+            }
+            OnRecordsDeleted(new RecordsDeletedEventArgs());
         }
 
         public event EventHandler<FieldLayoutInitializedEventArgs> FieldLayoutInitialized;
@@ -197,6 +222,11 @@ namespace Infragistics.Windows.DataPresenter
         public event EventHandler<SelectedItemsChangedEventArgs> SelectedItemsChanged;
         public event EventHandler<SortingEventArgs> Sorting;
         public event EventHandler<SortedEventArgs> Sorted;
+        public event EventHandler<RecordUpdatedEventArgs> RecordUpdated;
+        public event EventHandler<RecordAddedEventArgs> RecordAdded;
+
+        /// <summary>Scrolls the record into view; nothing is drawn here, so there is nothing to scroll.</summary>
+        public void BringRecordIntoView(Record record) { }
 
         protected virtual void OnFieldLayoutInitialized(FieldLayoutInitializedEventArgs e) { FieldLayoutInitialized?.Invoke(this, e); }
         protected virtual void OnRecordActivating(RecordActivatingEventArgs e) { RecordActivating?.Invoke(this, e); }
@@ -243,6 +273,7 @@ namespace Infragistics.Windows.DataPresenter
         public static readonly RoutedCommand RecordLastOverall = C("RecordLastOverall");
         public static readonly RoutedCommand RecordNext = C("RecordNext");
         public static readonly RoutedCommand RecordPrevious = C("RecordPrevious");
+        public static readonly RoutedCommand DeleteSelectedDataRecords = C("DeleteSelectedDataRecords");
     }
 
     public class RecordManager
@@ -263,6 +294,16 @@ namespace Infragistics.Windows.DataPresenter
         public DataPresenterBase DataPresenter { get; protected set; }
         public Record ParentRecord { get; internal set; }
         public SummaryResultCollection SummaryResults { get; private set; }
+        /// <summary>Layout of the records held: the first record's, else the presenter's first.</summary>
+        public FieldLayout FieldLayout
+        {
+            get
+            {
+                Record first = this.FirstOrDefault();
+                if (first != null) return first.FieldLayout;
+                return DataPresenter != null && DataPresenter.FieldLayouts.Count > 0 ? DataPresenter.FieldLayouts[0] : null;
+            }
+        }
         internal void Reset(IEnumerable<Record> records)
         {
             var items = (ObservableCollection<Record>)Items;
@@ -274,9 +315,17 @@ namespace Infragistics.Windows.DataPresenter
     public class RecordCollection : RecordCollectionBase
     {
         internal RecordCollection(DataPresenterBase owner) { DataPresenter = owner; }
+        /// <summary>Builds the records again in the order of the data source.</summary>
+        public void RefreshSort() { DataPresenter.RebuildRecords(); }
     }
 
-    public abstract class Record : DependencyObject
+    /// <summary>The children of a grouped level: GroupByRecords instead of data records.</summary>
+    public class GroupByRecordCollection : RecordCollectionBase
+    {
+        internal GroupByRecordCollection(DataPresenterBase owner) { DataPresenter = owner; }
+    }
+
+    public abstract class Record : DependencyObject, Infragistics.Windows.Selection.ISelectableItem
     {
         internal Record(DataPresenterBase presenter, FieldLayout layout) { DataPresenter = presenter; FieldLayout = layout; }
         public DataPresenterBase DataPresenter { get; private set; }
@@ -321,7 +370,7 @@ namespace Infragistics.Windows.DataPresenter
         public override RecordType RecordType { get { return RecordType.DataRecord; } }
         public bool IsAddRecord { get { return false; } }
         public int DataItemIndex { get { return DataPresenter == null || DataPresenter.DataSource == null || DataItem == null ? -1 : DataPresenter.DataSource.Cast<object>().ToList().IndexOf(DataItem); } }
-        public bool IsFilteredOut { get { return FieldLayout != null && !FieldLayout.RecordFilters.All(f => f.Matches(this)); } }
+        public bool? IsFilteredOut { get { return FieldLayout != null && !FieldLayout.RecordFilters.All(f => f.Matches(this)); } }
 
         /// <summary>Reads a field's value from the data item (a DataRowView column or a property).</summary>
         public object GetCellValue(Field field)
@@ -359,6 +408,7 @@ namespace Infragistics.Windows.DataPresenter
         internal readonly DataRecord record;
         readonly Dictionary<Field, Cell> cells = new Dictionary<Field, Cell>();
         internal CellCollection(DataRecord record) { this.record = record; }
+        public DataRecord Record { get { return record; } }
         IList<Field> Fields { get { return record.FieldLayout != null ? (IList<Field>)record.FieldLayout.Fields : new Field[0]; } }
         public int Count { get { return Fields.Count; } }
         public Cell this[int index] { get { return this[Fields[index]]; } }

@@ -22,6 +22,8 @@ namespace Infragistics.Windows.Editors
         public bool IsReadOnly { get { return (bool)GetValue(IsReadOnlyProperty); } set { SetValue(IsReadOnlyProperty, value); } }
         public Type ValueType { get { return (Type)GetValue(ValueTypeProperty); } set { SetValue(ValueTypeProperty, value); } }
         public bool IsInEditMode { get; private set; }
+        /// <summary>Whether the value passes ValidateValue.</summary>
+        public bool IsValueValid { get { Exception error; return ValidateValue(Value, out error); } }
 
         public virtual bool CanEditType(Type type) { return true; }
         public virtual bool CanRenderType(Type type) { return true; }
@@ -44,13 +46,28 @@ namespace Infragistics.Windows.Editors
         public void EndEditMode(bool acceptChanges, bool force) { IsInEditMode = false; }
     }
 
-    public class TextEditorBase : ValueEditor { }
+    public class TextEditorBase : ValueEditor
+    {
+        public static readonly DependencyProperty FormatProperty = DependencyProperty.Register("Format", typeof(string), typeof(TextEditorBase));
+        /// <summary>The .NET format the value is shown with, e.g. "#,0.00".</summary>
+        public string Format { get { return (string)GetValue(FormatProperty); } set { SetValue(FormatProperty, value); } }
+
+        protected override void OnValueChanged(object previousValue, object currentValue)
+        {
+            var formattable = currentValue as IFormattable;
+            if (formattable != null && !string.IsNullOrEmpty(Format)) Text = formattable.ToString(Format, null);
+            else base.OnValueChanged(previousValue, currentValue);
+        }
+    }
 
     public class XamTextEditor : TextEditorBase { }
 
     public class XamMaskedEditor : TextEditorBase
     {
         public string Mask { get; set; }
+        /// <summary>The text selected; SelectAll selects the whole text.</summary>
+        public string SelectedText { get; private set; }
+        public void SelectAll() { SelectedText = Text; }
     }
 
     public class XamNumericEditor : XamMaskedEditor { }
@@ -76,7 +93,10 @@ namespace Infragistics.Windows.Editors
 
     public class ComboBoxItemsProvider : DependencyObject
     {
-        public IEnumerable ItemsSource { get; set; }
+        IEnumerable itemsSource;
+        /// <summary>The items given in code; ItemsSource, when set, takes their place.</summary>
+        public System.Collections.ObjectModel.ObservableCollection<object> Items { get; } = new System.Collections.ObjectModel.ObservableCollection<object>();
+        public IEnumerable ItemsSource { get { return itemsSource ?? Items; } set { itemsSource = value; } }
         public string DisplayMemberPath { get; set; }
         public string ValuePath { get; set; }
     }
@@ -99,6 +119,18 @@ namespace Infragistics.Windows.Editors
             if (string.IsNullOrEmpty(path) || item == null) return item;
             var p = System.ComponentModel.TypeDescriptor.GetProperties(item)[path];
             return p == null ? item : p.GetValue(item);
+        }
+
+        /// <summary>The item of the list whose value is Value, or null.</summary>
+        public object SelectedItem
+        {
+            get
+            {
+                if (Items != null)
+                    foreach (var item in Items) if (Equals(Convert.ToString(Member(item, ValueMember)), Convert.ToString(Value))) return item;
+                return null;
+            }
+            set { Value = value == null ? null : Member(value, ValueMember); }
         }
 
         /// <summary>The position in the list of the item whose value is Value, or -1.</summary>
@@ -128,6 +160,14 @@ namespace Infragistics.Windows.Editors
                 if (Equals(Convert.ToString(Member(item, ValueMember)), Convert.ToString(value))) return true;
             error = new ArgumentException("The value is not in the list.");
             return false;
+        }
+
+        public event RoutedPropertyChangedEventHandler<object> SelectedItemChanged;
+
+        protected override void OnValueChanged(object previousValue, object currentValue)
+        {
+            base.OnValueChanged(previousValue, currentValue);
+            if (SelectedItemChanged != null) SelectedItemChanged(this, new RoutedPropertyChangedEventArgs<object>(previousValue, currentValue));
         }
 
         public event RoutedEventHandler DropDownOpened;

@@ -52,12 +52,12 @@ namespace Infragistics.Windows.DataPresenter.Events
 
     public class EditModeEndedEventArgs : RoutedEventArgs
     {
-        public EditModeEndedEventArgs(Cell cell, object editor, bool changesAccepted, EditModeEndingReason reason)
+        public EditModeEndedEventArgs(Cell cell, Infragistics.Windows.Editors.ValueEditor editor, bool changesAccepted, EditModeEndingReason reason)
         {
             Cell = cell; Editor = editor; ChangesAccepted = changesAccepted; Reason = reason;
         }
         public Cell Cell { get; private set; }
-        public object Editor { get; private set; }
+        public Infragistics.Windows.Editors.ValueEditor Editor { get; private set; }
         public bool ChangesAccepted { get; private set; }
         public EditModeEndingReason Reason { get; private set; }
     }

@@ -40,6 +40,8 @@ namespace Infragistics.Documents.Excel
     {
         HorizontalCellAlignment Alignment { get; set; }
         VerticalCellAlignment VerticalAlignment { get; set; }
+        /// <summary>The same value as Alignment.</summary>
+        HorizontalCellAlignment HorizontalAlignment { get; set; }
         string FormatString { get; set; }
         FillPatternStyle FillPattern { get; set; }
         Color FillPatternForegroundColor { get; set; }
@@ -53,6 +55,7 @@ namespace Infragistics.Documents.Excel
     {
         public HorizontalCellAlignment Alignment { get; set; }
         public VerticalCellAlignment VerticalAlignment { get; set; }
+        public HorizontalCellAlignment HorizontalAlignment { get { return Alignment; } set { Alignment = value; } }
         public string FormatString { get; set; }
         public FillPatternStyle FillPattern { get; set; }
         public Color FillPatternForegroundColor { get; set; }
@@ -99,6 +102,9 @@ namespace Infragistics.Documents.Excel
         {
             using (var fs = File.Create(fileName)) Save(fs);
         }
+
+        /// <summary>Saves to the file; the options argument (null at its caller) changes nothing here.</summary>
+        public void Save(string fileName, object saveOptions) { Save(fileName); }
 
         /// <summary>Writes the workbook to the stream in its format.</summary>
         public void Save(Stream stream)

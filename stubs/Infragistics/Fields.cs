@@ -28,7 +28,14 @@ namespace Infragistics.Windows.Helpers
 
 namespace Infragistics.Windows.DataPresenter
 {
-    public class Field : DependencyObjectNotifier
+    /// <summary>The base of Field; the exporters cast fields to it to read Name and Label.</summary>
+    public abstract class FieldItem : DependencyObjectNotifier
+    {
+        public abstract string Name { get; set; }
+        public abstract object Label { get; set; }
+    }
+
+    public class Field : FieldItem
     {
         public static readonly DependencyProperty VisibilityProperty = DependencyProperty.Register("Visibility", typeof(Visibility), typeof(Field), new PropertyMetadata(Visibility.Visible));
         public static readonly DependencyProperty LabelProperty = DependencyProperty.Register("Label", typeof(object), typeof(Field));
@@ -37,11 +44,11 @@ namespace Infragistics.Windows.DataPresenter
         public Field() { Settings = new FieldSettings(); }
         public Field(string name) : this() { Name = name; }
 
-        public string Name { get; set; }
+        public override string Name { get; set; }
         public Type DataType { get; set; }
         public FieldLayout Owner { get; internal set; }
         public int Index { get { return Owner == null ? -1 : Owner.Fields.IndexOf(this); } }
-        public object Label { get { return GetValue(LabelProperty) ?? Name; } set { SetValue(LabelProperty, value); } }
+        public override object Label { get { return GetValue(LabelProperty) ?? Name; } set { SetValue(LabelProperty, value); } }
         public Visibility Visibility { get { return (Visibility)GetValue(VisibilityProperty); } set { SetValue(VisibilityProperty, value); } }
         public FieldLength? Width { get { return (FieldLength?)GetValue(WidthProperty); } set { SetValue(WidthProperty, value); } }
         public FieldSettings Settings { get; set; }
@@ -77,6 +84,8 @@ namespace Infragistics.Windows.DataPresenter
         public bool? AllowRecordFiltering { get; set; }
         public AllowFieldFixing AllowFixing { get; set; }
         public Style EditorStyle { get; set; }
+        public Style CellValuePresenterStyle { get; set; }
+        public Style LabelPresenterStyle { get; set; }
         public double? CellMaxWidth { get; set; }
         public FieldLength? Height { get; set; }
         public LabelClickAction LabelClickAction { get; set; }
@@ -87,6 +96,8 @@ namespace Infragistics.Windows.DataPresenter
         public bool? AutoGenerateFields { get; set; }
         public AllowFieldMoving AllowFieldMoving { get; set; }
         public Style HeaderPrefixAreaStyle { get; set; }
+        public Style DataRecordCellAreaStyle { get; set; }
+        public bool? AllowDelete { get; set; }
     }
 
     public class FieldLayout : DependencyObjectNotifier
@@ -102,12 +113,12 @@ namespace Infragistics.Windows.DataPresenter
         }
         public string Key { get; set; }
         public DataPresenterBase DataPresenter { get; internal set; }
-        public FieldCollection Fields { get; private set; }
+        public FieldCollection Fields { get; }
         public FieldLayoutSettings Settings { get; set; }
         public FieldSettings FieldSettings { get; set; }
-        public RecordFilterCollection RecordFilters { get; private set; }
-        public SummaryDefinitionCollection SummaryDefinitions { get; private set; }
-        public FieldSortDescriptionCollection SortedFields { get; private set; }
+        public RecordFilterCollection RecordFilters { get; }
+        public SummaryDefinitionCollection SummaryDefinitions { get; }
+        public FieldSortDescriptionCollection SortedFields { get; }
     }
 
     public class FieldCollection : ObservableCollection<Field>

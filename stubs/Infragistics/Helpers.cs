@@ -26,6 +26,20 @@ namespace Infragistics.Windows
                 if (d.GetType() == type || (allowSubclass && type.IsInstanceOfType(d))) return d;
             return null;
         }
+
+        /// <summary>The first descendant, depth first through the visual tree, of the given type (or a derived one when allowSubclass).</summary>
+        public static DependencyObject GetDescendantFromType(DependencyObject ancestor, Type type, bool allowSubclass)
+        {
+            if (!(ancestor is Visual)) return null;
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(ancestor); i++)
+            {
+                var c = VisualTreeHelper.GetChild(ancestor, i);
+                if (c.GetType() == type || (allowSubclass && type.IsInstanceOfType(c))) return c;
+                var d = GetDescendantFromType(c, type, allowSubclass);
+                if (d != null) return d;
+            }
+            return null;
+        }
     }
 }
 

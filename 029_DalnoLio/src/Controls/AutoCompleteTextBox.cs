@@ -1,6 +1,7 @@
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace DalnoLio
 {
@@ -20,11 +21,47 @@ namespace DalnoLio
 
         public bool IsDataChanged { get; set; }
         public string OldValue { get; set; }
-        public DataRowView RowResult { get; set; }
+        public DataRow RowResult { get; set; }
         public string FieldValue { get; set; }
         public bool AllowEmty { get; set; }
         public bool AllowSetting { get; set; }
         public bool IsShowGrid { get; set; }
+
+        /// <summary>Look-up source: a DataTable whose rows the box picks from.</summary>
+        public static readonly DependencyProperty SpNameSelectProperty = DependencyProperty.Register("SpNameSelect", typeof(object), typeof(AutoCompleteTextBox));
+        public object SpNameSelect { get { return GetValue(SpNameSelectProperty); } set { SetValue(SpNameSelectProperty, value); } }
+        public static readonly DependencyProperty SpNameSearchProperty = DependencyProperty.Register("SpNameSearch", typeof(object), typeof(AutoCompleteTextBox));
+        public object SpNameSearch { get { return GetValue(SpNameSearchProperty); } set { SetValue(SpNameSearchProperty, value); } }
+        public static readonly DependencyProperty SearchDesignProperty = DependencyProperty.Register("SearchDesign", typeof(object), typeof(AutoCompleteTextBox));
+        public object SearchDesign { get { return GetValue(SearchDesignProperty); } set { SetValue(SearchDesignProperty, value); } }
+        public string DbConn { get; set; }
+        public string SendParamsSearch { get; set; }
+        public string ValueMemberPath { get; set; }
+        public string DisplayMemberPath { get; set; }
+        public bool Mandatory { get; set; }
+
+        /// <summary>The code typed in the box.</summary>
+        public string Value { get { return Text; } set { Text = value; } }
+
+        /// <summary>The row of SpNameSelect whose ValueMemberPath column equals the typed code, or null.</summary>
+        public DataRowView SelectedItem
+        {
+            get
+            {
+                DataTable table = SpNameSelect as DataTable;
+                if (table == null || string.IsNullOrEmpty(ValueMemberPath) || !table.Columns.Contains(ValueMemberPath)) return null;
+                foreach (DataRowView row in table.DefaultView)
+                    if (row[ValueMemberPath].ToString().Trim() == Text.Trim()) return row;
+                return null;
+            }
+        }
+
+        /// <summary>Raised before the box, or the part of it that has the keyboard focus, loses it.</summary>
+        public event KeyboardFocusChangedEventHandler PreviewLostFocus
+        {
+            add { AddHandler(PreviewLostKeyboardFocusEvent, value); }
+            remove { RemoveHandler(PreviewLostKeyboardFocusEvent, value); }
+        }
 
         /// <summary>Window the box stands in.</summary>
         public Window ParentControl { get { return Window.GetWindow(this); } }
@@ -41,6 +78,12 @@ namespace DalnoLio
         public bool CheckLostFocus()
         {
             return true;
+        }
+
+        /// <summary>Gives the box the keyboard focus.</summary>
+        public void SetFocus()
+        {
+            Focus();
         }
 
         public bool CanFocus()

@@ -16,9 +16,11 @@ namespace DalnoLio
         public bool EscToClose { get; set; } = true;
         /// <summary>Id of the screen in the language files.</summary>
         public string LanguageID { get; set; }
+        /// <summary>The session's language is Vietnamese (StartupBase.M_LAN).</summary>
+        public bool IsVie { get { return StartupBase.IsVie; } }
 
         /// <summary>Sets the captions for the language; the screen's own EditLanguage does the work.</summary>
-        public void ChangeLanguage(string lan, DependencyObject root)
+        public void ChangeLanguage(string lan = null, DependencyObject root = null)
         {
             EditLanguage();
         }

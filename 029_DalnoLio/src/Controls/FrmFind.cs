@@ -7,7 +7,8 @@ namespace DalnoLio
     /// <summary>Find box of a grid (Ctrl+F): activates the next cell whose text contains the one typed.</summary>
     public class FrmFind : Window
     {
-        public TextBox txtFind = new TextBox();
+        public TextBox _txtFind = new TextBox();
+        public TextBox txtFind { get { return _txtFind; } }
         readonly DataPresenterBase grid;
 
         public FrmFind(DataPresenterBase grid)
@@ -18,8 +19,8 @@ namespace DalnoLio
             Button btn = new Button { Content = StartupBase.IsVie ? "Tìm" : "Find", IsDefault = true };
             btn.Click += (s, e) => FindNext();
             StackPanel panel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8) };
-            txtFind.Width = 240;
-            panel.Children.Add(txtFind);
+            _txtFind.Width = 240;
+            panel.Children.Add(_txtFind);
             panel.Children.Add(btn);
             Content = panel;
         }
@@ -27,7 +28,7 @@ namespace DalnoLio
         /// <summary>Searches from the cell after the active one, wrapping to the top; false when no cell matches.</summary>
         public bool FindNext()
         {
-            string text = txtFind.Text.Trim().ToUpper();
+            string text = _txtFind.Text.Trim().ToUpper();
             if (text == "" || grid.Records.Count == 0) return false;
             Cell active = grid.ActiveCell;
             int startRec = active == null ? 0 : active.Record.Index;

@@ -6,7 +6,7 @@ using Infragistics.Windows.DataPresenter;
 
 namespace DalnoLio
 {
-    /// <summary>A Grid whose rows are given as one text, e.g. RowHeights="25,0,0,25,*".</summary>
+    /// <summary>A Grid whose rows and columns are given as one text each, e.g. RowHeights="25,0,0,25,*".</summary>
     public class GridLayout : Grid
     {
         public static readonly DependencyProperty RowHeightsProperty = DependencyProperty.Register("RowHeights", typeof(string), typeof(GridLayout),
@@ -18,6 +18,15 @@ namespace DalnoLio
             set { SetValue(RowHeightsProperty, value); }
         }
 
+        public static readonly DependencyProperty ColumnWidthsProperty = DependencyProperty.Register("ColumnWidths", typeof(string), typeof(GridLayout),
+            new PropertyMetadata(null, (d, e) => ((GridLayout)d).SetColumns((string)e.NewValue)));
+
+        public string ColumnWidths
+        {
+            get { return (string)GetValue(ColumnWidthsProperty); }
+            set { SetValue(ColumnWidthsProperty, value); }
+        }
+
         void SetRows(string heights)
         {
             RowDefinitions.Clear();
@@ -25,6 +34,15 @@ namespace DalnoLio
             GridLengthConverter converter = new GridLengthConverter();
             foreach (string h in heights.Split(','))
                 RowDefinitions.Add(new RowDefinition { Height = (GridLength)converter.ConvertFromInvariantString(h.Trim()) });
+        }
+
+        void SetColumns(string widths)
+        {
+            ColumnDefinitions.Clear();
+            if (string.IsNullOrEmpty(widths)) return;
+            GridLengthConverter converter = new GridLengthConverter();
+            foreach (string w in widths.Split(','))
+                ColumnDefinitions.Add(new ColumnDefinition { Width = (GridLength)converter.ConvertFromInvariantString(w.Trim()) });
         }
     }
 
@@ -47,8 +65,34 @@ namespace DalnoLio
     }
 
     /// <summary>Button of a list tool bar.</summary>
+    /// <summary>Tool bar button with an image and a caption beside it.</summary>
     public class ToolBarButton : Button
     {
+        readonly TextBlock caption = new TextBlock();
+        readonly Image image = new Image { Width = 16, Height = 16 };
+        string imagePath;
+
+        public ToolBarButton()
+        {
+            StackPanel panel = new StackPanel { Orientation = Orientation.Horizontal };
+            panel.Children.Add(image);
+            panel.Children.Add(caption);
+            Content = panel;
+        }
+
+        public string Text { get { return caption.Text; } set { caption.Text = value; } }
+
+        /// <summary>The image file, relative to the program's folder; a missing file shows no image.</summary>
+        public string ImagePath
+        {
+            get { return imagePath; }
+            set
+            {
+                imagePath = value;
+                string file = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, value ?? "");
+                image.Source = System.IO.File.Exists(file) ? new System.Windows.Media.Imaging.BitmapImage(new System.Uri(file)) : null;
+            }
+        }
     }
 
     public class ExButton : Button
@@ -58,11 +102,19 @@ namespace DalnoLio
     /// <summary>Date entry box.</summary>
     public class DateTextBox : Infragistics.Windows.Editors.XamDateTimeEditor
     {
+        /// <summary>The date entered; an empty box reads as default(DateTime).</summary>
+        public System.DateTime dValue { get { return Value is System.DateTime ? (System.DateTime)Value : default(System.DateTime); } }
+        /// <summary>The text reads as a date, or the box is empty.</summary>
+        public bool IsValueValid { get { System.DateTime d; return string.IsNullOrWhiteSpace(Text) || System.DateTime.TryParse(Text, out d); } }
+        /// <summary>The box has no text part of its own here, so there is nothing to select.</summary>
+        public void SelectAll() { }
     }
 
     /// <summary>Entry box with an input mask.</summary>
     public class MaskedTextBox : Infragistics.Windows.Editors.XamMaskedEditor
     {
+        /// <summary>The values the box takes, comma-separated; the first is the default.</summary>
+        public string InputMask { get; set; } = "";
     }
 
     /// <summary>Resource a form binds its controls' enabled state to.</summary>

@@ -35,6 +35,11 @@ namespace DalnoLio
             return StartupBase.SysObj.ExcuteNonQuery(command);
         }
 
+        public static int ExcuteNonQuery(string commandText)
+        {
+            return ExcuteNonQuery(new SqlCommand(commandText));
+        }
+
         /// <summary>With noError the statement's error comes back as text instead of a message box.</summary>
         public static void ExcuteNonQuery(SqlCommand command, bool noError)
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -288,6 +289,40 @@ namespace DalnoLio
             static string Hex(byte[] bytes)
             {
                 return string.Concat(bytes.Select(b => b.ToString("x2")));
+            }
+
+            /// <summary>Currencies and their exchange rates (dmnt, dmtgnt).</summary>
+            public static class Dmnt
+            {
+                /// <summary>
+                /// The rate of the currency: 1 for the base currency, else the latest rate of the
+                /// exchange-rate list up to today; the given rate when the list has none.
+                /// </summary>
+                public static decimal GetRate(string ma_nt, decimal ty_gia)
+                {
+                    if ((ma_nt ?? "").Trim() == StartupBase.M_MA_NT0) return 1;
+                    SqlCommand command = new SqlCommand("SELECT TOP 1 ty_gia FROM dmtgnt WHERE ma_nt = @ma_nt AND ngay_ct <= @ngay ORDER BY ngay_ct DESC");
+                    command.Parameters.Add("@ma_nt", SqlDbType.VarChar).Value = (ma_nt ?? "").Trim();
+                    command.Parameters.Add("@ngay", SqlDbType.SmallDateTime).Value = DateTime.Today;
+                    decimal rate = ToDec(Sql.ExcuteScalar(command));
+                    return rate != 0 ? rate : ty_gia;
+                }
+            }
+        }
+
+        public static class Func
+        {
+            /// <summary>
+            /// What the tax portal holds on a tax code, one "key"/"value" row each (status,
+            /// tinh_trang, ...); null when the look-up fails.
+            /// </summary>
+            public static DataTable GetMstInfo(string mst)
+            {
+                DataTable info = SysLib.SysUtil.TaxStatusService.GetInfo(mst);
+                if (info == null) return null;
+                info.Columns[0].ColumnName = "key";
+                info.Columns[1].ColumnName = "value";
+                return info;
             }
         }
     }

@@ -19,14 +19,13 @@ using UserControl = System.Windows.Controls.UserControl;
 using Binding = System.Windows.Data.Binding;
 using Infragistics.Windows.Themes;
 using DalnoLio;
-using Resources = DalnoLio.Resources;
 using System.Windows.Markup;
 using GarviDor;
 
 namespace GarriLio.SM.FormBrowse
 
 {
-    public class FormBrowse
+    public partial class FormBrowse
     {
         public delegate void Form_Loaded(object sender, EventArgs e);
         public delegate void GridKeyUp_Esc(object sender, EventArgs e);
@@ -49,7 +48,7 @@ namespace GarriLio.SM.FormBrowse
         /// <summary>
         /// The grid's active data record as resolved by BrowseHelper, read on each access.
         /// </summary>
-        public Infragistics.Windows.DataPresenter.DataRecord ActiveRecord { get { return DalnoLio.BrowseHelper.GetActiveRecord(frmBrw.GrdBrowse); } }
+        public Infragistics.Windows.DataPresenter.DataRecord ActiveRecord { get { return BrowseHelper.GetActiveRecord(frmBrw.GrdBrowse); } }
 
         public Infragistics.Windows.DataPresenter.XamDataGrid DataGrid
         {
@@ -295,12 +294,12 @@ namespace GarriLio.SM.FormBrowse
             // may have added F3 or F5 handlers.
             btnEdit.IsEnabled = F3 != null && frmBrw.GrdBrowse.Records.Count > 0;
             btnDetail.IsEnabled = F5 != null && frmBrw.GrdBrowse.Records.Count > 0;
-            DataGrid.FieldLayoutSettings.AllowFieldMoving = AllowFieldMoving.WithinFieldLayout;
+            DataGrid.FieldLayoutSettings.AllowFieldMoving = AllowFieldMoving.WithinLogicalRow;
             // Column fixing is offered only when some field shows its fix button.
             if (DataGrid.FieldLayouts[0].Fields.Any(x => x.FixedButtonVisibility == Visibility.Visible))
-                DataGrid.FieldSettings.AllowFixing = AllowFieldFixing.FixedToNear;
+                DataGrid.FieldSettings.AllowFixing = AllowFieldFixing.Near;
             else
-                DataGrid.FieldSettings.AllowFixing = AllowFieldFixing.FixedAtNone;
+                DataGrid.FieldSettings.AllowFixing = AllowFieldFixing.No;
 
             SysFunc.CreateSumFieldList(StartupBase.SysObj, frmBrw.GrdBrowse, BrowseFields);
             frmBrw.ChangeLanguage();
@@ -806,45 +805,6 @@ namespace GarriLio.SM.FormBrowse
             }
             IsCtrlKey = false;
             KeyDownMe = false;
-        }
-
-        void ExportToExcel()
-        {
-            // Configure save file dialog box
-            Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog();
-            // Characters that cannot appear in a file name become '_', and a period in the title
-            // is also replaced. The culture's short date is appended with '/' turned into '-', so
-            // dd/MM/yyyy yields "(dd-MM-yyyy)".
-            string fname = SysFunc.Cat_Dau(frmBrw.Title.Trim()).Replace(':', '_').Replace('/', '_');
-            fname = fname.Replace('\"', '_').Replace(".", "_");
-            fname = fname + " (" + DateTime.Now.Date.ToString(System.Threading.Thread.CurrentThread.CurrentCulture.DateTimeFormat.ShortDatePattern).Replace("/", "-") + ")";
-            dlg.FileName = fname;
-
-            // file excel 2003 ko đủ số dòng, số cột
-            if (frmBrw.oBrowse.DataSource is DataView
-                && ((frmBrw.oBrowse.DataSource as System.Data.DataView).Count > 65536
-                || (frmBrw.oBrowse.DataSource as System.Data.DataView).Table.Columns.Count > 256))
-                dlg.Filter = "Excel 2007|*.xlsx";
-            else
-                dlg.Filter = "Excel 2003|*.xls|Excel 2007|*.xlsx";
-            dlg.Title = "Save a file";
-
-            if (!dlg.ValidateNames)
-                dlg.FileName = "";
-            bool? p = dlg.ShowDialog();
-            if (p == true)
-            {
-
-                if (!string.IsNullOrEmpty(dlg.FileName))
-                {
-                    GridViewExporter gridViewExport = new GridViewExporter();
-                    gridViewExport.Export(frmBrw.oBrowse, dlg.FileName, false, StartupBase.SysObj);
-                }
-            }
-            // The save dialog can change the process current directory; it is reset to the
-            // application path so relative paths keep resolving.
-            Directory.SetCurrentDirectory(DalnoLio.Sys.Env.AppPath);
-            SetActiveRecord();
         }
         /// <summary>
         /// Tinh tong summary

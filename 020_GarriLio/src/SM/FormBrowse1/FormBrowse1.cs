@@ -672,7 +672,7 @@ namespace GarriLio.SM.FormBrowse1
                 if (!string.IsNullOrEmpty(sfd.FileName))
                 {
                     GridViewExporter gve = new GridViewExporter();
-                    gve.Export(frmBrw.oBrowse, sfd.FileName, false, StartupBase.SysObj);
+                    gve.Export(frmBrw.oBrowse, sfd.FileName, false);
                 }
             }
             // After the dialog the first row is made active again and the grid gets back focus.

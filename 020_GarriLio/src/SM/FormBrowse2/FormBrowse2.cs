@@ -24,7 +24,7 @@ namespace GarriLio.SM.FormBrowse2
     /// rows whose relation-key columns match the active main record. Function keys and Ctrl
     /// shortcuts are raised as events for the caller to handle.
     /// </summary>
-    public class FormBrowse2
+    public partial class FormBrowse2
     {
 
         public DataView ObrowseView;
@@ -647,38 +647,6 @@ namespace GarriLio.SM.FormBrowse2
                     }
             }
 
-        }
-
-        private void ExportToExcel()
-        {
-            if (this.PrepareExportExcel != null) this.PrepareExportExcel(this, new EventArgs());
-            SaveFileDialog saveFileDialog1 = new SaveFileDialog();
-            // The title goes through SysFunc.Cat_Dau, then ':', '/', '"' and '.' become '_'. The
-            // short date has '/' turned into '-'. Example: title "A: B/C" with pattern dd/MM/yyyy
-            // gives "A_ B_C (dd-MM-yyyy)".
-            string fileName = SysFunc.Cat_Dau(this.frmBrw.Title.Trim()).Replace(':', '_').Replace('/', '_');
-            fileName = fileName.Replace('"', '_').Replace(".", "_");
-            fileName = fileName + " (" +
-                                DateTime.Now.Date.ToString(
-                                    System.Threading.Thread.CurrentThread.CurrentCulture.DateTimeFormat.ShortDatePattern)
-                                    .Replace("/", "-") + ")";
-            saveFileDialog1.FileName = fileName;
-            // The .xls format holds at most 65,536 rows and 256 columns. Beyond either limit, only
-            // .xlsx is offered. Only the main view's row and column counts are checked.
-            if ((this.frmBrw.oBrowse.DataSource as DataView).Count > 65536 ||
-                (this.frmBrw.oBrowse.DataSource as DataView).Table.Columns.Count > 256)
-                saveFileDialog1.Filter = "Excel 2007|*.xlsx";
-            else saveFileDialog1.Filter = "Excel 2003|*.xls|Excel 2007|*.xlsx";
-            saveFileDialog1.Title = "Save a file";
-            if (saveFileDialog1.ValidateNames == false) saveFileDialog1.FileName = "";
-            if (saveFileDialog1.ShowDialog() == true)
-            {
-                if (string.IsNullOrEmpty(saveFileDialog1.FileName)) return;
-                GridViewExporter2 oExport = new GridViewExporter2();
-                // Both grids and the relation key are passed, so the export can pair each main
-                // record with its detail rows.
-                oExport.Export(this.frmBrw.oBrowse, this.frmBrw.oBrowseCt, this.sRelationKey, saveFileDialog1.FileName, false);
-            }
         }
         public delegate void Form_Loaded(object sender, EventArgs e);
         public event Form_Loaded FormBrowse_Loaded;

@@ -6,7 +6,6 @@ using Binding = System.Windows.Data.Binding;
 using System.Windows.Data;
 using Infragistics.Windows.Helpers;
 using Infragistics.Windows.Controls;
-using Infragistics.Windows.Controls.Events;
 using Infragistics.Windows;
 using System.Windows;
 using System.Windows.Threading;

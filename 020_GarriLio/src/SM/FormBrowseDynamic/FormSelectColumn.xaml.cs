@@ -640,7 +640,7 @@ namespace GarriLio.SM.FormBrowseDynamic
         void _browse_F4(object sender, EventArgs e)
         {
             FrmDetailDynamicReport _detail = new FrmDetailDynamicReport(null);
-            _detail._action = ActionTask.Load;
+            _detail._action = ActionTask.Save;
 
             if (_detail.ShowDialog().GetValueOrDefault())
             {
@@ -664,7 +664,7 @@ namespace GarriLio.SM.FormBrowseDynamic
             {
                 DataRowView dr = _browse.ActiveRecord.DataItem as DataRowView;
                 FrmDetailDynamicReport _detail = new FrmDetailDynamicReport(dr);
-                _detail._action = ActionTask.Save;
+                _detail._action = ActionTask.Update;
                 _detail.ShowDialog();
                 // The detail form's values are copied back however the dialog was closed.
                 dr["vbrowse"] = _detail.vbrowse;

@@ -11,7 +11,6 @@ namespace GarriLio.SM.FormBrowseDynamic
     using Infragistics.Windows.DataPresenter;
     using Infragistics.Windows.DataPresenter.Events;
     using Infragistics.Windows.Editors;
-    using Infragistics.Windows.Editors.Events;
     using DalnoLio;
     using GarviDor;
     using System.Windows.Threading;

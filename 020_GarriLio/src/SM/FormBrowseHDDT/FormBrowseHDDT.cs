@@ -506,7 +506,7 @@ namespace GarriLio.SM.FormBrowseHDDT
                 if (!string.IsNullOrEmpty(dialog.FileName))
                 {
                     GridViewExporter ge = new GridViewExporter();
-                    ge.Export((XamDataGrid)frmBrw.oBrowse, dialog.FileName, false, StartupBase.SysObj);
+                    ge.Export((XamDataGrid)frmBrw.oBrowse, dialog.FileName, false);
                 }
             }
         }

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Threading;
 using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.DataPresenter.Events;
-using HtmlAgilityPack;
 using DalnoLio;
 using System.Windows.Input;
 using System.Data.OleDb;
@@ -24,7 +23,7 @@ namespace GarriLio.SM.FormBrowseHDDT2
     /// filtered by the relation key of the active master record. Shortcut handlers are optional
     /// events, and a toolbar button is disabled when its event has no subscriber by load time.
     /// </summary>
-    public class FormBrowseHDDT2
+    public partial class FormBrowseHDDT2
     {
         public delegate void Form_Loaded(object sender, EventArgs e);
         public delegate void GridKeyUp_Esc(object sender, EventArgs e);
@@ -70,27 +69,6 @@ namespace GarriLio.SM.FormBrowseHDDT2
 
         public string sRelationKey = "";
         public string constCtFilter = "";
-        /// <summary>
-        /// Subscribers to the shortcut events must be attached before the window loads, because
-        /// frmBrw_Loaded reads them once to enable or disable the toolbar buttons.
-        /// </summary>
-        public FormBrowseHDDT2(DataView dv, DataView dvCt, string strBrowse, string strBrowseCt, string sFieldKey)
-        {
-            ObrowseView = dv;
-            ObrowseViewCt = dvCt;
-            sRelationKey = sFieldKey;
-            BrowseFields = strBrowse;
-            BrowseFieldsCt = strBrowseCt;
-
-            // Field layouts are built here, before any data source is set, so the grids use these
-            // columns and do not generate their own.
-            InitFormBrowse(ref frmBrw, dv,dvCt, strBrowse, strBrowseCt,  sFieldKey);
-            var oFieldLayoutSetting= DataGrid.FieldLayouts[0];
-
-            frmBrw.Loaded += frmBrw_Loaded;
-
-            frmBrw.GrdBrowse.RecordActivated += GrdBrowse_RecordActivated;
-        }
 
         private void GrdBrowse_RecordActivated(object sender, RecordActivatedEventArgs e)
         {
@@ -277,102 +255,20 @@ namespace GarriLio.SM.FormBrowseHDDT2
         {
             BrowseHelper.SetActiveRecord(frmBrw.GrdBrowseCt);
         }
-        /// <summary>
-        /// The shortcuts are checked in sequence, not exclusively. A handled Shift shortcut sets
-        /// e.Handled, but later checks still run.
-        /// </summary>
-        void frmBrw_PreviewKeyDown(object sender, KeyEventArgs e)
-        {
             #region Shift-A Process
-            if (e.Key == Key.A && (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift)))
-            {
-                if (SHIFT_A != null)
-                {
-                    EventArgs ev = new EventArgs();
-                    SHIFT_A(this, ev);
-                    e.Handled = true;
-                }
-            }
             #endregion
-
             #region Shift-R Process
-            if (e.Key == Key.R && (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift)))
-            {
-                if (SHIFT_R != null)
-                {
-                    EventArgs ev = new EventArgs();
-                    SHIFT_R(this, ev);
-                    e.Handled = true;
-                }
-            }
             #endregion
-
             #region F5 Process
-            if (e.Key == Key.F5)
-            {
-                if (F5 != null)
-                {
-                    EventArgs ev = new EventArgs();
-                    F5(this, ev);
-                    e.Handled = true;
-                }
-            }
             #endregion
-
             #region Shift-C Process
-            if (e.Key == Key.C && (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift)))
-            {
-                if (SHIFT_C != null)
-                {
-                    EventArgs ev = new EventArgs();
-                    SHIFT_C(this, ev);
-                    e.Handled = true;
-                }
-            }
             #endregion
-
             #region Shift-V Process
-            if (e.Key == Key.V && (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift)))
-            {
-                if (SHIFT_V != null)
-                {
-                    EventArgs ev = new EventArgs();
-                    SHIFT_V(this, ev);
-                    e.Handled = true;
-                }
-            }
             #endregion
-
             #region Ctrl-S Process
-            // Ctrl+S always exports. It does not depend on any subscriber and does not mark the
-            // key as handled.
-            if (e.Key == Key.S && (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)))
-                ExportToExcel();
-
             #endregion
-
             #region Ctrl-R Process
-            if (e.Key == Key.R && (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)))
-            {
-                EventArgs ev = new EventArgs();
-                // Returning here skips nothing else, because this is the last check in the
-                // handler.
-                if (CTRL_R == null) return;
-
-                CTRL_R(this, ev);
-                if (frmBrw.GrdBrowse.Records.Count > 0)
-                {
-                    // After a refresh the grid reloads, so activation is deferred again to
-                    // reselect a record and reapply the detail filter.
-                    Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(SetActiveRecord));
-                }
-                
-                // Report.Properties is updated at Background priority, after the queued record
-                // activation.
-                Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() => { Report.Properties.Update(); }), DispatcherPriority.Background);
-            }
             #endregion
-        }
 
         /// <summary>
         /// Show browse

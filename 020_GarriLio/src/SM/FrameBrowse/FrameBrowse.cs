@@ -56,6 +56,10 @@ namespace GarriLio.SM.FrameBrowse
         {
         }
 
+        public FrameBrowse(string SqlTable) : this(SqlTable, "")
+        {
+        }
+
         public FrameBrowse(SysObject SysObj, string SqlTable, string filter) : this(SqlTable, filter)
         {
         }
@@ -78,7 +82,7 @@ namespace GarriLio.SM.FrameBrowse
 
         public FrameBrowse(string SqlTable, string filter)
         {
-            Listinfo = DataLoader.GetSqlFieldValue(StartupBase.SysObj, "dmdm", "ma_dm", SqlTable);
+            Listinfo = DataLoader.GetSqlFieldValue("dmdm", "ma_dm", SqlTable);
             // When no catalog row matches SqlTable, only a message is shown and frmBrw stays null,
             // so callers must not call ShowDialog on such an instance.
             if (Listinfo == null)

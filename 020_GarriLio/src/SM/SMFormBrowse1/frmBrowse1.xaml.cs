@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Threading;
-using Infragistics.Collections;
 using Infragistics.Windows.DataPresenter;
 using ZalsaNex;
 using ZalveMex;

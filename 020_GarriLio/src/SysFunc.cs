@@ -1,0 +1,311 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Data;
+using System.Windows.Input;
+using System.Windows.Media;
+using Infragistics.Windows.DataPresenter;
+using DalnoLio;
+using ZalveMex;
+using ZalsaNex;
+
+namespace GarriLio
+{
+    /// <summary>
+    /// Shared helpers of the browse framework and the modules, written from their callers: browse
+    /// strings ("field:width:h=Label:flags;..."), command rows, module calls and rounding.
+    /// </summary>
+    public static class SysFunc
+    {
+        /// <summary>Voucher types whose browse rows open the receipt through stt_rec_pn.</summary>
+        public static string[] Ma_ct_pn = new string[0];
+
+        static readonly Dictionary<string, DataRow> localCommands = new Dictionary<string, DataRow>();
+
+        // Numeric flags of a browse item and the option that holds their display format.
+        static readonly Dictionary<string, string> formatOptions = new Dictionary<string, string>
+        {
+            { "N", "M_IP_TIEN" }, { "N0", "M_IP_TIEN" }, { "N1", "M_IP_TIEN_NT" }, { "R", "M_IP_TY_GIA" },
+            { "Q", "M_IP_SL" }, { "Q1", "M_IP_SL" }, { "P0", "M_IP_GIA" }, { "P1", "M_IP_GIA_NT" }
+        };
+
+        public static decimal Round(decimal value, int digits)
+        {
+            return Math.Round(value, digits, MidpointRounding.AwayFromZero);
+        }
+
+        public static double Round(double value, int digits)
+        {
+            return Math.Round(value, digits, MidpointRounding.AwayFromZero);
+        }
+
+        public static string Cat_Dau(string s)
+        {
+            return DalnoLio.ControlLib.ControlFunction.Cat_Dau(s);
+        }
+
+        /// <summary>The command row of a menu id among the user's commands, or null.</summary>
+        public static DataRow GetCommandInfo(object menuId)
+        {
+            var id = Convert.ToString(menuId).Trim().Replace("'", "''");
+            return StartupBase.SysObj.CommandInfo.Select("menu_id = '" + id + "'").FirstOrDefault();
+        }
+
+        /// <summary>Like GetCommandInfo, kept in this process after the first read.</summary>
+        public static DataRow GetLocalCommandInfo(string menuId)
+        {
+            DataRow row;
+            if (!localCommands.TryGetValue(menuId ?? "", out row))
+            {
+                row = GetCommandInfo(menuId);
+                if (row != null) localCommands[menuId ?? ""] = row;
+            }
+            return row;
+        }
+
+        /// <summary>The user's command list holds only the menus granted to him.</summary>
+        public static bool CheckPermission(ActionTask task, string menuId)
+        {
+            return GetCommandInfo(menuId) != null;
+        }
+
+        public static bool CheckCanView(string ma_ct)
+        {
+            var ct = (ma_ct ?? "").Trim().Replace("'", "''");
+            return StartupBase.SysObj.DmctInfo.Select("ma_ct = '" + ct + "'").Length > 0;
+        }
+
+        /// <summary>Runs a cached drill-down module method with the given arguments.</summary>
+        public static void CallModule(Module module, object[] args)
+        {
+            module.theMethod.Invoke(module.obj, args);
+        }
+
+        /// <summary>
+        /// module is "assembly[;type[;method]]" (dmdm f2/f3); without a type the assembly's StartUp
+        /// class is used, without a method its Run.
+        /// </summary>
+        public static void CallModule(string module, object[] args)
+        {
+            var parts = module.Split(';').Select(x => x.Trim()).ToArray();
+            var assembly = Assembly.LoadFile(Path.Combine(Sys.Env.AppPath, parts[0]));
+            var type = parts.Length > 1 && parts[1] != "" ? assembly.GetType(parts[1]) : assembly.GetTypes().First(x => x.Name == "StartUp");
+            var method = type.GetMethod(parts.Length > 2 && parts[2] != "" ? parts[2] : "Run");
+            method.Invoke(method.IsStatic ? null : Activator.CreateInstance(type), args);
+        }
+
+        /// <summary>Starts a module program of the application folder with its arguments.</summary>
+        public static void CallModule(string program, string[] args, string appPath, string processType)
+        {
+            var file = Path.Combine(appPath, program.Split(';')[0].Trim());
+            Process.Start(file, string.Join(" ", args.Select(x => "\"" + x + "\"")));
+        }
+
+        /// <summary>Opens a voucher through the command whose ma_ct is the voucher type.</summary>
+        public static void EditVoucherFromBrowse(string ma_ct, string stt_rec, string processName)
+        {
+            var commands = StartupBase.SysObj.CommandInfo;
+            if (!commands.Columns.Contains("ma_ct")) return;
+            var row = commands.Select("ma_ct = '" + ma_ct.Trim().Replace("'", "''") + "'").FirstOrDefault();
+            if (row == null) return;
+            CallModule(row["procedure"].ToString(), new[] { row["menu_id"].ToString().Trim(), stt_rec }, Sys.Env.AppPath, processName);
+        }
+
+        /// <summary>The SQL field list of a browse string: "ma:80:h=Code;ten:200" gives "ma,ten".</summary>
+        public static string GetFieldFromStrBrowse(string strBrowse)
+        {
+            return string.Join(",", strBrowse.Split(';').Select(x => x.Split(':')[0].Trim()).Where(x => x != ""));
+        }
+
+        /// <summary>Builds the grid's field layout from a browse string over the table's columns.</summary>
+        public static FieldLayout CreateFieldLayout(DataPresenterBase grid, string strBrowse, DataTable dt)
+        {
+            return CreateFieldLayout(grid, strBrowse, dt, false);
+        }
+
+        public static FieldLayout CreateFieldLayout(SysLib.SysObject sysObj, DataPresenterBase grid, string strBrowse, DataTable dt)
+        {
+            return CreateFieldLayout(grid, strBrowse, dt, false);
+        }
+
+        public static FieldLayout CreateFieldLayout(SysLib.SysObject sysObj, DataPresenterBase grid, string strBrowse, DataTable dt, bool addOthers)
+        {
+            return CreateFieldLayout(grid, strBrowse, dt, addOthers);
+        }
+
+        /// <summary>
+        /// Browse items give name, width, h=label and flags (IV hides the column, numeric flags
+        /// set the number format). With addOthers the table's columns that the string lacks are
+        /// added collapsed, so their cells can still be read.
+        /// </summary>
+        public static FieldLayout CreateFieldLayout(DataPresenterBase grid, string strBrowse, DataTable dt, bool addOthers)
+        {
+            var layout = new FieldLayout();
+            layout.Settings.AutoGenerateFields = false;
+            foreach (var item in strBrowse.Split(';').Where(x => x.Trim() != ""))
+            {
+                var parts = item.Split(':');
+                var field = new Field(parts[0].Trim());
+                for (int i = 1; i < parts.Length; i++)
+                {
+                    var p = parts[i].Trim();
+                    double width;
+                    if (p.StartsWith("h=", StringComparison.OrdinalIgnoreCase)) field.Label = p.Substring(2);
+                    else if (double.TryParse(p, out width)) field.Width = new FieldLength(width);
+                    else if (p.Equals("IV", StringComparison.OrdinalIgnoreCase)) field.Visibility = Visibility.Collapsed;
+                    else if (formatOptions.ContainsKey(p.ToUpper()))
+                    {
+                        var format = StartupBase.SysObj.GetOption(formatOptions[p.ToUpper()]).ToString().Trim();
+                        var style = new Style(typeof(Infragistics.Windows.Editors.XamNumericEditor));
+                        style.Setters.Add(new Setter(Infragistics.Windows.Editors.XamMaskedEditor.FormatProperty, format));
+                        field.Settings.EditorStyle = style;
+                        FieldFormatString.Add(field.Name, p.ToUpper());
+                    }
+                }
+                layout.Fields.Add(field);
+            }
+            if (dt != null && addOthers)
+                foreach (DataColumn column in dt.Columns)
+                    if (!layout.Fields.Any(x => x.Name.Equals(column.ColumnName, StringComparison.OrdinalIgnoreCase)))
+                        layout.Fields.Add(new Field(column.ColumnName) { Visibility = Visibility.Collapsed });
+            return layout;
+        }
+
+        /// <summary>Adds a sum line for each browse item flagged S or AS (the summed columns).</summary>
+        public static void CreateSumFieldList(DataPresenterBase grid, string strBrowse)
+        {
+            if (grid.FieldLayouts.Count == 0 || string.IsNullOrEmpty(strBrowse)) return;
+            var layout = grid.FieldLayouts[0];
+            foreach (var item in strBrowse.Split(';'))
+            {
+                var parts = item.Split(':').Select(x => x.Trim().ToUpper()).ToArray();
+                var name = item.Split(':')[0].Trim();
+                if (!parts.Skip(1).Any(x => x == "S" || x == "AS")) continue;
+                if (layout.SummaryDefinitions.Any(x => x.SourceFieldName == name) || !layout.Fields.Any(x => x.Name == name)) continue;
+                layout.SummaryDefinitions.Add(new SummaryDefinition { Key = name, SourceFieldName = name, Calculator = SummaryCalculator.Sum });
+            }
+        }
+
+        public static void CreateSumFieldList(SysLib.SysObject sysObj, DataPresenterBase grid, string strBrowse)
+        {
+            CreateSumFieldList(grid, strBrowse);
+        }
+
+        /// <summary>
+        /// The browse string as the grid now shows it: items in the grid's column order, with the
+        /// current widths and labels. Items the grid lacks keep their text at the end.
+        /// </summary>
+        public static string GenerateStringBrowse(DataPresenterBase grid, string strBrowse)
+        {
+            var items = strBrowse.Split(';').Where(x => x.Trim() != "").ToList();
+            if (grid.FieldLayouts.Count == 0) return strBrowse;
+            var fields = grid.FieldLayouts[0].Fields;
+            var result = new List<string>();
+            foreach (var field in fields.Where(x => x.Visibility == Visibility.Visible))
+            {
+                var item = items.FirstOrDefault(x => x.Split(':')[0].Trim() == field.Name);
+                if (item == null) continue;
+                items.Remove(item);
+                var parts = item.Split(':').ToList();
+                double width;
+                int w = parts.FindIndex(x => double.TryParse(x, out width));
+                var widthText = Round(field.CellWidthResolved, 0).ToString();
+                if (w > 0) parts[w] = widthText; else parts.Insert(1, widthText);
+                int h = parts.FindIndex(x => x.StartsWith("h=", StringComparison.OrdinalIgnoreCase));
+                if (h > 0) parts[h] = parts[h].Substring(0, 2) + field.Label;
+                result.Add(string.Join(":", parts));
+            }
+            result.AddRange(items);
+            return string.Join(";", result);
+        }
+
+        /// <summary>Puts the group-by columns first in the sort order, as they are grouped.</summary>
+        public static void SortGroupDataGrid(DataPresenterBase grid)
+        {
+            foreach (var layout in grid.FieldLayouts)
+            {
+                var sorted = layout.SortedFields.OrderBy(x => x.IsGroupBy ? 0 : 1).ToList();
+                layout.SortedFields.Clear();
+                foreach (var s in sorted) layout.SortedFields.Add(s);
+            }
+        }
+
+        /// <summary>Copies one table of the source set into target, which is created if null.</summary>
+        public static void DSCopyWithFilter(DataSet source, ref DataSet target, string table)
+        {
+            if (target == null) target = new DataSet();
+            var copy = source.Tables[table].Copy();
+            if (target.Tables.Contains(copy.TableName)) target.Tables.Remove(copy.TableName);
+            target.Tables.Add(copy);
+        }
+
+        public static void DSCopyWithFilter(DataSet source, ref DataSet target, int table)
+        {
+            DSCopyWithFilter(source, ref target, source.Tables[table].TableName);
+        }
+
+        /// <summary>Fills the "search" column with the unaccented text of the catalog's search fields.</summary>
+        public static void SetStrSearch(string tableName, ref DataTable table)
+        {
+            if (!table.Columns.Contains("search")) return;
+            var row = DataLoader.GetSqlFieldValue("dmdm", "ma_dm", tableName);
+            if (row == null) return;
+            var columns = table.Columns;
+            var fields = row["field_search"].ToString().Split(';').Select(x => x.Trim()).Where(x => x != "" && columns.Contains(x)).ToArray();
+            var rows = table.Rows;
+            foreach (DataRow r in rows)
+                r["search"] = Cat_Dau(string.Join(" ", fields.Select(x => r[x].ToString().Trim())));
+        }
+
+        /// <summary>The characters of a code that a code may not hold (all but letters, digits and _-./), "" when none.</summary>
+        public static string CheckInValidCode(string code)
+        {
+            return new string(code.Where(c => !char.IsLetterOrDigit(c) && "_-./".IndexOf(c) < 0).Distinct().ToArray());
+        }
+
+        public static string CheckInValidCode(SysLib.SysObject sysObj, string code)
+        {
+            return CheckInValidCode(code);
+        }
+
+        /// <summary>The browse string of a voucher type's list, in the given language.</summary>
+        public static string GetStringBrowse(string ma_ct, string menuId, string language)
+        {
+            var row = GetCommandInfo(menuId);
+            var column = language.Equals("V") ? "strbrowse" : "strbrowse2";
+            if (row != null && row.Table.Columns.Contains(column) && row[column].ToString().Trim() != "") return row[column].ToString().Trim();
+            var ct = StartupBase.SysObj.DmctInfo.Select("ma_ct = '" + ma_ct.Trim().Replace("'", "''") + "'").FirstOrDefault();
+            return ct != null && ct.Table.Columns.Contains(column) ? ct[column].ToString().Trim() : "";
+        }
+
+        public static T FindChild<T>(DependencyObject parent, string name) where T : FrameworkElement
+        {
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                if (child is T && ((T)child).Name == name) return (T)child;
+                var found = FindChild<T>(child, name);
+                if (found != null) return found;
+            }
+            return null;
+        }
+
+        /// <summary>The mouse position on the screen, in device-independent units of the main window.</summary>
+        public static Point GetMousePosition()
+        {
+            var window = Application.Current != null ? Application.Current.Windows.OfType<Window>().FirstOrDefault(x => x.IsActive) : null;
+            return window == null ? new Point() : window.PointToScreen(Mouse.GetPosition(window));
+        }
+
+        /// <summary>The tax-office information of a tax code (key/value rows), or null.</summary>
+        public static DataTable getInfoMST(string mst)
+        {
+            return Sys.Func.GetMstInfo(mst);
+        }
+    }
+}
