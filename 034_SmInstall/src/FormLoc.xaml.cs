@@ -3,9 +3,11 @@ namespace SmInstall
     using System;
     using System.Windows;
     using DalnoLio;
-    using DalnoLio.Sys;
+    using static DalnoLio.Sys;
     using System.IO;
     using System.Data.SqlClient;
+    using System.Linq;
+    using Infragistics.Windows.Editors;
     public partial class FormLoc : FormList
     {
         /// <summary>
@@ -18,7 +20,27 @@ namespace SmInstall
         }
         void Form_Loaded(object sender, RoutedEventArgs e)
         {
+            FillLists();
             cboHTSS.Focus();
+        }
+
+        /// <summary>
+        /// Fills the four lists whose values Update turns into folders: the circulars from dmttqd
+        /// (StartUp.dt: code in its first column, name in its second, circular 200 first as MsgText
+        /// reads it), the bookkeeping forms from the folders under Install\HTSS, and yes (1) or
+        /// no (0) for the two sub-account choices.
+        /// </summary>
+        private void FillLists()
+        {
+            cboTT.ItemsSource = StartUp.dt.DefaultView;
+            cboTT.ValuePath = StartUp.dt.Columns[0].ColumnName;
+            cboTT.DisplayMemberPath = StartUp.dt.Columns[1].ColumnName;
+            string htss = Path.Combine(Sys.Env.AppPath, "Install", "HTSS");
+            cboHTSS.ItemsSource = Directory.Exists(htss) ? Directory.GetDirectories(htss).Select(Path.GetFileName).ToArray() : new string[0];
+            foreach (XamComboEditor cbo in new[] { cboChiaTk, cboPsNt })
+                cbo.ItemsSource = new[] { new ComboBoxDataItem("1", this.IsVie ? "Có" : "Yes"), new ComboBoxDataItem("0", this.IsVie ? "Không" : "No") };
+            foreach (XamComboEditor cbo in new[] { cboHTSS, cboTT, cboChiaTk, cboPsNt })
+                cbo.SelectedIndex = 0;
         }
 
         /// <summary>

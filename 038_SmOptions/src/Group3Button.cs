@@ -1,5 +1,3 @@
-using Infragistics.Controls.Grids;
-
 using System.Windows;
 using System.Windows.Controls;
 
