@@ -17,7 +17,7 @@ namespace Database
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             cbbListData.Items.Clear();
-            foreach (var item in FrmMain.List_database)
+            foreach (C_Data item in FrmMain.List_database)
             {
                 cbbListData.Items.Add(item.Ten);
             }

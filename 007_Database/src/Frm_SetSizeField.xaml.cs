@@ -22,7 +22,7 @@ namespace Database
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             cbbListData.Items.Clear();
-            foreach (var item in FrmMain.List_database)
+            foreach (C_Data item in FrmMain.List_database)
             {
                 cbbListData.Items.Add(item.Ten);
             }
@@ -122,7 +122,7 @@ namespace Database
                 DataSet ds = C_Data.GetDataQuery(query, cbbListData.Text);
                 if (ds == null)
                     return;
-                FrmShowQuery f = new FrmShowQuery();
+                FrmQuery f = new FrmQuery();
                 f.Tb = ds.Tables[0];
                 f.Show();
             }

@@ -938,7 +938,7 @@ namespace Database
                     // One result window opens per returned table. The success message shows only
                     // when the batch returned no tables.
                     _kt = false;
-                    FrmShowQuery _Frmquery = new FrmShowQuery();
+                    FrmQuery _Frmquery = new FrmQuery();
                     _Frmquery.Tb = _dt;
                     _Frmquery.Show();
                 }

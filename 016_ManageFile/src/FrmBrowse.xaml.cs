@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Infragistics.Documents.Excel;
 using Infragistics.Windows.DataPresenter;
-using Infragistics.Windows.Persistence;
 
 namespace ManageFile
 {

@@ -12,6 +12,9 @@ namespace ManageFile
 {
     public partial class FrmPath : Window
     {
+        // Window's own Resources property hides Properties.Resources inside this class; this name brings the part's strings back.
+        private class Resources : Properties.Resources { }
+
         string sPath = string.Empty;
 
         public FrmPath(string sPath)

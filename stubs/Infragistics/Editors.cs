@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Infragistics.Windows.Helpers;
 
 namespace Infragistics.Windows.Editors
@@ -13,7 +14,12 @@ namespace Infragistics.Windows.Editors
         public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value", typeof(object), typeof(ValueEditor),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((ValueEditor)d).OnValueChanged(e.OldValue, e.NewValue)));
         public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(ValueEditor),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
+                (d, e) => ((ValueEditor)d).RaiseEvent(new RoutedPropertyChangedEventArgs<string>((string)e.OldValue, (string)e.NewValue, TextChangedEvent))));
+        public static readonly RoutedEvent TextChangedEvent = EventManager.RegisterRoutedEvent("TextChanged", RoutingStrategy.Bubble,
+            typeof(RoutedPropertyChangedEventHandler<string>), typeof(ValueEditor));
+        /// <summary>Raised after Text changes, with the old and new text.</summary>
+        public event RoutedPropertyChangedEventHandler<string> TextChanged { add { AddHandler(TextChangedEvent, value); } remove { RemoveHandler(TextChangedEvent, value); } }
         public static readonly DependencyProperty IsReadOnlyProperty = DependencyProperty.Register("IsReadOnly", typeof(bool), typeof(ValueEditor));
         public static readonly DependencyProperty ValueTypeProperty = DependencyProperty.Register("ValueType", typeof(Type), typeof(ValueEditor), new PropertyMetadata(typeof(object)));
 
@@ -48,6 +54,14 @@ namespace Infragistics.Windows.Editors
 
     public class TextEditorBase : ValueEditor
     {
+        public event RoutedPropertyChangedEventHandler<string> TextChanged;
+
+        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+        {
+            base.OnPropertyChanged(e);
+            if (e.Property == TextProperty && TextChanged != null) TextChanged(this, new RoutedPropertyChangedEventArgs<string>((string)e.OldValue, (string)e.NewValue));
+        }
+
         public static readonly DependencyProperty FormatProperty = DependencyProperty.Register("Format", typeof(string), typeof(TextEditorBase));
         /// <summary>The .NET format the value is shown with, e.g. "#,0.00".</summary>
         public string Format { get { return (string)GetValue(FormatProperty); } set { SetValue(FormatProperty, value); } }
@@ -64,10 +78,28 @@ namespace Infragistics.Windows.Editors
 
     public class XamMaskedEditor : TextEditorBase
     {
+        /// <summary>Raised before the editor runs one of its commands; the stand-in spins nothing once it is let through.</summary>
+        public event EventHandler<Infragistics.Windows.Controls.Events.ExecutingCommandEventArgs> ExecutingCommand;
+
+        public XamMaskedEditor()
+        {
+            foreach (RoutedCommand command in new[] { MaskedEditorCommands.SpinUp, MaskedEditorCommands.SpinDown })
+                CommandBindings.Add(new CommandBinding(command, (s, e) =>
+                {
+                    if (ExecutingCommand != null) ExecutingCommand(this, new Infragistics.Windows.Controls.Events.ExecutingCommandEventArgs(command));
+                }));
+        }
+
         public string Mask { get; set; }
         /// <summary>The text selected; SelectAll selects the whole text.</summary>
         public string SelectedText { get; private set; }
         public void SelectAll() { SelectedText = Text; }
+    }
+
+    public static class MaskedEditorCommands
+    {
+        public static readonly RoutedCommand SpinUp = new RoutedCommand("SpinUp", typeof(XamMaskedEditor));
+        public static readonly RoutedCommand SpinDown = new RoutedCommand("SpinDown", typeof(XamMaskedEditor));
     }
 
     public class XamNumericEditor : XamMaskedEditor { }
@@ -172,5 +204,14 @@ namespace Infragistics.Windows.Editors
 
         public event RoutedEventHandler DropDownOpened;
         public event RoutedEventHandler DropDownClosed;
+    }
+}
+
+namespace Infragistics.Windows.Controls.Events
+{
+    public class ExecutingCommandEventArgs : System.ComponentModel.CancelEventArgs
+    {
+        public ExecutingCommandEventArgs(System.Windows.Input.RoutedCommand command) { Command = command; }
+        public System.Windows.Input.RoutedCommand Command { get; private set; }
     }
 }

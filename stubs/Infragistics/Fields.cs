@@ -57,6 +57,8 @@ namespace Infragistics.Windows.DataPresenter
         public FixedFieldLocation FixedLocation { get; set; }
         public bool IsExpandableResolved { get { return DataType != null && DataType != typeof(string) && typeof(System.Collections.IEnumerable).IsAssignableFrom(DataType); } }
         public double CellWidthResolved { get { return Width.HasValue && !Width.Value.IsAuto ? Width.Value.Value : 100; } }
+        /// <summary>Sizes the field to its content.</summary>
+        public void PerformAutoSize() { Width = FieldLength.Auto; }
 
         FieldSettings Layout { get { return Owner != null ? Owner.FieldSettings : null; } }
         FieldSettings Grid { get { return Owner != null && Owner.DataPresenter != null ? Owner.DataPresenter.FieldSettings : null; } }
@@ -98,7 +100,11 @@ namespace Infragistics.Windows.DataPresenter
         public Style HeaderPrefixAreaStyle { get; set; }
         public Style DataRecordCellAreaStyle { get; set; }
         public bool? AllowDelete { get; set; }
+        public AllowClipboardOperations AllowClipboardOperations { get; set; }
     }
+
+    [Flags]
+    public enum AllowClipboardOperations { None = 0, Copy = 1, Cut = 2, Paste = 4, ClearContents = 8, All = 15 }
 
     public class FieldLayout : DependencyObjectNotifier
     {

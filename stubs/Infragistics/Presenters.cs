@@ -29,6 +29,15 @@ namespace Infragistics.Windows.DataPresenter
         public ComparisonOperator? Operator { get; set; }
     }
 
+    /// <summary>The element that shows a record; made on request, as nothing is laid out here.</summary>
+    public class RecordPresenter : ContentControl
+    {
+        public Record Record { get; set; }
+        public static RecordPresenter FromRecord(Record record) { return record is DataRecord ? new DataRecordPresenter { Record = record } : null; }
+    }
+
+    public class DataRecordPresenter : RecordPresenter { }
+
     public class LabelPresenter : ContentControl
     {
         public Field Field { get; set; }
