@@ -7,8 +7,6 @@ using System.Windows;
 
 namespace SeldaVia
 {
-    using Msg = Ult.Msg;
-
     /// <summary>
     /// Runs the pre-import checks on one invoice data set (table 0 is the header, table 1 the
     /// lines) and copies supplier and item codes from master data onto it.
@@ -48,7 +46,7 @@ namespace SeldaVia
             var ngay_ct = string.Format("{0:dd-MM-yyyy}", row["ngay_ct"]);
             var so_ct = row["so_ct"].ToString().Trim();
 
-            var rs = Msg.Show(8080,
+            var rs = Ult.Msg.Show(8080,
                 "Chứng từ ngày [" + ngay_ct + "], số [" + so_ct + "] đã import hoá đơn này, có import lại không?",
                 MessageBoxButton.YesNo, MessageBoxImage.Asterisk, MessageBoxResult.No);
             return rs == MessageBoxResult.Yes;
@@ -99,7 +97,7 @@ namespace SeldaVia
 
             if (rowInfo == null)
             {
-                Msg.Show(8001, "Mã số thuế [" + mst + "] không hợp lệ!");
+                Ult.Msg.Show(8001, "Mã số thuế [" + mst + "] không hợp lệ!");
                 return false;
             }
             var status = rowInfo[1].ToString().Trim();
@@ -112,7 +110,7 @@ namespace SeldaVia
             var tinh_trang = "không hợp lệ";
             if (rowInfo != null)
                 tinh_trang = rowInfo[1].ToString().Trim();
-            var rs = Msg.Show(8002, "Mã số thuế [" + mst + "] là '[" + tinh_trang + "]'!",
+            var rs = Ult.Msg.Show(8002, "Mã số thuế [" + mst + "] là '[" + tinh_trang + "]'!",
                 MessageBoxButton.YesNo, MessageBoxImage.Asterisk, MessageBoxResult.No);
             return rs == MessageBoxResult.Yes; 
         }
@@ -146,11 +144,11 @@ namespace SeldaVia
                 switch (Sys.Option["M_AC_MONTH_OFD"].ToString())
                 {
                     case "2":
-                        Msg.Show(8003, "Hóa đơn đã quá hạn [" + soThangVaoSmart + "] tháng, không import được!");
+                        Ult.Msg.Show(8003, "Hóa đơn đã quá hạn [" + soThangVaoSmart + "] tháng, không import được!");
                         return false;
                     case "1":
                         var rs =
-                            Msg.Show(8004,
+                            Ult.Msg.Show(8004,
                                 "Hóa đơn đã quá hạn [" + soThangVaoSmart + "] tháng, có import không?",
                                 MessageBoxButton.YesNo, MessageBoxImage.Asterisk, MessageBoxResult.No);
                         return rs == MessageBoxResult.Yes;

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.DataPresenter.Events;
-using Infragistics.Windows.Editors.Events;
 using DalnoLio;
 using DalnoLio.ControlLib;
 using GarriLio;

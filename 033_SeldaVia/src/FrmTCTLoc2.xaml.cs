@@ -113,7 +113,7 @@ namespace SeldaVia
                 this.tblTen_tc.Text = "";
             else
             {
-                if (IsVie)
+                if (StartupBase.IsVie)
                     this.tblTen_tc.Text = this.txtMa_ms.RowResult["ten_mau"].ToString();
                 else
                     this.tblTen_tc.Text = this.txtMa_ms.RowResult["ten_mau2"].ToString();

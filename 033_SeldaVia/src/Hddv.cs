@@ -221,7 +221,7 @@ namespace SeldaVia
             cmd.Parameters.Add("@Ngay1", SqlDbType.SmallDateTime).Value = ngay1 == null ? DBNull.Value : (object)ngay1;
             cmd.Parameters.Add("@Ngay2", SqlDbType.SmallDateTime).Value = ngay2 == null ? DBNull.Value : (object)ngay2;
             cmd.Parameters.Add("@So_hd", SqlDbType.VarChar).Value = so_hd;
-            cmd.Parameters.Add("@Ma_dvcs", SqlDbType.VarChar).Value = DalnoLio.StartupBase.SysObj.M_ma_dvcs.Trim();
+            cmd.Parameters.Add("@Ma_dvcs", SqlDbType.VarChar).Value = DalnoLio.StartupBase.SysObj.DvcsCode.Trim();
 
             DataSet ds = Sql.ExcuteReader(cmd);
             return ds;

@@ -7,7 +7,7 @@ using System.Linq;
 using Smdmdoc4;
 using GarriLio;
 using DalnoLio;
-using static DalnoLio.Sys.Var;
+using static DalnoLio.Sys;
 using static DalnoLio.Sys.Data;
 
 namespace SeldaVia
@@ -115,7 +115,7 @@ namespace SeldaVia
                     foreach (DataRow row in load_ds.Tables[1].Rows)
                     {
                         row["stt_rec"] = stt_rec;
-                        row["stt_rec0"] = string.Format(M_FORMAT_STT_REC0, i++);
+                        row["stt_rec0"] = string.Format(Var.M_FORMAT_STT_REC0, i++);
                         row["ma_ct"] = Imex.Ma_ct;
                     }
 
@@ -198,12 +198,12 @@ namespace SeldaVia
 
                     if (ma_nt == StartupBase.M_MA_NT0)
                     {
-                        row["gia_nt"] = row["gia"] = SysFunc.Round(tien / so_luong, M_ROUND_GIA);
+                        row["gia_nt"] = row["gia"] = SysFunc.Round(tien / so_luong, Var.M_ROUND_GIA);
                     }
                     else
                     {
-                        row["gia_nt"] = SysFunc.Round(tien_nt / so_luong, M_ROUND_GIA_NT);
-                        row["gia"] = SysFunc.Round(tien / so_luong, M_ROUND_GIA);
+                        row["gia_nt"] = SysFunc.Round(tien_nt / so_luong, Var.M_ROUND_GIA_NT);
+                        row["gia"] = SysFunc.Round(tien / so_luong, Var.M_ROUND_GIA);
                     }
                 }
             }
@@ -327,15 +327,15 @@ namespace SeldaVia
                     row["t_tien_nt"] = row["t_tien"];
                     row["t_thue_nt"] = row["t_thue"];
                     row["t_ck_nt"] = row["t_ck"];
-                    row["t_tien"] = SysFunc.Round(t_tien * ty_gia, M_ROUND);
-                    row["t_thue"] = SysFunc.Round(t_thue * ty_gia, M_ROUND);
-                    row["t_ck"] = SysFunc.Round(t_ck * ty_gia, M_ROUND);
+                    row["t_tien"] = SysFunc.Round(t_tien * ty_gia, Var.M_ROUND);
+                    row["t_thue"] = SysFunc.Round(t_thue * ty_gia, Var.M_ROUND);
+                    row["t_ck"] = SysFunc.Round(t_ck * ty_gia, Var.M_ROUND);
                 }
                 else
                 {
-                    row["t_tien_nt"] = row["t_tien"] = SysFunc.Round(t_tien, M_ROUND);
-                    row["t_thue_nt"] = row["t_thue"] = SysFunc.Round(t_thue, M_ROUND);
-                    row["t_ck_nt"] = row["t_ck"] = SysFunc.Round(t_ck, M_ROUND);
+                    row["t_tien_nt"] = row["t_tien"] = SysFunc.Round(t_tien, Var.M_ROUND);
+                    row["t_thue_nt"] = row["t_thue"] = SysFunc.Round(t_thue, Var.M_ROUND);
+                    row["t_ck_nt"] = row["t_ck"] = SysFunc.Round(t_ck, Var.M_ROUND);
                 }
             }
 
@@ -380,9 +380,9 @@ namespace SeldaVia
 
                 if (ma_nt == StartupBase.M_MA_NT0)
                 {
-                    row["tien"] = tien = SysFunc.Round(tien, M_ROUND);
-                    row["thue"] = thue = SysFunc.Round(thue, M_ROUND);
-                    row["ck"] = ck = SysFunc.Round(ck, M_ROUND);
+                    row["tien"] = tien = SysFunc.Round(tien, Var.M_ROUND);
+                    row["thue"] = thue = SysFunc.Round(thue, Var.M_ROUND);
+                    row["ck"] = ck = SysFunc.Round(ck, Var.M_ROUND);
                 }
 
                 if (ck != 0)
@@ -395,9 +395,9 @@ namespace SeldaVia
                     if (tien_truoc_ck == 0 && so_luong != 0 && gia != 0)
                     {
                         if (ma_nt == StartupBase.M_MA_NT0)
-                            tien_truoc_ck = SysFunc.Round(so_luong * gia, M_ROUND);
+                            tien_truoc_ck = SysFunc.Round(so_luong * gia, Var.M_ROUND);
                         else
-                            tien_truoc_ck = SysFunc.Round(so_luong * gia, M_ROUND_NT);
+                            tien_truoc_ck = SysFunc.Round(so_luong * gia, Var.M_ROUND_NT);
                     }
                     if (tien_truoc_ck - ck == tien)
                         row["tien"] = tien = tien_truoc_ck;
@@ -432,15 +432,15 @@ namespace SeldaVia
                 // tien_r, gia_r and ck_r become converted amounts at the header rate.
                 if (ma_nt == StartupBase.M_MA_NT0)
                 {
-                    thue_r = thue = SysFunc.Round(thue, M_ROUND);
+                    thue_r = thue = SysFunc.Round(thue, Var.M_ROUND);
                 }
                 else
                 {
-                    thue_r = SysFunc.Round(thue, M_ROUND_NT);
-                    tien_r = SysFunc.Round(tien * ty_gia, M_ROUND);
-                    thue = SysFunc.Round(thue_r * ty_gia, M_ROUND);
-                    gia_r = SysFunc.Round(gia * ty_gia, M_ROUND);
-                    ck_r = SysFunc.Round(ck * ty_gia, M_ROUND);
+                    thue_r = SysFunc.Round(thue, Var.M_ROUND_NT);
+                    tien_r = SysFunc.Round(tien * ty_gia, Var.M_ROUND);
+                    thue = SysFunc.Round(thue_r * ty_gia, Var.M_ROUND);
+                    gia_r = SysFunc.Round(gia * ty_gia, Var.M_ROUND);
+                    ck_r = SysFunc.Round(ck * ty_gia, Var.M_ROUND);
                     // The converted after-discount amount is worked out from the rounded converted
                     // parts, so tien_sau_ck always equals tien minus ck in base currency.
                     tien_sau_ck = tien_r - ck_r;
@@ -709,7 +709,7 @@ namespace SeldaVia
                 // converted line taxes.
                 if (ma_nt != StartupBase.M_MA_NT0)
                 {
-                    var thue2 = SysFunc.Round(item.thue_suati * item.tien / 100, M_ROUND);
+                    var thue2 = SysFunc.Round(item.thue_suati * item.tien / 100, Var.M_ROUND);
                     row["t_thue"] = thue2;
                     row["t_tt"] = item.tien_sau_ck + thue2;
                 }
@@ -830,15 +830,15 @@ namespace SeldaVia
                     // otherwise the copied line's price is left as it was.
                     if (so_luong_t != 0)
                     {
-                        drms["gia_nt"] = drms["gia"] = SysFunc.Round(tien_t / so_luong_t, M_ROUND_GIA);
+                        drms["gia_nt"] = drms["gia"] = SysFunc.Round(tien_t / so_luong_t, Var.M_ROUND_GIA);
                     }
                 }
                 else
                 {
                     if (so_luong_t != 0)
                     {
-                        drms["gia_nt"] = SysFunc.Round(tien_nt_t / so_luong_t, M_ROUND_GIA_NT);
-                        drms["gia"] = SysFunc.Round(tien_t / so_luong_t, M_ROUND_GIA);
+                        drms["gia_nt"] = SysFunc.Round(tien_nt_t / so_luong_t, Var.M_ROUND_GIA_NT);
+                        drms["gia"] = SysFunc.Round(tien_t / so_luong_t, Var.M_ROUND_GIA);
                     }
                 }
             }
@@ -927,15 +927,15 @@ namespace SeldaVia
                     {
                         if (so_luong_t != 0)
                         {
-                            drms["gia_nt"] = drms["gia"] = SysFunc.Round(tien_t / so_luong_t, M_ROUND_GIA);
+                            drms["gia_nt"] = drms["gia"] = SysFunc.Round(tien_t / so_luong_t, Var.M_ROUND_GIA);
                         }
                     }
                     else
                     {
                         if (so_luong_t != 0)
                         {
-                            drms["gia_nt"] = SysFunc.Round(tien_nt_t / so_luong_t, M_ROUND_GIA_NT);
-                            drms["gia"] = SysFunc.Round(tien_t / so_luong_t, M_ROUND_GIA);
+                            drms["gia_nt"] = SysFunc.Round(tien_nt_t / so_luong_t, Var.M_ROUND_GIA_NT);
+                            drms["gia"] = SysFunc.Round(tien_t / so_luong_t, Var.M_ROUND_GIA);
                         }
                     }
                 }
@@ -1049,7 +1049,7 @@ namespace SeldaVia
             DataRow drma = dtma.Rows[0];
             var stt_rec = drma["stt_rec"].ToString();
             // Fee lines are numbered after the largest existing stt_rec0. The maximum is taken as
-            // a string, so it relies on stt_rec0 being fixed-width from M_FORMAT_STT_REC0.
+            // a string, so it relies on stt_rec0 being fixed-width from Var.M_FORMAT_STT_REC0.
             var stt_rec0 = dtms.Rows.Cast<DataRow>().Select(x => x["stt_rec0"].ToString()).Max();
             int i = Sys.Data.TryToInt(stt_rec0) + 1;
 
@@ -1064,7 +1064,7 @@ namespace SeldaVia
 
                 DataRow drms = dtms.NewRow();
                 drms["stt_rec"] = stt_rec;
-                drms["stt_rec0"] = string.Format(M_FORMAT_STT_REC0, i++);
+                drms["stt_rec0"] = string.Format(Var.M_FORMAT_STT_REC0, i++);
                 drms["ma_ct"] = Imex.Ma_ct;
                 drms["loai_hd"] = "0";
 

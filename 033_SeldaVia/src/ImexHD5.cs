@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using DalnoLio;
-using DalnoLio.Sys;
+using static DalnoLio.Sys;
 using GarriLio;
 using Smdmdoc4;
 

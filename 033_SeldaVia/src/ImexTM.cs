@@ -4,7 +4,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using DalnoLio;
-using DalnoLio.Sys;
+using static DalnoLio.Sys;
 using GarriLio;
 using Smdmdoc4;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-using DalnoLio.Sys;
+using static DalnoLio.Sys;
 using Smdmdoc4;
 using System;
 using System.Collections.Generic;
@@ -616,7 +616,7 @@ namespace SeldaVia
                             had_detected["tien"] = had_detected["tien"].ToDec() + (x.t_tien0 - y.t_tien0);
 
                             had_detected["tien_nt0"] = had_detected["tien_nt0"].ToDec() + tien_nt;
-                            had_detected["tien0"] = had_detected["tien0"].ToDec() + tien_nt;
+                            had_detected["tien0"] = had_detected["tien0"].ToDec() + tien;
 
                             had_detected["ck_nt"] = had_detected["ck_nt"].ToDec() + (x.t_ck_nt - y.t_ck_nt);
                             had_detected["ck"] = had_detected["ck"].ToDec() + (x.t_ck - y.t_ck);

@@ -7,7 +7,7 @@ using System.Text;
 using System.Windows;
 using System.Xml;
 using IOFile = System.IO.File;
-using DalnoLio.Sys;
+using static DalnoLio.Sys;
 using GarriLio;
 using Microsoft.Win32;
 using Path = System.IO.Path;
@@ -318,7 +318,7 @@ namespace SeldaVia
             /// </summary>
             internal static void Thue(DataSet ds, string colt_tien, string coltien, string colts)
             {
-                if (ds == null || ds.Tables.Count == 0 || ds.Tables[1].Rows.Count == 0)
+                if (ds == null || ds.Tables.Count < 2 || ds.Tables[1].Rows.Count == 0)
                     return;
                 foreach (DataRow rMaster in ds.Tables[0].Rows)
                 {
@@ -401,7 +401,7 @@ namespace SeldaVia
             /// </summary>
             internal static void Ck(DataSet ds, string colt_tien, string coltien)
             {
-                if (ds == null || ds.Tables.Count == 0 || ds.Tables[1].Rows.Count == 0)
+                if (ds == null || ds.Tables.Count < 2 || ds.Tables[1].Rows.Count == 0)
                     return;
                 foreach (DataRow rMaster in ds.Tables[0].Rows)
                 {

@@ -114,7 +114,7 @@ namespace SeldaVia
         /// </summary>
         private void UpdateTkNo()
         {
-            if (StartupBase.Ma_ct != "PN1") return;
+            if (Imex.Ma_ct != "PN1") return;
             if (txtTk_no.RowResult == null) return;
 
             var row = txtTk_no.RowResult;

@@ -7,7 +7,7 @@ using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.DataPresenter.Events;
 using DalnoLio;
 using DalnoLio.ControlLib;
-using DalnoLio.Sys;
+using static DalnoLio.Sys;
 
 namespace SeldaVia
 {

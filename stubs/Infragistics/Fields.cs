@@ -86,6 +86,8 @@ namespace Infragistics.Windows.DataPresenter
         public bool? AllowRecordFiltering { get; set; }
         public AllowFieldFixing AllowFixing { get; set; }
         public Style EditorStyle { get; set; }
+        /// <summary>Type of the editor the cells are edited with.</summary>
+        public Type EditorType { get; set; }
         public Style CellValuePresenterStyle { get; set; }
         public Style LabelPresenterStyle { get; set; }
         public double? CellMaxWidth { get; set; }

@@ -84,7 +84,7 @@ namespace SmcbnvLib.Components {
 				sql.Parameters.Add("@Nhac", SqlDbType.Bit).Value = chkNhacVc.IsChecked.GetValueOrDefault();
 				sql.Parameters.Add("@Noi_dung", SqlDbType.NVarChar).Value = txtNhacND.Text.Trim();
 				sql.Parameters.Add("@Ngay", SqlDbType.SmallDateTime).Value = Ngay;
-				sql.Parameters.Add("@Ma_dvcs", SqlDbType.VarChar).Value = StartupBase.SysObj.M_ma_dvcs.Trim();
+				sql.Parameters.Add("@Ma_dvcs", SqlDbType.VarChar).Value = StartupBase.SysObj.DvcsCode.Trim();
 				Sql.ExcuteNonQuery(sql);
 			}
 		}

@@ -40,6 +40,27 @@ namespace DalnoLio
         public string DisplayMemberPath { get; set; }
         public bool Mandatory { get; set; }
 
+        /// <summary>Code of the list (dmdm.ma_dm) the box looks up; Listinfo is its dmdm row.</summary>
+        public static readonly DependencyProperty ListIDProperty = DependencyProperty.Register("ListID", typeof(string), typeof(AutoCompleteTextBox));
+        public string ListID { get { return (string)GetValue(ListIDProperty); } set { SetValue(ListIDProperty, value); } }
+        public static readonly DependencyProperty FilterProperty = DependencyProperty.Register("Filter", typeof(string), typeof(AutoCompleteTextBox));
+        public string Filter { get { return (string)GetValue(FilterProperty); } set { SetValue(FilterProperty, value); } }
+        public DataRow Listinfo { get; set; }
+        public string FieldsSearch { get; set; }
+        public string FieldsShow { get; set; }
+
+        /// <summary>Reads the dmdm row of ListID again when none is held.</summary>
+        public void ReLoadControl()
+        {
+            if (Listinfo != null || string.IsNullOrEmpty(ListID) || StartupBase.SysObj == null) return;
+            DataTable info = StartupBase.SysObj.GetDmdmInfo(ListID.Trim());
+            Listinfo = info.Rows.Count > 0 ? info.Rows[0] : null;
+        }
+
+        public void EditFrameBrowseProvider()
+        {
+        }
+
         /// <summary>The code typed in the box.</summary>
         public string Value { get { return Text; } set { Text = value; } }
 
@@ -84,6 +105,13 @@ namespace DalnoLio
         public void SetFocus()
         {
             Focus();
+        }
+
+        /// <summary>Whether the box has the keyboard focus; setting true gives it the focus.</summary>
+        public bool IsFocus
+        {
+            get { return IsKeyboardFocusWithin; }
+            set { if (value) Focus(); }
         }
 
         public bool CanFocus()

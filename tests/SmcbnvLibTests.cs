@@ -1,0 +1,56 @@
+using System;
+using System.Data;
+using SmcbnvLib;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    public class SmcbnvLibTests
+    {
+        [Fact]
+        public void Canhbao_TextRoundTripsAndShortTextChangesNothing()
+        {
+            Canhbao cb = new Canhbao("SODUNOMAX", "1;30;131,331");
+            Assert.True(cb.IsCheck);
+            Assert.Equal(30, cb.SoNgay);
+            Assert.Equal("131,331", cb.Dstk);
+            Assert.Equal("1;30;131,331", cb.Text);
+            cb.Text = "0;5";
+            Assert.Equal("1;30;131,331", cb.Text);
+            cb.Text = "0;x;";
+            Assert.Equal("0;30;", cb.Text);
+            Assert.False(cb.IsNotify);
+            Assert.Equal("", new Canhbao("", "1;30;131").Text);
+        }
+
+        [Fact]
+        public void Nhacviec_TextRoundTrips()
+        {
+            Nhacviec nv = new Nhacviec("KHOASO", "1;15;5");
+            Assert.True(nv.IsCheck);
+            Assert.Equal(15, nv.TuNgay);
+            Assert.Equal(5, nv.SoNgay);
+            Assert.Equal("1;15;5", nv.Text);
+        }
+
+        static Nhacviec Row(string content, string canView)
+        {
+            DataTable t = new DataTable();
+            foreach (string c in new[] { "name", "content", "notify_text", "notify_text2", "can_view" }) t.Columns.Add(c);
+            return new Nhacviec(t.Rows.Add("KHOASO", content, "Khóa sổ", "Close the books", canView));
+        }
+
+        [Fact]
+        public void Nhacviec_IsNotifyOnlyInsideItsWindowOfTheMonthAndWhenPermitted()
+        {
+            int day = DateTime.Today.Day;
+            Assert.True(Row("1;" + day + ";1", "OK").IsNotify);
+            Assert.False(Row("1;" + day + ";1", "").IsNotify);
+            Assert.False(Row("0;" + day + ";1", "OK").IsNotify);
+            Assert.False(Row("1;" + day + ";0", "OK").IsNotify);
+            // The window is [TuNgay, TuNgay + SoNgay): one that ended yesterday is over.
+            Assert.False(Row("1;" + (day - 1) + ";1", "OK").IsNotify);
+            Assert.False(Row("1;32;5", "OK").IsNotify);
+        }
+    }
+}
