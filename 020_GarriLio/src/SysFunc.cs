@@ -273,14 +273,10 @@ namespace GarriLio
             return CheckInValidCode(code);
         }
 
-        /// <summary>The browse string of a voucher type's list, in the given language.</summary>
-        public static string GetStringBrowse(string ma_ct, string menuId, string language)
+        /// <summary>The browse settings row of a voucher type (its dmct row: sp_post, ...); null when the type is unknown.</summary>
+        public static DataRow GetStringBrowse(string ma_ct, string menuId, string language)
         {
-            var row = GetCommandInfo(menuId);
-            var column = language.Equals("V") ? "strbrowse" : "strbrowse2";
-            if (row != null && row.Table.Columns.Contains(column) && row[column].ToString().Trim() != "") return row[column].ToString().Trim();
-            var ct = StartupBase.SysObj.DmctInfo.Select("ma_ct = '" + ma_ct.Trim().Replace("'", "''") + "'").FirstOrDefault();
-            return ct != null && ct.Table.Columns.Contains(column) ? ct[column].ToString().Trim() : "";
+            return StartupBase.SysObj.DmctInfo.Select("ma_ct = '" + ma_ct.Trim().Replace("'", "''") + "'").FirstOrDefault();
         }
 
         public static T FindChild<T>(DependencyObject parent, string name) where T : FrameworkElement

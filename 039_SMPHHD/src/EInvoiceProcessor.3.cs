@@ -175,7 +175,7 @@ namespace SMPHHD
         }
         #endregion
         #region Hoa don dien tu
-        private static void SubmitEInvoice(string stt_rec, int st, X509Certificate2 chung_thuc)
+        private static void SubmitEInvoice(string stt_rec, int st, X509Certificate2 chung_thuc = null)
         {
             bool isSuccess;
             ProcessEInvoice(stt_rec, st, chung_thuc, out isSuccess);

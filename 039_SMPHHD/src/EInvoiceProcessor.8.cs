@@ -16,18 +16,18 @@ namespace SMPHHD
     public partial class EInvoiceProcessor : StartupBase
     {
         public static readonly MsgBoxEx Msg = new MsgBoxEx("SMPHHD");
-        static SqlCommand cmd = new SqlCommand();
-        private static bool chekacc = true;
+        protected static SqlCommand cmd = new SqlCommand();
+        protected static bool chekacc = true;
         public static string qshdddt = string.Empty;
-        static int M_KT_NGAY_HDDT = 0;
-        static int M_IMPORT_HDDT = 0;
-        private static ComInfo com = Sys.RegInfo.LoadReginfo(SysObj.M_ma_dvcs.Trim());
-        private static string stt_rec_hdb = string.Empty;
+        protected static int M_KT_NGAY_HDDT = 0;
+        protected static int M_IMPORT_HDDT = 0;
+        private static ComInfo com = Sys.RegInfo.LoadReginfo(SysObj.DvcsCode.Trim());
+        protected static string stt_rec_hdb = string.Empty;
         public static string M_TEN_CK = string.Empty;
         public static string Type_HD = "";
         public static int M_NHIEU_TS = 0;
         public static string M_EMAIL_RELEASED = string.Empty;
-        static bool isHuyHDDT = false;
+        protected static bool isHuyHDDT = false;
         public static bool M_READ_FC = false;
         public static string M_SD_HDDT = string.Empty;
         public static string M_SD_TOKEN = string.Empty;
@@ -40,8 +40,8 @@ namespace SMPHHD
         public static string M_TIEN_0_THUE = string.Empty;
         public static string M_THEM_CK_HDDT = string.Empty;
 
-        private static string ip_tien = "";
-        private static string ip_tien_nt = "";
+        protected static string ip_tien = "";
+        protected static string ip_tien_nt = "";
         public static string[] ds_ma_ct_dc_giam = "HD3;PNF;HD4;HD5;HD7;PX7".Split(';');
 
         public static string VoucherCode = string.Empty;
@@ -49,10 +49,10 @@ namespace SMPHHD
 
         public static string sttDieuChinh = string.Empty;
         public static DataTable DieuChinhInfo = null;
-        static string sttThayThe = string.Empty;
+        protected static string sttThayThe = string.Empty;
 
-        static string phThayThe = string.Empty;
-        static string phDieuChinh = string.Empty;
+        protected static string phThayThe = string.Empty;
+        protected static string phDieuChinh = string.Empty;
 
         public static string serial = string.Empty;
         public static string pattern = string.Empty;
@@ -63,12 +63,12 @@ namespace SMPHHD
         public static string M_RELEASED_FC = string.Empty;
         public static string M_TEMP_SUM_KM = string.Empty;
 
-        public static int[] NCC635 = new[] { 1, 4, 5 };
+        public static int[] SupplierTypeCodes = new[] { 1, 4, 5 };
         public static string[] error_list_fast = new string[] { "420", "435", "460", "601", "602", "604", "810" };
         public static string[] errCodeNotInList = new string[] { "1011", "131", "132", "133", "134", "135", "136", "152", "3000", "460", "500", "501", "502", "601", "602", "604", "611", "701", "702", "703", "705", "711", "730", "731", "78001", "78010", "78011", "78012", "78013", "78014", "78015", "78025", "800", "801", "802", "803", "804", "807", "808", "809", "812", "813", "814", "815", "816", "817", "818", "819", "835", "900", "901", "902" };
         static string[] _CtNhieuTs = null;
 
-        static string _dien_giai_loai_thue90 = "";
+        protected static string _dien_giai_loai_thue90 = "";
 
         public static string M_READ_LAN = string.Empty;
         public static string M_DVCS = string.Empty;
@@ -86,7 +86,7 @@ namespace SMPHHD
 
         public static string MesCV_Released=string.Empty;
 
-        private static void Post(int ispostck, string ma_ct, string _stt_rec)
+        protected static void Post(int ispostck, string ma_ct, string _stt_rec)
         {
             SqlCommand storedProcedure = null;
 

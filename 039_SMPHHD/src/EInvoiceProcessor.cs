@@ -13,9 +13,9 @@ namespace SMPHHD
     public partial class EInvoiceProcessor : StartupBase
 
     {
-        private static DataRow Command_strbrw;
+        protected static DataRow Command_strbrw;
         public static int M_TACHGOP_3507;
-        private static string ma_ctDieuChinh;
+        protected static string ma_ctDieuChinh;
         public static DataTable VoucherTable = new DataTable();
         public static DataSet dsSource0 = new DataSet();
         public static DataRow DmctInfo = null;

@@ -8,11 +8,8 @@ using System.Security.Cryptography;
 using GarriLio;
 using System.Data;
 using EvleRia;
-using EvleRia.Class;
 using System.Windows.Input;
 using GarviDor;
-using GarviDor.Err;
-using GarviDor.Err.Res;
 using System.Windows.Threading;
 
 namespace SMPHHD
@@ -66,7 +63,7 @@ namespace SMPHHD
             }
             else if (DalnoLio.Sys.Data.GetPasswordMd5Hash(txtpassword.Password) != StartupBase.SysObj.UserInfo.Rows[0]["password"].ToString())
             {
-                Msg.Show(385, "Mật khẩu không chính xác, vui lòng nhập lại mật khẩu!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                EInvoiceProcessor.Msg.Show(385, "Mật khẩu không chính xác, vui lòng nhập lại mật khẩu!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 txtpassword.SelectAll();
                 txtpassword.Focus();
                 return false;

@@ -107,6 +107,15 @@ namespace DalnoLio
             Focus();
         }
 
+        /// <summary>When set, the whole text is selected each time the box gets the keyboard focus.</summary>
+        public bool SelectAllOnFocus { get; set; }
+
+        protected override void OnGotKeyboardFocus(KeyboardFocusChangedEventArgs e)
+        {
+            base.OnGotKeyboardFocus(e);
+            if (SelectAllOnFocus) SelectAll();
+        }
+
         /// <summary>Whether the box has the keyboard focus; setting true gives it the focus.</summary>
         public bool IsFocus
         {

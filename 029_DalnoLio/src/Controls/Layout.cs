@@ -46,14 +46,26 @@ namespace DalnoLio
         }
     }
 
-    /// <summary>Attached FormVisibleState: the element shows only while its value is true.</summary>
+    /// <summary>
+    /// Attached FormVisibleState: the form state in which the element hides; "Closing" collapses it once its
+    /// window starts closing.
+    /// </summary>
     public static class VisibleAssist
     {
-        public static readonly DependencyProperty FormVisibleStateProperty = DependencyProperty.RegisterAttached("FormVisibleState", typeof(bool), typeof(VisibleAssist),
-            new PropertyMetadata(true, (d, e) => { if (d is UIElement) ((UIElement)d).Visibility = (bool)e.NewValue ? Visibility.Visible : Visibility.Collapsed; }));
+        public static readonly DependencyProperty FormVisibleStateProperty = DependencyProperty.RegisterAttached("FormVisibleState", typeof(string), typeof(VisibleAssist),
+            new PropertyMetadata(null, (d, e) =>
+            {
+                FrameworkElement element = d as FrameworkElement;
+                if (element == null || (string)e.NewValue != "Closing") return;
+                element.Loaded += (s, a) =>
+                {
+                    Window window = Window.GetWindow(element);
+                    if (window != null) window.Closing += (w, c) => element.Visibility = Visibility.Collapsed;
+                };
+            }));
 
-        public static bool GetFormVisibleState(DependencyObject obj) { return (bool)obj.GetValue(FormVisibleStateProperty); }
-        public static void SetFormVisibleState(DependencyObject obj, bool value) { obj.SetValue(FormVisibleStateProperty, value); }
+        public static string GetFormVisibleState(DependencyObject obj) { return (string)obj.GetValue(FormVisibleStateProperty); }
+        public static void SetFormVisibleState(DependencyObject obj, string value) { obj.SetValue(FormVisibleStateProperty, value); }
     }
 
     public class ExTabControl : XamTabControl

@@ -5,7 +5,7 @@ using DalnoLio;
 
 namespace EInvoice
 {
-    public partial class EInvoiceBridge : StartupBase
+    public partial class EInvoiceBridge : SMPHHD.EInvoiceProcessor
     {
         public static DataTable MergeDataTable(DataTable da1, DataTable da2)
         {
@@ -137,7 +137,7 @@ namespace EInvoice
         public static Int32 CheckPhanBo(String stt_rec)
         {
             Int32 count_pb = 0;
-            String v_ma_ct = M_MA_CT;
+            String v_ma_ct = VoucherCode;
             String list1 = "PN1;PN9;HD9;PN2;PN6;HD1;HD2;PC1;BN1;PT1;BC1;PNG;PNA;PNB;PNC;HDM;HDA;HDB;HDX;PXF;PNF;HD5";
             String list2 = "HD3;HD4;PN9;HD9;PC1;BN1;PT1;BC1;PXF";
 

@@ -9,6 +9,7 @@ using System.Windows.Automation.Peers;
 using EvleRia;
 using FastEInvoiceService;
 using DalnoLio;
+using SMPHHD;
 using GarviDor;
 using GarriLio;
 using SysLib;
@@ -16,7 +17,7 @@ using FInvoice = EvleRia.FInvoice;
 
 namespace EInvoice
 {
-    public partial class EInvoiceBridge : StartupBase
+    public partial class EInvoiceBridge : SMPHHD.EInvoiceProcessor
     {
         #region ProcessEInvoiceStatus
         /// <summary>
@@ -396,9 +397,9 @@ namespace EInvoice
                         // to ph81. Every other code ends on ph81 below.
                         if (string.IsNullOrEmpty(__table))
                         {
-                            if (M_MA_CT == "HD4" || M_MA_CT == "HDR")
+                            if (VoucherCode == "HD4" || VoucherCode == "HDR")
                                 __table = "ph21";
-                            if (M_MA_CT == "HD3" || M_MA_CT == "HD8")
+                            if (VoucherCode == "HD3" || VoucherCode == "HD8")
                                 __table = "ph81";
                         }
 
@@ -438,7 +439,7 @@ namespace EInvoice
                         // partners use adjustment type 4 and take the original invoice from
                         // VoucherTable. Those values override the ones read above and set
                         // phDieuChinh for the status update after success.
-                        if (M_MA_CT.Equals("HD7") || M_MA_CT.Equals("PX7"))
+                        if (VoucherCode.Equals("HD7") || VoucherCode.Equals("PX7"))
                         {
                             if (EInfo.Partner.Equals(2))
                             {
@@ -485,7 +486,7 @@ namespace EInvoice
                         // PX7 keep 4.
                         if (EInfo.Partner == 1 || EInfo.Partner == 3)
                         {
-                            switch (M_MA_CT)
+                            switch (VoucherCode)
                             {
                                 case "HD3":
                                 case "HD4":
@@ -504,7 +505,7 @@ namespace EInvoice
                         {
                             InvData.TableOption.Rows.Add("originalInvoice",
                                 FInvoice.GetKeySearch(sttDC));
-                            switch (M_MA_CT)
+                            switch (VoucherCode)
                             {
                                 case "HD3":
                                     InvData.TableOption.Rows.Add("adjustmentType", "1");
@@ -561,7 +562,7 @@ namespace EInvoice
 
                         if (EInfo.Partner == 5)
                         {
-                            switch (M_MA_CT)
+                            switch (VoucherCode)
                             {
                                 case "HD3":
                                     loai_dieu_chinh = 2;
@@ -959,7 +960,7 @@ namespace EInvoice
                                         InvData.TablePH.Rows[0]["m_phdbf"].ToString().Trim(),
                                         8,
                                         status_voucher);
-                                    Post(0, M_MA_CT, stt_rec);
+                                    Post(0, VoucherCode, stt_rec);
 
                                     if (InvData.TablePH.Columns.Contains("isdelete_voucher"))
                                     {
@@ -986,7 +987,7 @@ namespace EInvoice
                                     InvData.TablePH.Rows[0]["m_phdbf"].ToString().Trim(),
                                     8,
                                     3);
-                                    Post(0, M_MA_CT, stt_rec);
+                                    Post(0, VoucherCode, stt_rec);
                                     chekacc = true;
                                 }
                             }
@@ -1115,7 +1116,7 @@ namespace EInvoice
                     sqlCommand = new SqlCommand();
                     sqlCommand.CommandText = "Update_hddt";
                     sqlCommand.CommandType = CommandType.StoredProcedure;
-                    sqlCommand.Parameters.Add("@Ma_ct", SqlDbType.VarChar).Value = M_MA_CT;
+                    sqlCommand.Parameters.Add("@Ma_ct", SqlDbType.VarChar).Value = VoucherCode;
                     sqlCommand.Parameters.Add("@mau_hddt", SqlDbType.VarChar).Value = pattern_hddt;
                     sqlCommand.Parameters.Add("@so_seri_hddt", SqlDbType.VarChar).Value =
                         serial_hddt;
@@ -1243,7 +1244,7 @@ namespace EInvoice
                                 string STTREC = "";
                                 string MA_CT = "";
                                 string MA_PH = "";
-                                switch (M_MA_CT)
+                                switch (VoucherCode)
                                 {
                                     case "HD7":
                                     case "PX7":
@@ -1284,7 +1285,7 @@ namespace EInvoice
                     // A cancelled voucher was already reposted before the provider call.
                     if (st != 9)
                     {
-                        Post(0, M_MA_CT, stt_rec);
+                        Post(0, VoucherCode, stt_rec);
                     }
                     
                 }

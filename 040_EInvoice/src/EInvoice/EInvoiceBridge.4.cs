@@ -13,66 +13,8 @@ using SysLib;
 
 namespace EInvoice
 {
-    public partial class EInvoiceBridge : StartupBase
+    public partial class EInvoiceBridge : SMPHHD.EInvoiceProcessor
     {
-        #region Cap nhat huy tren he bao 
-
-        /// <summary>
-        /// Sends the cancelled vouchers in the table to the UpdateDestroyInfoHL procedure and then
-        /// clears DestroyInfo. It does nothing unless Partner is 4. A failed call is swallowed, so
-        /// callers get no error.
-        /// </summary>
-        private static void UpdateDestroyInfoHL(DataTable data, bool isbs)
-        {
-            // Builds "ma_ct,stt_rec" pairs joined by ';' with values trimmed. It reads through
-            // DefaultView, so any row filter on the table limits which vouchers are sent. Distinct
-            // drops repeated pairs, so a voucher with several rows is sent once.
-            var reclist = string.Join(";", (from x in data.DefaultView.Cast<DataRowView>()
-                                            select x["ma_ct"].ToString().Trim() + "," + x["stt_rec"].ToString().Trim()).Distinct().ToArray());
-
-            // An empty list never reaches the database. For the "bs" call, DestroyInfo must
-            // already hold a cancellation record; the plain call needs none.
-            if (!string.IsNullOrEmpty(reclist) && EInfo.Partner == 4 && (DestroyInfo.IsExistInfo() || !isbs))
-            {
-                try
-                {
-                    //[dbo].[UpdateDestroyInfoHL]
-                    //	@reclist varchar(max), --chuỗi thông tin ct, strt_rec duoc huy, ngan cach boi dau phay, them ngan cach boi dau cham phay
-                    //	@user_id int = null,
-                    //	@bs bit = null
-                    //a,b;c,d
-
-                    var command = new SqlCommand("exec [dbo].[UpdateDestroyInfoHL] @reclist");
-                    command.Parameters.Add("@reclist", SqlDbType.VarChar).Value = reclist;
-
-                    if (isbs)
-                    {
-                        // The procedure takes its arguments by position, so the order in this text
-                        // must stay @reclist, @user_id, @bs, @ly_do. The order of the
-                        // Parameters.Add calls does not matter.
-                        command.CommandText = "exec [dbo].[UpdateDestroyInfoHL] @reclist, @user_id, @bs, @ly_do";
-                        command.Parameters.Add("@bs", SqlDbType.Bit).Value = isbs;
-                        // Reads row 0 of UserInfo and of HuyTB. If either table is empty the
-                        // exception goes to the catch, so nothing is written and the state is
-                        // still reset.
-                        command.Parameters.Add("@user_id", SqlDbType.Int).Value = (int)StartupBase.SysObj.UserInfo.Rows[0]["user_id"];
-                        command.Parameters.Add("@ly_do", SqlDbType.NVarChar).Value = DestroyInfo.HuyTB.Rows[0]["ly_do"].ToString().Trim();
-                    }
-
-                    Sql.ExcuteNonQuery(command);
-                    // Reset runs on success and in the catch, so a cancellation reason never
-                    // carries over to the next call.
-                    DestroyInfo.Reset();
-                }
-                catch(Exception ex)
-                {
-                    DestroyInfo.Reset();
-                }
-            }
-
-        }
-        #endregion
-
         /// <summary>
         /// Fills the per-rate tax and amount columns on each invoice header in Tables[0] and
         /// recomputes line tax in Tables[1]. Lines link to their header when line "key" equals

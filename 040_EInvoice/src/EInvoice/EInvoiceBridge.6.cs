@@ -6,79 +6,14 @@ using DalnoLio;
 
 namespace EInvoice
 {
-    public partial class EInvoiceBridge : DalnoLio.StartupBase
+    public partial class EInvoiceBridge : SMPHHD.EInvoiceProcessor
     {
-        private static SqlCommand cmd = new SqlCommand();
-        private static bool chekacc = true;
-
         #region Phát hành hóa đơn điện tử
 
-        private static int M_KT_NGAY_HDDT = 0;
-        public static string qshdddt = string.Empty;
-        private static int M_IMPORT_HDDT = 0;
-
-        public static string M_TEN_CK = string.Empty;
-        public static int M_NHIEU_TS = 0;
-        public static string M_EMAIL_RELEASED = string.Empty;
-        public static bool M_READ_FC = false;
-        public static string M_SD_HDDT = string.Empty;
-        public static string M_SD_TOKEN = string.Empty;
-
-        public static string M_KHONG_THUE = string.Empty;
-        public static string M_KO_TINH_THUE = string.Empty;
-        public static string M_THUE_THUHO = string.Empty;
-        public static string M_THUE_TS_35 = string.Empty;
-        public static string M_THUE_TS_07 = string.Empty;
-        public static string M_TIEN_0_THUE = string.Empty;
-        public static string M_THEM_CK_HDDT = string.Empty;
-        public static string M_MA_CT = string.Empty;
-        public static string M_MA_QS = string.Empty;
-        public static string sttDieuChinh = string.Empty;
-        private static string sttThayThe = string.Empty;
-        private static string phThayThe = string.Empty;
-        private static string phDieuChinh = string.Empty;
-        
-        public static string serial = string.Empty;
-        public static string pattern = string.Empty;
-        public static string despattern = string.Empty;
-        public static string M_PH_HDDT_HD4 = string.Empty;
-        public static string M_RELEASED_FC = string.Empty;
-        public static string M_TEMP_SUM_KM = string.Empty;
-
         private static string[] VoucherMultiTaxRates = null;
-        
-        public static string M_READ_LAN = string.Empty;
-        public static string M_DVCS = string.Empty;
 
-        public static string _Para = string.Empty;
         public static readonly DalnoLio.MsgBoxEx Msg = new DalnoLio.MsgBoxEx("EVROTRO");
-        /// <summary>
-        /// Evaluated once when the class is first used. SysObj.M_ma_dvcs must be set by then, or
-        /// the type initializer fails.
-        /// </summary>
-        private static DalnoLio.ComInfo com = DalnoLio.Sys.RegInfo.LoadReginfo(SysObj.M_ma_dvcs.Trim());
-       
-        public static int Xuly0 = -1;
-     
-        private static string stt_rec_hdb = string.Empty;
-        public static string Type_HD = "";
-
-        public static int M_LIMIT_HDDT = 100;
-        public static int M_LIMIT_HDDT_CT = 300;
-
-        public static bool isWarringLT = false;
-
-        private static bool isHuyHDDT = false;
-        public static string M_NGAY_KY_HD = string.Empty;
-        public static int reUpdateNgayHT = 0;
-        private static string ip_tien = "";
-        private static string ip_tien_nt = "";
         public static string[] ds_ma_ct_dc_giam = "HD3;HD4;HD7;PX7".Split(new char[] { ';' });
-        private static string _dien_giai_loai_thue90 = "";
-        public  static string MesCV_Released = string.Empty;
-        public static  int M_EDIT_DC_TT = 0;
-        public static int[] SupplierTypeCodes = new int[] {1, 4, 5 };
-        public static string[] error_list_fast = new string[] { "420", "435", "460", "601", "602", "604", "810" };
         public static string[] errCodeNotInList = new string[] { "802" };
 
         public static void Post2(string so_ct_hddt, string ma_ct, string _stt_rec)
@@ -575,8 +510,8 @@ namespace EInvoice
                     data.Tables["detail"].Rows[i]["stt"] = i + 1;
                     // In multi-rate mode the rate comes from each line's thue_suati, so that
                     // column must exist. Otherwise every line takes the Master rate. The mode is
-                    // chosen by M_MA_CT, not by the data passed in.
-                    if (IsNhieuts(M_MA_CT)) data.Tables["detail"].Rows[i]["thue_suat"] = data.Tables["detail"].Rows[i]["thue_suati"];
+                    // chosen by VoucherCode, not by the data passed in.
+                    if (IsNhieuts(VoucherCode)) data.Tables["detail"].Rows[i]["thue_suat"] = data.Tables["detail"].Rows[i]["thue_suati"];
                     else data.Tables["detail"].Rows[i]["thue_suat"] = _thue_sut;
                     data.Tables["detail"].Rows[i]["t_thue"] = data.Tables["detail"].Rows[i]["thue"];
                 }

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using System.Xml.Serialization;
 using System.Data.SqlClient;
 using DalnoLio;
+using SMPHHD;
 using System.Reflection;
 using System.Net.Mail;
 using GarriLio;
@@ -13,14 +14,11 @@ using Microsoft.CSharp.RuntimeBinder;
 using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
 using DataTable = System.Data.DataTable;
 using Image = System.Drawing.Image;
-using SmErrorHandle;
-using SmRegistry;
-using GarriLio.Controls;
 using EvleRia;
 
 namespace EInvoice
 {
-    public partial class EInvoiceBridge : DalnoLio.StartupBase
+    public partial class EInvoiceBridge : SMPHHD.EInvoiceProcessor
     {
 
         public static string[] List_ct_nhieu_ts
@@ -124,7 +122,7 @@ namespace EInvoice
                 M_TACHGOP_3507 = int.Parse(SysObj.GetOption("M_TACHGOP_3507").ToString().Trim());
 
                 // Only VNPT reads this option. Every other partner gets an empty value.
-                if (EvleRia.EInfo.Partner.Equals(PartnerCode.VNPT))
+                if (EvleRia.EInfo.Partner.Equals(1))
                     M_TIEN_0_THUE = SysObj.GetOption("M_TIEN_0_THUE").ToString().Trim();
                 else
                     M_TIEN_0_THUE = string.Empty;
@@ -141,7 +139,7 @@ namespace EInvoice
 
                 // Must come after M_NGAY_KY_HD is read, because it overrides that setting for VNPT
                 // when a token is used.
-                if (EInfo.Partner == PartnerCode.VNPT && M_SD_TOKEN == "1") M_NGAY_KY_HD = "0";
+                if (EInfo.Partner == 1 && M_SD_TOKEN == "1") M_NGAY_KY_HD = "0";
 
                 M_MUTI_TAX_HDDT = SysObj.GetOption("M_MUTI_TAX_HDDT").ToString().Trim();
 
@@ -235,8 +233,8 @@ namespace EInvoice
 
         public static void ky_lai(int st, DataSet dsSource, string msbm, string type_hd)
         {
-            InvData.msbm = msbm;
-            InvData2.msbm = msbm;
+            InvData.InvoiceKey = msbm;
+            InvData2.InvoiceKey = msbm;
             // Same as the three-argument overload once msbm has been set on both InvData and
             // InvData2.
             ProcessEI(st, dsSource, type_hd, false);
@@ -295,32 +293,5 @@ namespace EInvoice
             // Defaults the last argument to false.
             ProcessEI(st, dsSource, _type_hd, false);
         }
-
-        #region -- PRIVATE MEMBER --
-
-        private static DataRow Command_strbrw;
-        public static int M_TACHGOP_3507;
-        private static string ma_ctDieuChinh;
-        private static DataTable VoucherTable;
-        public static DataSet dsSource0;
-        public static DataRow DmctInfo;
-        public static DateTime M_ngay_ct0;
-        public static string BaseCurrencyCode;
-        public static int M_USER_ID;
-        public static DataTable dtInfo;
-        public static DataSet DsTrans;
-        public static DataTable dtVoucherEdit_hddt;
-        public static DataTable dtVoucherEdit_postct00;
-        public static DataTable dtVoucherEdit_sdhddt;
-        public static DataTable dtVoucher_released;
-        public static DataTable dtCheck_DC;
-        public static DataTable dtCheck_TT;
-        public static DataTable getTagHDDT;
-        public static string M_MUTI_TAX_HDDT;
-        public static string M_STT_GHICHU;
-        public static DateTime M_DATE_PH_HDDT;
-        public static int _getst;
-        public static DataTable daDmPostHDDT;
-        #endregion
     }
 }

@@ -9,15 +9,15 @@ using GarriLio;
 using FastEInvoiceService;
 using System.Data.SqlClient;
 using System.Windows.Media.Animation;
-using EVROTRO.EVROTRO1;
 using DalnoLio;
+using SMPHHD;
 using GarviDor;
 using System.Linq;
 
 
-namespace EVROTRO
+namespace EInvoice
 {
-public partial class EVROTRO : DalnoLio.StartupBase
+public partial class EInvoiceBridge : SMPHHD.EInvoiceProcessor
 {
     /// <summary>
     /// Sends the prepared records to the e-invoice provider for one action code st: 2 issues new
@@ -263,7 +263,7 @@ public partial class EVROTRO : DalnoLio.StartupBase
                     break;
                 case 3://Điều chỉnh
 
-                    M_MA_CT = InvData2.TablePH.Rows[0]["ma_ct"].ToString().Trim();
+                    VoucherCode = InvData2.TablePH.Rows[0]["ma_ct"].ToString().Trim();
 
                     #region Khai báo loại điều chỉnh
                     // The adjustment kind defaults to 3 (information). It becomes 4 below for
@@ -273,9 +273,9 @@ public partial class EVROTRO : DalnoLio.StartupBase
                     // Finds the invoice being adjusted (stt_rec_hdb). HD4 and HDR read from ph21,
                     // and every other voucher type reads from ph81.
                     string sqlhp1 = "select mau_hddt, so_seri_hddt, so_ct_hddt, ngay_ct from ph81 where stt_rec=@stt_rec";
-                    if (M_MA_CT == "HD4" || M_MA_CT == "HDR")
+                    if (VoucherCode == "HD4" || VoucherCode == "HDR")
                         sqlhp1 = "select mau_hddt, so_seri_hddt, so_ct_hddt, ngay_ct from ph21 where stt_rec=@stt_rec";
-                    if (M_MA_CT == "HD3" || M_MA_CT == "HD8")
+                    if (VoucherCode == "HD3" || VoucherCode == "HD8")
                         sqlhp1 = "select mau_hddt, so_seri_hddt, so_ct_hddt, ngay_ct from ph81 where stt_rec=@stt_rec";
 
                     SqlCommand ophp1 = new SqlCommand(sqlhp1);
@@ -306,22 +306,22 @@ public partial class EVROTRO : DalnoLio.StartupBase
                         InvData2.data.Tables["Master"].Rows[0]["ngay_hddt0"] = ngay_ct;
                     }
 
-                    // For HD7/PX7 the original invoice comes from tbdctt, not from ph81/ph21. The
+                    // For HD7/PX7 the original invoice comes from VoucherTable, not from ph81/ph21. The
                     // adjusted record and its header table are then taken from there, and the
                     // table is used to update its status after the send.
-                    if (M_MA_CT.Equals("HD7") || M_MA_CT.Equals("PX7"))
+                    if (VoucherCode.Equals("HD7") || VoucherCode.Equals("PX7"))
                     {
                         adjusttype = 4; //loại điều chỉnh (4: giảm tăng)
-                        // If tbdctt is empty, the ph81/ph21 values found above are still sent,
+                        // If VoucherTable is empty, the ph81/ph21 values found above are still sent,
                         // with adjusttype 4.
-                        if (tbdctt.Rows.Count > 0)
+                        if (VoucherTable.Rows.Count > 0)
                         {
-                            pattern = pattern == string.Empty ? tbdctt.Rows[0]["mau_hddt"].ToString().Trim() : pattern;
-                            serial = serial == string.Empty ? tbdctt.Rows[0]["so_seri_hddt"].ToString().Trim() : serial;
-                            soct_hddt = tbdctt.Rows[0]["so_ct_hddt"].ToString().Trim();
-                            ngay_ct = DateTime.Parse(tbdctt.Rows[0]["ngay_ct"].ToString().Trim()).ToString("yyyy-MM-dd");
+                            pattern = pattern == string.Empty ? VoucherTable.Rows[0]["mau_hddt"].ToString().Trim() : pattern;
+                            serial = serial == string.Empty ? VoucherTable.Rows[0]["so_seri_hddt"].ToString().Trim() : serial;
+                            soct_hddt = VoucherTable.Rows[0]["so_ct_hddt"].ToString().Trim();
+                            ngay_ct = DateTime.Parse(VoucherTable.Rows[0]["ngay_ct"].ToString().Trim()).ToString("yyyy-MM-dd");
                             sttRecDt = sttDieuChinh;
-                            phDieuChinh = tbdctt.Rows[0]["ph"].ToString();
+                            phDieuChinh = VoucherTable.Rows[0]["ph"].ToString();
                         }
                     }
                     #endregion
@@ -334,7 +334,7 @@ public partial class EVROTRO : DalnoLio.StartupBase
                         // option rows, not as Master columns.
                         InvData2.TableOption.Rows.Add("originalInvoice", FInvoice.GetKeySearch(sttRecDt));
                         //Loại điều chỉnh 1: Giảm, 2:Tăng, 3:Thông tin
-                        switch (M_MA_CT)
+                        switch (VoucherCode)
                         {
                             case "HD3":
                             case "HD4":
@@ -441,7 +441,7 @@ public partial class EVROTRO : DalnoLio.StartupBase
                     }
                     break;
                 case 4: //thay thế
-                    M_MA_CT = InvData2.TablePH.Rows[0]["ma_ct"].ToString().Trim();
+                    VoucherCode = InvData2.TablePH.Rows[0]["ma_ct"].ToString().Trim();
                     
                     // Replace mode passed to EIReplace. It is always 1 here.
                     int thaythe = 1;
@@ -748,8 +748,8 @@ public partial class EVROTRO : DalnoLio.StartupBase
                     oCommand = new SqlCommand();
                     oCommand.CommandText = "Update_hddt";
                     oCommand.CommandType = CommandType.StoredProcedure;
-                    M_MA_CT = InvData2.TablePH.Rows[i]["ma_ct"].ToString().Trim();
-                    oCommand.Parameters.Add("@Ma_ct", SqlDbType.VarChar).Value = M_MA_CT;
+                    VoucherCode = InvData2.TablePH.Rows[i]["ma_ct"].ToString().Trim();
+                    oCommand.Parameters.Add("@Ma_ct", SqlDbType.VarChar).Value = VoucherCode;
                     oCommand.Parameters.Add("@mau_hddt", SqlDbType.VarChar).Value = pattern1;
                     oCommand.Parameters.Add("@so_seri_hddt", SqlDbType.VarChar).Value = serial1;
                     oCommand.Parameters.Add("@so_ct_hddt", SqlDbType.VarChar).Value = so_ct_hddt1.PadLeft(SysObj.GetDatabaseFieldLength("so_ct"), ' ');
@@ -773,7 +773,7 @@ public partial class EVROTRO : DalnoLio.StartupBase
                     switch (st)
                     {
                         case 3: //Cập nhật hóa đơn bị điều chỉnh
-                            switch (M_MA_CT)
+                            switch (VoucherCode)
                             {
                                 case "HD7":
                                 case "PX7":
@@ -814,15 +814,15 @@ public partial class EVROTRO : DalnoLio.StartupBase
                                 string maCtTemp = "";
                                 string phTemp = "";
                                 // lấy thông tin để cập nhật lại hóa đơn bị điều chỉnh
-                                switch (M_MA_CT)
+                                switch (VoucherCode)
                                 {
                                     case "HD7":
                                     case "PX7":
                                         sttdcTemp = InvData2.TablePH.Rows[i]["stt_rec_dc"].ToString().Trim();
                                         maCtTemp = InvData2.TablePH.Rows[i]["ma_ct_dc"].ToString().Trim();
-                                        // tbdctt is replaced by an empty table, so the adjustment
+                                        // VoucherTable is replaced by an empty table, so the adjustment
                                         // data loaded for the screen is discarded.
-                                        tbdctt = new DataTable();
+                                        VoucherTable = new DataTable();
                                         SqlCommand cmdGetHdInfor = new SqlCommand("exec GetHdInfor @ma_ct, @stt_rec");
                                         cmdGetHdInfor.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = maCtTemp;
                                         cmdGetHdInfor.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = sttdcTemp;

@@ -5,6 +5,7 @@ using System.Xml.Linq;
 using System.Data.SqlClient;
 using System.Data;
 using DalnoLio;
+using SMPHHD;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Controls;
@@ -21,14 +22,13 @@ using System.Xml.XPath;
 using System.Xml.Schema;
 using System.Net.Mail;
 using System.Security.Cryptography.X509Certificates;
-using ex_msi_service;
 
-namespace EVROTRO
+namespace EInvoice
 {
     /// <summary>
     /// Class EVROTRO - Startup class 
     /// </summary>
-    public partial class EVROTRO : StartupBase
+    public partial class EInvoiceBridge : SMPHHD.EInvoiceProcessor
     {
         /// <summary>
         /// Runs one electronic delivery-note action on the tagged rows of dsSource: st 2 issues, 3
@@ -142,7 +142,7 @@ namespace EVROTRO
                         // The already-issued check applies only when msbm is empty and the action
                         // is not a cancel. Once it fires, the remaining rows are not checked
                         // further.
-                        if (InvData.msbm == string.Empty && M_KT_DAPH == 1 && st != 9 && checkVoucher_Released(dw["ma_ct"].ToString().Trim(), dw["stt_rec"].ToString().Trim(), dw["so_ct"].ToString().Trim()))
+                        if (InvData.InvoiceKey == string.Empty && M_KT_DAPH == 1 && st != 9 && checkVoucher_Released(dw["ma_ct"].ToString().Trim(), dw["stt_rec"].ToString().Trim(), dw["so_ct"].ToString().Trim()))
                             isRelease2 = true;
                         if (!isRelease2)
                         {
@@ -223,11 +223,11 @@ namespace EVROTRO
                 {
                     DsTrans = dsSource;
                 }
-                else if (M_RELOAD_VOUCHER == 1 && InvData.msbm != string.Empty)
+                else if (M_RELOAD_VOUCHER == 1 && InvData.InvoiceKey != string.Empty)
                 {
                     DsTrans = dsSource;
                 }
-                else if (M_RELOAD_VOUCHER == 1 && InvData.msbm == string.Empty)
+                else if (M_RELOAD_VOUCHER == 1 && InvData.InvoiceKey == string.Empty)
                 {
                     // Rebuilds DsTrans from two sources. Unchanged vouchers come straight from the
                     // grid. Vouchers changed since they were loaded are read again through the
@@ -456,11 +456,11 @@ namespace EVROTRO
                 }
             }
 
-            // M_MA_CT comes from the first tagged row. The branches under case 3 and case 4
+            // VoucherCode comes from the first tagged row. The branches under case 3 and case 4
             // dispatch on it.
             DataRow getMA_CT = DsTrans.Tables[0].Rows.Cast<DataRow>().FirstOrDefault(x => x.Field<bool>("tag"));
             if (getMA_CT != null)
-                M_MA_CT = (string)getMA_CT["ma_ct"];
+                VoucherCode = (string)getMA_CT["ma_ct"];
 
             if (IsPreview)
                 EInfo.IsPreview = 1;
@@ -524,7 +524,7 @@ namespace EVROTRO
                 // serial, e.g. last 120 means the first selected voucher should be 121. so_ct must
                 // parse as an integer. If the user accepts, isWarringLT stops case 2 from asking
                 // again.
-                if (dt_tag.Rows.Count > 0 && st != 9 && InvData.msbm == string.Empty)
+                if (dt_tag.Rows.Count > 0 && st != 9 && InvData.InvoiceKey == string.Empty)
                 {
                     tagsize = int.Parse(dt_tag.Rows[0]["so_ct"].ToString());
                     var cmd = new SqlCommand("SELECT so_ct_hddt from dmscthddt WHERE mau_hddt = @mau_hddt and so_seri_hddt = @so_seri_hddt");
@@ -721,9 +721,9 @@ namespace EVROTRO
                                             cmd.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = stt_rec_hdb;
                                             // The adjusted document is looked up as HD1 for HD4
                                             // and HDR, and as HDA for HD3 and HD8.
-                                            if (M_MA_CT == "HD4" || M_MA_CT == "HDR")
+                                            if (VoucherCode == "HD4" || VoucherCode == "HDR")
                                                 cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = "HD1";
-                                            if (M_MA_CT == "HD3" || M_MA_CT == "HD8")
+                                            if (VoucherCode == "HD3" || VoucherCode == "HD8")
                                                 cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = "HDA";
                                             DataTable tbdc = Sql.ExcuteReader(cmd).Tables[0];
                                             if (tbdc.Rows.Count > 0)
@@ -744,14 +744,14 @@ namespace EVROTRO
                                                             case "0":
                                                                 if (dt_tag.Columns.Contains("isrecieve_mail_hddt"))
                                                                     update_recieve_mail(dt_tag.DefaultView[0]["ma_ct"].ToString(), dt_tag.DefaultView[0]["stt_rec"].ToString(), dt_tag.DefaultView[0]["isrecieve_mail_hddt"].ToString());
-                                                                HDDT(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, null);
+                                                                ProcessEInvoiceStatus(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, null);
                                                                 UpdateInvReleased(dt_tag.DefaultView[0]["ma_ct"].ToString().Trim(), dt_tag.DefaultView[0]["stt_rec"].ToString().Trim(), 0);
                                                                 break;
                                                             case "1":
                                                                 X509Certificate2 certificate = null;
                                                                 if (EInfo.IsPreview != 1)
                                                                 {
-                                                                    certificate = EInvoice.GetCertificate();
+                                                                    certificate = EvleRia.EInvoice.GetCertificate();
                                                                     if (certificate == null)
                                                                     {
                                                                         Unlock_Released(getTagHDDT);
@@ -760,7 +760,7 @@ namespace EVROTRO
                                                                 }
                                                                 if (dt_tag.Columns.Contains("isrecieve_mail_hddt"))
                                                                     update_recieve_mail(dt_tag.DefaultView[0]["ma_ct"].ToString(), dt_tag.DefaultView[0]["stt_rec"].ToString(), dt_tag.DefaultView[0]["isrecieve_mail_hddt"].ToString());
-                                                                HDDT(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, certificate);
+                                                                ProcessEInvoiceStatus(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, certificate);
                                                                 UpdateInvReleased(dt_tag.DefaultView[0]["ma_ct"].ToString().Trim(), dt_tag.DefaultView[0]["stt_rec"].ToString().Trim(), 0);
                                                                 break;
                                                         }
@@ -847,7 +847,7 @@ namespace EVROTRO
                                             }
                                             break;
                                         case "1":
-                                            certificate = EInvoice.GetCertificate();
+                                            certificate = EvleRia.EInvoice.GetCertificate();
                                             if (certificate == null)
                                             {
                                                 Unlock_Released(getTagHDDT);
@@ -898,9 +898,9 @@ namespace EVROTRO
                                             string ngayHT = string.Empty;
                                             for (int i = 0; i < dt_tag.Rows.Count; i++)
                                             {
-                                                // M_MA_CT is reset per row, since one batch may mix
+                                                // VoucherCode is reset per row, since one batch may mix
                                                 // voucher types.
-                                                M_MA_CT = dt_tag.Rows[i]["ma_ct"].ToString().Trim();
+                                                VoucherCode = dt_tag.Rows[i]["ma_ct"].ToString().Trim();
                                                 if (M_KT_NGAY_HDDT == 1)
                                                 {
                                                     string so_seri = dt_tag.Rows[i]["so_seri"].ToString().Trim();
@@ -914,7 +914,7 @@ namespace EVROTRO
                                                 }
                                                 if (dt_tag.Columns.Contains("isrecieve_mail_hddt"))
                                                     update_recieve_mail(dt_tag.Rows[i]["ma_ct"].ToString(), dt_tag.Rows[i]["stt_rec"].ToString(), dt_tag.Rows[i]["isrecieve_mail_hddt"].ToString());
-                                                HDDT(dt_tag.Rows[i]["stt_rec"].ToString(), st, null);
+                                                ProcessEInvoiceStatus(dt_tag.Rows[i]["stt_rec"].ToString(), st, null);
                                                 UpdateInvReleased(dt_tag.Rows[i]["ma_ct"].ToString().Trim(), dt_tag.Rows[i]["stt_rec"].ToString().Trim(), 0);
                                                 if (chekacc == true)
                                                     DropRowFromFrame(dsSource, dt_tag.Rows[i]["stt_rec"].ToString());
@@ -938,7 +938,7 @@ namespace EVROTRO
                                                 }
                                                 else
                                                 {
-                                                    certificate = EInvoice.GetCertificate();
+                                                    certificate = EvleRia.EInvoice.GetCertificate();
                                                     if (certificate == null)
                                                     {
                                                         Unlock_Released(getTagHDDT);
@@ -950,7 +950,7 @@ namespace EVROTRO
                                             bool isSuccess = true;
                                             for (int i = 0; i < dt_tag.Rows.Count; i++)
                                             {
-                                                M_MA_CT = dt_tag.Rows[i]["ma_ct"].ToString().Trim();
+                                                VoucherCode = dt_tag.Rows[i]["ma_ct"].ToString().Trim();
                                                 if (M_KT_NGAY_HDDT == 1)
                                                 {
                                                     string so_seri = dt_tag.Rows[i]["so_seri"].ToString().Trim();
@@ -964,7 +964,7 @@ namespace EVROTRO
                                                 }
                                                 if (dt_tag.Columns.Contains("isrecieve_mail_hddt"))
                                                     update_recieve_mail(dt_tag.Rows[i]["ma_ct"].ToString(), dt_tag.Rows[i]["stt_rec"].ToString(), dt_tag.Rows[i]["isrecieve_mail_hddt"].ToString());
-                                                HDDT(dt_tag.Rows[i]["stt_rec"].ToString(), st, certificate);
+                                                ProcessEInvoiceStatus(dt_tag.Rows[i]["stt_rec"].ToString(), st, certificate);
                                                 UpdateInvReleased(dt_tag.Rows[i]["ma_ct"].ToString().Trim(), dt_tag.Rows[i]["stt_rec"].ToString().Trim(), 0);
                                                 if (chekacc == true)
                                                     DropRowFromFrame(dsSource, dt_tag.Rows[i]["stt_rec"].ToString());
@@ -1012,14 +1012,14 @@ namespace EVROTRO
                         string ngayHT2 = string.Empty;
                         string so_seri2 = string.Empty;
                         string mau_hddt2 = string.Empty;
-                        switch (M_MA_CT)
+                        switch (VoucherCode)
                         {
                             #region "case_pt3"
                             case "HD7":
                             case "PX7":
                                 sttDieuChinh = dt_tag.DefaultView[0]["stt_rec_dc"].ToString();
                                 ma_ctDieuChinh = dt_tag.DefaultView[0]["ma_ct_dc"].ToString();
-                                tbdctt = new DataTable();
+                                VoucherTable = new DataTable();
                                 SqlCommand cmdHd = new SqlCommand("exec GetHdInfor @ma_ct, @stt_rec");
                                 cmdHd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = ma_ctDieuChinh;
                                 cmdHd.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = sttDieuChinh;
@@ -1034,7 +1034,7 @@ namespace EVROTRO
                                 else kt = false;
                                 if (kt)
                                 {
-                                    tbdctt = dsdctt.Tables[0];
+                                    VoucherTable = dsdctt.Tables[0];
                                     // With M_EDIT_DC_TT 0, an adjusted document that already has
                                     // an entry in the replacement table (dmpxtt for ISSUE, dmhdtt
                                     // otherwise) cannot be adjusted again.
@@ -1079,7 +1079,7 @@ namespace EVROTRO
                                                     update_recieve_mail(dt_tag.DefaultView[0]["ma_ct"].ToString(),
                                                         dt_tag.DefaultView[0]["stt_rec"].ToString(),
                                                         dt_tag.DefaultView[0]["isrecieve_mail_hddt"].ToString());
-                                                HDDT(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, null);
+                                                ProcessEInvoiceStatus(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, null);
                                                 UpdateInvReleased(dt_tag.DefaultView[0]["ma_ct"].ToString().Trim(),
                                                     dt_tag.DefaultView[0]["stt_rec"].ToString().Trim(), 0);
                                                 break;
@@ -1087,7 +1087,7 @@ namespace EVROTRO
                                                 X509Certificate2 certificate = null;
                                                 if (EInfo.Partner != 6 && EInfo.IsPreview != 1)
                                                 {
-                                                    certificate = EInvoice.GetCertificate();
+                                                    certificate = EvleRia.EInvoice.GetCertificate();
                                                     if (certificate == null)
                                                     {
                                                         Unlock_Released(getTagHDDT);
@@ -1112,7 +1112,7 @@ namespace EVROTRO
                                                     update_recieve_mail(dt_tag.DefaultView[0]["ma_ct"].ToString(),
                                                         dt_tag.DefaultView[0]["stt_rec"].ToString(),
                                                         dt_tag.DefaultView[0]["isrecieve_mail_hddt"].ToString());
-                                                HDDT(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, certificate);
+                                                ProcessEInvoiceStatus(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, certificate);
                                                 UpdateInvReleased(dt_tag.DefaultView[0]["ma_ct"].ToString().Trim(),
                                                     dt_tag.DefaultView[0]["stt_rec"].ToString().Trim(), 0);
                                                 break;
@@ -1132,9 +1132,9 @@ namespace EVROTRO
                                 }
                                 else
                                 {
-                                    string despattern3 = tbdctt != null && tbdctt.Rows.Count > 0 &&
-                                                 tbdctt.DefaultView[0]["so_ct_hddt"].ToString().Trim() != string.Empty
-                                        ? tbdctt.DefaultView[0]["so_ct_hddt"].ToString().Trim()
+                                    string despattern3 = VoucherTable != null && VoucherTable.Rows.Count > 0 &&
+                                                 VoucherTable.DefaultView[0]["so_ct_hddt"].ToString().Trim() != string.Empty
+                                        ? VoucherTable.DefaultView[0]["so_ct_hddt"].ToString().Trim()
                                         : dt_tag.DefaultView[0]["so_ct"].ToString().Trim();
                                     Unlock_Released(getTagHDDT);
                                     Msg.Show(3291, "Qui trình điều chỉnh của phiếu xuất số [" + despattern3 + "] không hợp lệ!",
@@ -1184,9 +1184,9 @@ namespace EVROTRO
                                         cmd = new SqlCommand("checkIsAdjust");
                                         cmd.CommandType = CommandType.StoredProcedure;
                                         cmd.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = stt_rec_hdb;
-                                        if (M_MA_CT == "HD4" || M_MA_CT == "HDR")
+                                        if (VoucherCode == "HD4" || VoucherCode == "HDR")
                                             cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = despattern2 == "" ? "HD1" : despattern2;
-                                        if (M_MA_CT == "HD3" || M_MA_CT == "HD8")
+                                        if (VoucherCode == "HD3" || VoucherCode == "HD8")
                                             cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = despattern2 == "" ? "HDA" : despattern2;
 
                                         DataTable tbdc = Sql.ExcuteReader(cmd).Tables[0];
@@ -1232,14 +1232,14 @@ namespace EVROTRO
                                                         }
                                                         if (dt_tag.Columns.Contains("isrecieve_mail_hddt"))
                                                             update_recieve_mail(dt_tag.DefaultView[0]["ma_ct"].ToString(), dt_tag.DefaultView[0]["stt_rec"].ToString(), dt_tag.DefaultView[0]["isrecieve_mail_hddt"].ToString());
-                                                        HDDT(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, null);
+                                                        ProcessEInvoiceStatus(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, null);
                                                         UpdateInvReleased(dt_tag.DefaultView[0]["ma_ct"].ToString().Trim(), dt_tag.DefaultView[0]["stt_rec"].ToString().Trim(), 0);
                                                         break;
                                                         case "1":
                                                         X509Certificate2 certificate = null;
                                                         if (EInfo.Partner != 6 && EInfo.IsPreview != 1)
                                                         {
-                                                            certificate = EInvoice.GetCertificate();
+                                                            certificate = EvleRia.EInvoice.GetCertificate();
                                                             if (certificate == null)
                                                             {
                                                                 Unlock_Released(getTagHDDT);
@@ -1258,7 +1258,7 @@ namespace EVROTRO
                                                         }
                                                         if(dt_tag.Columns.Contains("isrecieve_mail_hddt"))
                                                             update_recieve_mail(dt_tag.DefaultView[0]["ma_ct"].ToString(), dt_tag.DefaultView[0]["stt_rec"].ToString(), dt_tag.DefaultView[0]["isrecieve_mail_hddt"].ToString());
-                                                        HDDT(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, certificate);
+                                                        ProcessEInvoiceStatus(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, certificate);
                                                         UpdateInvReleased(dt_tag.DefaultView[0]["ma_ct"].ToString().Trim(), dt_tag.DefaultView[0]["stt_rec"].ToString().Trim(), 0);
                                                         break;
                                                     }
@@ -1305,7 +1305,7 @@ namespace EVROTRO
                     case 4:
                         // A replacement voucher HDS must name the document it replaces in
                         // so_ct_dc. chekacc is also cleared here.
-                        if (M_MA_CT == "HDS")
+                        if (VoucherCode == "HDS")
                         {
                             if (string.IsNullOrEmpty(dt_tag.DefaultView[0]["so_ct_dc"].ToString().Trim()))
                             {
@@ -1361,7 +1361,7 @@ namespace EVROTRO
                             myDictionary.Add("PXE", "PH85");
                             myDictionary.Add("PXV", "PH95");
 
-                            var values = myDictionary.Where(x => x.Key == M_MA_CT);
+                            var values = myDictionary.Where(x => x.Key == VoucherCode);
                             string table = "";
                             foreach (var value in values)
                             {
@@ -1398,14 +1398,14 @@ namespace EVROTRO
                                 case "0":
                                     if (dt_tag.Columns.Contains("isrecieve_mail_hddt"))
                                         update_recieve_mail(dt_tag.DefaultView[0]["ma_ct"].ToString(), dt_tag.DefaultView[0]["stt_rec"].ToString(), dt_tag.DefaultView[0]["isrecieve_mail_hddt"].ToString());
-                                    HDDT(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, null);
+                                    ProcessEInvoiceStatus(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, null);
                                     UpdateInvReleased(dt_tag.DefaultView[0]["ma_ct"].ToString().Trim(), dt_tag.DefaultView[0]["stt_rec"].ToString().Trim(), 0);
                                     break;
                                 case "1":
                                     X509Certificate2 certificate = null;
                                     if (EInfo.Partner != 6 && EInfo.IsPreview != 1)
                                     {
-                                        certificate = EInvoice.GetCertificate();
+                                        certificate = EvleRia.EInvoice.GetCertificate();
                                         if (certificate == null)
                                         {
                                             Unlock_Released(getTagHDDT);
@@ -1414,7 +1414,7 @@ namespace EVROTRO
                                     }
                                     if (dt_tag.Columns.Contains("isrecieve_mail_hddt"))
                                         update_recieve_mail(dt_tag.DefaultView[0]["ma_ct"].ToString(), dt_tag.DefaultView[0]["stt_rec"].ToString(), dt_tag.DefaultView[0]["isrecieve_mail_hddt"].ToString());
-                                    HDDT(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, certificate);
+                                    ProcessEInvoiceStatus(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, certificate);
                                     UpdateInvReleased(dt_tag.DefaultView[0]["ma_ct"].ToString().Trim(), dt_tag.DefaultView[0]["stt_rec"].ToString().Trim(), 0);
                                     break;
                                 default: break;
@@ -1478,7 +1478,7 @@ namespace EVROTRO
                             {
                                 Msg.Show(3012, "Hệ thống sẽ xác thực các hóa đơn đang được chọn [" + despattern + "], bạn có chắc chắn thực hiện không?"
                                      , MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                                selectedCert = EInvoice.GetCertificate();
+                                selectedCert = EvleRia.EInvoice.GetCertificate();
                                 if (selectedCert == null)
                                 {
                                     Unlock_Released(getTagHDDT);
@@ -1487,7 +1487,7 @@ namespace EVROTRO
                             }
                             if (EInfo.Partner == 4 && iRows > 1)
                                 HDDT2(dt_tag, st, selectedCert);
-                            else HDDT(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, selectedCert);
+                            else ProcessEInvoiceStatus(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, selectedCert);
                             UpdateInvReleased(dt_tag.DefaultView[0]["ma_ct"].ToString().Trim(), dt_tag.DefaultView[0]["stt_rec"].ToString().Trim(), 0);
                             if (chekacc == true)
                             {

@@ -17,10 +17,68 @@ using FastEInvoiceService;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace EInvoice
+namespace SMPHHD
 {
-    public partial class EInvoiceBridge : StartupBase
+    public partial class EInvoiceProcessor : StartupBase
     {
+        #region Cap nhat huy tren he bao 
+
+        /// <summary>
+        /// Sends the cancelled vouchers in the table to the UpdateDestroyInfoHL procedure and then
+        /// clears DestroyInfo. It does nothing unless Partner is 4. A failed call is swallowed, so
+        /// callers get no error.
+        /// </summary>
+        protected static void UpdateDestroyInfoHL(DataTable data, bool isbs)
+        {
+            // Builds "ma_ct,stt_rec" pairs joined by ';' with values trimmed. It reads through
+            // DefaultView, so any row filter on the table limits which vouchers are sent. Distinct
+            // drops repeated pairs, so a voucher with several rows is sent once.
+            var reclist = string.Join(";", (from x in data.DefaultView.Cast<DataRowView>()
+                                            select x["ma_ct"].ToString().Trim() + "," + x["stt_rec"].ToString().Trim()).Distinct().ToArray());
+
+            // An empty list never reaches the database. For the "bs" call, DestroyInfo must
+            // already hold a cancellation record; the plain call needs none.
+            if (!string.IsNullOrEmpty(reclist) && EInfo.Partner == 4 && (DestroyInfo.IsExistInfo() || !isbs))
+            {
+                try
+                {
+                    //[dbo].[UpdateDestroyInfoHL]
+                    //	@reclist varchar(max), --chuỗi thông tin ct, strt_rec duoc huy, ngan cach boi dau phay, them ngan cach boi dau cham phay
+                    //	@user_id int = null,
+                    //	@bs bit = null
+                    //a,b;c,d
+
+                    var command = new SqlCommand("exec [dbo].[UpdateDestroyInfoHL] @reclist");
+                    command.Parameters.Add("@reclist", SqlDbType.VarChar).Value = reclist;
+
+                    if (isbs)
+                    {
+                        // The procedure takes its arguments by position, so the order in this text
+                        // must stay @reclist, @user_id, @bs, @ly_do. The order of the
+                        // Parameters.Add calls does not matter.
+                        command.CommandText = "exec [dbo].[UpdateDestroyInfoHL] @reclist, @user_id, @bs, @ly_do";
+                        command.Parameters.Add("@bs", SqlDbType.Bit).Value = isbs;
+                        // Reads row 0 of UserInfo and of HuyTB. If either table is empty the
+                        // exception goes to the catch, so nothing is written and the state is
+                        // still reset.
+                        command.Parameters.Add("@user_id", SqlDbType.Int).Value = (int)StartupBase.SysObj.UserInfo.Rows[0]["user_id"];
+                        command.Parameters.Add("@ly_do", SqlDbType.NVarChar).Value = DestroyInfo.HuyTB.Rows[0]["ly_do"].ToString().Trim();
+                    }
+
+                    Sql.ExcuteNonQuery(command);
+                    // Reset runs on success and in the catch, so a cancellation reason never
+                    // carries over to the next call.
+                    DestroyInfo.Reset();
+                }
+                catch(Exception ex)
+                {
+                    DestroyInfo.Reset();
+                }
+            }
+
+        }
+        #endregion
+
         public static DataSet PrepareDataMInvoice2(DataSet ds)
         {
 
@@ -179,7 +237,7 @@ namespace EInvoice
             return methodInfo.Invoke(ob, parameters);
         }
 
-        private static DataSet GetDataFromPartner(int Partner, int st, DataSet data)
+        protected static DataSet GetDataFromPartner(int Partner, int st, DataSet data)
         {
             // Partner 1 and any unlisted partner return data unchanged. For partners 2 and 6, st
             // picks trang_thai_dc: 2 and 9 give 1, 3 gives 5, 4 gives 3. Any other st leaves data
@@ -326,7 +384,7 @@ namespace EInvoice
                 // sign again. The cells must hold decimals, because the cast throws on DBNull or
                 // any other type.
                 if (EInfo.Partner == 2)
-                    if (M_MA_CT.Equals("HD3") || M_MA_CT.Equals("HD4"))
+                    if (VoucherCode.Equals("HD3") || VoucherCode.Equals("HD4"))
                     {
                         dsData.Tables["Master"].Rows[0]["t_tt"] = -(decimal)dsData.Tables["Master"].Rows[0]["t_tt"];
                         dsData.Tables["Master"].Rows[0]["t_thue"] = -(decimal)dsData.Tables["Master"].Rows[0]["t_thue"];
@@ -358,7 +416,7 @@ namespace EInvoice
                     dsData.Tables["detail"].Rows[i]["stt"] = i + 1;
                     // Documents with several rates take each line's thue_suati; all others copy
                     // the single header rate to every line.
-                    if (IsNhieuts(M_MA_CT))
+                    if (IsNhieuts(VoucherCode))
                         dsData.Tables["detail"].Rows[i]["thue_suat"] = dsData.Tables["detail"].Rows[i]["thue_suati"];
                     else
                         dsData.Tables["detail"].Rows[i]["thue_suat"] = tsuat;
@@ -486,7 +544,7 @@ namespace EInvoice
                 // For document codes in ds_ma_ct_dc_giam, the amount turns negative again when any
                 // other line of the same invoice has a negative amount, e.g. 150 becomes -150 next
                 // to a -2000 goods line.
-                if (ds_ma_ct_dc_giam.Any(x => x.Equals(M_MA_CT, StringComparison.OrdinalIgnoreCase)) &&
+                if (ds_ma_ct_dc_giam.Any(x => x.Equals(VoucherCode, StringComparison.OrdinalIgnoreCase)) &&
                     data.Tables[1].Rows.Cast<DataRow>().Where(x => x["key"].ToString() == stt_rec && x["ma_loai"].ToString().Trim() != "90")
                         .Any(b => DalnoLio.Sys.Data.ToDec(b["tien"]) < 0))
                     tienDc = -tienDc;
@@ -565,7 +623,7 @@ namespace EInvoice
                 ten = dt.Tables[0].Rows[0]["ten_loai_hd_thue"].ToString().Trim();
             return ten;
         }
-        private static void updateCho(string _stt_rec, string phName, int tinh_trang, int status)
+        protected static void updateCho(string _stt_rec, string phName, int tinh_trang, int status)
         {
             // Only stt_rec is a parameter; the table name, statuses and user id are written into
             // the SQL text. date is stored as yyyymmdd (style 112) and time as hh:mm:ss (style
@@ -575,7 +633,7 @@ namespace EInvoice
             cmd.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = (object)_stt_rec ?? DBNull.Value;
             Sql.ExcuteNonQuery(cmd);
         }
-        private static void updateCho2(DataTable daFastSource, int tinh_trang, int status)
+        protected static void updateCho2(DataTable daFastSource, int tinh_trang, int status)
         {
             foreach (DataRow dr in daFastSource.Rows)
             {
@@ -586,7 +644,7 @@ namespace EInvoice
                 Sql.ExcuteNonQuery(cmd);
             }
         }
-        private static void updateCho3(List<object[]> tt0info)
+        protected static void updateCho3(List<object[]> tt0info)
         {
             updateCho3(tt0info, -1);
         }
@@ -594,7 +652,7 @@ namespace EInvoice
         /// Each entry is {stt_rec, table name, tinh_trang_hddt, status}. A tinh_trang_hddt_dc of -1
         /// means each entry's own value at index 2 is used; any other value overrides all entries.
         /// </summary>
-        private static void updateCho3(List<object[]> tt0info, int tinh_trang_hddt_dc)
+        protected static void updateCho3(List<object[]> tt0info, int tinh_trang_hddt_dc)
         {
             var tt0_ = tinh_trang_hddt_dc;
             foreach (var row in tt0info)
@@ -608,7 +666,7 @@ namespace EInvoice
                 Sql.ExcuteNonQuery(cmd);
             }
         }
-        private static void UpdateDestroyInfo(string _stt_rec, DateTime ngay_ct, int user_id, bool isbs)
+        protected static void UpdateDestroyInfo(string _stt_rec, DateTime ngay_ct, int user_id, bool isbs)
         {
             // Runs only for partner 4. A supplement call (isbs) also needs stored cancellation
             // info.
@@ -643,7 +701,7 @@ namespace EInvoice
                 DestroyInfo.Reset();
             }
         }
-        private static void UpdateXML(string stt_rec, string xml, string hash_code, string ma_ct, string ma_qs, string so_ct, string ngay_ct, string so_ct0)
+        protected static void UpdateXML(string stt_rec, string xml, string hash_code, string ma_ct, string ma_qs, string so_ct, string ngay_ct, string so_ct0)
         {
             try
             {
@@ -709,44 +767,6 @@ namespace EInvoice
             }
 
             return hash;
-        }
-        private static void Post(int ispostck, string ma_ct, string _stt_rec)
-        {
-            SqlCommand sp_getSQL = null;
-            string sp_post = string.Empty;
-            Command_strbrw = GarriLio.SysFunc.GetStringBrowse(ma_ct, DalnoLio.StartupBase.Menu_Id, DalnoLio.StartupBase.M_LAN);
-            if (Command_strbrw != null)
-                sp_post = Command_strbrw["sp_post"].ToString();
-            if (sp_post != string.Empty)
-            {
-                sp_getSQL = new SqlCommand("exec [dbo].[" + sp_post + "] @stt_rec");
-                // When cancelling, the procedure text from dmct replaces sp_post. That text is run
-                // as the command and must use @stt_rec. A missing dmct row for ma_ct throws.
-                if (isHuyHDDT)
-                {
-                    var sql = new SqlCommand("SELECT [procedure] FROM dmct WHERE ma_ct = @ma_ct");
-                    sql.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = (object)ma_ct ?? DBNull.Value;
-                    sp_getSQL = new SqlCommand(DalnoLio.Sql.ExcuteReader(sql).Tables[0].Rows[0][0].ToString());
-                }
-                sp_getSQL.Parameters.Add("@stt_rec", SqlDbType.VarChar, 50).Value = _stt_rec;
-                DalnoLio.Sql.ExcuteNonQuery(sp_getSQL);
-            }
-            else
-            {
-                // Without sp_post, or without a browse definition, the dmct procedure is always
-                // used.
-                var sql = new SqlCommand("SELECT [procedure] FROM dmct WHERE ma_ct = @ma_ct");
-                sql.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = (object)ma_ct ?? DBNull.Value;
-                sp_getSQL = new SqlCommand(DalnoLio.Sql.ExcuteReader(sql).Tables[0].Rows[0][0].ToString());
-                sp_getSQL.Parameters.Add("@stt_rec", SqlDbType.VarChar, 50).Value = _stt_rec;
-                DalnoLio.Sql.ExcuteNonQuery(sp_getSQL);
-            }
-        }
-
-        public static DataTable GetDmPostHDDT()
-        {
-            SqlCommand sql = new SqlCommand("SELECT * FROM dmPostHDDT");
-            return Sql.ExcuteReader(sql).Tables[0];
         }
     }
 }
