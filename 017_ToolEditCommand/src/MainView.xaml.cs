@@ -295,7 +295,7 @@ namespace ToolEditCommand
         {
             string strSQL = string.Empty;
             bool trueorfale = true;
-            strSQL= "Exec UpdateCommandInfo @type, @old_menu_id, @menu_id, @menu_id0, @bar, @bar2, @short_bar, @short_bar2, @procedure, @store_proc, @vbrowse1, @vbrowse2, @ebrowse1, @ebrowse2, @ma_ct, @has_advfilter3, @hide_yn, @rep_file, @ma_phan_he, @nh_menu, @picture, @process_pic, @process_pic2, @process_pic3, @process_pic4, @color_menu, @color , @startup, @parameter, @loai_title_bc";
+            strSQL= "Exec UpdateCommandInfo @type, @old_menu_id, @menu_id, @menu_id0, @bar, @bar2, @short_bar, @short_bar2, @procedure, @store_proc, @vbrowse1, @vbrowse2, @ebrowse1, @ebrowse2, @ma_ct, @has_advfilter3, @hide_yn, @rep_file, @ma_phan_he, @nh_menu, @picture, @process_pic, @process_pic2, @process_pic3, @process_pic4, @color_menu, @color , @startup, @parameter, @Is_default, @Menu_copy, @loai_title_bc";
             try
             {
                 using (SqlConnection conn = new SqlConnection(M_Connect_String))
@@ -331,7 +331,9 @@ namespace ToolEditCommand
                     cmd.Parameters.Add("@color_menu", SqlDbType.Char, 1).Value = dr["color_menu"].ToString();
                     cmd.Parameters.Add("@color", SqlDbType.Int).Value = dr["color"].ToString();
                     cmd.Parameters.Add("@startup", SqlDbType.Int).Value = dr["startup"].ToString();
+                    cmd.Parameters.Add("@is_default", SqlDbType.Int).Value = dr["is_default"].ToString();
                     cmd.Parameters.Add("@parameter", SqlDbType.NVarChar, 128).Value = dr["parameter"].ToString();
+                    cmd.Parameters.Add("@Menu_copy", SqlDbType.NVarChar).Value = dr["menu_copy"].ToString();
                     cmd.Parameters.Add("@loai_title_bc", SqlDbType.Char).Value = dr["loai_title_bc"].ToString();
                     int aff = 0;
                     aff = (int)cmd.ExecuteNonQuery();

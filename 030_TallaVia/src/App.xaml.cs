@@ -36,7 +36,7 @@ namespace TallaVia
                 // Only the first command-line argument is used as the menu code. With no
                 // arguments, the default code is used instead.
                 StartupBase.Menu_Id = e.Args.Count() > 0 ? PgmOption.subInit(e.Args[0]) : "MWFSKEW";
-                _win_3001_main_search_config _win = new _win_3001_main_search_config();
+                frmFeedBack _win = new frmFeedBack();
                 _win.ShowDialog();
             }
         }

@@ -40,6 +40,9 @@ namespace TallaVia
         }
         #endregion
 
+        /// <summary>A new feedback window each time (a closed window cannot be shown again).</summary>
+        internal static frmFeedBack ssfb { get { return new frmFeedBack(); } }
+
         private SmtpClient smtpClient;
         private FrmWaiting waiting;
         private string strPassword;
@@ -63,7 +66,7 @@ namespace TallaVia
             // constructor runs.
             if (!PingTest())
             {
-                MsgBox.Show(-1, "Máy bạn không thể gửi mail vì bị chặn port 587. Bạn vui lòng liên lạc IT xác nhận, nếu cần in form này ra giấy ký Phòng IT IT XAC NHAN, lam cong van trinh xin mo , gui cho IT mail,sau do Gui mail cho ky thuat Northwind xac nhan. Cảm ơn", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                ExMessageBox.Show(-1, "Máy bạn không thể gửi mail vì bị chặn port 587. Bạn vui lòng liên lạc IT xác nhận, nếu cần in form này ra giấy ký Phòng IT IT XAC NHAN, lam cong van trinh xin mo , gui cho IT mail,sau do Gui mail cho ky thuat Northwind xac nhan. Cảm ơn", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 Loaded += (s, e) => Close();
             }
 
@@ -114,7 +117,7 @@ namespace TallaVia
             if (OptionOne.IsChecked == false && OptionTwo.IsChecked == false && OptionThree.IsChecked == false && OptionFour.IsChecked == false)
             {
 
-                MessageBoxResult res = MsgBox.Show(11, "vUI LÒNG CHỌN 1 LỖI", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBoxResult res = ExMessageBox.Show(11, "vUI LÒNG CHỌN 1 LỖI", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 OptionOne.Focus();
                 return false;
             }
@@ -123,7 +126,7 @@ namespace TallaVia
             string content = new TextRange(ContentEditor.Document.ContentStart, ContentEditor.Document.ContentEnd).Text.Trim();
             if (content == string.Empty)
             {
-                MessageBoxResult res = MsgBox.Show(20, "Vui lòng mô tả lỗi chi tiết", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBoxResult res = ExMessageBox.Show(20, "Vui lòng mô tả lỗi chi tiết", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 ContentEditor.Focus();
                 return false;
             }
@@ -132,21 +135,21 @@ namespace TallaVia
             // sending.
             if (FilePathBox.Text != "" && !File.Exists(FilePathBox.Text))
             {
-                MessageBoxResult res = MsgBox.Show(21, string.Format(Properties.Resources.KiemTra_CCEmail, Path.GetFileName(FilePathBox.Text)), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBoxResult res = ExMessageBox.Show(21, string.Format(Properties.Resources.KiemTra_CCEmail, Path.GetFileName(FilePathBox.Text)), MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 FilePathBox.Focus();
                 return false;
             }
 
             if (string.IsNullOrEmpty(SenderBox.Text.Trim()))
             {
-                MessageBoxResult res = MsgBox.Show(12, Properties.Resources.KiemTra_CauHinhPC, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBoxResult res = ExMessageBox.Show(12, Properties.Resources.KiemTra_CauHinhPC, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 SenderBox.Focus();
                 return false;
             }
 
             if (string.IsNullOrEmpty(RecipientBox.Text.Trim()))
             {
-                MsgBox.Show(13, Properties.Resources.KiemTra_TenNguoiGui, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                ExMessageBox.Show(13, Properties.Resources.KiemTra_TenNguoiGui, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 RecipientBox.Focus();
                 return false;
             }
@@ -159,14 +162,14 @@ namespace TallaVia
             }
             catch
             {
-                MessageBoxResult res = MsgBox.Show(40, Properties.Resources.KiemTra_Email, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBoxResult res = ExMessageBox.Show(40, Properties.Resources.KiemTra_Email, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 RecipientBox.Focus();
                 return false;
             }
 
             if (string.IsNullOrEmpty(NoteBox.Text.Trim()))
             {
-                MsgBox.Show(14, Properties.Resources.KiemTra_Dienthoai, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                ExMessageBox.Show(14, Properties.Resources.KiemTra_Dienthoai, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 NoteBox.Focus();
                 return false;
             }
@@ -295,7 +298,7 @@ namespace TallaVia
                     p = 600;
                     waiting.SetProgress(p);
                     waiting.Close();
-                    MsgBox.Show(140, Properties.Resources.GuiMail_Thanhcong, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    ExMessageBox.Show(140, Properties.Resources.GuiMail_Thanhcong, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     Close();
                 }
                 catch (Exception ex)
@@ -492,7 +495,7 @@ PermitSysId, UserId);
                 if (fileInfoo.Length > maxFileSize * 1048576)
                 {
                     FilePathBox.Clear();
-                    MessageBoxResult res = MsgBox.Show(15, Properties.Resources.ValidFileMaximumSize, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    MessageBoxResult res = ExMessageBox.Show(15, Properties.Resources.ValidFileMaximumSize, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     FilePathBox.Focus();
                 }
                 else
@@ -503,7 +506,7 @@ PermitSysId, UserId);
 
         private void TallaVia_0_Loaded(object sender, RoutedEventArgs e)
         {
-            ComInfo p = ComInfo.GetComInfo(StartupBase.SysObj.M_ma_dvcs.Trim());
+            ComInfo p = ComInfo.GetComInfo(StartupBase.SysObj.DvcsCode.Trim());
             strFactory = p.Factory;
             strMa_mien = p.Ma_mien;
 
@@ -552,7 +555,7 @@ PermitSysId, UserId);
         }
         public void UploadFile(string fileCar)
         {
-            string server = "203.0.113.12";
+            string server = Settings.Default.FtpServer;
             string username = "<FTP_USER>";
             string pw = "<FTP_PASSWORD>";
             FileInfo fileInfos = new FileInfo(FilePathBox.Text.Trim());

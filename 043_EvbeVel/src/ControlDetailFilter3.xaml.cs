@@ -716,7 +716,7 @@ namespace EvbeVel
                     default:
                         giatri1 = this.ConvertDataToSql(rowView["giatri1"], dataType, cells["giatri1"]);
                         if (col_id.StartsWith("so_ct"))
-                            arrStrFilter[tb_index] += string.Format(" (LTRIM(RTRIM({0})) = {1} AND ", Colname, giatri1);
+                            arrStrFilter[tb_index] += string.Format(" LTRIM(RTRIM({0})) = {1} AND ", Colname, giatri1);
                         else
                             arrStrFilter[tb_index] += string.Format(" {0} = {1} AND ", Colname, giatri1);
                         break;

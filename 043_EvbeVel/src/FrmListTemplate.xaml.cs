@@ -9,7 +9,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using SmQuickReport4.Core;
 using System.Text;
 
 namespace EvbeVel

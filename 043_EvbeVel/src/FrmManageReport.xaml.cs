@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using GarriLio;
-using SmErrLib;
 using System.Windows.Interop;
 
 namespace EvbeVel

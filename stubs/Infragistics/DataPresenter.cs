@@ -393,6 +393,13 @@ namespace Infragistics.Windows.DataPresenter
             p.SetValue(DataItem, value);
             if (DataItem is IEditableObject eo && DataItem is System.Data.DataRowView) eo.EndEdit();
         }
+
+        /// <summary>Commits the data item's pending edit; values set through the cells are already in it.</summary>
+        public bool Update()
+        {
+            if (DataItem is IEditableObject eo) eo.EndEdit();
+            return true;
+        }
     }
 
     /// <summary>The filter row; its cells carry the record filter of their field.</summary>
@@ -455,6 +462,12 @@ namespace Infragistics.Windows.DataPresenter
         }
         /// <summary>True once the value was changed through the cell.</summary>
         public bool IsDataChanged { get; private set; }
+        /// <summary>Leaves edit mode when this cell is the active one; its value is already in the data item.</summary>
+        public bool EndEditMode()
+        {
+            if (IsActive) DataPresenter.ExecuteCommand(DataPresenterCommands.EndEditModeAndAcceptChanges);
+            return true;
+        }
         public bool IsActive
         {
             get { return DataPresenter != null && DataPresenter.ActiveCell == this; }

@@ -54,14 +54,6 @@ namespace Infragistics.Windows.Editors
 
     public class TextEditorBase : ValueEditor
     {
-        public event RoutedPropertyChangedEventHandler<string> TextChanged;
-
-        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
-        {
-            base.OnPropertyChanged(e);
-            if (e.Property == TextProperty && TextChanged != null) TextChanged(this, new RoutedPropertyChangedEventArgs<string>((string)e.OldValue, (string)e.NewValue));
-        }
-
         public static readonly DependencyProperty FormatProperty = DependencyProperty.Register("Format", typeof(string), typeof(TextEditorBase));
         /// <summary>The .NET format the value is shown with, e.g. "#,0.00".</summary>
         public string Format { get { return (string)GetValue(FormatProperty); } set { SetValue(FormatProperty, value); } }
@@ -74,7 +66,14 @@ namespace Infragistics.Windows.Editors
         }
     }
 
-    public class XamTextEditor : TextEditorBase { }
+    public class XamTextEditor : TextEditorBase
+    {
+        public TextAlignment TextAlignment { get; set; }
+        /// <summary>Caret position in the text; kept between 0 and TextLength.</summary>
+        public int SelectionStart { get { return Math.Min(selectionStart, TextLength); } set { selectionStart = Math.Max(0, value); } }
+        int selectionStart;
+        public int TextLength { get { return Text == null ? 0 : Text.Length; } }
+    }
 
     public class XamMaskedEditor : TextEditorBase
     {

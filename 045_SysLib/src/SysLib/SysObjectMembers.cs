@@ -44,6 +44,7 @@ namespace SysLib
         #endregion
 
         #region session values
+
         string GetSessionValue(string name)
         {
             object v;
