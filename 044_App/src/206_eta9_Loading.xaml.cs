@@ -11,7 +11,6 @@ using System.Windows.Threading;
 using DalnoLio;
 using ZalveMex;
 using SmcbnvLib;
-using DalnoLio.StartInfo;
 using GarviDor;
 
 
@@ -36,7 +35,7 @@ namespace App
             // and the dialog remains open.
             if (GetComboValue(this.DvcsTextBox) == null) 
             {
-                MessageDisplay.Show(152, StringTable.GetString(6966), StringTable.GetString(7043), MessageBoxButton.OK, MessageBoxImage.Information);
+                ExMessageBox.Show(152, StringTable.GetString(6966), StringTable.GetString(7043), MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -45,7 +44,7 @@ namespace App
             // must exist or indexing throws.
             if (App2.UserInfoTable.Columns.Contains(StringTable.GetString(2371)) && !string.IsNullOrEmpty(App2.UserInfoTable.Rows[0][StringTable.GetString(2371)].ToString().Trim()) && App2.UserInfoTable.Rows[0][StringTable.GetString(2371)].ToString().Trim() != this.DvcsTextBox.Value.Trim())
             {
-                MessageDisplay.Show(4421, StringTable.GetString(7098), StringTable.GetString(7165), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                ExMessageBox.Show(4421, StringTable.GetString(7098), StringTable.GetString(7165), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return;
             }       
 

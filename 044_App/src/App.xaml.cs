@@ -103,7 +103,7 @@ namespace App {
             MessagePrefix = StringTable.GetString(6650);
             MessageSuffix = StringTable.GetString(6655);
             cipherSeed += 4;
-            StartupBase.SysObj = new DalnoLio.Sys.SysObject();
+            StartupBase.SysObj = new SysLib.SysObject();
         }
 
         private DataTable pendingFilesTable = null;
@@ -160,7 +160,7 @@ namespace App {
             LoadStartupData(1);
             RegisterRemoting();
             StartupBase.SysObj.UserInfo = UserInfoTable;
-            StartupBase.SysObj.SetParameter(StringTable.GetString(1682), StringTable.GetString(1711));
+            StartupBase.SysObj.AddOption(StringTable.GetString(1682), StringTable.GetString(1711));
             StartupBase.SysObj.Initialize();
             Application.Current.MainWindow = mainWindow;
             if (e.Args.Length == 0)
@@ -171,14 +171,14 @@ namespace App {
                     return;
                 }
             }
-            StartupBase.SysObj.LoadSettings();
+            StartupBase.SysObj.ReloadSystemInfo();
             ApplySelectedDatabase();
             StartFastLoader();
             if (e.Args.Count() > 0)
             {
                 if (e.Args[0].ToUpper() == StringTable.GetString(1738))
                 {
-                    StartupBase.SysObj.PrepareUpdate();
+                    StartupBase.SysObj.UpdateDmFile();
                     LoadStartupData(2);
                     ReopenMainWindow();
                     Environment.Exit(0);
@@ -258,7 +258,7 @@ namespace App {
                     else
                         return;
                 }
-                StartupBase.SysObj.SetParameter(StringTable.GetString(2302), changePasswordProgram);
+                StartupBase.SysObj.AddOption(StringTable.GetString(2302), changePasswordProgram);
                 Process process = new Process();
                 process.StartInfo.FileName = changePasswordProgram;
                 process.StartInfo.Arguments = string.Format(StringTable.GetString(2305), programArgument, password);
@@ -318,8 +318,8 @@ namespace App {
                 if (loginWindow.DatabaseTable.Rows.Count > 0)
                 {
                     DataRowView selected = loginWindow.DatabaseComboBox.SelectedItem as DataRowView;
-                    StartupBase.SysObj.SetDatabase(selected[StringTable.GetString(2371)].ToString(), selected[StringTable.GetString(2386)].ToString(), selected[StringTable.GetString(2403)].ToString());
-                    App.Properties.Settings.Default[StringTable.GetString(2422)] = StartupBase.SysObj.M_ma_dvcs;
+                    StartupBase.SysObj.ChangeDmdvcs(selected[StringTable.GetString(2371)].ToString(), selected[StringTable.GetString(2386)].ToString(), selected[StringTable.GetString(2403)].ToString());
+                    App.Properties.Settings.Default[StringTable.GetString(2422)] = StartupBase.SysObj.DvcsCode;
                 }
             }
             catch (Exception)
@@ -334,8 +334,8 @@ namespace App {
             fileRows = fileRows.Where(row => !row[StringTable.GetString(19216)].ToString().Equals(updaterName, StringComparison.OrdinalIgnoreCase)).ToArray();
             pendingFilesTable = StartupBase.SysObj.DmfileInfo.Clone();
             pendingFilesTable.Columns.Add(new DataColumn(StringTable.GetString(2507), typeof(byte[])));
-            StartupBase.SysObj.SetParameter(StringTable.GetString(2302), StringTable.GetString(2532));
-            DataRow[] outdatedRows = fileRows.Where(row => !StartupBase.SysObj.IsFileUpToDate(row[StringTable.GetString(19207)].ToString(), row[StringTable.GetString(19216)].ToString(), row[StringTable.GetString(19235)].ToString())).ToArray();
+            StartupBase.SysObj.AddOption(StringTable.GetString(2302), StringTable.GetString(2532));
+            DataRow[] outdatedRows = fileRows.Where(row => !StartupBase.SysObj.IsLatestVersion(row[StringTable.GetString(19207)].ToString(), row[StringTable.GetString(19216)].ToString(), row[StringTable.GetString(19235)].ToString())).ToArray();
             if (outdatedRows.Length == 0) return false;
             string[] fileNames = outdatedRows.Select(row => row[StringTable.GetString(19235)].ToString().Trim()).ToArray();
             string fileList = string.Join(StringTable.GetString(2563), fileNames);
@@ -353,7 +353,7 @@ namespace App {
             {
                 string[] keptProcesses = new string[] { StringTable.GetString(109), StringTable.GetString(2746), StringTable.GetString(149), StringTable.GetString(174), StringTable.GetString(2775), StringTable.GetString(191) };
                 KillProcesses(keptProcesses);
-                StartupBase.SysObj.SetParameter(StringTable.GetString(2302), StringTable.GetString(2441));
+                StartupBase.SysObj.AddOption(StringTable.GetString(2302), StringTable.GetString(2441));
                 string updateFile = string.Format(StringTable.GetString(2798), Path.GetTempPath(), (object)Process.GetCurrentProcess().MainWindowHandle);
                 if (File.Exists(updateFile)) File.Delete(updateFile);
                 pendingFilesTable.WriteXml(updateFile, XmlWriteMode.WriteSchema);
@@ -580,7 +580,7 @@ namespace App {
                 {
                     StartupBase.SysObj.DEFAULT_CONNECTION_STRING = ConnectionString;
                     StartupBase.SysObj.SetReportPath(Path.GetFullPath(ReportName));
-                    for (int index = 0; index < StartupBase.SysObj.ConnectionCount(); index++)
+                    for (int index = 0; index < StartupBase.SysObj.nQConnection; index++)
                         StartupBase.SysObj.QConnection[index] = new SqlConnection(ConnectionString);
                     StartupBase.SysObj.MainForm = mainWindow;
                     StartupBase.SysObj.VersionInfo = VersionTable;
@@ -609,19 +609,19 @@ namespace App {
                                 date = DateTime.MinValue;
                             else
                                 date = DateTime.Parse(row[StringTable.GetString(3609)].ToString(), StartupBase.SysObj.SysCultureInfo);
-                            StartupBase.SysObj.SetValue(valueName, (object)date);
+                            StartupBase.SysObj.SetSysvar(valueName, (object)date);
                         }
                         else
                         {
-                            StartupBase.SysObj.SetValue(valueName, row[StringTable.GetString(3609)]);
-                            StartupBase.SysObj.SetDescription(valueName, row[StringTable.GetString(3841)]);
+                            StartupBase.SysObj.SetSysvar(valueName, row[StringTable.GetString(3609)]);
+                            StartupBase.SysObj.AddSysvar2(valueName, row[StringTable.GetString(3841)]);
                         }
                     }
                     catch (Exception)
                     {
                     }
                 }
-                StartupBase.SysObj.SetValue(StringTable.GetString(3854), (object)0);
+                StartupBase.SysObj.SetSysvar(StringTable.GetString(3854), (object)0);
                 StartupBase.M_LAN = StartupBase.Options[StringTable.GetString(3877)].ToString().Trim();
                 ApplyCulture();
             }
@@ -750,7 +750,7 @@ namespace App {
             try
             {
                 SqlCommand command = new SqlCommand(StringTable.GetString(4268));
-                command.Parameters.Add(StringTable.GetString(4476), SqlDbType.VarChar).Value = StartupBase.SysObj.M_ma_dvcs;
+                command.Parameters.Add(StringTable.GetString(4476), SqlDbType.VarChar).Value = StartupBase.SysObj.DvcsCode;
                 DataSet licenseData = StartupBase.ExecuteDataSet(command);
                 DataTable registrationRows = licenseData.Tables[0];
                 DataTable keyRows = licenseData.Tables[1];
@@ -861,7 +861,7 @@ namespace App {
                 else
                     WriteLicenseLog(string.Format(StringTable.GetString(4952), StringTable.GetString(4967), decodedKey));
                 registeredFlag = IsRegistered ? 2 : 0;
-                StartupBase.SysObj.SetLicenseState(licenseFlags | registeredFlag);
+                StartupBase.SysObj.SetLicState(licenseFlags | registeredFlag);
                 if (!IsClientCountValid(licenseTable))
                 {
                     LicenseExpiredWindow expiredWindow = new LicenseExpiredWindow();

@@ -137,7 +137,7 @@ namespace App
         protected override bool IsEnterToPassObject(object sender)
         {
             if (sender == OldPassBox || sender == NewPassBox || sender == ConfirmPassBox) return true;
-            return MenuBuilder.Invoke(this, sender);
+            return base.IsEnterToPassObject(sender);
         }
 
         private void PassFocusToEditText()

@@ -68,7 +68,7 @@ namespace App
             byte[] overlayBits = OverlayBits;
             bool[] pixelsChecked = PixelsChecked;
             FillSegment[] points = FilledPoints;
-            byte[] fillColor = FillColor;
+            byte[] fillColor = new byte[] { FillColor.B, FillColor.G, FillColor.R };
 
             int bytesPerPixel = BytesPerPixel;
             int width = BitmapWidth;

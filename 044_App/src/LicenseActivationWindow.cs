@@ -50,7 +50,7 @@ namespace App
         {
             if (!File.Exists(this.FilePathTextBox.Text.Trim()))
             {
-                MessageBoxResult err = MessageBox.Show(312, StringTable.GetString(11682), MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBoxResult err = ExMessageBox.Show(312, StringTable.GetString(11682), MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -63,7 +63,7 @@ namespace App
 
             if(arrlogo == null)
             {
-                MessageBoxResult err = MessageBox.Show(210, StringTable.GetString(11735), MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBoxResult err = ExMessageBox.Show(210, StringTable.GetString(11735), MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -104,7 +104,7 @@ namespace App
             }
             catch (Exception)
             {
-                MessageBox.Show(30, StringTable.GetString(11875), MessageBoxButton.OK, MessageBoxImage.Information);
+                ExMessageBox.Show(30, StringTable.GetString(11875), MessageBoxButton.OK, MessageBoxImage.Information);
                 this.Close();
                 return;
             }
@@ -112,7 +112,7 @@ namespace App
             string[] arrWzkpr = vRet.Split(new char[] { '|' });
             if (arrWzkpr[0] != vMD5 || arrWzkpr.Length < 3)
             {
-                MessageBoxResult err1 = MessageBox.Show(30, StringTable.GetString(11875), "", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBoxResult err1 = ExMessageBox.Show(30, StringTable.GetString(11875), "", MessageBoxButton.OK, MessageBoxImage.Information);
                 this.Close();
                 return;
             }
@@ -123,7 +123,7 @@ namespace App
 
             if (vUsed > vTotal)
             {
-                MessageBoxResult err1 = MessageBox.Show(40, StringTable.GetString(11968), "", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBoxResult err1 = ExMessageBox.Show(40, StringTable.GetString(11968), "", MessageBoxButton.OK, MessageBoxImage.Information);
                 this.Close();
                 return;
             }
@@ -170,10 +170,10 @@ namespace App
             if (App2.ContainsRowValue(vTabsb, vMD5, vDescription)) vF1 = 1;
             int vF2 = (App2.IsRegistered ? 2 : 0);
 
-            DalnoLio.StartupBase.SysObj.WriteToValue(vF1 + vF2);
+            DalnoLio.StartupBase.SysObj.SetLicState(vF1 + vF2);
             StampedFileCache.StampActive(vMD5);
 
-            MessageBox.Show(50, StringTable.GetString(12561), "", MessageBoxButton.OK, MessageBoxImage.Information);
+            ExMessageBox.Show(50, StringTable.GetString(12561), "", MessageBoxButton.OK, MessageBoxImage.Information);
             this.DialogResult = true;
         }
 
@@ -246,14 +246,14 @@ namespace App
                 return false;
             else if (vRet == 1)
             {
-                MessageBoxResult err = MessageBox.Show(210, StringTable.GetString(11735), MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBoxResult err = ExMessageBox.Show(210, StringTable.GetString(11735), MessageBoxButton.OK, MessageBoxImage.Information);
                 return true;
             }
             else if (vRet == 2)
                 return false;
             else
             {
-                MessageBoxResult err = MessageBox.Show(214, StringTable.GetString(12773), MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBoxResult err = ExMessageBox.Show(214, StringTable.GetString(12773), MessageBoxButton.OK, MessageBoxImage.Information);
                 return true;
             }
         }
@@ -301,12 +301,12 @@ namespace App
         {
             this.DeviceHintText.Text = "";
 
-            if (DeviceNameTextBox.SelectedRow == null)
+            if (DeviceNameTextBox.RowResult == null)
                 return;
 
             this.DeviceHintText.Text = (StartupBase.M_LAN.Equals(StringTable.GetString(6850))
-                ? DeviceNameTextBox.SelectedRow[StringTable.GetString(2386)].ToString()
-                : DeviceNameTextBox.SelectedRow[StringTable.GetString(2403)].ToString());
+                ? DeviceNameTextBox.RowResult[StringTable.GetString(2386)].ToString()
+                : DeviceNameTextBox.RowResult[StringTable.GetString(2403)].ToString());
         }
 
         internal static byte[] DecompressBytes(byte[] data)

@@ -28,10 +28,10 @@ namespace App
                 // end here before any cast or image lookup.
                 if (this.CommandList.SelectedItem == null) return;
                 ZalveMex.Command selected = this.CommandList.SelectedItem as ZalveMex.Command;
-                string imgurl = selected.imageurl;
+                string imgurl = selected.picture;
                 // Without a menu picture the previous image, cover bitmaps and colour regions stay
                 // as they were; nothing is reset.
-                if (!string.IsNullOrEmpty(selected.logourl))
+                if (!string.IsNullOrEmpty(selected.Process_Pic))
                 {
                     Uri source = null;
                     BitmapImage bmpImage = new BitmapImage();
@@ -47,13 +47,13 @@ namespace App
                         pathFormat = StringTable.GetString(10692);
                     else
                         pathFormat = StringTable.GetString(10733);
-                    source = new Uri(string.Format(pathFormat, App2.StartupPath, selected.logourl), UriKind.Absolute);
+                    source = new Uri(string.Format(pathFormat, App2.StartupPath, selected.Process_Pic), UriKind.Absolute);
                     bmpImage.UriSource = source;
                     bmpImage.EndInit();
-                    GraphicMenu.Source = itemFactory.ToBitmapSource(new System.Drawing.Bitmap(string.Format(pathFormat, App2.StartupPath, selected.logourl)));
-                    GraphicMenu.MoveCoverBitmap = new System.Drawing.Bitmap(string.Format(pathFormat, App2.StartupPath, selected.moveurl));
-                    GraphicMenu.ClickCoverBitmap = new System.Drawing.Bitmap(string.Format(pathFormat, App2.StartupPath, selected.clickurl));
-                    GraphicMenu.CoverImage.Source = itemFactory.ToBitmapSource(new System.Drawing.Bitmap(string.Format(pathFormat, App2.StartupPath, selected.coverurl)));
+                    GraphicMenu.Source = itemFactory.ToBitmapSource(new System.Drawing.Bitmap(string.Format(pathFormat, App2.StartupPath, selected.Process_Pic)));
+                    GraphicMenu.MoveCoverBitmap = new System.Drawing.Bitmap(string.Format(pathFormat, App2.StartupPath, selected.Process_Pic2));
+                    GraphicMenu.ClickCoverBitmap = new System.Drawing.Bitmap(string.Format(pathFormat, App2.StartupPath, selected.Process_Pic3));
+                    CoverImage.Source = itemFactory.ToBitmapSource(new System.Drawing.Bitmap(string.Format(pathFormat, App2.StartupPath, selected.Process_Pic4)));
 
                     // The map source is the same bitmap shown to the user, so a colour region is
                     // found by the pixel at the clicked spot of the visible picture.
@@ -64,10 +64,10 @@ namespace App
                     ColorEntryList entries = CommandLoader.BuildColorEntries(imgurl, commands);
                     // Entries are cleared first so regions of the previous command cannot answer
                     // clicks on the new picture.
-                    GraphicMenu.ColorEntries.Clear();
+                    GraphicMenu.HotSpots.Clear();
                     foreach (ColorEntry entry in entries)
                     {
-                        GraphicMenu.ColorEntries.Add(entry);
+                        GraphicMenu.HotSpots.Add(entry);
                     }
                     // Runs last, after source, scale and entries are all in place.
                     GraphicMenu.LoadSourceBitmap();
@@ -77,7 +77,7 @@ namespace App
             {
                 // Any missing file or bad path is only logged; the menu keeps showing whatever was
                 // set before the failure.
-                Globe.LogProc(ex);
+                DalnoLio.StartupBase.LogError(ex);
             }
         }
         protected override void OnPreviewKeyDown(KeyEventArgs e)
@@ -109,7 +109,7 @@ namespace App
                         // written.
                         if (Keyboard.Modifiers == ModifierKeys.Control)
                         {
-                            DalnoLio.StartupBase.SysObj.readError();
+                            DalnoLio.StartupBase.SysObj.Get_Lan();
                             LoadCommands();
                         }
                         Console.Out.WriteLine(StringTable.GetString(3877), DalnoLio.StartupBase.M_LAN);
@@ -128,7 +128,7 @@ namespace App
                 case Key.F8:
                     if (Keyboard.Modifiers == (ModifierKeys.Alt | ModifierKeys.Control | ModifierKeys.Shift))
                     {
-                        DispatcherOperation prBar = Dispatcher.BeginInvoke((Action)(() => Globe.fLoadProgresBarMssql()),
+                        DispatcherOperation prBar = Dispatcher.BeginInvoke((Action)(() => MenuCache.ShowMenuEntry()),
                             System.Windows.Threading.DispatcherPriority.ApplicationIdle);
                     }
                     break;
@@ -152,7 +152,7 @@ namespace App
                     // The key toggles SQL logging on each press while Ctrl is held; other
                     // modifiers held with it do not block it.
                     if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
-                        DalnoLio.StartupBase.SysObj.LogSql = !DalnoLio.StartupBase.SysObj.LogSql;
+                        DalnoLio.StartupBase.SysObj.isEnableSqlLog = !DalnoLio.StartupBase.SysObj.isEnableSqlLog;
                     break;
 
                 case Key.D3:

@@ -40,11 +40,11 @@ namespace App
 
             // The selected row supplies all three login values, so the dialog must have a row
             // selected once it returns true; a null SelectedItem throws here.
-            StartupBase.SysObj.Set_LoginInfo(
+            StartupBase.SysObj.ChangeDmdvcs(
                 ((DataRowView)mb.DvcsTextBox.SelectedItem)[StringTable.GetString(2371)].ToString(),
                 ((DataRowView)mb.DvcsTextBox.SelectedItem)[StringTable.GetString(2386)].ToString(),
                 ((DataRowView)mb.DvcsTextBox.SelectedItem)[StringTable.GetString(2403)].ToString());
-            StartupBase.SysObj.Action(StringTable.GetString(2422), StartupBase.SysObj.M_ma_dvcs);
+            StartupBase.SysObj.Action(StringTable.GetString(2422), StartupBase.SysObj.DvcsCode);
             MaDvcsLink.Inlines.Clear();
             MaDvcsLink.Inlines.Add(mb.DvcsTextBox.Text.Trim());
 
@@ -52,7 +52,7 @@ namespace App
             // provider can replace the list items and lose the selection.
             smToggleIndex = CommandList.SelectedIndex;
             StartupBase.SysObj.Get_Lan();
-            DataProvider.GetInstance().Reload(StringTable.GetString(3877), StartupBase.M_LAN);
+            StartupBase.SysObj.Reload(StringTable.GetString(3877), StartupBase.M_LAN);
 
             // The old index is restored only if it still falls inside the reloaded list; a shorter
             // list or no previous selection (-1) leaves the default selection.
@@ -67,13 +67,13 @@ namespace App
                 App2.LastUserCode = StringTable.GetString(4716);
             }
 
-            if (NetOption.PanelCtrl)
+            if (StartupBase.IsDisplayUserName())
             {
-                Show_StartupScreen(this, App2.LastUserName);
+                SetUserText(App2.LastUserName);
             }
             else
             {
-                Show_StartupScreen(this, App2.LastUserCode);
+                SetUserText(App2.LastUserCode);
             }
             // The chosen connection is saved only after the switch and reload steps above have run
             // without throwing.
@@ -150,7 +150,7 @@ namespace App
                     else if (actCode == StringTable.GetString(10921))
                     {
                         string newPassword = StartupBase.File2Str(Directory.GetCurrentDirectory(), StringTable.GetString(10941)).ToString();
-                        newPassword = TextCodec.Decode(newPassword);
+                        newPassword = TextCodec.FromBase64(newPassword);
                         string[] account = PasswordPolicyChecker.SplitAccount(App2.ConnectionString);
                         string userId = account[0];
                         string password = account[1];
@@ -179,7 +179,7 @@ namespace App
 
         public void CheckDatabaseStatus(string target)
         {
-            DataTable dt = StartupBase.SysObj.Get_DbStatus();
+            DataTable dt = StartupBase.SysObj.GetLicenseInfo();
             // Row 6 of the status table holds the flag checked here; a table with fewer than seven
             // rows throws rather than falling to the message box.
             if (dt != null && dt.DefaultView[6][StringTable.GetString(1348)].ToString().ToLower().Equals(StringTable.GetString(10956)))
@@ -208,7 +208,7 @@ namespace App
 
         private static void OpenLinkWith(string linkID, string helpID)
         {
-            StartupBase.SysObj.OpenHelp(Converted.ToString(DataProvider.LinkHlp_HelpCode), linkID, helpID);
+            StartupBase.SysObj.AddUserLog(Convert.ToString(StartupBase.SysObj.UserInfo.Rows[0][StringTable.GetString(8831)]), linkID, helpID);
         }
 
 

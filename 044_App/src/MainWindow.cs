@@ -22,7 +22,7 @@ namespace App
             this.commands = null;
             this.commandList = null;
             this.currentSource = null;
-            this.itemFactory = new BindingTrace();
+            this.itemFactory = new BitmapConverter();
             DateTime now = ScrollAnchor.Invoke();
             // Starts offset by -1.0 from the current time, so the last refresh already lies behind
             // the startup moment.
@@ -92,7 +92,7 @@ namespace App
             Reporting.EventTracker.SendEvent();
             ProgressReporter.Report(0);
             StampedFileCache.StopWorker();
-            ClosingNotifier.Invoke(this, e);
+            base.OnClosing(e);
         }
 
         /// <summary>
@@ -312,43 +312,15 @@ namespace App
 
         private List<Command> commandList;
 
-        private CommandSource currentSource;
+        private SysContextMenu currentSource;
 
-        private readonly BindingTrace itemFactory;
+        private readonly BitmapConverter itemFactory;
 
         private DateTime lastRefresh;
 
         private DataTable pageTable;
 
         internal MainWindow Owner;
-
-        internal ComboBox LanguageBox;
-
-        internal Menu CommandMenu;
-
-        internal ListView CommandList;
-
-        internal ImageMap GraphicMenu;
-
-        internal CommandTextBox CommandBox;
-
-        internal RadioButton LanguageRadio;
-
-        internal TextBlock HostLabel;
-
-        internal TextBlock DbLabel;
-
-        internal TextBlock UserLabel;
-
-        internal TextBlock ServerText;
-
-        internal TextBlock DateText;
-
-        internal Hyperlink MaDvcsLink;
-
-        internal TextBlock FooterText;
-
-        internal TextBlock CopyrightText;
 
         private bool isLoaded;
     }

@@ -1,4 +1,3 @@
-using SmDataMap;
 using ZalveMex;
 using Infragistics.Windows.DataPresenter;
 using System;
@@ -24,9 +23,9 @@ namespace App
         {
             string[] s;
 
-            s = AppDomain.CurrentDomain.GetData(StringTable.GetString(278)).ToString().Split(';');
-            // Split always yields at least one element, so reading s[0] is fine; without a second
-            // element there is no line code and nothing is launched.
+            s = Convert.ToString(AppDomain.CurrentDomain.GetData(StringTable.GetString(278))).Split(';');
+            // An unset value reads as "". Split always yields at least one element, so reading s[0]
+            // is fine; without a second element there is no line code and nothing is launched.
             if (s[0] != StringTable.GetString(5005) || s.Length < 2)
             {
                 return;
@@ -86,6 +85,7 @@ namespace App
         #region Version 표시
         private void WireMenuEvents()
         {
+            GraphicMenu.MapImage = GraphicMenu;
             GraphicMenu.Focusable = false;
             GraphicMenu.IsHitTestVisible = true;
             GraphicMenu.IsEnabled = true;
@@ -99,7 +99,7 @@ namespace App
             // The CommandSource is created once. Later calls only refresh its items.
             if (currentSource is null)
             {
-                currentSource = new CommandSource(this);
+                currentSource = new SysContextMenu(this);
                 currentSource.BorderBrush = new SolidColorBrush(Color.FromRgb(32, 105, 144));
             }
             else
@@ -116,21 +116,21 @@ namespace App
             // Labels with no colon are left unchanged.
             s = HostLabel.Text.Split(':');
             if (s.Length > 1)
-                HostLabel.Text = (SmDataMap.SmStartUp.M_LAN ? "서버 IP : " : "IP 주소 :") + s[1].Trim();
+                HostLabel.Text = (DalnoLio.StartupBase.M_LAN == StringTable.GetString(6850) ? "서버 IP : " : "IP 주소 :") + s[1].Trim();
             s = DbLabel.Text.Split(':');
             if (s.Length > 1)
-                DbLabel.Text = (SmDataMap.SmStartUp.M_LAN ? "서버 DB : " : "DB 서버 :") + s[1].Trim();
+                DbLabel.Text = (DalnoLio.StartupBase.M_LAN == StringTable.GetString(6850) ? "서버 DB : " : "DB 서버 :") + s[1].Trim();
             // The version label is split on a space, and everything after the first word is kept,
             // including any later spaces.
             s = UserLabel.Text.Split(' ');
             if (s.Length > 1)
-                UserLabel.Text = (SmDataMap.SmStartUp.M_LAN ? "서버 버전 : " : "버전 : ") + UserLabel.Text.Substring(s[0].Length).Trim();
+                UserLabel.Text = (DalnoLio.StartupBase.M_LAN == StringTable.GetString(6850) ? "서버 버전 : " : "버전 : ") + UserLabel.Text.Substring(s[0].Length).Trim();
             s = FooterText.Text.Split(':');
             if (s.Length > 1)
-                FooterText.Text = (SmDataMap.SmStartUp.M_LAN ? "서버 날짜 : " : "버전 날짜 :") + s[1].Trim();
+                FooterText.Text = (DalnoLio.StartupBase.M_LAN == StringTable.GetString(6850) ? "서버 날짜 : " : "버전 날짜 :") + s[1].Trim();
             s = CopyrightText.Text.Split(':');
             if (s.Length > 1)
-                CopyrightText.Text = (SmDataMap.SmStartUp.M_LAN ? "DB 계정 :" : "DB 아이디 :") + s[1].Trim();
+                CopyrightText.Text = (DalnoLio.StartupBase.M_LAN == StringTable.GetString(6850) ? "DB 계정 :" : "DB 아이디 :") + s[1].Trim();
 
             // The window is clamped to the primary screen width. It is never widened.
             if (SystemParameters.PrimaryScreenWidth < this.Width)
@@ -191,7 +191,7 @@ namespace App
 
             // A non-empty launch suffix is wrapped by two table strings and appended to the date.
             // An empty suffix leaves the date unchanged.
-            suffix = AppDomain.CurrentDomain.GetData(StringTable.GetString(297)).ToString().Trim();
+            suffix = Convert.ToString(AppDomain.CurrentDomain.GetData(StringTable.GetString(297))).Trim();
             if (suffix != "") date = string.Concat(date, StringTable.GetString(8850), suffix, StringTable.GetString(8855));
 
             FooterText.Text = footer;

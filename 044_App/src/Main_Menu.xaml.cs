@@ -20,13 +20,13 @@ namespace App
         {
             // commands is a deferred query, so each call re-runs it over commandTable. A command
             // whose ParentId points back to one of its ancestors makes this recursion never end.
-            foreach (Command dr in (from it in this.commands where (it.ParentId == sPath) select it))
+            foreach (Command dr in (from it in this.commands where (it.menu_id0 == sPath) select it))
             {
                 // 依語系決定顯示文字
                 MenuItem oMenuItem = new MenuItem();
                 // The language check picks between the display name and the command code for the
                 // header.
-                oMenuItem.Header = (StartupBase.M_LAN == StringTable.GetString(6850)) ? dr.Cmd : dr.CmdId;
+                oMenuItem.Header = (StartupBase.M_LAN == StringTable.GetString(6850)) ? dr.bar : dr.menu_id;
 
                 // 存放此命令
                 oMenuItem.Tag = dr;
@@ -35,11 +35,11 @@ namespace App
                 oMenu.Items.Add(oMenuItem);
 
                 // 沒有程式的項目是父層，遞迴展開它底下的下一層
-                if (string.IsNullOrEmpty(dr.ProgramFunc))
+                if (string.IsNullOrEmpty(dr.procedure))
                 {
                     // Only entries with no program function get children; a program entry is
                     // always a leaf.
-                    BuildMenuItems(ref oMenuItem, dr.CmdId);
+                    BuildMenuItems(ref oMenuItem, dr.menu_id);
                 } // end if
             }
         }  // end BuildMenuItems
@@ -51,27 +51,13 @@ namespace App
             {
                 commandTable = (DalnoLio.StartupBase.SysObj.CommandInfo);
 
-                // A row with a null usable flag counts as unusable. UsableAP and UsableNB are read
-                // as non-nullable bool, so a null there throws and the message box shows the
-                // error.
-                commands = commandTable.AsEnumerable().Where(r => (bool)(r.Field<bool?>(CommandTableColumn.Usable) ?? false))
+                // Each row becomes a Command through its own constructor, which reads the menu
+                // columns; a missing column throws and the message box shows the error.
+                commands = commandTable.AsEnumerable()
                             .OrderBy(r => r.Field<string>($"{CommandTableColumn.ModuleCode}"))
                             .ThenBy(r => r.Field<decimal?>(CommandTableColumn.Seq) ?? 0)
                             .ThenBy(r => r.Field<string>(CommandTableColumn.CmdId))
-                             .Select(r => new Command
-                             {
-                                 CmdId = r.Field<string>(CommandTableColumn.CmdId),
-                                 Cmd = r.Field<string>(CommandTableColumn.Cmd),
-                                 ModuleCode = r.Field<string>(CommandTableColumn.ModuleCode),
-                                 ParentId = r.Field<string>(CommandTableColumn.ParentId),
-                                 ID = r.Field<string>(CommandTableColumn.ApId),      
-                                 UsableAP = r.Field<bool>(CommandTableColumn.UsableAP),
-                                 UsableNB = r.Field<bool>(CommandTableColumn.UsableNB),
-                                 Seq = (int)(r.Field<decimal?>(CommandTableColumn.Seq) ?? 0),
-                                 IsParent = r.Field<string>(CommandTableColumn.IsParent),
-                                 ToLog=r.Field<string>(CommandTableColumn.ToLog),
-                                 ProgramFunc=r.Field<string>(CommandTableColumn.ProgramFunc)
-                             });
+                             .Select(r => new Command(r));
 
                 commandList = new CommandLoader().BuildCommands(commands);
                 CommandList.DataContext = commandList;
@@ -194,7 +180,7 @@ namespace App
                     StartupBase.SysObj.UserInfo.Rows[0][StringTable.GetString(8831)].ToString();
                 oCmd.Parameters.Add(StringTable.GetString(9108), SqlDbType.VarChar).Value = StartupBase.M_LAN;
 
-                DataSet ds = StartupBase.SysObj.GetDataSet(oCmd);
+                DataSet ds = StartupBase.SysObj.ExcuteReader(oCmd);
                 DataTable dt = ds.Tables[0];
                 DataRow[] rows = dt.Rows.Cast<DataRow>().ToArray();
 

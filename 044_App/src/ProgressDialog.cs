@@ -80,7 +80,7 @@ namespace App
             // window.
             this.timer.Tick -= new EventHandler(timer_Tick);
             this.timer = null;
-            StartupBase.SysObj.CloseProgress(this.Id, 2);
+            StartupBase.SysObj.SetState(this.Id, 2);
         }
     }
 }

@@ -3,10 +3,7 @@ using System.Collections.Specialized;
 using System.Net;
 using System.Text;
 using System.Xml.Serialization;
-using ZalveMex.Data;
-using CtrlClassLib;
 using GarviDor;
-using SmClass;
 using SmcbnvLib;
 using System.Windows;
 

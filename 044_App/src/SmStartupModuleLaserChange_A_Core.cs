@@ -24,7 +24,7 @@ namespace App
 			sqlCmd.Parameters.Add(new SqlParameter(StringTable.GetString (9087), SqlDbType.VarChar){Value = StartupBase.M_LAN});
 			sqlCmd.Parameters.Add(new SqlParameter(StringTable.GetString (9108), SqlDbType.VarChar){Value = customInfo});
 
-			DataSet dataSet = SmcbnvLib.SmKPIDB.SMMultiLanguage.SMLocalizeSQL.mDBSlotGetDataset (sqlCmd);
+			DataSet dataSet = StartupBase.ExecuteDataSet(sqlCmd);
 
 			// Returns null when the query yields no table, so callers must check before reading
 			// Rows.
@@ -52,16 +52,16 @@ namespace App
 
 					Command sqlCmd = new Command ();
 
-					sqlCmd.Parameters["@variable02"].Value = Convert.ToString(dr1[StringTable.GetString(2024)]).Trim();
-					// The alternate layout swaps the two source columns between @variable06 and
-					// @variable07.
-					sqlCmd.Parameters["@variable06"].Value = Convert.ToString(dr1[StartupBase.IsAlternateLayout ? StringTable.GetString(17521) : StringTable.GetString(17500)]).Trim();
-					sqlCmd.Parameters["@variable07"].Value = Convert.ToString(dr1[StartupBase.IsAlternateLayout ? StringTable.GetString(17500) : StringTable.GetString(17521)]).Trim();
-					sqlCmd.Parameters["@variable11"].Value = Convert.ToString(dr1[StringTable.GetString(17540)]).Trim();
-					sqlCmd.Parameters["@variable12"].Value = Convert.ToString(dr1[StringTable.GetString(17555)]).Trim();
-					sqlCmd.Parameters["@variable13"].Value = Convert.ToString(dr1[StringTable.GetString(17578)]).Trim();
-					sqlCmd.Parameters["@variable14"].Value = Convert.ToString(dr1[StringTable.GetString(17603)]).Trim();
-					sqlCmd.Parameters["@variable15"].Value = Convert.ToString(dr1[StringTable.GetString(17628)]).Trim();
+					sqlCmd.menu_id = Convert.ToString(dr1[StringTable.GetString(2024)]).Trim();
+					// The alternate layout swaps the two source columns between bar and
+					// bar2.
+					sqlCmd.bar = Convert.ToString(dr1[StartupBase.IsAlternateLayout ? StringTable.GetString(17521) : StringTable.GetString(17500)]).Trim();
+					sqlCmd.bar2 = Convert.ToString(dr1[StartupBase.IsAlternateLayout ? StringTable.GetString(17500) : StringTable.GetString(17521)]).Trim();
+					sqlCmd.picture = Convert.ToString(dr1[StringTable.GetString(17540)]).Trim();
+					sqlCmd.Process_Pic = Convert.ToString(dr1[StringTable.GetString(17555)]).Trim();
+					sqlCmd.Process_Pic2 = Convert.ToString(dr1[StringTable.GetString(17578)]).Trim();
+					sqlCmd.Process_Pic3 = Convert.ToString(dr1[StringTable.GetString(17603)]).Trim();
+					sqlCmd.Process_Pic4 = Convert.ToString(dr1[StringTable.GetString(17628)]).Trim();
 
 					cmdList.Add (sqlCmd);
 				}
@@ -69,7 +69,7 @@ namespace App
 			catch (Exception ex)
 			{
 				// Any failure is only logged, and the rows converted before it are still returned.
-				LOG.Write(LogType.SEQ, "GetCommandHardcoding", ex.ToString());
+				StartupBase.LogError(ex);
 			}
 
 			return cmdList;
@@ -83,18 +83,18 @@ namespace App
             try
 			{
                 System.Drawing.Color color = System.Drawing.Color.Empty;
-                foreach (var item in filteredCommands.Where(a => (a.Parameters["@variable02"].Value.ToString().Substring(0, 2) == sPlaceHolder.Substring(0, 2) && !string.IsNullOrEmpty(Convert.ToString(a.Parameters["@functionName"].Value)))))
+                foreach (var item in filteredCommands.Where(a => (a.menu_id.Substring(0, 2) == sPlaceHolder.Substring(0, 2) && !string.IsNullOrEmpty(a.procedure))))
 				{
 					try
 					{
                         // Commands with no colour value, or a value of 0 or -1, get no entry, and
                         // a value that fails to cast or convert is skipped as well.
-                        int? test = (int?)item.Parameters["@FunctionVariable03"].Value;
+                        int? test = item.Color;
                         if (test == null || test == 0 || test == -1)
                         {
                             continue;
                         }
-                        test = (int?)item.Parameters["@FunctionVariable03"].Value;
+                        test = item.Color;
                         color = System.Drawing.ColorTranslator.FromHtml(System.Convert.ToString(test));
                     }
 					catch (Exception) { continue; }
@@ -104,19 +104,19 @@ namespace App
                     // 1, 2… with no gaps, and each insert goes at the end of the list.
                     index++;
                     entry.Index = index;
-                    // The entry keeps its own copy of the parameter values, not a reference to the
+                    // The entry keeps its own copy of the command's values, not a reference to the
                     // source command.
                     CopyCommand(item, entry.SourceCommand);
                     entry.Color = System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B);
-                    // Label and Code are both taken from @variable04.
-                    entry.Label = Convert.ToString(item.Parameters["@variable04"].Value);
-                    entry.Code = Convert.ToString(item.Parameters["@variable04"].Value);
+                    // Label and Code are both taken from the title.
+                    entry.Label = item.bar;
+                    entry.Code = item.bar;
                     sValue_List.Insert(index, entry);
 				}
 			}
 			catch (Exception ex)
 			{
-				LOG.Write(LogType.SEQ, SmVisionBase.MSG_GET_SLOT_SEQ_HOMMING_INF_CREATE_LIST_EX, ex.Message);
+				StartupBase.LogError(ex);
 			}
 
 			return sValue_List;
@@ -125,16 +125,19 @@ namespace App
 		// source의 값을 target에 복사한다.
 		public static void CopyCommand(Command source, Command target)
 		{
-			string[] keys =
-			{
-				"@variable02", "@variable03", "@variable04", "@variable05", "@variable06",
-				"@variable07", "@variable08", "@variable09", "@variable10", "@variable11",
-				"@variable12", "@variable13", "@variable14", "@variable15", "@functionName",
-				"@FunctionVariable03", "@variable16"
-			};
-
-			foreach (string key in keys)
-				target.Parameters[key].Value = source.Parameters[key].Value;
+			target.menu_id = source.menu_id;
+			target.menu_id0 = source.menu_id0;
+			target.bar = source.bar;
+			target.bar2 = source.bar2;
+			target.nh_menu = source.nh_menu;
+			target.procedure = source.procedure;
+			target.picture = source.picture;
+			target.Process_Pic = source.Process_Pic;
+			target.Process_Pic2 = source.Process_Pic2;
+			target.Process_Pic3 = source.Process_Pic3;
+			target.Process_Pic4 = source.Process_Pic4;
+			target.Color = source.Color;
+			target.x86 = source.x86;
 		}
 	}
 

@@ -1,7 +1,5 @@
 using DalnoLio;
 using ZalveMex;
-using SmMessage;
-using SmOOPS;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -109,19 +107,19 @@ namespace App
 
                 if (global::App.ProcessChecker.IsProcessRunning())
                 {
-                    MessageBox.Show(150, "Số user user đăng nhâp vượt quá mức cho phép", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    StartupBase.GMessageBox(150, "Số user user đăng nhâp vượt quá mức cho phép", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     return;
                 }
 
                 //Check moi lan chay moi
 
-                DataTable Table_TimeNote = StartupBase.SysObj.GetDataTable();
+                DataTable Table_TimeNote = StartupBase.SysObj.GetLicenseInfo();
 
                 // Rows[6] requires at least seven rows in the table or it throws, which the catch
                 // below then reports.
                 if (Table_TimeNote != null && Table_TimeNote.Rows[6]["CboTimerTag"].ToString().ToUpper() == StringTable.GetString(4779))
                 {
-                    var Result = MessageBox.Show(130, "Phần mềm chưa được cập nhật lần đầu trong ngày.\n Vẫn chạy ?", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+                    var Result = StartupBase.ShowMessage(130, "Phần mềm chưa được cập nhật lần đầu trong ngày.\n Vẫn chạy ?", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
                     // Only an explicit Yes continues; No is the default answer.
                     if (Result != MessageBoxResult.Yes) return;
                 }
@@ -133,7 +131,7 @@ namespace App
             }
             catch (Exception OOOO)
             {
-                HandleMsg.ShowError (OOOO.ToString ());
+                ExMessageBox.Show(OOOO.ToString ());
                 
             }
              
@@ -215,7 +213,7 @@ namespace App
             }
             catch (Exception Q)
             {
-                HandleMsg.ShowError(Q);
+                ExMessageBox.Show(Q.ToString());
             }
 
         }
@@ -275,11 +273,11 @@ namespace App
             // Throws if the sender is not a ListViewItem or its content is not a Command.
             Command T_Command = (sender as ListViewItem).Content as Command;
 
-            if ((T_Command.CommandName.Trim() == "")) return;
+            if ((T_Command.bar.Trim() == "")) return;
 
-            if (T_Command.CommandHandle != null)
+            if (T_Command.procedure != null)
             {
-                ExecuteCommand(T_Command.CommandHandle, T_Command.ProgramID, true,  T_Command.SpecialHandle);
+                ExecuteCommand(T_Command.procedure, T_Command.menu_id, true,  T_Command.x86);
             }
 
         }
@@ -287,35 +285,35 @@ namespace App
         void IMGraphicMenu_HotSpotClicked(object sender, ItemMouseEventArgs e)
         {
             CommandMatcher T_Matcher = new CommandMatcher();
-            T_Matcher.TargetCommand = e.Item.TagHostSpot;
+            T_Matcher.TargetCommand = e.Item.SourceCommand;
 
             Command T_Target = T_Matcher.TargetCommand;
 
             // A hotspot with a command runs it; one without a command opens a menu of the matching
             // commands instead.
-            if (!string.IsNullOrEmpty(T_Target.CommandHandle))
-                ExecuteCommand(T_Target.CommandHandle, T_Target.ProgramID, true, T_Target.SpecialHandle);
+            if (!string.IsNullOrEmpty(T_Target.procedure))
+                ExecuteCommand(T_Target.procedure, T_Target.menu_id, true, T_Target.x86);
             else
             {
                 RefreshMenuOverlay();
 
                 foreach (var INeedShow in commands.Where(T_Matcher.MatchesCommand))
                 {
-                    DataRow[] DataRow = StartupBase.SysObj.CommandInfo.Select(string.Format(StringTable.GetString(9652), INeedShow.ProgramID));
+                    DataRow[] DataRow = StartupBase.SysObj.CommandInfo.Select(string.Format(StringTable.GetString(9652), INeedShow.menu_id));
                     // Commands that have no rows in CommandInfo are left out of the menu.
                     if (DataRow.Length == 0) continue;
 
 
                     MenuItem T_NewMenu = new MenuItem();
-                    // Header text depends on M_LAN: CommandText when it is "VN", otherwise
-                    // MultiLanguage.
-                    T_NewMenu.Header = StartupBase.M_LAN == "VN" ? INeedShow.CommandText : INeedShow.MultiLanguage;
+                    // Header text depends on M_LAN: bar when it is "VN", otherwise
+                    // bar2.
+                    T_NewMenu.Header = StartupBase.M_LAN == "VN" ? INeedShow.bar : INeedShow.bar2;
 
                     T_NewMenu.Tag = INeedShow;
 
                     currentSource.Items.Add(T_NewMenu);
 
-                    BuildMenuItems(ref T_NewMenu, INeedShow.ProgramID);
+                    BuildMenuItems(ref T_NewMenu, INeedShow.menu_id);
                 }
 
                 if (currentSource.Items.Count > 0)

@@ -22,8 +22,8 @@ namespace App
 			try
 			{
 				var cmd = menu.Tag as Command;
-				if (string.IsNullOrEmpty(cmd.CommandId)) return;
-				parentWindow.ExecuteCommand(cmd.CommandId, cmd.CommandName, true, cmd.CommandCode);
+				if (string.IsNullOrEmpty(cmd.procedure)) return;
+				parentWindow.ExecuteCommand(cmd.procedure, cmd.menu_id, true, cmd.x86);
 			}
 			catch (Exception)
 			{ }

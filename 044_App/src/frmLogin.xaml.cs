@@ -279,20 +279,20 @@ namespace App
             {
                 caption = StringTable.GetString(16217);
                 if (StartupBase.M_LAN != StringTable.GetString(6850)) caption = StringTable.GetString(16244);
-                MessageDisplay.Show(6781, StringTable.GetString(16265), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                ExMessageBox.Show(6781, StringTable.GetString(16265), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return;
             }
             if (errorMessage == StringTable.GetString(5008))
             {
-                MessageBoxResult oResult = MessageDisplay.Show(6782, string.Format(StringTable.GetString(16330), database), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                MessageBoxResult oResult = ExMessageBox.Show(6782, string.Format(StringTable.GetString(16330), database), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return;
             }
             if (errorMessage == StringTable.GetString(5011))
             {
-                MessageBoxResult oResult = MessageDisplay.Show(6783, StringTable.GetString(16431), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                MessageBoxResult oResult = ExMessageBox.Show(6783, StringTable.GetString(16431), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return;
             }
-            MessageBoxResult oDefaultResult = MessageDisplay.Show(6784, StringTable.GetString(16516), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            MessageBoxResult oDefaultResult = ExMessageBox.Show(6784, StringTable.GetString(16516), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
 
         private string TestConnection(string connectionString)
@@ -309,7 +309,7 @@ namespace App
                         connection.Open();
                         connection.Close();
                         DalnoLio.StartupBase.SysObj.DEFAULT_CONNECTION_STRING = connectionString;
-                        DalnoLio.StartupBase.SysObj.SetConnectionCount(1u);
+                        DalnoLio.StartupBase.SysObj.nQConnection = 1u;
                         DalnoLio.StartupBase.SysObj.QConnection[0] = new SqlConnection(connectionString);
                         errorMessage = StringTable.GetString(13287);
                     }
@@ -364,13 +364,13 @@ namespace App
 
                 if (App2.UserInfoTable == null || !(App2.UserInfoTable.Rows.Count > 0))
                 {
-                    MessageBoxResult oResult = MessageDisplay.Show(4321, StringTable.GetString(16793), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    MessageBoxResult oResult = ExMessageBox.Show(4321, StringTable.GetString(16793), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     txtUserName.Focus();
                     return false;
                 }
 
                 string storedPassword = App2.UserInfoTable.Rows[0][StringTable.GetString(2328)].ToString().Trim();
-                if (BookmarkList.Current.IsNewPassword)
+                if (StartupBase.GetPasswordPolicy().IsNewPassword)
                 {
                     storedPassword = App2.UserInfoTable.Rows[0][StringTable.GetString(2345)].ToString().Trim();
                     if (storedPassword == "") storedPassword = App2.UserInfoTable.Rows[0][StringTable.GetString(2328)].ToString().Trim();
@@ -379,7 +379,7 @@ namespace App
                 if (storedPassword != password)
                 {
                     PasswordBox.Focus();
-                    MessageBoxResult oResult = MessageDisplay.Show(4324, StringTable.GetString(16850), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    MessageBoxResult oResult = ExMessageBox.Show(4324, StringTable.GetString(16850), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return false;
                 }
 
@@ -390,21 +390,21 @@ namespace App
                 {
                     if (DatabaseTable.DefaultView.Find(DatabaseComboBox.Text) < 0)
                     {
-                        MessageBoxResult oResult = MessageDisplay.Show(4322, StringTable.GetString(16970), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        MessageBoxResult oResult = ExMessageBox.Show(4322, StringTable.GetString(16970), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         return false;
                     }
 
                     if (App2.UserInfoTable.Columns.Contains(StringTable.GetString(2371)))
                         if (!string.IsNullOrEmpty(App2.UserInfoTable.Rows[0][StringTable.GetString(2371)].ToString().Trim()) && App2.UserInfoTable.Rows[0][StringTable.GetString(2371)].ToString().Trim() != DatabaseComboBox.Text.Trim())
                         {
-                            MessageBoxResult oResult = MessageDisplay.Show(4323, StringTable.GetString(7098), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                            MessageBoxResult oResult = ExMessageBox.Show(4323, StringTable.GetString(7098), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                             return false;
                         }
                 }
             }
             catch (Exception)
             {
-                MessageBoxResult oResult = MessageDisplay.Show(4325, StringTable.GetString(17013), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                MessageBoxResult oResult = ExMessageBox.Show(4325, StringTable.GetString(17013), caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return false;
             }
             return true;
@@ -412,7 +412,7 @@ namespace App
 
         private string getDecrypString(string txt)
         {
-            if (BookmarkList.Current.Level == 0)
+            if (StartupBase.GetPasswordPolicy().Level == 0)
                 txt = txt.ToUpper();
 
             byte[] oData = Encoding.UTF8.GetBytes(txt);
@@ -483,7 +483,7 @@ namespace App
             catch (Exception)
             {
             }
-            DalnoLio.StartupBase.SysObj.FormShow(new string[] { StringTable.GetString(17129), StringTable.GetString(17129) }, new string[] { StringTable.GetString(17142), StringTable.GetString(17187) });
+            DalnoLio.StartupBase.SysObj.SetParameters(new string[] { StringTable.GetString(17129), StringTable.GetString(17129) }, new string[] { StringTable.GetString(17142), StringTable.GetString(17187) });
             UserManagementWindow MyView = new UserManagementWindow();
             bool? d = MyView.ShowDialog();
 
@@ -549,7 +549,7 @@ namespace App
 
         private void LockWait(object state)
         {
-            Thread.Sleep(TimeSpan.FromMinutes(BookmarkList.Current.MinuteLock));
+            Thread.Sleep(TimeSpan.FromMinutes(StartupBase.GetPasswordPolicy().MinuteLock));
             DispatcherOperation operation = Dispatcher.BeginInvoke(new Action(() => LoginLockout.ApplyLockoutUi(this)), DispatcherPriority.Background);
             nLock = null;
         }
@@ -611,7 +611,7 @@ namespace App
                     bool bCanInt = Int32.TryParse(strTXT, out nErrorCount);
                     if (nErrorCount > 18) nErrorCount -= 18;
                     FileInfo oFileInfo = new FileInfo(fileName);
-                    DateTime dtCheck = DateTime.Now.AddMinutes(-BookmarkList.Current.MinuteLock);
+                    DateTime dtCheck = DateTime.Now.AddMinutes(-StartupBase.GetPasswordPolicy().MinuteLock);
                     if (oFileInfo.LastWriteTime >= dtCheck) return;
                     nErrorCount = 0;
                 }
@@ -640,11 +640,11 @@ namespace App
                 {
                     try
                     {
-                        if (nErrorCount < BookmarkList.Current.ErrorCount)
+                        if (nErrorCount < StartupBase.GetPasswordPolicy().ErrorCount)
                         {
                             return false;
                         }
-                        if (BookmarkList.Current.MinuteLock == 0)
+                        if (StartupBase.GetPasswordPolicy().MinuteLock == 0)
                         {
                             return false;
                         }
@@ -659,8 +659,8 @@ namespace App
 
             internal static void ShowLockoutMessage(LoginWindow f)
             {
-                string MyMessage = string.Format(StringTable.GetString(19367), (object)BookmarkList.Current.MinuteLock);
-                MessageBoxResult oResult = MessageDisplay.Show(4326, MyMessage, StringTable.GetString(7165), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                string MyMessage = string.Format(StringTable.GetString(19367), (object)StartupBase.GetPasswordPolicy().MinuteLock);
+                MessageBoxResult oResult = ExMessageBox.Show(4326, MyMessage, StringTable.GetString(7165), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 f.txtUserName.IsReadOnly = true;
                 f.PasswordBox.IsEnabled = false;
                 f.OkButton.IsEnabled = false;

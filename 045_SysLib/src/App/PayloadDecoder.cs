@@ -5,7 +5,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 
 namespace App {
-    internal class PayloadDecoder {
+    public class PayloadDecoder {
         private static System.IO.MemoryStream desBuffer;
         private static System.IO.MemoryStream inflateBuffer;
         private static object syncRoot;
@@ -19,7 +19,7 @@ namespace App {
             syncRoot = new System.Object();
         }
 
-        internal static byte[] DecodePayload(System.IO.Stream input) {
+        public static byte[] DecodePayload(System.IO.Stream input) {
             lock (syncRoot) {
                 System.IO.Stream source = input;
                 System.IO.MemoryStream result = null;
