@@ -42,11 +42,11 @@ namespace CaNT
             StartupBase.Namespace = "CaNT";
             try
             {
-                CommandInfo = SysFunc.GetCommandInfo(StartupBase.Menu_Id);
+                CommandInfo = GarriLio.SysFunc.GetCommandInfo(StartupBase.Menu_Id);
                 oBrowse = new FrameBrowse(sqlTableName);
                 // M_LAN "V" chooses the Vietnamese menu caption ("bar"). Any other language uses
                 // "bar2".
-                oBrowse.frmBrw.Title =  SysFunc.Cat_Dau(StartupBase.M_LAN.Equals("V") ? CommandInfo["bar"].ToString() : CommandInfo["bar2"].ToString());
+                oBrowse.frmBrw.Title =  GarriLio.SysFunc.Cat_Dau(StartupBase.M_LAN.Equals("V") ? CommandInfo["bar"].ToString() : CommandInfo["bar2"].ToString());
                 // The table name is used inside the permission-denied message, so it follows the
                 // UI language.
                 TableName = StartupBase.M_LAN.Equals("V") ? "ngoại tệ" : "currency";
@@ -55,6 +55,7 @@ namespace CaNT
                 oBrowse.F3 += new FrameBrowse.GridKeyUp_F3(oBrowse_F3);
                 oBrowse.F4 += new FrameBrowse.GridKeyUp_F4(oBrowse_F4);
                 oBrowse.Ctrl_F4 += new FrameBrowse.GridKeyUp_Ctrl_F4(oBrowse_Ctrl_F4);
+                oBrowse.F7 += new FrameBrowse.GridKeyUp_F7(oBrowse_F7);
                 oBrowse.F8 += new FrameBrowse.GridKeyUp_F8(oBrowse_F8);
 
                 // Handle toolbar
@@ -65,6 +66,8 @@ namespace CaNT
                 oBrowse.frmBrw.ToolBar.Cm_Xoa += new ListToolBar.Execute(ToolBar_Cm_Xoa);
 
                 oBrowse.frmBrw.ToolBar.Cm_Copy += new ListToolBar.Execute(ToolBar_Cm_Copy);
+
+                oBrowse.frmBrw.ToolBar.Cm_In += new ListToolBar.Execute(ToolBar_Cm_In);
 
                 oBrowse.frmBrw.LanguageID = "CaNT_1";
                 oBrowse.ShowDialog();
@@ -165,11 +168,11 @@ namespace CaNT
         {
             // The report selects the browse's field list from the view. It is then narrowed to the
             // rows the grid currently holds before previewing.
-            SqlCommand cmd = new SqlCommand("select " + SysFunc.GetFieldFromStrBrowse(oBrowse.Listinfo["full_field"].ToString()) + " from " + sqlTableView);
+            SqlCommand cmd = new SqlCommand("select " + GarriLio.SysFunc.GetFieldFromStrBrowse(oBrowse.Listinfo["full_field"].ToString()) + " from " + sqlTableView);
             DataSet ds = Sql.ExcuteReader(cmd);
             ReportManager rp = new ReportManager(CommandInfo["rep_file"].ToString());
 
-            SysFunc.DSCopyWithFilter(oBrowse.frmBrw.GetAllData(), ref ds, "Table");
+            GarriLio.SysFunc.DSCopyWithFilter(oBrowse.frmBrw.GetAllData(), ref ds, "Table");
 
             rp.Preview(ds);
         }

@@ -63,12 +63,14 @@ namespace CATGNT
                 oBrowse.F3 += oBrowse_F3;
                 oBrowse.F4 += oBrowse_F4;
                 oBrowse.Ctrl_F4 += oBrowse_Ctrl_F4;
+                oBrowse.F7 += oBrowse_F7;
                 oBrowse.F8 += oBrowse_F8;
 
                 oBrowse.frmBrw.ToolBar.Cm_Moi += ToolBar_Cm_Moi;
                 oBrowse.frmBrw.ToolBar.Cm_Sua += ToolBar_Cm_Sua;
                 oBrowse.frmBrw.ToolBar.Cm_Xoa += ToolBar_Cm_Xoa;
                 oBrowse.frmBrw.ToolBar.Cm_Copy += ToolBar_Cm_Copy;
+                oBrowse.frmBrw.ToolBar.Cm_In += ToolBar_Cm_In;
 
                 oBrowse.frmBrw.LanguageID = "CATGNT_2";
                 oBrowse.frmBrw.Title = M_LAN.Equals("V") ? SysFunc.Cat_Dau(CommandInfo["bar"].ToString()) : SysFunc.Cat_Dau(CommandInfo["bar2"].ToString());
