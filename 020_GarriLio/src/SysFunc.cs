@@ -235,13 +235,17 @@ namespace GarriLio
             }
         }
 
-        /// <summary>Copies one table of the source set into target, which is created if null.</summary>
+        /// <summary>
+        /// Narrows the target's table to the rows that the source's table of the same name holds
+        /// (compared on the columns both have), keeping the target's view sort.
+        /// </summary>
         public static void DSCopyWithFilter(DataSet source, ref DataSet target, string table)
         {
-            if (target == null) target = new DataSet();
-            var copy = source.Tables[table].Copy();
-            if (target.Tables.Contains(copy.TableName)) target.Tables.Remove(copy.TableName);
-            target.Tables.Add(copy);
+            DataTable src = source.Tables[table], dst = target.Tables[table];
+            var cols = dst.Columns.Cast<DataColumn>().Where(c => src.Columns.Contains(c.ColumnName)).Select(c => c.ColumnName).ToArray();
+            Func<DataRow, string> key = r => string.Join("\u0001", cols.Select(c => r[c].ToString()));
+            var keep = new HashSet<string>(src.Rows.Cast<DataRow>().Select(key));
+            foreach (var r in dst.Rows.Cast<DataRow>().Where(r => !keep.Contains(key(r))).ToList()) dst.Rows.Remove(r);
         }
 
         public static void DSCopyWithFilter(DataSet source, ref DataSet target, int table)

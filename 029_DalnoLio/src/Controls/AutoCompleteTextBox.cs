@@ -1,17 +1,42 @@
 using System.Data;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media;
+using Infragistics.Windows.DataPresenter;
+using ZalsaNex;
 
 namespace DalnoLio
 {
     /// <summary>
-    /// Code entry box with a look-up list (schGrid) of the rows whose value field starts with the
-    /// typed text; RowResult is the row picked.
+    /// Code entry box with a look-up list: on leaving it the typed code is looked up in the list
+    /// (SpNameSelect when it is a DataTable, else the table_view of the ListID's dmdm row, keyed by
+    /// its value column) and RowResult is the row found. An unknown code opens the list (schGrid
+    /// in a popup) to pick from.
     /// </summary>
     public class AutoCompleteTextBox : TextBox
     {
         public BasicGridView schGrid = new BasicGridView();
+        readonly Popup listPopup = new Popup { Placement = PlacementMode.Bottom, StaysOpen = false, Width = 450, Height = 250 };
+        FrameBrowseProvider provider;
+
+        public AutoCompleteTextBox()
+        {
+            listPopup.PlacementTarget = this;
+            listPopup.Child = schGrid;
+            schGrid.MouseDoubleClick += (s, e) => { PickActive(); Focus(); };
+            schGrid.PreviewKeyDown += (s, e) =>
+            {
+                if (e.Key == Key.Enter) PickActive();
+                else if (e.Key == Key.Escape) IsShowGrid = false;
+                else return;
+                Focus();
+                e.Handled = true;
+            };
+        }
+
         public Button btnSearchXem = new Button();
         public Button btnSearchThem = new Button();
         public Button btnSearchCopy = new Button();
@@ -25,7 +50,22 @@ namespace DalnoLio
         public string FieldValue { get; set; }
         public bool AllowEmty { get; set; }
         public bool AllowSetting { get; set; }
-        public bool IsShowGrid { get; set; }
+
+        /// <summary>Whether the list is open; opening it loads the rows that match the typed text.</summary>
+        public bool IsShowGrid
+        {
+            get { return listPopup.IsOpen; }
+            set
+            {
+                if (value && !listPopup.IsOpen)
+                {
+                    ReLoadControl();
+                    DataTable table = SpNameSelect as DataTable ?? (provider == null ? null : provider.SearchFrame(ListFilter, Text.Trim(), 30));
+                    schGrid.DataSource = table == null ? null : table.DefaultView;
+                }
+                listPopup.IsOpen = value;
+            }
+        }
 
         /// <summary>Look-up source: a DataTable whose rows the box picks from.</summary>
         public static readonly DependencyProperty SpNameSelectProperty = DependencyProperty.Register("SpNameSelect", typeof(object), typeof(AutoCompleteTextBox));
@@ -49,16 +89,48 @@ namespace DalnoLio
         public string FieldsSearch { get; set; }
         public string FieldsShow { get; set; }
 
-        /// <summary>Reads the dmdm row of ListID again when none is held.</summary>
+        /// <summary>
+        /// Reads the dmdm row of ListID when none, or another list's, is held, and fills the key
+        /// field (FieldValue: dmdm value, or ValueMemberPath for SpNameSelect) and the shown fields
+        /// (FieldsShow: the field names of dmdm full_field) that are empty.
+        /// </summary>
         public void ReLoadControl()
         {
-            if (Listinfo != null || string.IsNullOrEmpty(ListID) || StartupBase.SysObj == null) return;
-            DataTable info = StartupBase.SysObj.GetDmdmInfo(ListID.Trim());
-            Listinfo = info.Rows.Count > 0 ? info.Rows[0] : null;
+            if (SpNameSelect is DataTable)
+            {
+                if (string.IsNullOrEmpty(FieldValue)) FieldValue = ValueMemberPath;
+                return;
+            }
+            if (string.IsNullOrEmpty(ListID) || StartupBase.SysObj == null) return;
+            if (Listinfo == null || Listinfo["ma_dm"].ToString().Trim() != ListID.Trim())
+            {
+                DataTable info = StartupBase.SysObj.GetDmdmInfo(ListID.Trim());
+                Listinfo = info.Rows.Count > 0 ? info.Rows[0] : null;
+                FieldValue = FieldsShow = null;
+                provider = null;
+            }
+            if (Listinfo == null) return;
+            if (string.IsNullOrEmpty(FieldValue)) FieldValue = Listinfo["value"].ToString().Trim();
+            if (string.IsNullOrEmpty(FieldsShow))
+            {
+                FieldsShow = string.Join(",", Listinfo["full_field"].ToString().Split(';').Select(x => x.Split(':')[0].Trim()).Where(x => x != ""));
+                provider = null;
+            }
+            if (provider == null) EditFrameBrowseProvider();
         }
 
+        /// <summary>Builds the list's loader over the dmdm table_view, with its shown fields and order.</summary>
         public void EditFrameBrowseProvider()
         {
+            if (Listinfo == null) return;
+            provider = new FrameBrowseProvider(Listinfo["table_view"].ToString().Trim(), string.IsNullOrEmpty(FieldsShow) ? "*" : FieldsShow,
+                Listinfo["order"].ToString().Replace(";", ","));
+        }
+
+        /// <summary>The dmdm filter and the box's Filter, joined with and; "" when neither is set.</summary>
+        string ListFilter
+        {
+            get { return string.Join(" and ", new[] { Listinfo == null ? "" : Listinfo["filter"].ToString().Trim(), (Filter ?? "").Trim() }.Where(x => x != "").Select(x => "(" + x + ")")); }
         }
 
         /// <summary>The code typed in the box.</summary>
@@ -87,18 +159,71 @@ namespace DalnoLio
         /// <summary>Window the box stands in.</summary>
         public Window ParentControl { get { return Window.GetWindow(this); } }
 
+        /// <summary>Looks the typed code up and sets RowResult to the row found, or null.</summary>
         public void SearchInit()
         {
+            ReLoadControl();
+            string code = Text.Trim();
+            if (SpNameSelect is DataTable) RowResult = SelectedItem == null ? null : SelectedItem.Row;
+            else if (Listinfo == null || code == "") RowResult = null;
+            else
+            {
+                string filter = ListFilter;
+                RowResult = DataLoader.GetSqlFieldValue(Listinfo["table_view"].ToString().Trim(), (filter == "" ? "" : filter + " and ") + FieldValue, code);
+            }
         }
 
+        /// <summary>Takes the active (or first) row of the open list, then checks the code as on leaving the box.</summary>
         public bool TakeFirst()
         {
-            return true;
+            if (IsShowGrid && schGrid.Records.Count > 0)
+            {
+                if (schGrid.ActiveRecord == null) schGrid.ActiveRecord = schGrid.Records[0];
+                PickActive();
+            }
+            return CheckLostFocus();
         }
 
+        /// <summary>
+        /// True when the typed code is in the list (or is empty and AllowEmty is set, or the box has
+        /// no list); otherwise opens the list to pick from and returns false.
+        /// </summary>
         public bool CheckLostFocus()
         {
-            return true;
+            SearchInit();
+            if (RowResult != null || (AllowEmty && Text.Trim() == "") || (Listinfo == null && !(SpNameSelect is DataTable))) return true;
+            IsShowGrid = true;
+            return false;
+        }
+
+        /// <summary>Puts the code of the list's active row in the box and looks it up, as the list shows only FieldsShow.</summary>
+        void PickActive()
+        {
+            DataRecord record = schGrid.ActiveRecord as DataRecord;
+            DataRowView row = record == null ? null : record.DataItem as DataRowView;
+            if (row == null) return;
+            Text = row[FieldValue].ToString().Trim();
+            SearchInit();
+            IsShowGrid = false;
+        }
+
+        /// <summary>Leaving the box, except for its own list, looks the code up before the callers' handlers read RowResult.</summary>
+        protected override void OnPreviewLostKeyboardFocus(KeyboardFocusChangedEventArgs e)
+        {
+            Visual to = e.NewFocus as Visual;
+            if (e.OriginalSource == this && !(to != null && (to == schGrid || schGrid.IsAncestorOf(to)))) CheckLostFocus();
+            base.OnPreviewLostKeyboardFocus(e);
+        }
+
+        /// <summary>Down moves into the open list.</summary>
+        protected override void OnPreviewKeyDown(KeyEventArgs e)
+        {
+            if (e.Key == Key.Down && IsShowGrid && schGrid.Records.Count > 0)
+            {
+                schGrid.SetActiveRecord();
+                e.Handled = true;
+            }
+            base.OnPreviewKeyDown(e);
         }
 
         /// <summary>Gives the box the keyboard focus.</summary>
