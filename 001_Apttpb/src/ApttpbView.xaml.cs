@@ -406,7 +406,7 @@ namespace Apttpb
         private string GetFilter(string ma_dvcs, string ma_kh, string tk, string ma_nt, bool tag)
         {
             string filter = "";
-            if (StartUp.M_PB_DVCS_CK == "1")
+            if (StartUp.Pb_dvcs_ck == "1")
                 filter = string.Format("ma_dvcs = '{0}' AND ma_kh = '{1}' AND tk = '{2}' AND ma_nt = '{3}'", ma_dvcs, ma_kh, tk, ma_nt);
             else
                 filter = string.Format("ma_kh = '{0}' AND tk = '{1}' AND ma_nt = '{2}'", ma_kh, tk, ma_nt);

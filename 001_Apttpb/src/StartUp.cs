@@ -70,6 +70,7 @@ namespace Apttpb
             loc.Title = SysFunc.Cat_Dau(M_LAN.Equals("V") ? drCommandInfo["bar"].ToString() : drCommandInfo["bar2"].ToString());
             if (loc.ShowDialog() == false) return;
             Ma_nt = loc.txtMa_nt.Text;
+            loc.TitleView = loc.Title;
             Pb_tt("", loc);
         }
         public void Pb_tt(string stt_rec, IPhanbo loc)

@@ -16,7 +16,6 @@ using DalnoLio;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using GarriLio;
-using Infragistics.Windows.Editors.Events;
 using System.ComponentModel;
 using System.Windows.Data;
 using System.Windows.Media;
