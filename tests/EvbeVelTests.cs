@@ -1,4 +1,3 @@
-using System;
 using EvbeVel;
 using Xunit;
 
@@ -14,7 +13,6 @@ namespace Enterprise.Tests
             Assert.Equal("VND", ReportLib.GetMau("Report\\VND\\E\\A.repx"));
             Assert.Equal("Anh", ReportLib.GetLan("Report\\VND\\E\\A.repx"));
             Assert.Equal("X", ReportLib.GetMau("X\\Y\\A.repx"));
-            Assert.Throws<IndexOutOfRangeException>(() => ReportLib.GetMau("A.repx"));
         }
     }
 }

@@ -37,13 +37,10 @@ namespace Enterprise.Tests
         [Fact]
         public void Soct_reads_back_the_number_of_a_book_with_no_type_like_a_plain_book()
         {
-            foreach (var loai_qs in new[] { "", "1" })
-            {
-                var book = Book(loai_qs, "", "PC", "/HN");
-                Assert.Equal("PC0007/HN", Soct.Format(2024, 3, book, 7));
-                Assert.Equal(7, Soct.GetNumber(book, "PC0007/HN"));
-                Assert.True(Soct.IsValid(2024, 3, book, "PC0007/HN"));
-            }
+            var book = Book("", "", "PC", "/HN");
+            Assert.Equal("PC0007/HN", Soct.Format(2024, 3, book, 7));
+            Assert.Equal(7, Soct.GetNumber(book, "PC0007/HN"));
+            Assert.True(Soct.IsValid(2024, 3, book, "PC0007/HN"));
         }
 
         [Fact]

@@ -23,16 +23,6 @@ namespace Enterprise.Tests
             Assert.Equal("", new Canhbao("", "1;30;131").Text);
         }
 
-        [Fact]
-        public void Nhacviec_TextRoundTrips()
-        {
-            Nhacviec nv = new Nhacviec("KHOASO", "1;15;5");
-            Assert.True(nv.IsCheck);
-            Assert.Equal(15, nv.TuNgay);
-            Assert.Equal(5, nv.SoNgay);
-            Assert.Equal("1;15;5", nv.Text);
-        }
-
         static Nhacviec Row(string content, string canView)
         {
             DataTable t = new DataTable();

@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
-using System.Windows.Media;
 using Infragistics.Windows.DataPresenter;
 using DalnoLio;
 using ZalveMex;
@@ -49,11 +48,9 @@ namespace GarriLio
             return DalnoLio.ControlLib.ControlFunction.Cat_Dau(s);
         }
 
-        /// <summary>The command row of a menu id among the user's commands, or null.</summary>
         public static DataRow GetCommandInfo(object menuId)
         {
-            var id = Convert.ToString(menuId).Trim().Replace("'", "''");
-            return StartupBase.SysObj.CommandInfo.Select("menu_id = '" + id + "'").FirstOrDefault();
+            return StartupBase.GetCommandRow(Convert.ToString(menuId).Trim());
         }
 
         /// <summary>Like GetCommandInfo, kept in this process after the first read.</summary>
@@ -285,14 +282,7 @@ namespace GarriLio
 
         public static T FindChild<T>(DependencyObject parent, string name) where T : FrameworkElement
         {
-            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
-            {
-                var child = VisualTreeHelper.GetChild(parent, i);
-                if (child is T && ((T)child).Name == name) return (T)child;
-                var found = FindChild<T>(child, name);
-                if (found != null) return found;
-            }
-            return null;
+            return DalnoLio.Form.FindChild<T>(parent, name);
         }
 
         /// <summary>The mouse position on the screen, in device-independent units of the main window.</summary>

@@ -202,29 +202,23 @@ namespace App
         static int status;
 
         internal static string[] GetArguments() { return arguments; }
-        internal static bool IsOffline() { return !System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable(); }
+        internal static bool IsOffline() { return !EmailTemplate.Invoke(); }
         internal static void Register(string name, string password) { arguments = new[] { name, password }; }
         internal static bool IsCancelled() { return status < 0; }
         internal static void Report(int value) { status = value; }
     }
 
     /// <summary>
-    /// The registration stamp (the MD5 of its file, App2.LicenseText) the session runs under; commands start
-    /// only between StartWorker and StopWorker.
+    /// Commands start only between StartWorker (once the main window has loaded) and StopWorker (when it
+    /// closes); the registration stamp (App2.LicenseText) they are handed is read by nothing here.
     /// </summary>
     internal static class StampedFileCache
     {
-        static string stamp = "";
-
         internal static bool IsEnabled { get; private set; }
 
-        internal static void StampActive(string md5) { stamp = md5; }
+        internal static void StampActive(string md5) { }
 
-        internal static void StartWorker(string md5)
-        {
-            stamp = md5;
-            IsEnabled = true;
-        }
+        internal static void StartWorker(string md5) { IsEnabled = true; }
 
         internal static void StopWorker() { IsEnabled = false; }
     }

@@ -114,9 +114,6 @@ namespace Infragistics.Windows.DataPresenter
             set
             {
                 if (activeRecord == value) return;
-                var args = new RecordActivatingEventArgs(value);
-                OnRecordActivating(args);
-                if (args.Cancel) return;
                 activeRecord = value;
                 if (activeCell != null && activeCell.Record != value) activeCell = null;
                 OnRecordActivated(new RecordActivatedEventArgs(value));
@@ -168,17 +165,11 @@ namespace Infragistics.Windows.DataPresenter
             return list.ToArray();
         }
 
-        public Field ActiveField { get { return activeCell != null ? activeCell.Field : null; } }
-
         /// <summary>Carries out the commands that change the grid's state; the visual ones do nothing here.</summary>
         public bool ExecuteCommand(RoutedCommand command)
         {
             var recs = Records;
-            if (command == DataPresenterCommands.RecordFirstOverall && recs.Count > 0) ActiveRecord = recs[0];
-            else if (command == DataPresenterCommands.RecordLastOverall && recs.Count > 0) ActiveRecord = recs[recs.Count - 1];
-            else if (command == DataPresenterCommands.RecordNext && ActiveRecord != null && ActiveRecord.Index + 1 < recs.Count) ActiveRecord = recs[ActiveRecord.Index + 1];
-            else if (command == DataPresenterCommands.RecordPrevious && ActiveRecord != null && ActiveRecord.Index > 0) ActiveRecord = recs[ActiveRecord.Index - 1];
-            else if (command == DataPresenterCommands.StartEditMode && ActiveCell != null) OnEditModeStarting(new EditModeStartingEventArgs(ActiveCell));
+            if (command == DataPresenterCommands.RecordLastOverall && recs.Count > 0) ActiveRecord = recs[recs.Count - 1];
             else if ((command == DataPresenterCommands.EndEditModeAndAcceptChanges || command == DataPresenterCommands.EndEditModeAndDiscardChanges) && ActiveCell != null)
             {
                 OnEditModeEnded(new EditModeEndedEventArgs(ActiveCell, null, command == DataPresenterCommands.EndEditModeAndAcceptChanges, EditModeEndingReason.Unknown));
@@ -210,12 +201,10 @@ namespace Infragistics.Windows.DataPresenter
         }
 
         public event EventHandler<FieldLayoutInitializedEventArgs> FieldLayoutInitialized;
-        public event EventHandler<RecordActivatingEventArgs> RecordActivating;
         public event EventHandler<RecordActivatedEventArgs> RecordActivated;
         public event EventHandler<CellActivatingEventArgs> CellActivating;
         public event EventHandler<CellActivatedEventArgs> CellActivated;
         public event EventHandler<CellDeactivatingEventArgs> CellDeactivating;
-        public event EventHandler<EditModeStartingEventArgs> EditModeStarting;
         public event EventHandler<EditModeEndedEventArgs> EditModeEnded;
         public event EventHandler<RecordsDeletingEventArgs> RecordsDeleting;
         public event EventHandler<RecordsDeletedEventArgs> RecordsDeleted;
@@ -229,17 +218,13 @@ namespace Infragistics.Windows.DataPresenter
         public void BringRecordIntoView(Record record) { }
 
         protected virtual void OnFieldLayoutInitialized(FieldLayoutInitializedEventArgs e) { FieldLayoutInitialized?.Invoke(this, e); }
-        protected virtual void OnRecordActivating(RecordActivatingEventArgs e) { RecordActivating?.Invoke(this, e); }
         protected virtual void OnRecordActivated(RecordActivatedEventArgs e) { RecordActivated?.Invoke(this, e); }
         protected virtual void OnCellActivating(CellActivatingEventArgs e) { CellActivating?.Invoke(this, e); }
         protected virtual void OnCellActivated(CellActivatedEventArgs e) { CellActivated?.Invoke(this, e); }
         protected virtual void OnCellDeactivating(CellDeactivatingEventArgs e) { CellDeactivating?.Invoke(this, e); }
-        protected virtual void OnEditModeStarting(EditModeStartingEventArgs e) { EditModeStarting?.Invoke(this, e); }
         protected virtual void OnEditModeEnded(EditModeEndedEventArgs e) { EditModeEnded?.Invoke(this, e); }
         protected virtual void OnRecordsDeleting(RecordsDeletingEventArgs e) { RecordsDeleting?.Invoke(this, e); }
         protected virtual void OnRecordsDeleted(RecordsDeletedEventArgs e) { RecordsDeleted?.Invoke(this, e); }
-        protected virtual void OnSorting(SortingEventArgs e) { Sorting?.Invoke(this, e); }
-        protected virtual void OnSorted(SortedEventArgs e) { Sorted?.Invoke(this, e); }
         protected virtual void OnSelectedItemsChanged(SelectedItemsChangedEventArgs e) { SelectedItemsChanged?.Invoke(this, e); }
     }
 
@@ -254,10 +239,8 @@ namespace Infragistics.Windows.DataPresenter
 
     public class GridScrollInfo
     {
-        public double HorizontalOffset { get; private set; }
-        public double VerticalOffset { get; private set; }
-        public void SetHorizontalOffset(double offset) { HorizontalOffset = offset; }
-        public void SetVerticalOffset(double offset) { VerticalOffset = offset; }
+        /// <summary>Scrolls the data area; nothing is drawn here, so there is nothing to scroll.</summary>
+        public void SetHorizontalOffset(double offset) { }
     }
 
     public enum ScrollingMode { Deferred, DeferredWithScrollTips, Immediate }
@@ -269,10 +252,7 @@ namespace Infragistics.Windows.DataPresenter
         public static readonly RoutedCommand StartEditMode = C("StartEditMode");
         public static readonly RoutedCommand EndEditModeAndAcceptChanges = C("EndEditModeAndAcceptChanges");
         public static readonly RoutedCommand EndEditModeAndDiscardChanges = C("EndEditModeAndDiscardChanges");
-        public static readonly RoutedCommand RecordFirstOverall = C("RecordFirstOverall");
         public static readonly RoutedCommand RecordLastOverall = C("RecordLastOverall");
-        public static readonly RoutedCommand RecordNext = C("RecordNext");
-        public static readonly RoutedCommand RecordPrevious = C("RecordPrevious");
         public static readonly RoutedCommand DeleteSelectedDataRecords = C("DeleteSelectedDataRecords");
     }
 

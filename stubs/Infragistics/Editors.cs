@@ -89,10 +89,8 @@ namespace Infragistics.Windows.Editors
                 }));
         }
 
-        public string Mask { get; set; }
-        /// <summary>The text selected; SelectAll selects the whole text.</summary>
-        public string SelectedText { get; private set; }
-        public void SelectAll() { SelectedText = Text; }
+        /// <summary>Selects the whole text; nothing is drawn here, so there is no selection to keep.</summary>
+        public void SelectAll() { }
     }
 
     public static class MaskedEditorCommands

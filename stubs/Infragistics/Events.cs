@@ -14,12 +14,6 @@ namespace Infragistics.Windows.DataPresenter.Events
         public FieldLayout FieldLayout { get; private set; }
     }
 
-    public class RecordActivatingEventArgs : CancelEventArgs
-    {
-        public RecordActivatingEventArgs(Record record) { Record = record; }
-        public Record Record { get; private set; }
-    }
-
     public class RecordActivatedEventArgs : RoutedEventArgs
     {
         public RecordActivatedEventArgs(Record record) { Record = record; }
@@ -41,12 +35,6 @@ namespace Infragistics.Windows.DataPresenter.Events
     public class CellDeactivatingEventArgs : CancelEventArgs
     {
         public CellDeactivatingEventArgs(Cell cell) { Cell = cell; }
-        public Cell Cell { get; private set; }
-    }
-
-    public class EditModeStartingEventArgs : CancelEventArgs
-    {
-        public EditModeStartingEventArgs(Cell cell) { Cell = cell; }
         public Cell Cell { get; private set; }
     }
 

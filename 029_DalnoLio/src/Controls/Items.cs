@@ -20,10 +20,6 @@ namespace DalnoLio
     /// <summary>A Binding given its path at construction.</summary>
     public class BindingEx : Binding
     {
-        public BindingEx()
-        {
-        }
-
         public BindingEx(string path) : base(path)
         {
         }

@@ -64,7 +64,6 @@ namespace DalnoLio
                 };
             }));
 
-        public static string GetFormVisibleState(DependencyObject obj) { return (string)obj.GetValue(FormVisibleStateProperty); }
         public static void SetFormVisibleState(DependencyObject obj, string value) { obj.SetValue(FormVisibleStateProperty, value); }
     }
 
@@ -76,7 +75,6 @@ namespace DalnoLio
     {
     }
 
-    /// <summary>Button of a list tool bar.</summary>
     /// <summary>Tool bar button with an image and a caption beside it.</summary>
     public class ToolBarButton : Button
     {
@@ -118,8 +116,6 @@ namespace DalnoLio
         public System.DateTime dValue { get { return Value is System.DateTime ? (System.DateTime)Value : default(System.DateTime); } }
         /// <summary>The text reads as a date, or the box is empty.</summary>
         public bool IsValueValid { get { System.DateTime d; return string.IsNullOrWhiteSpace(Text) || System.DateTime.TryParse(Text, out d); } }
-        /// <summary>The box has no text part of its own here, so there is nothing to select.</summary>
-        public void SelectAll() { }
     }
 
     /// <summary>Entry box with an input mask.</summary>

@@ -25,11 +25,6 @@ namespace DalnoLio
             return ExcuteReader(new SqlCommand(commandText));
         }
 
-        public static DataSet ExcuteReader(string commandText, bool noError)
-        {
-            return ExcuteReader(new SqlCommand(commandText), noError);
-        }
-
         public static int ExcuteNonQuery(SqlCommand command)
         {
             return StartupBase.SysObj.ExcuteNonQuery(command);
@@ -40,7 +35,7 @@ namespace DalnoLio
             return ExcuteNonQuery(new SqlCommand(commandText));
         }
 
-        /// <summary>With noError the statement's error comes back as text instead of a message box.</summary>
+        /// <summary>With noError the statement's error is not shown in a message box.</summary>
         public static void ExcuteNonQuery(SqlCommand command, bool noError)
         {
             if (noError) StartupBase.SysObj.ExcuteNonQueryErr(command);

@@ -158,7 +158,8 @@ namespace DalnoLio
             File.WriteAllText(Path.Combine(path, fileName), text);
         }
 
-        static DataRow GetCommandRow(string menuId)
+        /// <summary>The command row of a menu id among the user's commands, or null.</summary>
+        public static DataRow GetCommandRow(string menuId)
         {
             if (SysObj == null || SysObj.CommandInfo == null) return null;
             DataRow[] rows = SysObj.CommandInfo.Select(string.Format("menu_id = '{0}'", (menuId ?? "").Replace("'", "''")));

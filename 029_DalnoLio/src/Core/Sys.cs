@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -27,14 +26,6 @@ namespace DalnoLio
             Option.Clear();
             Var.Clear();
             PaswordSetting.Reset();
-        }
-
-        /// <summary>Reads a date written in the culture's short date pattern; unreadable text gives DateTime.MinValue.</summary>
-        public static DateTime StrToDate(string text, CultureInfo culture)
-        {
-            DateTime date;
-            if (DateTime.TryParse(text, culture ?? CultureInfo.CurrentCulture, DateTimeStyles.None, out date)) return date;
-            return DateTime.MinValue;
         }
 
         /// <summary>Values read by name: first from what the program loaded, then from the SysObject; cached until Reset.</summary>

@@ -54,7 +54,7 @@ namespace TallaVia.Properties
         }
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("203.0.113.12")]
+        [global::System.Configuration.DefaultSettingValueAttribute("localhost")]
         public string FtpServer
         {
             get { return ((string)(this["FtpServer"])); }

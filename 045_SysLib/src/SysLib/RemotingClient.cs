@@ -38,12 +38,7 @@ namespace SysLib
         /// </summary>
         public static void InitClientRemoteReportObject<T>(ref T reportObj) where T : MarshalByRefObject
         {
-            InitClientRemoteReportObject(ref reportObj, AppDomain.CurrentDomain.BaseDirectory);
-        }
-
-        public static void InitClientRemoteReportObject<T>(ref T reportObj, string appPath) where T : MarshalByRefObject
-        {
-            RemotingSettings s = RemotingSettings.Load(appPath);
+            RemotingSettings s = RemotingSettings.Load(AppDomain.CurrentDomain.BaseDirectory);
             RegisterChannel(s);
             reportObj = (T)Activator.GetObject(typeof(T), s.Url(s.ReportUri));
             try
