@@ -65,6 +65,56 @@ namespace ToolEditCommand {
             return dt;
         }
 
+        private string ConvertToFormatString(string text) {
+            // Text with no quoted "[" piece is returned as is, except that a string.Format call is
+            // cut down to its first quoted literal.
+            if (!text.Contains("\"[\"")) {
+                if (text.ToUpper().Contains("STRING.FORMAT"))
+                    text = GetSubString(text, "\"", "\"");
+
+                return text;
+            }
+
+            string sRet = string.Empty;
+
+            // Quotes, plus signs and double spaces are stripped so that an expression like "a [" +
+            // x + "] b" collapses to a [x] b before the brackets are numbered.
+            text = text.Replace("\"", "");
+            text = text.Replace("+", "");
+            while (text.Contains("  "))    //sub space = 1
+                text = text.Replace("  ", " ");
+            text = text.Replace("[ ", "[");
+            text = text.Replace(" ]", "]");
+
+            int index = 0;
+            string s = text;
+            // Each bracketed piece is renumbered in order, so "a [x] b [y]" becomes "a [0] b [1]".
+            // The scan resumes after the last placeholder, so a piece that already reads [0] is
+            // not matched again.
+            while (s.Contains("[") && s.Contains("]")) {
+                string sub = GetSubString(s, "[", "]");
+                // Replace changes every copy of the same bracketed piece, so a repeated piece gets
+                // one shared number.
+                text = text.Replace("[" + sub + "]", "[" + index.ToString() + "]");
+
+                s = text;
+                int id = s.IndexOf("[" + index.ToString() + "]");
+                if (id < 0)
+                    break;
+
+                try {
+                    s = s.Substring(id + ("[" + index.ToString() + "]").Length);
+                }
+                catch {
+                    break;
+                }
+
+                index++;
+            }
+
+            sRet = text;
+            return sRet;
+        }
         private string GetFileName(string Path) {
             StreamReader sr = new StreamReader(Path);
             string csProj = sr.ReadToEnd();
@@ -77,6 +127,159 @@ namespace ToolEditCommand {
             int startIndex = csProj.IndexOf(b) + b.Length;
             int endIndex = csProj.IndexOf(e);
             return csProj.Substring(startIndex, endIndex - startIndex);
+        }
+        private string GetSubString(string text, string begin, string end) {
+            string sRet = string.Empty;
+            try {
+                int b = 0;
+                int e = 0;
+                // With equal delimiters, such as quotes, this returns the text between the first
+                // and second delimiter. If the delimiter is missing, the start falls back to index
+                // 0.
+                if (begin.Equals(end)) {
+                    b = text.IndexOf(begin);
+                    b = (b < 0) ? 0 : b;
+                    // If the delimiter sits at index 0, the search starts at 0 and finds that same
+                    // delimiter, so the result is an empty string.
+                    e = text.Substring((b != 0) ? b + 1 : b).IndexOf(end);
+                    e = (e < 0) ? 0 : e;
+                    b = (b != 0) ? b + 1 : b;
+                    sRet = text.Substring(b, e);
+                    return sRet;
+                }
+
+                b = text.IndexOf(begin);
+                if (b < 0) {
+                    b = 0;
+                    e = text.IndexOf(end);
+                    e = (e < 0) ? 0 : e;
+                    sRet = text.Substring((b != 0) ? b + 1 : b, e);
+                    return sRet;
+                }
+
+                string s = text;
+                int startIndex = 0;
+                int totalLen = text.Length;
+                int B = 0;
+                int E = 0;
+                int totalLen2 = 0;
+                // Counts opening and closing delimiters until they balance, so nested pairs like
+                // [a[b]] are returned whole. startIndex points just past the first opening
+                // delimiter.
+                while (s != "") {
+                    b = s.IndexOf(begin) + 1;
+                    e = s.IndexOf(end);
+
+                    if (B == 0)
+                        startIndex = (b >= 0) ? b : 0;
+
+                    if (b > 0 && b < e) {
+                        try {
+                            s = s.Substring(b);
+                        }
+                        catch { }
+
+                        B++;
+                    }
+                    else if ((e > 0 && e < b) || (e > 0 && b <= 0)) {
+                        try {
+                            s = s.Substring(e + 1);
+                        }
+                        catch { }
+
+                        // totalLen2 adds up how far the scan has moved through closing delimiters
+                        // only, and it is used as the length of the result.
+                        totalLen2 = totalLen2 + e + 1;
+                        E++;
+                    }
+
+                    if (B == E) {
+                        break;
+                    }
+                }
+
+                // A length of at least 1 is always requested, so Substring can throw near the end
+                // of the text. Any exception is shown to the user and an empty string is returned.
+                sRet = text.Substring(startIndex, (totalLen2 - 1 > 0) ? totalLen2 - 1 : 1);
+            }
+            catch (Exception ex) {
+                MessageBox.Show(ex.Message, "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            return sRet;
+        }
+        private string GetTextMessageBox(string text) {
+            string msg = string.Empty;
+            // Splitting on commas also splits commas inside string literals, so the message text
+            // is rebuilt by joining the middle pieces without their commas.
+            string[] strParams = text.Split(',');
+
+            try {
+                //Tinh tu sau` index 1 (2 ky tu dau la` id) -- tru di 1 ky tu "," cuoi
+                int index = 1;
+                // The last three pieces are taken to be trailing arguments. With four or fewer
+                // pieces, the second piece is used as the text.
+                int endIndex = strParams.Length - 3;
+                if (endIndex <= 0)
+                    return strParams[1];
+
+                if (strParams[endIndex].Contains("\"")) //truong hop ID, contro
+                    endIndex--;
+                else
+                    endIndex = endIndex - 2;
+
+                int id;
+                // A leading numeric ID, and a numeric second argument, each move the start of the
+                // text one piece to the right.
+                if (int.TryParse(strParams[0], out id))
+                    index = index + 1;
+
+                if (int.TryParse(strParams[1], out id))
+                    index = index + 1;
+
+                for (int i = index; i <= endIndex; i++)
+                    msg = msg + strParams[i];
+
+                // If the computed range is empty, the third piece is used. A call with fewer than
+                // three pieces throws here, and the catch below throws again.
+                if (endIndex < index)
+                    msg = strParams[2];
+            }
+            catch {
+                msg = strParams[2];
+            }
+
+            return msg;
+        }
+        private string GetID(string text) {
+            /* showmessagebox
+             * 1.text only
+             * -80: "Them thanh cong!";
+               ExMessageBox.Show(-80, cboBank.Text + "\n\r" + cboBankAddress.Text + "\n\r" + cboCurrency.Text, 1);
+             * 2. text + message
+             * ExMessageBox.Show(-84, cboBank.Text + "\n\r" + cboBankAddress.Text + "\n\r" + cboCurrency.Text + "\n\r" + "Un", 1);
+             * 3. new Message
+             * ExMessageBox.Show(new Message(-80, "Save successfully", 4));
+             * 4. ID + message
+             * ExMessageBox.Show(-80, new Message(" " + ID.Text + " Exist" + "\n\r" + txtName.Text));
+             */
+
+            if (text.Contains("ExMessageBox"))
+                text = text.Substring(text.IndexOf("(") + 1);
+
+            //check truong hop invalid
+            string[] strParams = text.Split(',');
+            // Calls with fewer than four comma pieces, or with a non-numeric first argument, are
+            // reported as having no ID, which is signalled by "-1".
+            if (strParams.Length < 4) //id + 3 strings
+                return "-1";
+
+            if (strParams.Length > 0) {
+                int id;
+                if (int.TryParse(strParams[0].Trim(), out id))
+                    return strParams[0].Trim();
+            }
+
+            return "-1";
         }
 
         #endregion
@@ -149,8 +352,8 @@ namespace ToolEditCommand {
 
                             x = 1;
                             s = s.Substring(kwIndex);
-                            line = MessageScan.GetTextMessageBox(s.Substring(s.IndexOf("(") + 1)).Trim();
-                            string ID = MessageScan.GetID(s.Substring(s.IndexOf("(") + 1));
+                            line = GetTextMessageBox(s.Substring(s.IndexOf("(") + 1)).Trim();
+                            string ID = GetID(s.Substring(s.IndexOf("(") + 1));
                             if (ID == "-1") //ExMessageBox.Show(new Message(" " + ID.Text + " Exist" + "\n\r" + txtName.Text));
                                 isInvalidMB = true;
                             else {
@@ -160,10 +363,10 @@ namespace ToolEditCommand {
                                 if (line.Contains("string.Format")) {
                                     text = line.Replace("[{", "[");
                                     text = text.Replace("}]", "]");
-                                    text = MessageScan.ConvertToFormatString(text).Replace("\"", "").Trim();
+                                    text = ConvertToFormatString(text).Replace("\"", "").Trim();
                                 }
                                 else
-                                    text = MessageScan.ConvertToFormatString(line).Replace("\"", "").Trim();
+                                    text = ConvertToFormatString(line).Replace("\"", "").Trim();
 
                                 line = line.Replace("\"", "");
                                 // Calls that build a new Message object are not written to the XML
@@ -272,216 +475,6 @@ namespace ToolEditCommand {
         private void btnClose_Click(object sender, RoutedEventArgs e) {
             Ok = false;
             this.Close();
-        }
-    }
-
-    /// <summary>
-    /// The parse of one source line of the message scan: its message ID, its text and the text
-    /// with numbered placeholders.
-    /// </summary>
-    public static class MessageScan {
-        public static string ConvertToFormatString(string text) {
-            // Text with no quoted "[" piece is returned as is, except that a string.Format call is
-            // cut down to its first quoted literal.
-            if (!text.Contains("\"[\"")) {
-                if (text.ToUpper().Contains("STRING.FORMAT"))
-                    text = GetSubString(text, "\"", "\"");
-
-                return text;
-            }
-
-            string sRet = string.Empty;
-
-            // Quotes, plus signs and double spaces are stripped so that an expression like "a [" +
-            // x + "] b" collapses to a [x] b before the brackets are numbered.
-            text = text.Replace("\"", "");
-            text = text.Replace("+", "");
-            while (text.Contains("  "))    //sub space = 1
-                text = text.Replace("  ", " ");
-            text = text.Replace("[ ", "[");
-            text = text.Replace(" ]", "]");
-
-            int index = 0;
-            string s = text;
-            // Each bracketed piece is renumbered in order, so "a [x] b [y]" becomes "a [0] b [1]".
-            // The scan resumes after the last placeholder, so a piece that already reads [0] is
-            // not matched again.
-            while (s.Contains("[") && s.Contains("]")) {
-                string sub = GetSubString(s, "[", "]");
-                // Replace changes every copy of the same bracketed piece, so a repeated piece gets
-                // one shared number.
-                text = text.Replace("[" + sub + "]", "[" + index.ToString() + "]");
-
-                s = text;
-                int id = s.IndexOf("[" + index.ToString() + "]");
-                if (id < 0)
-                    break;
-
-                try {
-                    s = s.Substring(id + ("[" + index.ToString() + "]").Length);
-                }
-                catch {
-                    break;
-                }
-
-                index++;
-            }
-
-            sRet = text;
-            return sRet;
-        }
-        public static string GetSubString(string text, string begin, string end) {
-            string sRet = string.Empty;
-            try {
-                int b = 0;
-                int e = 0;
-                // With equal delimiters, such as quotes, this returns the text between the first
-                // and second delimiter. If the delimiter is missing, the start falls back to index
-                // 0.
-                if (begin.Equals(end)) {
-                    b = text.IndexOf(begin);
-                    b = (b < 0) ? 0 : b;
-                    // If the delimiter sits at index 0, the search starts at 0 and finds that same
-                    // delimiter, so the result is an empty string.
-                    e = text.Substring((b != 0) ? b + 1 : b).IndexOf(end);
-                    e = (e < 0) ? 0 : e;
-                    b = (b != 0) ? b + 1 : b;
-                    sRet = text.Substring(b, e);
-                    return sRet;
-                }
-
-                b = text.IndexOf(begin);
-                if (b < 0) {
-                    b = 0;
-                    e = text.IndexOf(end);
-                    e = (e < 0) ? 0 : e;
-                    sRet = text.Substring((b != 0) ? b + 1 : b, e);
-                    return sRet;
-                }
-
-                string s = text;
-                int startIndex = 0;
-                int totalLen = text.Length;
-                int B = 0;
-                int E = 0;
-                int totalLen2 = 0;
-                // Counts opening and closing delimiters until they balance, so nested pairs like
-                // [a[b]] are returned whole. startIndex points just past the first opening
-                // delimiter.
-                while (s != "") {
-                    b = s.IndexOf(begin) + 1;
-                    e = s.IndexOf(end);
-
-                    if (B == 0)
-                        startIndex = (b >= 0) ? b : 0;
-
-                    if (b > 0 && b < e) {
-                        try {
-                            s = s.Substring(b);
-                        }
-                        catch { }
-
-                        B++;
-                    }
-                    else if ((e > 0 && e < b) || (e > 0 && b <= 0)) {
-                        try {
-                            s = s.Substring(e + 1);
-                        }
-                        catch { }
-
-                        // totalLen2 adds up how far the scan has moved through closing delimiters
-                        // only, and it is used as the length of the result.
-                        totalLen2 = totalLen2 + e + 1;
-                        E++;
-                    }
-
-                    if (B == E) {
-                        break;
-                    }
-                }
-
-                // A length of at least 1 is always requested, so Substring can throw near the end
-                // of the text. Any exception is shown to the user and an empty string is returned.
-                sRet = text.Substring(startIndex, (totalLen2 - 1 > 0) ? totalLen2 - 1 : 1);
-            }
-            catch (Exception ex) {
-                MessageBox.Show(ex.Message, "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-            return sRet;
-        }
-        public static string GetTextMessageBox(string text) {
-            string msg = string.Empty;
-            // Splitting on commas also splits commas inside string literals, so the message text
-            // is rebuilt by joining the middle pieces without their commas.
-            string[] strParams = text.Split(',');
-
-            try {
-                // The text starts at the first piece; the ID is skipped below.
-                int index = 0;
-                // The last three pieces are taken to be trailing arguments. With four or fewer
-                // pieces, the second piece is used as the text.
-                int endIndex = strParams.Length - 3;
-                if (endIndex <= 0)
-                    return strParams[1];
-
-                if (strParams[endIndex].Contains("\"")) //truong hop ID, contro
-                    endIndex--;
-                else
-                    endIndex = endIndex - 2;
-
-                int id;
-                // A leading numeric ID, and a numeric second argument, each move the start of the
-                // text one piece to the right.
-                if (int.TryParse(strParams[0], out id))
-                    index = index + 1;
-
-                if (int.TryParse(strParams[1], out id))
-                    index = index + 1;
-
-                for (int i = index; i <= endIndex; i++)
-                    msg = msg + strParams[i];
-
-                // If the computed range is empty, the third piece is used. A call with fewer than
-                // three pieces throws here, and the catch below throws again.
-                if (endIndex < index)
-                    msg = strParams[2];
-            }
-            catch {
-                msg = strParams[2];
-            }
-
-            return msg;
-        }
-        public static string GetID(string text) {
-            /* showmessagebox
-             * 1.text only
-             * -80: "Them thanh cong!";
-               ExMessageBox.Show(-80, cboBank.Text + "\n\r" + cboBankAddress.Text + "\n\r" + cboCurrency.Text, 1);
-             * 2. text + message
-             * ExMessageBox.Show(-84, cboBank.Text + "\n\r" + cboBankAddress.Text + "\n\r" + cboCurrency.Text + "\n\r" + "Un", 1);
-             * 3. new Message
-             * ExMessageBox.Show(new Message(-80, "Save successfully", 4));
-             * 4. ID + message
-             * ExMessageBox.Show(-80, new Message(" " + ID.Text + " Exist" + "\n\r" + txtName.Text));
-             */
-
-            if (text.Contains("ExMessageBox"))
-                text = text.Substring(text.IndexOf("(") + 1);
-
-            //check truong hop invalid
-            string[] strParams = text.Split(',');
-            // Calls with fewer than four comma pieces, or with a non-numeric first argument, are
-            // reported as having no ID, which is signalled by "-1".
-            if (strParams.Length < 4) //id + 3 strings
-                return "-1";
-
-            if (strParams.Length > 0) {
-                int id;
-                if (int.TryParse(strParams[0].Trim(), out id))
-                    return strParams[0].Trim();
-            }
-
-            return "-1";
         }
     }
 

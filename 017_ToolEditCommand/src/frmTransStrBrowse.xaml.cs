@@ -76,7 +76,7 @@ namespace ToolEditCommand
 
         public void LoadStringBrowse()
         {
-            DataTable dt = StringBrowse.SplitStringBrowse(this.txtEbrowse.Text);
+            DataTable dt = SplitStringBrowse(this.txtEbrowse.Text);
             this.grdBrowse.DataSource = dt.DefaultView;
         }
 
@@ -141,6 +141,48 @@ namespace ToolEditCommand
             cmd.ExecuteNonQuery();
         }
 
+        /// <summary>
+        /// One row per ';' item. An item without "h=" still yields a row with empty Field and
+        /// Header, so row positions stay aligned with the items.
+        /// </summary>
+        public DataTable SplitStringBrowse(string strBrowse)
+        {
+            DataTable dt = new DataTable();
+            dt.Columns.Add("Field", typeof(string));
+            dt.Columns.Add("Header", typeof(string));
+
+            //s=sttrec:h=Tieu de|sstrec1:h=Tieu de 2
+            string[] arrBrowse = strBrowse.Split(new char[] { ';' });
+
+            foreach (string ss in arrBrowse)
+            {
+                string value = "";
+                string field = "";
+
+                string[] words = ss.Split(new char[] { ':' });
+
+                //Lay chuoi h=?
+                value = words.Where(x => x.ToLower().Contains("h=")).FirstOrDefault();
+                // The header part is assumed to start with "h=" after the ':' split, so
+                // Substring(2) drops just that prefix. "sttrec:h= Tieu de" gives Header "Tieu de"
+                // and Field "sttrec:h=Tieu de".
+                if (value != null && value.Trim().Length > 0)
+                {
+                    value = value.Substring(2, value.Length - 2).Trim();
+                    field = words[0] + ":h=" + value;
+                }
+                else
+                {
+                    value = "";
+                    field = "";
+                }
+
+                dt.Rows.Add(new string[] { field, value });
+            }
+
+            dt = dt.DefaultView.ToTable(false);
+            return dt;
+        }
 
         /// <summary>
         /// Translates the "h=" header and "s=" combo parts of each ';' item and keeps everything
@@ -478,7 +520,7 @@ namespace ToolEditCommand
                 // focus has not left the box yet to rebuild the combo.
                 index = Convert.ToInt32(this.cboStringItem.SelectedValue);
                 string browse = this.txtEbrowse.Text.Split(new char[] { '|' })[index];
-                DataTable dt = StringBrowse.SplitStringBrowse(browse);
+                DataTable dt = SplitStringBrowse(browse);
                 this.grdBrowse.DataSource = dt.DefaultView;
 
                 // Clears the translated grid so it never shows another section's result.
@@ -494,7 +536,7 @@ namespace ToolEditCommand
                 index = Convert.ToInt32(this.cboStringItem.SelectedValue);
                 string browse = TransStringBrowse(this.txtEbrowse.Text.Split(new char[] { '|' })[index]);
 
-                DataTable dt = StringBrowse.SplitStringBrowse(browse);
+                DataTable dt = SplitStringBrowse(browse);
                 this.grdTransBrowse.DataSource = dt.DefaultView;
 
                 // Only this section of the translated text is replaced. It relies on
@@ -521,53 +563,6 @@ namespace ToolEditCommand
                 SyncAllTitleStringBrowse();
                 MessageBox.Show("Sync title finish!", "Sync string browse", MessageBoxButton.OK, MessageBoxImage.Asterisk);
             }
-        }
-    }
-
-    /// <summary>The parse of a browse string into its columns and their headers.</summary>
-    public static class StringBrowse
-    {
-        /// <summary>
-        /// One row per ';' item. An item without "h=" still yields a row with empty Field and
-        /// Header, so row positions stay aligned with the items.
-        /// </summary>
-        public static DataTable SplitStringBrowse(string strBrowse)
-        {
-            DataTable dt = new DataTable();
-            dt.Columns.Add("Field", typeof(string));
-            dt.Columns.Add("Header", typeof(string));
-
-            //s=sttrec:h=Tieu de|sstrec1:h=Tieu de 2
-            string[] arrBrowse = strBrowse.Split(new char[] { ';' });
-
-            foreach (string ss in arrBrowse)
-            {
-                string value = "";
-                string field = "";
-
-                string[] words = ss.Split(new char[] { ':' });
-
-                //Lay chuoi h=?
-                value = words.Where(x => x.ToLower().Contains("h=")).FirstOrDefault();
-                // The header part is assumed to start with "h=" after the ':' split, so
-                // Substring(2) drops just that prefix. "sttrec:h= Tieu de" gives Header "Tieu de"
-                // and Field "sttrec:h=Tieu de".
-                if (value != null && value.Trim().Length > 0)
-                {
-                    value = value.Substring(2, value.Length - 2).Trim();
-                    field = words[0] + ":h=" + value;
-                }
-                else
-                {
-                    value = "";
-                    field = "";
-                }
-
-                dt.Rows.Add(new string[] { field, value });
-            }
-
-            dt = dt.DefaultView.ToTable(false);
-            return dt;
         }
     }
 }

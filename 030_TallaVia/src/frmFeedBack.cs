@@ -71,7 +71,7 @@ namespace TallaVia
             }
 
              strPassword = "<SIGNING_SECRET>";
-             strUrl = "";
+             strUrl = Settings.Default.PreviewUrl;
             smtpClient = CreateSmtpClient(Settings.Default.Username, Settings.Default.Password, Settings.Default.Port);
 
             Title = StartupBase.GetMenuName(strMenu_Id);

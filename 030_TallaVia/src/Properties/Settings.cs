@@ -2,7 +2,7 @@ namespace TallaVia.Properties
 {
     /// <summary>
     /// Mail account of the feedback form (Port 1 = GMail, 2 = Outlook), the copies it sends to,
-    /// the FTP server of the attachments and the address of the feedback service.
+    /// the FTP server of the attachments, the address of the feedback service and its preview page.
     /// </summary>
     internal sealed class Settings : global::System.Configuration.ApplicationSettingsBase
     {
@@ -65,6 +65,13 @@ namespace TallaVia.Properties
         public string FastFeedBackUrl
         {
             get { return ((string)(this["FastFeedBackUrl"])); }
+        }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost/FastFeedBack/")]
+        public string PreviewUrl
+        {
+            get { return ((string)(this["PreviewUrl"])); }
         }
     }
 }
