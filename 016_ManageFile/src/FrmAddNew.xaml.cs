@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using Microsoft.Win32;
 
@@ -13,9 +14,6 @@ namespace ManageFile
     /// </summary>
     public partial class FrmAddNew : Window
     {
-        // Window's own Resources property hides Properties.Resources inside this class; this name brings the part's strings back.
-        private class Resources : Properties.Resources { }
-
         /// <summary>True once the files were stored.</summary>
         public bool ImportDone { get; private set; }
         /// <summary>The rows added, with the columns of App.PrimaryDataTable.</summary>
@@ -46,30 +44,33 @@ namespace ManageFile
             string folder = FolderTextBox.Text.Trim();
             if (folder == "" || FileList.Items.Count == 0) return;
             DataTable added = App.PrimaryDataTable.Clone();
+            DataColumn content = added.Columns.Cast<DataColumn>().FirstOrDefault(c => c.DataType == typeof(byte[]));
             try
             {
                 using (SqlConnection conn = new SqlConnection(App.SelectedFolderPath))
                 {
                     conn.Open();
                     SqlTransaction trans = conn.BeginTransaction();
-                    SqlCommand cmd = new SqlCommand(Resources.ExecSpUpdMarine, conn, trans);
+                    SqlCommand cmd = new SqlCommand(Properties.Resources.ExecSpUpdMarine, conn, trans);
                     foreach (string file in FileList.Items)
                     {
                         string hash = App.ComputeFileHash(file);
+                        byte[] bytes = App.ReadFileBytes(file);
                         cmd.Parameters.Clear();
-                        cmd.Parameters.Add(Resources.KeyNo, SqlDbType.NVarChar).Value = folder;
-                        cmd.Parameters.Add(Resources.VoyNo, SqlDbType.NVarChar).Value = Path.GetFileName(file);
-                        cmd.Parameters.Add(Resources.FolderPath, SqlDbType.NVarChar).Value = hash;
-                        cmd.Parameters.Add(Resources.DocFile, SqlDbType.Image).Value = App.ReadFileBytes(file);
-                        cmd.Parameters.Add(Resources.DocDateFile, SqlDbType.SmallDateTime).Value = DateTime.Now;
-                        cmd.Parameters.Add(Resources.Username, SqlDbType.NVarChar).Value = Environment.UserName;
+                        cmd.Parameters.Add(Properties.Resources.KeyNo, SqlDbType.NVarChar).Value = folder;
+                        cmd.Parameters.Add(Properties.Resources.VoyNo, SqlDbType.NVarChar).Value = Path.GetFileName(file);
+                        cmd.Parameters.Add(Properties.Resources.FolderPath, SqlDbType.NVarChar).Value = hash;
+                        cmd.Parameters.Add(Properties.Resources.DocFile, SqlDbType.Image).Value = bytes;
+                        cmd.Parameters.Add(Properties.Resources.DocDateFile, SqlDbType.SmallDateTime).Value = DateTime.Now;
+                        cmd.Parameters.Add(Properties.Resources.Username, SqlDbType.NVarChar).Value = Environment.UserName;
                         cmd.ExecuteNonQuery();
 
                         DataRow row = added.NewRow();
                         row[Core.StringTable.ReadString(979)] = folder;
-                        row[Resources.FileName] = Path.GetFileName(file);
-                        row[Resources.Width] = hash;
+                        row[Properties.Resources.FileName] = Path.GetFileName(file);
+                        row[Properties.Resources.Width] = hash;
                         row["UserName"] = Environment.UserName;
+                        if (content != null) row[content] = bytes;
                         added.Rows.Add(row);
                     }
                     trans.Commit();

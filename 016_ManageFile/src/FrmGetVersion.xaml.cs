@@ -14,9 +14,6 @@ namespace ManageFile
     /// </summary>
     public partial class FrmGetVersion : Window
     {
-        // Window's own Resources property hides Properties.Resources inside this class; this name brings the part's strings back.
-        private class Resources : Properties.Resources { }
-
         private readonly List<DataRow> rows;
 
         public FrmGetVersion(SelectedRecordCollection records)
@@ -45,7 +42,7 @@ namespace ManageFile
             DataColumn content = App.PrimaryDataTable.Columns.Cast<DataColumn>().FirstOrDefault(c => c.DataType == typeof(byte[]));
             foreach (DataRow row in rows)
             {
-                string path = Path.Combine(TargetTextBox.Text, row[Core.StringTable.ReadString(979)].ToString().Trim(), row[Resources.FileName].ToString().Trim());
+                string path = Path.Combine(TargetTextBox.Text, row[Core.StringTable.ReadString(979)].ToString().Trim(), row[Properties.Resources.FileName].ToString().Trim());
                 try
                 {
                     byte[] bytes = content == null ? null : row[content] as byte[];
