@@ -215,7 +215,7 @@ namespace ToolEditCommand {
 
             try {
                 //Tinh tu sau` index 1 (2 ky tu dau la` id) -- tru di 1 ky tu "," cuoi
-                int index = 1;
+                int index = 0;
                 // The last three pieces are taken to be trailing arguments. With four or fewer
                 // pieces, the second piece is used as the text.
                 int endIndex = strParams.Length - 3;
