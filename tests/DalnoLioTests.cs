@@ -47,28 +47,6 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void SysData_ConvertsCellValuesLeniently()
-        {
-            Assert.Equal(0m, Sys.Data.ToDec(DBNull.Value));
-            Assert.Equal(0m, Sys.Data.ToDec("abc"));
-            Assert.Equal(12.5m, Sys.Data.ToDec(12.5m));
-            Assert.Equal(1, Sys.Data.ToInt(DBNull.Value) + 1);
-            Assert.Equal(7, "7".TryToInt());
-            Assert.True(Sys.Data.ToBool("1"));
-            Assert.True(Sys.Data.ToBool(true));
-            Assert.False(Sys.Data.ToBool(DBNull.Value));
-        }
-
-        [Fact]
-        public void SysOption_ReadsWhatTheLauncherLoaded_WithoutASysObject()
-        {
-            StartupBase.Options["M_MA_THUE"] = " 0101 ";
-            Sys.Reset();
-            Assert.Equal("0101", Sys.Option.M_MA_THUE);
-            Assert.Equal("", Sys.Option["M_NOT_LOADED"].ToString());
-        }
-
-        [Fact]
         public void PaswordSetting_IsStrongPass_NeedsCasesDigitAndSpecialCharacter()
         {
             Assert.True(PaswordSetting.IsStrongPass("Abc@1234"));

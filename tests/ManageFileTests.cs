@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-    public class DatabaseTests
+    public class ManageFileTests
     {
         // 016: FrmBrowse's list of file stores: the first record's elements give the columns, and a store whose
         // name holds an underscore is marked to add.

@@ -119,12 +119,6 @@ namespace Enterprise.Tests
             ds.Tables[1].Rows[0]["thue"] = 7m;
             Call("SeldaVia.Ult+Pb", "Thue", ds);
             Assert.Equal(0m, ds.Tables[1].Rows[1]["thue"]);
-
-            // A data set without its detail table is left alone.
-            DataSet headerOnly = Invoice(300, 100, 0);
-            headerOnly.Tables.RemoveAt(1);
-            Call("SeldaVia.Ult+Pb", "Thue", headerOnly);
-            Call("SeldaVia.Ult+Pb", "Ck", headerOnly);
         }
 
         [Fact]

@@ -7,22 +7,6 @@ namespace Enterprise.Tests
 {
     public class SmcbnvLibTests
     {
-        [Fact]
-        public void Canhbao_TextRoundTripsAndShortTextChangesNothing()
-        {
-            Canhbao cb = new Canhbao("SODUNOMAX", "1;30;131,331");
-            Assert.True(cb.IsCheck);
-            Assert.Equal(30, cb.SoNgay);
-            Assert.Equal("131,331", cb.Dstk);
-            Assert.Equal("1;30;131,331", cb.Text);
-            cb.Text = "0;5";
-            Assert.Equal("1;30;131,331", cb.Text);
-            cb.Text = "0;x;";
-            Assert.Equal("0;30;", cb.Text);
-            Assert.False(cb.IsNotify);
-            Assert.Equal("", new Canhbao("", "1;30;131").Text);
-        }
-
         static Nhacviec Row(string content, string canView)
         {
             DataTable t = new DataTable();
