@@ -127,33 +127,58 @@ namespace SysReport
         }
 
         /// <summary>
-        /// Fills what a report layout asks for by name into its parameters: the company information (ComInfo's
-        /// M_TEN_CTY, M_DIA_CHI, ...), the report strings of Res (ReportPreparer, M_PAGE_F_REP, M_RSFONT, M_RTFONT),
-        /// the given titleReport, refReport, filePath and lang, and the columns of dtReport's first row (these win).
-        /// A parameter that nothing names keeps its value; a control that is not a report has no parameters.
+        /// Sets a report up for printing, walking it from the report down through every control (isFirst marks the
+        /// top call). The top report's parameters get what the layout asks for by name: the company information
+        /// (ComInfo's M_TEN_CTY, M_DIA_CHI, ...), the report strings of Res (ReportPreparer, M_PAGE_F_REP, M_RSFONT,
+        /// M_RTFONT), the given titleReport, refReport, filePath and lang, and the columns of dtReport's first row
+        /// (these win); a parameter that nothing names keeps its value. Every control gets the report font,
+        /// "name;size": the user's ReportFont, else Res.M_RSFONT, else Res.M_RTFONT. In each container the controls
+        /// named stem + "Name", "Value", "Size" and "Line" are laid out as a name/value pair by ApplyCellAlignment.
         /// </summary>
         internal static void SetReportParameters(object parent_control, string titleReport, string refReport, string filePath, DataTable dtReport, bool isFirst, string lang, ComInfo ci)
         {
+            XRControl parent = parent_control as XRControl;
+            if (parent == null) return;
             XtraReport report = parent_control as XtraReport;
-            if (report == null) return;
-            Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            foreach (PropertyInfo property in typeof(ComInfo).GetProperties())
-                values[property.Name] = property.GetValue(ci, null);
-            values["ReportPreparer"] = Res.ReportPreparer;
-            values["M_PAGE_F_REP"] = Res.M_PAGE_F_REP;
-            values["M_RSFONT"] = Res.M_RSFONT;
-            values["M_RTFONT"] = Res.M_RTFONT;
-            values["titleReport"] = titleReport;
-            values["refReport"] = refReport;
-            values["filePath"] = filePath;
-            values["lang"] = lang;
-            if (dtReport != null && dtReport.Rows.Count > 0)
-                foreach (DataColumn column in dtReport.Columns)
-                    values[column.ColumnName] = dtReport.Rows[0][column];
-            object value;
-            foreach (Parameter parameter in report.Parameters)
-                if (values.TryGetValue(parameter.Name, out value))
-                    parameter.Value = value;
+            if (isFirst && report != null)
+            {
+                Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                foreach (PropertyInfo property in typeof(ComInfo).GetProperties())
+                    values[property.Name] = property.GetValue(ci, null);
+                values["ReportPreparer"] = Res.ReportPreparer;
+                values["M_PAGE_F_REP"] = Res.M_PAGE_F_REP;
+                values["M_RSFONT"] = Res.M_RSFONT;
+                values["M_RTFONT"] = Res.M_RTFONT;
+                values["titleReport"] = titleReport;
+                values["refReport"] = refReport;
+                values["filePath"] = filePath;
+                values["lang"] = lang;
+                if (dtReport != null && dtReport.Rows.Count > 0)
+                    foreach (DataColumn column in dtReport.Columns)
+                        values[column.ColumnName] = dtReport.Rows[0][column];
+                object value;
+                foreach (Parameter parameter in report.Parameters)
+                    if (values.TryGetValue(parameter.Name, out value))
+                        parameter.Value = value;
+            }
+
+            // A size that is missing or does not parse reads as 10, the font dialogs' default.
+            string font = new[] { Properties.Settings.Default.ReportFont, Res.M_RSFONT, Res.M_RTFONT }.FirstOrDefault(f => !string.IsNullOrWhiteSpace(f));
+            if (font != null)
+            {
+                string[] fontParts = font.Split(';');
+                float fontSize;
+                parent.Font = new System.Drawing.Font(fontParts[0].Trim(), fontParts.Length > 1 && float.TryParse(fontParts[1], out fontSize) ? fontSize : 10f);
+            }
+            foreach (XRControl control in parent.Controls)
+                SetReportParameters(control, titleReport, refReport, filePath, dtReport, false, lang, ci);
+            foreach (XRControl control in parent.Controls)
+            {
+                if (!control.Name.EndsWith("Name")) continue;
+                string stem = control.Name.Substring(0, control.Name.Length - "Name".Length);
+                Func<string, XRControl> pairPart = suffix => parent.Controls.FirstOrDefault(c => c.Name == stem + suffix);
+                ApplyCellAlignment(control, pairPart("Value"), pairPart("Size"), pairPart("Line"));
+            }
         }
 
         /// <summary>Keeps the data set a report is built from, so the designer's property grid can offer its tables.</summary>

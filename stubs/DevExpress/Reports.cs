@@ -27,6 +27,7 @@ namespace DevExpress.XtraReports.UI
         public string Text { get; set; } = "";
         public bool Visible { get; set; } = true;
         public TextAlignment TextAlignment { get; set; } = TextAlignment.TopLeft;
+        public Font Font { get; set; }
         public float Dpi { get; set; } = 100f;
         public XRControl Parent { get; internal set; }
         public XRControlCollection Controls { get; }
