@@ -1,4 +1,6 @@
 using System.Data;
+using System.IO;
+using System.Reflection;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraReports.UI;
 using SysReport;
@@ -18,6 +20,40 @@ namespace Enterprise.Tests
 
             ExportCommandHandler withBand = new ExportCommandHandler("Report", report, new DataSet(), "report.vcs", new DetailBand());
             Assert.False(withBand.CanHandleCommand(PrintingSystemCommand.ExportXlsx, null));
+        }
+
+        [Fact]
+        public void ExportCommandHandler_ExportsACopyOfTheLayoutAndLeavesThePreviewedReportAsItWas()
+        {
+            string layout = Path.GetTempFileName(), export = Path.GetTempFileName();
+            try
+            {
+                XtraReport report = new XtraReport();
+                DetailBand detail = new DetailBand();
+                XRLabel label = new XRLabel { Name = "lblTen", TopF = 3 };
+                label.DataBindings.Add(new XRBinding("Text", null, "dm.ten", ""));
+                XRLine line = new XRLine { Name = "line" };
+                detail.Controls.Add(label);
+                detail.Controls.Add(line);
+                report.Bands.Add(detail);
+                report.SaveLayout(layout);
+                DataSet data = new DataSet();
+                data.Tables.Add("dm").Columns.Add("ten");
+                data.Tables["dm"].Rows.Add("Alpha");
+
+                ExportCommandHandler handler = new ExportCommandHandler("Report", report, data, layout);
+                typeof(ExportCommandHandler).GetMethod("Export", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(handler, new object[] { PrintingSystemCommand.ExportXlsx, export });
+
+                Assert.Contains("Alpha", File.ReadAllText(export));
+                Assert.Equal(25f, label.HeightF);
+                Assert.True(line.Visible);
+            }
+            finally
+            {
+                File.Delete(layout);
+                File.Delete(export);
+            }
         }
     }
 }

@@ -291,9 +291,6 @@ namespace SysReport
 
         /// <summary>
         /// Exports the report in the command's format to a file the user names (the title is the proposed name).
-        /// The controls of every band are first laid on one row grid, so that the exported rows line up, and the
-        /// pages are widened to their widest bricks; afterwards the controls' visibility is put back and the
-        /// document is built again for the preview.
         /// </summary>
         public virtual void HandleCommand(PrintingSystemCommand command, object[] args, IPrintControl control, ref bool handled)
         {
@@ -310,26 +307,36 @@ namespace SysReport
                 if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
                 path = dialog.FileName;
             }
+            Export(command, path);
+        }
 
-            Dictionary<string, bool> visible = new Dictionary<string, bool>();
-            CollectVisibility(report.Bands, visible);
-            foreach (XRControl item in report.Bands)
-                if (item is Band band) ArrangeControls(report, band, band.Controls, RowGrid(band), 0, true, 0);
-            report.CreateDocument(false);
-            BrickSizeAdjuster adjuster = new BrickSizeAdjuster();
-            adjuster.report = report;
-            adjuster.AdjustBrickSizes(report, EventArgs.Empty);
-            switch (command)
+        /// <summary>
+        /// Exports a copy of the report, loaded from its layout file over the same data, so the previewed report
+        /// stays as it is. The copy's controls of every band are first laid on one row grid, so that the exported
+        /// rows line up, and its pages are widened to their widest bricks.
+        /// </summary>
+        internal void Export(PrintingSystemCommand command, string path)
+        {
+            using (XtraReport copy = new XtraReport())
             {
-                case PrintingSystemCommand.ExportPdf: report.ExportToPdf(path); break;
-                case PrintingSystemCommand.ExportHtm: report.ExportToHtml(path); break;
-                case PrintingSystemCommand.ExportMht: report.ExportToMht(path); break;
-                case PrintingSystemCommand.ExportRtf: report.ExportToRtf(path); break;
-                case PrintingSystemCommand.ExportXls: report.ExportToXls(path); break;
-                default: report.ExportToXlsx(path); break;
+                copy.DataSource = data;
+                copy.LoadLayout(fileName);
+                foreach (XRControl item in copy.Bands)
+                    if (item is Band band) ArrangeControls(copy, band, band.Controls, RowGrid(band), 0, true, 0);
+                copy.CreateDocument(false);
+                BrickSizeAdjuster adjuster = new BrickSizeAdjuster();
+                adjuster.report = copy;
+                adjuster.AdjustBrickSizes(copy, EventArgs.Empty);
+                switch (command)
+                {
+                    case PrintingSystemCommand.ExportPdf: copy.ExportToPdf(path); break;
+                    case PrintingSystemCommand.ExportHtm: copy.ExportToHtml(path); break;
+                    case PrintingSystemCommand.ExportMht: copy.ExportToMht(path); break;
+                    case PrintingSystemCommand.ExportRtf: copy.ExportToRtf(path); break;
+                    case PrintingSystemCommand.ExportXls: copy.ExportToXls(path); break;
+                    default: copy.ExportToXlsx(path); break;
+                }
             }
-            RestoreVisibility(visible, report.Bands);
-            report.CreateDocument(false);
         }
 
         /// <summary>
