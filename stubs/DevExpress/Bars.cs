@@ -1,5 +1,5 @@
-// A stand-in for DevExpress XtraBars, written from its callers in 012: toolbar managers, bars, buttons and
-// their links only keep what is set on them; nothing is drawn.
+// A stand-in for DevExpress XtraBars, the members that 012 calls: toolbar managers, bars, buttons and their
+// links only keep what is set on them; nothing is drawn.
 using System;
 using System.Collections.ObjectModel;
 
@@ -17,7 +17,6 @@ namespace DevExpress.XtraBars
 
     public class BarItem
     {
-        public BarManager Manager { get; protected set; }
         public string Caption { get; set; } = "";
 
         public event ItemClickEventHandler ItemClick;
@@ -27,7 +26,6 @@ namespace DevExpress.XtraBars
     {
         public BarButtonItem(BarManager manager, string caption)
         {
-            Manager = manager;
             Caption = caption;
         }
     }

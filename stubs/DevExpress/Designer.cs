@@ -1,5 +1,5 @@
 // A stand-in for DevExpress XtraReports' end-user designer (DevExpress.XtraReports.UserDesigner, .Native),
-// written from its callers in 012: the design form holds one design panel that keeps the opened report and
+// the members that 012 calls: the design form holds one design panel that keeps the opened report and
 // file name and hands out its property grid. No designer is rebuilt; the form shows nothing of the report.
 using System;
 using System.Windows.Forms;

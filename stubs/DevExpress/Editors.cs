@@ -1,5 +1,5 @@
-// A stand-in for DevExpress XtraEditors (DevExpress.XtraEditors, .Repository, .Controls), written from its
-// callers in 012: editor settings only keep what is set on them; the message box is the Windows Forms one.
+// A stand-in for DevExpress XtraEditors (DevExpress.XtraEditors, .Repository, .Controls), the members that
+// 012 calls: editor settings only keep what is set on them; the message box is the Windows Forms one.
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;

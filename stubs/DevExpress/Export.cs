@@ -1,5 +1,5 @@
-// A stand-in for DevExpress XtraReports' exports other than PDF, written from their caller in 012
-// (ExportCommandHandler): each writes the text bricks of the built pages as plain text, one line per row of
+// A stand-in for DevExpress XtraReports' exports other than PDF, the ones that 012's ExportCommandHandler
+// calls: each writes the text bricks of the built pages as plain text, one line per row of
 // bricks (same top), the cells of a row in left-to-right order separated by tabs. No file format is rebuilt.
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,6 @@
-// A stand-in for DevExpress XtraPrinting (DevExpress.XtraPrinting, .Native, .Preview), written from its callers
-// in 012: a printing system keeps the pages that XtraReport.CreateDocument builds, its print events and command
-// handlers, and writes its pages' texts to a plain PDF file. No preview window or printer is rebuilt.
+// A stand-in for DevExpress XtraPrinting (DevExpress.XtraPrinting, .Native, .Preview), the members that 012
+// calls: a printing system keeps the pages that XtraReport.CreateDocument builds and its print events, and writes
+// its pages' texts to a plain PDF file. No preview window or printer is rebuilt.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -76,15 +76,14 @@ namespace DevExpress.XtraPrinting
 
     public class PrintingSystem
     {
-        private readonly List<ICommandHandler> commandHandlers = new List<ICommandHandler>();
-
         public PageList Pages { get; } = new PageList();
         public Drawing.Watermark Watermark { get; } = new Drawing.Watermark();
 
         public event PrintDocumentEventHandler StartPrint;
         public event PrintDocumentEventHandler EndPrint;
 
-        public void AddCommandHandler(ICommandHandler handler) => commandHandlers.Add(handler);
+        /// <summary>No preview window sends commands, so the handler is not kept.</summary>
+        public void AddCommandHandler(ICommandHandler handler) { }
 
         internal void RaisePrint()
         {

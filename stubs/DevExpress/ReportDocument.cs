@@ -1,6 +1,7 @@
-// A stand-in for DevExpress XtraReports' document building, written from its callers in 012: CreateDocument
-// lays the report's visible bands out on fixed Letter pages, in their order, a DetailBand once for every data
-// row, each printed control as a brick (its text taken from its Text binding). Nothing is drawn.
+// A stand-in for DevExpress XtraReports' document building, as 012 calls it: CreateDocument lays the report's
+// visible bands out on fixed Letter pages, in their order, a DetailBand once for every data row, each printed
+// control as a brick (its text taken from its Text binding: in the detail band from the row, in the other bands
+// from the first row of the table it names). Nothing is drawn.
 using System;
 using System.Collections;
 using System.Data;
@@ -73,7 +74,7 @@ namespace DevExpress.XtraReports.UI
             pageY += band.height;
         }
 
-        private static void PlaceControl(XRControl c, DataRow row, Brick parent, PointF origin)
+        private void PlaceControl(XRControl c, DataRow row, Brick parent, PointF origin)
         {
             if (!c.Visible || !c.OnBeforePrint()) return;
             string text = TextOf(c, row);
@@ -85,19 +86,25 @@ namespace DevExpress.XtraReports.UI
                 PlaceControl(child, row, brick, brick.Location);
         }
 
-        /// <summary>The value of the column that a Text binding names ("Table.Column" or "Column") in the row,
-        /// formatted by the binding's format string; else the control's own text.</summary>
-        private static string TextOf(XRControl c, DataRow row)
+        /// <summary>The value of the column that a Text binding names ("Table.Column" or "Column") in the row (outside
+        /// the detail band, the first row of the data set's table that it names), formatted by the binding's format
+        /// string; else the control's own text.</summary>
+        private string TextOf(XRControl c, DataRow row)
         {
             foreach (XRBinding b in c.DataBindings)
             {
-                if (b.PropertyName != "Text" || row == null || string.IsNullOrEmpty(b.DataMember)) continue;
-                string column = b.DataMember.Substring(b.DataMember.LastIndexOf('.') + 1);
-                if (!row.Table.Columns.Contains(column)) continue;
-                object value = row[column];
+                if (b.PropertyName != "Text" || string.IsNullOrEmpty(b.DataMember)) continue;
+                int dot = b.DataMember.LastIndexOf('.');
+                DataRow source = row ?? FirstRow(dot < 0 ? "" : b.DataMember.Substring(0, dot));
+                string column = b.DataMember.Substring(dot + 1);
+                if (source == null || !source.Table.Columns.Contains(column)) continue;
+                object value = source[column];
                 return string.IsNullOrEmpty(b.FormatString) ? Convert.ToString(value) : string.Format(b.FormatString, value);
             }
             return c.Text ?? "";
         }
+
+        private DataRow FirstRow(string tableName) =>
+            DataSource is DataSet ds && ds.Tables.Contains(tableName) && ds.Tables[tableName].Rows.Count > 0 ? ds.Tables[tableName].Rows[0] : null;
     }
 }

@@ -1,5 +1,5 @@
-// A stand-in for DevExpress XtraReports' layout files, written from its callers in 007, 012 and 043: a report's
-// bands, controls, bindings, calculated fields and parameters go to and from a plain XML file.
+// A stand-in for DevExpress XtraReports' layout files, as 007, 012 and 043 use them: a report's bands, controls,
+// bindings, calculated fields and parameters go to and from a plain XML file.
 using System;
 using System.Linq;
 using System.Xml.Linq;

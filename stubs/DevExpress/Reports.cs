@@ -1,4 +1,4 @@
-// A stand-in for DevExpress XtraReports (DevExpress.XtraReports.UI), written from its callers in 007, 012 and 043.
+// A stand-in for DevExpress XtraReports (DevExpress.XtraReports.UI), the members that 007, 012 and 043 call.
 // Reports, bands and controls only keep what is set on them; the layout goes to and from a plain XML file and
 // CreateDocument lays the bands out on pages (see ReportLayout.cs and ReportDocument.cs). No preview window,
 // designer or printer is rebuilt.
@@ -127,11 +127,6 @@ namespace DevExpress.XtraReports.UI
 
     public class CalculatedFieldCollection : Collection<CalculatedField> { }
 
-    public class XRWatermark
-    {
-        public string Text { get; set; } = "";
-    }
-
     public class PrintOnPageEventArgs : EventArgs
     {
         public PrintOnPageEventArgs(int pageIndex, int pageCount)
@@ -155,7 +150,6 @@ namespace DevExpress.XtraReports.UI
         public bool RequestParameters { get; set; } = true;
         public bool ShowPrintMarginsWarning { get; set; } = true;
         public ExportOptions ExportOptions { get; } = new ExportOptions();
-        public XRWatermark Watermark { get; } = new XRWatermark();
         public CalculatedFieldCollection CalculatedFields { get; } = new CalculatedFieldCollection();
         public ParameterCollection Parameters { get; } = new ParameterCollection();
 
@@ -210,10 +204,6 @@ namespace DevExpress.XtraReports.UI
         public PrintingSystem PrintingSystem => Report.PrintingSystem;
         public PrintPreviewFormEx PreviewForm => previewForm ?? (previewForm = new PrintPreviewFormEx());
 
-        public void ShowPreview() => Report.ShowPreview();
-        public void Print() => Report.Print();
-        public void ClosePreview() { }
-
         public void Dispose()
         {
             previewForm?.Dispose();
@@ -230,16 +220,5 @@ namespace DevExpress.XtraReports.Parameters
         public object Value { get; set; }
     }
 
-    public class ParameterCollection : System.Collections.ObjectModel.Collection<Parameter>
-    {
-        public Parameter this[string name]
-        {
-            get
-            {
-                foreach (Parameter p in this)
-                    if (p.Name == name) return p;
-                return null;
-            }
-        }
-    }
+    public class ParameterCollection : System.Collections.ObjectModel.Collection<Parameter> { }
 }

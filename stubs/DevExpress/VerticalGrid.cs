@@ -1,5 +1,5 @@
-// A stand-in for DevExpress XtraVerticalGrid (DevExpress.XtraVerticalGrid, .Rows, .Events), written from its
-// callers in 012: the property grid keeps its default editors and its row-editor event; nothing is drawn.
+// A stand-in for DevExpress XtraVerticalGrid (DevExpress.XtraVerticalGrid, .Rows, .Events), the members that
+// 012 calls: the property grid keeps its default editors and its row-editor event; nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
