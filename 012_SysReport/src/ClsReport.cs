@@ -482,6 +482,9 @@ namespace SysReport
             job.designForm = sender as DevExpress.XtraReports.UserDesigner.XRDesignFormEx;
             // Unsubscribes so the setup runs only on the first Shown event of this form.
             job.designForm.Shown -= new EventHandler(OnDesignerShown);
+            // The form sees every key first; its first key press wires OnDesignFormKeyDown, which closes it on Escape.
+            job.designForm.KeyPreview = true;
+            job.designForm.KeyDown += AttachKeyHandlers;
             // The property grid editors are replaced only when the registry flag is set.
             if (IsRegistryFlagSet())
                 ConfigureDesignerGrid(job.designForm);
