@@ -32,8 +32,7 @@ namespace SysReport
         {
             var _frm = sender as System.Windows.Forms.Form;
 
-            // TopMost is set before maximizing so the form comes up in front. (OnFormActivated,
-            // which cleared it, belongs to another version and is out of the build.)
+            // TopMost is set before maximizing so the form comes up in front; nothing clears it.
             if (_frm.WindowState != System.Windows.Forms.FormWindowState.Maximized) _frm.TopMost = true;            
             _frm.WindowState = System.Windows.Forms.FormWindowState.Maximized;
         }

@@ -1,6 +1,6 @@
-// The report server's small helpers that the ClsReport fragments call: company information and file checks
-// (Lib), stored-procedure calls (clsCommon), report folders (Drive, DataDrive), text checks (Misc), the
-// font-setting text (Conversion), the string extensions ToDr/TrimR and the user settings (Properties.Settings).
+// The report server's small helpers: company information and file checks (Lib), stored-procedure calls
+// (clsCommon), report folders (Drive), text checks (Misc), the font-setting text (Conversion), the string
+// extension ToDr and the user settings (Properties.Settings).
 using System;
 using System.Configuration;
 using System.Data;
@@ -46,12 +46,6 @@ namespace SysReport
         }
     }
 
-    internal static class DataDrive
-    {
-        /// <summary>The reports' root folder, the system variable that SysObject.SetReportPath sets.</summary>
-        internal static string Drive => Convert.ToString(StartupBase.SysObj.GetSysVar("M_REPORT_PATH")).Trim();
-    }
-
     internal static class Misc
     {
         internal static bool IsNotNullOrEmptyOrWhiteSpace(string text) => !string.IsNullOrWhiteSpace(text);
@@ -69,9 +63,6 @@ namespace SysReport
     {
         /// <summary>The text without surrounding spaces; null reads as "".</summary>
         internal static string ToDr(this string text) => (text ?? "").Trim();
-
-        /// <summary>A cell value as text without trailing spaces (fixed-length columns pad them); null and DBNull read as "".</summary>
-        internal static string TrimR(this object value) => Convert.ToString(value == DBNull.Value ? null : value).TrimEnd();
     }
 }
 

@@ -1,6 +1,5 @@
-// The one-call wrappers that ClsReport.10 (ExportJobHolder) and ClsReport.11 (DesignJob, CopyJob and the
-// designer actions) call. Each forwards the one framework or product call worked out from its call sites and
-// from the plain twins of the same steps in the other fragments (BatchPrinter, GetPageCount, PrintJob, ...).
+// The one-call wrappers that the report server's export job (ExportJobHolder), design and copy jobs (DesignJob,
+// CopyJob) and designer actions call: each makes one framework or product call.
 using System;
 using System.Data;
 using System.Data.SqlClient;
