@@ -3,7 +3,8 @@ IF OBJECT_ID('dbo.ZapDataFK11', 'P') IS NOT NULL
 GO
 -- Purges one year: with @xoa_ct the vouchers of that year (tables with stt_rec and ngay_ct), with @xoa_sd the
 -- balances of that year (tables with a nam column), with @xoa_dm the catalogs (tables named dm..., but dmbc,
--- which holds the report layouts).
+-- which holds the report layouts, and the tables the program needs to run: dmct, dmqs, dmdm, dmbcuser, dmmauhd,
+-- dmdvcs, dmpass, dmttqd).
 CREATE PROCEDURE dbo.ZapDataFK11 @nam int, @xoa_ct int, @xoa_sd int, @xoa_dm int
 AS
 BEGIN
@@ -14,7 +15,7 @@ BEGIN
             CASE WHEN @xoa_ct = 1 AND EXISTS (SELECT 1 FROM sys.columns WHERE object_id = t.object_id AND name = 'stt_rec')
                       AND EXISTS (SELECT 1 FROM sys.columns WHERE object_id = t.object_id AND name = 'ngay_ct') THEN N' WHERE YEAR(ngay_ct) = @nam'
                  WHEN @xoa_sd = 1 AND EXISTS (SELECT 1 FROM sys.columns WHERE object_id = t.object_id AND name = 'nam') THEN N' WHERE nam = @nam'
-                 WHEN @xoa_dm = 1 AND t.name LIKE 'dm%' AND t.name <> 'dmbc' THEN N'' END
+                 WHEN @xoa_dm = 1 AND t.name LIKE 'dm%' AND t.name NOT IN ('dmbc', 'dmct', 'dmqs', 'dmdm', 'dmbcuser', 'dmmauhd', 'dmdvcs', 'dmpass', 'dmttqd') THEN N'' END
         FROM sys.tables t
     OPEN c
     FETCH NEXT FROM c INTO @sql
