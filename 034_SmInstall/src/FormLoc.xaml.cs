@@ -3,7 +3,6 @@ namespace SmInstall
     using System;
     using System.Windows;
     using DalnoLio;
-    using static DalnoLio.Sys;
     using System.IO;
     using System.Data.SqlClient;
     using System.Linq;
