@@ -1,4 +1,4 @@
-// A stand-in for DevExpress XtraReports (DevExpress.XtraReports.UI), written from its callers in 007, 012 and 043.
+// A stand-in for DevExpress XtraReports (DevExpress.XtraReports.UI), the members that 007, 012 and 043 call.
 // Reports, bands and controls only keep what is set on them; the layout goes to and from a plain XML file and
 // CreateDocument lays the bands out on pages (see ReportLayout.cs and ReportDocument.cs). No preview window,
 // designer or printer is rebuilt.
@@ -27,6 +27,7 @@ namespace DevExpress.XtraReports.UI
         public string Text { get; set; } = "";
         public bool Visible { get; set; } = true;
         public TextAlignment TextAlignment { get; set; } = TextAlignment.TopLeft;
+        public Font Font { get; set; }
         public float Dpi { get; set; } = 100f;
         public XRControl Parent { get; internal set; }
         public XRControlCollection Controls { get; }
@@ -126,11 +127,6 @@ namespace DevExpress.XtraReports.UI
 
     public class CalculatedFieldCollection : Collection<CalculatedField> { }
 
-    public class XRWatermark
-    {
-        public string Text { get; set; } = "";
-    }
-
     public class PrintOnPageEventArgs : EventArgs
     {
         public PrintOnPageEventArgs(int pageIndex, int pageCount)
@@ -154,7 +150,6 @@ namespace DevExpress.XtraReports.UI
         public bool RequestParameters { get; set; } = true;
         public bool ShowPrintMarginsWarning { get; set; } = true;
         public ExportOptions ExportOptions { get; } = new ExportOptions();
-        public XRWatermark Watermark { get; } = new XRWatermark();
         public CalculatedFieldCollection CalculatedFields { get; } = new CalculatedFieldCollection();
         public ParameterCollection Parameters { get; } = new ParameterCollection();
 
@@ -209,10 +204,6 @@ namespace DevExpress.XtraReports.UI
         public PrintingSystem PrintingSystem => Report.PrintingSystem;
         public PrintPreviewFormEx PreviewForm => previewForm ?? (previewForm = new PrintPreviewFormEx());
 
-        public void ShowPreview() => Report.ShowPreview();
-        public void Print() => Report.Print();
-        public void ClosePreview() { }
-
         public void Dispose()
         {
             previewForm?.Dispose();
@@ -229,16 +220,5 @@ namespace DevExpress.XtraReports.Parameters
         public object Value { get; set; }
     }
 
-    public class ParameterCollection : System.Collections.ObjectModel.Collection<Parameter>
-    {
-        public Parameter this[string name]
-        {
-            get
-            {
-                foreach (Parameter p in this)
-                    if (p.Name == name) return p;
-                return null;
-            }
-        }
-    }
+    public class ParameterCollection : System.Collections.ObjectModel.Collection<Parameter> { }
 }
