@@ -255,20 +255,6 @@ namespace GarriLio.SM.FormBrowseHDDT2
         {
             BrowseHelper.SetActiveRecord(frmBrw.GrdBrowseCt);
         }
-            #region Shift-A Process
-            #endregion
-            #region Shift-R Process
-            #endregion
-            #region F5 Process
-            #endregion
-            #region Shift-C Process
-            #endregion
-            #region Shift-V Process
-            #endregion
-            #region Ctrl-S Process
-            #endregion
-            #region Ctrl-R Process
-            #endregion
 
         /// <summary>
         /// Show browse

@@ -157,8 +157,6 @@ namespace GarriLio.SM.FormBrowseHDDT2
             frmBrw.GrdBrowse.RecordActivated += GrdBrowse_RecordActivated;
 
         }
-            #region [+] Tab tắt: Chia lại cột khi đóng mở form nhiều lần.
-            #endregion
         /// <summary>
         /// PreviewKeyDown lets the host's shortcuts run before the grid handles the key. A Shift
         /// shortcut is marked handled only when it has a subscriber; otherwise the key reaches the
