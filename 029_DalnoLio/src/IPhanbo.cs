@@ -1,9 +1,10 @@
 namespace DalnoLio
 {
     /// <summary>
-    /// Filter of an allocation run, handed from the filter window to StartUp.Pb_tt of 001 Apttpb
-    /// and 003 Arttpb: the period, the account, the customer or supplier, the unit and the title
-    /// of the allocation window. Both parts' Loc windows implement it.
+    /// Filter of an allocation run, handed from the filter window to StartUp.Pb_tt of the supplier
+    /// payment and customer receipt allocations: the period, the account, the customer or supplier,
+    /// the unit and the title of the allocation window. Both filter windows (ApttpbLoc, ArttpbLoc)
+    /// implement it.
     /// </summary>
     public interface IPhanbo
     {
@@ -17,7 +18,8 @@ namespace DalnoLio
 
     /// <summary>
     /// Kind of automatic allocation: by invoice (invoice date and number first) or by payment
-    /// term (order date first). 001 names them HDon and TThu, 003 HD and TT; PhanBo tests Hoa_don.
+    /// term (order date first). The supplier payment allocation names them HDon and TThu, the
+    /// customer receipt allocation HD and TT; PhanBo tests Hoa_don.
     /// </summary>
     public enum LoaiPb
     {

@@ -1,12 +1,10 @@
-// The voucher-entry window of the voucher library (SmVcLib4), missing from the tree: the window that
-// hosts VcNhacviec. Written from its callers: VcNhacviec binds its IsEditMode to the window's.
 using System.Windows;
 
 namespace SmVcLib4
 {
     /// <summary>
-    /// Base of the voucher-entry windows. IsEditMode is true while a voucher is being added or edited,
-    /// so the controls placed on the window follow it.
+    /// Base of the voucher-entry windows, the windows that host VcNhacviec. IsEditMode is true while
+    /// a voucher is being added or edited; VcNhacviec binds its own IsEditMode to it.
     /// </summary>
     public class FormTrans : DalnoLio.Form
     {
