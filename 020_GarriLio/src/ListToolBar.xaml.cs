@@ -115,6 +115,7 @@ namespace GarriLio
 
         void ListToolBar_Loaded(object sender, RoutedEventArgs e)
         {
+            (this.FindName("btnGetChrErr") as Button).Visibility = Visibility.Collapsed;
             if (StyleFrmBrowse == 1)
             {
                 frame = this.FrmBrowse as FrameBrowse;
@@ -132,9 +133,6 @@ namespace GarriLio
             }
             else
                 btnSetting.Visibility = Visibility.Collapsed; 
-
-
-            (this.FindName("btnGetChrErr") as Button).Visibility = Visibility.Collapsed;
 
             #region btnNew
             if (Cm_Moi == null) (this.FindName("btnNew") as Button).Visibility = Visibility.Collapsed;
@@ -305,7 +303,7 @@ namespace GarriLio
                             StartupBase.SysObj.SynchroFile(".", "SMDM.exe");
                             StartupBase.SysObj.SynchroFile(@".\Lang\Message", "SMDM.xml");
                             DataRow dr = StartupBase.SysObj.GetDmdmInfo("dmdm").Rows[0];
-                            object[] args = new object[] { StartupBase.SysObj, ActionTask.Update, frame.Listinfo["id"].ToString().Trim() + ";" + frame.Listinfo["ma_dm"].ToString().Trim() };
+                            object[] args = new object[] { ActionTask.View, frame.Listinfo["id"].ToString().Trim() + ";" + frame.Listinfo["ma_dm"].ToString().Trim() };
                             SysFunc.CallModule(dr["f3"].ToString(), args);
                         }
                         break;
