@@ -10,7 +10,8 @@ namespace GarriLio.SM.FormBrowseDynamic
     /// <summary>
     /// Saves the chosen columns of a dynamic report as a template of dynamicreport (the rows that
     /// FormManageTemplateColumns lists): order, name, currency kind (0 VND, 1 foreign) and code.
-    /// A template with the same code, procedure and language is replaced.
+    /// A template with the same code, procedure and language is updated in place, so its id and
+    /// [default] (and the users' picks of it in dmbcuser) stay.
     /// </summary>
     public class FrmSaveListColumns : Form
     {
@@ -59,7 +60,9 @@ namespace GarriLio.SM.FormBrowseDynamic
                 txtMa_mau.Focus();
                 return;
             }
-            var cmd = new SqlCommand("DELETE dynamicreport WHERE [procedure] = @procedure AND ma_mau = @ma_mau AND LAN = @lan; " +
+            var cmd = new SqlCommand("UPDATE dynamicreport SET stt = @stt, ten_dstruong = @ten_dstruong, mau = @mau, browse = @browse, " +
+                "select_cols = @select_cols, join_clauses = @join_clauses, nhom_mau = @nhom_mau " +
+                "WHERE [procedure] = @procedure AND ma_mau = @ma_mau AND LAN = @lan; IF @@ROWCOUNT = 0 " +
                 "INSERT INTO dynamicreport([procedure], stt, ma_mau, ten_dstruong, mau, browse, select_cols, join_clauses, nhom_mau, LAN) " +
                 "VALUES(@procedure, @stt, @ma_mau, @ten_dstruong, @mau, @browse, @select_cols, @join_clauses, @nhom_mau, @lan)");
             cmd.Parameters.Add("@procedure", SqlDbType.NVarChar).Value = FormBrowseDynamic.procedure ?? "";
