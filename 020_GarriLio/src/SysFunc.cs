@@ -125,16 +125,6 @@ namespace GarriLio
             return CreateFieldLayout(grid, strBrowse, dt, false);
         }
 
-        public static FieldLayout CreateFieldLayout(SysLib.SysObject sysObj, DataPresenterBase grid, string strBrowse, DataTable dt)
-        {
-            return CreateFieldLayout(grid, strBrowse, dt, false);
-        }
-
-        public static FieldLayout CreateFieldLayout(SysLib.SysObject sysObj, DataPresenterBase grid, string strBrowse, DataTable dt, bool addOthers)
-        {
-            return CreateFieldLayout(grid, strBrowse, dt, addOthers);
-        }
-
         /// <summary>
         /// Browse items give name, width, h=label and flags (IV hides the column, numeric flags
         /// set the number format). With addOthers the table's columns that the string lacks are
@@ -186,11 +176,6 @@ namespace GarriLio
                 if (layout.SummaryDefinitions.Any(x => x.SourceFieldName == name) || !layout.Fields.Any(x => x.Name == name)) continue;
                 layout.SummaryDefinitions.Add(new SummaryDefinition { Key = name, SourceFieldName = name, Calculator = SummaryCalculator.Sum });
             }
-        }
-
-        public static void CreateSumFieldList(SysLib.SysObject sysObj, DataPresenterBase grid, string strBrowse)
-        {
-            CreateSumFieldList(grid, strBrowse);
         }
 
         /// <summary>
@@ -267,11 +252,6 @@ namespace GarriLio
         public static string CheckInValidCode(string code)
         {
             return new string(code.Where(c => !char.IsLetterOrDigit(c) && "_-./".IndexOf(c) < 0).Distinct().ToArray());
-        }
-
-        public static string CheckInValidCode(SysLib.SysObject sysObj, string code)
-        {
-            return CheckInValidCode(code);
         }
 
         /// <summary>The browse settings row of a voucher type (its dmct row: sp_post, ...); null when the type is unknown.</summary>

@@ -57,7 +57,7 @@ namespace GarriLio
             {
                 // Returns the characters in the code that are not allowed. An empty result means
                 // the code passes.
-                string s = SysFunc.CheckInValidCode(StartupBase.SysObj,this.txtNewValue.Text.Trim());
+                string s = SysFunc.CheckInValidCode(this.txtNewValue.Text.Trim());
 
                 if (s != "")
                 {

@@ -301,7 +301,7 @@ namespace GarriLio.SM.FormBrowse
             else
                 DataGrid.FieldSettings.AllowFixing = AllowFieldFixing.No;
 
-            SysFunc.CreateSumFieldList(StartupBase.SysObj, frmBrw.GrdBrowse, BrowseFields);
+            SysFunc.CreateSumFieldList(frmBrw.GrdBrowse, BrowseFields);
             frmBrw.ChangeLanguage();
         }
 
@@ -672,7 +672,7 @@ namespace GarriLio.SM.FormBrowse
             // The window language follows the thread culture, so editors format numbers and dates
             // for that culture.
             oForm.Language = XmlLanguage.GetLanguage(System.Threading.Thread.CurrentThread.CurrentCulture.Name);
-            FieldLayout fLayout = SysFunc.CreateFieldLayout(StartupBase.SysObj, oForm.GrdBrowse, strBrowse, dt);
+            FieldLayout fLayout = SysFunc.CreateFieldLayout(oForm.GrdBrowse, strBrowse, dt);
             oForm.GrdBrowse.FieldLayouts.Add(fLayout);
 
             oForm.KeyUp += new KeyEventHandler(GrdBrowse_KeyUp);
@@ -685,7 +685,7 @@ namespace GarriLio.SM.FormBrowse
         /// </summary>
         public void UpdateSumaryFields()
         {
-            SysFunc.CreateSumFieldList(StartupBase.SysObj, frmBrw.GrdBrowse, BrowseFields);
+            SysFunc.CreateSumFieldList(frmBrw.GrdBrowse, BrowseFields);
             btnEdit.IsEnabled = F3 != null && frmBrw.GrdBrowse.Records.Count > 0;
             btnDetail.IsEnabled = F5 != null && frmBrw.GrdBrowse.Records.Count > 0;
         }

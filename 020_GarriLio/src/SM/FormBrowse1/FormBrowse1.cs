@@ -195,7 +195,7 @@ namespace GarriLio.SM.FormBrowse1
                 DataGrid.FieldSettings.AllowFixing = AllowFieldFixing.Near;
             else
                 DataGrid.FieldSettings.AllowFixing = AllowFieldFixing.No;
-            SysFunc.CreateSumFieldList(StartupBase.SysObj,frmBrw.GrdBrowse, BrowseFields);
+            SysFunc.CreateSumFieldList(frmBrw.GrdBrowse, BrowseFields);
             frmBrw.ChangeLanguage();
         }
 
@@ -528,7 +528,7 @@ namespace GarriLio.SM.FormBrowse1
         {
             // The grid's WPF formatting of numbers and dates follows the current thread culture.
             oForm.Language = XmlLanguage.GetLanguage(Thread.CurrentThread.CurrentCulture.Name);
-            FieldLayout fl = SysFunc.CreateFieldLayout(StartupBase.SysObj, oForm.GrdBrowse, strBrowse, dt.Table);
+            FieldLayout fl = SysFunc.CreateFieldLayout(oForm.GrdBrowse, strBrowse, dt.Table);
             oForm.GrdBrowse.FieldLayouts.Add(fl);
            
             oForm.Left = 0;

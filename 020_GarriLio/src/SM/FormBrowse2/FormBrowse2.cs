@@ -298,8 +298,8 @@ namespace GarriLio.SM.FormBrowse2
 
             // Summary lists are built after the data sources are assigned. UpdateSumaryFields
             // repeats this when fields change later.
-            SysFunc.CreateSumFieldList(DalnoLio.StartupBase.SysObj, frmBrw.GrdBrowse, BrowseFields);
-            SysFunc.CreateSumFieldList(DalnoLio.StartupBase.SysObj, frmBrw.GrdBrowseCt, BrowseFieldsCt);
+            SysFunc.CreateSumFieldList(frmBrw.GrdBrowse, BrowseFields);
+            SysFunc.CreateSumFieldList(frmBrw.GrdBrowseCt, BrowseFieldsCt);
             frmBrw.ChangeLanguage();
         }
 
@@ -325,8 +325,8 @@ namespace GarriLio.SM.FormBrowse2
 
         public void UpdateSumaryFields()
         {
-            SysFunc.CreateSumFieldList(DalnoLio.StartupBase.SysObj, frmBrw.GrdBrowse, BrowseFields);
-            SysFunc.CreateSumFieldList(DalnoLio.StartupBase.SysObj, frmBrw.GrdBrowseCt, BrowseFieldsCt);
+            SysFunc.CreateSumFieldList(frmBrw.GrdBrowse, BrowseFields);
+            SysFunc.CreateSumFieldList(frmBrw.GrdBrowseCt, BrowseFieldsCt);
         }
 
         private void GrdBrowse_MouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -506,9 +506,9 @@ namespace GarriLio.SM.FormBrowse2
             oForm.Language = XmlLanguage.GetLanguage(System.Threading.Thread.CurrentThread.CurrentCulture.Name);
             // Each layout is built from its browse-field string and the table schema. The detail
             // layout uses dtCt's table.
-            FieldLayout fi = SysFunc.CreateFieldLayout(DalnoLio.StartupBase.SysObj, oForm.GrdBrowse, strBrowse, dt.Table);
+            FieldLayout fi = SysFunc.CreateFieldLayout(oForm.GrdBrowse, strBrowse, dt.Table);
             oForm.GrdBrowse.FieldLayouts.Add(fi);
-            FieldLayout fi1 = SysFunc.CreateFieldLayout(DalnoLio.StartupBase.SysObj, oForm.GrdBrowseCt, strBrowseCt, dtCt.Table);
+            FieldLayout fi1 = SysFunc.CreateFieldLayout(oForm.GrdBrowseCt, strBrowseCt, dtCt.Table);
             oForm.GrdBrowseCt.FieldLayouts.Add(fi1);
             oForm.Left = 0; oForm.Top = 0;
             // Both grids share one KeyUp handler, so F-key events fire whichever grid has focus.

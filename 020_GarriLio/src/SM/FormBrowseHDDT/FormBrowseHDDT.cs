@@ -286,7 +286,7 @@ namespace GarriLio.SM.FormBrowseHDDT
             else
                 DataGrid.FieldSettings.AllowFixing = AllowFieldFixing.No;
 
-            SysFunc.CreateSumFieldList(StartupBase.SysObj, frmBrw.GrdBrowse, BrowseFields);
+            SysFunc.CreateSumFieldList(frmBrw.GrdBrowse, BrowseFields);
             frmBrw.ChangeLanguage();
 
         }
@@ -322,7 +322,7 @@ namespace GarriLio.SM.FormBrowseHDDT
 
         public void UpdateSumaryFields()
         {
-            SysFunc.CreateSumFieldList(StartupBase.SysObj, frmBrw.GrdBrowse, BrowseFields);
+            SysFunc.CreateSumFieldList(frmBrw.GrdBrowse, BrowseFields);
         }
 
         void GrdBrowse_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -463,7 +463,7 @@ namespace GarriLio.SM.FormBrowseHDDT
         private void InitFormBrowse(ref FrmBrowseHDDT oForm, DataView dt, DataView dtCt, string strBrowse, string strBrowseCt, string sFieldsKey)
         {
             oForm.Language = System.Windows.Markup.XmlLanguage.GetLanguage(System.Threading.Thread.CurrentThread.CurrentCulture.Name);
-            FieldLayout flo = SysFunc.CreateFieldLayout(StartupBase.SysObj, oForm.GrdBrowse, strBrowse, dt.Table);
+            FieldLayout flo = SysFunc.CreateFieldLayout(oForm.GrdBrowse, strBrowse, dt.Table);
             oForm.GrdBrowse.FieldLayouts.Add(flo);
 
             oForm.Left = 0;

@@ -166,7 +166,7 @@ namespace GarriLio.SM.FrameBrowse
         {
             // Grid formatting of dates and numbers follows the current thread culture.
             oForm.Language = System.Windows.Markup.XmlLanguage.GetLanguage(Thread.CurrentThread.CurrentCulture.Name);
-            FieldLayout fl = SysFunc.CreateFieldLayout(StartupBase.SysObj, oForm.GrdBrowse, strBrowse, dt, true);
+            FieldLayout fl = SysFunc.CreateFieldLayout(oForm.GrdBrowse, strBrowse, dt, true);
             oForm.GrdBrowse.FieldLayouts.Add(fl);
             oForm.Left = 0;
             oForm.Top = 0;
