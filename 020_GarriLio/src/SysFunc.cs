@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
@@ -126,9 +127,9 @@ namespace GarriLio
         }
 
         /// <summary>
-        /// Browse items give name, width, h=label and flags (IV hides the column, numeric flags
-        /// set the number format). With addOthers the table's columns that the string lacks are
-        /// added collapsed, so their cells can still be read.
+        /// Browse items give name, width, h=label and flags (IV hides the column, FL shows its fix
+        /// button, numeric flags set the number format). With addOthers the table's columns that
+        /// the string lacks are added collapsed, so their cells can still be read.
         /// </summary>
         public static FieldLayout CreateFieldLayout(DataPresenterBase grid, string strBrowse, DataTable dt, bool addOthers)
         {
@@ -137,7 +138,7 @@ namespace GarriLio
             foreach (var item in strBrowse.Split(';').Where(x => x.Trim() != ""))
             {
                 var parts = item.Split(':');
-                var field = new Field(parts[0].Trim());
+                var field = new Field(parts[0].Trim()) { FixedButtonVisibility = Visibility.Collapsed };
                 for (int i = 1; i < parts.Length; i++)
                 {
                     var p = parts[i].Trim();
@@ -145,6 +146,7 @@ namespace GarriLio
                     if (p.StartsWith("h=", StringComparison.OrdinalIgnoreCase)) field.Label = p.Substring(2);
                     else if (double.TryParse(p, out width)) field.Width = new FieldLength(width);
                     else if (p.Equals("IV", StringComparison.OrdinalIgnoreCase)) field.Visibility = Visibility.Collapsed;
+                    else if (p.Equals("FL", StringComparison.OrdinalIgnoreCase)) field.FixedButtonVisibility = Visibility.Visible;
                     else if (formatOptions.ContainsKey(p.ToUpper()))
                     {
                         var format = StartupBase.SysObj.GetOption(formatOptions[p.ToUpper()]).ToString().Trim();
@@ -159,23 +161,41 @@ namespace GarriLio
             if (dt != null && addOthers)
                 foreach (DataColumn column in dt.Columns)
                     if (!layout.Fields.Any(x => x.Name.Equals(column.ColumnName, StringComparison.OrdinalIgnoreCase)))
-                        layout.Fields.Add(new Field(column.ColumnName) { Visibility = Visibility.Collapsed });
+                        layout.Fields.Add(new Field(column.ColumnName) { Visibility = Visibility.Collapsed, FixedButtonVisibility = Visibility.Collapsed });
             return layout;
         }
 
-        /// <summary>Adds a sum line for each browse item flagged S or AS (the summed columns).</summary>
+        /// <summary>
+        /// Adds the totals and the sort that the browse items carry: S or AS sums the column,
+        /// AVERAGE, MAX, MIN and COUNT give those totals, in the column's number format; ORDER
+        /// sorts on the column and GROUP=n also groups by it, n being its place among the sorted
+        /// columns. A column that has totals already gets none.
+        /// </summary>
         public static void CreateSumFieldList(DataPresenterBase grid, string strBrowse)
         {
             if (grid.FieldLayouts.Count == 0 || string.IsNullOrEmpty(strBrowse)) return;
             var layout = grid.FieldLayouts[0];
+            var calculators = new Dictionary<string, SummaryCalculator>
+            {
+                { "S", SummaryCalculator.Sum }, { "AS", SummaryCalculator.Sum }, { "AVERAGE", SummaryCalculator.Average },
+                { "MAX", SummaryCalculator.Maximum }, { "MIN", SummaryCalculator.Minimum }, { "COUNT", SummaryCalculator.Count }
+            };
+            var sorted = new List<Tuple<int, FieldSortDescription>>();
             foreach (var item in strBrowse.Split(';'))
             {
                 var parts = item.Split(':').Select(x => x.Trim().ToUpper()).ToArray();
                 var name = item.Split(':')[0].Trim();
-                if (!parts.Skip(1).Any(x => x == "S" || x == "AS")) continue;
-                if (layout.SummaryDefinitions.Any(x => x.SourceFieldName == name) || !layout.Fields.Any(x => x.Name == name)) continue;
-                layout.SummaryDefinitions.Add(new SummaryDefinition { Key = name, SourceFieldName = name, Calculator = SummaryCalculator.Sum });
+                if (!layout.Fields.Any(x => x.Name == name)) continue;
+                var format = parts.Skip(1).FirstOrDefault(formatOptions.ContainsKey);
+                if (!layout.SummaryDefinitions.Any(x => x.SourceFieldName == name))
+                    foreach (var calculator in parts.Skip(1).Where(calculators.ContainsKey).Select(x => calculators[x]).Distinct())
+                        layout.SummaryDefinitions.Add(new SummaryDefinition { SourceFieldName = name, Calculator = calculator,
+                            StringFormat = "{0:" + (format == null ? "" : StartupBase.SysObj.GetOption(formatOptions[format]).ToString().Trim()) + "}" });
+                var group = parts.FirstOrDefault(x => x.StartsWith("GROUP="));
+                if (parts.Contains("ORDER") && !layout.SortedFields.Any(x => x.FieldName == name))
+                    sorted.Add(Tuple.Create(group == null ? int.MaxValue : int.Parse(group.Substring(6)), new FieldSortDescription(name, ListSortDirection.Ascending, group != null)));
             }
+            foreach (var sort in sorted.OrderBy(x => x.Item1)) layout.SortedFields.Add(sort.Item2);
         }
 
         /// <summary>
