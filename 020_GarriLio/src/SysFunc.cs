@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
@@ -17,8 +19,8 @@ using ZalsaNex;
 namespace GarriLio
 {
     /// <summary>
-    /// Shared helpers of the browse framework and the modules, written from their callers: browse
-    /// strings ("field:width:h=Label:flags;..."), command rows, module calls and rounding.
+    /// Shared helpers of the browse framework and the modules: browse strings
+    /// ("field:width:h=Label:flags;..."), command rows and rights, module calls and rounding.
     /// </summary>
     public static class SysFunc
     {
@@ -26,6 +28,13 @@ namespace GarriLio
         public static string[] Ma_ct_pn = new string[0];
 
         static readonly Dictionary<string, DataRow> localCommands = new Dictionary<string, DataRow>();
+
+        // The column of the user row that lists the menus where the user may do a task.
+        static readonly Dictionary<ActionTask, string> rightColumns = new Dictionary<ActionTask, string>
+        {
+            { ActionTask.View, "r_read" }, { ActionTask.Add, "r_add" }, { ActionTask.Copy, "r_add" }, { ActionTask.Edit, "r_edit" },
+            { ActionTask.Change, "r_edit" }, { ActionTask.Delete, "r_del" }, { ActionTask.Print, "r_print" }
+        };
 
         // Numeric flags of a browse item and the option that holds their display format.
         static readonly Dictionary<string, string> formatOptions = new Dictionary<string, string>
@@ -66,16 +75,25 @@ namespace GarriLio
             return row;
         }
 
-        /// <summary>The user's command list holds only the menus granted to him.</summary>
+        /// <summary>
+        /// The menu must be in the user's command list (it holds only the menus granted to him)
+        /// and, for a task that has its own right, in that right's column of the user row: the
+        /// menu ids, separated by commas or semicolons, where he may view, add (or copy), edit
+        /// (or change the code), delete or print.
+        /// </summary>
         public static bool CheckPermission(ActionTask task, string menuId)
         {
-            return GetCommandInfo(menuId) != null;
+            if (GetCommandInfo(menuId) == null) return false;
+            string column;
+            if (!rightColumns.TryGetValue(task, out column)) return true;
+            return StartupBase.SysObj.UserInfo.Rows[0][column].ToString().Split(',', ';').Any(x => x.Trim() == menuId.Trim());
         }
 
+        /// <summary>A voucher type may be viewed when one of its commands (by their ma_ct) may.</summary>
         public static bool CheckCanView(string ma_ct)
         {
             var ct = (ma_ct ?? "").Trim().Replace("'", "''");
-            return StartupBase.SysObj.DmctInfo.Select("ma_ct = '" + ct + "'").Length > 0;
+            return StartupBase.SysObj.CommandInfo.Select("ma_ct = '" + ct + "'").Any(x => CheckPermission(ActionTask.View, x["menu_id"].ToString()));
         }
 
         /// <summary>Runs a cached drill-down module method with the given arguments.</summary>
@@ -97,18 +115,37 @@ namespace GarriLio
             method.Invoke(method.IsStatic ? null : Activator.CreateInstance(type), args);
         }
 
-        /// <summary>Starts a module program of the application folder with its arguments.</summary>
+        /// <summary>
+        /// Opens a module program of the application folder with its arguments, as the launcher
+        /// does: a .NET module with StartUp.FastLoader goes to the running host that processType
+        /// names (SmProcess, or SmProcess86 for the x86 commands) as "&lt;&lt;file|args|window|wait/&gt;",
+        /// one character per message 0xA123, and the host calls FastLoader with the arguments split
+        /// at ';'. Without that host window, or for any other program, the program is started.
+        /// </summary>
         public static void CallModule(string program, string[] args, string appPath, string processType)
         {
             var file = Path.Combine(appPath, program.Split(';')[0].Trim());
-            Process.Start(file, string.Join(" ", args.Select(x => "\"" + x + "\"")));
+            var startUp = Assembly.Load(File.ReadAllBytes(file)).GetTypes().FirstOrDefault(x => x.Name == "StartUp");
+            var host = FindWindowEx(IntPtr.Zero, IntPtr.Zero, null, processType == "SmProcess86" ? StartupBase.GetMainTitle() : StartupBase.GetModuleTitle());
+            if (startUp == null || startUp.GetMethod("FastLoader") == null || host == IntPtr.Zero)
+            {
+                Process.Start(file, string.Join(" ", args.Select(x => "\"" + x + "\"")));
+                return;
+            }
+            var message = "<<" + file + "|" + string.Join(";", args) + "|" + Process.GetCurrentProcess().MainWindowHandle + "|" + StartupBase.SysObj.HandleWaiting + "/>";
+            foreach (var c in message) SendMessage(host, 0xA123, IntPtr.Zero, new IntPtr(c));
         }
+
+        [DllImport("user32.dll", CharSet = CharSet.Auto)]
+        static extern IntPtr FindWindowEx(IntPtr parent, IntPtr childAfter, string className, string windowName);
+
+        [DllImport("user32.dll", CharSet = CharSet.Auto)]
+        static extern int SendMessage(IntPtr window, int message, IntPtr wParam, IntPtr lParam);
 
         /// <summary>Opens a voucher through the command whose ma_ct is the voucher type.</summary>
         public static void EditVoucherFromBrowse(string ma_ct, string stt_rec, string processName)
         {
             var commands = StartupBase.SysObj.CommandInfo;
-            if (!commands.Columns.Contains("ma_ct")) return;
             var row = commands.Select("ma_ct = '" + ma_ct.Trim().Replace("'", "''") + "'").FirstOrDefault();
             if (row == null) return;
             CallModule(row["procedure"].ToString(), new[] { row["menu_id"].ToString().Trim(), stt_rec }, Sys.Env.AppPath, processName);
@@ -274,10 +311,17 @@ namespace GarriLio
             return new string(code.Where(c => !char.IsLetterOrDigit(c) && "_-./".IndexOf(c) < 0).Distinct().ToArray());
         }
 
-        /// <summary>The browse settings row of a voucher type (its dmct row: sp_post, ...); null when the type is unknown.</summary>
+        /// <summary>
+        /// The browse settings row (sp_post, ...) of a voucher type under a menu in a language, as
+        /// sv_GetStringBrowse gives it; null when there is none.
+        /// </summary>
         public static DataRow GetStringBrowse(string ma_ct, string menuId, string language)
         {
-            return StartupBase.SysObj.DmctInfo.Select("ma_ct = '" + ma_ct.Trim().Replace("'", "''") + "'").FirstOrDefault();
+            var cmd = new SqlCommand("exec sv_GetStringBrowse @ma_ct, @menu_id, @lan");
+            cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = ma_ct.Trim();
+            cmd.Parameters.Add("@menu_id", SqlDbType.VarChar).Value = menuId.Trim();
+            cmd.Parameters.Add("@lan", SqlDbType.VarChar).Value = language;
+            return Sql.ExcuteReader(cmd).Tables[0].Rows.Cast<DataRow>().FirstOrDefault();
         }
 
         public static T FindChild<T>(DependencyObject parent, string name) where T : FrameworkElement
