@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Data;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
@@ -16,8 +19,8 @@ using ZalsaNex;
 namespace GarriLio
 {
     /// <summary>
-    /// Shared helpers of the browse framework and the modules, written from their callers: browse
-    /// strings ("field:width:h=Label:flags;..."), command rows, module calls and rounding.
+    /// Shared helpers of the browse framework and the modules: browse strings
+    /// ("field:width:h=Label:flags;..."), command rows and rights, module calls and rounding.
     /// </summary>
     public static class SysFunc
     {
@@ -25,6 +28,13 @@ namespace GarriLio
         public static string[] Ma_ct_pn = new string[0];
 
         static readonly Dictionary<string, DataRow> localCommands = new Dictionary<string, DataRow>();
+
+        // The column of the user row that lists the menus where the user may do a task.
+        static readonly Dictionary<ActionTask, string> rightColumns = new Dictionary<ActionTask, string>
+        {
+            { ActionTask.View, "r_read" }, { ActionTask.Add, "r_add" }, { ActionTask.Copy, "r_add" }, { ActionTask.Edit, "r_edit" },
+            { ActionTask.Change, "r_edit" }, { ActionTask.Delete, "r_del" }, { ActionTask.Print, "r_print" }
+        };
 
         // Numeric flags of a browse item and the option that holds their display format.
         static readonly Dictionary<string, string> formatOptions = new Dictionary<string, string>
@@ -65,16 +75,25 @@ namespace GarriLio
             return row;
         }
 
-        /// <summary>The user's command list holds only the menus granted to him.</summary>
+        /// <summary>
+        /// The menu must be in the user's command list (it holds only the menus granted to him)
+        /// and, for a task that has its own right, in that right's column of the user row: the
+        /// menu ids, separated by commas or semicolons, where he may view, add (or copy), edit
+        /// (or change the code), delete or print.
+        /// </summary>
         public static bool CheckPermission(ActionTask task, string menuId)
         {
-            return GetCommandInfo(menuId) != null;
+            if (GetCommandInfo(menuId) == null) return false;
+            string column;
+            if (!rightColumns.TryGetValue(task, out column)) return true;
+            return StartupBase.SysObj.UserInfo.Rows[0][column].ToString().Split(',', ';').Any(x => x.Trim() == menuId.Trim());
         }
 
+        /// <summary>A voucher type may be viewed when one of its commands (by their ma_ct) may.</summary>
         public static bool CheckCanView(string ma_ct)
         {
             var ct = (ma_ct ?? "").Trim().Replace("'", "''");
-            return StartupBase.SysObj.DmctInfo.Select("ma_ct = '" + ct + "'").Length > 0;
+            return StartupBase.SysObj.CommandInfo.Select("ma_ct = '" + ct + "'").Any(x => CheckPermission(ActionTask.View, x["menu_id"].ToString()));
         }
 
         /// <summary>Runs a cached drill-down module method with the given arguments.</summary>
@@ -96,18 +115,37 @@ namespace GarriLio
             method.Invoke(method.IsStatic ? null : Activator.CreateInstance(type), args);
         }
 
-        /// <summary>Starts a module program of the application folder with its arguments.</summary>
+        /// <summary>
+        /// Opens a module program of the application folder with its arguments, as the launcher
+        /// does: a .NET module with StartUp.FastLoader goes to the running host that processType
+        /// names (SmProcess, or SmProcess86 for the x86 commands) as "&lt;&lt;file|args|window|wait/&gt;",
+        /// one character per message 0xA123, and the host calls FastLoader with the arguments split
+        /// at ';'. Without that host window, or for any other program, the program is started.
+        /// </summary>
         public static void CallModule(string program, string[] args, string appPath, string processType)
         {
             var file = Path.Combine(appPath, program.Split(';')[0].Trim());
-            Process.Start(file, string.Join(" ", args.Select(x => "\"" + x + "\"")));
+            var startUp = Assembly.Load(File.ReadAllBytes(file)).GetTypes().FirstOrDefault(x => x.Name == "StartUp");
+            var host = FindWindowEx(IntPtr.Zero, IntPtr.Zero, null, processType == "SmProcess86" ? StartupBase.GetMainTitle() : StartupBase.GetModuleTitle());
+            if (startUp == null || startUp.GetMethod("FastLoader") == null || host == IntPtr.Zero)
+            {
+                Process.Start(file, string.Join(" ", args.Select(x => "\"" + x + "\"")));
+                return;
+            }
+            var message = "<<" + file + "|" + string.Join(";", args) + "|" + Process.GetCurrentProcess().MainWindowHandle + "|" + StartupBase.SysObj.HandleWaiting + "/>";
+            foreach (var c in message) SendMessage(host, 0xA123, IntPtr.Zero, new IntPtr(c));
         }
+
+        [DllImport("user32.dll", CharSet = CharSet.Auto)]
+        static extern IntPtr FindWindowEx(IntPtr parent, IntPtr childAfter, string className, string windowName);
+
+        [DllImport("user32.dll", CharSet = CharSet.Auto)]
+        static extern int SendMessage(IntPtr window, int message, IntPtr wParam, IntPtr lParam);
 
         /// <summary>Opens a voucher through the command whose ma_ct is the voucher type.</summary>
         public static void EditVoucherFromBrowse(string ma_ct, string stt_rec, string processName)
         {
             var commands = StartupBase.SysObj.CommandInfo;
-            if (!commands.Columns.Contains("ma_ct")) return;
             var row = commands.Select("ma_ct = '" + ma_ct.Trim().Replace("'", "''") + "'").FirstOrDefault();
             if (row == null) return;
             CallModule(row["procedure"].ToString(), new[] { row["menu_id"].ToString().Trim(), stt_rec }, Sys.Env.AppPath, processName);
@@ -125,20 +163,10 @@ namespace GarriLio
             return CreateFieldLayout(grid, strBrowse, dt, false);
         }
 
-        public static FieldLayout CreateFieldLayout(SysLib.SysObject sysObj, DataPresenterBase grid, string strBrowse, DataTable dt)
-        {
-            return CreateFieldLayout(grid, strBrowse, dt, false);
-        }
-
-        public static FieldLayout CreateFieldLayout(SysLib.SysObject sysObj, DataPresenterBase grid, string strBrowse, DataTable dt, bool addOthers)
-        {
-            return CreateFieldLayout(grid, strBrowse, dt, addOthers);
-        }
-
         /// <summary>
-        /// Browse items give name, width, h=label and flags (IV hides the column, numeric flags
-        /// set the number format). With addOthers the table's columns that the string lacks are
-        /// added collapsed, so their cells can still be read.
+        /// Browse items give name, width, h=label and flags (IV hides the column, FL shows its fix
+        /// button, numeric flags set the number format). With addOthers the table's columns that
+        /// the string lacks are added collapsed, so their cells can still be read.
         /// </summary>
         public static FieldLayout CreateFieldLayout(DataPresenterBase grid, string strBrowse, DataTable dt, bool addOthers)
         {
@@ -147,7 +175,7 @@ namespace GarriLio
             foreach (var item in strBrowse.Split(';').Where(x => x.Trim() != ""))
             {
                 var parts = item.Split(':');
-                var field = new Field(parts[0].Trim());
+                var field = new Field(parts[0].Trim()) { FixedButtonVisibility = Visibility.Collapsed };
                 for (int i = 1; i < parts.Length; i++)
                 {
                     var p = parts[i].Trim();
@@ -155,6 +183,7 @@ namespace GarriLio
                     if (p.StartsWith("h=", StringComparison.OrdinalIgnoreCase)) field.Label = p.Substring(2);
                     else if (double.TryParse(p, out width)) field.Width = new FieldLength(width);
                     else if (p.Equals("IV", StringComparison.OrdinalIgnoreCase)) field.Visibility = Visibility.Collapsed;
+                    else if (p.Equals("FL", StringComparison.OrdinalIgnoreCase)) field.FixedButtonVisibility = Visibility.Visible;
                     else if (formatOptions.ContainsKey(p.ToUpper()))
                     {
                         var format = StartupBase.SysObj.GetOption(formatOptions[p.ToUpper()]).ToString().Trim();
@@ -169,28 +198,41 @@ namespace GarriLio
             if (dt != null && addOthers)
                 foreach (DataColumn column in dt.Columns)
                     if (!layout.Fields.Any(x => x.Name.Equals(column.ColumnName, StringComparison.OrdinalIgnoreCase)))
-                        layout.Fields.Add(new Field(column.ColumnName) { Visibility = Visibility.Collapsed });
+                        layout.Fields.Add(new Field(column.ColumnName) { Visibility = Visibility.Collapsed, FixedButtonVisibility = Visibility.Collapsed });
             return layout;
         }
 
-        /// <summary>Adds a sum line for each browse item flagged S or AS (the summed columns).</summary>
+        /// <summary>
+        /// Adds the totals and the sort that the browse items carry: S or AS sums the column,
+        /// AVERAGE, MAX, MIN and COUNT give those totals, in the column's number format; ORDER
+        /// sorts on the column and GROUP=n also groups by it, n being its place among the sorted
+        /// columns. A column that has totals already gets none.
+        /// </summary>
         public static void CreateSumFieldList(DataPresenterBase grid, string strBrowse)
         {
             if (grid.FieldLayouts.Count == 0 || string.IsNullOrEmpty(strBrowse)) return;
             var layout = grid.FieldLayouts[0];
+            var calculators = new Dictionary<string, SummaryCalculator>
+            {
+                { "S", SummaryCalculator.Sum }, { "AS", SummaryCalculator.Sum }, { "AVERAGE", SummaryCalculator.Average },
+                { "MAX", SummaryCalculator.Maximum }, { "MIN", SummaryCalculator.Minimum }, { "COUNT", SummaryCalculator.Count }
+            };
+            var sorted = new List<Tuple<int, FieldSortDescription>>();
             foreach (var item in strBrowse.Split(';'))
             {
                 var parts = item.Split(':').Select(x => x.Trim().ToUpper()).ToArray();
                 var name = item.Split(':')[0].Trim();
-                if (!parts.Skip(1).Any(x => x == "S" || x == "AS")) continue;
-                if (layout.SummaryDefinitions.Any(x => x.SourceFieldName == name) || !layout.Fields.Any(x => x.Name == name)) continue;
-                layout.SummaryDefinitions.Add(new SummaryDefinition { Key = name, SourceFieldName = name, Calculator = SummaryCalculator.Sum });
+                if (!layout.Fields.Any(x => x.Name == name)) continue;
+                var format = parts.Skip(1).FirstOrDefault(formatOptions.ContainsKey);
+                if (!layout.SummaryDefinitions.Any(x => x.SourceFieldName == name))
+                    foreach (var calculator in parts.Skip(1).Where(calculators.ContainsKey).Select(x => calculators[x]).Distinct())
+                        layout.SummaryDefinitions.Add(new SummaryDefinition { SourceFieldName = name, Calculator = calculator,
+                            StringFormat = "{0:" + (format == null ? "" : StartupBase.SysObj.GetOption(formatOptions[format]).ToString().Trim()) + "}" });
+                var group = parts.FirstOrDefault(x => x.StartsWith("GROUP="));
+                if (parts.Contains("ORDER") && !layout.SortedFields.Any(x => x.FieldName == name))
+                    sorted.Add(Tuple.Create(group == null ? int.MaxValue : int.Parse(group.Substring(6)), new FieldSortDescription(name, ListSortDirection.Ascending, group != null)));
             }
-        }
-
-        public static void CreateSumFieldList(SysLib.SysObject sysObj, DataPresenterBase grid, string strBrowse)
-        {
-            CreateSumFieldList(grid, strBrowse);
+            foreach (var sort in sorted.OrderBy(x => x.Item1)) layout.SortedFields.Add(sort.Item2);
         }
 
         /// <summary>
@@ -269,15 +311,17 @@ namespace GarriLio
             return new string(code.Where(c => !char.IsLetterOrDigit(c) && "_-./".IndexOf(c) < 0).Distinct().ToArray());
         }
 
-        public static string CheckInValidCode(SysLib.SysObject sysObj, string code)
-        {
-            return CheckInValidCode(code);
-        }
-
-        /// <summary>The browse settings row of a voucher type (its dmct row: sp_post, ...); null when the type is unknown.</summary>
+        /// <summary>
+        /// The browse settings row (sp_post, ...) of a voucher type under a menu in a language, as
+        /// sv_GetStringBrowse gives it; null when there is none.
+        /// </summary>
         public static DataRow GetStringBrowse(string ma_ct, string menuId, string language)
         {
-            return StartupBase.SysObj.DmctInfo.Select("ma_ct = '" + ma_ct.Trim().Replace("'", "''") + "'").FirstOrDefault();
+            var cmd = new SqlCommand("exec sv_GetStringBrowse @ma_ct, @menu_id, @lan");
+            cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = ma_ct.Trim();
+            cmd.Parameters.Add("@menu_id", SqlDbType.VarChar).Value = menuId.Trim();
+            cmd.Parameters.Add("@lan", SqlDbType.VarChar).Value = language;
+            return Sql.ExcuteReader(cmd).Tables[0].Rows.Cast<DataRow>().FirstOrDefault();
         }
 
         public static T FindChild<T>(DependencyObject parent, string name) where T : FrameworkElement
