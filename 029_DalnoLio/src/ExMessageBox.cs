@@ -615,6 +615,14 @@ namespace DalnoLio
                 return text;
             }
 
+            /// <summary>Caption of the row whose id is the element's name, in lang; null when none.</summary>
+            internal string GetCaption(string id, string lang)
+            {
+                DataRow row = ds.Tables[0].AsEnumerable().FirstOrDefault(x => x["id"].ToString().Trim() == id);
+                string caption = row == null ? "" : row[lang.Equals("V") ? "vcaption" : "ecaption"].ToString().Trim();
+                return caption == "" ? null : caption;
+            }
+
             internal static LangDic GetDic(string langid)
             {
                 LangDic dic = new LangDic(langid);
@@ -693,6 +701,12 @@ namespace DalnoLio
         {
             LangDic dic = LangDic.GetDic(winForm);
             return dic.GetText(messageId, lang, text);
+        }
+
+        /// <summary>Caption of a screen's element from the screen's file (Form.ChangeLanguage).</summary>
+        internal static string GetCaption(string winForm, string id, string lang)
+        {
+            return LangDic.GetDic(winForm).GetCaption(id, lang);
         }
 
         #endregion

@@ -19,10 +19,30 @@ namespace DalnoLio
         /// <summary>The session's language is Vietnamese (StartupBase.M_LAN).</summary>
         public bool IsVie { get { return StartupBase.IsVie; } }
 
-        /// <summary>Sets the captions for the language; the screen's own EditLanguage does the work.</summary>
+        /// <summary>
+        /// Sets the captions of the named elements under root (the window when null) for the
+        /// language (the session's when null) from the screen's language file, Lang\Message\
+        /// &lt;LanguageID&gt;.xml; an element the file has no caption for keeps its own.
+        /// </summary>
         public void ChangeLanguage(string lan = null, DependencyObject root = null)
         {
-            EditLanguage();
+            if (!string.IsNullOrEmpty(LanguageID)) SetCaptions(root ?? this, lan ?? StartupBase.M_LAN);
+        }
+
+        /// <summary>The caption goes to a window's title, a group's or tab's header, a label's or button's text.</summary>
+        void SetCaptions(DependencyObject element, string lan)
+        {
+            FrameworkElement named = element as FrameworkElement;
+            string caption = named == null || named.Name == "" ? null : ExMessageBox.GetCaption(LanguageID, named.Name, lan);
+            if (caption != null)
+            {
+                if (named is Window) ((Window)named).Title = caption;
+                else if (named is HeaderedContentControl) ((HeaderedContentControl)named).Header = caption;
+                else if (named is ContentControl && ((ContentControl)named).Content is string) ((ContentControl)named).Content = caption;
+                else if (named is TextBlock) ((TextBlock)named).Text = caption;
+            }
+            foreach (object child in LogicalTreeHelper.GetChildren(element))
+                if (child is DependencyObject) SetCaptions((DependencyObject)child, lan);
         }
 
         public virtual void EditLanguage()
@@ -44,16 +64,21 @@ namespace DalnoLio
             return sender is TextBox || sender is ComboBox || sender is CheckBox;
         }
 
-        protected override void OnPreviewKeyDown(KeyEventArgs e)
+        /// <summary>
+        /// Escape closes and Enter moves on only when no control has handled the key, not in a
+        /// popup (a look-up list) and not from a TextBox that accepts returns.
+        /// </summary>
+        protected override void OnKeyDown(KeyEventArgs e)
         {
-            base.OnPreviewKeyDown(e);
-            if (e.Handled || Keyboard.Modifiers != ModifierKeys.None) return;
+            base.OnKeyDown(e);
+            Visual source = e.OriginalSource as Visual;
+            if (e.Handled || Keyboard.Modifiers != ModifierKeys.None || (source != null && !IsAncestorOf(source))) return;
             if (e.Key == Key.Escape && EscToClose)
             {
                 e.Handled = true;
                 Close();
             }
-            else if (e.Key == Key.Enter && IsEnterToPassObject(e.OriginalSource))
+            else if (e.Key == Key.Enter && IsEnterToPassObject(e.OriginalSource) && !(e.OriginalSource is TextBox && ((TextBox)e.OriginalSource).AcceptsReturn))
             {
                 UIElement element = e.OriginalSource as UIElement;
                 if (element != null && element.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next))) e.Handled = true;
