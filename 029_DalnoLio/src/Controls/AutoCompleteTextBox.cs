@@ -1,5 +1,8 @@
+using System;
 using System.Data;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -7,6 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Infragistics.Windows.DataPresenter;
 using ZalsaNex;
+using ZalveMex;
 
 namespace DalnoLio
 {
@@ -14,18 +18,33 @@ namespace DalnoLio
     /// Code entry box with a look-up list: on leaving it the typed code is looked up in the list
     /// (SpNameSelect when it is a DataTable, else the table_view of the ListID's dmdm row, keyed by
     /// its value column) and RowResult is the row found. An unknown code opens the list (schGrid
-    /// in a popup) to pick from.
+    /// in a popup) to pick from; the buttons below the list open the list's view, edit, add and
+    /// copy commands (dmdm f2, f3, f4, ctrl_f4).
     /// </summary>
-    public class AutoCompleteTextBox : TextBox
+    public class AutoCompleteTextBox : TextBoxAutoComplete
     {
         public BasicGridView schGrid = new BasicGridView();
         readonly Popup listPopup = new Popup { Placement = PlacementMode.Bottom, StaysOpen = false, Width = 450, Height = 250 };
         FrameBrowseProvider provider;
+        DmdmItem dmdmItem;
 
         public AutoCompleteTextBox()
         {
+            base.ParentControl = this;
             listPopup.PlacementTarget = this;
-            listPopup.Child = schGrid;
+            StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal };
+            DockPanel.SetDock(buttons, Dock.Bottom);
+            foreach (Button button in new[] { btnSearchXem, btnSearchSua, btnSearchThem, btnSearchCopy })
+            {
+                button.IsEnabled = button.Focusable = false;
+                button.MinWidth = 60;
+                buttons.Children.Add(button);
+            }
+            btnSearchXem.Click += (s, e) => OpenListCommand("f2", ActionTask.View);
+            btnSearchSua.Click += (s, e) => OpenListCommand("f3", ActionTask.Edit);
+            btnSearchThem.Click += (s, e) => OpenListCommand("f4", ActionTask.Add);
+            btnSearchCopy.Click += (s, e) => OpenListCommand("ctrl_f4", ActionTask.Copy);
+            listPopup.Child = new DockPanel { Children = { buttons, schGrid } };
             schGrid.MouseDoubleClick += (s, e) => { PickActive(); Focus(); };
             schGrid.PreviewKeyDown += (s, e) =>
             {
@@ -110,6 +129,9 @@ namespace DalnoLio
                 provider = null;
             }
             if (Listinfo == null) return;
+            if (dmdmItem == null) dmdmItem = new DmdmItem(this);
+            dmdmItem.ListId = Listinfo;
+            dmdmItem.SetEnableButton();
             if (string.IsNullOrEmpty(FieldValue)) FieldValue = Listinfo["value"].ToString().Trim();
             if (string.IsNullOrEmpty(FieldsShow))
             {
@@ -157,7 +179,7 @@ namespace DalnoLio
         }
 
         /// <summary>Window the box stands in.</summary>
-        public Window ParentControl { get { return Window.GetWindow(this); } }
+        public new Window ParentControl { get { return Window.GetWindow(this); } }
 
         /// <summary>Looks the typed code up and sets RowResult to the row found, or null.</summary>
         public void SearchInit()
@@ -238,7 +260,28 @@ namespace DalnoLio
         protected override void OnGotKeyboardFocus(KeyboardFocusChangedEventArgs e)
         {
             base.OnGotKeyboardFocus(e);
+            LastFocusedTextBox = this;
             if (SelectAllOnFocus) SelectAll();
+        }
+
+        /// <summary>IsDataChanged tells whether the text differs from OldValue.</summary>
+        protected override void OnTextChanged(TextChangedEventArgs e)
+        {
+            base.OnTextChanged(e);
+            IsDataChanged = Text != OldValue;
+        }
+
+        /// <summary>
+        /// Runs the module that the list's column names as "assembly;type;method" (as the grids'
+        /// drill-down runs dmdm f2) with the action and the typed code, after closing the list.
+        /// </summary>
+        void OpenListCommand(string column, ActionTask action)
+        {
+            string[] module = Listinfo[column].ToString().Split(';');
+            IsShowGrid = false;
+            StartupBase.SysObj.SynchroFile(".", module[0].Trim());
+            Type type = Assembly.LoadFile(Path.Combine(Sys.Env.AppPath, module[0].Trim())).GetType(module[1].Trim());
+            type.GetMethod(module[2].Trim()).Invoke(Activator.CreateInstance(type), new object[] { action, Text.Trim() });
         }
 
         /// <summary>Whether the box has the keyboard focus; setting true gives it the focus.</summary>
@@ -253,12 +296,17 @@ namespace DalnoLio
             return IsEnabled && !IsReadOnly;
         }
 
+        /// <summary>Captions of the list's buttons in the session language.</summary>
         public void EditLanguage()
         {
+            btnSearchXem.Content = StartupBase.IsVie ? "Xem" : "View";
+            btnSearchSua.Content = StartupBase.IsVie ? "Sửa" : "Edit";
+            btnSearchThem.Content = StartupBase.IsVie ? "Thêm" : "New";
+            btnSearchCopy.Content = StartupBase.IsVie ? "Sao chép" : "Copy";
         }
     }
 
-    /// <summary>The text part of an AutoCompleteTextBox; remembers the last one that had focus.</summary>
+    /// <summary>The text part of an AutoCompleteTextBox (the box itself); remembers the last one that had focus.</summary>
     public class TextBoxAutoComplete : TextBox
     {
         public static TextBoxAutoComplete LastFocusedTextBox;
