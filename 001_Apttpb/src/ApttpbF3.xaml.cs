@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using DalnoLio;
 using SysLib;
 
@@ -73,10 +72,6 @@ namespace Apttpb
             // An empty numeric box is reset to 0 on leaving it, so nValue reads stay numeric.
             if (txt.Value == null || txt.Value is DBNull)
                 txt.Value = 0d;
-        }
-
-        private void txtTien_tt_PreviewLostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
-        {
         }
 
         private void ConfirmGridView_OnOk(object sender, RoutedEventArgs e)

@@ -42,7 +42,7 @@ namespace Apttpb
             {
                 DataSet ds = Sql.ExcuteReader(new SqlCommand("select count(1) from dmdvcs"));
                 if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
-                    this.txtMa_dvcs.IsReadOnly = ToDec(ds.Tables[0].Rows[0][0]) <= 1;
+                    this.txtMa_dvcs.IsReadOnly = Sys.Data.ToDec(ds.Tables[0].Rows[0][0]) <= 1;
             }), System.Windows.Threading.DispatcherPriority.Background);
 
 
@@ -51,13 +51,6 @@ namespace Apttpb
             txtMa_nt.IsFocus = true;
             txtMa_nt.SelectAllOnFocus = true;
         }
-
-        /// <summary>
-        /// Null and DBNull give 0. The value is unboxed as int, so any other boxed type, such as
-        /// long or decimal, throws an InvalidCastException.
-        /// </summary>
-        public static int ToDec(object value)
-        { return (value == null || value is System.DBNull) ? 0 : (int)value; }
 
         private void ConfirmGridView_OnOk(object sender, RoutedEventArgs e)
         {
