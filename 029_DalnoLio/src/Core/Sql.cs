@@ -15,9 +15,10 @@ namespace DalnoLio
             return StartupBase.SysObj.ExcuteReader(command);
         }
 
+        /// <summary>With noError a failure is not shown in a message box; the DataSet then holds no table.</summary>
         public static DataSet ExcuteReader(SqlCommand command, bool noError)
         {
-            return StartupBase.SysObj.ExcuteReader(command);
+            return StartupBase.SysObj.ExcuteReader(command, noError);
         }
 
         public static DataSet ExcuteReader(string commandText)
@@ -47,9 +48,12 @@ namespace DalnoLio
             return StartupBase.SysObj.ExcuteScalar(command);
         }
 
+        /// <summary>With noError the value is read through the quiet ExcuteReader: null on failure or without a row.</summary>
         public static object ExcuteScalar(SqlCommand command, bool noError)
         {
-            return StartupBase.SysObj.ExcuteScalar(command);
+            if (!noError) return ExcuteScalar(command);
+            DataSet data = ExcuteReader(command, true);
+            return data.Tables.Count > 0 && data.Tables[0].Rows.Count > 0 ? data.Tables[0].Rows[0][0] : null;
         }
 
         /// <summary>Copies the table into the SQL table of the same name.</summary>

@@ -423,6 +423,12 @@ namespace SysLib
             return ExcuteReader(sqlcmd, "");
         }
 
+        /// <summary>With noerror a failure is not shown in a message box.</summary>
+        public DataSet ExcuteReader(SqlCommand sqlcmd, bool noerror)
+        {
+            return ExecuteDataSetWithOptions(sqlcmd, "", noerror);
+        }
+
         #endregion
     }
 
