@@ -1,5 +1,8 @@
+using System.Drawing;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
+using System.Windows.Media.Imaging;
 
 namespace DalnoLio
 {
@@ -31,8 +34,16 @@ namespace DalnoLio
             ShowInTaskbar = false;
         }
 
+        /// <summary>Shows the system icon of the kind (error, question, warning, information) left of the text; None shows none.</summary>
         public void SetMessageIcon(MessageBoxImage img)
         {
+            Icon icon = img == MessageBoxImage.Error ? SystemIcons.Hand : img == MessageBoxImage.Question ? SystemIcons.Question
+                : img == MessageBoxImage.Warning ? SystemIcons.Exclamation : img == MessageBoxImage.Information ? SystemIcons.Asterisk : null;
+            if (icon == null) return;
+            System.Windows.Controls.Image image = new System.Windows.Controls.Image { Width = 32, Height = 32, Margin = new Thickness(12, 12, 0, 12), VerticalAlignment = VerticalAlignment.Top };
+            image.Source = Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            DockPanel.SetDock(image, Dock.Left);
+            ((DockPanel)Content).Children.Insert(1, image);
         }
 
         /// <summary>
