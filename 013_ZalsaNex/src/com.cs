@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using GarviDor;
+using SysLib;
 
 namespace ZalsaNex
 {
@@ -11,17 +12,10 @@ namespace ZalsaNex
     /// </summary>
     internal static class com
     {
-        /// <summary>
-        /// The connection string of the program's SysObject (DalnoLio.StartupBase.SysObj, set by the
-        /// host). DalnoLio sits above this library, so it is looked up by name.
-        /// </summary>
+        /// <summary>The connection string of the program's SysObject (SysEnv.Current).</summary>
         private static string ConnectionString
         {
-            get
-            {
-                object sysObj = Type.GetType("DalnoLio.StartupBase, DalnoLio")?.GetField("SysObj")?.GetValue(null);
-                return sysObj?.GetType().GetProperty("M_ConnectString")?.GetValue(sysObj) as string;
-            }
+            get { return SysEnv.Current?.M_ConnectString; }
         }
 
         public static SqlCommand CreateCommand(string commandText)

@@ -22,12 +22,14 @@ namespace DalnoLio
         public static string M_LAN = "V";
         public static string Menu_Id = "";
         public static string Namespace = "";
-        public static string Ma_ct = "";
+        /// <summary>Voucher type of the running command: the ma_ct of its command row, "" without one.</summary>
+        public static string Ma_ct
+        {
+            get { DataRow row = GetCommandRow(Menu_Id); return row == null ? "" : row["ma_ct"].ToString().Trim(); }
+        }
         public static bool IsDebug = false;
         public static bool IsDoWaiting = true;
         public static bool IsAlternateLayout = false;
-        /// <summary>Arguments the module was started with (FastLoader or the command line).</summary>
-        public static string[] Args = new string[0];
         /// <summary>Options the launcher has loaded; Sys.Option reads them first.</summary>
         public static Dictionary<string, object> Options = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -42,12 +44,11 @@ namespace DalnoLio
 
         /// <summary>
         /// Entry point that the 015/022 hosts call by reflection on a module's StartUp: the first
-        /// argument is the menu id, the others are kept in Args; then the module runs.
+        /// argument is the menu id; then the module runs.
         /// </summary>
         public void FastLoader(string[] args)
         {
-            Args = args ?? new string[0];
-            if (Args.Length > 0 && !string.IsNullOrEmpty(Args[0])) Menu_Id = Args[0];
+            if (args != null && args.Length > 0 && !string.IsNullOrEmpty(args[0])) Menu_Id = args[0];
             Run();
         }
 
@@ -142,9 +143,10 @@ namespace DalnoLio
             return Sys.Var.M_FAST_VER;
         }
 
+        /// <summary>Shows the text in the title of the running program's main window.</summary>
         public static void SetStatusText(string text)
         {
-            if (SysObj != null && SysObj.MainForm != null) SysObj.MainForm.Title = text;
+            if (Application.Current != null && Application.Current.MainWindow != null) Application.Current.MainWindow.Title = text;
         }
 
         public static object File2Str(string path, string fileName)
