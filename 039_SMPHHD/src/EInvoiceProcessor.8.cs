@@ -64,7 +64,6 @@ namespace SMPHHD
         public static string M_TEMP_SUM_KM = string.Empty;
 
         public static int[] NCC635 = new[] { 1, 4, 5 };
-        public static int[] SupplierTypeCodes = new[] { 1, 4, 5 };
         public static string[] error_list_fast = new string[] { "420", "435", "460", "601", "602", "604", "810" };
         public static string[] errCodeNotInList = new string[] { "1011", "131", "132", "133", "134", "135", "136", "152", "3000", "460", "500", "501", "502", "601", "602", "604", "611", "701", "702", "703", "705", "711", "730", "731", "78001", "78010", "78011", "78012", "78013", "78014", "78015", "78025", "800", "801", "802", "803", "804", "807", "808", "809", "812", "813", "814", "815", "816", "817", "818", "819", "835", "900", "901", "902" };
         static string[] _CtNhieuTs = null;

@@ -450,7 +450,7 @@ namespace SMPHHD
                     // earlier ones. The default is "1". Decrease vouchers without a source invoice
                     // get "3". Material type "81" gets "4". Promotion codes 1 to 4 get "2". For
                     // HD7 and PX7 the flag is set again below.
-                    if (SupplierTypeCodes.Any(x => x == EInfo.Partner))
+                    if (NCC635.Any(x => x == EInfo.Partner))
                     {
                         datarowdetail["xu_ly"] = GetTinhChat("1");
                         // check giam hang hay bo ban hang khuyen mai
@@ -749,7 +749,7 @@ namespace SMPHHD
                             {
                                 datarowdetail["km_ck"] = TableCT.Rows[i]["km_ck"];
                                 // kiem tra hinh thuc khuyen mai
-                                if (SupplierTypeCodes.Any(x => x == EInfo.Partner))
+                                if (NCC635.Any(x => x == EInfo.Partner))
                                 {
                                     string[] arr_km = { "1", "2", "3", "4" };
                                     if (arr_km.Any(x => x == TableCT.Rows[i]["km_ck"].ToString().Trim()))
@@ -806,7 +806,7 @@ namespace SMPHHD
                                 if (!string.IsNullOrEmpty(TableCT.Rows[i]["km_ck"].ToString().Trim()))
                                     datarowdetail["km_ck"] = TableCT.Rows[i]["km_ck"].ToString().Trim().TryToDec();
                                 // kiem tra hinh thuc khuyen mai
-                                if (SupplierTypeCodes.Any(x => x == EInfo.Partner))
+                                if (NCC635.Any(x => x == EInfo.Partner))
                                 {
                                     string[] arr_km = { "1", "2", "3", "4" };
                                     if (arr_km.Any(x => x == TableCT.Rows[i]["km_ck"].ToString().Trim()))
@@ -869,7 +869,7 @@ namespace SMPHHD
                             break;
                     }
                     
-                    if (SupplierTypeCodes.Any(x => x == EInfo.Partner))
+                    if (NCC635.Any(x => x == EInfo.Partner))
                     {
                         // An HD7 or PX7 line with quantity, price, amount and tax all zero is
                         // marked "4". Any non-zero value puts it back to "1".
@@ -1047,7 +1047,7 @@ namespace SMPHHD
                                         datarowdetail["tang_giam"] = false;
 
                                     }
-                                    if (SupplierTypeCodes.Any(x => x == EInfo.Partner))
+                                    if (NCC635.Any(x => x == EInfo.Partner))
                                     {
                                         if (M_MUTI_TAX_HDDT == "0" && M_THEM_CK_HDDT == "2")
                                         {
@@ -1085,7 +1085,7 @@ namespace SMPHHD
                             datarowdetail["stt_rec0"] = max_stt_rec;
                             datarowdetail["ten_vt"] = TablePH.Rows[0]["gc_dc_hddt"].ToString().Trim();
                             datarowdetail["key"] = TablePH.Rows[0]["stt_rec"].ToString().Trim();
-                            if (SupplierTypeCodes.Any(x => x == EInfo.Partner))
+                            if (NCC635.Any(x => x == EInfo.Partner))
                             {
                                 datarowdetail["xu_ly"] = GetTinhChat("4");
                                 datarowdetail["thue"] = 0;
@@ -1119,7 +1119,7 @@ namespace SMPHHD
                             DataRow datarowdetail = dtDetail.NewRow();
                             datarowdetail["ten_vt"] = tmp;
                             datarowdetail["key"] = TableCT.DefaultView[0]["stt_rec"].ToString().Trim();
-                            if (SupplierTypeCodes.Any(x1 => x1 == EInfo.Partner))
+                            if (NCC635.Any(x1 => x1 == EInfo.Partner))
                             {
                                 datarowdetail["xu_ly"] = GetTinhChat("4");
                                 datarowdetail["thue"] = 0;
@@ -1174,7 +1174,7 @@ namespace SMPHHD
                                 DataRow datarowdetail = dtDetail.NewRow();
                                 datarowdetail["ten_vt"] = tmp;
                                 datarowdetail["key"] = TableCT.DefaultView[0]["stt_rec"].ToString().Trim();
-                                if (SupplierTypeCodes.Any(x1 => x1 == EInfo.Partner))
+                                if (NCC635.Any(x1 => x1 == EInfo.Partner))
                                 {
                                     datarowdetail["xu_ly"] = GetTinhChat("4");
                                     datarowdetail["thue"] = 0;
@@ -2287,7 +2287,7 @@ namespace SMPHHD
                         datarowdetail["ck"] = tiencktmp;
                         decimal c_thue_sau_ck = thuectmp - thuechkckmp;
                         datarowdetail["thue"] = c_thue_sau_ck;
-                        if (SupplierTypeCodes.Any(x => x == EInfo.Partner))
+                        if (NCC635.Any(x => x == EInfo.Partner))
                         {
                             datarowdetail["xu_ly"] = GetTinhChat("3");
                         }    
@@ -2319,7 +2319,7 @@ namespace SMPHHD
                         datarowdetail["ck"] = tiencktmp;
                         decimal c_thue_sau_ck = thuectmp - thuechkckmp;
                         datarowdetail["thue"] = c_thue_sau_ck;
-                        if (SupplierTypeCodes.Any(x => x == EInfo.Partner)) datarowdetail["xu_ly"] = GetTinhChat("3");
+                        if (NCC635.Any(x => x == EInfo.Partner)) datarowdetail["xu_ly"] = GetTinhChat("3");
 
                         // For Partner 5 only the 3.5 and 7 groups clear quantity and price on the
                         // discount row. The other groups leave them unset.
@@ -2347,7 +2347,7 @@ namespace SMPHHD
                         datarowdetail["ck"] = tiencktmp;
                         decimal c_thue_sau_ck = thuectmp - thuechkckmp;
                         datarowdetail["thue"] = c_thue_sau_ck;
-                        if (SupplierTypeCodes.Any(x => x == EInfo.Partner))
+                        if (NCC635.Any(x => x == EInfo.Partner))
                         {
                             datarowdetail["xu_ly"] = GetTinhChat("3");
                         }    
@@ -2376,7 +2376,7 @@ namespace SMPHHD
                         datarowdetail["ck"] = tiencktmp;
                         decimal c_thue_sau_ck = thuectmp - thuechkckmp;
                         datarowdetail["thue"] = c_thue_sau_ck;
-                        if (SupplierTypeCodes.Any(x => x == EInfo.Partner)) datarowdetail["xu_ly"] = GetTinhChat("3");
+                        if (NCC635.Any(x => x == EInfo.Partner)) datarowdetail["xu_ly"] = GetTinhChat("3");
                         if (EInfo.Partner == 5)
                         {
                             datarowdetail["so_luong"] = 0;
@@ -2401,7 +2401,7 @@ namespace SMPHHD
                         datarowdetail["ck"] = tiencktmp;
                         decimal c_thue_sau_ck = thuectmp - thuechkckmp;
                         datarowdetail["thue"] = c_thue_sau_ck;
-                        if (SupplierTypeCodes.Any(x => x == EInfo.Partner))
+                        if (NCC635.Any(x => x == EInfo.Partner))
                             datarowdetail["xu_ly"] = GetTinhChat("3");
                         if (tiencktmp != 0)
                             dt_tmp.Rows.Add(datarowdetail);
@@ -2422,7 +2422,7 @@ namespace SMPHHD
                         datarowdetail["ck"] = tiencktmp;
                         decimal c_thue_sau_ck = thuectmp - thuechkckmp;
                         datarowdetail["thue"] = c_thue_sau_ck;
-                        if (SupplierTypeCodes.Any(x => x == EInfo.Partner))
+                        if (NCC635.Any(x => x == EInfo.Partner))
                         {
                             datarowdetail["xu_ly"] = GetTinhChat("3");
                         }    
@@ -2451,7 +2451,7 @@ namespace SMPHHD
                         datarowdetail["ck"] = tiencktmp;
                         decimal c_thue_sau_ck = thuectmp - thuechkckmp;
                         datarowdetail["thue"] = c_thue_sau_ck;
-                        if (SupplierTypeCodes.Any(x => x == EInfo.Partner))
+                        if (NCC635.Any(x => x == EInfo.Partner))
                         {
                             datarowdetail["xu_ly"] = GetTinhChat("3");
                         }    
@@ -2481,7 +2481,7 @@ namespace SMPHHD
                         datarowdetail["ck"] = tiencktmp;
                         decimal c_thue_sau_ck = thuectmp - thuechkckmp;
                         datarowdetail["thue"] = c_thue_sau_ck;
-                        if (SupplierTypeCodes.Any(x => x == EInfo.Partner))
+                        if (NCC635.Any(x => x == EInfo.Partner))
                         {
                             datarowdetail["xu_ly"] = GetTinhChat("3");
                         }    

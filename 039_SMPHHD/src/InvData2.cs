@@ -183,7 +183,7 @@ namespace SMPHHD
                 dtDetail.Columns.Add("loai_dc", typeof(int));
             }
 
-            if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+            if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
             {
                 dtDetail.Columns.Add("xu_ly");
             }
@@ -440,7 +440,7 @@ namespace SMPHHD
                                 dr["ma_vt"] = TableCT.Rows[i]["ma_vt"].ToString().Trim();
                         }
 
-                        if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+                        if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
                         {
                             dr["xu_ly"] = "1";
                             // For these partners, return-type vouchers with no source invoice
@@ -685,7 +685,7 @@ namespace SMPHHD
                                     // "km_ck" values 1 through 4 mark promotion lines, and these
                                     // partners set them to type "2".
                                     dr["km_ck"] = DalnoLio.Sys.Data.TryToDec(TableCT.Rows[i]["km_ck"]);
-                                    if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+                                    if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
                                     {
                                         string[] tmpKM_CK = new string[] { "1", "2", "3", "4" };
                                         if (tmpKM_CK.Any(x => x == TableCT.Rows[i]["km_ck"].ToString().Trim()))
@@ -730,7 +730,7 @@ namespace SMPHHD
                                 if (!string.IsNullOrEmpty(TableCT.Rows[i]["km_ck"].ToString().Trim()))
                                 {
                                     dr["km_ck"] = DalnoLio.Sys.Data.TryToDec(TableCT.Rows[i]["km_ck"]);
-                                    if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+                                    if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
                                     {
                                         string[] tmpKM_CK = new string[] { "1", "2", "3", "4" };
                                         if (tmpKM_CK.Any(x => x == TableCT.Rows[i]["km_ck"].ToString().Trim()))
@@ -772,7 +772,7 @@ namespace SMPHHD
                                 break;
                         }
 
-                        if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+                        if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
                             if (ma_ct_tmp.Equals("HD7") || ma_ct_tmp.Equals("PX7"))
                             {
                                 dr["xu_ly"] = "4";
@@ -885,7 +885,7 @@ namespace SMPHHD
                                             ckrow["ck"] = t_ck;
                                         }
 
-                                        if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+                                        if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
                                         {
                                             ckrow["xu_ly"] = "4";
                                             // With M_THEM_CK_HDDT set to "1", these partners keep
@@ -917,7 +917,7 @@ namespace SMPHHD
                                 gcrow["stt_rec0"] = tmpStt_rec0;
                                 gcrow["ten_vt"] = drPH["gc_dc_hddt"].ToString();
                                 gcrow["key"] = drPH["stt_rec"].ToString().Trim();
-                                if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+                                if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
                                 {
                                     gcrow["xu_ly"] = "4";
                                     gcrow["thue"] = 0;
@@ -956,7 +956,7 @@ namespace SMPHHD
                                 DataRow porow = dtDetail.NewRow();
                                 porow["ten_vt"] = tmpValue;
                                 porow["key"] = drPH["stt_rec"].ToString().Trim();
-                                if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+                                if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
                                 {
                                     porow["xu_ly"] = "4";
                                     porow["thue"] = 0;
@@ -1007,7 +1007,7 @@ namespace SMPHHD
                                     DataRow maxrow = dtDetail.NewRow();
                                     maxrow["ten_vt"] = tmpMax;
                                     maxrow["key"] = drPH["stt_rec"].ToString().Trim();
-                                    if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+                                    if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
                                     {
                                         maxrow["xu_ly"] = "4";
                                         maxrow["thue"] = 0;
@@ -1782,7 +1782,7 @@ namespace SMPHHD
                         decimal thuePhai = thue - thue_sau_ck_tmp;
                         tmpDataRow["thue"] = thuePhai;
 
-                        if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+                        if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
                         {
                             tmpDataRow["xu_ly"] = "3";
                         }
@@ -1809,7 +1809,7 @@ namespace SMPHHD
                         decimal thuePhai = thue - thue_sau_ck_tmp;
                         tmpDataRow["thue"] = thuePhai;
 
-                        if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+                        if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
                         {
                             tmpDataRow["xu_ly"] = EInvoiceProcessor.GetTinhChat("3");
                         }
@@ -1840,7 +1840,7 @@ namespace SMPHHD
                         decimal thuePhai = thue - thue_sau_ck_tmp;
                         tmpDataRow["thue"] = thuePhai;
 
-                        if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+                        if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
                         {
                             tmpDataRow["xu_ly"] = "3";
                         }
@@ -1865,7 +1865,7 @@ namespace SMPHHD
                         decimal thuePhai = thue - thue_sau_ck_tmp;
                         tmpDataRow["thue"] = thuePhai;
 
-                        if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+                        if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
                         {
                             tmpDataRow["xu_ly"] = EInvoiceProcessor.GetTinhChat("3");
                         }
@@ -1896,7 +1896,7 @@ namespace SMPHHD
                         decimal thuePhai = thue - thue_sau_ck_tmp;
                         tmpDataRow["thue"] = thuePhai;
 
-                        if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+                        if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
                         {
                             tmpDataRow["xu_ly"] = EInvoiceProcessor.GetTinhChat("3");
                         }
@@ -1921,7 +1921,7 @@ namespace SMPHHD
                         decimal thuePhai = thue - thue_sau_ck_tmp;
                         tmpDataRow["thue"] = thuePhai;
 
-                        if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+                        if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
                         {
                             tmpDataRow["xu_ly"] = "3";
                         }
@@ -1946,7 +1946,7 @@ namespace SMPHHD
                         decimal thuePhai = thue - thue_sau_ck_tmp;
                         tmpDataRow["thue"] = thuePhai;
 
-                        if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+                        if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
                         {
                             tmpDataRow["xu_ly"] = "3";
                         }
@@ -1971,7 +1971,7 @@ namespace SMPHHD
                         decimal thuePhai = thue - thue_sau_ck_tmp;
                         tmpDataRow["thue"] = thuePhai;
 
-                        if (EInvoiceProcessor.SupplierTypeCodes.Any(x => x == EvleRia.EInfo.Partner))
+                        if (EInvoiceProcessor.NCC635.Any(x => x == EvleRia.EInfo.Partner))
                         {
                             tmpDataRow["xu_ly"] = "3";
                         }
