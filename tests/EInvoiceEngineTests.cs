@@ -37,13 +37,6 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void JoinMailDropsRepeatsOnlyWhenBothListsAreGiven()
-        {
-            Assert.Equal("a@x,b@x,c@x", EInvoiceBridge.JoinMail("a@x,b@x", "b@x, c@x"));
-            Assert.Equal("a@x,a@x", EInvoiceBridge.JoinMail("", "a@x,a@x"));
-        }
-
-        [Fact]
         public void CancelRecordIsKeptForPartner4AndClearedByReset()
         {
             EInfo.Partner = 1;

@@ -43,6 +43,10 @@ namespace SMPHHD
         protected static string ip_tien = "";
         protected static string ip_tien_nt = "";
         public static string[] ds_ma_ct_dc_giam = "HD3;PNF;HD4;HD5;HD7;PX7".Split(';');
+        // The lists that GetDataFromPartner and DieuChinhLoai90 read: 039's and 040's Run each
+        // point them at their own IsNhieuts and ds_ma_ct_dc_giam.
+        protected static Func<string, bool> IsNhieutsOfRun = IsNhieuts;
+        protected static string[] ds_ma_ct_dc_giam_of_run = ds_ma_ct_dc_giam;
 
         public static string VoucherCode = string.Empty;
         public static string M_MA_QS = string.Empty;
@@ -182,7 +186,7 @@ namespace SMPHHD
             storedProcedure.Parameters.Add("@isdelete_voucher", SqlDbType.Char).Value = isdeletevoucher;
             Sql.ExcuteNonQuery(storedProcedure);
         }
-        private static bool CheckND51(string ma_qs) //Nghị định 51
+        protected static bool CheckND51(string ma_qs) //Nghị định 51
         {
             bool isND51 = false;
             var dr = GetQs(ma_qs);
@@ -210,7 +214,7 @@ namespace SMPHHD
             return dt.Rows.Count == 0 ? null : dt.Rows[0];
         }
 
-        private static void Update_hdb(string stt_rec, string ma_ct, string ph)
+        protected static void Update_hdb(string stt_rec, string ma_ct, string ph)
         {
             // An empty key, voucher code or header table leaves the voucher unchanged.
             if (stt_rec == "" || ma_ct == "" || ph == "") return;
@@ -591,7 +595,7 @@ namespace SMPHHD
                     data.Tables["detail"].Rows[i]["stt"] = i + 1;
                     // Voucher types that allow several tax rates take each line's own thue_suati;
                     // otherwise every line copies the Master rate.
-                    if (IsNhieuts(VoucherCode))
+                    if (IsNhieutsOfRun(VoucherCode))
                         data.Tables["detail"].Rows[i]["thue_suat"] = data.Tables["detail"].Rows[i]["thue_suati"];
                     else
                         data.Tables["detail"].Rows[i]["thue_suat"] = thue_suat;

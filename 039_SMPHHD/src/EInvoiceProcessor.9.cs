@@ -416,7 +416,7 @@ namespace SMPHHD
                     dsData.Tables["detail"].Rows[i]["stt"] = i + 1;
                     // Documents with several rates take each line's thue_suati; all others copy
                     // the single header rate to every line.
-                    if (IsNhieuts(VoucherCode))
+                    if (IsNhieutsOfRun(VoucherCode))
                         dsData.Tables["detail"].Rows[i]["thue_suat"] = dsData.Tables["detail"].Rows[i]["thue_suati"];
                     else
                         dsData.Tables["detail"].Rows[i]["thue_suat"] = tsuat;
@@ -541,10 +541,10 @@ namespace SMPHHD
                 // summed and the sign dropped, e.g. -100 and -50 give 150.
                 var tienDc = vat90.Sum(b => DalnoLio.Sys.Data.ToDec(b["tien"]));
                 tienDc = Math.Abs(tienDc);
-                // For document codes in ds_ma_ct_dc_giam, the amount turns negative again when any
-                // other line of the same invoice has a negative amount, e.g. 150 becomes -150 next
-                // to a -2000 goods line.
-                if (ds_ma_ct_dc_giam.Any(x => x.Equals(VoucherCode, StringComparison.OrdinalIgnoreCase)) &&
+                // For document codes in the running engine's ds_ma_ct_dc_giam, the amount turns
+                // negative again when any other line of the same invoice has a negative amount,
+                // e.g. 150 becomes -150 next to a -2000 goods line.
+                if (ds_ma_ct_dc_giam_of_run.Any(x => x.Equals(VoucherCode, StringComparison.OrdinalIgnoreCase)) &&
                     data.Tables[1].Rows.Cast<DataRow>().Where(x => x["key"].ToString() == stt_rec && x["ma_loai"].ToString().Trim() != "90")
                         .Any(b => DalnoLio.Sys.Data.ToDec(b["tien"]) < 0))
                     tienDc = -tienDc;

@@ -78,6 +78,8 @@ namespace SMPHHD
         /// </summary>
         public static void Run()
         {
+            IsNhieutsOfRun = IsNhieuts;
+            ds_ma_ct_dc_giam_of_run = ds_ma_ct_dc_giam;
             try
             {
                 StartupBase.SysObj.SynchroFile(".", "EvreDex.Crypto.dll");

@@ -134,32 +134,6 @@ namespace EInvoice
             return temp;
         }
 
-        public static Int32 CheckPhanBo(String stt_rec)
-        {
-            Int32 count_pb = 0;
-            String v_ma_ct = VoucherCode;
-            String list1 = "PN1;PN9;HD9;PN2;PN6;HD1;HD2;PC1;BN1;PT1;BC1;PNG;PNA;PNB;PNC;HDM;HDA;HDB;HDX;PXF;PNF;HD5";
-            String list2 = "HD3;HD4;PN9;HD9;PC1;BN1;PT1;BC1;PXF";
-
-            if (list1.Contains(v_ma_ct))
-            {
-                SqlCommand cmd = new SqlCommand("exec [dbo].[CheckEditVoucher] @stt_rec");
-                cmd.Parameters.Add("@stt_rec", SqlDbType.Char, 11).Value = stt_rec;
-                // The cast needs the procedure to return an int scalar.
-                count_pb = (Int32)DalnoLio.Sql.ExcuteScalar(cmd);
-            }
-            // The second procedure runs only when the first gave 0, so a code in both lists
-            // returns the first non-zero count.
-            if (list2.Contains(v_ma_ct) && count_pb == 0)
-            {
-                SqlCommand cmd = new SqlCommand("exec [dbo].[CheckEditVouchertt] @stt_rec");
-                cmd.Parameters.Add("@stt_rec", SqlDbType.Char, 11).Value = stt_rec;
-                count_pb = (Int32)DalnoLio.Sql.ExcuteScalar(cmd);
-            }
-            return count_pb;
-
-        }
-
         private static void DropRowFromFrame(DataSet ds, String stt_rec)
         {
             try

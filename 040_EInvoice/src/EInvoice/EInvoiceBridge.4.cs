@@ -587,40 +587,6 @@ namespace EInvoice
         }
 
         #region Fill bang thue
-        /// <summary>
-        /// Maps the line-property code to the form each partner expects. Partners 4 and 5 take it
-        /// unchanged. Partner 1 maps 1→0, 2→1, 3→2 and 4→4, and any other code becomes an empty
-        /// string. Any other partner always gets an empty string.
-        /// </summary>
-        public static string GetTinhChat(string tchat)
-        {
-            var tinhchat = "";
-            if (EvleRia.EInfo.Partner == 4 || EvleRia.EInfo.Partner == 5)
-                tinhchat = tchat;
-
-            if (EvleRia.EInfo.Partner == 1)
-            {
-                switch (tchat)
-                {
-                    case "1":
-                        tinhchat = "0";
-                        break;
-                    case "2":
-                        tinhchat = "1";
-                        break;
-                    case "3":
-                        tinhchat = "2";
-                        break;
-                    case "4":
-                        tinhchat = "4";
-                        break;
-                    default:
-                        break;
-                }
-            }
-
-            return tinhchat;
-        }
 
         /// <summary>
         /// For lines with a discount, recomputes tax on the amount before discount. Example: tien

@@ -38,223 +38,7 @@ namespace EInvoice
 
             Sql.ExcuteNonQuery(cmd);
         }
-        public static int CheckQS(string ma_qs, string ngay_ct, int user_id)
-        {
-            SqlCommand cmd = new SqlCommand();
 
-            cmd.CommandText = "if not exists (select 1 from dmqs where ngay_qs1 <= @ngay_ct AND (ngay_qs2 IS NULL OR ngay_qs2 > @ngay_ct) and ma_qs like @ma_qs )";
-
-            cmd.CommandText += "\tselect 1";
-
-            cmd.CommandText += "else";
-
-            cmd.CommandText += "\tif not exists (select 1 from dmqs where ma_qs in (select ma_qs from dmuserqs where [user_id] = " + user_id.ToString() + ") and ma_qs like @ma_qs )";
-
-            cmd.CommandText += "\t\tselect 2";
-
-            cmd.CommandText += "\telse";
-
-            cmd.CommandText += "\t    if not exists (select 1 from dmqs where ngay_ct <= @ngay_ct and ma_qs like @ma_qs )";
-
-            cmd.CommandText += "\t\t    select 3";
-
-            cmd.CommandText += "\t    else";
-
-            cmd.CommandText += "\t\t    select 0";
-
-            cmd.Parameters.Add("@ngay_ct", SqlDbType.VarChar).Value = ngay_ct ?? string.Empty;
-            cmd.Parameters.Add("@ma_qs", SqlDbType.VarChar).Value = ma_qs;
-
-            return Convert.ToInt32(DalnoLio.Sql.ExcuteScalar(cmd));
-        }
-
-        public static void InsertDelVoucher(string stt_rec, string isdeletevoucher)
-        {
-            SqlCommand cmd = new SqlCommand("INSERT INTO dmdeletevoucher VALUES(@stt_rec, @isdelete_voucher)");
-            cmd.Parameters.Add("@stt_rec", SqlDbType.NVarChar).Value = stt_rec;
-            cmd.Parameters.Add("@isdelete_voucher", SqlDbType.Char).Value = isdeletevoucher;
-            Sql.ExcuteNonQuery(cmd);
-        }
-
-        /// <summary>
-        /// True la mau_hoa_don ko rỗng
-        /// </summary>
-        /// <param name="ma_qs"></param>
-        /// <returns></returns>
-        private static bool CheckND51(string ma_qs)
-        {
-            // True only when the series exists, its mau_hd is non-blank, and it is not marked
-            // from_dmqs = "1". That mark overrides a filled mau_hd.
-            bool flag = false;
-            DataRow dr = GetQs(ma_qs);
-            if (dr != null && !string.IsNullOrEmpty(dr["mau_hd"].ToString().Trim())) flag = true;
-            else flag = false;
-            if (dr != null && dr.Table.Columns.Contains("from_dmqs")) if (dr["from_dmqs"].ToString().Trim().Equals("1")) flag = false;
-            return flag;
-        }
-
-        private static DataRow GetQs(string ma_qs)
-        {
-            SqlCommand cmd = new SqlCommand();
-
-                // The LEFT JOIN keeps a series that has no matching template. Only the first
-                // matching row is returned, and null when none match. dmqs comes first in the
-                // select list, so a read of "mau_hd" picks up the dmqs column.
-                cmd.CommandText = "SELECT * FROM dmqs a LEFT JOIN dmmauhd b ON a.mau_hd = b.mau_hd WHERE ma_qs LIKE @ma_qs;";
-            cmd.Parameters.Add("@ma_qs", SqlDbType.VarChar).Value = ma_qs ?? string.Empty;
-            DataTable dt = Sql.ExcuteReader(cmd).Tables[0];
-            if (dt.Rows.Count == 0) return null;
-            return dt.Rows[0];
-        }
-
-        /// <summary>
-        ///  update info @HD_tinh_trang_hddt: 2-phat hanh, 3-dieu chinh, 4-thay the, 9-huy
-        /// </summary>
-        /// <param name="stt_rec"></param>
-        /// <param name="ma_ct"></param>
-        /// <param name="ph"></param>
-        private static void Update_hdb(string stt_rec, string ma_ct, string ph)
-        {
-            // Blank arguments skip everything, including the Post call. ph is put into the SQL as
-            // a table name.
-            if (stt_rec == "" || ma_ct == "" || ph == "") return;
-
-            SqlCommand cmd = new SqlCommand("EXEC hddt_EnableCancel @Stt_rec");
-            cmd.Parameters.Add("@Stt_rec", SqlDbType.VarChar).Value = stt_rec;
-            var rs = Sql.ExcuteScalar(cmd);
-            // Any non-null result from hddt_EnableCancel leaves the status untouched and skips
-            // Post.
-            if (rs != null && !rs.Equals(DBNull.Value)) return;
-            // Only status 2 (released) is written here, stamped with the server date (yyyyMMdd),
-            // the time (hh:mm:ss) and M_USER_ID.
-            string _status = "2";
-            //update user_id when update hdb
-            var cmdText = "UPDATE  " + ph + " set tinh_trang_hddt = " +
-                            "LTRIM(STR(" + _status + "))" +  ",[date]=CONVERT(varchar(8), getdate(), 112)" +
-                                      ",[time]=CONVERT(VARCHAR(8),GETDATE(),108)" +
-                                       ",[user_id]=CONVERT(varchar(10)," + M_USER_ID.ToString() + ")" +
-                            " WHERE stt_rec = @Stt_rec";
-            
-             cmd = new SqlCommand(cmdText);
-            cmd.Parameters.Add("@Stt_rec", SqlDbType.VarChar).Value = stt_rec;
-            Sql.ExcuteNonQuery(cmd);
-            // Runs after the status update, so Post sees the voucher already marked released.
-            Post(0, ma_ct, stt_rec);
-        }
-
-
-        public static void update_recieve_mail(string ma_ct, string stt_rec, string value)
-        {
-            int iv = 0;
-            // bool.Parse accepts only "True"/"False" (any case, surrounding spaces allowed) and
-            // throws FormatException otherwise. The flag is sent to the procedure as 1 or 0.
-            if (bool.Parse(value.Trim()))
-                iv = 1;
-            string cmdText = "EXEC Update_RecieveMail @ma_ct, @stt_rec, " + iv.ToString().Trim();
-            SqlCommand cmd = new SqlCommand(cmdText);
-            cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = ma_ct ?? string.Empty;
-            cmd.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = stt_rec.Trim();
-            Sql.ExcuteNonQuery(cmd);
-        }
-        public static void update_recieve_mail2(DataTable daSourcee)
-        {
-            for (int i = 0; i < daSourcee.Rows.Count; i++)
-            {
-                string ma_ct = daSourcee.Rows[i]["ma_ct"].ToString();
-                string stt_rec = daSourcee.Rows[i]["stt_rec"].ToString();
-                string value = daSourcee.Rows[i]["isrecieve_mail_hddt"].ToString();
-                int iv = 0;
-                if (bool.Parse(value.Trim()))
-                    iv = 1;
-                string cmdText = "EXEC Update_RecieveMail @ma_ct, @stt_rec, " + iv.ToString().Trim();
-                SqlCommand cmd = new SqlCommand(cmdText);
-                cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = ma_ct;
-                cmd.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = stt_rec.Trim();
-                Sql.ExcuteNonQuery(cmd);
-            }
-        }
-
-        /// <summary>
-        /// Collects so_ct of rows whose isrecieve_mail_hddt is true, e.g. "PX01,PX02". Returns an
-        /// empty string when none are true.
-        /// </summary>
-        public static string getInv_UnRecMail(DataTable dt)
-        {
-            string list_inv = string.Empty;
-            foreach (DataRow dr in dt.Rows)
-            {
-                if (bool.Parse(dr["isrecieve_mail_hddt"].ToString().Trim()))
-                    list_inv += "," + dr["so_ct"].ToString().Trim();
-            }
-            if (list_inv.IndexOf(",") == 0) list_inv = list_inv.Substring(1, list_inv.Length - 1);
-            return list_inv;
-        }
-
-        public static bool checkVoucher_Changes(string ma_ct, string stt_rec, string _date, string _time)
-        {
-            // _date needs at least 10 characters, or Substring throws. The '/' in the format
-            // becomes the current culture's date separator.
-            _date = DateTime.Parse(_date.Substring(0, 10)).ToString("yyyy/MM/dd");
-            bool _flag = false;
-            SqlCommand cmd = new SqlCommand("EXEC CheckVoucher_Changes @ma_ct, @stt_rec, @date, @time");
-            cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = ma_ct.Trim();
-            cmd.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = stt_rec.Trim();
-            cmd.Parameters.Add("@date", SqlDbType.VarChar).Value = _date.Trim();
-            cmd.Parameters.Add("@time", SqlDbType.VarChar).Value = _time.Trim();
-            // A result of 1 means the voucher is unchanged, so false is returned. Any other
-            // integer returns true. The cast throws if the procedure returns no row.
-            if ((int)Sql.ExcuteScalar(cmd) == 1) _flag = false;
-            else _flag = true;
-
-            return _flag;
-        }
-        /// <summary>
-        /// Resets the release status to 0 with one call per row. UpdateInvReleased2 does the same
-        /// work in one batch.
-        /// </summary>
-        public static void Unlock_Released(DataTable dt)
-        {
-            
-            foreach (DataRow dr in dt.Rows)
-            {
-               
-                UpdateInvReleased(dr["ma_ct"].ToString().Trim(), dr["stt_rec"].ToString().Trim(), 0);
-            }
-        }
-      
-        /// <summary>
-        /// Codes other than 2, 3, 4, 9 and 20 give an empty string, so the warning shows "[]".
-        /// M_LAN "V" selects Vietnamese and any other value selects English.
-        /// </summary>
-        public static string getMesStatusHDDT(int st)
-        {
-            string _mes = "";
-            switch (st)
-            {
-                case 2: _mes = M_LAN.Equals("V") ? "phát hành" : "released"; break;
-                case 3: _mes = M_LAN.Equals("V") ? "điều chỉnh" : "adjusted"; break;
-                case 4: _mes = M_LAN.Equals("V") ? "thay thế" : "replace"; break;
-                case 9: _mes = M_LAN.Equals("V") ? "hủy" : "cancel"; break;
-                case 20: _mes = M_LAN.Equals("V") ? "xem trước mẫu in" : "preview"; break;
-            }
-            return _mes;
-        }
-        public static bool checkVoucher_Released(string ma_ct, string stt_rec, string so_ct)
-        {
-            bool _flag = false;
-            SqlCommand cmd = new SqlCommand("EXEC CheckVoucher_Released @ma_ct, @stt_rec");
-            cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = ma_ct ?? string.Empty;
-            cmd.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = stt_rec ?? string.Empty;
-            DataTable dt = Sql.ExcuteReader(cmd).Tables[0];
-            // No result row counts as not released. Numbers of released vouchers pile up in
-            // MesCV_Released with a trailing comma, and nothing in this method clears it.
-            if (dt.Rows.Count > 0 && int.Parse(dt.Rows[0][0].ToString().Trim()) != 0)
-            {
-                MesCV_Released = MesCV_Released + so_ct.Trim() + ",";
-                _flag = true;
-            }
-            return _flag;
-        }
         public static void MesCheckVoucher_Released()
         {
          
@@ -338,20 +122,6 @@ namespace EInvoice
                 }
             }
         }
-        public static bool checkVoucher_Released(string ma_ct, string stt_rec, string so_ct, int st)
-        {
-            bool _flag = false;
-            SqlCommand cmd = new SqlCommand("SELECT COUNT(1) FROM r_invoices WHERE ma_ct = @ma_ct AND stt_rec = @stt_rec");
-            cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = ma_ct.Trim();
-            cmd.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = stt_rec.Trim();
-            // Only an exact count of 1 in r_invoices marks the voucher as being released.
-            if ((int)Sql.ExcuteScalar(cmd) == 1)
-            {
-                dtVoucher_released.Rows.Add( ma_ct.Trim(), stt_rec.Trim(), so_ct.Trim() );
-                _flag = true;
-            }
-            return _flag;
-        }
         public static void Mes_checkVoucher_Released(int st)
         {
             string _mes = "";
@@ -367,21 +137,6 @@ namespace EInvoice
             }
         }
 
-        public static bool checkCT_SDHDDT(string ma_ct, string stt_rec, string so_ct, int st)
-        {
-            bool _flag = false;
-            SqlCommand cmd = new SqlCommand("EXEC CheckCt_SDHDDT @ma_ct, @stt_rec");
-            cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = ma_ct ?? string.Empty;
-            cmd.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = stt_rec ?? string.Empty;
-            // Any result other than 1 means the voucher is not set up for e-invoicing or has been
-            // deleted.
-            if ((int)Sql.ExcuteScalar(cmd) != 1)
-            {
-                dtVoucherEdit_sdhddt.Rows.Add( ma_ct, stt_rec, so_ct );
-                _flag = true;
-            }
-            return _flag;
-        }
         public static void Mes_checkCT_SDHDDT(int st)
         {
             string _mes = "";
@@ -397,22 +152,6 @@ namespace EInvoice
             }
         }
 
-        public static bool checkPostCT00(string ma_ct, string stt_rec, string so_ct, int st)
-        {
-            bool _flag = false;
-            SqlCommand cmd = new SqlCommand("EXEC CheckHDDT_postct00 @ma_ct, @stt_rec");
-            cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = ma_ct ?? string.Empty;
-            cmd.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = stt_rec ?? string.Empty;
-            DataTable dt = Sql.ExcuteReader(cmd).Tables[0];
-            // 2 is the only posted status. Any other value flags the voucher as not posted to the
-            // ledger, and an empty result flags nothing.
-            if (dt.Rows.Count > 0 && int.Parse(dt.Rows[0][0].ToString().Trim()) != 2)
-            {
-                dtVoucherEdit_postct00.Rows.Add( ma_ct, stt_rec, so_ct );
-                _flag = true;
-            }
-            return _flag;
-        }
         public static void Mes_checkPostCT00(int st)
         {
             string _mes = "";
@@ -428,27 +167,6 @@ namespace EInvoice
             }
         }
       
-        public static bool checkVoucherEdit(string ma_ct, string stt_rec, string so_ct, int st)
-        {
-            bool _flag = false;
-            SqlCommand cmd = new SqlCommand("EXEC CheckVoucherHDDT_Edit @ma_ct, @stt_rec");
-            cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = ma_ct ?? string.Empty;
-            cmd.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = stt_rec ?? string.Empty;
-            if ((int)Sql.ExcuteScalar(cmd) != 0)
-            {
-                dtVoucherEdit_hddt.Rows.Add( ma_ct, stt_rec, so_ct );
-                _flag = true;
-            }
-            return _flag;
-        }
-        public static void UpdateInvReleased(string ma_ct, string stt_rec, int tt)
-        {
-            // tt is an int, so it goes into the text directly. 0 is the value used to unlock.
-            SqlCommand cmd = new SqlCommand("EXEC UpdateInvReleased @ma_ct, @stt_rec, " + tt.ToString().Trim());
-            cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = ma_ct ?? string.Empty;
-            cmd.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = stt_rec ?? string.Empty;
-            Sql.ExcuteNonQuery(cmd);
-        }
         public static void UpdateInvReleased2(DataTable daSourcee, int tt)
         {
             SqlCommand cmd = new SqlCommand();
@@ -486,39 +204,5 @@ namespace EInvoice
         }
         #endregion
 
-        private static DataSet DataMinvoice(DataSet data)
-        {
-            //Master
-            if (data.Tables["Master"].Columns.Contains("ngay_hd"))
-                data.Tables["Master"].Rows[0]["ngay_hd"] = DateTime.Parse
-                    (data.Tables["Master"].Rows[0]["ngay_hd"].ToString().Trim()).ToString("yyyy-MM-dd").Replace('-', '/');
-
-            // edit detail
-            if (data.Tables.Contains("detail"))
-            {
-                // Columns are added only when missing, so running this twice adds no duplicates.
-                if (!data.Tables["detail"].Columns.Contains("stt")) data.Tables["detail"].Columns.Add("stt", typeof(int));
-                if (!data.Tables["detail"].Columns.Contains("thue_suat")) data.Tables["detail"].Columns.Add("thue_suat", typeof(decimal));
-                if(!data.Tables["detail"].Columns.Contains("t_thue")) data.Tables["detail"].Columns.Add("t_thue", typeof(decimal));
-                var detailRowsCount = data.Tables["detail"].Rows.Count;
-
-                var _thue_sut = Sys.Data.ToDec(data.Tables["Master"].Rows[0]["thue_suat"]);
-
-                for (int i = 0; i < detailRowsCount; i++)
-                {
-                    // stt is numbered from 1 in row order.
-                    data.Tables["detail"].Rows[i]["stt"] = i + 1;
-                    // In multi-rate mode the rate comes from each line's thue_suati, so that
-                    // column must exist. Otherwise every line takes the Master rate. The mode is
-                    // chosen by VoucherCode, not by the data passed in.
-                    if (IsNhieuts(VoucherCode)) data.Tables["detail"].Rows[i]["thue_suat"] = data.Tables["detail"].Rows[i]["thue_suati"];
-                    else data.Tables["detail"].Rows[i]["thue_suat"] = _thue_sut;
-                    data.Tables["detail"].Rows[i]["t_thue"] = data.Tables["detail"].Rows[i]["thue"];
-                }
-            }
-
-            return data;
-
-        }
     }
 }

@@ -57,6 +57,9 @@ namespace EInvoice
         /// </summary>
         public static void Run()
         {
+            // 039's GetDataFromPartner and DieuChinhLoai90 read 040's own lists in its runs.
+            IsNhieutsOfRun = IsNhieuts;
+            ds_ma_ct_dc_giam_of_run = ds_ma_ct_dc_giam;
             try
             {
                 SysObj.SynchroFile(".", "EvreDex.Crypto.dll");
@@ -239,54 +242,6 @@ namespace EInvoice
             // InvData2.
             ProcessEI(st, dsSource, type_hd, false);
         }
-
-        public static string JoinMail(string e_mail1, string e_mail2)
-        {
-            string rt = "";
-            // If one side is empty, the other is returned as is, with no trimming or
-            // de-duplication. Only two non-empty lists go through SplitMail.
-            if (string.IsNullOrEmpty(e_mail1) && string.IsNullOrEmpty(e_mail2))
-                return rt;
-            else if (string.IsNullOrEmpty(e_mail1))
-                return rt += e_mail2;
-            else if (string.IsNullOrEmpty(e_mail2))
-                return rt += e_mail1;
-            else
-                return SplitMail(string.Format("{0},{1}", e_mail1, e_mail2));
-
-        }
-
-        public static string SplitMail(string e_mail)
-        {
-            string rt = "";
-            string[] _mail_list = e_mail.Split(',');
-            DataTable dt = new DataTable();
-            dt.Columns.Add("e_mail");
-            foreach (string item in _mail_list)
-            {
-                DataRow dr = dt.NewRow();
-                dr["e_mail"] = item;
-                dt.Rows.Add(dr);
-            }
-            dt.AcceptChanges();
-
-            DataView dataView = new DataView(dt);
-
-            // Removes duplicates, for example "a,b,a" becomes "a,b". Duplicates are removed before
-            // trimming, so entries that differ only in surrounding spaces both remain.
-            DataTable dt1 = dataView.ToTable(true, "e_mail");
-            for (int i = 0; i < dt1.Rows.Count; i++)
-            {
-                // A comma goes after every entry except the last.
-                if (i != dt1.Rows.Count - 1)
-                    rt += string.Format("{0},", dt1.Rows[i]["e_mail"].ToString().Trim());
-                else
-                    rt += dt1.Rows[i]["e_mail"].ToString().Trim();
-            }
-
-            return rt;
-        }
-
 
         public static void ProcessEI(int st, DataSet dsSource, string _type_hd)
         {
