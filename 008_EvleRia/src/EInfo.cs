@@ -54,4 +54,10 @@ namespace EvleRia
             FastProxy.LoadPortalInfo(drInf["ma_kn"].ToString().Trim());
         }
     }
+
+    /// <summary>The partner numbers that EInfo.Partner holds (dich_vu_hddt).</summary>
+    public static class PartnerCode
+    {
+        public const int VNPT = 1;
+    }
 }

@@ -125,7 +125,7 @@ namespace EInvoice
                 M_TACHGOP_3507 = int.Parse(SysObj.GetOption("M_TACHGOP_3507").ToString().Trim());
 
                 // Only VNPT reads this option. Every other partner gets an empty value.
-                if (EvleRia.EInfo.Partner.Equals(1))
+                if (EvleRia.EInfo.Partner.Equals(PartnerCode.VNPT))
                     M_TIEN_0_THUE = SysObj.GetOption("M_TIEN_0_THUE").ToString().Trim();
                 else
                     M_TIEN_0_THUE = string.Empty;
@@ -142,7 +142,7 @@ namespace EInvoice
 
                 // Must come after M_NGAY_KY_HD is read, because it overrides that setting for VNPT
                 // when a token is used.
-                if (EInfo.Partner == 1 && M_SD_TOKEN == "1") M_NGAY_KY_HD = "0";
+                if (EInfo.Partner == PartnerCode.VNPT && M_SD_TOKEN == "1") M_NGAY_KY_HD = "0";
 
                 M_MUTI_TAX_HDDT = SysObj.GetOption("M_MUTI_TAX_HDDT").ToString().Trim();
 
