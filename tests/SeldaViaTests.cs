@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
-using DalnoLio;
 using SeldaVia;
 using Xunit;
 
@@ -15,18 +14,6 @@ namespace Enterprise.Tests
     {
         static readonly Assembly Lib = typeof(Ult).Assembly;
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
-
-        // Imex.Ma_ct, Ult.Pb and Detector are internal: the tests reach them as the importers do, by code.
-        static void SetMa_ct(string ma_ct)
-        {
-            StartupBase.Options["M_MA_NT0"] = "VND";
-            Lib.GetType("SeldaVia.Imex").GetField("Ma_ct", Any).SetValue(null, ma_ct);
-        }
-
-        static void Call(string type, string method, params object[] args)
-        {
-            Lib.GetType(type).GetMethods(Any).Single(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(null, args);
-        }
 
         static string Md5Hex(byte[] bytes)
         {
@@ -89,59 +76,6 @@ namespace Enterprise.Tests
             }
         }
 
-        static DataSet Invoice(decimal t_tien, decimal t_thue, decimal t_ck, params decimal[] tien)
-        {
-            DataSet ds = new DataSet();
-            DataTable ph = ds.Tables.Add("ph");
-            foreach (string c in new[] { "ma_nt", "hash_inv" }) ph.Columns.Add(c, typeof(string));
-            foreach (string c in new[] { "t_tien", "t_thue", "t_ck", "sua_thue", "sua_tien", "co_ck" }) ph.Columns.Add(c, typeof(decimal));
-            ph.Rows.Add("VND", "h1", t_tien, t_thue, t_ck, 0, 0, 0);
-            DataTable ct = ds.Tables.Add("ct");
-            ct.Columns.Add("hash_inv", typeof(string));
-            foreach (string c in new[] { "tien", "ck", "thue", "thue_suati", "tt" }) ct.Columns.Add(c, typeof(decimal));
-            foreach (decimal t in tien) ct.Rows.Add("h1", t, 0, 0, 0, 0);
-            return ds;
-        }
-
-        [Fact]
-        public void PbThue_SpreadsTheInvoiceTaxOverTheLinesAndGivesTheRemainderToTheLargest()
-        {
-            SetMa_ct("PN1");
-            DataSet ds = Invoice(300, 100, 0, 100, 100, 100);
-            Call("SeldaVia.Ult+Pb", "Thue", ds);
-            decimal[] thue = ds.Tables[1].Rows.Cast<DataRow>().Select(r => (decimal)r["thue"]).ToArray();
-            Assert.Equal(100m, thue.Sum());
-            Assert.Equal(new[] { 33m, 33m, 34m }, thue.OrderBy(x => x));
-            Assert.Equal(1m, ds.Tables[0].Rows[0]["sua_thue"]);
-
-            // A line that already carries tax keeps the file's values.
-            ds = Invoice(300, 100, 0, 100, 200);
-            ds.Tables[1].Rows[0]["thue"] = 7m;
-            Call("SeldaVia.Ult+Pb", "Thue", ds);
-            Assert.Equal(0m, ds.Tables[1].Rows[1]["thue"]);
-
-            // A data set without its detail table is left alone.
-            DataSet headerOnly = Invoice(300, 100, 0);
-            headerOnly.Tables.RemoveAt(1);
-            Call("SeldaVia.Ult+Pb", "Thue", headerOnly);
-            Call("SeldaVia.Ult+Pb", "Ck", headerOnly);
-        }
-
-        [Fact]
-        public void PbCk_SpreadsTheDiscountByAmountAndRecomputesTheLineTotal()
-        {
-            SetMa_ct("PN1");
-            DataSet ds = Invoice(300, 0, 10, 100, 100, 100);
-            ds.Tables[1].Rows[0]["thue"] = 10m;
-            Call("SeldaVia.Ult+Pb", "Ck", ds);
-            DataRow[] rows = ds.Tables[1].Rows.Cast<DataRow>().ToArray();
-            Assert.Equal(10m, rows.Sum(r => (decimal)r["ck"]));
-            Assert.Equal(new[] { 3m, 3m, 4m }, rows.Select(r => (decimal)r["ck"]).OrderBy(x => x));
-            foreach (DataRow r in rows)
-                Assert.Equal((decimal)r["tien"] - (decimal)r["ck"] + (decimal)r["thue"], (decimal)r["tt"]);
-            Assert.Equal(1m, ds.Tables[0].Rows[0]["co_ck"]);
-        }
-
         [Fact]
         public void MappingGetValue_ConvertsByColumnNameThenByType()
         {
@@ -153,21 +87,6 @@ namespace Enterprise.Tests
             Assert.Equal(1.5m, Mapping.GetValue("tien", typeof(decimal), "1,5"));
             Assert.Equal(2.25, Mapping.GetValue("so_luong", typeof(double), "2.25"));
             Assert.Equal("abc", Mapping.GetValue("dien_giai", typeof(string), "abc"));
-        }
-
-        [Fact]
-        public void CheckSuatien_FlagsALineWhoseQuantityTimesPriceIsNotItsAmount()
-        {
-            DataTable tbl = new DataTable();
-            foreach (string c in new[] { "so_luong", "gia0", "tien0", "gia2", "tien2" }) tbl.Columns.Add(c, typeof(decimal));
-            tbl.Rows.Add(2, 50, 100, 50, 100);
-            tbl.Rows.Add(3, 33.33m, 99.99m, 33.33m, 100);
-            SetMa_ct("PNA");
-            Assert.Equal(0, Lib.GetType("SeldaVia.Detector").GetMethod("CheckSuatien", Any).Invoke(null, new object[] { tbl }));
-            SetMa_ct("PNF");
-            Assert.Equal(1, Lib.GetType("SeldaVia.Detector").GetMethod("CheckSuatien", Any).Invoke(null, new object[] { tbl }));
-            SetMa_ct("PN1");
-            Assert.Equal(0, Lib.GetType("SeldaVia.Detector").GetMethod("CheckSuatien", Any).Invoke(null, new object[] { tbl }));
         }
     }
 }

@@ -25,7 +25,7 @@ public class Imex
 	/// <summary>
 	/// Read once when the class is first used; later changes to the option are not seen.
 	/// </summary>
-	public static string M_THU_HO_NCT = DalnoLio.Sys.Option["M_THU_HO_NCT"].ToString().Trim();
+	public static string M_THU_HO_NCT = DalnoLio.StartupBase.SysObj.GetOption("M_THU_HO_NCT").ToString().Trim();
 
 	/// <summary>
 	/// Clears the cached tax code tables so each import reloads them. Returns null when the user
