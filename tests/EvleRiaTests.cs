@@ -95,11 +95,11 @@ namespace Enterprise.Tests
             Assert.Empty(ds.Tables[1].Rows);
         }
 
-        // The Fast portal: identifiers come RSA-encrypted with the portal's key, answers go back
+        // Partner 4's portal: identifiers come RSA-encrypted with the portal's key, answers go back
         // RSA-encrypted with the proxy's key, command data travels AES-encrypted under the
         // network key that the portal hands out for the user's password.
         [Fact]
-        public void FastProxy_gets_the_network_key_for_the_right_password_only_and_reads_the_portal_answer()
+        public void Partner4_proxy_gets_the_network_key_for_the_right_password_only_and_reads_the_portal_answer()
         {
             var portal = new RSACryptoServiceProvider(1024);
             var proxy = new RSACryptoServiceProvider(1024);

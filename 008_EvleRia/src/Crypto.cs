@@ -6,7 +6,7 @@ using System.Text;
 namespace EvreDex.Crypto
 {
     /// <summary>
-    /// The Fast portal's envelope: RSA (keys in .NET XML form) for the identifiers and keys, AES
+    /// Partner 4's portal envelope: RSA (keys in .NET XML form) for the identifiers and keys, AES
     /// under the network key for the data.
     /// </summary>
     public class Crypto

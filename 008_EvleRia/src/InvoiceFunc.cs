@@ -35,7 +35,7 @@ namespace EvleRia
         /// <summary>
         /// Builds the request that the provider takes as text. st is 3 for an adjustment and 4
         /// for a replacement; type 9 is a cancellation and 10 an import ahead of issue. The
-        /// providers that build their own request from the DataSet (Fast, M-Invoice TT78,
+        /// providers that build their own request from the DataSet (partner 4, M-Invoice TT78,
         /// Smartsign) get an empty string.
         /// </summary>
         public static string GenerateInvoicesXML(int Partner, DataSet data, bool isToken, int type, string type_hd, int st)
