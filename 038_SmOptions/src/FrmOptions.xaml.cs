@@ -17,7 +17,7 @@ namespace SmOptions
         public FrmOptions()
         {
             InitializeComponent();
-            Title = StartupBase.GetModuleTitle();
+            Title = StartupBase.GetMenuName(StartupBase.Menu_Id);
             grpButtons.OnEdit += (s, e) => Save(false);
             grpButtons.OnDefault += (s, e) => Save(true);
             grpButtons.OnExport += grpButtons_OnExport;

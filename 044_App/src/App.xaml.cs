@@ -15,6 +15,7 @@ using System.Xml.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Threading;
+using System.Windows.Interop;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
@@ -405,17 +406,8 @@ namespace App {
                 {
                     Process loader = new Process();
                     loader.StartInfo.FileName = string.Concat(StartupPath, StringTable.GetString(2916));
-                    loader.StartInfo.Arguments = string.Concat(StringTable.GetString(2945), StartupBase.SysObj.M_StartUp_Path, StringTable.GetString(2968));
+                    loader.StartInfo.Arguments = GetHostArguments(loader.StartInfo.FileName);
                     loader.Start();
-                    DispatcherTimer exitTimer = new DispatcherTimer();
-                    exitTimer.Interval = new TimeSpan(0, 0, 0, 3);
-                    exitTimer.Tick += (s, args) =>
-                    {
-                        Thread.Sleep(500);
-                        if (!loader.HasExited) loader.Kill();
-                        exitTimer.Stop();
-                    };
-                    exitTimer.Start();
                 }
             }
             else if (FastLoaderMode == 2)
@@ -424,23 +416,23 @@ namespace App {
                 {
                     Process loader = new Process();
                     loader.StartInfo.FileName = string.Concat(StartupPath, StringTable.GetString(2916));
-                    loader.StartInfo.Arguments = string.Concat(StringTable.GetString(2945), StartupBase.SysObj.M_StartUp_Path, StringTable.GetString(2968));
+                    loader.StartInfo.Arguments = GetHostArguments(loader.StartInfo.FileName);
                     loader.Start();
-                    DispatcherTimer exitTimer = new DispatcherTimer();
-                    exitTimer.Interval = new TimeSpan(0, 0, 0, 3);
-                    exitTimer.Tick += (s, args) =>
-                    {
-                        Thread.Sleep(500);
-                        if (!loader.HasExited) loader.Kill();
-                        exitTimer.Stop();
-                    };
-                    exitTimer.Start();
                 }
                 catch (Exception ex)
                 {
                     MessageBox.Show(ex.Message);
                 }
             }
+        }
+
+        /// <summary>
+        /// The arguments a module host reads: its window title, which is its own file name (the title that
+        /// StartupBase.GetModuleTitle or GetMainTitle gives), and the handle of the launcher's main window.
+        /// </summary>
+        private string GetHostArguments(string hostFile)
+        {
+            return string.Format("{0} {1}", Path.GetFileNameWithoutExtension(hostFile), new WindowInteropHelper(mainWindow).EnsureHandle());
         }
 
         public static void LoadConfigFile()

@@ -132,14 +132,19 @@ namespace DalnoLio
             return (IsVie ? row["bar"] : row["bar2"]).ToString().Trim();
         }
 
+        /// <summary>
+        /// Window title of the module host SmProcess.exe: a host carries the title it was started with,
+        /// its own file name, and modules are handed to it by this title.
+        /// </summary>
         public static string GetModuleTitle()
         {
-            return GetMenuName(Menu_Id);
+            return "SmProcess";
         }
 
+        /// <summary>Window title of the 32-bit module host SmProcess86.exe, which runs the commands marked x86.</summary>
         public static string GetMainTitle()
         {
-            return Sys.Var.M_FAST_VER;
+            return "SmProcess86";
         }
 
         public static void SetStatusText(string text)
