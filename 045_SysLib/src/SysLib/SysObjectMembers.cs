@@ -135,10 +135,10 @@ namespace SysLib
             for (int i = 0; i < names.Length && i < values.Length; i++) AddOption(names[i], values[i]);
         }
 
-        /// <summary>Starts a program with arguments from the working folder.</summary>
-        public void natExecShell(string fileName, string arguments)
+        /// <summary>Records the value of an option, as AddOption does (the program about to start under its option name).</summary>
+        public void natExecShell(string name, string value)
         {
-            natExecShell(fileName, arguments, M_StartUp_Path);
+            AddOption(name, value);
         }
 
         public void natExecShell(string fileName, string arguments, string workingDirectory)
@@ -149,14 +149,8 @@ namespace SysLib
         /// <summary>The registration table; null until the launcher has read it.</summary>
         public DataTable GetRegTable() { return RegInfo; }
 
-        public DataTable GetLicenseInfo()
-        {
-            DataTable dt = new DataTable("LicenseInfo");
-            dt.Columns.Add("LicState", typeof(int));
-            dt.Columns.Add("Hddv", typeof(bool));
-            dt.Rows.Add(GetLicState(), GetHddv());
-            return dt;
-        }
+        /// <summary>The registration table that the licence check stored (RegInfo); null when there is none.</summary>
+        public DataTable GetLicenseInfo() { return RegInfo; }
 
         /// <summary>Reads a value of the current unit's settings (option, else system variable).</summary>
         public object GetSetting(string name)
@@ -167,10 +161,10 @@ namespace SysLib
 
         public void SetReportPath(string path) { SetSysvar("M_REPORT_PATH", path); }
 
-        public void Action(string action, string ma_dvcs)
+        /// <summary>Keeps a value of the session under its name (read back by GetData), as the launcher keeps it in its settings.</summary>
+        public void Action(string name, string value)
         {
-            string user = UserInfo != null && UserInfo.Rows.Count > 0 && UserInfo.Columns.Contains("user_id") ? UserInfo.Rows[0]["user_id"].ToString() : "";
-            AddUserLog(user, ma_dvcs, action);
+            SetData(this, name, value);
         }
 
         /// <summary>Appends a line "name=value" to the SQL log.</summary>
@@ -181,7 +175,11 @@ namespace SysLib
         /// <summary>Loads the session's tables after login: catalogues, unit, commands, files.</summary>
         public void Initialize()
         {
+            // UpdateInfo2 clears the system variables; those the launcher set before (M_REPORT_PATH, the
+            // values of LoadStartupData) keep their values.
+            Dictionary<string, object> kept = new Dictionary<string, object>(sessionFlags);
             UpdateInfo2();
+            foreach (KeyValuePair<string, object> flag in kept) sessionFlags[flag.Key] = flag.Value;
             UpdateInfo();
             UpdateDmdvcs();
             UpdateDmFile();
