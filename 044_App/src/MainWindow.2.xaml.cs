@@ -193,7 +193,7 @@ namespace App
             // The typed text is used only when it has at least eight characters; only its first
             // eight go into the filter, so "ABCDEFGH123" filters by "ABCDEFGH".
             if (!(CommandBox.Selector.Text.Length < 8))
-                filteredArr = DalnoLio.StartupBase.SysObj.CommandInfo.Select(StringTable.GetString(9652) + CommandBox.Selector.Text.Substring(0, 8));
+                filteredArr = DalnoLio.StartupBase.SysObj.CommandInfo.Select(string.Format(StringTable.GetString(9652), CommandBox.Selector.Text.Substring(0, 8)));
 
             if (filteredArr == null || filteredArr.Length == 0)
             {
@@ -201,7 +201,7 @@ namespace App
                 // used as the fallback.
                 CommandBox.Selector.UpdateLayout();
                 if (CommandBox.Selector.SelectedRow != null)
-                    filteredArr = DalnoLio.StartupBase.SysObj.CommandInfo.Select(StringTable.GetString(9652) + CommandBox.Selector.SelectedRow[StringTable.GetString(2024)].ToString());
+                    filteredArr = DalnoLio.StartupBase.SysObj.CommandInfo.Select(string.Format(StringTable.GetString(9652), CommandBox.Selector.SelectedRow[StringTable.GetString(2024)].ToString()));
             }
             // Eğer hiç sonuç yoksa çık
             if (filteredArr == null || filteredArr.Length == 0)

@@ -38,12 +38,12 @@ namespace App
             // unchanged.
             if (!(bool)check) return;
 
-            // The selected row supplies all three login values, so the dialog must have a row
-            // selected once it returns true; a null SelectedItem throws here.
+            // The unit row that the dialog's code picks supplies all three login values; the dialog
+            // returns true only when its code picks one.
             StartupBase.SysObj.ChangeDmdvcs(
-                ((DataRowView)mb.DvcsTextBox.SelectedItem)[StringTable.GetString(2371)].ToString(),
-                ((DataRowView)mb.DvcsTextBox.SelectedItem)[StringTable.GetString(2386)].ToString(),
-                ((DataRowView)mb.DvcsTextBox.SelectedItem)[StringTable.GetString(2403)].ToString());
+                mb.GetComboValue(mb.DvcsTextBox)[StringTable.GetString(2371)].ToString(),
+                mb.GetComboValue(mb.DvcsTextBox)[StringTable.GetString(2386)].ToString(),
+                mb.GetComboValue(mb.DvcsTextBox)[StringTable.GetString(2403)].ToString());
             StartupBase.SysObj.Action(StringTable.GetString(2422), StartupBase.SysObj.DvcsCode);
             MaDvcsLink.Inlines.Clear();
             MaDvcsLink.Inlines.Add(mb.DvcsTextBox.Text.Trim());
@@ -52,7 +52,9 @@ namespace App
             // provider can replace the list items and lose the selection.
             smToggleIndex = CommandList.SelectedIndex;
             StartupBase.SysObj.Get_Lan();
-            StartupBase.SysObj.Reload(StringTable.GetString(3877), StartupBase.M_LAN);
+            StartupBase.SysObj.Get_Lan(StartupBase.M_LAN, 1);
+            LoadCommands();
+            ResetMenu();
 
             // The old index is restored only if it still falls inside the reloaded list; a shorter
             // list or no previous selection (-1) leaves the default selection.
@@ -77,7 +79,7 @@ namespace App
             }
             // The chosen connection is saved only after the switch and reload steps above have run
             // without throwing.
-            App2.LocalSettings[StringTable.GetString(1771)] = ((DataRowView)mb.DvcsTextBox.SelectedItem)[StringTable.GetString(2371)].ToString();
+            App2.LocalSettings[StringTable.GetString(1771)] = mb.GetComboValue(mb.DvcsTextBox)[StringTable.GetString(2371)].ToString();
             App2.SaveLocalSettings();
         }
 

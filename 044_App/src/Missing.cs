@@ -11,6 +11,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
@@ -59,6 +60,9 @@ namespace App
         {
             LocalSettings.Save();
         }
+
+        /// <summary>The unit rows that the login read (code, name, English name).</summary>
+        internal static DataTable UnitTable { get { return ((App2)Current).loginWindow.DatabaseTable; } }
     }
 
     public partial class LoginWindow
@@ -82,10 +86,10 @@ namespace App
 
     public partial class DvcsSettingsDialog
     {
-        /// <summary>The row of the unit list that the box's code picks, or null.</summary>
-        DataRowView GetComboValue(AutoCompleteTextBox box)
+        /// <summary>The row of the login's unit list whose code is the box's code, or null.</summary>
+        internal DataRowView GetComboValue(AutoCompleteTextBox box)
         {
-            return box.SelectedItem;
+            return App2.UnitTable.DefaultView.Cast<DataRowView>().FirstOrDefault(row => row[StringTable.GetString(2371)].ToString().Trim() == box.Value.Trim());
         }
     }
 
@@ -210,17 +214,20 @@ namespace App
 
     /// <summary>
     /// Commands start only between StartWorker (once the main window has loaded) and StopWorker (when it
-    /// closes); the registration stamp (App2.LicenseText) they are handed is read by nothing here.
+    /// closes), and while the registration stamp that the worker holds is the one the licence check read
+    /// last (App2.LicenseText); StampActive puts the stamp of a newly activated registration in its place.
     /// </summary>
     internal static class StampedFileCache
     {
-        internal static bool IsEnabled { get; private set; }
+        static string stamp;
 
-        internal static void StampActive(string md5) { }
+        internal static bool IsEnabled { get { return stamp != null && stamp == App2.LicenseText; } }
 
-        internal static void StartWorker(string md5) { IsEnabled = true; }
+        internal static void StampActive(string md5) { stamp = md5; }
 
-        internal static void StopWorker() { IsEnabled = false; }
+        internal static void StartWorker(string md5) { stamp = md5; }
+
+        internal static void StopWorker() { stamp = null; }
     }
 
     /// <summary>The SQL Server login and password rules of the launcher's connection.</summary>
@@ -322,10 +329,10 @@ namespace App
             Title = App2.VersionTable.Rows.Count > 0 ? App2.VersionTable.Rows[0][0].ToString() : "";
             SizeToContent = SizeToContent.WidthAndHeight;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            Button ok = new Button { Content = "OK", MinWidth = 75, Margin = new Thickness(10), IsDefault = true };
+            Button ok = new Button { Content = "Đồng ý", MinWidth = 75, Margin = new Thickness(10), IsDefault = true };
             ok.Click += (s, e) => Close();
             StackPanel panel = new StackPanel { Margin = new Thickness(10) };
-            panel.Children.Add(new TextBlock { Text = "The licence does not admit this client.", Margin = new Thickness(10) });
+            panel.Children.Add(new TextBlock { Text = "Số máy đăng nhập vượt quá mức giấy phép cho phép.", Margin = new Thickness(10) });
             panel.Children.Add(ok);
             Content = panel;
         }
@@ -344,13 +351,18 @@ namespace App
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             model.Load();
             list.ItemsSource = model.Table == null ? null : model.Table.DefaultView;
+            GridView columns = new GridView();
+            if (model.Table != null)
+                foreach (DataColumn column in model.Table.Columns)
+                    columns.Columns.Add(new GridViewColumn { Header = column.ColumnName, DisplayMemberBinding = new Binding("[" + column.ColumnName + "]") });
+            list.View = columns;
             list.MouseDoubleClick += (s, e) => Edit(ActionTask.Edit);
             StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            buttons.Children.Add(MakeButton("Add", () => { if (model.Table == null) return; list.SelectedItem = model.Table.DefaultView.AddNew(); Edit(ActionTask.Add); }));
-            buttons.Children.Add(MakeButton("Copy", () => Edit(ActionTask.AQuit)));
-            buttons.Children.Add(MakeButton("Edit", () => Edit(ActionTask.Edit)));
-            buttons.Children.Add(MakeButton("Delete", () => { if (list.SelectedItem is DataRowView row) { row.Delete(); model.Save(); } }));
-            buttons.Children.Add(MakeButton("Close", Close));
+            buttons.Children.Add(MakeButton("Thêm", () => { if (model.Table == null) return; list.SelectedItem = model.Table.DefaultView.AddNew(); Edit(ActionTask.Add); }));
+            buttons.Children.Add(MakeButton("Sao chép", () => Edit(ActionTask.AQuit)));
+            buttons.Children.Add(MakeButton("Sửa", () => Edit(ActionTask.Edit)));
+            buttons.Children.Add(MakeButton("Xóa", () => { if (list.SelectedItem is DataRowView row) { row.Delete(); model.Save(); } }));
+            buttons.Children.Add(MakeButton("Đóng", Close));
             DockPanel dock = new DockPanel();
             DockPanel.SetDock(buttons, Dock.Bottom);
             dock.Children.Add(buttons);

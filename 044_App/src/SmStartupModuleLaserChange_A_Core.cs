@@ -62,6 +62,14 @@ namespace App
 					sqlCmd.Process_Pic2 = Convert.ToString(dr1[StringTable.GetString(17578)]).Trim();
 					sqlCmd.Process_Pic3 = Convert.ToString(dr1[StringTable.GetString(17603)]).Trim();
 					sqlCmd.Process_Pic4 = Convert.ToString(dr1[StringTable.GetString(17628)]).Trim();
+					// The program and its host kind come from the user's command of the same id; a
+					// row with none carries no program and runs nothing.
+					Command source = filteredCommands.FirstOrDefault(c => c.menu_id == sqlCmd.menu_id);
+					if (source != null)
+					{
+						sqlCmd.procedure = source.procedure;
+						sqlCmd.x86 = source.x86;
+					}
 
 					cmdList.Add (sqlCmd);
 				}

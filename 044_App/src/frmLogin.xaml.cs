@@ -95,7 +95,9 @@ namespace App
             {
             }
             SqlConnection.ClearAllPools();
-            DalnoLio.StartupBase.SysObj = new HOSTdbBase();
+            // The new object keeps the process name and fast-loader mode that LoadConfigFile set.
+            SysLib.SysObject configured = DalnoLio.StartupBase.SysObj;
+            DalnoLio.StartupBase.SysObj = new HOSTdbBase { M_ProcessName = configured.M_ProcessName, M_Fast_Loader = configured.M_Fast_Loader };
             DatabaseTable.Rows.Clear();
             DatabaseComboBox.ItemsSource = null;
             nConnect = new Thread(new ParameterizedThreadStart(CheckConnection));
