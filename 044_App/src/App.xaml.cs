@@ -158,6 +158,7 @@ namespace App {
                 return;
             }
             mainWindow = new MainWindow();
+            HwndSource.FromHwnd(new WindowInteropHelper(mainWindow).EnsureHandle()).AddHook(OnHostMessage);
             LoadStartupData(1);
             RegisterRemoting();
             StartupBase.SysObj.UserInfo = UserInfoTable;
@@ -433,6 +434,26 @@ namespace App {
         private string GetHostArguments(string hostFile)
         {
             return string.Format("{0} {1}", Path.GetFileNameWithoutExtension(hostFile), new WindowInteropHelper(mainWindow).EnsureHandle());
+        }
+
+        private string hostMessage = "";
+
+        /// <summary>
+        /// A host that has taken a module sends its name back as "<<name/>", one character per message
+        /// CommandMessageId; a new host of that name is started for the next command.
+        /// </summary>
+        private IntPtr OnHostMessage(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            if (msg != CommandMessageId) return IntPtr.Zero;
+            hostMessage += (char)lParam.ToInt32();
+            if (hostMessage.EndsWith("/>"))
+            {
+                string name = hostMessage.Substring(2, hostMessage.Length - 4);
+                hostMessage = "";
+                Process.Start(string.Concat(StartupPath, name, ".exe"), GetHostArguments(name));
+            }
+            handled = true;
+            return IntPtr.Zero;
         }
 
         public static void LoadConfigFile()
