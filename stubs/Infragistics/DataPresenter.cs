@@ -1,6 +1,8 @@
-// Stand-in for the Infragistics WPF DataPresenter (XamDataGrid and its records, fields and layouts),
-// written from its callers in this tree. It keeps the data it is given and builds records and fields
-// from the data source; it renders nothing of its own.
+// Stand-in for the Infragistics WPF DataPresenter (XamDataGrid and its records, fields and layouts).
+// It keeps the data it is given and builds records and fields from the data source, and shows them in a
+// WPF DataGrid: the data source's rows, a column for each field of the first layout headed by its label,
+// each cell the cell's CellValuePresenter with the field's editor. A click or the Up and Down keys
+// activate, the DataGrid's row selection is SelectedItems.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,7 +12,9 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Media;
 using Infragistics.Windows.DataPresenter.Events;
 
 namespace Infragistics.Windows.DataPresenter
@@ -36,7 +40,24 @@ namespace Infragistics.Windows.DataPresenter
             FieldLayoutSettings = new FieldLayoutSettings();
             Records = new RecordCollection(this);
             RecordManager = new RecordManager(this);
+            ScrollInfo = new GridScrollInfo(this);
+            area = new RecordArea { AutoGenerateColumns = false, IsReadOnly = true, CanUserSortColumns = false, CanUserReorderColumns = false, Focusable = false };
+            area.CellStyle = new Style(typeof(DataGridCell)) { Setters = { new Setter(FocusableProperty, false) } };
+            // The grid, not the data area, has the keyboard; the selected rows keep the colours of an active selection.
+            area.Resources[SystemColors.InactiveSelectionHighlightBrushKey] = SystemColors.HighlightBrush;
+            area.Resources[SystemColors.InactiveSelectionHighlightTextBrushKey] = SystemColors.HighlightTextBrush;
+            area.SelectionChanged += OnAreaSelectionChanged;
+            AddVisualChild(area);
+            AddLogicalChild(area);
+            FieldLayouts.CollectionChanged += (s, e) => ShowFields();
+            SelectedItems.Records.CollectionChanged += OnSelectedRecordsChanged;
         }
+
+        /// <summary>The data area that shows the records.</summary>
+        internal readonly DataGrid area;
+        protected override int VisualChildrenCount { get { return 1; } }
+        protected override Visual GetVisualChild(int index) { return area; }
+        protected override IEnumerator LogicalChildren { get { return new object[] { area }.GetEnumerator(); } }
 
         public IEnumerable DataSource
         {
@@ -62,10 +83,19 @@ namespace Infragistics.Windows.DataPresenter
         void OnListChanged(object sender, ListChangedEventArgs e) { RebuildRecords(); }
         void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e) { RebuildRecords(); }
 
+        Dictionary<object, DataRecord> recordOfItem = new Dictionary<object, DataRecord>();
+        /// <summary>The data record of an item of the data source, or null.</summary>
+        internal DataRecord RecordOf(object item)
+        {
+            DataRecord record;
+            return item != null && recordOfItem.TryGetValue(item, out record) ? record : null;
+        }
+
         /// <summary>Makes one data record per item of the data source, keeping the records of items seen before.</summary>
         internal void RebuildRecords()
         {
-            var old = Records.OfType<DataRecord>().Where(r => r.DataItem != null).GroupBy(r => r.DataItem).ToDictionary(g => g.Key, g => g.First());
+            var old = recordOfItem;
+            recordOfItem = new Dictionary<object, DataRecord>();
             var list = new List<Record>();
             if (DataSource != null)
             {
@@ -74,12 +104,26 @@ namespace Infragistics.Windows.DataPresenter
                 {
                     DataRecord rec;
                     if (item == null || !old.TryGetValue(item, out rec)) rec = new DataRecord(this, layout, item);
+                    if (item != null) recordOfItem[item] = rec;
                     rec.Index = list.Count;
                     list.Add(rec);
                 }
             }
             if (ActiveRecord != null && !list.Contains(ActiveRecord)) { ActiveRecord = null; ActiveCell = null; }
             Records.Reset(list);
+            ShowFields();
+        }
+
+        /// <summary>Gives the data area the data source's rows and a column for each field of the first layout.</summary>
+        void ShowFields()
+        {
+            var fields = FieldLayouts.Count > 0 ? FieldLayouts[0].Fields.ToList() : new List<Field>();
+            if (!area.Columns.OfType<FieldColumn>().Select(c => c.Field).SequenceEqual(fields))
+            {
+                area.Columns.Clear();
+                foreach (var field in fields) area.Columns.Add(new FieldColumn(this, field));
+            }
+            area.ItemsSource = DataSource;
         }
 
         /// <summary>The first field layout, with a field for each property of the source's items when fields are generated.</summary>
@@ -117,6 +161,7 @@ namespace Infragistics.Windows.DataPresenter
                 activeRecord = value;
                 if (activeCell != null && activeCell.Record != value) activeCell = null;
                 OnRecordActivated(new RecordActivatedEventArgs(value));
+                ShowActive();
             }
         }
 
@@ -144,12 +189,61 @@ namespace Infragistics.Windows.DataPresenter
                 {
                     ActiveRecord = value.Record;
                     OnCellActivated(new CellActivatedEventArgs(value));
+                    ShowActive();
                 }
             }
         }
 
+        bool clicking;
+        /// <summary>Scrolls the data area to the active record and selects its row (a click leaves the selection to the
+        /// data area); a keyboard left in another cell's editor goes back to the grid.</summary>
+        void ShowActive()
+        {
+            var record = ActiveRecord as DataRecord;
+            if (record == null || record.DataItem == null) return;
+            if (!clicking && !area.SelectedItems.Contains(record.DataItem)) area.SelectedItem = record.DataItem;
+            area.ScrollIntoView(record.DataItem);
+            var presenter = CellValuePresenter.FromCell(ActiveCell);
+            if (IsKeyboardFocusWithin && !IsKeyboardFocused && (presenter == null || !presenter.IsKeyboardFocusWithin)) Focus();
+        }
+
+        /// <summary>A click in the data area gives the grid the keyboard, unless it falls in the element that has it, and
+        /// activates the cell (or the row's record) under the mouse; only a click on the active cell reaches its editor.</summary>
+        protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            base.OnPreviewMouseLeftButtonDown(e);
+            var source = e.OriginalSource as Visual;
+            if (source == null || !area.IsAncestorOf(source)) return;
+            var focused = Keyboard.FocusedElement as Visual;
+            if (focused == null || !focused.IsAncestorOf(source)) Focus();
+            var presenter = Utilities.GetAncestorFromType(source, typeof(CellValuePresenter), false) as CellValuePresenter;
+            var row = Utilities.GetAncestorFromType(source, typeof(DataGridRow), true) as DataGridRow;
+            var record = row == null ? null : RecordOf(row.Item);
+            if (record == null) return;
+            bool wasActive = presenter != null && ActiveCell == presenter.Cell;
+            clicking = true;
+            if (presenter != null && presenter.Cell != null) ActiveCell = presenter.Cell; else ActiveRecord = record;
+            clicking = false;
+            if (presenter != null && !wasActive) e.Handled = true;
+        }
+
+        /// <summary>Up and Down activate the record above or below, in the active cell's field when a cell is active,
+        /// unless that cell is being edited.</summary>
+        protected override void OnKeyDown(KeyEventArgs e)
+        {
+            base.OnKeyDown(e);
+            int step = e.Key == Key.Down ? 1 : e.Key == Key.Up ? -1 : 0;
+            var presenter = CellValuePresenter.FromCell(ActiveCell);
+            if (e.Handled || step == 0 || ActiveRecord == null || (presenter != null && presenter.IsInEditMode)) return;
+            int index = ActiveRecord.Index + step;
+            var next = index >= 0 && index < Records.Count ? Records[index] as DataRecord : null;
+            if (next == null) return;
+            if (ActiveCell != null) ActiveCell = next.Cells[ActiveCell.Field]; else ActiveRecord = next;
+            e.Handled = true;
+        }
+
         /// <summary>The scroll position of the data area.</summary>
-        public GridScrollInfo ScrollInfo { get; } = new GridScrollInfo();
+        public GridScrollInfo ScrollInfo { get; }
 
         FilterRecord filterRecord;
         /// <summary>The records shown: the filter row first when record filtering is on, then the data records.</summary>
@@ -165,14 +259,18 @@ namespace Infragistics.Windows.DataPresenter
             return list.ToArray();
         }
 
-        /// <summary>Carries out the commands that change the grid's state; the visual ones do nothing here.</summary>
+        /// <summary>Carries out the commands that change the grid's state: the last record, the active cell's edit mode
+        /// (in the editor that shows it) and the deletion of the selected records.</summary>
         public bool ExecuteCommand(RoutedCommand command)
         {
             var recs = Records;
+            var presenter = CellValuePresenter.FromCell(ActiveCell);
             if (command == DataPresenterCommands.RecordLastOverall && recs.Count > 0) ActiveRecord = recs[recs.Count - 1];
+            else if (command == DataPresenterCommands.StartEditMode && presenter != null) presenter.Editor.StartEditMode();
             else if ((command == DataPresenterCommands.EndEditModeAndAcceptChanges || command == DataPresenterCommands.EndEditModeAndDiscardChanges) && ActiveCell != null)
             {
-                OnEditModeEnded(new EditModeEndedEventArgs(ActiveCell, null, command == DataPresenterCommands.EndEditModeAndAcceptChanges, EditModeEndingReason.Unknown));
+                if (presenter != null) presenter.Editor.EndEditMode(command == DataPresenterCommands.EndEditModeAndAcceptChanges, false);
+                if (presenter != null && presenter.IsKeyboardFocusWithin) Focus();
                 if (command == DataPresenterCommands.EndEditModeAndAcceptChanges && ActiveRecord is DataRecord && RecordUpdated != null)
                     RecordUpdated(this, new RecordUpdatedEventArgs((DataRecord)ActiveRecord));
             }
@@ -180,8 +278,34 @@ namespace Infragistics.Windows.DataPresenter
             return true;
         }
 
-        /// <summary>The records selected; nothing is drawn here, so only code selects them.</summary>
+        /// <summary>The records selected: the data area's selected rows, which follow the records that code selects.</summary>
         public Infragistics.Windows.Selection.SelectedItemHolder SelectedItems { get; } = new Infragistics.Windows.Selection.SelectedItemHolder();
+
+        bool selecting;
+        void OnAreaSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (selecting || e.OriginalSource != area) return;
+            selecting = true;
+            SelectedItems.Records.Clear();
+            foreach (var item in area.SelectedItems) { var record = RecordOf(item); if (record != null) SelectedItems.Records.Add(record); }
+            selecting = false;
+            OnSelectedItemsChanged(new SelectedItemsChangedEventArgs(typeof(Record)));
+        }
+
+        void OnSelectedRecordsChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            if (selecting) return;
+            selecting = true;
+            area.SelectedItems.Clear();
+            foreach (var record in SelectedItems.Records.OfType<DataRecord>()) area.SelectedItems.Add(record.DataItem);
+            selecting = false;
+        }
+
+        /// <summary>Raises EditModeEnded for a cell whose editor has left edit mode.</summary>
+        internal void EndedEditMode(Cell cell, Infragistics.Windows.Editors.ValueEditor editor, bool accepted)
+        {
+            OnEditModeEnded(new EditModeEndedEventArgs(cell, editor, accepted, EditModeEndingReason.Unknown));
+        }
 
         /// <summary>Asks RecordsDeleting, then removes the selected data records' items from the data source and raises RecordsDeleted.</summary>
         void DeleteSelectedDataRecords()
@@ -214,8 +338,12 @@ namespace Infragistics.Windows.DataPresenter
         public event EventHandler<RecordUpdatedEventArgs> RecordUpdated;
         public event EventHandler<RecordAddedEventArgs> RecordAdded;
 
-        /// <summary>Scrolls the record into view; nothing is drawn here, so there is nothing to scroll.</summary>
-        public void BringRecordIntoView(Record record) { }
+        /// <summary>Scrolls the data area to the record's row.</summary>
+        public void BringRecordIntoView(Record record)
+        {
+            var data = record as DataRecord;
+            if (data != null && data.DataItem != null) area.ScrollIntoView(data.DataItem);
+        }
 
         protected virtual void OnFieldLayoutInitialized(FieldLayoutInitializedEventArgs e) { FieldLayoutInitialized?.Invoke(this, e); }
         protected virtual void OnRecordActivated(RecordActivatedEventArgs e) { RecordActivated?.Invoke(this, e); }
@@ -239,8 +367,47 @@ namespace Infragistics.Windows.DataPresenter
 
     public class GridScrollInfo
     {
-        /// <summary>Scrolls the data area; nothing is drawn here, so there is nothing to scroll.</summary>
-        public void SetHorizontalOffset(double offset) { }
+        readonly DataPresenterBase owner;
+        internal GridScrollInfo(DataPresenterBase owner) { this.owner = owner; }
+        /// <summary>Scrolls the data area sideways to the offset.</summary>
+        public void SetHorizontalOffset(double offset)
+        {
+            var viewer = Utilities.GetDescendantFromType(owner.area, typeof(ScrollViewer), true) as ScrollViewer;
+            if (viewer != null) viewer.ScrollToHorizontalOffset(offset);
+        }
+    }
+
+    /// <summary>The grid's data area: a DataGrid that takes no keys of its own, as the grid moves the active record itself.</summary>
+    class RecordArea : DataGrid
+    {
+        protected override void OnKeyDown(KeyEventArgs e) { }
+    }
+
+    /// <summary>A column of the data area for one field: headed by a LabelPresenter of its label, as wide as the field and
+    /// hidden with it; each cell holds a DataRecordCellArea with the cell's CellValuePresenter.</summary>
+    class FieldColumn : DataGridColumn
+    {
+        readonly DataPresenterBase grid;
+        internal readonly Field Field;
+
+        internal FieldColumn(DataPresenterBase grid, Field field)
+        {
+            this.grid = grid;
+            Field = field;
+            var label = new LabelPresenter { Field = field, Style = field.Settings.LabelPresenterStyle };
+            label.SetBinding(ContentControl.ContentProperty, new Binding("Label") { Source = field, TargetNullValue = field.Name });
+            Header = label;
+            BindingOperations.SetBinding(this, VisibilityProperty, new Binding("Visibility") { Source = field });
+            if (field.Width.HasValue && !field.Width.Value.IsAuto) Width = new DataGridLength(field.Width.Value.Value);
+        }
+
+        protected override FrameworkElement GenerateElement(DataGridCell cell, object dataItem)
+        {
+            var record = grid.RecordOf(dataItem);
+            return record == null ? null : new DataRecordCellArea { Record = record, Content = new CellValuePresenter(record.Cells[Field]) };
+        }
+
+        protected override FrameworkElement GenerateEditingElement(DataGridCell cell, object dataItem) { return GenerateElement(cell, dataItem); }
     }
 
     public enum ScrollingMode { Deferred, DeferredWithScrollTips, Immediate }
@@ -365,6 +532,7 @@ namespace Infragistics.Windows.DataPresenter
             if (DataItem == null || field == null) return;
             var p = TypeDescriptor.GetProperties(DataItem)[field.Name];
             if (p == null) return;
+            if (value == null && DataItem is System.Data.DataRowView) value = DBNull.Value;
             if (value != null && value != DBNull.Value && !p.PropertyType.IsInstanceOfType(value))
             {
                 var t = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
@@ -432,6 +600,8 @@ namespace Infragistics.Windows.DataPresenter
     public class Cell
     {
         internal Cell(DataRecord record, Field field) { Record = record; Field = field; }
+        /// <summary>The presenter last made to show the cell.</summary>
+        internal CellValuePresenter Presenter;
         public DataRecord Record { get; private set; }
         public Field Field { get; private set; }
         public DataPresenterBase DataPresenter { get { return Record.DataPresenter; } }

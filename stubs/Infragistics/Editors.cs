@@ -1,26 +1,42 @@
-// Stand-in for the Infragistics WPF editors, written from their callers in this tree. Each editor keeps
-// its Value and Text; there is no template of its own.
+// Stand-in for the Infragistics WPF editors. Each editor keeps its Value and Text: Text shows Value (with
+// Format, a combo editor its item's display text) and what is typed is read back into Value, both in the
+// culture of the editor's Language. Their looks
+// are in Themes/Generic.xaml: a text box, a check box for the check editor, a drop-down list for the combo.
 using System;
 using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.Helpers;
 
 namespace Infragistics.Windows.Editors
 {
     public abstract class ValueEditor : Control
     {
+        static ValueEditor()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(ValueEditor), new FrameworkPropertyMetadata(typeof(ValueEditor)));
+        }
+
         public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value", typeof(object), typeof(ValueEditor),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((ValueEditor)d).OnValueChanged(e.OldValue, e.NewValue)));
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) =>
+            {
+                ((ValueEditor)d).OnValueChanged(e.OldValue, e.NewValue);
+                ((ValueEditor)d).RaiseEvent(new RoutedPropertyChangedEventArgs<object>(e.OldValue, e.NewValue, ValueChangedEvent));
+            }));
+        public static readonly RoutedEvent ValueChangedEvent = EventManager.RegisterRoutedEvent("ValueChanged", RoutingStrategy.Bubble,
+            typeof(RoutedPropertyChangedEventHandler<object>), typeof(ValueEditor));
+        /// <summary>Raised after Value changes, with the old and new value.</summary>
+        public event RoutedPropertyChangedEventHandler<object> ValueChanged { add { AddHandler(ValueChangedEvent, value); } remove { RemoveHandler(ValueChangedEvent, value); } }
         public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(ValueEditor),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
-                (d, e) => ((ValueEditor)d).RaiseEvent(new RoutedPropertyChangedEventArgs<string>((string)e.OldValue, (string)e.NewValue, TextChangedEvent))));
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((ValueEditor)d).OnTextChanged((string)e.OldValue, (string)e.NewValue)));
         public static readonly RoutedEvent TextChangedEvent = EventManager.RegisterRoutedEvent("TextChanged", RoutingStrategy.Bubble,
             typeof(RoutedPropertyChangedEventHandler<string>), typeof(ValueEditor));
         /// <summary>Raised after Text changes, with the old and new text.</summary>
         public event RoutedPropertyChangedEventHandler<string> TextChanged { add { AddHandler(TextChangedEvent, value); } remove { RemoveHandler(TextChangedEvent, value); } }
-        public static readonly DependencyProperty IsReadOnlyProperty = DependencyProperty.Register("IsReadOnly", typeof(bool), typeof(ValueEditor));
+        public static readonly DependencyProperty IsReadOnlyProperty = DependencyProperty.Register("IsReadOnly", typeof(bool), typeof(ValueEditor),
+            new PropertyMetadata(false, (d, e) => ((ValueEditor)d).ShowReadOnly()));
         public static readonly DependencyProperty ValueTypeProperty = DependencyProperty.Register("ValueType", typeof(Type), typeof(ValueEditor), new PropertyMetadata(typeof(object)));
 
         public object Value { get { return GetValue(ValueProperty); } set { SetValue(ValueProperty, value); } }
@@ -36,7 +52,81 @@ namespace Infragistics.Windows.Editors
 
         protected virtual void OnValueChanged(object previousValue, object currentValue)
         {
-            Text = currentValue == null ? null : Convert.ToString(currentValue);
+            ShowValue();
+        }
+
+        /// <summary>The text that shows a value.</summary>
+        protected virtual string TextOf(object value) { return value == null ? null : Convert.ToString(value, Language.GetSpecificCulture()); }
+
+        /// <summary>Text follows a change of the editor's Language.</summary>
+        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+        {
+            base.OnPropertyChanged(e);
+            if (e.Property == LanguageProperty) ShowValue();
+        }
+
+        bool showingValue, readingText;
+        /// <summary>Shows Value as Text, but not while Text is being read into Value.</summary>
+        internal void ShowValue()
+        {
+            if (readingText) return;
+            showingValue = true;
+            SetCurrentValue(TextProperty, TextOf(Value));
+            showingValue = false;
+        }
+
+        /// <summary>Raises TextChanged; text typed or set, not shown from Value, is read into Value first.</summary>
+        void OnTextChanged(string oldText, string newText)
+        {
+            if (!showingValue)
+            {
+                readingText = true;
+                SetCurrentValue(ValueProperty, ValueFromText(newText));
+                readingText = false;
+            }
+            RaiseEvent(new RoutedPropertyChangedEventArgs<string>(oldText, newText, TextChangedEvent));
+        }
+
+        /// <summary>The value the text stands for: as ValueType (a number for a numeric editor, a date for a date editor,
+        /// else the text itself); blank text is null, and text that does not read as one leaves Value as it is.</summary>
+        object ValueFromText(string text)
+        {
+            var type = Nullable.GetUnderlyingType(ValueType) ?? ValueType;
+            if (type == typeof(object)) type = this is XamNumericEditor ? typeof(decimal) : this is XamDateTimeEditor ? typeof(DateTime) : typeof(string);
+            if (type == typeof(string)) return text;
+            if (string.IsNullOrWhiteSpace(text)) return null;
+            try { return Convert.ChangeType(text, type, Language.GetSpecificCulture()); }
+            catch (SystemException) { return Value; }
+        }
+
+        public override void OnApplyTemplate()
+        {
+            base.OnApplyTemplate();
+            ShowReadOnly();
+        }
+
+        /// <summary>The look's part (PART_Editor) lets the mouse and keyboard pass by while the editor is read-only.</summary>
+        void ShowReadOnly()
+        {
+            var part = GetTemplateChild("PART_Editor") as UIElement;
+            if (part != null) part.Focusable = part.IsHitTestVisible = !IsReadOnly;
+        }
+
+        /// <summary>The keyboard given to the editor goes on to its part, with the text selected.</summary>
+        protected override void OnGotKeyboardFocus(KeyboardFocusChangedEventArgs e)
+        {
+            base.OnGotKeyboardFocus(e);
+            var part = GetTemplateChild("PART_Editor") as UIElement;
+            if (e.NewFocus == this && part != null && part.Focus() && part is TextBox) ((TextBox)part).SelectAll();
+        }
+
+        object startValue;
+        /// <summary>The editor is in edit mode while it has the keyboard, unless read-only.</summary>
+        protected override void OnIsKeyboardFocusWithinChanged(DependencyPropertyChangedEventArgs e)
+        {
+            base.OnIsKeyboardFocusWithinChanged(e);
+            if (!(bool)e.NewValue) EndEditMode(true, false);
+            else if (!IsReadOnly) { startValue = Value; IsInEditMode = true; }
         }
 
         /// <summary>Whether the editor accepts the value; the base accepts any value of its ValueType.</summary>
@@ -48,21 +138,38 @@ namespace Infragistics.Windows.Editors
             catch (Exception ex) { error = ex; return false; }
         }
 
-        public bool StartEditMode() { if (IsReadOnly) return false; IsInEditMode = true; return true; }
-        public void EndEditMode(bool acceptChanges, bool force) { IsInEditMode = false; }
+        /// <summary>Enters edit mode by taking the keyboard, unless read-only.</summary>
+        public bool StartEditMode()
+        {
+            if (IsReadOnly) return false;
+            if (!IsKeyboardFocusWithin) Focus();
+            return IsInEditMode;
+        }
+
+        /// <summary>Leaves edit mode, putting back the value it started with unless acceptChanges, and shows the value;
+        /// the editor of a grid cell tells the grid.</summary>
+        public void EndEditMode(bool acceptChanges, bool force)
+        {
+            if (!IsInEditMode) return;
+            if (!acceptChanges) SetCurrentValue(ValueProperty, startValue);
+            IsInEditMode = false;
+            ShowValue();
+            var presenter = Parent as CellValuePresenter;
+            if (presenter != null && presenter.Cell != null) presenter.Cell.DataPresenter.EndedEditMode(presenter.Cell, this, acceptChanges);
+        }
     }
 
     public class TextEditorBase : ValueEditor
     {
-        public static readonly DependencyProperty FormatProperty = DependencyProperty.Register("Format", typeof(string), typeof(TextEditorBase));
+        public static readonly DependencyProperty FormatProperty = DependencyProperty.Register("Format", typeof(string), typeof(TextEditorBase),
+            new PropertyMetadata(null, (d, e) => ((ValueEditor)d).ShowValue()));
         /// <summary>The .NET format the value is shown with, e.g. "#,0.00".</summary>
         public string Format { get { return (string)GetValue(FormatProperty); } set { SetValue(FormatProperty, value); } }
 
-        protected override void OnValueChanged(object previousValue, object currentValue)
+        protected override string TextOf(object value)
         {
-            var formattable = currentValue as IFormattable;
-            if (formattable != null && !string.IsNullOrEmpty(Format)) Text = formattable.ToString(Format, null);
-            else base.OnValueChanged(previousValue, currentValue);
+            var formattable = value as IFormattable;
+            return formattable != null && !string.IsNullOrEmpty(Format) ? formattable.ToString(Format, Language.GetSpecificCulture()) : base.TextOf(value);
         }
     }
 
@@ -89,8 +196,12 @@ namespace Infragistics.Windows.Editors
                 }));
         }
 
-        /// <summary>Selects the whole text; nothing is drawn here, so there is no selection to keep.</summary>
-        public void SelectAll() { }
+        /// <summary>Selects the whole text.</summary>
+        public void SelectAll()
+        {
+            var text = GetTemplateChild("PART_Editor") as TextBox;
+            if (text != null) text.SelectAll();
+        }
     }
 
     public static class MaskedEditorCommands
@@ -101,10 +212,15 @@ namespace Infragistics.Windows.Editors
 
     public class XamNumericEditor : XamMaskedEditor { }
 
-    public class XamDateTimeEditor : XamMaskedEditor { }
+    /// <summary>A date editor; the date is shown in the short date pattern unless Format says otherwise.</summary>
+    public class XamDateTimeEditor : XamMaskedEditor
+    {
+        static XamDateTimeEditor() { FormatProperty.OverrideMetadata(typeof(XamDateTimeEditor), new PropertyMetadata("d")); }
+    }
 
     public class XamCheckEditor : ValueEditor
     {
+        static XamCheckEditor() { DefaultStyleKeyProperty.OverrideMetadata(typeof(XamCheckEditor), new FrameworkPropertyMetadata(typeof(XamCheckEditor))); }
         public bool? IsChecked { get { return Value as bool?; } set { Value = value; } }
     }
 
@@ -132,7 +248,10 @@ namespace Infragistics.Windows.Editors
 
     public class XamComboEditor : TextEditorBase
     {
-        public IEnumerable ItemsSource { get; set; }
+        static XamComboEditor() { DefaultStyleKeyProperty.OverrideMetadata(typeof(XamComboEditor), new FrameworkPropertyMetadata(typeof(XamComboEditor))); }
+
+        IEnumerable itemsSource;
+        public IEnumerable ItemsSource { get { return itemsSource; } set { itemsSource = value; ShowItems(); ShowValue(); } }
         public ComboBoxItemsProvider ItemsProvider { get; set; }
         public string DisplayMemberPath { get; set; }
         public string ValuePath { get; set; }
@@ -141,6 +260,7 @@ namespace Infragistics.Windows.Editors
 
         IEnumerable Items { get { return ItemsSource ?? (ItemsProvider != null ? ItemsProvider.ItemsSource : null); } }
         string ValueMember { get { return ValuePath ?? (ItemsProvider != null ? ItemsProvider.ValuePath : null); } }
+        string DisplayMember { get { return DisplayMemberPath ?? (ItemsProvider != null ? ItemsProvider.DisplayMemberPath : null); } }
 
         static object Member(object item, string path)
         {
@@ -153,13 +273,48 @@ namespace Infragistics.Windows.Editors
         /// <summary>The item of the list whose value is Value, or null.</summary>
         public object SelectedItem
         {
-            get
-            {
-                if (Items != null)
-                    foreach (var item in Items) if (Equals(Convert.ToString(Member(item, ValueMember)), Convert.ToString(Value))) return item;
-                return null;
-            }
+            get { return ItemOf(Value); }
             set { Value = value == null ? null : Member(value, ValueMember); }
+        }
+
+        object ItemOf(object value)
+        {
+            if (Items != null)
+                foreach (var item in Items) if (Equals(Convert.ToString(Member(item, ValueMember)), Convert.ToString(value))) return item;
+            return null;
+        }
+
+        /// <summary>The display text of the item that has the value; the value itself when no item has it.</summary>
+        protected override string TextOf(object value)
+        {
+            var item = ItemOf(value);
+            if (item == null) return base.TextOf(value);
+            var data = item as ComboBoxDataItem;
+            return data != null ? data.DisplayText : Convert.ToString(Member(item, DisplayMember));
+        }
+
+        ComboBox list;
+        bool showingItems;
+        public override void OnApplyTemplate()
+        {
+            base.OnApplyTemplate();
+            list = GetTemplateChild("PART_Editor") as ComboBox;
+            if (list == null) return;
+            list.SelectionChanged += (s, e) => { e.Handled = true; if (!showingItems) SelectedItem = list.SelectedItem; };
+            list.DropDownOpened += (s, e) => { ShowItems(); if (DropDownOpened != null) DropDownOpened(this, new RoutedEventArgs()); };
+            list.DropDownClosed += (s, e) => { if (DropDownClosed != null) DropDownClosed(this, new RoutedEventArgs()); };
+            ShowItems();
+        }
+
+        /// <summary>Gives the drop-down list the editor's items and selects the one whose value is Value.</summary>
+        void ShowItems()
+        {
+            if (list == null) return;
+            showingItems = true;
+            if (list.ItemsSource != Items) list.ItemsSource = Items;
+            list.DisplayMemberPath = DisplayMember;
+            list.SelectedItem = SelectedItem;
+            showingItems = false;
         }
 
         /// <summary>The position in the list of the item whose value is Value, or -1.</summary>
@@ -196,6 +351,7 @@ namespace Infragistics.Windows.Editors
         protected override void OnValueChanged(object previousValue, object currentValue)
         {
             base.OnValueChanged(previousValue, currentValue);
+            ShowItems();
             if (SelectedItemChanged != null) SelectedItemChanged(this, new RoutedPropertyChangedEventArgs<object>(previousValue, currentValue));
         }
 

@@ -1,5 +1,9 @@
-// Stand-in for the Infragistics WPF XAML namespaces, written from the XAML files in this tree that use them.
+// Stand-in for the Infragistics WPF XAML namespaces, and where the editors' default looks are: the
+// assembly's Themes/Generic.xaml.
+using System.Windows;
 using System.Windows.Markup;
+
+[assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
 
 [assembly: XmlnsDefinition("http://infragistics.com/DataPresenter", "Infragistics.Windows.DataPresenter")]
 [assembly: XmlnsDefinition("http://infragistics.com/DataPresenter", "Infragistics.Windows.DataPresenter.Events")]
