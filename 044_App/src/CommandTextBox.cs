@@ -1,4 +1,4 @@
-// The main window's command box, written from MainWindow's calls: the user types a menu id or part of a
+// The main window's command box: the user types a menu id or part of a
 // title, a drop-down lists the matching rows of SysObj.CommandInfo, and Enter runs the command
 // (MainWindow.ShowSelectedCommand). The list follows the typed text on the ticks of Worker, which the
 // window starts once loaded and stops when it closes.

@@ -1,4 +1,4 @@
-// The graphic menu's region finder that ImageMap and FloodFillTool use, written from their calls: a fill
+// The graphic menu's region finder that ImageMap and FloodFillTool use: a fill
 // tool base holding the colour map's pixels, the span stack of the scan-line fill, and the bitmap
 // conversions between GDI+ and WPF.
 using System;

@@ -1,5 +1,5 @@
-// Classes and members the launcher's files use that stand nowhere in the tree, written from their callers
-// with only the members they call.
+// The launcher's settings, helpers, small windows and the members of App2, LoginWindow and MainWindow that
+// its start, login and main window use.
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,4 +1,4 @@
-// Stand-in for the Infragistics WPF Controls namespace (conditions, tab control), written from its callers in this tree.
+// Stand-in for the Infragistics WPF Controls namespace (conditions, tab control).
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;

@@ -1,5 +1,5 @@
-// Stand-in for the Infragistics calculation adapter and property-change listener interfaces, written from
-// their one caller (011's IDataPresenterCalculationAdapterInternal).
+// Stand-in for the Infragistics calculation adapter and property-change listener interfaces that
+// IDataPresenterCalculationAdapterInternal implements.
 namespace Infragistics
 {
     public interface IPropertyChangeListener

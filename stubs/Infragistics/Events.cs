@@ -1,4 +1,4 @@
-// Stand-in for the Infragistics WPF DataPresenter event arguments, written from their callers in this tree.
+// Stand-in for the Infragistics WPF DataPresenter event arguments.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,4 +1,4 @@
-// Stand-in for the Infragistics Documents.Excel workbook model, written from its callers in this tree.
+// Stand-in for the Infragistics Documents.Excel workbook model.
 // The workbook is kept in memory as it is filled and written out as a real .xls or .xlsx file by NPOI.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the Infragistics DataPresenter Excel exporter, written from its callers in this tree:
+// Stand-in for the Infragistics DataPresenter Excel exporter: it
 // writes the grid's visible fields (labels in the first row) and its data records to a workbook file.
 using System.Linq;
 using System.Windows;

@@ -1,5 +1,5 @@
-// Stand-in for the Infragistics WPF DataPresenter fields, layouts, settings, filters and summaries,
-// written from their callers in this tree. Every object keeps what is set on it.
+// Stand-in for the Infragistics WPF DataPresenter fields, layouts, settings, filters and summaries.
+// Every object keeps what is set on it.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the Infragistics WPF helpers and utilities, written from their callers in this tree.
+// Stand-in for the Infragistics WPF helpers and utilities.
 using System;
 using System.Windows;
 using System.Windows.Media;

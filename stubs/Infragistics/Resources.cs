@@ -1,5 +1,5 @@
-// Stand-in for Infragistics' resource customizer and the editors' section list, written from their
-// callers in this tree: the customizer keeps the strings set on it by name.
+// Stand-in for Infragistics' resource customizer and the editors' section list: the
+// customizer keeps the strings set on it by name.
 using System.Collections.Generic;
 using System.Windows.Controls;
 

@@ -1,4 +1,4 @@
-// Stand-in for the Infragistics WPF selection types (the grid's selected items), written from their callers in this tree.
+// Stand-in for the Infragistics WPF selection types (the grid's selected items).
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,4 +1,4 @@
-// Stand-in for the Infragistics WPF themes, written from their callers in this tree. A theme's style is a
+// Stand-in for the Infragistics WPF themes. A theme's style is a
 // plain style for its target type, with no setters of its own.
 using System.Windows;
 using Infragistics.Windows.DataPresenter;
