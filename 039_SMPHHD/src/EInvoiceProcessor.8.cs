@@ -43,8 +43,8 @@ namespace SMPHHD
         protected static string ip_tien = "";
         protected static string ip_tien_nt = "";
         public static string[] ds_ma_ct_dc_giam = "HD3;PNF;HD4;HD5;HD7;PX7".Split(';');
-        // The lists that GetDataFromPartner and DieuChinhLoai90 read: 039's and 040's Run each
-        // point them at their own IsNhieuts and ds_ma_ct_dc_giam.
+        // The lists that GetDataFromPartner and DieuChinhLoai90 read: each engine's Run
+        // points them at its own IsNhieuts and ds_ma_ct_dc_giam.
         protected static Func<string, bool> IsNhieutsOfRun = IsNhieuts;
         protected static string[] ds_ma_ct_dc_giam_of_run = ds_ma_ct_dc_giam;
 

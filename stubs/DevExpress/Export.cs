@@ -1,4 +1,4 @@
-// A stand-in for DevExpress XtraReports' exports other than PDF, the ones that 012's ExportCommandHandler
+// A stand-in for DevExpress XtraReports' exports other than PDF, the ones that the report server's ExportCommandHandler
 // calls: each writes the text bricks of the built pages as plain text, one line per row of
 // bricks (same top), the cells of a row in left-to-right order separated by tabs. No file format is rebuilt.
 using System.Collections.Generic;

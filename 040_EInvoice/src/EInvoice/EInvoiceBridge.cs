@@ -57,7 +57,7 @@ namespace EInvoice
         /// </summary>
         public static void Run()
         {
-            // 039's GetDataFromPartner and DieuChinhLoai90 read 040's own lists in its runs.
+            // GetDataFromPartner and DieuChinhLoai90 read this engine's own lists in its runs.
             IsNhieutsOfRun = IsNhieuts;
             ds_ma_ct_dc_giam_of_run = ds_ma_ct_dc_giam;
             try
