@@ -125,7 +125,9 @@ namespace GarriLio
         public static void CallModule(string program, string[] args, string appPath, string processType)
         {
             var file = Path.Combine(appPath, program.Split(';')[0].Trim());
-            var startUp = Assembly.Load(File.ReadAllBytes(file)).GetTypes().FirstOrDefault(x => x.Name == "StartUp");
+            Type startUp = null;
+            try { startUp = Assembly.Load(File.ReadAllBytes(file)).GetTypes().FirstOrDefault(x => x.Name == "StartUp"); }
+            catch (BadImageFormatException) { }
             var host = FindWindowEx(IntPtr.Zero, IntPtr.Zero, null, processType == "SmProcess86" ? StartupBase.GetMainTitle() : StartupBase.GetModuleTitle());
             if (startUp == null || startUp.GetMethod("FastLoader") == null || host == IntPtr.Zero)
             {

@@ -409,6 +409,8 @@ namespace App {
                     loader.StartInfo.FileName = string.Concat(StartupPath, StringTable.GetString(2916));
                     loader.StartInfo.Arguments = GetHostArguments(loader.StartInfo.FileName);
                     loader.Start();
+                    string other = Path.GetFileNameWithoutExtension(loader.StartInfo.FileName).Equals(StartupBase.GetMainTitle(), StringComparison.OrdinalIgnoreCase) ? StartupBase.GetModuleTitle() : StartupBase.GetMainTitle();
+                    Process.Start(string.Concat(StartupPath, other, ".exe"), GetHostArguments(other));
                 }
             }
             else if (FastLoaderMode == 2)
@@ -419,6 +421,8 @@ namespace App {
                     loader.StartInfo.FileName = string.Concat(StartupPath, StringTable.GetString(2916));
                     loader.StartInfo.Arguments = GetHostArguments(loader.StartInfo.FileName);
                     loader.Start();
+                    string other = Path.GetFileNameWithoutExtension(loader.StartInfo.FileName).Equals(StartupBase.GetMainTitle(), StringComparison.OrdinalIgnoreCase) ? StartupBase.GetModuleTitle() : StartupBase.GetMainTitle();
+                    Process.Start(string.Concat(StartupPath, other, ".exe"), GetHostArguments(other));
                 }
                 catch (Exception ex)
                 {
