@@ -1,13 +1,15 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 
 namespace GarriLio
 {
     public static class Browse
     {
         /// <summary>
-        /// The wait indicator that a filter window shows while its report loads and ShowBrowse
-        /// closes once the browse window is idle.
+        /// The wait indicator that a filter window shows while its report loads; it closes once
+        /// the dispatcher is idle, and ShowBrowse closes it once the browse window is idle.
         /// </summary>
         public static class Wait
         {
@@ -23,6 +25,7 @@ namespace GarriLio
                     Content = new ProgressBar { IsIndeterminate = true, Margin = new Thickness(8) }
                 };
                 window.Show();
+                window.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(Close));
             }
 
             public static void Close()

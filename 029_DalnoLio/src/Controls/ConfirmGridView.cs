@@ -37,6 +37,7 @@ namespace DalnoLio
         public delegate void OkHandler(object sender, RoutedEventArgs e);
 
         public event OkHandler OnOk;
+        /// <summary>Raised by Cancel; with no handler, Cancel closes the panel's window.</summary>
         public event RoutedEventHandler OnCancel;
 
         public ConfirmButtonPanel pnlButton = new ConfirmButtonPanel();
@@ -46,7 +47,7 @@ namespace DalnoLio
             SetDock(pnlButton, Dock.Bottom);
             Children.Add(pnlButton);
             pnlButton.btnOk.Click += (s, e) => { if (OnOk != null) OnOk(this, e); };
-            pnlButton.btnCancel.Click += (s, e) => { if (OnCancel != null) OnCancel(this, e); };
+            pnlButton.btnCancel.Click += (s, e) => { if (OnCancel != null) OnCancel(this, e); else Window.GetWindow(this)?.Close(); };
         }
 
         int buttonType;
