@@ -9,7 +9,8 @@ namespace Enterprise.Tests
 {
     // ProcessEI and PrepareDataTax read options through SysObj, and SMPHHD.EInvoiceProcessor's
     // static init reads SysObj.DvcsCode, so none of 039's engine methods run under Mono. 040's
-    // EInvoiceBridge keeps its own versions of the rules below and loads without a SysObject.
+    // EInvoiceBridge keeps its own MergeDataTable and loads without a SysObject, as 039's
+    // DestroyInfo does.
     // 040 is referenced under an alias: its namespace EInvoice would hide EvleRia.EInvoice.
     public class EInvoiceEngineTests
     {

@@ -21,7 +21,7 @@ namespace Enterprise.Tests
                 return string.Concat(md5.ComputeHash(bytes).Select(b => b.ToString("x2")));
         }
 
-        // Ult.ReadXml cannot be compiled under Mono (its error path shows a WPF message box): the test
+        // Ult.ReadXml cannot run under Mono (its error path shows a WPF message box): the test
         // runs the pruned copy it makes, DeleteNodesAndGetNewPath, and reads it as ReadXml does.
         [Fact]
         public void ReadXml_KeepsTheInvoiceSectionsAndTakesLineTaxAndAmountFromTTKhac()

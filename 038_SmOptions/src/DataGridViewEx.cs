@@ -5,8 +5,8 @@ using Infragistics.Windows.DataPresenter;
 namespace SmOptions
 {
     /// <summary>
-    /// Grid that takes its styles from DataGridViewExStyles.xaml and exposes the active row as a
-    /// bindable index.
+    /// Grid that merges DataGridViewExStyles.xaml, a dictionary that holds no styles, into its
+    /// resources and exposes the active row as a bindable index.
     /// </summary>
     public class DataGridViewEx : Infragistics.Windows.DataPresenter.XamDataGrid
     {

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-    public class ToolProgramsTests
+    public class TallaViaTests
     {
         [Fact]
         public void DecryptString_reads_a_password_of_the_mail_configuration()
