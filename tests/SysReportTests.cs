@@ -33,10 +33,14 @@ namespace Enterprise.Tests
                 XRLabel label = new XRLabel { Name = "lblTen", TopF = 3 };
                 label.DataBindings.Add(new XRBinding("Text", null, "dm.ten", ""));
                 XRLine line = new XRLine { Name = "line" };
+                XRLabel note = new XRLabel { Name = "lblNote", Text = "Note" };
                 detail.Controls.Add(label);
                 detail.Controls.Add(line);
+                detail.Controls.Add(note);
                 report.Bands.Add(detail);
                 report.SaveLayout(layout);
+                // Hidden on the previewed report only, as its parameters or scripts would hide it.
+                note.Visible = false;
                 DataSet data = new DataSet();
                 data.Tables.Add("dm").Columns.Add("ten");
                 data.Tables["dm"].Rows.Add("Alpha");
@@ -46,6 +50,7 @@ namespace Enterprise.Tests
                     .Invoke(handler, new object[] { PrintingSystemCommand.ExportXlsx, export });
 
                 Assert.Contains("Alpha", File.ReadAllText(export));
+                Assert.DoesNotContain("Note", File.ReadAllText(export));
                 Assert.Equal(25f, label.HeightF);
                 Assert.True(line.Visible);
             }

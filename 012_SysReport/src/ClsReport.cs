@@ -132,8 +132,9 @@ namespace SysReport
         /// (ComInfo's M_TEN_CTY, M_DIA_CHI, ...), the report strings of Res (ReportPreparer, M_PAGE_F_REP, M_RSFONT,
         /// M_RTFONT), the given titleReport, refReport, filePath and lang, and the columns of dtReport's first row
         /// (these win); a parameter that nothing names keeps its value. Every control gets the report font,
-        /// "name;size": the user's ReportFont, else Res.M_RSFONT, else Res.M_RTFONT. In each container the controls
-        /// named stem + "Name", "Value", "Size" and "Line" are laid out as a name/value pair by ApplyCellAlignment.
+        /// "name;size", in its own style: the user's ReportFont, else Res.M_RSFONT, else Res.M_RTFONT. In each
+        /// container the controls named stem + "Name", "Value", "Size" and "Line" are laid out as a name/value pair by
+        /// ApplyCellAlignment.
         /// </summary>
         internal static void SetReportParameters(object parent_control, string titleReport, string refReport, string filePath, DataTable dtReport, bool isFirst, string lang, ComInfo ci)
         {
@@ -168,7 +169,7 @@ namespace SysReport
             {
                 string[] fontParts = font.Split(';');
                 float fontSize;
-                parent.Font = new System.Drawing.Font(fontParts[0].Trim(), fontParts.Length > 1 && float.TryParse(fontParts[1], out fontSize) ? fontSize : 10f);
+                parent.Font = new System.Drawing.Font(fontParts[0].Trim(), fontParts.Length > 1 && float.TryParse(fontParts[1], out fontSize) ? fontSize : 10f, parent.Font?.Style ?? System.Drawing.FontStyle.Regular);
             }
             foreach (XRControl control in parent.Controls)
                 SetReportParameters(control, titleReport, refReport, filePath, dtReport, false, lang, ci);

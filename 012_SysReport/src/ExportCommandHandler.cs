@@ -312,8 +312,9 @@ namespace SysReport
 
         /// <summary>
         /// Exports a copy of the report, loaded from its layout file over the same data, so the previewed report
-        /// stays as it is. The copy's controls of every band are first laid on one row grid, so that the exported
-        /// rows line up, and its pages are widened to their widest bricks.
+        /// stays as it is. The copy takes the previewed report's parameter values by name, its script references and
+        /// its controls' visibility. The copy's controls of every band are then laid on one row grid, so that the
+        /// exported rows line up, and its pages are widened to their widest bricks.
         /// </summary>
         internal void Export(PrintingSystemCommand command, string path)
         {
@@ -321,6 +322,13 @@ namespace SysReport
             {
                 copy.DataSource = data;
                 copy.LoadLayout(fileName);
+                foreach (var parameter in copy.Parameters)
+                    foreach (var shown in report.Parameters)
+                        if (shown.Name == parameter.Name) parameter.Value = shown.Value;
+                copy.ScriptReferences = report.ScriptReferences;
+                Dictionary<string, bool> visibility = new Dictionary<string, bool>();
+                CollectVisibility(report.Controls, visibility);
+                RestoreVisibility(visibility, copy.Controls);
                 foreach (XRControl item in copy.Bands)
                     if (item is Band band) ArrangeControls(copy, band, band.Controls, RowGrid(band), 0, true, 0);
                 copy.CreateDocument(false);
