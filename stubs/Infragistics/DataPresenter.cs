@@ -126,7 +126,9 @@ namespace Infragistics.Windows.DataPresenter
             area.ItemsSource = DataSource;
         }
 
-        /// <summary>The first field layout, with a field for each property of the source's items when fields are generated.</summary>
+        readonly HashSet<FieldLayout> initializedLayouts = new HashSet<FieldLayout>();
+        /// <summary>The first field layout, with a field for each property of the source's items when fields are generated;
+        /// FieldLayoutInitialized follows the first time a layout is used.</summary>
         FieldLayout EnsureLayout(IEnumerable source)
         {
             FieldLayout layout;
@@ -143,11 +145,8 @@ namespace Infragistics.Windows.DataPresenter
                     foreach (PropertyDescriptor p in props)
                         if (!layout.Fields.Contains(p.Name)) layout.Fields.Add(new Field(p.Name) { DataType = p.PropertyType });
             }
-            if (added)
-            {
-                FieldLayouts.Add(layout);
-                OnFieldLayoutInitialized(new FieldLayoutInitializedEventArgs(layout));
-            }
+            if (added) FieldLayouts.Add(layout);
+            if (initializedLayouts.Add(layout)) OnFieldLayoutInitialized(new FieldLayoutInitializedEventArgs(layout));
             return layout;
         }
 
@@ -208,7 +207,7 @@ namespace Infragistics.Windows.DataPresenter
         }
 
         /// <summary>A click in the data area gives the grid the keyboard, unless it falls in the element that has it, and
-        /// activates the cell (or the row's record) under the mouse; only a click on the active cell reaches its editor.</summary>
+        /// activates the cell (or the row's record) under the mouse; the click goes on to the cell once it is active.</summary>
         protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
         {
             base.OnPreviewMouseLeftButtonDown(e);
@@ -220,11 +219,10 @@ namespace Infragistics.Windows.DataPresenter
             var row = Utilities.GetAncestorFromType(source, typeof(DataGridRow), true) as DataGridRow;
             var record = row == null ? null : RecordOf(row.Item);
             if (record == null) return;
-            bool wasActive = presenter != null && ActiveCell == presenter.Cell;
             clicking = true;
             if (presenter != null && presenter.Cell != null) ActiveCell = presenter.Cell; else ActiveRecord = record;
             clicking = false;
-            if (presenter != null && !wasActive) e.Handled = true;
+            if (presenter != null && ActiveCell != presenter.Cell) e.Handled = true;
         }
 
         /// <summary>Up and Down activate the record above or below, in the active cell's field when a cell is active,
@@ -326,13 +324,10 @@ namespace Infragistics.Windows.DataPresenter
 
         public event EventHandler<FieldLayoutInitializedEventArgs> FieldLayoutInitialized;
         public event EventHandler<RecordActivatedEventArgs> RecordActivated;
-        public event EventHandler<CellActivatingEventArgs> CellActivating;
         public event EventHandler<CellActivatedEventArgs> CellActivated;
-        public event EventHandler<CellDeactivatingEventArgs> CellDeactivating;
         public event EventHandler<EditModeEndedEventArgs> EditModeEnded;
         public event EventHandler<RecordsDeletingEventArgs> RecordsDeleting;
         public event EventHandler<RecordsDeletedEventArgs> RecordsDeleted;
-        public event EventHandler<SelectedItemsChangedEventArgs> SelectedItemsChanged;
         public event EventHandler<SortingEventArgs> Sorting;
         public event EventHandler<SortedEventArgs> Sorted;
         public event EventHandler<RecordUpdatedEventArgs> RecordUpdated;
@@ -347,13 +342,13 @@ namespace Infragistics.Windows.DataPresenter
 
         protected virtual void OnFieldLayoutInitialized(FieldLayoutInitializedEventArgs e) { FieldLayoutInitialized?.Invoke(this, e); }
         protected virtual void OnRecordActivated(RecordActivatedEventArgs e) { RecordActivated?.Invoke(this, e); }
-        protected virtual void OnCellActivating(CellActivatingEventArgs e) { CellActivating?.Invoke(this, e); }
+        protected virtual void OnCellActivating(CellActivatingEventArgs e) { }
         protected virtual void OnCellActivated(CellActivatedEventArgs e) { CellActivated?.Invoke(this, e); }
-        protected virtual void OnCellDeactivating(CellDeactivatingEventArgs e) { CellDeactivating?.Invoke(this, e); }
+        protected virtual void OnCellDeactivating(CellDeactivatingEventArgs e) { }
         protected virtual void OnEditModeEnded(EditModeEndedEventArgs e) { EditModeEnded?.Invoke(this, e); }
         protected virtual void OnRecordsDeleting(RecordsDeletingEventArgs e) { RecordsDeleting?.Invoke(this, e); }
         protected virtual void OnRecordsDeleted(RecordsDeletedEventArgs e) { RecordsDeleted?.Invoke(this, e); }
-        protected virtual void OnSelectedItemsChanged(SelectedItemsChangedEventArgs e) { SelectedItemsChanged?.Invoke(this, e); }
+        protected virtual void OnSelectedItemsChanged(SelectedItemsChangedEventArgs e) { }
     }
 
     public class XamDataGrid : DataPresenterBase
@@ -384,7 +379,8 @@ namespace Infragistics.Windows.DataPresenter
     }
 
     /// <summary>A column of the data area for one field: headed by a LabelPresenter of its label, as wide as the field and
-    /// hidden with it; each cell holds a DataRecordCellArea with the cell's CellValuePresenter.</summary>
+    /// hidden with it; each cell holds a DataRecordCellArea, in the layout's DataRecordCellAreaStyle, with the cell's
+    /// CellValuePresenter.</summary>
     class FieldColumn : DataGridColumn
     {
         readonly DataPresenterBase grid;
@@ -404,7 +400,11 @@ namespace Infragistics.Windows.DataPresenter
         protected override FrameworkElement GenerateElement(DataGridCell cell, object dataItem)
         {
             var record = grid.RecordOf(dataItem);
-            return record == null ? null : new DataRecordCellArea { Record = record, Content = new CellValuePresenter(record.Cells[Field]) };
+            if (record == null) return null;
+            var style = (record.FieldLayout != null ? record.FieldLayout.Settings.DataRecordCellAreaStyle : null) ?? grid.FieldLayoutSettings.DataRecordCellAreaStyle;
+            var cellArea = new DataRecordCellArea { Record = record, Content = new CellValuePresenter(record.Cells[Field]) };
+            if (style != null) cellArea.Style = style;
+            return cellArea;
         }
 
         protected override FrameworkElement GenerateEditingElement(DataGridCell cell, object dataItem) { return GenerateElement(cell, dataItem); }
@@ -520,14 +520,14 @@ namespace Infragistics.Windows.DataPresenter
         public bool? IsFilteredOut { get { return FieldLayout != null && !FieldLayout.RecordFilters.All(f => f.Matches(this)); } }
 
         /// <summary>Reads a field's value from the data item (a DataRowView column or a property).</summary>
-        public object GetCellValue(Field field)
+        internal object GetCellValue(Field field)
         {
             if (DataItem == null || field == null) return null;
             var p = TypeDescriptor.GetProperties(DataItem)[field.Name];
             return p == null ? null : p.GetValue(DataItem);
         }
 
-        public void SetCellValue(Field field, object value)
+        internal void SetCellValue(Field field, object value)
         {
             if (DataItem == null || field == null) return;
             var p = TypeDescriptor.GetProperties(DataItem)[field.Name];

@@ -1,9 +1,10 @@
 // Stand-in for the Infragistics WPF editors. Each editor keeps its Value and Text: Text shows Value (with
 // Format, a combo editor its item's display text) and what is typed is read back into Value, both in the
-// culture of the editor's Language. Their looks
+// culture of the editor's Language when it or an ancestor sets one, else in the thread's. Their looks
 // are in Themes/Generic.xaml: a text box, a check box for the check editor, a drop-down list for the combo.
 using System;
 using System.Collections;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -25,10 +26,10 @@ namespace Infragistics.Windows.Editors
                 ((ValueEditor)d).OnValueChanged(e.OldValue, e.NewValue);
                 ((ValueEditor)d).RaiseEvent(new RoutedPropertyChangedEventArgs<object>(e.OldValue, e.NewValue, ValueChangedEvent));
             }));
-        public static readonly RoutedEvent ValueChangedEvent = EventManager.RegisterRoutedEvent("ValueChanged", RoutingStrategy.Bubble,
+        internal static readonly RoutedEvent ValueChangedEvent = EventManager.RegisterRoutedEvent("ValueChanged", RoutingStrategy.Bubble,
             typeof(RoutedPropertyChangedEventHandler<object>), typeof(ValueEditor));
         /// <summary>Raised after Value changes, with the old and new value.</summary>
-        public event RoutedPropertyChangedEventHandler<object> ValueChanged { add { AddHandler(ValueChangedEvent, value); } remove { RemoveHandler(ValueChangedEvent, value); } }
+        internal event RoutedPropertyChangedEventHandler<object> ValueChanged { add { AddHandler(ValueChangedEvent, value); } remove { RemoveHandler(ValueChangedEvent, value); } }
         public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(ValueEditor),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((ValueEditor)d).OnTextChanged((string)e.OldValue, (string)e.NewValue)));
         public static readonly RoutedEvent TextChangedEvent = EventManager.RegisterRoutedEvent("TextChanged", RoutingStrategy.Bubble,
@@ -37,12 +38,11 @@ namespace Infragistics.Windows.Editors
         public event RoutedPropertyChangedEventHandler<string> TextChanged { add { AddHandler(TextChangedEvent, value); } remove { RemoveHandler(TextChangedEvent, value); } }
         public static readonly DependencyProperty IsReadOnlyProperty = DependencyProperty.Register("IsReadOnly", typeof(bool), typeof(ValueEditor),
             new PropertyMetadata(false, (d, e) => ((ValueEditor)d).ShowReadOnly()));
-        public static readonly DependencyProperty ValueTypeProperty = DependencyProperty.Register("ValueType", typeof(Type), typeof(ValueEditor), new PropertyMetadata(typeof(object)));
 
         public object Value { get { return GetValue(ValueProperty); } set { SetValue(ValueProperty, value); } }
         public string Text { get { return (string)GetValue(TextProperty); } set { SetValue(TextProperty, value); } }
         public bool IsReadOnly { get { return (bool)GetValue(IsReadOnlyProperty); } set { SetValue(IsReadOnlyProperty, value); } }
-        public Type ValueType { get { return (Type)GetValue(ValueTypeProperty); } set { SetValue(ValueTypeProperty, value); } }
+        internal Type ValueType { get; set; } = typeof(object);
         public bool IsInEditMode { get; private set; }
         /// <summary>Whether the value passes ValidateValue.</summary>
         public bool IsValueValid { get { Exception error; return ValidateValue(Value, out error); } }
@@ -56,7 +56,13 @@ namespace Infragistics.Windows.Editors
         }
 
         /// <summary>The text that shows a value.</summary>
-        protected virtual string TextOf(object value) { return value == null ? null : Convert.ToString(value, Language.GetSpecificCulture()); }
+        protected virtual string TextOf(object value) { return value == null ? null : Convert.ToString(value, Culture); }
+
+        /// <summary>The culture of the editor's Language when it or an ancestor sets one, else the thread's.</summary>
+        internal CultureInfo Culture
+        {
+            get { return DependencyPropertyHelper.GetValueSource(this, LanguageProperty).BaseValueSource == BaseValueSource.Default ? CultureInfo.CurrentCulture : Language.GetSpecificCulture(); }
+        }
 
         /// <summary>Text follows a change of the editor's Language.</summary>
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
@@ -95,7 +101,7 @@ namespace Infragistics.Windows.Editors
             if (type == typeof(object)) type = this is XamNumericEditor ? typeof(decimal) : this is XamDateTimeEditor ? typeof(DateTime) : typeof(string);
             if (type == typeof(string)) return text;
             if (string.IsNullOrWhiteSpace(text)) return null;
-            try { return Convert.ChangeType(text, type, Language.GetSpecificCulture()); }
+            try { return Convert.ChangeType(text, type, Culture); }
             catch (SystemException) { return Value; }
         }
 
@@ -169,7 +175,7 @@ namespace Infragistics.Windows.Editors
         protected override string TextOf(object value)
         {
             var formattable = value as IFormattable;
-            return formattable != null && !string.IsNullOrEmpty(Format) ? formattable.ToString(Format, Language.GetSpecificCulture()) : base.TextOf(value);
+            return formattable != null && !string.IsNullOrEmpty(Format) ? formattable.ToString(Format, Culture) : base.TextOf(value);
         }
     }
 

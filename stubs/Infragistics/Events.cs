@@ -42,12 +42,10 @@ namespace Infragistics.Windows.DataPresenter.Events
     {
         public EditModeEndedEventArgs(Cell cell, Infragistics.Windows.Editors.ValueEditor editor, bool changesAccepted, EditModeEndingReason reason)
         {
-            Cell = cell; Editor = editor; ChangesAccepted = changesAccepted; Reason = reason;
+            Cell = cell; Editor = editor;
         }
         public Cell Cell { get; private set; }
         public Infragistics.Windows.Editors.ValueEditor Editor { get; private set; }
-        public bool ChangesAccepted { get; private set; }
-        public EditModeEndingReason Reason { get; private set; }
     }
 
     public class RecordsDeletingEventArgs : CancelEventArgs

@@ -94,7 +94,7 @@ namespace Infragistics.Documents.Excel
             Styles = new WorkbookStyleCollection();
         }
 
-        public WorkbookFormat CurrentFormat { get; private set; }
+        internal WorkbookFormat CurrentFormat { get; private set; }
         public WorksheetCollection Worksheets { get; private set; }
         public WorkbookStyleCollection Styles { get; private set; }
 
@@ -351,8 +351,8 @@ namespace Infragistics.Documents.Excel
         internal readonly CellFormat Format = new CellFormat();
         internal string Formula;
         public WorksheetRow Row { get; private set; }
-        public int RowIndex { get { return Row.Index; } }
-        public int ColumnIndex { get; private set; }
+        internal int RowIndex { get { return Row.Index; } }
+        internal int ColumnIndex { get; private set; }
         public object Value { get; set; }
         public IWorksheetCellFormat CellFormat { get { return Format; } }
         /// <summary>Sets a formula such as "=SUM(A1:A9)"; Excel works out its value when the file opens.</summary>
@@ -385,10 +385,10 @@ namespace Infragistics.Documents.Excel
         internal WorksheetMergedCellsRegion(int firstRow, int firstColumn, int lastRow, int lastColumn)
         { FirstRow = firstRow; FirstColumn = firstColumn; LastRow = lastRow; LastColumn = lastColumn; }
         internal readonly CellFormat Format = new CellFormat();
-        public int FirstRow { get; private set; }
-        public int FirstColumn { get; private set; }
-        public int LastRow { get; private set; }
-        public int LastColumn { get; private set; }
+        internal int FirstRow { get; private set; }
+        internal int FirstColumn { get; private set; }
+        internal int LastRow { get; private set; }
+        internal int LastColumn { get; private set; }
         public object Value { get; set; }
         public IWorksheetCellFormat CellFormat { get { return Format; } }
     }

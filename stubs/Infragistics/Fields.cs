@@ -76,7 +76,7 @@ namespace Infragistics.Windows.DataPresenter
     {
         public FieldLength(double value) { Value = value; IsAuto = false; }
         public double Value { get; private set; }
-        public bool IsAuto { get; private set; }
+        internal bool IsAuto { get; private set; }
         public static FieldLength Auto { get { return new FieldLength { IsAuto = true }; } }
     }
 

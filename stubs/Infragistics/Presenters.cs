@@ -90,9 +90,10 @@ namespace Infragistics.Windows.DataPresenter
 
 namespace Infragistics.Windows.DataPresenter
 {
-    /// <summary>The area that holds a data record's cell in the data area.</summary>
+    /// <summary>The area that holds a data record's cell in the data area; its look (Themes/Generic.xaml) paints its Background.</summary>
     public class DataRecordCellArea : System.Windows.Controls.ContentControl
     {
+        static DataRecordCellArea() { DefaultStyleKeyProperty.OverrideMetadata(typeof(DataRecordCellArea), new FrameworkPropertyMetadata(typeof(DataRecordCellArea))); }
         public DataRecord Record { get; set; }
     }
 }
