@@ -409,8 +409,7 @@ namespace App {
                     loader.StartInfo.FileName = string.Concat(StartupPath, StringTable.GetString(2916));
                     loader.StartInfo.Arguments = GetHostArguments(loader.StartInfo.FileName);
                     loader.Start();
-                    string other = Path.GetFileNameWithoutExtension(loader.StartInfo.FileName).Equals(StartupBase.GetMainTitle(), StringComparison.OrdinalIgnoreCase) ? StartupBase.GetModuleTitle() : StartupBase.GetMainTitle();
-                    Process.Start(string.Concat(StartupPath, other, ".exe"), GetHostArguments(other));
+                    StartOtherHost(loader.StartInfo.FileName);
                 }
             }
             else if (FastLoaderMode == 2)
@@ -421,14 +420,23 @@ namespace App {
                     loader.StartInfo.FileName = string.Concat(StartupPath, StringTable.GetString(2916));
                     loader.StartInfo.Arguments = GetHostArguments(loader.StartInfo.FileName);
                     loader.Start();
-                    string other = Path.GetFileNameWithoutExtension(loader.StartInfo.FileName).Equals(StartupBase.GetMainTitle(), StringComparison.OrdinalIgnoreCase) ? StartupBase.GetModuleTitle() : StartupBase.GetMainTitle();
-                    Process.Start(string.Concat(StartupPath, other, ".exe"), GetHostArguments(other));
+                    StartOtherHost(loader.StartInfo.FileName);
                 }
                 catch (Exception ex)
                 {
                     MessageBox.Show(ex.Message);
                 }
             }
+        }
+
+        /// <summary>
+        /// Starts the module host that hostFile is not (SmProcess beside SmProcess86, and the reverse), so that
+        /// both hosts run.
+        /// </summary>
+        private void StartOtherHost(string hostFile)
+        {
+            string other = Path.GetFileNameWithoutExtension(hostFile).Equals(StartupBase.GetMainTitle(), StringComparison.OrdinalIgnoreCase) ? StartupBase.GetModuleTitle() : StartupBase.GetMainTitle();
+            Process.Start(string.Concat(StartupPath, other, ".exe"), GetHostArguments(other));
         }
 
         /// <summary>
