@@ -185,6 +185,7 @@ namespace Apttpb
                 // Arr_so_ct_hd must have been assigned by the caller before this runs; once
                 // cleared, get_arr_so_ct yields "so_ct like ''" until it is filled again.
                 Arr_so_ct_hd.Clear();
+                foreach (DataRow r in tb_ts.Rows) Arr_so_ct_hd.Add(r[0].ToString());
             }
             // ds.Tables[0] feeds the voucher grid and ds.Tables[1] the invoice grid, in that
             // order.
@@ -210,6 +211,7 @@ namespace Apttpb
                 cmdIndex.Parameters.Add("@stt_rec0", SqlDbType.Char, 4).Value = Stt_rec0;
                 DataTable tb_ts = Sql.ExcuteReader(cmdIndex).Tables[0];
                 Arr_so_ct_hd.Clear();
+                foreach (DataRow r in tb_ts.Rows) Arr_so_ct_hd.Add(r[0].ToString());
             }
             SetSource2(ds.Tables[0], ds.Tables[1]);
         }
@@ -422,11 +424,12 @@ namespace Apttpb
         /// </summary>
         private void pb_Click(object sender, RoutedEventArgs e)
         {
-            // The ticked vouchers and their positions are captured before Refresh2 rebinds the
-            // grid, because after that the records are new objects.
-            DataRecord[] drs = grdPh.Records.Cast<Record>().Select(a => a as DataRecord).Where(b => (bool)(b.DataItem as DataRowView)[("chon")]).ToArray();
-            int[] selectedIndexes = drs.Select(record => Array.IndexOf(grdPh.Records.Cast<DataRecord>().ToArray(), record)).ToArray();
+            // The keys of the ticked vouchers are captured before Refresh2 rebinds the grid, and
+            // the matching new records and their positions are looked up afterwards.
+            string[] chonKeys = grdPh.Records.Cast<Record>().Select(a => a as DataRecord).Where(b => (bool)(b.DataItem as DataRowView)[("chon")]).Select(b => PhKey(b)).ToArray();
             Refresh2();
+            DataRecord[] drs = grdPh.Records.Cast<Record>().Select(a => a as DataRecord).Where(b => chonKeys.Contains(PhKey(b))).ToArray();
+            int[] selectedIndexes = drs.Select(record => Array.IndexOf(grdPh.Records.Cast<DataRecord>().ToArray(), record)).ToArray();
             // Discarding the pending edit keeps a half-typed cell from going into the allocation.
             grdPh.ExecuteCommand(DataPresenterCommands.EndEditModeAndDiscardChanges);
             if (grdPh.FieldLayouts[0].Fields["chon"].Visibility == Visibility.Hidden)
@@ -475,12 +478,17 @@ namespace Apttpb
             {
                 foreach (var i in selectedIndexes)
                 {
-                    // This index is taken from the record list captured before the refresh; if the
-                    // new list is shorter, the indexer throws.
+                    // This index is taken from the record list after the refresh.
                     grdPh.ActiveRecord = grdPh.Records?[i];
                 }
                 grdPh.ActiveRecord = curActiveRecord;
             }), System.Windows.Threading.DispatcherPriority.Background, null);
+        }
+
+        private string PhKey(DataRecord r)
+        {
+            DataRowView d = r.DataItem as DataRowView;
+            return d["stt_rec"].ToString().Trim() + "|" + d["tk_i"].ToString().Trim() + "|" + d["ma_kh"].ToString().Trim();
         }
 
         /// <summary>
