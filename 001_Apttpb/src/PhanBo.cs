@@ -308,7 +308,7 @@ namespace Apttpb
             command.Parameters.Add("@Ma_kh", SqlDbType.NVarChar).Value = data.Ma_kh;
             command.Parameters.Add("@Tk", SqlDbType.VarChar).Value = data.Tk_i;
             command.Parameters.Add("@Tk_tt", SqlDbType.NVarChar).Value = data.Tk_tt;
-            command.Parameters.Add("@Dien_giai", SqlDbType.VarChar).Value = dien_giaii;
+            command.Parameters.Add("@Dien_giai", SqlDbType.NVarChar).Value = dien_giaii;
             int index = 0;
             DataView dv = grdCt.DataSource as DataView;
             foreach (DataRowView drvCt in dv)
