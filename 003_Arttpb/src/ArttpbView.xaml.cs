@@ -816,7 +816,7 @@ namespace Arttpb
             #endregion
             #region Lọc filter dòng ph
             // The voucher-list filter is built only on the first call, because Ss_num is then
-            // incremented. Later loads keep the filter already set on ph.DefaultView, and chk_Ph
+            // incremented. Later loads reapply that same filter to the new ph.DefaultView, and chk_Ph
             // keeps the value it was given then.
             if (Ss_num == 1)
             {
@@ -882,6 +882,8 @@ namespace Arttpb
                 #endregion
                 this.Ss_num++;
             }
+            else if (Str_filter_ph != "")
+                ph.DefaultView.RowFilter = Str_filter_ph;
             #endregion
             if (this.ph != ph)
                 Dispatcher.BeginInvoke((Action)(() =>
@@ -1031,6 +1033,8 @@ namespace Arttpb
                 #endregion
                 this.Ss_num++;
             }
+            else if (Str_filter_ph != "")
+                ph.DefaultView.RowFilter = Str_filter_ph;
             #endregion
             if (this.ph != ph)
                 grdPh.DataSource = ph.DefaultView;
