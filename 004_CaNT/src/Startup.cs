@@ -242,7 +242,7 @@ namespace CaNT
 		private void deleteRowByKey(string tableName)
 		{
 			DataTable templateRow = GetRow(tableName);
-			if (templateRow.Rows.Count > 0)
+			if (templateRow != null && templateRow.Rows.Count > 0)
 			{
 				ListFunc.deleteRowInDatabaseByKey(tableName, SqlTableKey, templateRow.Rows[0]);
 
