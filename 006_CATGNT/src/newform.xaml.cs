@@ -273,6 +273,7 @@ namespace CATGNT
             }
             if (!validateInput()) return;
             saveCustomer();
+            if (StartUp.LastEditTable == null) return;
 
             // The task is reset before Close. FormList_Closed resets it again for the Escape and
             // Cancel paths.
@@ -300,6 +301,10 @@ namespace CATGNT
             {
                 txtty_gia.Value = (object)1;
                 txtty_gia.IsReadOnly = true;
+            }
+            else
+            {
+                txtty_gia.IsReadOnly = false;
             }
         }
 
