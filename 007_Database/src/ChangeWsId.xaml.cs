@@ -216,7 +216,8 @@ namespace Database
                 cmd.CommandTimeout = 6000;
                 Object result = cmd.ExecuteScalar();
                 // A database without an Options table stops here, and the displayed current id is
-                // left unchanged.
+                // cleared.
+                this.txtWsId0.Text = "";
                 if (result == null || result == DBNull.Value) return;
 
                 cmd = new SqlCommand("SELECT Value FROM Options WHERE name = 'M_WS_ID'", C_Data.sqlConnection);
