@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -349,13 +350,12 @@ namespace Database
                     foreach (string str in _oldText)
                         if (_control.Text.ToLower().Contains(str.ToLower().Trim()))
                         {
-                            // The check ignores case and trims the search text, but Replace is
-                            // case-sensitive and uses the untrimmed text. Only the all-lower and
-                            // all-upper forms change: for "Tong", "tong" and "TONG" are replaced
-                            // but "Tong" is not. An empty search text makes Replace throw, so that
-                            // report fails.
-                            _control.Text = _control.Text.Replace(str.ToLower(), _newText);
-                            _control.Text = _control.Text.Replace(str.ToUpper(), _newText);
+                            // The check ignores case and trims the search text, and the
+                            // replacement also ignores case but uses the untrimmed text: for
+                            // "Tong", the forms "tong", "TONG" and "Tong" are all replaced, once
+                            // each. An empty search text throws, so that report fails.
+                            if (str == "") throw new ArgumentException("String cannot be of zero length.", "oldValue");
+                            _control.Text = Regex.Replace(_control.Text, Regex.Escape(str), m => _newText, RegexOptions.IgnoreCase);
                         }
                 }
             }
