@@ -108,7 +108,7 @@ namespace Database
 
                 foreach (string strScript in listInsert)
                 {
-                    // When openConnection returns false, the batch is skipped with no message.
+                    // When openConnection returns false, the file stops and the error is shown.
                     if (C_Data.openConnection(cbbListData.Text))
                     {
                         SqlCommand cmd = new SqlCommand(strScript, C_Data.sqlConnection);
@@ -116,6 +116,10 @@ namespace Database
                         cmd.CommandTimeout = 6000;
                         //thuc hien
                         cmd.ExecuteNonQuery();
+                    }
+                    else
+                    {
+                        throw new InvalidOperationException(string.Format("Không mở được kết nối tới {0}", cbbListData.Text));
                     }
                 }
                 tt.Text = string.Format("Thực hiện {0} ... thành công", fileName);
