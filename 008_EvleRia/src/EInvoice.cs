@@ -616,9 +616,9 @@ namespace EvleRia
                         else
                         {
                             string result = VNPT_HSM_TT78.cancelInv(url3, Account, ACpass, username, pass, fkey);
-                            // Success is any reply that contains "ok" in any letter case; any
-                            // other reply becomes the error message.
-                            if (result.ToLower().Contains("ok"))
+                            // Success is a reply whose first colon-separated field is "ok" in any
+                            // letter case; any other reply becomes the error message.
+                            if (result.Split(':')[0].Trim().ToUpper().Equals("OK"))
                             {
                                 DataRow drxml = _dsResult.Tables[1].NewRow();
                                 drxml["key"] = 0;
@@ -753,7 +753,7 @@ namespace EvleRia
                         }
                         else
                         {
-                            _dsResult = VNPT_HSM_TT78.ImportInvWithPattern(data, proxyServer, url, Account, ACpass, Account_, ACpass_, pattern, serial, stt_rec, 0, convert,_type_hd);
+                            _dsResult = VNPT_HSM_TT78.ImportInvWithPattern(data, proxyServer, url, Account, ACpass, Account_, pass, pattern, serial, stt_rec, 0, convert,_type_hd);
                         }
                         break;
                     //---------- NCC Thái Sơn             
