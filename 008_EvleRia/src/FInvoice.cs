@@ -277,9 +277,8 @@ namespace EvleRia
                             tmp["keySearch"] = row["keySearch"];
                             tmp["xml_inv"] = json;
                             ds.Tables[1].Rows.Add(tmp);
-                            // Every returned invoice is stored with the first row's signature, not
-                            // its own.
-                            InsertKeySearch(row["key"].ToString(), row["keySearch"].ToString(), ep.data.Rows[0]["signValue"].ToString());
+                            // Every returned invoice is stored with its own signature.
+                            InsertKeySearch(row["key"].ToString(), row["keySearch"].ToString(), GetSignValue(ep.data, row["key"].ToString()));
                         }
                         return ds;
                     }
@@ -375,7 +374,7 @@ namespace EvleRia
                     // The HSM path uses action 0 and gets the signature back in the reply, so no
                     // certificate signing round is done and signValue is read from each returned
                     // row.
-                    rs = ExcuteCommand(0, 315, encData, hash);
+                    rs = ExcuteCommand(0, EInvoice.Type_HD == "ISSUE" ? 329 : 315, encData, hash);
                 }
                 else
                 {
@@ -602,7 +601,7 @@ namespace EvleRia
                         tmp["keySearch"] = row["keySearch"];
                         tmp["xml_inv"] = json;
                         ds.Tables[1].Rows.Add(tmp);
-                        InsertKeySearch(row["key"].ToString(), row["keySearch"].ToString(), ep.data.Rows[0]["signValue"].ToString());
+                        InsertKeySearch(row["key"].ToString(), row["keySearch"].ToString(), GetSignValue(ep.data, row["key"].ToString()));
                     }
                     return ds;
                 }
@@ -1410,7 +1409,7 @@ namespace EvleRia
                 EInvoice.Type_HD = "INVOICES";
             DataTable info = GetKeySearch(stt_rec, true);
             string keySearch = "";
-            if (info != null)
+            if (info != null && info.Rows.Count > 0)
                 keySearch = info.Rows[0]["keysearch"].ToString();
             DataSet ds = new DataSet();
             ds = InvoiceFunc.DataResStruct(ds);
@@ -1429,7 +1428,7 @@ namespace EvleRia
             string json = JSon.ToJSon(new JsonKeyValue(keySearch));
             // The extended payload with so_bb, ngay_bb and ly_do is sent only when at least one of
             // them is non-blank; otherwise only the key is sent.
-            if (info != null && (info.Rows[0]["so_bb"].ToString().Trim() != "" || info.Rows[0]["ngay_bb"].ToString().Trim() != "" || info.Rows[0]["ly_do"].ToString().Trim() != ""))
+            if (info != null && info.Rows.Count > 0 && (info.Rows[0]["so_bb"].ToString().Trim() != "" || info.Rows[0]["ngay_bb"].ToString().Trim() != "" || info.Rows[0]["ly_do"].ToString().Trim() != ""))
                 json = JSon.ToJSon(new JsonKeyValue2(keySearch, info.Rows[0]["so_bb"].ToString().Trim(), info.Rows[0]["ngay_bb"].ToString().Trim(), info.Rows[0]["ly_do"].ToString().Trim()));
             string hash = CryptoDES.GetHashCode(json);
             string encData = Crypto.AESEncrypt(json, netKey);
@@ -1557,8 +1556,8 @@ namespace EvleRia
             }
 
             // Takes ly_do from the first lookup row only, so every voucher in the batch is sent
-            // with the same reason; an empty lookup result throws here.
-            string json = JSon.ToJSon(new JsonKeyValue3(data, info.Rows[0]["ly_do"].ToString().Trim()));
+            // with the same reason; an empty lookup result sends an empty reason.
+            string json = JSon.ToJSon(new JsonKeyValue3(data, info.Rows.Count > 0 ? info.Rows[0]["ly_do"].ToString().Trim() : ""));
             string hash = CryptoDES.GetHashCode(json);
             string encData = Crypto.AESEncrypt(json, netKey);
 
@@ -2182,6 +2181,11 @@ namespace EvleRia
             ds2.Tables.Add(dt2);
             // Tra ve ket qua
             return ds2;
+        }
+        private static string GetSignValue(DataTable signs, string key)
+        {
+            DataRow match = signs.Rows.Cast<DataRow>().FirstOrDefault(x => x["key"].ToString().TrimStart('.') == key.TrimStart('.'));
+            return (match ?? signs.Rows[0])["signValue"].ToString();
         }
         public static void InsertKeySearch(string stt_rec, string keysearch, string signvalue)
         {
