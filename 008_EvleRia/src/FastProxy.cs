@@ -114,6 +114,8 @@ namespace EvleRia
                         Crypto.RSAEncrypt(PortalPublicKey, h)
                         };
                         object obj = EvreDex.EInvoice.Util.Invoke(proxyServer, urlPortal, serviceName, "GetKey", para);
+                        if (obj == null)
+                            return "ERROR!";
                         string st = obj.ToString();
                         st = Crypto.RSADecrypt(ProxyPrivateKey, st);
 
