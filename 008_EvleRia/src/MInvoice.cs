@@ -588,15 +588,16 @@ namespace EvleRia
             try
             {
                 var myUri = new Uri(ContrainFile);
-                // Quotes and dots are replaced in the whole path, so a '.' in a folder name is
-                // changed too, for example "C:\a.b\x" becomes "C:\a_b\x.pdf".
-                file_name = string.Format("{0}.pdf", file_name.Replace('"', '_').Replace('.', '_'));
+                // Quotes are replaced in the whole path, and dots only in the file name, for
+                // example "C:\a.b\x.y" becomes "C:\a.b\x_y.pdf".
+                file_name = file_name.Replace('"', '_');
+                file_name = Path.Combine(Path.GetDirectoryName(file_name) ?? string.Empty,
+                    string.Format("{0}.pdf", Path.GetFileName(file_name).Replace('.', '_')));
                 using (var myWebClient = new WebClient())
                 {
-                    // The download is only started here, and the WebClient is disposed right away.
-                    // The returned URL means the download was started, not that the file was
-                    // saved.
-                    myWebClient.DownloadFileAsync(myUri, file_name);
+                    // The download completes before the WebClient is disposed. A failed download
+                    // throws, and its message is returned instead of the URL.
+                    myWebClient.DownloadFile(myUri, file_name);
                 }
 
                 return ContrainFile;
