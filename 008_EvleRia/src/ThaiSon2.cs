@@ -649,8 +649,8 @@ namespace EvleRia
                             // Keeps only the rows whose SO_BIEN_LAI equals one of the requested
                             // keys. Each row is paired with every key, so a key repeated in
                             // listFkey adds the same row more than once, and a row with a null
-                            // SO_BIEN_LAI throws, which lands in the catch as -200.
-                            var b = dss.Tables[0].AsEnumerable().SelectMany(a => keys, (a, b) => new { a, b }).Where(a => a.a.Field<string>("SO_BIEN_LAI").Equals(a.b)).Select(a => a.a).ToList();
+                            // SO_BIEN_LAI matches no key.
+                            var b = dss.Tables[0].AsEnumerable().SelectMany(a => keys, (a, b) => new { a, b }).Where(a => a.b.Equals(a.a.Field<string>("SO_BIEN_LAI"))).Select(a => a.a).ToList();
                             foreach (var k in b)
                             {
                                 int i = 0;
@@ -674,9 +674,10 @@ namespace EvleRia
                                     DataRow r = ds.Tables[1].NewRow();
                                     r["stt_rec"] = row["SO_BIEN_LAI"];
                                     r["key"] = row["SO_BIEN_LAI"];
-                                    // int.Parse throws on a blank or non-numeric status, and that
-                                    // aborts the whole list with -200.
-                                    r["tinh_trang_hddt"] = GetStatus(int.Parse(row["TRANG_THAI_DIEU_CHINH"].ToString()));
+                                    // A blank or non-numeric status parses to 0.
+                                    int st = 0;
+                                    int.TryParse(row["TRANG_THAI_DIEU_CHINH"].ToString(), out st);
+                                    r["tinh_trang_hddt"] = GetStatus(st);
                                     r["mau_hddt"] = row["MAU_SO"];
                                     r["so_seri_hddt"] = row["KY_HIEU"];
                                     r["so_ct_hddt"] = row["SO_HOA_DON"];
