@@ -1013,8 +1013,7 @@ namespace EvleRia
             List<string> ret = new List<string>();
             string api_name = "PortalService";
             string action_name = "downloadInvPDFFkeyNoPay";
-            // Declared outside the loop and never reset, so a reply that matches no branch carries
-            // over the previous key's status and message.
+            // Declared outside the loop. Every branch below sets it again for each key.
             string ErrorMessages = string.Empty;
             string[] alist = Listfkey.Split(';');
             string[] alist_invno = ListInvNo.Split(';');
@@ -1052,6 +1051,8 @@ namespace EvleRia
                                 {
                                     ErrorMessages = "OK";
                                 }
+                                else
+                                    ErrorMessages = objMess.ToString();
                             }
                             catch (Exception ex)
                             {
@@ -1099,9 +1100,11 @@ namespace EvleRia
             try
             {
                 byte[] bytespdf = Convert.FromBase64String(ContrainFile);
-                // Dots and quotes are replaced before ".pdf" is added. A dotted date such as
-                // "15.03.2024" therefore becomes "15_03_2024".
-                file_name = string.Format("{0}.pdf", file_name.Replace('"', '_').Replace(".", "_"));
+                // Quotes are replaced in the whole path, and dots only in the file name part,
+                // before ".pdf" is added. A dotted date such as "15.03.2024" therefore becomes
+                // "15_03_2024".
+                file_name = file_name.Replace('"', '_');
+                file_name = string.Format("{0}.pdf", Path.Combine(Path.GetDirectoryName(file_name), Path.GetFileName(file_name).Replace(".", "_")));
                 File.WriteAllBytes(file_name, bytespdf);
                 return ContrainFile;
             }
@@ -1472,9 +1475,8 @@ namespace EvleRia
                         editValue1 = row[editValue].ToString().Trim();
                         editValue1 = editValue1.Equals(string.Empty) ? string.Empty : editValue1;
                     }
-                    // Values are inserted as text without XML escaping, so an '&' or '<' in
-                    // customer data produces invalid XML for the service.
-                    str_result += string.Format("<{0}>{1}</{0}>", column.ColumnName, editValue1);
+                    // Values are XML-escaped before being inserted as text.
+                    str_result += string.Format("<{0}>{1}</{0}>", column.ColumnName, System.Security.SecurityElement.Escape(editValue1));
                 }
                 str_result += "</Customer>";
             }
