@@ -470,9 +470,9 @@ namespace EvleRia
 
                 if (strAll != null)
                 {
-                    // Substring(0, 5) throws on replies shorter than 5 characters. Every reply not
-                    // matching an error code is saved as HTML.
-                    switch (strAll.Substring(0, 5).ToUpper())
+                    // Substring(0, 5) throws on replies shorter than 5 characters. An ERR reply is
+                    // matched on its whole code, and any reply that is not an error is saved as HTML.
+                    switch (strAll.Trim().ToUpper().StartsWith("ERR:") ? strAll.Trim().ToUpper().Split(' ')[0] : strAll.Substring(0, 5).ToUpper())
                     {
                         case "ERR:1":
                             strRes = "(VNPT) - Tên đăng nhập hoặc mật khẩu không đúng!";
@@ -490,6 +490,11 @@ namespace EvleRia
                             strRes = "(VNPT) - Hóa đơn đã chuyển đổi!";
                             break;
                         default:
+                            if (strAll.Trim().ToUpper().StartsWith("ERR"))
+                            {
+                                strRes = "(VNPT) - " + strAll.Trim();
+                                break;
+                            }
                             try
                             {
                                 SaveFileDialog saveFileDialog = new SaveFileDialog();
@@ -573,7 +578,7 @@ namespace EvleRia
                     else
                     {
                         byte[] bytes = Convert.FromBase64String(strAll.ToString());
-                        ShowPdf(bytes, fkey);
+                        ShowPdf(bytes, fkey, "XML|*.xml");
                     }
                 }
             }
@@ -587,14 +592,14 @@ namespace EvleRia
         /// <summary>
         /// Show file PDF ra cho người dùng chọn vị trí lưu lên máy tính cá nhân
         /// </summary>
-        public static void ShowPdf(byte[] bytes, string file_name)
+        public static void ShowPdf(byte[] bytes, string file_name, string filter = "PDF|*.pdf")
         {
             SaveFileDialog saveFileDialog = new SaveFileDialog();
             var filenameTemp = file_name;
             filenameTemp = filenameTemp.Replace('"', '_').Replace(".", "_");
             filenameTemp = $"{filenameTemp} ({DateTime.Now.Date.ToString(Thread.CurrentThread.CurrentCulture.DateTimeFormat.ShortDatePattern).Replace("/", "-")})";
             saveFileDialog.FileName = filenameTemp;
-            saveFileDialog.Filter = "PDF|*.pdf";
+            saveFileDialog.Filter = filter;
             saveFileDialog.Title = "Save a file";
             if (!saveFileDialog.ValidateNames)
             {
