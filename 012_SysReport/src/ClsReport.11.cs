@@ -103,7 +103,7 @@ namespace SysReport
                         else
                         {
                             // A missing path with ShowPreview off is not created, but the database
-                            // step below still runs for it.
+                            // step below may still run for it.
                             if (ShowPreview)
                             {
                                 DesignerReopenAction reopenAction = LeftLedger.Invoke();
@@ -139,13 +139,13 @@ namespace SysReport
                                     SelfReferenceHolder069.Call(FrontCabinet.Invoke(), DalnoLio.StartupBase.SysObj.SysCultureInfo);
                             }
                         }
-                        // The database step runs for every path, whether or not it existed. It is
-                        // skipped only when PrinterName is blank.
+                        // The database step runs for every path, except a missing one with KeepOpen
+                        // set. It is otherwise skipped only when PrinterName is blank.
                         if (!BlankTextCheck.Invoke(PrinterName))
                         {
-                            // With KeepOpen set, the whole file content and its title are stored.
-                            // Otherwise only the PrinterName reference is sent.
-                            if (KeepOpen)
+                            // With KeepOpen set, the whole file content and its title are stored
+                            // when the file exists. Otherwise only the PrinterName reference is sent.
+                            if (KeepOpen && FileExistenceCheck.Invoke(aaa[i]))
                             {
                                 // Reads the file after the designer is disposed, so the bytes are
                                 // whatever is on disk at that point.
@@ -159,7 +159,7 @@ namespace SysReport
                                 ParameterValueAssigner.Call(ParameterAdder.Call(InstanceHolder29.Call(command), ResourceStringReader.ReadCompressedString(6407), SqlDbType.NVarChar), SelfReferenceHolder135.Invoke());
                                 MainAtlas.Invoke(command);
                             }
-                            else
+                            else if (!KeepOpen)
                             {
                                 SqlCommand command = SelfReferenceHolder106.Invoke();
                                 CommandTextAssigner.Call(command, ResourceStringReader.ReadCompressedString(6418));
