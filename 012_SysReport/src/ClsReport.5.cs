@@ -149,6 +149,7 @@ namespace SysReport
 								handler.Report.RequestParameters = false;
 							}
 							string pdfFileName = Path.GetTempPath() + ResourceStringReader.ReadCompressedString(5929);
+							handler.Report.CreateDocument();
 							handler.Report.PrintingSystem.ExportToPdf(pdfFileName);
 							X509Store x509Store = new X509Store(StoreLocation.CurrentUser);
 							x509Store.Open(OpenFlags.ReadOnly);
