@@ -109,7 +109,7 @@ namespace SysReport
                             // delayed timer.
                             if (IsPreview || ReportFile.Length > 1)
                             {
-                                job.ReportDocument.ShowPreview();
+                                job.PrintTool.ShowPreview();
                                 if (SignatureType.Trim().Equals("0") || SignatureType.Trim().ToUpper().Equals("BRE"))
                                     Thread.CurrentThread.CurrentCulture = DalnoLio.StartupBase.SysObj.SysCultureInfo;
                             }

@@ -204,6 +204,13 @@ namespace DevExpress.XtraReports.UI
         public PrintingSystem PrintingSystem => Report.PrintingSystem;
         public PrintPreviewFormEx PreviewForm => previewForm ?? (previewForm = new PrintPreviewFormEx());
 
+        /// <summary>Builds the document if needed and shows the preview form, so the handlers set on it run.</summary>
+        public void ShowPreview()
+        {
+            Report.ShowPreview();
+            PreviewForm.Show();
+        }
+
         public void Dispose()
         {
             previewForm?.Dispose();
