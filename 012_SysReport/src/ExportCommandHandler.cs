@@ -168,9 +168,9 @@ namespace SysReport
                                 bottom = bottom - top;
                                 ctrl.HeightF = bottom;
                             }
-                            // Only the first container sets the offset. Once beginY is non-zero,
-                            // deeper levels keep adding to it instead of replacing it.
-                            ArrangeControls(report, band, ctrl.Controls, firstCol, beginY == 0 ? ctrl.TopF : beginY, visible, level + 1);
+                            // Each container adds its offset to the enclosing one, so deeper
+                            // levels keep adding to it instead of replacing it.
+                            ArrangeControls(report, band, ctrl.Controls, firstCol, beginY + ctrl.TopF, visible, level + 1);
                         }
                     }
                     else if (ctrl.GetType() == typeof(XRLine))
@@ -237,7 +237,7 @@ namespace SysReport
                             if (ctrl.GetType() == typeof(XRTableCell))
                             {
                                 float containerHight = 0;
-                                for (int tableByRow = 0; tableByRow < ctrl.Parent.Controls.Count; tableByRow++) containerHight += ctrl.Parent.Controls[tableByRow].HeightF;
+                                for (int tableByRow = 0; tableByRow < ctrl.Parent.Parent.Controls.Count; tableByRow++) containerHight += ctrl.Parent.Parent.Controls[tableByRow].HeightF;
                                 // If snapping made the cell's row taller than the table, the row's
                                 // cells and the row are hidden. The loop then hides ancestors up
                                 // to the one directly under an XRTable, and the break stops laying
