@@ -59,7 +59,7 @@ namespace ZalsaNex
       public DataRow GetSQLValue(string filter)
       {
          SqlCommand sqlCmd = new SqlCommand();
-         sqlCmd.CommandText = "SELECT " + SqlCmd.Parameters["@SqlTable"].Value?.ToString() + " FROM " + filter + " WHERE " + SqlCmd.Parameters["@SqlColumnOrder"].Value?.ToString();
+         sqlCmd.CommandText = "SELECT " + SqlCmd.Parameters["@SqlFields"].Value?.ToString() + " FROM " + SqlCmd.Parameters["@SqlTable"].Value?.ToString() + " WHERE " + filter + " ORDER BY " + SqlCmd.Parameters["@SqlColumnOrder"].Value?.ToString();
 
 
          DataTable dtTable = new DataTable();
@@ -95,7 +95,7 @@ namespace ZalsaNex
 
       public DataTable GetFrame(string CurFilter1, string CurFilter2, double nBeginRecord, double nRecordCount)
       {
-         SqlCmd.CommandText = "SELECT tmpSqlFilter ";
+         SqlCmd.CommandText = "spGetFrame";
          SqlCmd.Parameters["@SqlFilter"].SqlDbType = SqlDbType.NVarChar;
          SqlCmd.Parameters["@SqlFilter"].Value = String.Equals(CurFilter1.Trim(), "") ? "1=1" : CurFilter1;
          if (!SqlCmd.Parameters.Contains("@tmpSqlFilter"))
