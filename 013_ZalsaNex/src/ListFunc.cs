@@ -74,15 +74,16 @@ namespace ZalsaNex
                                     command.Parameters.Add("@" + valores, System.Data.SqlDbType.DateTime).Value = (DateTime)newRow[valores];
                                     break;
 
-                                case "DEMICAL":
+                                case "DECIMAL":
                                 case "NUMERIC":
                                     command.Parameters.Add("@" + valores, System.Data.SqlDbType.Decimal).Value = newRow[valores];
                                     break;
 
                                 default:
                                     // Unlisted types are parsed from the SQLTYPE name and sent as
-                                    // text. A DBNull value becomes an empty string here.
-                                    command.Parameters.Add("@" + valores, ListFunc.GetSqlDBType(drArray["SQLTYPE"].ToString())).Value = newRow[valores].ToString();
+                                    // text. A DBNull value becomes an empty string in a text
+                                    // column and is sent as DBNull in any other.
+                                    command.Parameters.Add("@" + valores, ListFunc.GetSqlDBType(drArray["SQLTYPE"].ToString())).Value = newRow[valores] == DBNull.Value && !NULLABLE.Contains("CHAR") && !NULLABLE.Contains("TEXT") ? (object)DBNull.Value : newRow[valores].ToString();
                                     break;
                             }
                             // The bracketed column list and the parameter list are built in the
@@ -176,7 +177,7 @@ namespace ZalsaNex
                                     command.Parameters.Add("@" + valores, System.Data.SqlDbType.DateTime, 8).Value = EditRow[valores] == DBNull.Value ? DBNull.Value : (object)EditRow[valores];
                                     break;
 
-                                case "DEMICAL":
+                                case "DECIMAL":
                                 case "NUMERIC":
                                     command.Parameters.Add("@" + valores, System.Data.SqlDbType.Decimal).Value = EditRow[valores];
                                     break;
@@ -186,8 +187,8 @@ namespace ZalsaNex
 
                                 default:
                                     // Unlisted types go as text. Unlike the insert, DBNull is not
-                                    // skipped here and becomes an empty string.
-                                    command.Parameters.Add("@" + valores, GetSqlDBType(drArray[0]["SQLTYPE"].ToString())).Value = EditRow[valores].ToString();
+                                    // skipped here and is sent as DBNull.
+                                    command.Parameters.Add("@" + valores, GetSqlDBType(drArray[0]["SQLTYPE"].ToString())).Value = EditRow[valores] == DBNull.Value ? (object)DBNull.Value : EditRow[valores].ToString();
                                     break;
                             }
                         }
@@ -221,7 +222,7 @@ namespace ZalsaNex
                             case "DATE":
                                 command.Parameters.Add("@" + SqlTableKeyArrStr[i] + "Old", System.Data.SqlDbType.DateTime, 8).Value = OldRow[SqlTableKeyArrStr[i]] == DBNull.Value ? DBNull.Value : OldRow[SqlTableKeyArrStr[i]];
                                 break;
-                            case "DEMICAL":
+                            case "DECIMAL":
                             case "NUMERIC":
                                 command.Parameters.Add("@" + SqlTableKeyArrStr[i] + "Old", System.Data.SqlDbType.Decimal).Value = OldRow[SqlTableKeyArrStr[i]];
                                 break;
@@ -294,7 +295,7 @@ namespace ZalsaNex
                                 // 8-character "yyyyMMdd" Char value.
                                 command.Parameters.Add("@" + SqlTableKeyArrStr[i], System.Data.SqlDbType.Char, 8).Value = OldRow[SqlTableKeyArrStr[i]] == DBNull.Value ? OldRow[SqlTableKeyArrStr[i]] : String.Format("{0:yyyyMMdd}", OldRow[SqlTableKeyArrStr[i]]);
                                 break;
-                            case "DEMICAL":
+                            case "DECIMAL":
                             case "NUMERIC":
                                 command.Parameters.Add("@" + SqlTableKeyArrStr[i], System.Data.SqlDbType.Decimal).Value = OldRow[SqlTableKeyArrStr[i]];
                                 break;
