@@ -18,7 +18,7 @@ namespace ZalsaNex {
             sqlDataTypeDic[typeof(Int64)] = SqlDbType.BigInt;
             sqlDataTypeDic[typeof(Byte[])] = SqlDbType.Image;
             sqlDataTypeDic[typeof(Boolean)] = SqlDbType.Bit;
-            sqlDataTypeDic[typeof(DateTime)] = SqlDbType.SmallDateTime;
+            sqlDataTypeDic[typeof(DateTime)] = SqlDbType.DateTime2;
             sqlDataTypeDic[typeof(Decimal)] = SqlDbType.Decimal;
             sqlDataTypeDic[typeof(Single)] = SqlDbType.Real;
             sqlDataTypeDic[typeof(Double)] = SqlDbType.Decimal;
