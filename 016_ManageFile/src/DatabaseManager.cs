@@ -28,8 +28,8 @@ namespace ManageFile
                 ResourceStrings = ResourceStrings.Substring(0, ResourceStrings.IndexOf("</StructureFile>") + "</StructureFile>".Length);
                 // Parsing starts at the first table tag. If that tag is missing, Substring gets -1
                 // and throws, which the catch below handles.
-                Xdocument = XDocument.Parse(ResourceStrings.Substring(ResourceStrings.IndexOf("<table>")));
-                XElement = Xdocument.Elements().Where(x => x.Attributes().Count() > 0).First();
+                Xdocument = XDocument.Parse(ResourceStrings.Substring(ResourceStrings.IndexOf("<table>"), ResourceStrings.IndexOf("</table>") + "</table>".Length - ResourceStrings.IndexOf("<table>")));
+                XElement = Xdocument.Root;
                 DataTable dataTable = ConvertToTable(XElement);
 
                 return dataTable;
