@@ -27,7 +27,8 @@ namespace ManageFile
 
         private void Form_Loaded(object sender, RoutedEventArgs e)
         {
-            FileGrid.DataSource = objData.LoadTable().DefaultView;
+            var table = objData.LoadTable();
+            if (table != null) FileGrid.DataSource = table.DefaultView;
 
             // Making the first row active lets Choose work without a click; an empty table leaves
             // ActiveRecord null, so Choose shows the warning.
