@@ -103,7 +103,7 @@ namespace ManageFile
                                     // The node for segment i-1 was found or created on the
                                     // previous pass of this loop, so it is looked up by that
                                     // segment and its prefix tag.
-                                    var parentParentItem = FindTreeViewItem(parentItem, parts[i - 1],
+                                    var parentParentItem = FindItemInItems(parentItem, parts[i - 1],
                                         string.Join(@"\", parts.Take(i).ToArray()));
                                     var newChild = new TreeViewItem();
                                     newChild.Header = paths1;
@@ -173,6 +173,21 @@ namespace ManageFile
                 // Subtrees expanded only to be searched are collapsed again when they hold no
                 // match.
                 subItem.IsExpanded = false;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Searches the Items collections directly, so nodes without generated containers are found.
+        /// </summary>
+        private static TreeViewItem FindItemInItems(TreeViewItem item, string header, string tag)
+        {
+            if (item.Header != null && item.Header.ToString() == header && item.Tag != null && item.Tag.ToString() == tag)
+                return item;
+            foreach (var child in item.Items.OfType<TreeViewItem>())
+            {
+                var found = FindItemInItems(child, header, tag);
+                if (found != null) return found;
             }
             return null;
         }
