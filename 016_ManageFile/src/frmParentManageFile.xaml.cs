@@ -121,6 +121,12 @@ namespace ManageFile
                     {
                         MessageBoxResult result = MessageBox.Show(ex.Message);
                     }
+                    finally
+                    {
+                        objComm.Dispose();
+                        objTrans.Dispose();
+                        objConn.Dispose();
+                    }
                 }
             }
             else
