@@ -16,11 +16,11 @@ namespace ToolEditCommand
         private void Application_Startup(object sender, StartupEventArgs e)
         {
 
-            // Fills StartupBase.SysObj by reference; if it stays null the handler returns before
-            // Shutdown, so no window opens.
+            // Fills StartupBase.SysObj by reference; if it stays null the application shuts down
+            // without opening a window.
             RemotingClient.InitClientRemoteObject(ref StartupBase.SysObj);
 
-            if (StartupBase.SysObj == null) return;
+            if (StartupBase.SysObj == null) { Current.Shutdown(); return; }
 
             try
             {
