@@ -102,7 +102,7 @@ namespace ToolEditCommand
 
         /// <summary>
         /// The image is round-tripped through a BMP encoding in memory. The returned Bitmap is
-        /// built over a stream that is disposed when this method returns.
+        /// a copy that does not depend on the stream, which is disposed when this method returns.
         /// </summary>
         public static System.Drawing.Bitmap ConvertBitMapImageToBitmap(System.Windows.Media.Imaging.BitmapSource bitmapSource)
         {
@@ -112,8 +112,11 @@ namespace ToolEditCommand
                 BitmapEncoder enc = new System.Windows.Media.Imaging.BmpBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(bitmapSource));
                 enc.Save(outStream);
-                System.Drawing.Bitmap ccto = new System.Drawing.Bitmap(outStream);
-                return ccto;
+                using (System.Drawing.Bitmap streamed = new System.Drawing.Bitmap(outStream))
+                {
+                    System.Drawing.Bitmap ccto = new System.Drawing.Bitmap(streamed);
+                    return ccto;
+                }
             }
         }
         /// <summary>
