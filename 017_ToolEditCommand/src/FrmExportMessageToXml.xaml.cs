@@ -121,11 +121,12 @@ namespace ToolEditCommand {
             sr.Close();
             string b = "<AssemblyName>";
             string e = "</AssemblyName>";
-            // This assumes the project file has an AssemblyName element. If it is absent, IndexOf
-            // gives -1 and Substring throws, which ScanMessageBox catches and which ends the whole
-            // scan.
+            // If the project file has no AssemblyName element, the project file name is used
+            // instead.
             int startIndex = csProj.IndexOf(b) + b.Length;
             int endIndex = csProj.IndexOf(e);
+            if (startIndex < b.Length || endIndex < startIndex)
+                return System.IO.Path.GetFileNameWithoutExtension(Path);
             return csProj.Substring(startIndex, endIndex - startIndex);
         }
         private string GetSubString(string text, string begin, string end) {
@@ -181,7 +182,7 @@ namespace ToolEditCommand {
 
                         B++;
                     }
-                    else if ((e > 0 && e < b) || (e > 0 && b <= 0)) {
+                    else if ((e > 0 && e < b) || (e > 0 && b <= 0) || (e == 0 && B > 0)) {
                         try {
                             s = s.Substring(e + 1);
                         }
@@ -217,10 +218,10 @@ namespace ToolEditCommand {
                 //Tinh tu sau` index 1 (2 ky tu dau la` id) -- tru di 1 ky tu "," cuoi
                 int index = 0;
                 // The last three pieces are taken to be trailing arguments. With four or fewer
-                // pieces, the second piece is used as the text.
+                // pieces, the second piece, or the only piece, is used as the text.
                 int endIndex = strParams.Length - 3;
                 if (endIndex <= 0)
-                    return strParams[1];
+                    return (strParams.Length > 1) ? strParams[1] : strParams[0];
 
                 if (strParams[endIndex].Contains("\"")) //truong hop ID, contro
                     endIndex--;
