@@ -48,9 +48,10 @@ namespace ToolEditCommand {
                     this.Close();
                 }
                 catch (Exception ex) {
-                    // When the connection fails, the full connection string, including the
+                    // When the connection fails, the connection string, without the
                     // password, is shown before the error message.
-                    MessageBox.Show(M_Connection_String);
+                    builder.Remove("Password");
+                    MessageBox.Show(builder.ConnectionString);
                     MessageBox.Show(ex.Message);
                 }
             }
