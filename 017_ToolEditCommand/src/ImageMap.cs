@@ -431,7 +431,7 @@ namespace ToolEditCommand
                             floodFiller.Bitmap = new EditableBitmap(bitmap, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                             floodFiller.Filled_Bitmap = new EditableBitmap(filled_bitmap, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
-                            Point pt = e1.GetPosition(this);
+                            Point pt = e1 != null ? e1.GetPosition(this) : new Point(y, x);
                             if (floodFiller.Bitmap != null)
                             {
                                 System.Drawing.Point pt1 = new System.Drawing.Point((int)pt.X, (int)pt.Y);
@@ -555,7 +555,7 @@ namespace ToolEditCommand
             {
                 return null;
             }
-            else if (x >= MapImage.Width || y >= MapImage.Height || m_bmp==null)
+            else if (x >= MapImage.Height || y >= MapImage.Width || m_bmp==null)
             {
                 return null;
             }
