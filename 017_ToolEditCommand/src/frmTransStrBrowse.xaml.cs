@@ -42,9 +42,15 @@ namespace ToolEditCommand
             // Opens the connection before the dictionary load, which needs it.
             this.GetConnectInfo();
 
-            // The whole dictionary is cached once; GetECaption and GetTitleECaption read Tables[0]
-            // and fail if this load failed and the set is empty.
+            // The whole dictionary is cached once; GetECaption and GetTitleECaption read Tables[0],
+            // and an empty table stands in if this load failed.
             dsLanguageDictionary = ExecuteDataSet("Select * From languagedictionary");
+            if (dsLanguageDictionary.Tables.Count == 0)
+            {
+                DataTable dtEmpty = dsLanguageDictionary.Tables.Add();
+                dtEmpty.Columns.Add("vcaption", typeof(string));
+                dtEmpty.Columns.Add("ecaption", typeof(string));
+            }
 
             // Quick mode translates every '|' section at once. Otherwise the text starts
             // untranslated and sections are translated one by one through the combo.
@@ -98,7 +104,7 @@ namespace ToolEditCommand
 
         /// <summary>
         /// Errors are shown in a message box rather than thrown, so callers get an empty DataSet
-        /// and indexing its Tables then fails.
+        /// and check its Tables before use.
         /// </summary>
         public DataSet ExecuteDataSet(String strCommand)
         {
@@ -295,6 +301,9 @@ namespace ToolEditCommand
             // translate.
             DataSet ds = ExecuteDataSet("Select menu_id, Ebrowse1, Ebrowse2 From Command; Select ma_dm, field2, full_field2 From dmdm;Select ma_bao_cao, ebrowse1 From dmbusinesscenter where user_id is null;Select ma_imex, ebrowse1 from dmimex;Select ma_imex, ebrowse2 from dmimexct");
 
+            if (ds.Tables.Count < 5)
+                return;
+
             ds.Tables[0].TableName = "command";
             ds.Tables[1].TableName = "dmdm";
             ds.Tables[2].TableName = "dmbusinesscenter";
@@ -338,10 +347,11 @@ namespace ToolEditCommand
 
                             // Table and column names come from the names set above and the SELECT
                             // result, and cannot be parameters.
-                            cmd.CommandText = "Update " + tablename + " Set " + field + "=@fieldvalue Where " + primary + "=@keyvalue";
+                            cmd.CommandText = "Update " + tablename + " Set " + field + "=@fieldvalue Where " + primary + "=@keyvalue and IsNull(" + field + ", '')=@oldvalue";
 
                             cmd.Parameters.Add("@fieldvalue", SqlDbType.NVarChar).Value = valueTransField;
                             cmd.Parameters.Add("@keyvalue", SqlDbType.VarChar).Value = ds.Tables[i].Rows[z][0].ToString();
+                            cmd.Parameters.Add("@oldvalue", SqlDbType.NVarChar).Value = valueField;
 
                             // One UPDATE per row and field, with no transaction, so a failure
                             // part-way leaves earlier rows already written.
@@ -388,6 +398,9 @@ namespace ToolEditCommand
             // there too.
             DataSet ds = ExecuteDataSet("Select ma_dm, caption2 From dmdm;Select ma_bao_cao, ten2 From dmbusinesscenter where user_id is null;Select ma_imex, ten2 From dmimex;Select ma_imex, ten2 From dmimexct;select (rtrim(filter_id) + rtrim(table_name) + rtrim(column_id)) as 'rtrim(filter_id) + rtrim(table_name) + rtrim(column_id)', caption2 from advfilter3 where available = 1 and showable = 1");
 
+            if (ds.Tables.Count < 5)
+                return;
+
             ds.Tables[0].TableName = "dmdm";
             ds.Tables[1].TableName = "dmbusinesscenter";
             ds.Tables[2].TableName = "dmimex";
@@ -419,10 +432,11 @@ namespace ToolEditCommand
                             SqlCommand cmd = new SqlCommand();
                             cmd.CommandType = CommandType.Text;
 
-                            cmd.CommandText = "Update " + tablename + " Set " + field + "=@fieldvalue Where " + primary + "=@keyvalue";
+                            cmd.CommandText = "Update " + tablename + " Set " + field + "=@fieldvalue Where " + primary + "=@keyvalue and IsNull(" + field + ", '')=@oldvalue";
 
                             cmd.Parameters.Add("@fieldvalue", SqlDbType.NVarChar).Value = valueTransField;
                             cmd.Parameters.Add("@keyvalue", SqlDbType.VarChar).Value = ds.Tables[i].Rows[z][0].ToString();
+                            cmd.Parameters.Add("@oldvalue", SqlDbType.NVarChar).Value = valueField;
 
                             ExecuteNonQuery(cmd);
                         }
@@ -539,9 +553,16 @@ namespace ToolEditCommand
                 DataTable dt = SplitStringBrowse(browse);
                 this.grdTransBrowse.DataSource = dt.DefaultView;
 
-                // Only this section of the translated text is replaced. It relies on
-                // txtTranEbrowse having at least index+1 sections.
+                // Only this section of the translated text is replaced. Sections missing from
+                // txtTranEbrowse are first taken from the source text.
                 string[] arrEBrowse = this.txtTranEbrowse.Text.Split(new char[] { '|' });
+                string[] arrSource = this.txtEbrowse.Text.Split(new char[] { '|' });
+                if (arrEBrowse.Length < arrSource.Length)
+                {
+                    int n = arrEBrowse.Length;
+                    Array.Resize(ref arrEBrowse, arrSource.Length);
+                    Array.Copy(arrSource, n, arrEBrowse, n, arrSource.Length - n);
+                }
                 arrEBrowse[index] = browse;
                 this.txtTranEbrowse.Text = string.Join("|", arrEBrowse);
             }
