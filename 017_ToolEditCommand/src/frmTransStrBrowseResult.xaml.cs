@@ -37,17 +37,24 @@ namespace ToolEditCommand
         {
             Infragistics.Windows.DataPresenter.ExcelExporter.DataPresenterExcelExporter exporter = new Infragistics.Windows.DataPresenter.ExcelExporter.DataPresenterExcelExporter();
 
-            if (g_type == 0)
+            try
             {
-                // The path is fixed. The export fails if drive D is absent or not writable.
-                exporter.Export(this.grdFieldNotTrans, @"D:\FieldNotTranslate.xls", Infragistics.Documents.Excel.WorkbookFormat.Excel97To2003);
-                MessageBox.Show("Export excel finish (D:\\FieldNotTranslate.xls)", "Export excel", MessageBoxButton.OK, MessageBoxImage.Asterisk);
-            }
+                if (g_type == 0)
+                {
+                    // The path is fixed. The export fails if drive D is absent or not writable.
+                    exporter.Export(this.grdFieldNotTrans, @"D:\FieldNotTranslate.xls", Infragistics.Documents.Excel.WorkbookFormat.Excel97To2003);
+                    MessageBox.Show("Export excel finish (D:\\FieldNotTranslate.xls)", "Export excel", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                }
 
-            if(g_type==1)
+                if(g_type==1)
+                {
+                    exporter.Export(this.grdFieldNotTrans, @"D:\TitleNotTranslate.xls", Infragistics.Documents.Excel.WorkbookFormat.Excel97To2003);
+                    MessageBox.Show("Export excel finish (D:\\TitleNotTranslate.xls)", "Export excel", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                }
+            }
+            catch (System.Exception ex)
             {
-                exporter.Export(this.grdFieldNotTrans, @"D:\TitleNotTranslate.xls", Infragistics.Documents.Excel.WorkbookFormat.Excel97To2003);
-                MessageBox.Show("Export excel finish (D:\\TitleNotTranslate.xls)", "Export excel", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBox.Show(ex.Message, "Export excel", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }
