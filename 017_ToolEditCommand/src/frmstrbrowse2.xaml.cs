@@ -520,10 +520,23 @@ namespace ToolEditCommand
             }
         }
 
+        private void SyncListFieldFromGrid()
+        {
+            DataView view = this.GrdListStrBrowse.DataSource as DataView;
+            if (view == null) return;
+            List<string> columnsNames = new List<string>();
+            foreach (DataColumn DataColumn in view.Table.Columns)
+                columnsNames.Add(DataColumn.ColumnName);
+            this.ListField = this.GrdListStrBrowse.Records.OfType<DataRecord>()
+                .Where(r => !r.IsAddRecord && r.DataItem is DataRowView)
+                .Select(r => getObject<ColumnInfo>(((DataRowView)r.DataItem).Row, columnsNames)).ToList();
+        }
+
         private void Form_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.F8)
             {
+                this.SyncListFieldFromGrid();
                 if (this.ListField.Count == 0) return;
                 int rcActive;
                 if (!int.TryParse(_rcActive, out rcActive) || rcActive < 0 || rcActive >= this.ListField.Count) return;
@@ -568,6 +581,7 @@ namespace ToolEditCommand
         {
             int rc = 0;
             bool dataChange = false;
+            if (e.Key == Key.Prior || e.Key == Key.Next) this.SyncListFieldFromGrid();
             if (e.Key == Key.Prior)
             {
                 // _curRcActive holds the record that was active before the latest activation; by
@@ -596,7 +610,7 @@ namespace ToolEditCommand
                 {
                     if (this._curRcActive != string.Empty) rc = int.Parse(this._curRcActive);
                     // Moving down is allowed only when a record exists below the current one.
-                    if (this._curRcActive != string.Empty && rc >= 0 && rc < this.GrdListStrBrowse.Records.Count - 1)
+                    if (this._curRcActive != string.Empty && rc >= 0 && rc < this.ListField.Count - 1)
                     {
                         var cif = this.ListField[rc];
                         var cifNext = this.ListField[rc + 1];
