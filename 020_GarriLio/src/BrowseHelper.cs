@@ -255,7 +255,7 @@ namespace GarriLio
                         // matches the part after the colon, the lookup uses the part before it
                         // instead. For example, "stt_rec_goc:stt_rec" sends a click on stt_rec to
                         // stt_rec_goc. Only the first matching entry is used.
-                        var line = temp.Where(x => x.Split(':')[1].Trim().Equals(fieldname)).FirstOrDefault();
+                        var line = temp.Where(x => x.Split(':').Length > 1 && x.Split(':')[1].Trim().Equals(fieldname)).FirstOrDefault();
                         if (!string.IsNullOrEmpty(line)) fieldname = line.Split(':')[0].Trim();
                     }
                 }
@@ -268,7 +268,7 @@ namespace GarriLio
                     {
                         //2   stt_rec_goc:stt_rec;ma_ct_goc  (nghiep vu khac)
                         var temp = row["candrilldown"].ToString().Trim().Split(';');
-                        var line = temp.Where(x => x.Split(':')[1].Trim().Equals(fieldname)).FirstOrDefault();
+                        var line = temp.Where(x => x.Split(':').Length > 1 && x.Split(':')[1].Trim().Equals(fieldname)).FirstOrDefault();
                         if (!string.IsNullOrEmpty(line)) fieldname = line.Split(':')[0].Trim();
                     }
                 }
@@ -454,7 +454,7 @@ namespace GarriLio
                 {
                     //2   stt_rec_goc:stt_rec;ma_ct_goc  (nghiep vu khac)
                     var temp = row["candrilldown"].ToString().Trim().Split(';');
-                    var line = temp.Where(x => x.Split(':')[1].Trim().Equals(field)).FirstOrDefault();
+                    var line = temp.Where(x => x.Split(':').Length > 1 && x.Split(':')[1].Trim().Equals(field)).FirstOrDefault();
                     if (!string.IsNullOrEmpty(line)) field = line.Split(':')[0].Trim();
                 }
             }
@@ -535,8 +535,7 @@ namespace GarriLio
                 // calling a module.
                 if (detail[0].key.Equals("type_link"))
                 {
-                    var newIndex = prensenter.Record.DataItemIndex;
-                    var open_link = ((browse.Records[newIndex] as DataRecord).Cells["link_tra_cuu"].Value).ToString();
+                    var open_link = ((prensenter.Record as DataRecord).Cells["link_tra_cuu"].Value).ToString();
                     Process.Start(open_link);
 
                 }
