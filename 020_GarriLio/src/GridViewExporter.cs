@@ -53,9 +53,12 @@ namespace GarriLio
         /// the original view after saving.
         /// </summary>
         public void Export(XamDataGrid xamDataGrid, string FileName, bool isShowAll, bool showExcel) {
+            DataView viewTable = null;
+            FieldSortDescription[] arrFieldSortDescription = null;
             try {
                 M_HEIGHT_ROW_EX = Convert.ToInt32(StartupBase.SysObj.GetOption("M_HEIGHT_ROW_EX"));
                 M_HEIGHT_HEAD_EX = Convert.ToInt32(StartupBase.SysObj.GetOption("M_HEIGHT_HEAD_EX"));
+                fieldFormats.Clear();
                 // Only fields of the first field layout that are visible are exported; their order
                 // here sets the spreadsheet column order.
                 lstFieldVisible = xamDataGrid.FieldLayouts[0].Fields.Where(b => b.Visibility == Visibility.Visible).ToList();
@@ -83,7 +86,7 @@ namespace GarriLio
                 DataRecord[] arrayDataItem = FilteredDataRecords.ToArray();
 
                 DataTable tbSource = (xamDataGrid.DataSource as DataView).ToTable();
-                DataView viewTable = xamDataGrid.DataSource as DataView;
+                viewTable = xamDataGrid.DataSource as DataView;
                 // When both link columns exist, each non-blank "link_tra_cuu" turns its row's
                 // "type_link" into a HYPERLINK formula. MakeWorkSheetRow later applies that text
                 // as a formula instead of a value.
@@ -105,7 +108,7 @@ namespace GarriLio
                 xamDataGrid.DataSource = tbSource.DefaultView;
                 tbSource.AcceptChanges();
 
-                FieldSortDescription[] arrFieldSortDescription = null;
+                arrFieldSortDescription = null;
                 // With isShowAll the sort is removed during export so rows come out in source
                 // order, then restored after export.
                 if(isShowAll) {
@@ -136,6 +139,7 @@ namespace GarriLio
                     foreach(FieldSortDescription fsd in arrFieldSortDescription) {
                         xamDataGrid.FieldLayouts[0].SortedFields.Add(fsd);
                     }
+                    arrFieldSortDescription = null;
                 }
                 excelWorkbook.Save(FileName);
 
@@ -147,8 +151,17 @@ namespace GarriLio
                 // Restores the caller's original view so the formula text does not stay in the
                 // grid.
                 xamDataGrid.DataSource = viewTable;
+                viewTable = null;
             } catch(Exception) {
                 ExMessageBox.Show(-6001, "Không thể lưu tập tin!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            } finally {
+                if(arrFieldSortDescription != null) {
+                    foreach(FieldSortDescription fsd in arrFieldSortDescription) {
+                        xamDataGrid.FieldLayouts[0].SortedFields.Add(fsd);
+                    }
+                }
+                if(viewTable != null)
+                    xamDataGrid.DataSource = viewTable;
             }
         }
         /// <summary>
@@ -157,6 +170,7 @@ namespace GarriLio
         /// </summary>
         public void Export(XamDataGrid xamDataGrid, Stream FileStreamLocation) {
             try {
+                fieldFormats.Clear();
                 lstFieldVisible = xamDataGrid.FieldLayouts[0].Fields.Where(b => b.Visibility == Visibility.Visible).ToList();
                 foreach(var field in lstFieldVisible) {
                     if(field.Tag == null)
@@ -186,6 +200,7 @@ namespace GarriLio
         /// </summary>
         public void Export(XamDataGrid xamDataGrid, Stream FileStreamLocation, string FileName) {
             try {
+                fieldFormats.Clear();
                 lstFieldVisible = xamDataGrid.FieldLayouts[0].Fields.Where(b => b.Visibility == Visibility.Visible).ToList();
                 foreach(var field in lstFieldVisible) {
                     if(field.Tag == null)
@@ -538,33 +553,38 @@ namespace GarriLio
 
             if(record.GetType() == typeof(DataRecord) && dataRecord != null) {
                 if(!isShowAll) {
-                    for(int i = 0; i < lstFieldVisible.Count; i++) {
-                        if(!dataRecord.Cells[lstFieldVisible[i].Index].Field.IsExpandableResolved) {
-                            if(dataRecord.Cells[lstFieldVisible[i].Index].Field.DataType.Equals(typeof(string))) {
-                                // "type_link" cells hold HYPERLINK formula text, applied as a
-                                // formula; blank links leave the cell empty.
-                                if(lstFieldVisible[i].ToString().Contains("type_link")) {
-                                    string link = dataRecord.Cells[lstFieldVisible[i].Index].Value.ToString().Trim();
-                                    if(!string.IsNullOrEmpty(link))
+                    var fields = dataRecord.FieldLayout.Fields.Where(b => b.Visibility == Visibility.Visible).ToList();
+                    for(int i = 0; i < fields.Count; i++) {
+                        if(!fieldFormats.ContainsKey(fields[i]))
+                            fieldFormats.Add(fields[i], fields[i].Tag == null ? null : BrowseHelper.GetExcelFormatString(fields[i].Tag.ToString()));
+                        if(!dataRecord.Cells[fields[i].Index].Field.IsExpandableResolved) {
+                            if(dataRecord.Cells[fields[i].Index].Field.DataType.Equals(typeof(string))) {
+                                // HYPERLINK formula text in "type_link" cells is applied as a
+                                // formula, other text as a value; blank links leave the cell empty.
+                                if(fields[i].ToString().Contains("type_link")) {
+                                    string link = dataRecord.Cells[fields[i].Index].Value.ToString().Trim();
+                                    if(link.StartsWith("=HYPERLINK("))
                                         excelWorkSheetRow.Cells[i + level].ApplyFormula(link);
+                                    else if(!string.IsNullOrEmpty(link))
+                                        excelWorkSheetRow.Cells[i + level].Value = link;
                                 } else
-                                    excelWorkSheetRow.Cells[i + level].Value = dataRecord.Cells[lstFieldVisible[i].Index].Value.ToString().Trim();
+                                    excelWorkSheetRow.Cells[i + level].Value = dataRecord.Cells[fields[i].Index].Value.ToString().Trim();
                             } else
-                                excelWorkSheetRow.Cells[i + level].Value = dataRecord.Cells[lstFieldVisible[i].Index].Value;
+                                excelWorkSheetRow.Cells[i + level].Value = dataRecord.Cells[fields[i].Index].Value;
 
                             // Date editor fields use the current culture's short date pattern,
                             // ahead of any field format.
-                            if(lstFieldVisible[i].Settings.EditorStyle != null && lstFieldVisible[i].Settings.EditorStyle.TargetType.Name.Equals("DateTextBox"))
+                            if(fields[i].Settings.EditorStyle != null && fields[i].Settings.EditorStyle.TargetType.Name.Equals("DateTextBox"))
                                 excelWorkSheetRow.Cells[i + level].CellFormat.FormatString = System.Threading.Thread.CurrentThread.CurrentCulture.DateTimeFormat.ShortDatePattern;
-                            else if(!string.IsNullOrEmpty(fieldFormats[lstFieldVisible[i]])) {
-                                string formatCell = fieldFormats[lstFieldVisible[i]];
+                            else if(!string.IsNullOrEmpty(fieldFormats[fields[i]])) {
+                                string formatCell = fieldFormats[fields[i]];
                                 if(formatCell.Equals("HL")) {
                                     excelWorkSheetRow.Cells[i + level].CellFormat.Alignment = HorizontalCellAlignment.Left;
                                 } else if(formatCell.Equals("HC")) {
                                     excelWorkSheetRow.Cells[i + level].CellFormat.Alignment = HorizontalCellAlignment.Center;
                                 } else if(formatCell.Equals("HR")) {
                                     excelWorkSheetRow.Cells[i + level].CellFormat.Alignment = HorizontalCellAlignment.Right;
-                                } else if(lstFieldVisible[i].Settings.EditorStyle != null && lstFieldVisible[i].Settings.EditorStyle.TargetType.Name.Equals("XamNumericEditor")) {
+                                } else if(fields[i].Settings.EditorStyle != null && fields[i].Settings.EditorStyle.TargetType.Name.Equals("XamNumericEditor")) {
                                     excelWorkSheetRow.Cells[i + level].CellFormat.FormatString = formatCell.Substring(formatCell.IndexOf("{0:") + 3, formatCell.Length - formatCell.IndexOf("{0:") - 3 - 1);
                                 }
                             }
