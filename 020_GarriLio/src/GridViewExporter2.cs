@@ -31,6 +31,8 @@ namespace GarriLio
 
 		private List<Field> lstFieldVisible2;
 
+		private bool masterRowsRepeated;
+
 		/// <summary>
 		/// Keyed by field across both grids; a field is added once per export, so calling Export
 		/// twice on the same instance throws on the duplicate key.
@@ -75,6 +77,7 @@ namespace GarriLio
 				}
 				// Row index of the next worksheet row; every Make method reads it and advances it.
 				excelWorksheetCounter = 0;
+				masterRowsRepeated = false;
 				if (FileName.EndsWith(".xlsx"))
 				{
 					excelWorkbook = new Workbook(WorkbookFormat.Excel2007);
@@ -302,9 +305,12 @@ namespace GarriLio
 									int index = worksheetRow.Index;
 									obj[4] = index.ToString();
 									obj[5] = ")";
-									// Replaces the summary value with a SUM from row 1 down to
+									// Unless master rows were repeated, replaces the summary value with a SUM from row 1 down to
 									// this row's 0-based index, e.g. "=SUM(C1:C12)" on index 12.
-									worksheetCell.ApplyFormula(string.Concat(obj));
+									if (!masterRowsRepeated)
+									{
+										worksheetCell.ApplyFormula(string.Concat(obj));
+									}
 								}
 							}
 						}
@@ -427,6 +433,10 @@ namespace GarriLio
 					text += $" AND {text2} = '{((record as DataRecord).DataItem as DataRowView)[text2].ToString().Replace("'", "''")}'";
 				}
 				DataRow[] array2 = (records2.DataPresenter.DataSource as DataView).Table.Select(text);
+				if (array2.Length > 1)
+				{
+					masterRowsRepeated = true;
+				}
 				// A master record with no detail rows is still written once, with only its master
 				// columns.
 				if (array2.Length == 0)
