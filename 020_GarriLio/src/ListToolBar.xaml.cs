@@ -528,12 +528,13 @@ namespace GarriLio
                                 frame.frmBrw.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
                                 new Action(() =>
                                 {
-                                    frame.frmBrw.GrdBrowse.ActiveRecord = frame.frmBrw.GrdBrowse.Records[0];
+                                    if (frame.frmBrw.GrdBrowse.Records.Count > 0)
+                                        frame.frmBrw.GrdBrowse.ActiveRecord = frame.frmBrw.GrdBrowse.Records[0];
                                 }));
                             }
-                            catch (Exception)
+                            catch (Exception exSet)
                             {
-
+                                ErrorLog.CatchMessage(exSet);
                             }
                         }
 
