@@ -386,7 +386,8 @@ namespace GarriLio.SM.FormBrowse
 
         private void frmBrw_PreviewKeyUp(object sender, KeyEventArgs e)
         {
-            IsCtrlKey = false;
+            if (e.Key != Key.F5 && e.Key != Key.F6 && e.Key != Key.F10 && e.Key != Key.F12 && e.Key != Key.LeftCtrl && e.Key != Key.RightCtrl)
+                IsCtrlKey = false;
         }
 
         #region SetActiveRecord
@@ -673,8 +674,10 @@ namespace GarriLio.SM.FormBrowse
             // for that culture.
             oForm.Language = XmlLanguage.GetLanguage(System.Threading.Thread.CurrentThread.CurrentCulture.Name);
             FieldLayout fLayout = SysFunc.CreateFieldLayout(oForm.GrdBrowse, strBrowse, dt);
+            oForm.GrdBrowse.FieldLayouts.Clear();
             oForm.GrdBrowse.FieldLayouts.Add(fLayout);
 
+            oForm.KeyUp -= new KeyEventHandler(GrdBrowse_KeyUp);
             oForm.KeyUp += new KeyEventHandler(GrdBrowse_KeyUp);
 
         }
@@ -692,10 +695,11 @@ namespace GarriLio.SM.FormBrowse
 
         void GrdBrowse_KeyUp(object sender, KeyEventArgs e)
         {
-            // Any KeyUp_All subscriber turns off every key dispatch below. On this path only
-            // KeyDownMe is cleared, and IsCtrlKey is left as it was.
+            // Any KeyUp_All subscriber gets the key instead of every key dispatch below. On this
+            // path only KeyDownMe is cleared, and IsCtrlKey is left as it was.
             if (KeyUp_All != null)
             {
+                KeyUp_All(this, e);
                 KeyDownMe = false;
                 return;
             }
