@@ -732,19 +732,19 @@ namespace GarriLio.SM.FormBrowse1
                             // stringFormat is passed to double.ToString here, so it must be a
                             // numeric format. For example, "N2" on a sum of 1234.5 gives
                             // "1,234.50" under en-US.
-                            result = Convert.ToDouble(dt.Compute("Sum(" + fieldName + ")", strFilter)).ToString(stringFormat);
+                            result = FormatComputed(dt.Compute("Sum(" + fieldName + ")", strFilter), stringFormat);
                             break;
                         case "Average":
-                            result = Convert.ToDouble(dt.Compute("Avg(" + fieldName + ")", strFilter)).ToString(stringFormat);
+                            result = FormatComputed(dt.Compute("Avg(" + fieldName + ")", strFilter), stringFormat);
                             break;
                         case "Count":
                             result = Convert.ToDouble(dt.Compute("Count(" + fieldName + ")", strFilter)).ToString(stringFormat);
                             break;
                         case "Maximum":
-                            result = Convert.ToDouble(dt.Compute("Max(" + fieldName + ")", strFilter)).ToString(stringFormat);
+                            result = FormatComputed(dt.Compute("Max(" + fieldName + ")", strFilter), stringFormat);
                             break;
                         case "Minimum":
-                            result = Convert.ToDouble(dt.Compute("Min(" + fieldName + ")", strFilter)).ToString(stringFormat);
+                            result = FormatComputed(dt.Compute("Min(" + fieldName + ")", strFilter), stringFormat);
                             break;
                     }
 
@@ -759,6 +759,11 @@ namespace GarriLio.SM.FormBrowse1
                         });
                 }
             }
+        }
+
+        private static string FormatComputed(object value, string format)
+        {
+            return value == null || value == DBNull.Value ? string.Empty : Convert.ToDouble(value).ToString(format);
         }
 
         /// <summary>
