@@ -534,7 +534,11 @@ namespace GarriLio.SM.FormBrowse2
         {
             // Any KeyUp_All subscriber suppresses dispatch of all F1 to F12 events from this
             // handler.
-            if (KeyUp_All != null) return;
+            if (KeyUp_All != null)
+            {
+                KeyUp_All(this, e);
+                return;
+            }
             switch (e.Key)
             {
                 case Key.F1:
@@ -721,19 +725,19 @@ namespace GarriLio.SM.FormBrowse2
                         switch (kindSum.Name)
                         {
                             case "Sum":
-                                value = Convert.ToDouble(dv.ToTable().Compute("Sum(" + fieldNames[i] + ")", currFilter)).ToString(stringFormat);
+                                value = FormatComputed(dv.ToTable().Compute("Sum(" + fieldNames[i] + ")", currFilter), stringFormat);
                                 break;
                             case "Average":
-                                value = Convert.ToDouble(dv.ToTable().Compute("Avg(" + fieldNames[i] + ")", currFilter)).ToString(stringFormat);
+                                value = FormatComputed(dv.ToTable().Compute("Avg(" + fieldNames[i] + ")", currFilter), stringFormat);
                                 break;
                             case "Count":
                                 value = Convert.ToDouble(dv.ToTable().Compute("Count(" + fieldNames[i] + ")", currFilter)).ToString(stringFormat);
                                 break;
                             case "Maximum":
-                                value = Convert.ToDouble(dv.ToTable().Compute("Max(" + fieldNames[i] + ")", currFilter)).ToString(stringFormat);
+                                value = FormatComputed(dv.ToTable().Compute("Max(" + fieldNames[i] + ")", currFilter), stringFormat);
                                 break;
                             case "Minimum":
-                                value = Convert.ToDouble(dv.ToTable().Compute("Min(" + fieldNames[i] + ")", currFilter)).ToString(stringFormat);
+                                value = FormatComputed(dv.ToTable().Compute("Min(" + fieldNames[i] + ")", currFilter), stringFormat);
                                 break;
                         }
 
@@ -746,6 +750,11 @@ namespace GarriLio.SM.FormBrowse2
                         });
                     }
                 }
+        }
+        private static string FormatComputed(object computed, string stringFormat)
+        {
+            if (computed == null || computed == DBNull.Value) return string.Empty;
+            return Convert.ToDouble(computed).ToString(stringFormat);
         }
         public void AddValueSummary(string[] fieldNames, string[] value)
         {
