@@ -70,6 +70,8 @@ namespace GarriLio.SM.FormBrowseDynamic
         public static string ten_bang = "";
         public static string nhom_mau="";
         public static string idtemplate = "";
+        string myProcedure;
+        string myNhomMau;
 
         public event Form_Loaded FormBrowse_Loaded;
 
@@ -178,6 +180,8 @@ namespace GarriLio.SM.FormBrowseDynamic
             procedure = _procedure;
             ten_bang = _ten_bang;
             nhom_mau = _nhom_mau;
+            myProcedure = _procedure;
+            myNhomMau = _nhom_mau;
 
 
             // Picks one template: the current user's row from dmbcuser when one exists
@@ -250,10 +254,10 @@ namespace GarriLio.SM.FormBrowseDynamic
             string sql = "select TOP 1 a.* from dynamicreport a LEFT JOIN dmbcuser b ON a.[procedure] = b.ma_file AND a.id = b.id" +
                 "\tAND b.user_name LIKE @user where a.[procedure] LIKE @procedure AND (ISNULL(a.nhom_mau, '') = '' OR dbo.ListExist(@Nhom_mau, a.nhom_mau, ';') = 1) AND a.lan = @lan ORDER BY ISNULL(b.id, -1) DESC, [default] DESC";
             SqlCommand cmd = new SqlCommand(sql);
-            cmd.Parameters.Add("@procedure", SqlDbType.NVarChar).Value = procedure;
+            cmd.Parameters.Add("@procedure", SqlDbType.NVarChar).Value = myProcedure ?? procedure;
             cmd.Parameters.Add("@lan", SqlDbType.NVarChar).Value = StartupBase.M_LAN;
             cmd.Parameters.Add("@user", SqlDbType.NVarChar).Value = User.M_User_Name;
-            cmd.Parameters.Add("@Nhom_mau", SqlDbType.NVarChar).Value = nhom_mau;
+            cmd.Parameters.Add("@Nhom_mau", SqlDbType.NVarChar).Value = myNhomMau ?? nhom_mau;
 
             DataTable dt = Sql.ExcuteReader(cmd).Tables[0];
 
@@ -804,7 +808,10 @@ namespace GarriLio.SM.FormBrowseDynamic
         public void UpdateSumaryFields(string _procedure)
         {
             if (!string.IsNullOrEmpty(_procedure))
+            {
                 procedure = _procedure;
+                myProcedure = _procedure;
+            }
 
             if (DataGrid.FieldLayoutSettings.HeaderPrefixAreaStyle == (Style)DataGrid.FindResource("StyleHeaderPrefixAreaForGroup"))
                 DataGrid.FieldLayoutSettings.HeaderPrefixAreaStyle = null;
@@ -835,6 +842,7 @@ namespace GarriLio.SM.FormBrowseDynamic
             // KeyDownMe is reset; IsCtrlKey is left as it is.
             if (KeyUp_All != null)
             {
+                KeyUp_All(this, new EventArgs());
                 KeyDownMe = false;
                 return;
             }
