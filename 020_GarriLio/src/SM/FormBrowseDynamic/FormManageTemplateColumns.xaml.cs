@@ -162,11 +162,11 @@ namespace GarriLio.SM.FormBrowseDynamic
                 {
                     if (ExMessageBox.Show(-3002, "Có chắc chắn xóa không?", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
                     {
-                        // Matches on ma_mau, so every row with that code for this procedure and
+                        // Matches on id, so only the selected row for this procedure and
                         // language is removed.
-                        SqlCommand sqlcomDelete = new SqlCommand("DELETE dynamicreport WHERE [procedure] = @procedure AND ma_mau = @ma_mau AND LAN = @lan;");
+                        SqlCommand sqlcomDelete = new SqlCommand("DELETE dynamicreport WHERE [procedure] = @procedure AND id = @id AND LAN = @lan;");
                         sqlcomDelete.Parameters.Add("@procedure", SqlDbType.NVarChar).Value = FormBrowseDynamic.procedure;
-                        sqlcomDelete.Parameters.Add("@ma_mau", SqlDbType.NVarChar).Value = dr["ma_mau"].ToString();
+                        sqlcomDelete.Parameters.Add("@id", SqlDbType.Int).Value = dr["id"];
                         sqlcomDelete.Parameters.Add("@lan", SqlDbType.NVarChar).Value = StartupBase.M_LAN ?? "";
                         Sql.ExcuteNonQuery(sqlcomDelete);
                         // Drops the row from the bound view without a reload.
