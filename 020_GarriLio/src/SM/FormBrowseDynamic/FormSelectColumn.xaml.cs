@@ -69,9 +69,9 @@ namespace GarriLio.SM.FormBrowseDynamic
             tbLstCol.Columns.Add("col_pair", typeof(string));
 
             // lstColumnUsed holds entries separated by ';', each shaped like
-            // "field:h=Heading:j=col|table|key:...". An empty string still yields one row with an
-            // empty field. Each row's position is its index in this string.
-            string[] _arryCol = lstColumnUsed.Split(';');
+            // "field:h=Heading:j=col|table|key:...". Empty entries are skipped, so an empty string
+            // yields no rows. Each row's position is its index in this string.
+            string[] _arryCol = lstColumnUsed.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < _arryCol.Length; i++)
             {
                 string _col = _arryCol[i];
