@@ -137,6 +137,11 @@ namespace GarriLio.SM.FormBrowseDynamic
         private void ConfirmGridView_OnOk(object sender, RoutedEventArgs e)
         {
             DataView dv = GrdListSubCol.DataSource as DataView;
+            if (dv == null)
+            {
+                Close();
+                return;
+            }
             
             // When the clicked row belongs to tbUsed itself, new columns are inserted right after
             // it; otherwise they are appended after the highest position.
