@@ -634,19 +634,19 @@ namespace GarriLio.SM.FormBrowseHDDT
                                 // view shows now. The result text becomes the summary's
                                 // StringFormat, so the row shows a fixed number. It is not
                                 // recalculated when the grid is later filtered or edited.
-                                val = Convert.ToDouble(dtv.ToTable().Compute("Sum(" + fieldNames[zz] + ")", filterK)).ToString(stringFormat);
+                                val = FormatComputed(dtv.ToTable().Compute("Sum(" + fieldNames[zz] + ")", filterK), stringFormat);
                                 break;
                             case "Average":
-                                val = Convert.ToDouble(dtv.ToTable().Compute("Avg(" + fieldNames[zz] + ")", filterK)).ToString(stringFormat);
+                                val = FormatComputed(dtv.ToTable().Compute("Avg(" + fieldNames[zz] + ")", filterK), stringFormat);
                                 break;
                             case "Count":
                                 val = Convert.ToDouble(dtv.ToTable().Compute("Count(" + fieldNames[zz] + ")", filterK)).ToString(stringFormat);
                                 break;
                             case "Maximum":
-                                val = Convert.ToDouble(dtv.ToTable().Compute("Max(" + fieldNames[zz] + ")", filterK)).ToString(stringFormat);
+                                val = FormatComputed(dtv.ToTable().Compute("Max(" + fieldNames[zz] + ")", filterK), stringFormat);
                                 break;
                             case "Minimum":
-                                val = Convert.ToDouble(dtv.ToTable().Compute("Min(" + fieldNames[zz] + ")", filterK)).ToString(stringFormat);
+                                val = FormatComputed(dtv.ToTable().Compute("Min(" + fieldNames[zz] + ")", filterK), stringFormat);
                                 break;
                             default:
                                 break;
@@ -663,6 +663,13 @@ namespace GarriLio.SM.FormBrowseHDDT
                     }
                 }
             }
+        }
+
+        private static string FormatComputed (object computed, string stringFormat)
+        {
+            if (computed == null || computed == DBNull.Value)
+                return string.Empty;
+            return Convert.ToDouble(computed).ToString(stringFormat);
         }
 
         /// <summary>
