@@ -205,11 +205,13 @@ namespace GarriLio.SM.FormBrowseHDDT
                         {
                             if ((grd.ActiveRecord as Infragistics.Windows.DataPresenter.DataRecord).DataItem == null) { continue; }
 
-                            filter += string.Format(" AND {0} = '{1}'", s, ((grd.ActiveRecord as Infragistics.Windows.DataPresenter.DataRecord).DataItem as DataRowView)[s].ToString());
+                            filter += string.Format(" AND {0} = '{1}'", s, ((grd.ActiveRecord as Infragistics.Windows.DataPresenter.DataRecord).DataItem as DataRowView)[s].ToString().Replace("'", "''"));
                         }
 
                         if (constCtFilter.Length > 0)
                             filter = filter + " and " + constCtFilter;   
+
+                        ObrowseViewCt.RowFilter = filter;
                     }
                 }
 
