@@ -386,19 +386,19 @@ namespace GarriLio.SM.FormBrowseHDDT2
                     switch (kindSum.Name)
                     {
                         case "Sum":
-                            totalValue = Convert.ToDouble(dtTmp.Compute("Sum(" + fieldNames[i] + ")", filter1)).ToString(stringFormat);
+                            totalValue = ToDoubleOrZero(dtTmp.Compute("Sum(" + fieldNames[i] + ")", filter1)).ToString(stringFormat);
                             break;
                         case "Average":
-                            totalValue = Convert.ToDouble(dtTmp.Compute("Avg(" + fieldNames[i] + ")", filter1)).ToString(stringFormat);
+                            totalValue = ToDoubleOrZero(dtTmp.Compute("Avg(" + fieldNames[i] + ")", filter1)).ToString(stringFormat);
                             break;
                         case "Count":
                             totalValue = Convert.ToDouble(dtTmp.Compute("Count(" + fieldNames[i] + ")", filter1)).ToString(stringFormat);
                             break;
                         case "Maximum":
-                            totalValue = Convert.ToDouble(dtTmp.Compute("Max(" + fieldNames[i] + ")", filter1)).ToString(stringFormat);
+                            totalValue = ToDoubleOrZero(dtTmp.Compute("Max(" + fieldNames[i] + ")", filter1)).ToString(stringFormat);
                             break;
                         case "Minimum":
-                            totalValue = Convert.ToDouble(dtTmp.Compute("Min(" + fieldNames[i] + ")", filter1)).ToString(stringFormat);
+                            totalValue = ToDoubleOrZero(dtTmp.Compute("Min(" + fieldNames[i] + ")", filter1)).ToString(stringFormat);
                             break;
                     }
 
@@ -416,6 +416,11 @@ namespace GarriLio.SM.FormBrowseHDDT2
                 }
             }
 
+        }
+
+        private static double ToDoubleOrZero(object value)
+        {
+            return value == null || value == DBNull.Value ? 0 : Convert.ToDouble(value);
         }
 
         /// <summary>
