@@ -353,6 +353,7 @@ namespace GarriLio.SM.FrameBrowse
                                     {
                                         int t = 0;
                                         DataRecord d = frmBrw.GrdBrowse.Records[j] as DataRecord;
+                                        if (d == null) continue;
                                         foreach (string f in fields) 
                                         {
                                             // Key values are formatted the same way as in
