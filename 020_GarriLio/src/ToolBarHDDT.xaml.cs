@@ -118,8 +118,8 @@ namespace GarriLio
         {
             var s = (ToolBarHDDT)dependencyObject;
 
-            // The buttons are disabled only when the count is zero or below, and a later positive
-            // count does not re-enable them. The default -1 does not raise this callback, so the
+            // The buttons are disabled when the count is zero or below, and a later positive
+            // count re-enables them. The default -1 does not raise this callback, so the
             // buttons stay enabled until a value is set.
             if(s.NumberRecord <= 0)
             {
@@ -129,6 +129,14 @@ namespace GarriLio
                 (s.FindName("btnReplace") as Button).IsEnabled = false;
                 (s.FindName("btnView") as Button).IsEnabled = false;
             }    
+            else
+            {
+                (s.FindName("btnReleased") as Button).IsEnabled = true;
+                (s.FindName("btnAdjusted") as Button).IsEnabled = true;
+                (s.FindName("btnCancelling") as Button).IsEnabled = true;
+                (s.FindName("btnReplace") as Button).IsEnabled = s.Cm_Replace != null || !s.IsLoaded;
+                (s.FindName("btnView") as Button).IsEnabled = true;
+            }
         }
 
         #endregion
