@@ -69,7 +69,7 @@ namespace GarriLio
                 {
                     SqlCommand oCmd = new SqlCommand("exec dbo.CheckExistListId @ma_dm, @value");
                     oCmd.Parameters.Add("@ma_dm", SqlDbType.Char).Value = this.ListId;
-                    oCmd.Parameters.Add("@value", SqlDbType.Char).Value = this.txtNewValue.Text;
+                    oCmd.Parameters.Add("@value", SqlDbType.Char).Value = this.txtNewValue.Text.Trim();
                     // The procedure must return an int scalar, or this cast throws before any
                     // message is shown.
                     int intRowCount = (int)Sql.ExcuteScalar(oCmd);
@@ -91,7 +91,7 @@ namespace GarriLio
                             SqlCommand oCmd3 = new SqlCommand("exec dbo.CompareCodeWithUOM @ma_dm, @oldvalue, @newvalue");
                             oCmd3.Parameters.Add("@ma_dm", SqlDbType.Char).Value = this.ListId;
                             oCmd3.Parameters.Add("@oldvalue", SqlDbType.Char).Value = this.OldValue;
-                            oCmd3.Parameters.Add("@newvalue", SqlDbType.Char).Value = this.txtNewValue.Text;
+                            oCmd3.Parameters.Add("@newvalue", SqlDbType.Char).Value = this.txtNewValue.Text.Trim();
                             int intRowCount3 = (int)Sql.ExcuteScalar(oCmd3);
                             // Any positive count blocks the merge: the existing code has a
                             // different unit or factor from the old one.
@@ -108,7 +108,7 @@ namespace GarriLio
                                 SqlCommand oCmd2 = new SqlCommand("exec dbo.ChangeListId @ma_dm, @oldvalue, @newvalue");
                                 oCmd2.Parameters.Add("@ma_dm", SqlDbType.Char).Value = this.ListId;
                                 oCmd2.Parameters.Add("@oldvalue", SqlDbType.Char).Value = this.OldValue;
-                                oCmd2.Parameters.Add("@newvalue", SqlDbType.Char).Value = this.txtNewValue.Text;
+                                oCmd2.Parameters.Add("@newvalue", SqlDbType.Char).Value = this.txtNewValue.Text.Trim();
                                 Sql.ExcuteNonQuery(oCmd2);
                                 // Setting DialogResult closes the dialog, but the rest of this
                                 // handler still runs, so the log and reload below always follow a
@@ -176,7 +176,7 @@ namespace GarriLio
                             SqlCommand oCmd2 = new SqlCommand("exec dbo.ChangeListId @ma_dm, @oldvalue, @newvalue");
                             oCmd2.Parameters.Add("@ma_dm", SqlDbType.Char).Value = this.ListId;
                             oCmd2.Parameters.Add("@oldvalue", SqlDbType.Char).Value = this.OldValue;
-                            oCmd2.Parameters.Add("@newvalue", SqlDbType.Char).Value = this.txtNewValue.Text;
+                            oCmd2.Parameters.Add("@newvalue", SqlDbType.Char).Value = this.txtNewValue.Text.Trim();
                             Sql.ExcuteNonQuery(oCmd2);
                             IsCancel = false;
                             this.DialogResult = true;
@@ -240,7 +240,7 @@ namespace GarriLio
             DataRow oRow = null;
             SqlCommand oCmd = new SqlCommand("exec GetRecordChangeListId @ma_dm, @newvalue");
             oCmd.Parameters.Add("@ma_dm", SqlDbType.Char).Value = this.ListId;
-            oCmd.Parameters.Add("@newvalue", SqlDbType.Char).Value = this.txtNewValue.Text;
+            oCmd.Parameters.Add("@newvalue", SqlDbType.Char).Value = this.txtNewValue.Text.Trim();
             DataSet dataSet = Sql.ExcuteReader(oCmd);
             // Takes the first row of the first result set. Returns null when there is no table or
             // no row.
