@@ -105,7 +105,7 @@ namespace DataAnalysis
                     var tbPara = c as TextBox;
                     if ((bool) tbPara.Tag && tbPara.Text == "")
                     {
-                        paramList = paramList + (isFunc ? "default," : "");
+                        paramList = paramList + "default,";
                         continue;
                     }
 
