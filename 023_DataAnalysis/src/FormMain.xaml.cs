@@ -609,7 +609,7 @@ namespace DataAnalysis
         {
             TabItem tab = (TabItem)FindName("tabresult_free");
             Grid grid = (Grid)(tab.Content as ScrollViewer).Content;
-            foreach (object obj in grid.Children)
+            foreach (object obj in grid.Children.OfType<Grid>().SelectMany(g => g.Children.Cast<object>()))
             {
                 if (obj is XamDataGrid)
                 {
@@ -1858,6 +1858,7 @@ namespace DataAnalysis
             string sql = "select dmqs.* from dmqs inner join dmmauhd on dmqs.mau_hd =dmmauhd.mau_hd where is_hddt = 1";
             cmd = new SqlCommand(sql);
             dtqshddt = Sql.ExcuteReader(cmd).Tables[0];
+            txtma_qs.ItemsProvider.Items.Clear();
             foreach (DataRow dr in dtqshddt.Rows)
             {
                 ExComboBoxDataItem item = new ExComboBoxDataItem();
