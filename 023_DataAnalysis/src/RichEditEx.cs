@@ -21,8 +21,9 @@ namespace DataAnalysis
             }
             set
             {
-                // Format adds a paragraph without clearing existing blocks, so each set appends to
-                // what is shown.
+                // Format adds a paragraph without clearing existing blocks, so they are cleared
+                // first.
+                Document.Blocks.Clear();
                 SqlFormatProvider.Format(this, value);
             }
         }
@@ -57,6 +58,8 @@ namespace DataAnalysis
             for (int i = 0; i < lines.Length; i++)
             {
                 tag = AddText(paragraph, lines[i], SqlKeyWord.KeywordSpliter.ToArray(), tag);
+                if (i < lines.Length - 1)
+                    paragraph.Inlines.Add(new LineBreak());
             }
             rich.Document.Blocks.Add(paragraph);
             // A fixed page width keeps long lines from wrapping to the control's width.
@@ -100,9 +103,9 @@ namespace DataAnalysis
                         continue;
                     return tag;
                 }
-                else if(length < text.Length && text.Substring(length < 0 ? 0 : length).StartsWith("--"))
+                else if(length + 1 < text.Length && text.Substring(length + 1).StartsWith("--"))
                 {                 
-                    paragraph.Inlines.Add(GetFormatText(text.Substring(length < 0 ? 0 : length), COMMON_COLOR));
+                    paragraph.Inlines.Add(GetFormatText(text.Substring(length + 1), COMMON_COLOR));
                     return 0;
                 }
                 #endregion
