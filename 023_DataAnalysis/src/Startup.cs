@@ -97,7 +97,7 @@ namespace DataAnalysis
                                     // _passWord must be set before this runs.
                                     M_Connect_String += ";Password=" + _passWord;
                                     if (!M_Connect_String.ToLower().Contains("timeout"))
-                                        M_Connect_String += ";Connection Timeout=60000";
+                                        M_Connect_String += ";Connection Timeout=60";
                                 }
                             }
                             break;
@@ -256,9 +256,22 @@ namespace DataAnalysis
                         }
                     }
 
-                    bulkcopy.WriteToServer(ds.Tables[0]);
-                    transaction.Commit();
-                    cnnSrc.Close();
+                    try
+                    {
+                        bulkcopy.WriteToServer(ds.Tables[0]);
+                        transaction.Commit();
+                    }
+                    catch
+                    {
+                        if (transaction.Connection != null) transaction.Rollback();
+                        throw;
+                    }
+                    finally
+                    {
+                        bulkcopy.Close();
+                        transaction.Dispose();
+                        cnnSrc.Close();
+                    }
                 }
 
             }
