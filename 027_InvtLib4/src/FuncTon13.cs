@@ -553,7 +553,13 @@ namespace InvtLib4
                             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                             {
                                 
-                                OnUpdateTon13(ma_ct, datact, dataph);
+                                try
+                                {
+                                    OnUpdateTon13(ma_ct, datact, dataph);
+                                }
+                                catch (Exception)
+                                {
+                                }
                             }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
                         }
                     }
@@ -697,6 +703,10 @@ namespace InvtLib4
                         else
                         {
                             r["ton13"] = 0;
+                            if (M_2DVT_CK == "1" && M_TON_KHO13_2DVT == "3")
+                            {
+                                r["ton13_dvt_hai"] = 0;
+                            }
                         }
                     }
                     // Accepting changes on the whole table commits every pending edit in it, not
@@ -815,6 +825,10 @@ namespace InvtLib4
                     else
                     {
                         r["ton13"] = 0;
+                        if (M_2DVT_CK == "1" && M_TON_KHO13_2DVT == "3")
+                        {
+                            r["ton13_dvt_hai"] = 0;
+                        }
                     }
                     r.EndEdit();
                 }
