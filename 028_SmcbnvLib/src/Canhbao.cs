@@ -57,8 +57,9 @@ namespace SmcbnvLib
         /// </summary>
         internal Canhbao Copy()
         {
-            if (Row == null) return new Canhbao(Name, Text);
-            return new Canhbao(Row);
+            Canhbao copy = Row == null ? new Canhbao(Name, Text) : new Canhbao(Row) { IsCheck = IsCheck, SoNgay = SoNgay, Dstk = Dstk };
+            copy.NotifyDisplayText = NotifyDisplayText;
+            return copy;
 
         }
 
