@@ -57,9 +57,9 @@ namespace SmcbnvLib
                         // quarter.
                         DateTime previousQuy = hanBC.AddMonths(-3);
                         int quy = GetQuy(previousQuy.Month);
-                        if (quy == 1)//quý khi lùi tháng sẽ quay ngược lại năm trước nên cần xử lý lại kiểm tra
+                        if (quy == 1)//khi lùi tháng, năm đã tự quay ngược lại năm trước nếu cần
                         {
-                            return string.Format(text, quy, previousQuy.Year - 1);
+                            return string.Format(text, quy, previousQuy.Year);
                         }
                         return string.Format(text, quy, previousQuy.Year);
                     }
