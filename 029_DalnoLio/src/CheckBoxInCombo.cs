@@ -101,6 +101,7 @@ namespace DalnoLio
                 fc = CellValuePresenter.FromCell(q) as FilterCellValuePresenter;
 
                 string str = "";
+                rf.Conditions.Clear();
                 // Every item except "all" is ticked and gets its own condition. A blank item
                 // becomes an empty-value condition rather than a comparison.
                 foreach (ComboBoxDataItem item in ParentCombo.ItemsSource)
