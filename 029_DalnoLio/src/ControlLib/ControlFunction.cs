@@ -408,15 +408,15 @@ namespace DalnoLio.ControlLib
                     JArray jobject = JArray.Parse(rsp);
        
                     // The reply is nested arrays: the first element of the first element holds the
-                    // translated text first. Only that first segment is kept, so longer input
-                    // split by the service into several sentences returns just the first one.
+                    // translated text first. Longer input is split by the service into several
+                    // segments, and the translated text of every segment is joined in order.
                     var arr1 = JArray.Parse(jobject.First.ToString());
 
                     var arr2 = JArray.Parse(arr1.First.ToString());
 
-                    string[] res = arr2.ToArray().Select(x=>x.ToString()).ToArray();
+                    string[] res = arr1.ToArray().Select(x=>x.First.ToString()).ToArray();
 
-                    translation = res[0].Trim('"');
+                    translation = string.Concat(res).Trim('"');
                 }
             }
             catch (Exception)
