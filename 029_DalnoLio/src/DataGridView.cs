@@ -199,7 +199,7 @@ namespace DalnoLio
                         {
                             var lineWaitingDelete = e.Cell.Record as DataRecord;
                             if (lineWaitingDelete.Index >= 0) { 
-                                (DataSource as DataView)[ActiveRecord.Index].Row.Delete();
+                                (lineWaitingDelete.DataItem as DataRowView).Delete();
                                 if (RecordDelete != null)
                                 {
                                     // Posted at SystemIdle so RecordDelete handlers run only after
@@ -664,9 +664,9 @@ namespace DalnoLio
                 case Key.Down:
                     var checkA = true;
                     var cell2 = CellValuePresenter.FromCell(cell);
-                    if (Tag != null && (Tag is bool) && ((bool)Tag))
+                    if (cell2 != null && Tag != null && (Tag is bool) && ((bool)Tag))
                     { 
-                            // cell2 is not null-checked here, unlike the Up branch.
+                            // cell2 is null-checked in the condition above, as in the Up branch.
                             if (!cell2.IsInEditMode) checkA = false;
                             else
                             {
