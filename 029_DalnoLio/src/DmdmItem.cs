@@ -74,7 +74,7 @@ namespace DalnoLio
             get 
             {
                 // Enabled when the first ';' entry, upper-cased and cut at its last '.', differs
-                // from NameSpace. "ABC.frmX;..." gives "ABC". NameSpace is not upper-cased before
+                // from NameSpace. "ABC.frmX;..." gives "ABC". NameSpace is upper-cased before
                 // the comparison.
                 if (_canF2 != -1 || ListId == null) return _canF2 == 1;
 
@@ -82,7 +82,7 @@ namespace DalnoLio
 
                 if(ListId["f2"]!=DBNull.Value)
                 if (!string.IsNullOrEmpty(ListId["f2"].ToString().Trim()))
-                    if (ListId["f2"].ToString().Trim().Split(';')[0].ToUpper().Substring(0, ListId["f2"].ToString().Trim().Split(';')[0].ToUpper().LastIndexOf('.')) != NameSpace)
+                    if (ListId["f2"].ToString().Trim().Split(';')[0].ToUpper().Substring(0, ListId["f2"].ToString().Trim().Split(';')[0].ToUpper().LastIndexOf('.')) != NameSpace.ToUpper())
                         _canF2 = 1;
                 return _canF2 == 1;
             }
