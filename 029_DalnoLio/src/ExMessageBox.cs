@@ -37,7 +37,8 @@ namespace DalnoLio
             // once the dialog closes.
             IInputElement focusedControl = Keyboard.FocusedElement;
             resultX = (MessageBoxResult)SmWinMessage.CMessageBox.Show(m_lan, text);
-            while (Keyboard.IsKeyDown(Key.Return)) ;
+            while (Keyboard.IsKeyDown(Key.Return))
+                System.Windows.Forms.Application.DoEvents();
             // Runs only after Return has been released, so the Enter that closed the dialog is not
             // delivered again to the refocused control.
             Keyboard.Focus(focusedControl);
@@ -153,7 +154,8 @@ namespace DalnoLio
             MessageBoxResult resultX = MessageBoxResult.None;
             IInputElement focusedControl = Keyboard.FocusedElement;
             resultX = (MessageBoxResult)SmWinMessage.CMessageBox.Show(StartupBase.M_LAN, text, Sys.Var.M_FAST_VER);
-            while (Keyboard.IsKeyDown(Key.Return)) ;
+            while (Keyboard.IsKeyDown(Key.Return))
+                System.Windows.Forms.Application.DoEvents();
             Keyboard.Focus(focusedControl);
             return resultX;
         }
