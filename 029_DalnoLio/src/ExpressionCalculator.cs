@@ -125,6 +125,10 @@ namespace DalnoLio
 
                 _wLeftBrackets = _wLeftBrackets + (_wCurrOpr == "(" ? 1 : 0);
                 _wRightBrackets = _wRightBrackets + (_wCurrOpr == ")" ? 1 : 0);
+                if (_wRightBrackets > _wLeftBrackets)
+                {
+                    _wReturn = false;
+                }
                 
                 // The first token has nothing before it to compare with; only the checks after the
                 // loop apply to it.
@@ -181,7 +185,7 @@ namespace DalnoLio
 
             }
             
-            // Only the totals are compared, so the order of the brackets is not checked here.
+            // Only the totals are compared here; the order of the brackets is checked in the loop.
             if (_wLeftBrackets != _wRightBrackets)
             {
                 _wReturn = false;
@@ -329,7 +333,14 @@ namespace DalnoLio
                     // not 2-8.
                     _wNum2 = (string) _wStack.Pop();
                     _wNum1 = (string) _wStack.Pop();
-                    _wbuffer = (string) Cal(_wNum1,_wNum2,_wOpr);
+                    try
+                    {
+                        _wbuffer = (string) Cal(_wNum1,_wNum2,_wOpr);
+                    }
+                    catch (FormatException)
+                    {
+                        _wbuffer = "#UNDEFINE";
+                    }
                     // Any result containing "#" is an error marker. Evaluation stops here and that
                     // text is returned.
                     if (_wbuffer.IndexOf("#") >= 0)
