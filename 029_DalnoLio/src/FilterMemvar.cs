@@ -48,6 +48,7 @@ namespace DalnoLio
                     // second filter.
                     if (dataPresenter.FieldLayouts[0].RecordFilters.Any(x => x.Field.Name == rf.Field.Name)) newRecordFilter = dataPresenter.FieldLayouts[0].RecordFilters[rf.Field.Name];
                     else dataPresenter.FieldLayouts[0].RecordFilters.Add(newRecordFilter);
+                    if (ReferenceEquals(newRecordFilter, rf)) continue;
 
                     // Conditions teruggeven aan grid
                     newRecordFilter.Conditions.Clear();
