@@ -375,13 +375,14 @@ namespace TallaVia
             SqlCommand cmd = DBSqlClient.CreateCommand(str_transaction);
             cmd.CommandType = CommandType.StoredProcedure;
             cmd.Parameters.Add("@v_menu", SqlDbType.VarChar).Value = StartupBase.Menu_Id;
-            if (DataAccess.ExecuteDataSet(cmd).Tables[0].Rows.Count > 0)
+            DataTable trxTable = DataAccess.ExecuteDataSet(cmd).Tables[0];
+            if (trxTable.Rows.Count > 0)
             {
                 // Values are read from the first row, using columns named after date formats. The
                 // defaults from Constant.DefaultDate stay when no row comes back.
-                TrxDate = DataAccess.ExecuteDataSet(cmd).Tables[0].DefaultView[0]["dd/MM/yyy"].ToString();
-                TransactionId = DataAccess.ExecuteDataSet(cmd).Tables[0].DefaultView[0]["yyyyMMddHHmmss"].ToString();
-                UserTag = DataAccess.ExecuteDataSet(cmd).Tables[0].DefaultView[0]["yyyy-MM-dd HH:mm:ss.fff"].ToString();
+                TrxDate = trxTable.DefaultView[0]["dd/MM/yyy"].ToString();
+                TransactionId = trxTable.DefaultView[0]["yyyyMMddHHmmss"].ToString();
+                UserTag = trxTable.DefaultView[0]["yyyy-MM-dd HH:mm:ss.fff"].ToString();
             }
 
             string EMail = RecipientBox.Text.Trim();
