@@ -251,9 +251,8 @@ namespace TorriLix
                                     // The value-of-goods total sums t_tien2, and the reduced-tax
                                     // total sums thue_giam.
                                     var col = (s1.Contains("tongCongGiaTriHHDV")) ? "t_tien2" : "thue_giam";
-                                    // Field<decimal> throws on DBNull or a non-decimal column, and
-                                    // the catch then returns that message.
-                                    s1 = String.Format(s1, tbl.Rows.Cast<DataRow>().Sum(x => Data.TryToDec(x.Field<decimal>(col))).ToString("G29"));
+                                    // Values are read with Data.ToDec, the same way as the row lines.
+                                    s1 = String.Format(s1, tbl.Rows.Cast<DataRow>().Sum(x => Data.ToDec(x[col])).ToString("G29"));
                                     sw.WriteLine(s1);
                                     continue;
                                 }
