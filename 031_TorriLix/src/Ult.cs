@@ -27,8 +27,9 @@ namespace TorriLix
             // overwrite each other's script.
             string tempbat = Path.Combine(tempfile, "copy.bat");
             StreamWriter sw = new StreamWriter(tempbat);
+            sw.WriteLine("chcp 65001 >nul");
             sw.WriteLine("copy \"" + EscapeBatchPath(temp) + "\" \"" + EscapeBatchPath(filename) + "\"");
-            sw.WriteLine("Exit");
+            sw.WriteLine("Exit %errorlevel%");
             sw.Close();
 
             Process process = new Process();
@@ -38,7 +39,9 @@ namespace TorriLix
             process.Start();
             // Waits for the copy so the temp file is not deleted before the copy finishes.
             process.WaitForExit();
+            int exitCode = process.ExitCode;
             if (File.Exists(temp)) File.Delete(temp);
+            if (exitCode != 0) throw new IOException("Copy to " + filename + " failed with exit code " + exitCode + ".");
         }
         internal static void CopyTo(string tempfile, string filename, bool deltempfile)
         {
