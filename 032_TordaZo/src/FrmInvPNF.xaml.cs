@@ -140,10 +140,8 @@ namespace TordaZo
                     rowSelected["ma_kho_i"] = mtRow["ma_kho_def"];
                     rowSelected["sua_tk_vt"] = txtMa_vt.RowResult["sua_tk_vt"];
 
-                    // These two writes are unguarded, so the table must have dmvt_dvt and
-                    // dmvt_dvt_hai or the assignment fails before the guarded writes below.
-                    rowSelected["dmvt_dvt"] = txtMa_vt.RowResult["dvt"];
-                    rowSelected["dmvt_dvt_hai"] = txtMa_vt.RowResult["dvt_hai"];
+                    // dmvt_dvt and dmvt_dvt_hai are written only when the detail table has
+                    // those columns.
                     if (table.Columns.Contains("dmvt_dvt"))
                         rowSelected["dmvt_dvt"] = txtMa_vt.RowResult["dvt"];
                     if (table.Columns.Contains("dmvt_dvt_hai"))
