@@ -173,10 +173,8 @@ namespace TordaZo
                         drv["ma_kho_i"] = rowResult["ma_kho_def"];
                         drv["sua_tk_vt"] = textBox.RowResult["sua_tk_vt"];
 
-                        // These two unguarded writes require dmvt_dvt and dmvt_dvt_hai columns, so
-                        // the guarded writes below only repeat them.
-                        drv["dmvt_dvt"] = textBox.RowResult["dvt"];
-                        drv["dmvt_dvt_hai"] = textBox.RowResult["dvt_hai"];
+                        // dmvt_dvt and dmvt_dvt_hai are optional in the line table, so each write
+                        // is made only when its column exists.
                         if (table.Columns.Contains("dmvt_dvt")) drv["dmvt_dvt"] = textBox.RowResult["dvt"];
                         if (table.Columns.Contains("dmvt_dvt_hai")) drv["dmvt_dvt_hai"] = textBox.RowResult["dvt_hai"];
                         break;
