@@ -119,16 +119,16 @@ namespace TordaZo
                 return;
             }
 
-            // Gop_ht and Gop_thue can still be empty here if they are disabled and hidden, because
-            // LostFocus defaulting then never runs.
-            if (txtGop_ht.Text.Trim() == "")
+            // Gop_ht and Gop_thue are checked only while enabled: a disabled, hidden field never
+            // gets LostFocus defaulting, and the user cannot fill it.
+            if (txtGop_ht.IsEnabled && txtGop_ht.Text.Trim() == "")
             {
                 ExMessageBox.Show(9911, "Chưa chọn gộp dữ liệu hạch toán!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 txtGop_ht.Focus();
                 return;
             }
 
-            if (txtGop_thue.Text.Trim() == "")
+            if (txtGop_thue.IsEnabled && txtGop_thue.Text.Trim() == "")
             {
                 ExMessageBox.Show(9912, "Chưa chọn gộp thuế vào tiền hàng!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 txtGop_thue.Focus();
