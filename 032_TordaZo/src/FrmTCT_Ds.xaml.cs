@@ -60,8 +60,8 @@ namespace TordaZo
                 if (GrdCt.ActiveRecord != null)
                 {
                     DataRecord record = GrdCt.ActiveRecord as DataRecord;
-                    DataRowView rowView = record.DataItem as DataRowView;
-                    selectRows = new DataRow[] { rowView.Row };
+                    DataRowView rowView = (record == null || record is FilterRecord) ? null : record.DataItem as DataRowView;
+                    if (rowView != null) selectRows = new DataRow[] { rowView.Row };
                 }
             }
             else selectRows = (tbl.Cast<DataRowView>().Where(x => (bool)x["chon"])).Select(a => a.Row).ToArray();
