@@ -450,6 +450,9 @@ namespace TordaZo
 
                         max["tien_sau_ck_nt"] = max["tien_nt"].ToDec() - max["ck_nt"].ToDec();
                         max["tien_sau_ck"] = max["tien"].ToDec() - max["ck"].ToDec();
+
+                        max["tt_nt"] = max["tien_sau_ck_nt"].ToDec() + max["thue_nt"].ToDec();
+                        max["tt"] = max["tien_sau_ck"].ToDec() + max["thue"].ToDec();
                     }
                 }
             }
@@ -499,6 +502,7 @@ namespace TordaZo
                     t_thue = d.Sum(x => x["thue"].ToDec()),
                 }).OrderBy(c => c.stt_rec0).ToArray();
 
+            if (ds.Tables.Count > 2)
             foreach (var d in dt2)
             {
                 DataRow ct = ds.Tables[2].NewRow();
