@@ -260,7 +260,7 @@ namespace TordaZo
                     // amount is recomputed from the converted gross amount and discount.
                     tien = SysFunc.Round(tien * f_ty_gia, Sys.Var.M_ROUND);
                     thue = SysFunc.Round(fthue * f_ty_gia, Sys.Var.M_ROUND);
-                    gia = SysFunc.Round(fgia * f_ty_gia, Sys.Var.M_ROUND);
+                    gia = SysFunc.Round(fgia * f_ty_gia, Sys.Var.M_ROUND_GIA);
                     ck = SysFunc.Round(fck * f_ty_gia, Sys.Var.M_ROUND);
                     tien_ysd = tien - ck;
                 }
