@@ -118,6 +118,9 @@ namespace TordaZo
                     t_tien2 = g.Sum(s => s["t_tien2"].ToDec()),
                     t_thue = g.Sum(s => s["t_thue"].ToDec()),
                     t_ck = g.Sum(s => s["t_ck"].ToDec()),
+                    t_tien_nt2 = g.Sum(s => s["t_tien_nt2"].ToDec()),
+                    t_thue_nt = g.Sum(s => s["t_thue_nt"].ToDec()),
+                    t_ck_nt = g.Sum(s => s["t_ck_nt"].ToDec()),
                     t_tt = g.Sum(s => s["t_tt"].ToDec()),
                 }).ToArray();
 
@@ -126,11 +129,13 @@ namespace TordaZo
             while (tm.Rows.Count > 1)
                 tm.Rows.RemoveAt(tm.Rows.Count - 1);
             DataRow r1 = tm.Rows[0];
-            // Foreign and base totals are both set to the base-currency sums, so after this the
-            // header carries base amounts in both columns.
-            r1["t_tien_nt2"] = r1["t_tien2"] = l[0].t_tien2;
-            r1["t_thue_nt"] = r1["t_thue"] = l[0].t_thue;
-            r1["t_ck_nt"] = r1["t_ck"] = l[0].t_ck;
+            // Foreign and base totals are each set to their own sums.
+            r1["t_tien_nt2"] = l[0].t_tien_nt2;
+            r1["t_tien2"] = l[0].t_tien2;
+            r1["t_thue_nt"] = l[0].t_thue_nt;
+            r1["t_thue"] = l[0].t_thue;
+            r1["t_ck_nt"] = l[0].t_ck_nt;
+            r1["t_ck"] = l[0].t_ck;
             r1["t_tt_nt"] = r1["t_tt"] = l[0].t_tt;
 
             DataTable dmvt = ds.Tables[1];
