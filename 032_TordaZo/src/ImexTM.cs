@@ -444,6 +444,7 @@ namespace TordaZo
                     t_thue_nt = b.Sum(x => Sys.Data.ToDec(x["thue_nt"])),
                     t_thue = b.Sum(x => Sys.Data.ToDec(x["thue"]))
                 }).OrderBy(c => c.stt_rec0).ToArray();
+            if (ds.Tables.Count > 2)
             foreach (var inv in util)
             {
                 DataRow dr_putt = ds.Tables[2].NewRow();
@@ -704,6 +705,7 @@ namespace TordaZo
                     t_thue_nt = b.Sum(x => Sys.Data.ToDec(x["thue_nt"])),
                     t_thue = b.Sum(x => Sys.Data.ToDec(x["thue"]))
                 }).OrderBy(c => c.stt_rec0).ToArray();
+            if (ds.Tables.Count > 2)
             foreach (var inv in util)
             {
                 DataRow dr_putt = ds.Tables[2].NewRow();
@@ -955,6 +957,7 @@ namespace TordaZo
                     t_thue_nt = b.Sum(x => Sys.Data.ToDec(x["thue_nt"])),
                     t_thue = b.Sum(x => Sys.Data.ToDec(x["thue"]))
                 }).OrderBy(c => c.stt_rec0).ToArray();
+            if (ds.Tables.Count > 2)
             foreach (var inv in util)
             {
                 DataRow dr_putt = ds.Tables[2].NewRow();
