@@ -470,6 +470,8 @@ namespace TordaZo
                         row_max["ck"] = row_max["ck"].ToDec() + (tong_hash.t_ck - pb.t_ck);
                         row_max["tien_sau_ck_nt"] = row_max["tien_nt0"].ToDec() - row_max["ck_nt"].ToDec();
                         row_max["tien_sau_ck"] = row_max["tien0"].ToDec() - row_max["ck"].ToDec();
+                        row_max["tt_nt"] = row_max["tien_sau_ck_nt"].ToDec() + row_max["thue_nt"].ToDec();
+                        row_max["tt"] = row_max["tien_sau_ck"].ToDec() + row_max["thue"].ToDec();
                     }
                 }
             }
@@ -526,10 +528,10 @@ namespace TordaZo
                 row["t_thue"] = d.t_thue;
                 row["t_tt_nt"] = d.t_tien_nt + d.t_thue_nt;
                 row["t_tt"] = d.t_tien + d.t_thue;
-                // For foreign currency the local tax is recomputed from the rate on the summed
-                // local amount instead of summing the rounded line taxes. For example, 10% of
-                // 2400000 gives 240000.
-                if (ma_nt != StartupBase.M_MA_NT0)
+                // For foreign currency with line tax, the local tax is recomputed from the rate on
+                // the summed local amount instead of summing the rounded line taxes. For example,
+                // 10% of 2400000 gives 240000.
+                if (ma_nt != StartupBase.M_MA_NT0 && d.t_thue_nt != 0)
                 {
                     var t_thue = (d.thue_suat * d.t_tien / 100).Round(Var.M_ROUND);
                     row["t_thue"] = t_thue;
