@@ -91,8 +91,11 @@ namespace TordaZo
                 DelUnusedNode(node);
 
             // The cleaned copy goes to the temp folder under the same file name, replacing any
-            // earlier file there with that name.
+            // earlier file there with that name. If that path is the source file itself, a new
+            // unique name is used so the source is left untouched.
             string newfile = System.IO.Path.GetTempPath() + System.IO.Path.GetFileName(filename);
+            if (string.Equals(System.IO.Path.GetFullPath(newfile), System.IO.Path.GetFullPath(filename), StringComparison.OrdinalIgnoreCase))
+                newfile = System.IO.Path.GetTempPath() + Guid.NewGuid().ToString("N") + ".xml";
             xdoc.Save(newfile);
             return newfile;
         }
