@@ -154,8 +154,6 @@ namespace SeldaVia
                     // The warehouse comes from the item's default warehouse (ma_kho_def).
                     drv["ma_kho_i"] = ROW0["ma_kho_def"];
                     drv["sua_tk_vt"] = txt.RowResult["sua_tk_vt"];
-                    drv["dmvt_dvt"] = txt.RowResult["dvt"];
-                    drv["dmvt_dvt_hai"] = txt.RowResult["dvt_hai"];
                     if (tb.Columns.Contains("dmvt_dvt"))
                         drv["dmvt_dvt"] = txt.RowResult["dvt"];
                     if (tb.Columns.Contains("dmvt_dvt_hai"))
