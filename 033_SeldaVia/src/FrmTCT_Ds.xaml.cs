@@ -72,7 +72,8 @@ namespace SeldaVia
             {
                 if (GrdCt.ActiveRecord == null) return new DataRow[0];
                 var rec = GrdCt.ActiveRecord as DataRecord;
-                var row = rec.DataItem as DataRowView;
+                var row = (rec == null || rec is FilterRecord) ? null : rec.DataItem as DataRowView;
+                if (row == null) return new DataRow[0];
                 return new[] { row.Row };
             }
             else
