@@ -95,7 +95,7 @@ namespace SeldaVia
                     // When there is no file at the path, the item is treated as an invoice id and
                     // loaded through the stored procedure, which has to return a header table and
                     // a line table.
-                    if (load_ds == null || load_ds.Tables.Count < 2) return null;
+                    if (load_ds == null || load_ds.Tables.Count < 2 || load_ds.Tables[0].Rows.Count == 0) return null;
 
                     load_ds.Tables[0].Columns.Add("stt_rec");
                     load_ds.Tables[0].Columns.Add("ma_ct");
