@@ -77,7 +77,7 @@ namespace SeldaVia
                     sc.Parameters.Add("@Ma_ct", SqlDbType.VarChar).Value = Imex.Ma_ct;
 
                     var ds_tmp = Sql.ExcuteReader(sc);
-                    if (ds_tmp == null || ds_tmp.Tables.Count < 2)
+                    if (ds_tmp == null || ds_tmp.Tables.Count < 2 || ds_tmp.Tables[0].Rows.Count == 0)
                         return null;
 
                     ds_tmp.Tables[0].Columns.Add("stt_rec");
