@@ -77,7 +77,7 @@ namespace SeldaVia
                     cmd.Parameters.Add("@Ma_ct", SqlDbType.VarChar).Value = Imex.Ma_ct;
                     DataSet ds_temp = DalnoLio.Sql.ExcuteReader(cmd);
 
-                    if (ds_temp == null || ds_temp.Tables.Count < 2) return null;
+                    if (ds_temp == null || ds_temp.Tables.Count < 2 || ds_temp.Tables[0].Rows.Count == 0) return null;
 
                     // Thêm các cột ko có trong dữ liệu trả về
                     ds_temp.Tables[0].Columns.Add("stt_rec");
@@ -109,8 +109,8 @@ namespace SeldaVia
                 }
 
                 var hash_inv = Ult.GetInvHash(filename);
-                // This assumes each invoice produced at least one master row. The database branch
-                // does not check for that.
+                // This assumes each invoice produced at least one master row. Both branches return
+                // null earlier when none was produced.
                 var drItem = ds_item.Tables[0].Rows[0];
 
                 drItem["hash_inv"] = hash_inv;
