@@ -95,7 +95,7 @@ namespace SeldaVia
                     sc.Parameters.Add("@Id_hd", SqlDbType.VarChar).Value = f;
                     sc.Parameters.Add("@Ma_ct", SqlDbType.VarChar).Value = Imex.Ma_ct;
                     DataSet ws1 = DalnoLio.Sql.ExcuteReader(sc);
-                    if (ws1 == null || ws1.Tables.Count < 2) return null;
+                    if (ws1 == null || ws1.Tables.Count < 2 || ws1.Tables[0].Rows.Count == 0) return null;
 
                     ws1.Tables[0].Columns.Add("stt_rec");
                     ws1.Tables[0].Columns.Add("ma_ct");
@@ -587,6 +587,8 @@ namespace SeldaVia
                             r1["tien"] = Sys.Data.ToDec(r1["tien"]) + my_t_tien;
                             r1["ck_nt"] = Sys.Data.ToDec(r1["ck_nt"]) + (v.t_ck_nt - r.t_ck_nt);
                             r1["ck"] = Sys.Data.ToDec(r1["ck"]) + (v.t_ck - r.t_ck);
+                            r1["tien_sau_ck_nt"] = Sys.Data.ToDec(r1["tien_sau_ck_nt"]) + my_t_tien_nt;
+                            r1["tien_sau_ck"] = Sys.Data.ToDec(r1["tien_sau_ck"]) + my_t_tien;
 
                             r1["tt_nt"] = Sys.Data.ToDec(r1["tt_nt"]) + my_t_tien_nt;
                             r1["tien_tt"] = r1["tt"] = Sys.Data.ToDec(r1["tt"]) + my_t_tien;
@@ -660,6 +662,7 @@ namespace SeldaVia
                             .OrderBy(c => c.stt_rec0)
                             .ToArray();
 
+            if (ds.Tables.Count > 2)
             foreach (var v in topt)
             {
                 var r = ds.Tables[2].NewRow();
@@ -725,8 +728,7 @@ namespace SeldaVia
         /// <summary>
         /// This is the same flow as Calculate_PN2 for PK1 and PN9 vouchers. It differs in that it
         /// sets no tax-invoice fields on details, flags sua_thue on any total mismatch, does not
-        /// clear negative rates on tax lines, keeps tien_sau_ck in step during the amount
-        /// correction, and never groups details.
+        /// clear negative rates on tax lines, and never groups details.
         /// </summary>
         private static void Calculate_PK1(DataSet ds)
         {
@@ -986,6 +988,7 @@ namespace SeldaVia
             }
 
             Mst_count = dt1.DefaultView.Cast<DataRowView>().GroupBy(a => a["mst_inv"]).Count();
+            if (ds.Tables.Count < 3) return;
 
             var topt = dt1.DefaultView.Cast<DataRowView>().GroupBy(a => new { hash_inv = a["hash_inv"], mst_inv = a["mst_inv"], kh_mau_hd = a["kh_mau_hd"], ngay_ct0 = a["ngay_ct0"], so_seri0 = a["so_seri0"], so_ct0 = a["so_ct0"], ma_thue = a["ma_thue_i"].ToString().Trim(), thue_suat = a["thue_suati"] })
                             .Select(b => new
@@ -1059,8 +1062,7 @@ namespace SeldaVia
         }
 
         /// <summary>
-        /// This is the flow for BN1 and PC1 vouchers. It matches Calculate_PN2 except that the
-        /// amount correction also shifts tien_sau_ck.
+        /// This is the flow for BN1 and PC1 vouchers. It matches Calculate_PN2.
         /// </summary>
         private static void Calculate_PC1(DataSet ds)
         {
@@ -1383,6 +1385,7 @@ namespace SeldaVia
                             .OrderBy(c => c.stt_rec0)
                             .ToArray();
 
+            if (ds.Tables.Count > 2)
             foreach (var v in topt)
             {
                 var r = ds.Tables[2].NewRow();
