@@ -134,9 +134,6 @@ namespace SeldaVia
                     // The line's warehouse is filled with the item's default warehouse.
                     row["ma_kho_i"] = rowCon["ma_kho_def"];
                     row["sua_tk_vt"] = txtCon.RowResult["sua_tk_vt"];
-                    row["dmvt_dvt"] = txtCon.RowResult["dvt"];
-                    row["dmvt_dvt_hai"] = txtCon.RowResult["dvt_hai"];
-
                     if (table.Columns.Contains("dmvt_dvt")) row["dmvt_dvt"] = txtCon.RowResult["dvt"];
                     if (table.Columns.Contains("dmvt_dvt_hai")) row["dmvt_dvt_hai"] = txtCon.RowResult["dvt_hai"];
                     break;
