@@ -89,8 +89,8 @@ namespace SmInstall
         }
 
         /// <summary>
-        /// Returns false only when the Install folder is missing; script errors are caught and
-        /// still return true.
+        /// Returns false when the Install folder is missing or any step fails; errors are shown
+        /// to the user.
         /// </summary>
         private bool Update()
         {
@@ -122,6 +122,9 @@ namespace SmInstall
             {
                 if (StartUp.IsDebug)
                     MessageBox.Show(ex.Message);
+                else
+                    ExMessageBox.Show(ex.Message, MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.OK);
+                return false;
             }
             return true;
         }
@@ -135,7 +138,7 @@ namespace SmInstall
         }
         /// <summary>
         /// A missing folder is skipped silently. Files run in the order GetFiles returns them, and
-        /// the first failing script stops the rest of this folder.
+        /// the first failing script stops the rest; its error, with the file name, goes to Update.
         /// </summary>
         private void UpdateDir(string path)
         {
@@ -160,8 +163,7 @@ namespace SmInstall
             }
             catch (Exception ex)
             {
-                if (StartUp.IsDebug)
-                    MessageBox.Show(string.Format("File: {0}\n\n{1}", file, ex.Message));
+                throw new Exception(string.Format("File: {0}\n\n{1}", file, ex.Message), ex);
             }
         }
     }
