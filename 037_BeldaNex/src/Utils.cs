@@ -78,6 +78,7 @@ namespace BeldaNex
                 row["noi_dung"] = "Dữ liệu đầu vào không hợp lệ!\n" + ex.Message;
                 tbErr.Rows.Add(row);
                 DataRes.Tables.Add(tbErr);
+                DataRes.Tables[0].TableName = tbNameErr;
 
                 return DataRes;
             }
@@ -217,6 +218,7 @@ namespace BeldaNex
                 row["noi_dung"] = "Dữ liệu đầu vào không hợp lệ!\n" + ex.Message;
                 tbErr.Rows.Add(row);
                 DataRes.Tables.Add(tbErr);
+                DataRes.Tables[0].TableName = tbNameErr;
 
                 return DataRes;
             }
