@@ -379,8 +379,7 @@ namespace SMPHHD
             }
 
             // Customer data is checked only for sales invoices. ISSUE documents skip it. The first
-            // failing row ends the run without unlocking, since no unlock call is made on these
-            // paths.
+            // failing row unlocks the tagged vouchers and ends the run.
             if (!Type_HD.Equals("ISSUE"))
             {
                 for (int i = 0; i < DsTrans.Tables[0].Rows.Count; i++)
@@ -400,6 +399,7 @@ namespace SMPHHD
                             {
                                 if (string.IsNullOrEmpty(DsTrans.Tables[0].Rows[i]["ten_kh"].ToString()))
                                 {
+                                    Unlock_Released(getTagHDDT);
                                     Msg.Show(1466, "Tên khách hàng không được để trống!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                     _is_error = true;
                                     return;
@@ -409,18 +409,21 @@ namespace SMPHHD
                             {
                                 if (string.IsNullOrEmpty(DsTrans.Tables[0].Rows[i]["ten_kh"].ToString()))
                                 {
+                                    Unlock_Released(getTagHDDT);
                                     Msg.Show(1466, "Tên khách hàng không được để trống!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                     _is_error = true;
                                     return;
                                 }
                                 if (string.IsNullOrEmpty(DsTrans.Tables[0].Rows[i]["dia_chi"].ToString()))
                                 {
+                                    Unlock_Released(getTagHDDT);
                                     Msg.Show(1467, "Địa chỉ khách hàng không được để trống!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                     _is_error = true;
                                     return;
                                 }
                                 if (string.IsNullOrEmpty(DsTrans.Tables[0].Rows[i]["ma_so_thue"].ToString()))
                                 {
+                                    Unlock_Released(getTagHDDT);
                                     Msg.Show(1468, "Mã số thuế khách hàng không được để trống!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                     _is_error = true;
                                     return;
@@ -432,6 +435,7 @@ namespace SMPHHD
                         case "0":
                             if (string.IsNullOrEmpty(DsTrans.Tables[0].Rows[i]["ten_kh"].ToString()))
                             {
+                                Unlock_Released(getTagHDDT);
                                 Msg.Show(1466, "Tên khách hàng không được để trống!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                 _is_error = true;
                                 return;
@@ -454,6 +458,7 @@ namespace SMPHHD
             // request ends here as an error without a message.
             if (EvleRia.EInfo.IsPreview == 1 && EvleRia.EInfo.Partner != 4 && EvleRia.EInfo.Partner != 7 && EvleRia.EInfo.Partner != 1)
             {
+                Unlock_Released(getTagHDDT);
                 _is_error = true;
                 return;
             }
@@ -734,8 +739,8 @@ namespace SMPHHD
 
                         bool isChecked = false;
                         // A preview of adjustment-type vouchers (HD3, PNF, HD4, HD5, HD8, HDR) is
-                        // routed through the adjustment rules. Only the first row of tbMain's
-                        // default view is checked and submitted, whatever the loop index is.
+                        // routed through the adjustment rules. Each such row of tbMain is checked
+                        // and submitted in turn.
                         if (EvleRia.EInfo.IsPreview == 1)
                         {
                             for (int i = 0; i < tbMain.Rows.Count; i++)
@@ -744,7 +749,7 @@ namespace SMPHHD
                                 if (ma_ct.Equals("HD3") || ma_ct.Equals("PNF") || ma_ct.Equals("HD4") || ma_ct.Equals("HD5") || ma_ct.Equals("HD8") || ma_ct.Equals("HDR"))
                                 {
                                     DataTable _tbctFilter = DsTrans.Tables[1].Copy();
-                                    _tbctFilter.DefaultView.RowFilter = "stt_rec='" + tbMain.DefaultView[0]["stt_rec"] + "'";
+                                    _tbctFilter.DefaultView.RowFilter = "stt_rec='" + tbMain.Rows[i]["stt_rec"] + "'";
                                     _tbctFilter = _tbctFilter.DefaultView.ToTable();
                                     string so_hd_dc = "";
                                     if (_tbctFilter.Rows.Count > 0)
@@ -763,9 +768,9 @@ namespace SMPHHD
                                             // The stored procedure is asked about the original
                                             // invoice. Its type is HD1 for HD4, HD5 and HDR, and
                                             // HDA for HD3, PNF and HD8.
-                                            if (VoucherCode == "HD4" || VoucherCode == "HD5" || VoucherCode == "HDR") cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = "HD1";
+                                            if (ma_ct == "HD4" || ma_ct == "HD5" || ma_ct == "HDR") cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = "HD1";
 
-                                            if (VoucherCode == "HD3" || VoucherCode == "PNF" || VoucherCode == "HD8") cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = "HDA";
+                                            if (ma_ct == "HD3" || ma_ct == "PNF" || ma_ct == "HD8") cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = "HDA";
 
                                             DataTable tbctt = Sql.ExcuteReader(cmd).Tables[0];
                                             if (tbctt.Rows.Count > 0)
@@ -795,14 +800,14 @@ namespace SMPHHD
                                                                         return;
                                                                     }
                                                                 }
-                                                                if (tbMain.Columns.Contains("isrecieve_mail_hddt")) update_recieve_mail(tbMain.DefaultView[0]["ma_ct"].ToString(), tbMain.DefaultView[0]["stt_rec"].ToString(), tbMain.DefaultView[0]["isrecieve_mail_hddt"].ToString());
-                                                                SubmitEInvoice(tbMain.DefaultView[0]["stt_rec"].ToString(), st, x509Certificate2);
-                                                                UpdateInvReleased(tbMain.DefaultView[0]["ma_ct"].ToString().Trim(), tbMain.DefaultView[0]["stt_rec"].ToString().Trim(), 0);
+                                                                if (tbMain.Columns.Contains("isrecieve_mail_hddt")) update_recieve_mail(tbMain.Rows[i]["ma_ct"].ToString(), tbMain.Rows[i]["stt_rec"].ToString(), tbMain.Rows[i]["isrecieve_mail_hddt"].ToString());
+                                                                SubmitEInvoice(tbMain.Rows[i]["stt_rec"].ToString(), st, x509Certificate2);
+                                                                UpdateInvReleased(tbMain.Rows[i]["ma_ct"].ToString().Trim(), tbMain.Rows[i]["stt_rec"].ToString().Trim(), 0);
                                                                 break;
                                                             case "0":
-                                                                if (tbMain.Columns.Contains("isrecieve_mail_hddt")) update_recieve_mail(tbMain.DefaultView[0]["ma_ct"].ToString(), tbMain.DefaultView[0]["stt_rec"].ToString(), tbMain.DefaultView[0]["isrecieve_mail_hddt"].ToString());
-                                                                SubmitEInvoice(tbMain.DefaultView[0]["stt_rec"].ToString(), st);
-                                                                UpdateInvReleased(tbMain.DefaultView[0]["ma_ct"].ToString().Trim(), tbMain.DefaultView[0]["stt_rec"].ToString().Trim(), 0);
+                                                                if (tbMain.Columns.Contains("isrecieve_mail_hddt")) update_recieve_mail(tbMain.Rows[i]["ma_ct"].ToString(), tbMain.Rows[i]["stt_rec"].ToString(), tbMain.Rows[i]["isrecieve_mail_hddt"].ToString());
+                                                                SubmitEInvoice(tbMain.Rows[i]["stt_rec"].ToString(), st);
+                                                                UpdateInvReleased(tbMain.Rows[i]["ma_ct"].ToString().Trim(), tbMain.Rows[i]["stt_rec"].ToString().Trim(), 0);
                                                                 break;
                                                         }
                                                         // chekacc decides whether the processed voucher is
@@ -810,7 +815,7 @@ namespace SMPHHD
                                                         // completion message is shown.
                                                         if (chekacc)
                                                         {
-                                                            DropRowFromFrame(dsSource, tbMain.DefaultView[0]["stt_rec"].ToString());
+                                                            DropRowFromFrame(dsSource, tbMain.Rows[i]["stt_rec"].ToString());
                                                             Msg.Show(3090, "Chương trình đã thực hiện xong!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                                         }
                                                     }
@@ -831,7 +836,7 @@ namespace SMPHHD
                                         }
                                         else
                                         {
-                                            so_hd_dc = tbMain.DefaultView[0]["so_ct"].ToString().Trim();
+                                            so_hd_dc = tbMain.Rows[i]["so_ct"].ToString().Trim();
                                             Unlock_Released(getTagHDDT);
                                             Msg.Show(3291, "Qui trình điều chỉnh của hóa đơn số [" + so_hd_dc + "] không hợp lệ!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                             return;
@@ -1136,7 +1141,7 @@ namespace SMPHHD
                             if (dr.Length != 0) dr.CopyToDataTable(DieuChinhInfo, LoadOption.PreserveChanges);
                             // The same PNF rule as in preview, applied to all detail lines. A PNF
                             // line without a linked original must have loai_vt "81". If the rule
-                            // fails, nothing in this branch runs and the method reaches its end
+                            // fails, the vouchers are unlocked and the run ends as an error
                             // without a message.
                             if ((tbctFilter.DefaultView.Cast<DataRowView>().All(x =>
                                 x["ma_ct"].ToString().Trim() != "PNF" || x["stt_rec_hdb"].ToString().Trim() != "" || x["loai_vt"].ToString().Trim() == "81")))
@@ -1175,7 +1180,8 @@ namespace SMPHHD
                                             // The error names the adjusting voucher whose
                                             // stt_rec_dc matches the first adjustment record
                                             // found.
-                                            var so_hd_dc = tbMain.DefaultView.Cast<DataRowView>().Where(x => x["stt_rec_dc"].ToString().Trim() == tbCheck.Rows[0]["stt_rec1"].ToString().Trim()).FirstOrDefault()["so_ct"].ToString().Trim();
+                                            var dcRows = dr.Where(x => x["stt_rec_dc"].ToString().Trim() == tbCheck.Rows[0]["stt_rec1"].ToString().Trim()).ToArray();
+                                            var so_hd_dc = dcRows.Length != 0 ? dcRows[0]["so_ct_hd"].ToString().Trim() : "";
                                             Msg.Show(3291, "Qui trình điều chỉnh của hóa đơn số [" + so_hd_dc + "] không hợp lệ!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                             _is_error = true;
                                             return;
@@ -1282,6 +1288,11 @@ namespace SMPHHD
                                     _is_error = true;
                                     return;
                                 }
+                            }
+                            else
+                            {
+                                Unlock_Released(getTagHDDT);
+                                _is_error = true;
                             }
                         }
                         else
@@ -1852,9 +1863,10 @@ namespace SMPHHD
                         else
                             SubmitEInvoice(tbMain.DefaultView[0]["stt_rec"].ToString(), st);
 
-                        // Only the first tagged voucher's flag is reset here, even when a batch of
-                        // several was submitted.
-                        UpdateInvReleased(tbMain.DefaultView[0]["ma_ct"].ToString().Trim(), tbMain.DefaultView[0]["stt_rec"].ToString().Trim(), 0);
+                        // A batch resets the flag of every tagged voucher, and a single voucher
+                        // resets its own flag.
+                        if (tag_rows_count > 1) UpdateInvReleased2(tbMain, 0);
+                        else UpdateInvReleased(tbMain.DefaultView[0]["ma_ct"].ToString().Trim(), tbMain.DefaultView[0]["stt_rec"].ToString().Trim(), 0);
                         if (chekacc)
                         {
                                 // After a Partner 4 batch every tagged voucher is removed from the
