@@ -261,8 +261,8 @@ namespace SMPHHD
 								}
 								break;
 							}
-							dataSet = EInvoice.EIAdjustment(EInfo.Partner, EInfo.proxyServer, EInfo.urlService, EInfo.urlVNPT_Business, EInfo.urlPortalService, EInfo.serviceUser, EInfo.servicePass, EInfo.username, EInfo.password, pattern, serial, "", chung_thuc, InvData2.data, 0, statusCode, !M_SD_TOKEN.Equals("0"), EInfo.urlFastService, EInfo.CustomerID, EInfo.networkKey, M_LAN, "", true);
 						}
+						dataSet = EInvoice.EIAdjustment(EInfo.Partner, EInfo.proxyServer, EInfo.urlService, EInfo.urlVNPT_Business, EInfo.urlPortalService, EInfo.serviceUser, EInfo.servicePass, EInfo.username, EInfo.password, pattern, serial, "", chung_thuc, InvData2.data, 0, statusCode, !M_SD_TOKEN.Equals("0"), EInfo.urlFastService, EInfo.CustomerID, EInfo.networkKey, M_LAN, "", true);
 					}
 					catch (Exception ex8)
 					{
@@ -523,6 +523,7 @@ namespace SMPHHD
 					catch (Exception ex)
 					{
 						chekacc = false;
+						updateCho3(tagSttRecList);
 						Unlock_Released(getTagHDDT);
 						ErrorLog.CatchMessage(ex);
 					}
@@ -758,7 +759,10 @@ namespace SMPHHD
 							{
 								sqlCommand.Parameters.Add("@rec_list" + k, SqlDbType.VarChar).Value = recLists[k];
 							}
-							Sql.ExcuteNonQuery(sqlCommand);
+							if (recLists.Count > 0)
+							{
+								Sql.ExcuteNonQuery(sqlCommand);
+							}
 							break;
 						}
 						case 9:
