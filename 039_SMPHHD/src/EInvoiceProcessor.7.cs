@@ -297,12 +297,11 @@ namespace SMPHHD
                     // Partner 5 the header t_thue and the sum of line tax can differ.
                     if (EInfo.Partner != 5)
                     {
-                        // x.Field<string>("key") is compared untrimmed here, but the loop above
-                        // trims key. A key with padding is recalculated above yet left out of the
-                        // copy.
+                        // key is trimmed here as in the loop above, so every row recalculated
+                        // above is included in the copy.
                         DataTable dataTable = ds.Tables[1].Clone();
                         (from x in ds.Tables[1].AsEnumerable()
-                         where x.Field<string>("key") == text3
+                         where x["key"].ToString().Trim() == text3
                          select x).CopyToDataTable(dataTable, LoadOption.PreserveChanges);
                         // num3 is the header tax total and num4 the sum of the recalculated line
                         // taxes. Any gap between them comes from rounding each line separately.
