@@ -164,7 +164,7 @@ namespace SMPHHD
             // The fragments are joined with no separator, so the leading tab on each one is what
             // keeps the keywords apart in the final batch.
             qscmd.CommandText += @"	select 1";
-            qscmd.CommandText += @"else";
+            qscmd.CommandText += @"	else";
             // user_id is an int, so inserting it as text cannot bring quotes into the statement.
             qscmd.CommandText += "	if not exists (select 1 from dmqs where ma_qs in (select ma_qs from dmuserqs where [user_id] = " + user_id.ToString() + ") and ma_qs like @ma_qs )";
             qscmd.CommandText += @"		select 2";
