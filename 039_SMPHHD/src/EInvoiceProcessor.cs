@@ -72,9 +72,9 @@ namespace SMPHHD
         }
 
         /// <summary>
-        /// Loads the e-invoice settings into static fields. Any exception is swallowed, so a
-        /// failing option leaves every later field at its previous value and the steps after it are
-        /// skipped.
+        /// Loads the e-invoice settings into static fields. Any exception is passed on to the
+        /// caller; a failing option leaves every later field at its previous value and the steps
+        /// after it are skipped.
         /// </summary>
         public static void Run()
         {
@@ -185,6 +185,7 @@ namespace SMPHHD
             }
             catch (Exception)
             {
+                throw;
 
             }
         }
