@@ -1674,7 +1674,7 @@ namespace SMPHHD
                     if (TablePH.Columns.Contains("ty_gia"))
                     {
                         if ((EInfo.Partner == 4 || EInfo.Partner == 1 ||
-                        EInfo.Partner == 5 || EInfo.Partner == 3 || EInfo.Partner == 3) &&
+                        EInfo.Partner == 5 || EInfo.Partner == 3 || EInfo.Partner == 7) &&
                         (EInvoiceProcessor.BaseCurrencyCode != TablePH.Rows[0]["ma_nt"].ToString().Trim()) &&
                         EInvoiceProcessor.M_RELEASED_FC == "1")
                             empRow["ty_gia"] = TablePH.Rows[0]["ty_giaf"];
@@ -1762,8 +1762,8 @@ namespace SMPHHD
                     }
                     else
                     {
-                        if (!string.IsNullOrEmpty(TablePH.Rows[0]["t_tien2"].ToString().Trim()))
-                            if (TablePH.Columns.Contains("t_tien2"))
+                        if (TablePH.Columns.Contains("t_tien2"))
+                            if (!string.IsNullOrEmpty(TablePH.Rows[0]["t_tien2"].ToString().Trim()))
                             {
                                 if ((EInfo.Partner == 4 || EInfo.Partner == 1 ||
                                 EInfo.Partner == 5 || EInfo.Partner == 3 || EInfo.Partner == 7) &&
