@@ -780,7 +780,7 @@ namespace SMPHHD
                                 // tax is a text-only line ("4"). Any value makes it a goods line
                                 // ("1").
                                 if (!((decimal)dr["so_luong"] == 0 && (decimal)dr["gia"] == 0 && (decimal)dr["tien"] == 0)
-                                    || (decimal)dr["thue"] != 0)
+                                    || DalnoLio.Sys.Data.ToDec(dr["thue"]) != 0)
                                     dr["xu_ly"] = "1";
                             }
 
@@ -869,7 +869,7 @@ namespace SMPHHD
                                         ckrow["key"] = drPH["stt_rec"].ToString().Trim();
 
                                         if ((ma_ct_tmp.Equals("HD3") || ma_ct_tmp.Equals("HD4") || ma_ct_tmp == "PNF" || ma_ct_tmp == "HD5")
-                                            || ((ma_ct_tmp.Equals("HD7") || ma_ct_tmp.Equals("PX7")) && TablePH.Rows[0]["is_dc_giam"].ToString().Trim() == "1"))
+                                            || ((ma_ct_tmp.Equals("HD7") || ma_ct_tmp.Equals("PX7")) && drPH["is_dc_giam"].ToString().Trim() == "1"))
                                         {
                                             t_ck_nt = -t_ck_nt;
                                             t_ck = -t_ck;
@@ -1269,12 +1269,12 @@ namespace SMPHHD
                     }
                     decimal ty_gia_hd = 0;
                     if (TablePH.Columns.Contains("ty_gia_hd"))
-                        decimal.TryParse(TablePH.Rows[0]["ty_gia_hd"].ToString().Trim(), out ty_gia_hd);
+                        decimal.TryParse(TablePH.Rows[i]["ty_gia_hd"].ToString().Trim(), out ty_gia_hd);
                     if (ty_gia_hd == 0)
                     {
                         if (TablePH.Columns.Contains("ty_gia"))
                         {
-                            if (((EvleRia.EInfo.Partner == 4 || EvleRia.EInfo.Partner == 1 || EvleRia.EInfo.Partner == 5)) && EInvoiceProcessor.BaseCurrencyCode != TablePH.Rows[0]["ma_nt"].ToString().Trim() && EInvoiceProcessor.M_RELEASED_FC == "1")
+                            if (((EvleRia.EInfo.Partner == 4 || EvleRia.EInfo.Partner == 1 || EvleRia.EInfo.Partner == 5)) && EInvoiceProcessor.BaseCurrencyCode != TablePH.Rows[i]["ma_nt"].ToString().Trim() && EInvoiceProcessor.M_RELEASED_FC == "1")
                                 dr["ty_gia"] = TablePH.Rows[i]["ty_giaf"];
                             else
                             {
