@@ -1067,6 +1067,7 @@ namespace EInvoice
                                         StatusPhieu);
                                     Unlock_Released(getTagHDDT);
                                     UpdateDestroyInfo(stt_rec, (DateTime)InvData.TablePH.DefaultView[0]["ngay_ct"], (int)SysObj.UserInfo.Rows[0]["user_id"], false);
+                                    Post(0, VoucherCode, stt_rec);
                                     return;
                                 }
 
@@ -1089,6 +1090,7 @@ namespace EInvoice
                                         TinhTrangHDDT,
                                         StatusPhieu);
                                     UpdateDestroyInfo(stt_rec, (DateTime)InvData.TablePH.DefaultView[0]["ngay_ct"], (int)SysObj.UserInfo.Rows[0]["user_id"], false);
+                                    Post(0, VoucherCode, stt_rec);
                                     chekacc = false;
                                 }
                                 else
