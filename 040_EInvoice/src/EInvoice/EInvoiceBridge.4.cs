@@ -306,7 +306,7 @@ namespace EInvoice
                     if (EInfo.Partner != 5)
                     {
                         DataTable _invoice = ds.Tables[1].Clone();
-                        ds.Tables[1].AsEnumerable().Where(x => x.Field<string>("key") == stt_rec).CopyToDataTable(_invoice, LoadOption.PreserveChanges);
+                        ds.Tables[1].AsEnumerable().Where(x => x["key"].ToString().Trim() == stt_rec).CopyToDataTable(_invoice, LoadOption.PreserveChanges);
                         decimal t_thue = DalnoLio.Sys.Data.ToDec(ds.Tables[0].Rows[i]["t_thue"]);
                         decimal tong_thue = 0;
                         for (int j = 0; j < _invoice.Rows.Count; j++)
@@ -316,7 +316,7 @@ namespace EInvoice
                             tong_thue += thue;
                         }
 
-                        if (t_thue != tong_thue)
+                        if (t_thue != tong_thue && _invoice.Rows.Count > 0)
                         {
                             //cần cân bằng, cộng chênh lệch vào dòng cuối
                             decimal thue_last_row = 0;
@@ -342,7 +342,7 @@ namespace EInvoice
                     thue_suat = DalnoLio.Sys.Data.ToDec(ds.Tables[0].Rows[i]["thue_suat"]);
 
                     DataTable _invoice = ds.Tables[1].Clone();
-                    ds.Tables[1].AsEnumerable().Where(x => x.Field<string>("key") == stt_rec).CopyToDataTable(_invoice, LoadOption.PreserveChanges);
+                    ds.Tables[1].AsEnumerable().Where(x => x["key"].ToString().Trim() == stt_rec).CopyToDataTable(_invoice, LoadOption.PreserveChanges);
                     // mau_thue stays true only if every line has the header rate. The whole
                     // invoice is then handled as one rate.
                     bool mau_thue = true;
@@ -367,13 +367,13 @@ namespace EInvoice
                         decimal tong_thue = 0, tong_ck = 0, tong_tien = 0;
 
                         //ds.Tables[1] duoc nhan tu HDDT tổng tiền trước chiết khấu.
-                        tong_thue = ds.Tables[1].AsEnumerable().Where(x => x.Field<string>("key") == stt_rec).Select(p => p.Field<decimal?>("thue")).Sum().Value;
-                        tong_tien = ds.Tables[1].AsEnumerable().Where(x => x.Field<string>("key") == stt_rec).Select(p => p.Field<decimal?>("tien")).Sum().Value;
+                        tong_thue = ds.Tables[1].AsEnumerable().Where(x => x["key"].ToString().Trim() == stt_rec).Select(p => p.Field<decimal?>("thue")).Sum().Value;
+                        tong_tien = ds.Tables[1].AsEnumerable().Where(x => x["key"].ToString().Trim() == stt_rec).Select(p => p.Field<decimal?>("tien")).Sum().Value;
 
                         // The header t_tien is reduced by the discount only when M_IN_TIEN_HANG is
                         // "1". The rate-bucket amounts below always get the sum before discount.
                         if (SysObj.GetOption("M_IN_TIEN_HANG").ToString().Trim().Equals("1"))
-                            tong_ck = ds.Tables[1].AsEnumerable().Where(x => x.Field<string>("key") == stt_rec).Select(p => p.Field<decimal?>("ck")).Sum().Value;
+                            tong_ck = ds.Tables[1].AsEnumerable().Where(x => x["key"].ToString().Trim() == stt_rec).Select(p => p.Field<decimal?>("ck")).Sum().Value;
 
                         ds.Tables[0].Rows[i]["t_thue"] = tong_thue;
                         ds.Tables[0].Rows[i]["t_tien"] = tong_tien - tong_ck;
