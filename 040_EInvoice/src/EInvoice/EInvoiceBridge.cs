@@ -175,6 +175,7 @@ namespace EInvoice
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
