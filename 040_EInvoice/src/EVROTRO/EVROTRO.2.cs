@@ -245,13 +245,12 @@ public partial class EInvoiceBridge : SMPHHD.EInvoiceProcessor
                                     #region Cap nhat cot ma_hddt
                                     if (tbOutputHrm.Columns.Contains("ma_hddt"))
                                     {
-                                        // Every pass of the loop updates only the first voucher
-                                        // with row 0's ma_hddt, so with several rows the same
-                                        // update is repeated.
-                                        string sql_update = string.Format(@"update {0} set ma_hddt = @ma_hddt where stt_rec = @stt_rec", InvData2.TablePH.Rows[0]["m_phdbf"].ToString().Trim());
+                                        // Each pass of the loop updates voucher i with row i's
+                                        // ma_hddt.
+                                        string sql_update = string.Format(@"update {0} set ma_hddt = @ma_hddt where stt_rec = @stt_rec", InvData2.TablePH.Rows[i]["m_phdbf"].ToString().Trim());
                                         SqlCommand cmd_update = new SqlCommand(sql_update);
-                                        cmd_update.Parameters.Add("@ma_hddt", SqlDbType.VarChar).Value = tbOutputHrm.Rows[0]["ma_hddt"].ToString().Trim();
-                                        cmd_update.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = InvData2.TablePH.Rows[0]["stt_rec"].ToString().Trim();
+                                        cmd_update.Parameters.Add("@ma_hddt", SqlDbType.VarChar).Value = tbOutputHrm.Rows[i]["ma_hddt"].ToString().Trim();
+                                        cmd_update.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = InvData2.TablePH.Rows[i]["stt_rec"].ToString().Trim();
                                         Sql.ExcuteNonQuery(cmd_update);
                                     }
                                     #endregion
@@ -663,9 +662,10 @@ public partial class EInvoiceBridge : SMPHHD.EInvoiceProcessor
                         }
                         catch (Exception ex)
                         {
-                            // A local failure leaves the records unlocked and logged, but vouchers
-                            // already processed in the loop are not restored.
+                            // A local failure restores the saved statuses, then leaves the records
+                            // unlocked and logged.
                             chekacc = false;
+                            updateCho3(mlist);
                             Unlock_Released(getTagHDDT);
                             ErrorLog.CatchMessage(ex);
                         }
@@ -699,6 +699,7 @@ public partial class EInvoiceBridge : SMPHHD.EInvoiceProcessor
                                 Msg.Show(dsOutputHrm.Tables[0].Rows[0][1].ToString(), MessageBoxButton.OK, MessageBoxImage.Information);
                                 updateCho3(mlist);
                                 chekacc = false;
+                                Unlock_Released(getTagHDDT);
                                 UpdateDestroyInfoHL(InvData2.TablePH, false);
                                 return;
                             }
