@@ -423,22 +423,26 @@ namespace EInvoice
                             {
                                 if (string.IsNullOrEmpty(DsTrans.Tables[0].Rows[i]["ten_kh"].ToString()))
                                 {
+                                    Unlock_Released(getTagHDDT);
                                     Msg.Show(1466, "Tên khách hàng không được để trống!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                     return;
                                 }
                             }
                             else if (string.IsNullOrEmpty(DsTrans.Tables[0].Rows[i]["ten_kh"].ToString()))
                             {
+                                Unlock_Released(getTagHDDT);
                                 Msg.Show(1466, "Tên khách hàng không được để trống!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                 return;
                             }
                             else if (string.IsNullOrEmpty(DsTrans.Tables[0].Rows[i]["dia_chi"].ToString()))
                             {
+                                Unlock_Released(getTagHDDT);
                                 Msg.Show(1467, "Địa chỉ khách hàng không được để trống!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                 return;
                             }
                             else if(string.IsNullOrEmpty(DsTrans.Tables[0].Rows[i]["ma_so_thue"].ToString()))
                             {
+                                Unlock_Released(getTagHDDT);
                                 Msg.Show(1468, "Mã số thuế khách hàng không được để trống!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                 return;
                             }
@@ -446,6 +450,7 @@ namespace EInvoice
                         case "0":
                             if (string.IsNullOrEmpty(DsTrans.Tables[0].Rows[i]["ten_kh"].ToString()))
                             {
+                                Unlock_Released(getTagHDDT);
                                 Msg.Show(1466, "Tên khách hàng không được để trống!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                 return;
                             }
@@ -469,7 +474,10 @@ namespace EInvoice
             // Preview is only supported for partners 4 and 7; for any other partner the method
             // returns here.
             if (EInfo.IsPreview == 1 && EInfo.Partner != 4 && EInfo.Partner != 7)
+            {
+                Unlock_Released(getTagHDDT);
                 return;
+            }
 
             #region try catch
             try
@@ -1284,6 +1292,13 @@ namespace EInvoice
                                                 return;
                                             }
                                         }
+                                        else
+                                        {
+                                            despatternDC = dt_tag.DefaultView[0]["so_ct"].ToString().Trim();
+                                            Unlock_Released(getTagHDDT);
+                                            Msg.Show(3291, "Qui trình điều chỉnh của phiếu xuất số [" + despatternDC + "] không hợp lệ!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                                            return;
+                                        }
                                     }
                                     else
                                     {
@@ -1348,7 +1363,7 @@ namespace EInvoice
                         {
                             // Maps the voucher type to the table where the replaced document's
                             // status is stored. A type not in the map leaves table empty, and the
-                            // SELECT below is built without a table name.
+                            // status check below is skipped.
                             IDictionary<string, string> myDictionary = new Dictionary<string, string>();
                             myDictionary.Add("HD4", "PH24");
                             myDictionary.Add("HDR", "PH60");
@@ -1367,9 +1382,13 @@ namespace EInvoice
                             {
                                 table = value.Value;
                             }
-                            cmd = new SqlCommand("SELECT 1 FROM " + table + " WHERE tinh_trang_hddt !=0 AND stt_rec = @stt_rec");
-                            cmd.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = dt_tag.DefaultView[0]["stt_rec_tt0"].ToString().Trim();
-                            DataTable tbThayTra = Sql.ExcuteReader(cmd).Tables[0];
+                            DataTable tbThayTra = new DataTable();
+                            if (table != "")
+                            {
+                                cmd = new SqlCommand("SELECT 1 FROM " + table + " WHERE tinh_trang_hddt !=0 AND stt_rec = @stt_rec");
+                                cmd.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = dt_tag.DefaultView[0]["stt_rec_tt0"].ToString().Trim();
+                                tbThayTra = Sql.ExcuteReader(cmd).Tables[0];
+                            }
 
                             // If the replaced document (stt_rec_tt0) is already issued (status not
                             // 0), it needs a matching stt_rec0 entry in the replacement table, or
