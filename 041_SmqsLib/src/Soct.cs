@@ -143,6 +143,9 @@ namespace SmqsLib
             if (curso_ct == null || curso_ct.Trim() == "")
                 return GetNext(nam, thang, r);
 
+            if (r == null)
+                return "";
+
             //Get num
             string ma_qs = r["ma_qs"].ToString().Trim();
             string loai_qs = r["loai_qs"].ToString().Trim();
