@@ -14,7 +14,7 @@ namespace App.EmbeddedLoader {
                 string assemblyName = SingletonHolder42.Call(SingletonHolder110.Call(assembly));
                 foreach (string resourceName in SingletonHolder36.Call(assembly)) {
                     if (NameMatcher.Invoke(assemblyName, resourceName)) {
-                        global::System.IO.Stream resourceStream = SingletonHolder101.Call(assembly, assemblyName);
+                        global::System.IO.Stream resourceStream = SingletonHolder101.Call(assembly, resourceName);
                         byte[] buf = StreamBytes.Read(resourceStream);
                         embeddedAssembly = SingletonHolder87.Invoke(buf);
                         // Stops at the first match, so at most one bundled library is loaded even
