@@ -18,9 +18,9 @@ namespace EvbeVel
                 string tham_so = "";
                 if (parameter != null) tham_so = parameter.ToString();
                 
-                // Any non-DBNull value enters here; a non-string value fails the cast and falls
+                // Any non-null, non-DBNull value enters here; a non-string value fails the cast and falls
                 // into the catch, which shows a message box and returns false.
-                if (value != DBNull.Value || value.Equals(""))
+                if (value != null && (value != DBNull.Value || value.Equals("")))
                 {
                     string item = (string)value;
                     item = item.Trim().ToLower();
