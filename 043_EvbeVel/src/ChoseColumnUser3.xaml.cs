@@ -212,7 +212,7 @@ namespace EvbeVel
             grdSelectTable = Sql.ExcuteReader(sq2).Tables[0];
             if (!DalnoLio.StartupBase.M_LAN.Equals("V"))
             {
-                foreach (DataRow row in grdSelectTable.Rows)
+                foreach (DataRow row in tb.Rows)
                 {
                     row["caption"] = row["caption2"];
                     row["pheptoan"] = row["ten_pt2"];
@@ -294,10 +294,10 @@ namespace EvbeVel
                 for (int j = 0; j < grdSelectTable.Rows.Count; j++)
                     grdSelectTable.Rows[j]["available"] = true.ToString();
 
-                if (GrdSelectField.ActiveRecord != null)
+                if (GrdSelectField.ActiveRecord != null && GrdSelectField.ActiveRecord.Index > 0)
                 {
                     // Moving off the active record and back makes the grid redraw the changed
-                    // checkboxes. On the first record, Index - 1 is -1 and the indexer throws.
+                    // checkboxes. On the first record there is no previous record, so this is skipped.
                     GrdSelectField.ActiveRecord = GrdSelectField.Records[GrdSelectField.ActiveRecord.Index - 1];
                     GrdSelectField.ActiveRecord = GrdSelectField.Records[GrdSelectField.ActiveRecord.Index + 1];
                 }
@@ -306,7 +306,7 @@ namespace EvbeVel
             {
                 for (int j = 0; j < grdSelectTable.Rows.Count; j++)
                     grdSelectTable.Rows[j]["available"] = false.ToString();
-                if (GrdSelectField.ActiveRecord != null)
+                if (GrdSelectField.ActiveRecord != null && GrdSelectField.ActiveRecord.Index > 0)
                 {
                     GrdSelectField.ActiveRecord = GrdSelectField.Records[GrdSelectField.ActiveRecord.Index - 1];
                     GrdSelectField.ActiveRecord = GrdSelectField.Records[GrdSelectField.ActiveRecord.Index + 1];
