@@ -86,16 +86,10 @@ namespace EvbeVel
                     string txtExpress = calField.Expression;
                     if (txtExpress.Contains("'"))
                     {
-                        // Splitting on quotes puts quoted literals at odd indexes, or at even
-                        // indexes when the expression starts with a quote. Only those literals are
-                        // looked up.
+                        // Splitting on quotes puts quoted literals at odd indexes, also when the
+                        // expression starts with a quote. Only those literals are looked up.
                         string[] arrExpressTrans = txtExpress.Split(new char[] { '\'' });
-                        int startIndex;
-                        if (txtExpress.IndexOf("'") == 0)
-                            startIndex = 0;
-                        else
-                            startIndex = 1;
-                        for (int i = startIndex; i < arrExpressTrans.Length; i += 2)
+                        for (int i = 1; i < arrExpressTrans.Length; i += 2)
                         {
                             string src = string.Empty;
                             string des = string.Empty;
