@@ -65,7 +65,7 @@ namespace EvbeVel
 
         protected override void OnClosed(EventArgs e)
         {
-
+            base.OnClosed(e);
         }
     }
 
