@@ -38,12 +38,12 @@ namespace EvbeVel
         }
 
         /// <summary>
-        /// Builds a key, not a path: mau 0 gives "VND", any other value "NT"; an unknown lan falls
-        /// back to Vietnamese, e.g. (1, 7) gives "NT\Việt".
+        /// Builds a key, not a path: mau 0 gives "VND", any other value "Ngoại tệ"; an unknown lan falls
+        /// back to Vietnamese, e.g. (1, 7) gives "Ngoại tệ\Việt".
         /// </summary>
         public string GetPath(int mau, int lan)
         {
-            string path = mau == 0 ? "VND" : "NT";
+            string path = mau == 0 ? "VND" : "Ngoại tệ";
             switch (lan)
             {
                 case 0: return path + "\\Việt"; 
