@@ -386,6 +386,7 @@ namespace EvbeVel
                 cmd.Parameters.Add(new SqlParameter("@pre_show", newTemplate.pre_show));
 
 
+                cmd.Parameters.Add(new SqlParameter("@is_signature", newTemplate.is_signature));
                 cmd.Parameters.Add(new SqlParameter("@Inlt", newTemplate.inlt));
                 cmd.Parameters.Add(new SqlParameter("@is_gopvt", newTemplate.is_gopvt));
 
