@@ -364,6 +364,7 @@ namespace App {
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
+                return false;
             }
             return true;
         }
@@ -1062,7 +1063,7 @@ namespace App {
         private static bool IsLaunchableModule(string command)
         {
             StartupBase.SysObj.SetParameters(new string[] { StringTable.GetString(2302), StringTable.GetString(1682) }, new string[] { command, command.ToUpper().Replace(StringTable.GetString(6422), StringTable.GetString(6431)) });
-            Assembly assembly = Assembly.Load(File.ReadAllBytes(string.Concat(StartupPath, command)));
+            Assembly assembly = Assembly.Load(File.ReadAllBytes(string.Concat(StartupPath, command.Split(';')[0])));
             Type[] types = assembly.GetTypes();
             Type moduleType = types.FirstOrDefault(type => type.Name == StringTable.GetString(19254));
             if (moduleType == null)
