@@ -99,10 +99,10 @@ namespace App
             }
             // Undoes the last step, so left is the leftmost filled pixel.
             left++;
-            right = x;
-            pixelIndex = GetIndex(ref x, ref y);
-            pointIndex = width * y + x;
-            while (true)
+            right = x + 1;
+            pixelIndex = GetIndex(ref right, ref y);
+            pointIndex = width * y + right;
+            while (right < width && !pixelsChecked[pointIndex] && IsSimilarColor(ref pixelIndex))
             {
                 bits[pixelIndex] = fillColor[0];
                 bits[pixelIndex + 1] = fillColor[1];
