@@ -146,6 +146,7 @@ namespace App
             clickTimer = new DispatcherTimer();
             // Clicks within 200 ms are meant to be treated as a double click.
             clickTimer.Interval = new TimeSpan(0, 0, 0, 0, 200);  // 如果快速双击时，间隔不要超过0.2秒时
+            clickTimer.Tick += (s, args) => { isDoubleClick = false; clickTimer.Stop(); };
             HotSpotTip.Opacity = 0.8;
             HotSpotTip.HasDropShadow = true;
             HotSpotTip.Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint;
@@ -337,7 +338,7 @@ namespace App
                             ImageMap.HotSpotBounds bounds = GetHotSpotBounds(paintState.Segments);
 
                             args.HitInfo = bounds;
-                            Bitmap covered = CoverHotSpot(displayed, MoveCoverBitmap, bounds.Top, bounds.Bottom, bounds.Left, bounds.Right);  // 按照点中hotspote的尺寸之一elipsegeometry 来轉成雙色臨時影象，便于覆蓋在點中hotspote上
+                            Bitmap covered = CoverHotSpot(displayed, MoveCoverBitmap, bounds.Left, bounds.Right, bounds.Top, bounds.Bottom);  // 按照点中hotspote的尺寸之一elipsegeometry 来轉成雙色臨時影象，便于覆蓋在點中hotspote上
                             System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(covered);
                             // Draw an ellips icon on each hotspot showing he region covered.
                             if (hotSpot != null && string.IsNullOrEmpty(hotSpot.SourceCommand.ToString()))
@@ -438,7 +439,7 @@ namespace App
                             FillAt(mapPoint);
                         }
                         ImageMap.HotSpotBounds bounds = GetHotSpotBounds(paintState.Segments);
-                        Bitmap covered = CoverHotSpot(displayed, ClickCoverBitmap, bounds.Top, bounds.Bottom, bounds.Left, bounds.Right);
+                        Bitmap covered = CoverHotSpot(displayed, ClickCoverBitmap, bounds.Left, bounds.Right, bounds.Top, bounds.Bottom);
                         Source = bitmapConverter.ToBitmapSource(covered);
                         covered.Dispose();
                         displayed.Dispose();
@@ -457,8 +458,13 @@ namespace App
                         }
                         clickTimer.Stop();
                     }// fire double click event
-                    else if (HotSpotClicked != null)
-                        HotSpotClicked(this, args);     // fire a single click event
+                    else
+                    {
+                        isDoubleClick = true;
+                        clickTimer.Start();
+                        if (HotSpotClicked != null)
+                            HotSpotClicked(this, args);     // fire a single click event
+                    }
                 }
             }
         }
@@ -488,8 +494,8 @@ namespace App
                 {
                     for (int inner = innerStart; inner < innerEnd; inner++)
                     {
-                        System.Drawing.Color color = coverBitmap.GetPixel(outer, inner);
-                        result.SetPixel(outer, inner, color);
+                        System.Drawing.Color color = coverBitmap.GetPixel(inner, outer);
+                        result.SetPixel(inner, outer, color);
                     }
                 }
                 return result;
@@ -497,7 +503,7 @@ namespace App
             else
             {
                 System.Diagnostics.Debug.WriteLine(StringTable.GetString(17869));
-                return new Bitmap(0, 0);
+                return mapBitmap != null ? new Bitmap(mapBitmap) : new Bitmap(1, 1);
             }
         }
 
@@ -544,7 +550,7 @@ namespace App
             // fills the two fields.
             int row = (int)(y * horizontalScale);
             int column = (int)(x * verticalScale);
-            if (row >= width | column >= height) return null;
+            if (row >= height | column >= width) return null;
 
             System.Drawing.Color pixel = SourceBitmap.GetPixel(column, row);
             // The alpha is carried over, so a hot spot only matches when its colour entry has the
