@@ -137,7 +137,7 @@ namespace App
                 string text = "";
                 // A null date falls through to the undated Yes/No prompt below.
                 object obj = InstanceHolder031.Call(ColumnReader.Call(SingletonHolder021.Call(SingletonHolder1302.Call(InstanceHolder098.Call(dataSet), SingletonHolder056.Call(InstanceHolder098.Call(dataSet)) - 1)), 0), StringTable.GetString(7785));
-                if (obj != null)
+                if (obj != null && !(obj is DBNull))
                 {
                     string text2 = StringTable.GetString(1625);
                     DateTime updateDate = (DateTime)obj;
