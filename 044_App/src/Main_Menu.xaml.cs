@@ -76,8 +76,8 @@ namespace App
             string sSysLog;
 
             // A row whose flag column holds 1 is shown before any role or path check.
-            // Convert.ToInt32 throws on a non-numeric value, and LoadMenuFromDatabase swallows
-            // that, so the rest of the menu is silently not built.
+            // Convert.ToInt32 throws on a non-numeric value, and LoadMenuFromDatabase passes
+            // that on, so the rest of the menu is not built and the error is shown.
             if (Convert.ToInt32(drc[StringTable.GetString(8858)]) == 1)
                 return true;
 
@@ -202,6 +202,7 @@ namespace App
             }
             catch (Exception)
             {
+                throw;
             }
         }
     } // end class
