@@ -66,9 +66,9 @@ namespace App
                                 T_Menu.Items.Remove(T_Child);
                             break;
                         default:
-                            // A group whose children all have no submenus of their own is removed
-                            // together with those children.
-                            if (T_Child.Items.Cast<MenuItem>().All (T => T.Items.Count == 0))
+                            // A group whose children all have neither a command nor submenus of
+                            // their own is removed together with those children.
+                            if (T_Child.Items.Cast<MenuItem>().All (T => T.Items.Count == 0 && T.Tag.ToString() == ""))
                                 T_Menu.Items.Remove(T_Child);
                             break;
                     }
