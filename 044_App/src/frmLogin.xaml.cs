@@ -318,11 +318,12 @@ namespace App
                     catch (Exception ex)
                     {
                         errorMessage = ex.Message;
+                        completed.Set();
                         return;
                     }
                     completed.Set();
                 });
-                completed.WaitOne(3000);
+                completed.WaitOne();
                 if (errorMessage == "")
                 {
                     return StringTable.GetString(16579);
@@ -362,7 +363,7 @@ namespace App
                     }
                     completed.Set();
                 });
-                completed.WaitOne(App2.LoginTimeoutMinutes * 1000);
+                completed.WaitOne(TimeSpan.FromMinutes(App2.LoginTimeoutMinutes));
 
                 if (App2.UserInfoTable == null || !(App2.UserInfoTable.Rows.Count > 0))
                 {
