@@ -291,12 +291,13 @@ namespace SysLib
 
                 if (mConnection != null) mConnection.Dispose();
 
-                // After a failed load, the slot gets a newly created, already opened connection in
-                // place of the disposed one. The status is reset only after that open succeeds.
+                // After a failed load, the slot gets a newly created connection in place of the
+                // disposed one, opened when the server can be reached. The status is reset either way.
                 QConnection[nIndex] = mConnection = new SqlConnection(getConnectString());
-                mConnection.Open();
                 QConnectStatus[nIndex] = 0;
                 nResult = -1;
+                try { mConnection.Open(); }
+                catch (SqlException) { }
                 MessageBoxResult MsgRst = System.Windows.MessageBox.Show(Msg.GetMsg(ex), SysEnv.AppName, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
             }
             catch (Exception ex)
