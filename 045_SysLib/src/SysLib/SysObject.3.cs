@@ -71,6 +71,7 @@ namespace SysLib
             }
             catch (System.Exception ex)
             {
+                QConnectStatus[nIndexConnect] = 0;
                 MessageBoxResult dr = MessageBox.Show(ex.ToString());
             }
         }
@@ -187,11 +188,20 @@ namespace SysLib
             if (string.IsNullOrEmpty(strWhere))
                 strWhere = "0=1";
             SqlConnection Qconn = QConnection[nIndexConnect];
-            if (Qconn == null)
-                Qconn = QConnection[nIndexConnect] = new SqlConnection(ConnectionString);
-            if (Qconn.State != ConnectionState.Open)
-                Qconn.Open();
-            SqlTransaction sqlTran = Qconn.BeginTransaction("UpdateTable");
+            SqlTransaction sqlTran;
+            try
+            {
+                if (Qconn == null)
+                    Qconn = QConnection[nIndexConnect] = new SqlConnection(ConnectionString);
+                if (Qconn.State != ConnectionState.Open)
+                    Qconn.Open();
+                sqlTran = Qconn.BeginTransaction("UpdateTable");
+            }
+            catch
+            {
+                QConnectStatus[nIndexConnect] = 0;
+                throw;
+            }
             SqlBulkCopy sqlBulk = new SqlBulkCopy(Qconn, SqlBulkCopyOptions.Default, sqlTran);
             SqlCommand cmdDel = new SqlCommand("Delete from " + sqlTable + " where " + strWhere,
                                                 Qconn, sqlTran);
