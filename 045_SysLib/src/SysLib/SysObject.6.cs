@@ -117,15 +117,16 @@ namespace SysLib
             if (string.IsNullOrEmpty(HashCode))
                 return bLatest;
 
-            // Resolves against the application base directory rather than M_StartUp_Path, and
-            // sPath is not trimmed or mapped the way SynchroFile does.
-            bool bExists = File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sPath, sFileName));
+            // Resolves against M_StartUp_Path, with sPath trimmed and mapped the way SynchroFile does.
+            string dir_path = sPath.Equals("Elrivik") ? M_StartUp_Path : Path.Combine(M_StartUp_Path, sPath.TrimStart('.').TrimStart('\\'));
+            string file_path = Path.Combine(dir_path, sFileName);
+            bool bExists = File.Exists(file_path);
             if (bExists)
             {
                 //文件存在
                 try
                 {
-                    var hash = ComputeFileHash(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sPath, sFileName));
+                    var hash = ComputeFileHash(file_path);
                     if (!HashCode.Equals(hash)) bLatest = false;
                 }
                 catch (Exception err)
