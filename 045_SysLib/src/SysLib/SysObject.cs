@@ -334,11 +334,15 @@ namespace SysLib
             // Set to XML so the DataSet is serialized that way when returned across the remoting
             // boundary.
             result.RemotingFormat = SerializationFormat.Xml;
-            int Qno = AvailableConnectionNo();
-            // The slot is marked busy only after the lock is released, so two callers can both get
-            // the same free index before either sets it to 1. Every path below has to reset it to
+            int Qno;
+            // The slot is marked busy under the same lock used to find it, so two callers cannot
+            // get the same free index. Every path below has to reset it to
             // 0, or the slot stays taken for good.
-            QConnectStatus[Qno] = 1;
+            lock (this)
+            {
+                Qno = AvailableConnectionNo();
+                QConnectStatus[Qno] = 1;
+            }
 
             try
             {
