@@ -130,14 +130,16 @@ namespace SysLib {
             private static void Save(params TaxInfo[] list) {
                 if (list == null || list.Length == 0) return;
                 if (list.Length > 50) list = list.Take(50).ToArray();
-                var q = string.Join(".", list.Select(info => fAddress(info)).ToArray());
-                SysEnv.ExecNonQuery(q);
+                var cmd = new SqlCommand();
+                cmd.CommandText = string.Join(";", list.Select((info, i) => fAddress(info, i, cmd)).ToArray());
+                SysEnv.Current.ExcuteNonQuery(cmd);
             }
 
-            private static string fAddress(TaxInfo info) {
-                if (!string.IsNullOrWhiteSpace(info.Name))
-                    info.Name = info.Name.Replace("'", "''");
-                return string.Format("MST.INS_STATUS", info.TaxCode, info.Name, FormatStatus(info.Status));
+            private static string fAddress(TaxInfo info, int i, SqlCommand cmd) {
+                cmd.Parameters.Add("MST" + i, SqlDbType.VarChar).Value = info.TaxCode ?? "";
+                cmd.Parameters.Add("NAME" + i, SqlDbType.NVarChar).Value = info.Name ?? "";
+                cmd.Parameters.Add("STATUS" + i, SqlDbType.NVarChar).Value = FormatStatus(info.Status) ?? "";
+                return string.Format("EXEC MST.INS_STATUS @MST{0}, @NAME{0}, @STATUS{0}", i);
             }
 
             private static DataTable GetInfo(string mst, string name) {
@@ -145,7 +147,7 @@ namespace SysLib {
                 if (string.IsNullOrWhiteSpace(m)) return null;
                 try {
                     m = m.Trim();
-                    if (MangResults.Keys.Any(n => m.Contains(n)))
+                    if (MangResults.ContainsKey(m))
                         return ParseNewKetQua(MangResults[m]);
                     var resultsObject = Util.InvokeWebService(string.Format(SysApis.Svctaxinfo2023ws, AppName, MenuName), MenuName, name, new object[] { m });
                     if (resultsObject == null) return null;
