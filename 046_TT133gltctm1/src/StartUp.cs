@@ -67,8 +67,8 @@ namespace TT133gltctm1
             if (frm.ShowDialog() == true)
             {
                 string updateString = GetUpdateCommandString("TT133gltctmMau", tbl.Columns, tbl.Rows[0]);
-                // The key uses the row's old mau, page and stt from item, so a changed Stt still
-                // finds the stored record.
+                // The key uses the row's stored mau, page and stt from item; UpdateStt moves item's
+                // stt along with the stored record when it renumbers.
                 updateString += " WHERE mau=@mau AND page=@page AND stt=@stt";
                 System.Diagnostics.Debug.WriteLine(updateString);
                 var updateCommand = new System.Data.SqlClient.SqlCommand(updateString);
@@ -174,7 +174,7 @@ namespace TT133gltctm1
             switch (editMode)
             {
                 case ZalveMex.ActionTask.New:
-                    foreach (DataRowView row in source)
+                    foreach (DataRowView row in source.Cast<DataRowView>().OrderByDescending(r => DalnoLio.Sys.Data.ToDec(r["stt"])).ToList())
                     {
                         rowStt = DalnoLio.Sys.Data.ToDec(row["stt"]);
                         if (rowStt >= stt)
@@ -188,9 +188,12 @@ namespace TT133gltctm1
                     break;
                 case ZalveMex.ActionTask.Edit:
                     decimal currStt = DalnoLio.Sys.Data.ToDec(currentItem["stt"]);
+                    // The edited row waits on an unused number while its neighbours shift.
+                    decimal freeStt = source.Cast<DataRowView>().Max(r => DalnoLio.Sys.Data.ToDec(r["stt"])) + 1;
+                    UploadStt(currStt, freeStt);
                     if (stt > currStt)
                     {
-                        foreach (DataRowView row in source)
+                        foreach (DataRowView row in source.Cast<DataRowView>().OrderBy(r => DalnoLio.Sys.Data.ToDec(r["stt"])).ToList())
                         {
                             rowStt = DalnoLio.Sys.Data.ToDec(row["stt"]);
                             if (rowStt > currStt && rowStt <= stt)
@@ -202,7 +205,7 @@ namespace TT133gltctm1
                     }
                     else
                     {
-                        foreach (DataRowView row in source)
+                        foreach (DataRowView row in source.Cast<DataRowView>().OrderByDescending(r => DalnoLio.Sys.Data.ToDec(r["stt"])).ToList())
                         {
                             rowStt = DalnoLio.Sys.Data.ToDec(row["stt"]);
                             if (rowStt < currStt && rowStt >= stt)
@@ -212,6 +215,8 @@ namespace TT133gltctm1
                             }
                         }
                     }
+                    UploadStt(freeStt, stt);
+                    currentItem["stt"] = stt;
                     break;
             }
             return stt;
