@@ -34,8 +34,7 @@ namespace GarriLio
 		private bool masterRowsRepeated;
 
 		/// <summary>
-		/// Keyed by field across both grids; a field is added once per export, so calling Export
-		/// twice on the same instance throws on the duplicate key.
+		/// Keyed by field across both grids; cleared and filled again by each export.
 		/// </summary>
 		private Dictionary<Field, string> fieldFormats;
 
@@ -52,6 +51,7 @@ namespace GarriLio
 				// of every column count below.
 				lstFieldVisible = xamDataGrid.FieldLayouts[0].Fields.Where((Field b) => b.Visibility == Visibility.Visible).ToList();
 				lstFieldVisible2 = xamDataGrid2.FieldLayouts[0].Fields.Where((Field b) => b.Visibility == Visibility.Visible).ToList();
+				fieldFormats.Clear();
 				foreach (Field item in lstFieldVisible)
 				{
 					if (item.Tag == null)
