@@ -539,9 +539,13 @@ namespace GarriLio.SM.FormBrowse1
 
         void GrdBrowse_KeyUp(object sender, KeyEventArgs e)
         {
-            // While anything is subscribed to KeyUp_All, no F-key event is raised from the grid's
-            // KeyUp. The window's PreviewKeyDown dispatch is unaffected.
-            if (KeyUp_All != null) return;
+            // While anything is subscribed to KeyUp_All, it gets the key and no F-key event is
+            // raised from the grid's KeyUp. The window's PreviewKeyDown dispatch is unaffected.
+            if (KeyUp_All != null)
+            {
+                KeyUp_All(this, e);
+                return;
+            }
             #region
             switch (e.Key)
             {
