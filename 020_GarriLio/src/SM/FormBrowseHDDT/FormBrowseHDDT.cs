@@ -581,15 +581,15 @@ namespace GarriLio.SM.FormBrowseHDDT
                     // calculator name leaves the text empty.
                     switch (kindSum.Name)
                     {
-                        case "Sum": value = Convert.ToDouble(dv.ToTable().Compute("Sum(" + fieldNames[i] + ")", filterCal)).ToString(stringFormat);
+                        case "Sum": value = FormatComputed(dv.ToTable().Compute("Sum(" + fieldNames[i] + ")", filterCal), stringFormat);
                             break;
-                        case "Average":value = Convert.ToDouble(dv.ToTable().Compute("Avg(" + fieldNames[i] + ")", filterCal)).ToString(stringFormat);
+                        case "Average":value = FormatComputed(dv.ToTable().Compute("Avg(" + fieldNames[i] + ")", filterCal), stringFormat);
                             break;
                         case "Count":value = Convert.ToDouble(dv.ToTable().Compute("Count(" + fieldNames[i] + ")", filterCal)).ToString(stringFormat);
                             break;
-                        case "Maximum":value = Convert.ToDouble(dv.ToTable().Compute("Max(" + fieldNames[i] + ")", filterCal)).ToString(stringFormat);
+                        case "Maximum":value = FormatComputed(dv.ToTable().Compute("Max(" + fieldNames[i] + ")", filterCal), stringFormat);
                             break;
-                        case "Minimum":value = Convert.ToDouble(dv.ToTable().Compute("Min(" + fieldNames[i] + ")", filterCal)).ToString(stringFormat);
+                        case "Minimum":value = FormatComputed(dv.ToTable().Compute("Min(" + fieldNames[i] + ")", filterCal), stringFormat);
                             break;
 
                     }
@@ -605,6 +605,13 @@ namespace GarriLio.SM.FormBrowseHDDT
                         });
                 }
             }
+        }
+
+        private static string FormatComputed(object computed, string stringFormat)
+        {
+            if (computed == null || computed == DBNull.Value)
+                return string.Empty;
+            return Convert.ToDouble(computed).ToString(stringFormat);
         }
 
         /// <summary>
