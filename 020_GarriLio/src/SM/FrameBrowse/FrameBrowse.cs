@@ -330,15 +330,15 @@ namespace GarriLio.SM.FrameBrowse
                                 {
                                     if (frmBrw.GrdBrowse.ActiveRecord.Index == 0)
                                         dr.ItemArray =
-                                            ((frmBrw.oBrowse.Records[frmBrw.GrdBrowse.ActiveRecord.Index] as
+                                            ((frmBrw.GrdBrowse.ActiveRecord as
                                                 DataRecord).DataItem as DataRowView).Row.ItemArray;
                                     if (frmBrw.GrdBrowse.ActiveRecord.Index < frmBrw.GrdBrowse.Records.Count - 1)
                                         dr.ItemArray =
-                                            ((frmBrw.oBrowse.Records[frmBrw.GrdBrowse.ActiveRecord.Index] as
+                                            ((frmBrw.GrdBrowse.ActiveRecord as
                                                 DataRecord).DataItem as DataRowView).Row.ItemArray;
                                     else
                                         dr.ItemArray =
-                                            ((frmBrw.oBrowse.Records[frmBrw.GrdBrowse.ActiveRecord.Index] as
+                                            ((frmBrw.GrdBrowse.ActiveRecord as
                                                 DataRecord).DataItem as DataRowView).Row.ItemArray;
                                 }
                                 EventArgs e1 = new EventArgs();
