@@ -330,9 +330,9 @@ namespace GarriLio.SM.FormBrowse
                             // candrilldown holds ';'-separated "target:source" pairs. If the
                             // clicked field matches a source, drill-down proceeds as if the target
                             // field had been clicked. Example: "so_ct:ma_kh" makes a click on
-                            // ma_kh drill as so_ct. Each pair must contain a ':'.
+                            // ma_kh drill as so_ct. Entries without a ':' are skipped.
                             string[] syntax = _currDr["candrilldown"].ToString().Trim().Split(';');
-                            string canDrilByField = syntax.Where(x => x.Split(':')[1].Trim().Equals(fieldname)).FirstOrDefault();
+                            string canDrilByField = syntax.Where(x => x.Split(':').Length > 1 && x.Split(':')[1].Trim().Equals(fieldname)).FirstOrDefault();
                             if (!string.IsNullOrEmpty(canDrilByField))
                                 fieldname = canDrilByField.Split(':')[0].Trim();
                         }
