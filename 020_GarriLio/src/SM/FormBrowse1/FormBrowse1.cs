@@ -233,7 +233,7 @@ namespace GarriLio.SM.FormBrowse1
                         // the part after the colon, the part before it becomes the drill-down
                         // field. For example, with "ma_ct:ma_ct_;so_ct:so_ct_", clicking so_ct_
                         // drills as so_ct. With no match the clicked name is kept.
-                        string tmp = lst.Where(x => x.Split(':')[1].Trim().Equals(fieldname)).FirstOrDefault();
+                        string tmp = lst.Where(x => x.Split(':').Length > 1 && x.Split(':')[1].Trim().Equals(fieldname)).FirstOrDefault();
                         if (!string.IsNullOrEmpty(tmp))
                             fieldname = tmp.Split(':')[0].Trim();
                     }
