@@ -920,7 +920,8 @@ namespace EvleRia
                 string objMess = (string)Util.Invoke(proxyServer, url, api_name, action_name, parameters);
                 if (objMess != null)
                 {
-                    switch (objMess.Substring(0, 5).ToUpper())
+                    // An ERR reply is matched on its whole code, so "ERR:10" is not read as "ERR:1".
+                    switch (objMess.Trim().ToUpper().StartsWith("ERR:") ? objMess.Trim().ToUpper().Split(' ')[0] : objMess.Substring(0, 5).ToUpper())
                     {
                         case "ERR:1":
                             ErrorMessages = "(VNPT) - Tên đăng nhập hoặc mật khẩu không đúng!";
@@ -938,6 +939,11 @@ namespace EvleRia
                             ErrorMessages = "(VNPT) - Hóa đơn đã chuyển đổi!";
                             break;
                         default:
+                            if (objMess.Trim().ToUpper().StartsWith("ERR"))
+                            {
+                                ErrorMessages = "(VNPT) - " + objMess.Trim();
+                                break;
+                            }
                             try
                             {
                                 SaveFileDialog a = new SaveFileDialog();
