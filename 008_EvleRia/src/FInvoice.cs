@@ -778,7 +778,7 @@ namespace EvleRia
                         tmp["keySearch"] = row["keySearch"];
                         tmp["xml_inv"] = json;
                         ds.Tables[1].Rows.Add(tmp);
-                        InsertKeySearch(row["key"].ToString(), row["keySearch"].ToString(), ep.data.Rows[0]["signValue"].ToString());
+                        InsertKeySearch(row["key"].ToString(), row["keySearch"].ToString(), GetSignValue(ep.data, row["key"].ToString()));
                     }
                     return ds;
                 }
@@ -1090,7 +1090,7 @@ namespace EvleRia
                         tmp["keySearch"] = row["keySearch"];
                         tmp["xml_inv"] = json;
                         ds.Tables[1].Rows.Add(tmp);
-                        InsertKeySearch(row["key"].ToString(), row["keySearch"].ToString(), ep.data.Rows[0]["signValue"].ToString());
+                        InsertKeySearch(row["key"].ToString(), row["keySearch"].ToString(), GetSignValue(ep.data, row["key"].ToString()));
                     }
                     return ds;
                 }
@@ -1266,7 +1266,7 @@ namespace EvleRia
                         tmp["keySearch"] = row["keySearch"];
                         tmp["xml_inv"] = json;
                         ds.Tables[1].Rows.Add(tmp);
-                        InsertKeySearch(row["key"].ToString(), row["keySearch"].ToString(), ep.data.Rows[0]["signValue"].ToString());
+                        InsertKeySearch(row["key"].ToString(), row["keySearch"].ToString(), GetSignValue(ep.data, row["key"].ToString()));
                     }
                     return ds;
                 }
