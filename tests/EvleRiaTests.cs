@@ -144,6 +144,12 @@ namespace Enterprise.Tests
                     FastProxy.ExcuteCommand(300, 310, "u1", "DV01", Crypto.AESEncrypt(request, netKey), CryptoDES.GetHashCode(request), server.Url));
                 Assert.StartsWith("{\"Success\":0", FastProxy.ExcuteCommand(300, 310, "u1", "DV01", Crypto.AESEncrypt(request, netKey), "0", server.Url));
             }
+
+            // A portal that asks for the password but then fails to hand out the key gives an error.
+            using (var down = new SoapServer("PortalService")
+                .On("CheckKey", new[] { "proxy", "client", "user", "key" }, p => seal("Ok," + challenge))
+                .On("GetKey", new[] { "proxy", "client", "user", "hash" }, p => { throw new InvalidOperationException("down"); }).Start())
+                Assert.Equal("ERROR!", FastProxy.getNetworkKey("u1", "pw1", down.Url));
         }
     }
 }
