@@ -710,9 +710,8 @@ namespace EInvoice
                                 if (macts.Equals("HD3") || macts.Equals("HD4") || macts.Equals("HD8") || macts.Equals("HDR"))
                                 {
                                     DataTable dts = DsTrans.Tables[1].Copy();
-                                    // Only the first tagged voucher's details are used, whatever
-                                    // the loop index i is.
-                                    dts.DefaultView.RowFilter = "stt_rec='" + dt_tag.DefaultView[0]["stt_rec"]?.ToString() + "'";
+                                    // Each tagged voucher's own details are used.
+                                    dts.DefaultView.RowFilter = "stt_rec='" + dt_tag.Rows[i]["stt_rec"]?.ToString() + "'";
                                     dts = dts.DefaultView.ToTable();
                                     string despattern2 = "";
                                     if (dts.Rows.Count > 0)
@@ -729,9 +728,9 @@ namespace EInvoice
                                             cmd.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = stt_rec_hdb;
                                             // The adjusted document is looked up as HD1 for HD4
                                             // and HDR, and as HDA for HD3 and HD8.
-                                            if (VoucherCode == "HD4" || VoucherCode == "HDR")
+                                            if (macts == "HD4" || macts == "HDR")
                                                 cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = "HD1";
-                                            if (VoucherCode == "HD3" || VoucherCode == "HD8")
+                                            if (macts == "HD3" || macts == "HD8")
                                                 cmd.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = "HDA";
                                             DataTable tbdc = Sql.ExcuteReader(cmd).Tables[0];
                                             if (tbdc.Rows.Count > 0)
@@ -751,9 +750,9 @@ namespace EInvoice
                                                         {
                                                             case "0":
                                                                 if (dt_tag.Columns.Contains("isrecieve_mail_hddt"))
-                                                                    update_recieve_mail(dt_tag.DefaultView[0]["ma_ct"].ToString(), dt_tag.DefaultView[0]["stt_rec"].ToString(), dt_tag.DefaultView[0]["isrecieve_mail_hddt"].ToString());
-                                                                ProcessEInvoiceStatus(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, null);
-                                                                UpdateInvReleased(dt_tag.DefaultView[0]["ma_ct"].ToString().Trim(), dt_tag.DefaultView[0]["stt_rec"].ToString().Trim(), 0);
+                                                                    update_recieve_mail(dt_tag.Rows[i]["ma_ct"].ToString(), dt_tag.Rows[i]["stt_rec"].ToString(), dt_tag.Rows[i]["isrecieve_mail_hddt"].ToString());
+                                                                ProcessEInvoiceStatus(dt_tag.Rows[i]["stt_rec"].ToString(), st, null);
+                                                                UpdateInvReleased(dt_tag.Rows[i]["ma_ct"].ToString().Trim(), dt_tag.Rows[i]["stt_rec"].ToString().Trim(), 0);
                                                                 break;
                                                             case "1":
                                                                 X509Certificate2 certificate = null;
@@ -767,15 +766,15 @@ namespace EInvoice
                                                                     }
                                                                 }
                                                                 if (dt_tag.Columns.Contains("isrecieve_mail_hddt"))
-                                                                    update_recieve_mail(dt_tag.DefaultView[0]["ma_ct"].ToString(), dt_tag.DefaultView[0]["stt_rec"].ToString(), dt_tag.DefaultView[0]["isrecieve_mail_hddt"].ToString());
-                                                                ProcessEInvoiceStatus(dt_tag.DefaultView[0]["stt_rec"].ToString(), st, certificate);
-                                                                UpdateInvReleased(dt_tag.DefaultView[0]["ma_ct"].ToString().Trim(), dt_tag.DefaultView[0]["stt_rec"].ToString().Trim(), 0);
+                                                                    update_recieve_mail(dt_tag.Rows[i]["ma_ct"].ToString(), dt_tag.Rows[i]["stt_rec"].ToString(), dt_tag.Rows[i]["isrecieve_mail_hddt"].ToString());
+                                                                ProcessEInvoiceStatus(dt_tag.Rows[i]["stt_rec"].ToString(), st, certificate);
+                                                                UpdateInvReleased(dt_tag.Rows[i]["ma_ct"].ToString().Trim(), dt_tag.Rows[i]["stt_rec"].ToString().Trim(), 0);
                                                                 break;
                                                         }
 
                                                         if (chekacc == true)
                                                         {
-                                                            DropRowFromFrame(dsSource, dt_tag.DefaultView[0]["stt_rec"].ToString());
+                                                            DropRowFromFrame(dsSource, dt_tag.Rows[i]["stt_rec"].ToString());
                                                             Msg.Show(3090, "Chương trình đã thực hiện xong!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                                         }
                                                     }
@@ -798,7 +797,7 @@ namespace EInvoice
                                         }
                                         else
                                         {
-                                            despattern2 = dt_tag.DefaultView[0]["so_ct"].ToString().Trim();
+                                            despattern2 = dt_tag.Rows[i]["so_ct"].ToString().Trim();
                                             Unlock_Released(getTagHDDT);
                                             Msg.Show(3291, "Qui trình điều chỉnh của phiếu xuất số [" + despattern2 + "] không hợp lệ!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                             return;
