@@ -1629,9 +1629,16 @@ namespace SMPHHD
                                         tablePh = item.Value;
                                     }
 
-                                    SqlCommand cmdCheck = new SqlCommand("SELECT 1 FROM " + tablePh + " WHERE tinh_trang_hddt !=0 AND stt_rec = @stt_rec");
-                                    cmdCheck.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = row[1];
-                                    DataTable tbctt = Sql.ExcuteReader(cmdCheck).Tables[0];
+                                    // A type not in the map has no header table, and its
+                                    // status check is skipped.
+                                    SqlCommand cmdCheck;
+                                    DataTable tbctt = new DataTable();
+                                    if (tablePh != "")
+                                    {
+                                        cmdCheck = new SqlCommand("SELECT 1 FROM " + tablePh + " WHERE tinh_trang_hddt !=0 AND stt_rec = @stt_rec");
+                                        cmdCheck.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = row[1];
+                                        tbctt = Sql.ExcuteReader(cmdCheck).Tables[0];
+                                    }
                                     if (tbctt.Rows.Count > 0)
                                     {
                                         cmdCheck = new SqlCommand("SELECT * FROM " + (Type_HD == "ISSUE" ? "dmpxtt" : "dmhdtt") + " WHERE stt_rec0 = @stt_rec1");
@@ -1736,9 +1743,16 @@ namespace SMPHHD
                                     tablePh = item.Value;
                                 }
 
-                                SqlCommand cmdCheck = new SqlCommand("SELECT 1 FROM " + tablePh + " WHERE tinh_trang_hddt !=0 AND stt_rec = @stt_rec");
-                                cmdCheck.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = tbMain.DefaultView[0]["stt_rec_tt0"].ToString().Trim();
-                                DataTable tbctt = Sql.ExcuteReader(cmdCheck).Tables[0];
+                                // A type not in the map has no header table, and its status
+                                // check is skipped.
+                                SqlCommand cmdCheck;
+                                DataTable tbctt = new DataTable();
+                                if (tablePh != "")
+                                {
+                                    cmdCheck = new SqlCommand("SELECT 1 FROM " + tablePh + " WHERE tinh_trang_hddt !=0 AND stt_rec = @stt_rec");
+                                    cmdCheck.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = tbMain.DefaultView[0]["stt_rec_tt0"].ToString().Trim();
+                                    tbctt = Sql.ExcuteReader(cmdCheck).Tables[0];
+                                }
                                 if (tbctt.Rows.Count > 0)
                                 {
                                     cmdCheck = new SqlCommand("SELECT * FROM " + (Type_HD == "ISSUE" ? "dmpxtt" : "dmhdtt") + " WHERE stt_rec0 = @stt_rec1");
