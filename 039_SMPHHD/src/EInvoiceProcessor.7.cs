@@ -316,9 +316,9 @@ namespace SMPHHD
 
                         // The whole difference goes onto the last detail line, so the line taxes
                         // add up exactly to t_thue. Example: header 100, lines 33 + 33 + 33 = 99,
-                        // so the last line becomes 34. If the invoice has no detail lines,
-                        // Rows.Count - 1 is -1 and indexing throws.
-                        if (num3 != num4)
+                        // so the last line becomes 34. An invoice without detail lines is left
+                        // as it is.
+                        if (num3 != num4 && dataTable.Rows.Count > 0)
                         {
                             decimal value4 = 0m;
                             decimal.TryParse(dataTable.Rows[dataTable.Rows.Count - 1]["thue"].ToString(), out value4);
@@ -345,7 +345,7 @@ namespace SMPHHD
                     decimal num = Sys.Data.ToDec(ds.Tables[0].Rows[k]["thue_suat"]);
                     DataTable dataTable2 = ds.Tables[1].Clone();
                     (from x in ds.Tables[1].AsEnumerable()
-                     where x.Field<string>("key") == text3
+                     where x["key"].ToString().Trim() == text3
                      select x).CopyToDataTable(dataTable2, LoadOption.PreserveChanges);
                     // flag stays true only when every detail line has the header's rate. In that
                     // case a single bucket is filled from line sums. Otherwise each line is spread
@@ -371,10 +371,10 @@ namespace SMPHHD
                         // Sum over decimal? skips nulls and returns 0 when nothing matches, so
                         // .Value does not throw.
                         decimal? num5 = (from p in ds.Tables[1].AsEnumerable()
-                                         where p.Field<string>("key") == text3
+                                         where p["key"].ToString().Trim() == text3
                                          select p).Sum((DataRow p) => p.Field<decimal?>("thue"));
                         decimal? num6 = (from p in ds.Tables[1].AsEnumerable()
-                                         where p.Field<string>("key") == text3
+                                         where p["key"].ToString().Trim() == text3
                                          select p).Sum((DataRow p) => p.Field<decimal?>("tien"));
                         decimal value6 = 0m;
                         // Header t_tien becomes the line tien minus ck. ck is subtracted only when
@@ -383,7 +383,7 @@ namespace SMPHHD
                         if (EInfo.Partner != 4 && SysObj.GetOption("M_IN_TIEN_HANG").ToString().Trim()
                             .Equals("1"))
                             value6 = (from p in ds.Tables[1].AsEnumerable()
-                                      where p.Field<string>("key") == text3
+                                      where p["key"].ToString().Trim() == text3
                                       select p).Sum((DataRow p) => p.Field<decimal?>("ck")).Value;
                         ds.Tables[0].Rows[k]["t_thue"] = num5.Value;
                         ds.Tables[0].Rows[k]["t_tien"] = num6.Value - value6;
