@@ -881,6 +881,7 @@ namespace SMPHHD
                                     Msg.Show(ex.Message, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                     chekacc = false;
                                     updateCho(InvData.TablePH.Rows[0]["stt_rec"].ToString().Trim(), InvData.TablePH.Rows[0]["m_phdbf"].ToString().Trim(), tinh_trang_hddt_old, status_old);
+                                    Post(0, VoucherCode, stt_rec);
                                     Unlock_Released(getTagHDDT);
 
                                     //HỦY LỖI -- GỌI HÀM UPDATE THÔNG TIN
@@ -904,6 +905,7 @@ namespace SMPHHD
                                         }
                                     }
                                     updateCho(InvData.TablePH.Rows[0]["stt_rec"].ToString().Trim(), InvData.TablePH.Rows[0]["m_phdbf"].ToString().Trim(), tinh_trang_hddt_old, status_old);
+                                    Post(0, VoucherCode, stt_rec);
 
                                     //HỦY LỖI -- GỌI HÀM UPDATE THÔNG TIN
                                     UpdateDestroyInfo(stt_rec, (DateTime)InvData.TablePH.DefaultView[0]["ngay_ct"], (int)DalnoLio.StartupBase.SysObj.UserInfo.Rows[0]["user_id"], false);
