@@ -545,6 +545,7 @@ namespace SMPHHD
 							Msg.Show(ex2.Message, MessageBoxButton.OK, MessageBoxImage.Asterisk);
 							chekacc = false;
 							updateCho3(tagSttRecList);
+							foreach (DataRow row in InvData2.TablePH.Rows) Post(0, row["ma_ct"].ToString().Trim(), row["stt_rec"].ToString().Trim());
 							Unlock_Released(getTagHDDT);
 							UpdateDestroyInfoHL(InvData2.TablePH, false);
 							_is_error = true;
@@ -575,6 +576,7 @@ namespace SMPHHD
 							{
 								updateCho3(tagSttRecList);
 							}
+							foreach (DataRow row in InvData2.TablePH.Rows) Post(0, row["ma_ct"].ToString().Trim(), row["stt_rec"].ToString().Trim());
 							chekacc = false;
 							UpdateDestroyInfoHL(InvData2.TablePH, false);
 							_is_error = true;
