@@ -689,6 +689,7 @@ public partial class EInvoiceBridge : SMPHHD.EInvoiceProcessor
                                 Msg.Show(ex.Message, MessageBoxButton.OK, MessageBoxImage.Information);
                                 chekacc = false;
                                 updateCho3(mlist);
+                                foreach (DataRow dr in InvData2.TablePH.Rows) Post(0, dr["ma_ct"].ToString().Trim(), dr["stt_rec"].ToString().Trim());
                                 Unlock_Released(getTagHDDT);
                                 UpdateDestroyInfoHL(InvData2.TablePH, false);
                                 return;
@@ -698,6 +699,7 @@ public partial class EInvoiceBridge : SMPHHD.EInvoiceProcessor
                             {
                                 Msg.Show(dsOutputHrm.Tables[0].Rows[0][1].ToString(), MessageBoxButton.OK, MessageBoxImage.Information);
                                 updateCho3(mlist);
+                                foreach (DataRow dr in InvData2.TablePH.Rows) Post(0, dr["ma_ct"].ToString().Trim(), dr["stt_rec"].ToString().Trim());
                                 chekacc = false;
                                 Unlock_Released(getTagHDDT);
                                 UpdateDestroyInfoHL(InvData2.TablePH, false);
