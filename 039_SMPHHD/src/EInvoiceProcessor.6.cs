@@ -197,13 +197,12 @@ namespace SMPHHD
 								UpdateDmDataLogs(InvData2.TablePH.Rows[num9]["stt_rec"].ToString().Trim(), GetHashFromString(dataTable.Rows[0]["xml_inv"].ToString()));
 								if (dataTable.Columns.Contains("ma_hddt"))
 								{
-									// In the import path, every pass updates ma_hddt from row 0
-									// onto voucher row 0. The loop count only repeats the same
-									// write.
-									string text6 = $"update {InvData2.TablePH.Rows[0]["m_phdbf"].ToString().Trim()} set ma_hddt = @ma_hddt where stt_rec = @stt_rec";
+									// In the import path, each pass updates voucher num9 with
+									// row num9's ma_hddt.
+									string text6 = $"update {InvData2.TablePH.Rows[num9]["m_phdbf"].ToString().Trim()} set ma_hddt = @ma_hddt where stt_rec = @stt_rec";
 									SqlCommand updateCommand = new SqlCommand(text6);
-									updateCommand.Parameters.Add("@ma_hddt", SqlDbType.VarChar).Value = dataTable.Rows[0]["ma_hddt"].ToString().Trim();
-									updateCommand.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = InvData2.TablePH.Rows[0]["stt_rec"].ToString().Trim();
+									updateCommand.Parameters.Add("@ma_hddt", SqlDbType.VarChar).Value = dataTable.Rows[num9]["ma_hddt"].ToString().Trim();
+									updateCommand.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = InvData2.TablePH.Rows[num9]["stt_rec"].ToString().Trim();
 									Sql.ExcuteNonQuery(updateCommand);
 								}
 							}
