@@ -96,7 +96,7 @@ namespace ManageFile
                             // Nodes that already exist are left alone, so the same table can be
                             // passed again, or a table of only new rows, without duplicating
                             // branches.
-                            if (FindTreeViewItem(parentItem, paths1, partialPath) == null)
+                            if (FindItemInItems(parentItem, paths1, partialPath) == null)
                             {
                                 if (i > 0)
                                 {
