@@ -415,18 +415,23 @@ namespace Arttpb
 
         private void pb_Click(object sender, RoutedEventArgs e)
         {
-            // The checked rows and their positions are captured before Refresh2 reloads the
-            // tables, because the reload can reorder or replace the records.
-            DataRecord[] checkedRecords = grdPh.Records
+            // The keys of the checked rows are captured before Refresh2 reloads the tables,
+            // because the reload replaces the records; the matching new records and their
+            // positions are looked up afterwards.
+            string[] checkedKeys = grdPh.Records
                 .Select(a => a as DataRecord)
-                .Where(b => (bool)(b.DataItem as DataRowView)["chon"]).ToArray();
-
-            int[] selectedIndexes = checkedRecords
-                .Select(record => Array.IndexOf(grdPh.Records.Cast<DataRecord>().ToArray(), record)).ToArray();
+                .Where(b => (bool)(b.DataItem as DataRowView)["chon"]).Select(b => PhKey(b)).ToArray();
 
             #region Load số dư
             Refresh2();
             #endregion
+
+            DataRecord[] checkedRecords = grdPh.Records
+                .Select(a => a as DataRecord)
+                .Where(b => checkedKeys.Contains(PhKey(b))).ToArray();
+
+            int[] selectedIndexes = checkedRecords
+                .Select(record => Array.IndexOf(grdPh.Records.Cast<DataRecord>().ToArray(), record)).ToArray();
 
             grdPh.ExecuteCommand(DataPresenterCommands.EndEditModeAndDiscardChanges);
 
@@ -489,14 +494,19 @@ namespace Arttpb
             {
                 foreach (int selectedIndex in selectedIndexes)
                 {
-                    // Indexes were taken before the reload. If the record count has since shrunk,
-                    // an index can fall out of range.
+                    // Indexes are taken from the record list after the reload.
                     grdPh.ActiveRecord = grdPh.Records?[selectedIndex];
                 }
 
                 grdPh.ActiveRecord = curActiveRecord;
             }), System.Windows.Threading.DispatcherPriority.Background);
             #endregion
+        }
+
+        private string PhKey(DataRecord record)
+        {
+            DataRowView drv = record.DataItem as DataRowView;
+            return drv["stt_rec"].ToString().Trim() + "|" + drv["tk_i"].ToString().Trim() + "|" + drv["ma_kh"].ToString().Trim();
         }
 
         /// <summary>
