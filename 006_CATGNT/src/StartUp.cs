@@ -242,7 +242,7 @@ namespace CATGNT
         public void deleteRowByKey(string tableName)
         {
             DataTable oldRow = GetRow(tableName);
-            if (oldRow.Rows.Count > 0)
+            if (oldRow != null && oldRow.Rows.Count > 0)
             {
                 ListFunc.deleteRowInDatabaseByKey(tableName, SqlTableKey, oldRow.Rows[0]);
             }
@@ -287,7 +287,7 @@ namespace CATGNT
         /// <summary>
         /// Loads one row by the current key. For Insert it adds "1=0" so the query returns just the
         /// empty schema, which the form fills with a new row. Returns null if a SqlException is
-        /// logged, and callers then fail on Rows.
+        /// logged; the form then fails on Rows, and deleteRowByKey deletes nothing.
         /// </summary>
         public static DataTable GetRow(string sqlTableName)
         {
