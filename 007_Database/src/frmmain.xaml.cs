@@ -1035,7 +1035,8 @@ namespace Database
                     foreach (string sql in sqlArray)
                     {
                         // The connection is reopened for each batch, and every batch runs in
-                        // master.
+                        // master. When it cannot be opened, the script stops and the error is
+                        // shown.
                         if (C_Data.openConnection("master"))
                         {
                             // Each @dbname token is replaced by the selected name as a quoted
@@ -1044,6 +1045,10 @@ namespace Database
                             SqlCommand cmd = new SqlCommand(_strSql, C_Data.sqlConnection);
                             cmd.CommandTimeout = 6000;
                             cmd.ExecuteNonQuery();
+                        }
+                        else
+                        {
+                            throw new InvalidOperationException("Không mở được kết nối tới master");
                         }
                     }
                     MessageBox.Show("Hoàn thành!");
