@@ -673,6 +673,7 @@ namespace SeldaVia
                 // Gộp hóa đơn/Giữ nguyên theo hóa đơn
                 thue_ct = "0";
 
+            if (ds.Tables.Count > 2)
             foreach (var item in rows)
             {
                 DataRow row = ds.Tables[2].NewRow();
