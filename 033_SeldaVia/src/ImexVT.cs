@@ -81,7 +81,7 @@ namespace SeldaVia
                     cmd.Parameters.Add("@Id_hd", SqlDbType.VarChar).Value = x;
                     cmd.Parameters.Add("@Ma_ct", SqlDbType.VarChar).Value = Imex.Ma_ct;
                     var result = DalnoLio.Sql.ExcuteReader(cmd);
-                    if (result == null || result.Tables.Count < 2) return null;
+                    if (result == null || result.Tables.Count < 2 || result.Tables[0].Rows.Count == 0) return null;
 
                     result.Tables[0].Columns.Add("stt_rec");
                     result.Tables[0].Columns.Add("ma_ct");
