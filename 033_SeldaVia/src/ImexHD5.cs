@@ -332,7 +332,7 @@ namespace SeldaVia
                     gia_nt = SysFunc.Round(gia, Var.M_ROUND_GIA_NT);
                     tt = SysFunc.Round(tien_nt * new_rate, Var.M_ROUND);
                     tt_thue = SysFunc.Round(thue_nt * new_rate, Var.M_ROUND);
-                    gia = SysFunc.Round(gia_nt * new_rate, Var.M_ROUND);
+                    gia = SysFunc.Round(gia_nt * new_rate, Var.M_ROUND_GIA);
                     tong_ck = SysFunc.Round(ck_nt * new_rate, Var.M_ROUND);
                     t_tt = tt - tong_ck;
                 }
