@@ -693,9 +693,9 @@ namespace SeldaVia
                 table2Row["t_tt_nt"] = inv.t_tien_nt + inv.t_thue_nt;
                 table2Row["t_tt"] = inv.t_tien + inv.t_thue;
 
-                // In foreign currency the base tax is recomputed from the base amount and rate
-                // rather than summed from rounded line taxes.
-                if (ma_nt != StartupBase.M_MA_NT0)
+                // In foreign currency with line tax, the base tax is recomputed from the base
+                // amount and rate rather than summed from rounded line taxes.
+                if (ma_nt != StartupBase.M_MA_NT0 && inv.t_thue_nt != 0)
                 {
                     decimal t = SysFunc.Round(inv.thue_suat * inv.t_tien / 100, Var.M_ROUND);
                     table2Row["t_thue"] = t;
