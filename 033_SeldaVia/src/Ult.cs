@@ -81,7 +81,8 @@ namespace SeldaVia
         }
         /// <summary>
         /// Prunes the document in two passes and saves it under the same file name in the temp
-        /// folder. Two inputs with the same name overwrite each other's temp copy.
+        /// folder (under a new unique name when the source is already there). Two inputs with the
+        /// same name overwrite each other's temp copy.
         /// </summary>
         internal static string DeleteNodesAndGetNewPath(string filename)
         {
@@ -103,6 +104,10 @@ namespace SeldaVia
             foreach (XmlNode n in doc.ChildNodes)
                 DelUnusedNode(n);
             string filenameTemp = Path.GetTempPath() + Path.GetFileName(filename);
+            // A source file already in the temp folder gets a new unique name for its copy, so it
+            // is left untouched.
+            if (string.Equals(Path.GetFullPath(filenameTemp), Path.GetFullPath(filename), StringComparison.OrdinalIgnoreCase))
+                filenameTemp = Path.GetTempPath() + Guid.NewGuid().ToString("N") + ".xml";
             doc.Save(filenameTemp);
             return filenameTemp;
         }
