@@ -48,8 +48,9 @@ namespace TorriLix
             string temp = Path.GetTempPath();
             string tempbat = Path.Combine(temp, "copy.bat");
             StreamWriter sw = new StreamWriter(tempbat);
+            sw.WriteLine("chcp 65001 >nul");
             sw.WriteLine("copy \"" + EscapeBatchPath(tempfile) + "\" \"" + EscapeBatchPath(filename) + "\"");
-            sw.WriteLine("Exit");
+            sw.WriteLine("Exit %errorlevel%");
             sw.Close();
 
             Process process = new Process();
@@ -58,7 +59,9 @@ namespace TorriLix
             process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             process.Start();
             process.WaitForExit();
+            int exitCode = process.ExitCode;
             if (deltempfile && File.Exists(tempfile)) File.Delete(tempfile);
+            if (exitCode != 0) throw new IOException("Copy to " + filename + " failed with exit code " + exitCode + ".");
         }
         static string EscapeBatchPath(string path)
         {
