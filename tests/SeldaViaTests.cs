@@ -60,6 +60,25 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void ReadXml_LeavesAnInputAlreadyInTheTempFolderAsItWas()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
+            string text = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><HDon><DLHDon><TTChung><SHDon>1</SHDon></TTChung></DLHDon><DLQRCode>x</DLQRCode></HDon>";
+            File.WriteAllText(file, text);
+            try
+            {
+                string pruned = (string)Lib.GetType("SeldaVia.Ult").GetMethod("DeleteNodesAndGetNewPath", Any).Invoke(null, new object[] { file });
+                File.Delete(pruned);
+                Assert.NotEqual(Path.GetFullPath(file), Path.GetFullPath(pruned));
+                Assert.Equal(text, File.ReadAllText(file));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void GetInvHash_IsTheMd5OfTheFileOrOfTheNameWhenThereIsNoFile()
         {
             string file = Path.GetTempFileName();
