@@ -98,7 +98,7 @@ namespace DalnoLio
                 _canF3 = 0;
                 if (ListId["f3"] != DBNull.Value )
                     if(  !string.IsNullOrEmpty(ListId["f3"].ToString().Trim()) )
-                        if (ListId["f3"].ToString().Trim().Split(';')[0].ToUpper().Substring(0, ListId["f3"].ToString().Trim().Split(';')[0].ToUpper().LastIndexOf('.')) != NameSpace)
+                        if (ListId["f3"].ToString().Trim().Split(';')[0].ToUpper().Substring(0, ListId["f3"].ToString().Trim().Split(';')[0].ToUpper().LastIndexOf('.')) != NameSpace.ToUpper())
                             _canF3 = 1;
                 return _canF3 == 1;
             }
@@ -115,7 +115,7 @@ namespace DalnoLio
 
                 if (ListId["f4"] != DBNull.Value )
                     if (!string.IsNullOrEmpty(ListId["f4"].ToString().Trim()))
-                        if (ListId["f4"].ToString().Trim().Split(';')[0].ToUpper().Substring(0, ListId["f4"].ToString().Trim().Split(';')[0].ToUpper().LastIndexOf('.')) != NameSpace)
+                        if (ListId["f4"].ToString().Trim().Split(';')[0].ToUpper().Substring(0, ListId["f4"].ToString().Trim().Split(';')[0].ToUpper().LastIndexOf('.')) != NameSpace.ToUpper())
                             _canF4 = 1;
                 return _canF4 == 1;
             }
@@ -131,7 +131,7 @@ namespace DalnoLio
                 _canCtrlF4 = 0;
                 if (ListId["ctrl_f4"] != DBNull.Value)
                     if (!string.IsNullOrEmpty(ListId["ctrl_f4"].ToString().Trim()))
-                        if (ListId["ctrl_f4"].ToString().Trim().Split(';')[0].ToUpper().Substring(0, ListId["ctrl_f4"].ToString().Trim().Split(';')[0].ToUpper().LastIndexOf('.')) != NameSpace)
+                        if (ListId["ctrl_f4"].ToString().Trim().Split(';')[0].ToUpper().Substring(0, ListId["ctrl_f4"].ToString().Trim().Split(';')[0].ToUpper().LastIndexOf('.')) != NameSpace.ToUpper())
                             _canCtrlF4 = 1;
                 return _canCtrlF4 == 1;
             }
