@@ -150,9 +150,10 @@ namespace SysLib
                 if (Qconn != null)
                     Qconn.Close();
                 QConnection[nIndexConnect] = Qconn = new SqlConnection(ConnectionString);
-                Qconn.Open();
                 QConnectStatus[nIndexConnect] = 0;
                 nRetVal = -1;
+                try { Qconn.Open(); }
+                catch (SqlException) { }
                 MessageBoxResult dr = MessageBox.Show(ex.ToString(), SysEnv.MsgTitle, MessageBoxButton.OK,
                                                 MessageBoxImage.Asterisk);
             }
