@@ -26,8 +26,9 @@ namespace SysLib
         #region connection pool
         public string ConnectionString { get { return DEFAULT_CONNECTION_STRING; } }
         string getConnectString() { return ConnectionString; }
-        int getQconnect() { return AvailableConnectionNo(); }
-        int QConnectNext() { return AvailableConnectionNo(); }
+        // The slot found is marked busy under the same lock, so two callers cannot get one slot.
+        int getQconnect() { lock (this) { int n = AvailableConnectionNo(); QConnectStatus[n] = 1; return n; } }
+        int QConnectNext() { return getQconnect(); }
         #endregion
 
         #region commands and execution
