@@ -60,5 +60,13 @@ namespace Enterprise.Tests
         {
             Assert.Equal("Duong Ha Noi", ControlFunction.Cat_Dau("Đường Hà Nội"));
         }
+
+        [Fact]
+        public void CalculateExpression_BadInput_GivesErrorTextInsteadOfThrowing()
+        {
+            ExpressionCalculator calc = new ExpressionCalculator();
+            Assert.Equal("#UNDEFINE", calc.CalculateExpression("a+1"));
+            Assert.Equal("Missing operand", calc.CalculateExpression("1)+(2"));
+        }
     }
 }
