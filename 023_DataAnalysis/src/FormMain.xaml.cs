@@ -1941,6 +1941,7 @@ namespace DataAnalysis
         {
             string sql = "Declare @ltma_ct varchar(100) select @ltma_ct = ma_ct_qs from dmloaihdthue where loai_hd_thue = '01GTKT' select b.ma_ct, b.ten_ct, b.m_phdbf from dbo.Split(@ltma_ct,';') a inner join dmct b on a.items= b.ma_ct order by ma_ct";
             DataTable dtct = Sql.ExcuteReader(new SqlCommand(sql)).Tables[0];
+            txtma_ct.ItemsProvider.Items.Clear();
             foreach (DataRow dr in dtct.Rows)
             {
                 ExComboBoxDataItem item = new ExComboBoxDataItem();
@@ -1951,6 +1952,7 @@ namespace DataAnalysis
             }
             sql = "select tinh_trang_hddt,ten_tinh_trang from dmtthddt order by tinh_trang_hddt";
             DataTable dttt = Sql.ExcuteReader(new SqlCommand(sql)).Tables[0];
+            txttrang_thai.ItemsProvider.Items.Clear();
             foreach (DataRow dr in dttt.Rows)
             {
                 ExComboBoxDataItem item1 = new ExComboBoxDataItem();
