@@ -1,4 +1,7 @@
 using System.Data;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Linq;
 using System.Xml.Linq;
 using App;
 using Xunit;
@@ -25,6 +28,19 @@ namespace Enterprise.Tests
             Assert.Equal(2, table.Rows.Count);
             Assert.Equal("srv2", table.Rows[1]["server"]);
             Assert.Equal(0, XmlTableLoader.ToDataTable(new XElement("empty")).Columns.Count);
+        }
+
+        // The graphic menu finds a hot spot's region with this fill; each pixel is recorded once.
+        [Fact]
+        public void FloodFillTool_FillFrom_RecordsEachPixelOfTheRegionOnce()
+        {
+            FloodFillTool tool = new FloodFillTool(null);
+            using (Bitmap source = new Bitmap(4, 3))
+            using (tool.MapBitmap = new EditableBitmap(source, PixelFormat.Format32bppArgb))
+                tool.FillFrom(new Point(1, 1));
+
+            Assert.Equal(12, tool.Segments.Select(s => s.Y * 4 + s.X).Distinct().Count());
+            Assert.Equal(12, tool.Segments.Length);
         }
     }
 }
