@@ -35,9 +35,6 @@ namespace GarriLio.SM.FormBrowse
             BrowseFields = strBrowse;
             frmBrw.AddParams = AddParams;
             InitFormBrowse(ref frmBrw, strBrowse, dv.Table);
-            // The layout added by InitFormBrowse is expected at index 0. Other members read
-            // FieldLayouts[0] as well.
-            FieldLayout fl = DataGrid.FieldLayouts[0];
             frmBrw.Loaded += new RoutedEventHandler(frmBrw_Loaded);
             frmBrw.GrdBrowse.DataSourceChanged += FormBrowse_DataSourceChanged;
          }

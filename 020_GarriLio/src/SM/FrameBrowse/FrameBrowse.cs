@@ -267,7 +267,6 @@ namespace GarriLio.SM.FrameBrowse
                             // is gone, a message is shown and the grid reloads instead.
                             if (CheckExistsdm(((frmBrw.GrdBrowse.ActiveRecord as DataRecord).DataItem as DataRowView).Row) > 0)
                             {
-                                int irow = frmBrw.GrdBrowse.ActiveRecord.Index;
                                 EventArgs e1 = new EventArgs();
                                 F3(this, e1);
                             }
@@ -300,7 +299,6 @@ namespace GarriLio.SM.FrameBrowse
                                 frmBrw.GrdBrowse.ActiveRecord.RecordType != RecordType.DataRecord)
                                 return;
 
-                            int irow = frmBrw.GrdBrowse.ActiveRecord.Index;
                             EventArgs e1 = new EventArgs();
                             F6(this, e1);
                         }
