@@ -437,17 +437,17 @@ namespace GarriLio
             var cell = browse.ActiveCell;
             if (cell == null) return;
             if (value.ToString().Trim() == "") return;
-            var prensenter = CellValuePresenter.FromCell(cell);
-            DrillDownCode(browse, value, prensenter);
+            var presenter = CellValuePresenter.FromCell(cell);
+            DrillDownCode(browse, value, presenter);
         }
-        public static void DrillDownCode(XamDataGrid browse, object value, CellValuePresenter prensenter)
+        public static void DrillDownCode(XamDataGrid browse, object value, CellValuePresenter presenter)
         {
             if (!(browse is BasicGridView) || !(browse as BasicGridView).AllowDrillDown) return;
-            if (prensenter == null) return;
+            if (presenter == null) return;
             if (value.ToString().Trim() == "") return;
-            var field = prensenter.Field.Name.Trim();
+            var field = presenter.Field.Name.Trim();
 
-            var row = prensenter.Record.DataItem as DataRowView;
+            var row = presenter.Record.DataItem as DataRowView;
             if (row != null && row.DataView.Table.Columns.Contains("candrilldown"))
             {
                 if (!string.IsNullOrEmpty(row["candrilldown"].ToString().Trim()))
@@ -460,7 +460,7 @@ namespace GarriLio
             }
             // Only plain text editors drill down, so checkbox, date and numeric cells are skipped
             // after the field mapping.
-            if (!prensenter.Editor.GetType().Equals(typeof(XamTextEditor))) return;
+            if (!presenter.Editor.GetType().Equals(typeof(XamTextEditor))) return;
             // Loaded modules are cached in lstModule under the lower-cased field name, so each
             // assembly is loaded and instantiated once per key.
             var detail = lstModule.Where(p => p.key == field.Trim().ToLower()).ToArray();
@@ -498,9 +498,9 @@ namespace GarriLio
             }
             if (detail.Length != 0)
             {
-                var view = ((DataPresenterBase)((Record)prensenter.Record).DataPresenter).DataSource as DataView;
+                var view = ((DataPresenterBase)((Record)presenter.Record).DataPresenter).DataSource as DataView;
                 if (view == null) return;
-                var r = prensenter.Record;
+                var r = presenter.Record;
                 var row1 = r.DataItem as DataRowView;
                 var datavalue = value.ToString().Trim();
                 // For ma_gd handled by an SMDMGD module, the value sent is "ma_ct;ma_gd", for
@@ -535,7 +535,7 @@ namespace GarriLio
                 // calling a module.
                 if (detail[0].key.Equals("type_link"))
                 {
-                    var open_link = ((prensenter.Record as DataRecord).Cells["link_tra_cuu"].Value).ToString();
+                    var open_link = ((presenter.Record as DataRecord).Cells["link_tra_cuu"].Value).ToString();
                     Process.Start(open_link);
 
                 }
