@@ -422,24 +422,24 @@ namespace GarriLio
 			{
 				// Builds a DataTable.Select filter from each ';'-separated key, e.g. "ID;Line"
 				// gives " 1=1  AND ID = '7' AND Line = '2'"; single quotes are doubled.
-				string text = " 1=1 ";
-				string[] array = sRelationKey.Split(';');
-				foreach (string text2 in array)
+				string filter = " 1=1 ";
+				string[] keys = sRelationKey.Split(';');
+				foreach (string key in keys)
 				{
 					if ((record as DataRecord).DataItem == null)
 					{
 						continue;
 					}
-					text += $" AND {text2} = '{((record as DataRecord).DataItem as DataRowView)[text2].ToString().Replace("'", "''")}'";
+					filter += $" AND {key} = '{((record as DataRecord).DataItem as DataRowView)[key].ToString().Replace("'", "''")}'";
 				}
-				DataRow[] array2 = (records2.DataPresenter.DataSource as DataView).Table.Select(text);
-				if (array2.Length > 1)
+				DataRow[] detailRows = (records2.DataPresenter.DataSource as DataView).Table.Select(filter);
+				if (detailRows.Length > 1)
 				{
 					masterRowsRepeated = true;
 				}
 				// A master record with no detail rows is still written once, with only its master
 				// columns.
-				if (array2.Length == 0)
+				if (detailRows.Length == 0)
 				{
 					for (int j = 0; j < lstFieldVisible.Count; j++)
 					{
@@ -487,7 +487,7 @@ namespace GarriLio
 				}
 				// Each matching detail row gets its own worksheet row, with the master values
 				// repeated in front of it.
-				for (int k = 0; k < array2.Length; k++)
+				for (int k = 0; k < detailRows.Length; k++)
 				{
 					if (!isShowAll)
 					{
@@ -542,13 +542,13 @@ namespace GarriLio
 							{
 								continue;
 							}
-							if (array2[k].Table.Columns[((FieldItem)lstFieldVisible2[num2]).Name].DataType.Equals(typeof(string)))
+							if (detailRows[k].Table.Columns[((FieldItem)lstFieldVisible2[num2]).Name].DataType.Equals(typeof(string)))
 							{
-								worksheetRow.Cells[num + hierarchichalLevel].Value = array2[k][((FieldItem)lstFieldVisible2[num2]).Name].ToString().Trim();
+								worksheetRow.Cells[num + hierarchichalLevel].Value = detailRows[k][((FieldItem)lstFieldVisible2[num2]).Name].ToString().Trim();
 							}
 							else
 							{
-								worksheetRow.Cells[num + hierarchichalLevel].Value = array2[k][((FieldItem)lstFieldVisible2[num2]).Name];
+								worksheetRow.Cells[num + hierarchichalLevel].Value = detailRows[k][((FieldItem)lstFieldVisible2[num2]).Name];
 							}
 							if (lstFieldVisible2[num2].Settings.EditorStyle != null && lstFieldVisible2[num2].Settings.EditorStyle.TargetType.Name.Equals("DateTextBox"))
 							{
@@ -591,14 +591,14 @@ namespace GarriLio
 						int num4 = 0;
 						while (num4 < (records2.DataPresenter.DataSource as DataView).Table.Columns.Count)
 						{
-							worksheetRow.Cells[num3 + hierarchichalLevel].Value = array2[k][num4];
+							worksheetRow.Cells[num3 + hierarchichalLevel].Value = detailRows[k][num4];
 							num3++;
 							num4++;
 						}
 					}
 					// The counter is not advanced after the last detail row; the advance at the
 					// end of the method does that.
-					if (k >= array2.Length - 1)
+					if (k >= detailRows.Length - 1)
 					{
 						continue;
 					}
