@@ -523,40 +523,39 @@ namespace EvleRia
             return xmlData;
         }
 
-        private static string GetFormat(decimal vac)
+        private static string GetFormat(decimal value)
         {
             // This splits on a comma and assumes the current culture uses comma as its decimal
-            // separator. Under a dot culture the value is always returned by vac.ToString()
+            // separator. Under a dot culture the value is always returned by value.ToString()
             // unchanged.
-            string[] result = vac.ToString().Split(',');
+            string[] result = value.ToString().Split(',');
 
             if (result.Count() > 1)
             {
                 // A whole-number decimal that has a fractional part, such as 5,00, is returned as
                 // 5. A value with a real fraction, such as 5,25, keeps its full text.
-                if (vac != decimal.Parse(Math.Round(vac, MidpointRounding.AwayFromZero).ToString()))
+                if (value != decimal.Parse(Math.Round(value, MidpointRounding.AwayFromZero).ToString()))
                 {
-                    int leng = vac.ToString().Split(',')[1].Length;
-                    bool exitmark = false;
-                    char[] chars = vac.ToString().Split(',')[1].ToCharArray();
+                    bool allZero = false;
+                    char[] chars = value.ToString().Split(',')[1].ToCharArray();
                     foreach (char a in chars)
                     {
                         if (a == '0')
-                            exitmark = true;
+                            allZero = true;
                         else
                         {
-                            exitmark = false;
+                            allZero = false;
                             break;
                         }
                     }
-                    if (exitmark) return result[0].ToString();
-                    else return vac.ToString();
+                    if (allZero) return result[0].ToString();
+                    else return value.ToString();
                 }
                 else
                     return result[0].ToString();
             }
             else
-                return vac.ToString();
+                return value.ToString();
         }
 
         /// <summary>

@@ -1190,41 +1190,40 @@ namespace EvleRia
         /// value's own ToString() is returned unchanged. Examples: 12,00 becomes "12" and 12,50
         /// stays "12,50".
         /// </summary>
-        private static string GetFormat(decimal vac)
+        private static string GetFormat(decimal value)
         {
-            if (vac.ToString().Split(',').Count() > 1)
+            if (value.ToString().Split(',').Count() > 1)
             {
                 // Decimal equality ignores scale, so 12,00 equals its rounded value 12. Whole
                 // numbers therefore take the else branch and lose their fraction part.
-                if (vac != decimal.Parse(Math.Round(vac, MidpointRounding.AwayFromZero).ToString()))
+                if (value != decimal.Parse(Math.Round(value, MidpointRounding.AwayFromZero).ToString()))
                 {
-                    int quantityDigit = vac.ToString().Split(',')[1].Length;
-                    bool isCheck = false;
+                    bool allZero = false;
 
-                    char[] chartCheck = vac.ToString().Split(',')[1].ToCharArray();
-                    // isCheck ends true only when every fraction digit is '0'. An empty fraction
+                    char[] chartCheck = value.ToString().Split(',')[1].ToCharArray();
+                    // allZero ends true only when every fraction digit is '0'. An empty fraction
                     // leaves it false.
                     foreach (char c in chartCheck)
                     {
                         if (c == '0')
-                            isCheck = true;
+                            allZero = true;
                         else
                         {
-                            isCheck = false;
+                            allZero = false;
                             break;
                         }
                     }
 
-                    if (isCheck)
-                        return vac.ToString().Split(',')[0].ToString();
+                    if (allZero)
+                        return value.ToString().Split(',')[0].ToString();
                     else
-                        return vac.ToString();
+                        return value.ToString();
                 }
                 else
-                    return vac.ToString().Split(',')[0].ToString();
+                    return value.ToString().Split(',')[0].ToString();
             }
             else
-                return vac.ToString();
+                return value.ToString();
         }
 
         /// <summary>

@@ -711,18 +711,17 @@ namespace BeldaNex
         /// writes decimals with a comma. For example, 12,000 gives "12" and 12,500 stays "12,500".
         /// Under a culture that writes decimals with a dot, the value is returned unchanged.
         /// </summary>
-        private static string GetFormat(decimal vac)
+        private static string GetFormat(decimal value)
         {
-            string[] aValues = vac.ToString().Split(',');
+            string[] aValues = value.ToString().Split(',');
             if (aValues.Count() > 1)
             {
                 // The value is compared with itself rounded to a whole number to tell a zero
                 // fraction from a real one.
-                if (vac != decimal.Parse(Math.Round(vac, MidpointRounding.AwayFromZero).ToString()))
+                if (value != decimal.Parse(Math.Round(value, MidpointRounding.AwayFromZero).ToString()))
                 {
-                    int demSoLeTT = vac.ToString().Split(',')[1].Length;
                     bool isAll0 = false;
-                    char[] arrChar = vac.ToString().Split(',')[1].ToCharArray();
+                    char[] arrChar = value.ToString().Split(',')[1].ToCharArray();
                     foreach (char c in arrChar)
                     {
                         if (c == '0')
@@ -736,13 +735,13 @@ namespace BeldaNex
                     if (isAll0)
                         return aValues[0].ToString();
                     else
-                        return vac.ToString();
+                        return value.ToString();
                 }
                 else
                     return aValues[0].ToString();
             }
             else
-                return vac.ToString();
+                return value.ToString();
         }
 
         // Kiểm tra fkey có trong hóa đơn chưa
