@@ -43,7 +43,7 @@ namespace EvleRia
             string _pattern = string.Empty;
             // Stays empty unless the service replies with a parsed idInv. If the call fails before
             // that, the rollback below is sent with an empty id.
-            string InieID = string.Empty;
+            string idInv = string.Empty;
 
             try
             {
@@ -71,7 +71,7 @@ namespace EvleRia
                         // serial. A missing column throws and is reported as -200.
                         StringReader theReader = new StringReader(objMess.ToString()); DataSet ds = new DataSet(); ds.ReadXml(theReader);
                         DataRow row_inv = result.Tables[1].NewRow();
-                        InieID = (string)ds.Tables[0].Rows[0]["idInv"];
+                        idInv = (string)ds.Tables[0].Rows[0]["idInv"];
                         row_inv["mau_hddt"] = (string)ds.Tables[0].Rows[0]["pattern"];
                         row_inv["so_seri_hddt"] = (string)ds.Tables[0].Rows[0]["serial"];
                         row_inv["xml_inv"] = xmlInvData;
@@ -92,7 +92,7 @@ namespace EvleRia
 
             //Rollback
             if (result.Tables[0].Rows.Count > 0)
-                rolBackWithToken(proxyServer, url, Account, ACpass, username, pass, pattern, InieID);
+                rolBackWithToken(proxyServer, url, Account, ACpass, username, pass, pattern, idInv);
             return result;
         }
 
