@@ -548,11 +548,11 @@ namespace EvleRia
                             break;
                         }
                     }
-                    if (allZero) return result[0].ToString();
+                    if (allZero) return result[0];
                     else return value.ToString();
                 }
                 else
-                    return result[0].ToString();
+                    return result[0];
             }
             else
                 return value.ToString();

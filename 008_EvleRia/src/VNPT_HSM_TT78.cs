@@ -1215,12 +1215,12 @@ namespace EvleRia
                     }
 
                     if (allZero)
-                        return value.ToString().Split(',')[0].ToString();
+                        return value.ToString().Split(',')[0];
                     else
                         return value.ToString();
                 }
                 else
-                    return value.ToString().Split(',')[0].ToString();
+                    return value.ToString().Split(',')[0];
             }
             else
                 return value.ToString();

@@ -733,12 +733,12 @@ namespace BeldaNex
                         }
                     }
                     if (isAll0)
-                        return aValues[0].ToString();
+                        return aValues[0];
                     else
                         return value.ToString();
                 }
                 else
-                    return aValues[0].ToString();
+                    return aValues[0];
             }
             else
                 return value.ToString();
