@@ -185,7 +185,7 @@ namespace EvleRia
                     // M-Invoice_TT78 :
                 }
                 else
-                if (Partner == 1 && !IsToken);
+                if (Partner == PartnerCode.VNPT && !IsToken);
                 else xml = InvoiceFunc.GenerateInvoicesXML(Partner, data, true, type, _type_hd);
 
                 switch (Partner)
@@ -363,7 +363,7 @@ namespace EvleRia
             {
                 // Fast (4) and VNPT without a token take the DataSet, so no XML is built for them
                 // and xml stays empty.
-                if (Partner == 4 || (!IsToken && Partner == 1)) ;
+                if (Partner == 4 || (!IsToken && Partner == PartnerCode.VNPT)) ;
                 else xml = InvoiceFunc.GenerateInvoicesXML(Partner, data, true, type, "", 3);
 
                 switch (Partner)
@@ -485,7 +485,7 @@ namespace EvleRia
             try
             {
                 // Fast (4) and VNPT without a token take the DataSet, so no XML is built for them.
-                if (Partner == 4 || (!IsToken && Partner == 1)) ;
+                if (Partner == 4 || (!IsToken && Partner == PartnerCode.VNPT)) ;
                 else xml = InvoiceFunc.GenerateInvoicesXML(Partner, data, true, type, "", 4);
 
                 switch (Partner)
@@ -604,7 +604,7 @@ namespace EvleRia
 
             try
             {
-                if (Partner == 4 || (!IsToken && Partner == 1)) ;
+                if (Partner == 4 || (!IsToken && Partner == PartnerCode.VNPT)) ;
                 else xml = InvoiceFunc.GenerateInvoicesXML(Partner, Data, true, type, "");
 
                 switch (Partner)
