@@ -148,10 +148,10 @@ namespace SMPHHD
             // or, for vouchers IsNhieuts accepts, the per-line rates are summed into the buckets.
             for (int k = 0; k < ds.Tables[0].Rows.Count; k++)
             {
-                string text = ds.Tables[0].Rows[k]["ma_nt"].ToString().Trim();
-                string text2 = ds.Tables[0].Rows[k]["ma_ct"].ToString().Trim();
-                string text3 = ds.Tables[0].Rows[k]["stt_rec"].ToString().Trim();
-                if (!IsNhieuts(text2))
+                string ma_nt = ds.Tables[0].Rows[k]["ma_nt"].ToString().Trim();
+                string ma_ct = ds.Tables[0].Rows[k]["ma_ct"].ToString().Trim();
+                string stt_rec = ds.Tables[0].Rows[k]["stt_rec"].ToString().Trim();
+                if (!IsNhieuts(ma_ct))
                 {
                     decimal num = Sys.Data.ToDec(ds.Tables[0].Rows[k]["thue_suat"]);
                     // M_TACHGOP_3507 == 0 merges rate 3.5 into the 5 bucket. A nonzero value gives
@@ -237,7 +237,7 @@ namespace SMPHHD
                     // stt_rec; rows for other invoices are skipped without being modified.
                     while (num2 < ds.Tables[1].Rows.Count)
                     {
-                        if (!text3.Equals(ds.Tables[1].Rows[num2]["key"].ToString().Trim()))
+                        if (!stt_rec.Equals(ds.Tables[1].Rows[num2]["key"].ToString().Trim()))
                         {
                             num2++;
                             continue;
@@ -257,7 +257,7 @@ namespace SMPHHD
                             // currency differs from BaseCurrencyCode and M_RELEASED_FC is "1".
                             // int.Parse throws if the setting is not an integer.
                             int round = int.Parse(SysObj.GetSysVar("M_ROUND").ToString().Trim());
-                            if ((BaseCurrencyCode != text.Trim()) && M_RELEASED_FC == "1") round = int.Parse(SysObj.GetSysVar("M_ROUND_NT").ToString().Trim());
+                            if ((BaseCurrencyCode != ma_nt) && M_RELEASED_FC == "1") round = int.Parse(SysObj.GetSysVar("M_ROUND_NT").ToString().Trim());
                             if (ds.Tables[1].Columns.Contains("tien"))
                                 decimal.TryParse(ds.Tables[1].Rows[num2]["tien"].ToString(), out value);
                             if (ds.Tables[1].Columns.Contains("ck"))
@@ -301,7 +301,7 @@ namespace SMPHHD
                         // above is included in the copy.
                         DataTable dataTable = ds.Tables[1].Clone();
                         (from x in ds.Tables[1].AsEnumerable()
-                         where x["key"].ToString().Trim() == text3
+                         where x["key"].ToString().Trim() == stt_rec
                          select x).CopyToDataTable(dataTable, LoadOption.PreserveChanges);
                         // num3 is the header tax total and num4 the sum of the recalculated line
                         // taxes. Any gap between them comes from rounding each line separately.
@@ -332,7 +332,7 @@ namespace SMPHHD
                         int m = 0;
                         for (int r = 0; r < ds.Tables[1].Rows.Count && m < dataTable.Rows.Count; r++)
                         {
-                            if (text3.Equals(ds.Tables[1].Rows[r]["key"].ToString().Trim()))
+                            if (stt_rec.Equals(ds.Tables[1].Rows[r]["key"].ToString().Trim()))
                             {
                                 ds.Tables[1].Rows[r]["thue"] = dataTable.Rows[m]["thue"];
                                 m++;
@@ -345,7 +345,7 @@ namespace SMPHHD
                     decimal num = Sys.Data.ToDec(ds.Tables[0].Rows[k]["thue_suat"]);
                     DataTable dataTable2 = ds.Tables[1].Clone();
                     (from x in ds.Tables[1].AsEnumerable()
-                     where x["key"].ToString().Trim() == text3
+                     where x["key"].ToString().Trim() == stt_rec
                      select x).CopyToDataTable(dataTable2, LoadOption.PreserveChanges);
                     // flag stays true only when every detail line has the header's rate. In that
                     // case a single bucket is filled from line sums. Otherwise each line is spread
@@ -371,10 +371,10 @@ namespace SMPHHD
                         // Sum over decimal? skips nulls and returns 0 when nothing matches, so
                         // .Value does not throw.
                         decimal? num5 = (from p in ds.Tables[1].AsEnumerable()
-                                         where p["key"].ToString().Trim() == text3
+                                         where p["key"].ToString().Trim() == stt_rec
                                          select p).Sum((DataRow p) => p.Field<decimal?>("thue"));
                         decimal? num6 = (from p in ds.Tables[1].AsEnumerable()
-                                         where p["key"].ToString().Trim() == text3
+                                         where p["key"].ToString().Trim() == stt_rec
                                          select p).Sum((DataRow p) => p.Field<decimal?>("tien"));
                         decimal value6 = 0m;
                         // Header t_tien becomes the line tien minus ck. ck is subtracted only when
@@ -383,7 +383,7 @@ namespace SMPHHD
                         if (EInfo.Partner != 4 && SysObj.GetOption("M_IN_TIEN_HANG").ToString().Trim()
                             .Equals("1"))
                             value6 = (from p in ds.Tables[1].AsEnumerable()
-                                      where p["key"].ToString().Trim() == text3
+                                      where p["key"].ToString().Trim() == stt_rec
                                       select p).Sum((DataRow p) => p.Field<decimal?>("ck")).Value;
                         ds.Tables[0].Rows[k]["t_thue"] = num5.Value;
                         ds.Tables[0].Rows[k]["t_tien"] = num6.Value - value6;
