@@ -367,7 +367,7 @@ namespace SMPHHD
                 if (!dsData.Tables["Master"].Columns.Contains("sign"))
                 {
                     dsData.Tables["Master"].Columns.Add("sign", typeof(int));
-                    bool ky = (DalnoLio.StartupBase.SysObj.GetOption("M_IMPORT_HDDT").ToString().Trim().Equals("1")) ? true : false;
+                    bool ky = (DalnoLio.StartupBase.SysObj.GetOption("M_IMPORT_HDDT").ToString().Trim().Equals("1"));
                     if (!ky)
                         dsData.Tables["Master"].Rows[0]["sign"] = 1;
                     else

@@ -243,7 +243,7 @@ namespace SMPHHD
                                     try
                                     {
                                         ds = EInvoice.EIImportInv(EInfo.Partner, EInfo.proxyServer, EInfo.urlService, EInfo.serviceUser, EInfo.servicePass,
-                                            userNameToServiceVNPT, passWordToServiceVNPT, InvData.data, proxyServer, M_SD_TOKEN.Equals("1") ? true : false, Type_HD);                                        
+                                            userNameToServiceVNPT, passWordToServiceVNPT, InvData.data, proxyServer, M_SD_TOKEN.Equals("1"), Type_HD);                                        
                                     }
                                     catch (Exception ex)
                                     {
@@ -975,7 +975,7 @@ namespace SMPHHD
                     // @drd_hddt is sent only when the header has the column. The text "1" maps to
                     // true.
                     if (InvData.TablePH.Columns.Contains("drd_hddt"))
-                        cmd.Parameters.Add("@drd_hddt", SqlDbType.Bit).Value = InvData.TablePH.DefaultView[0]["drd_hddt"].ToString().Trim() == "1" ? true : false;
+                        cmd.Parameters.Add("@drd_hddt", SqlDbType.Bit).Value = InvData.TablePH.DefaultView[0]["drd_hddt"].ToString().Trim() == "1";
                     DalnoLio.Sql.ExcuteNonQuery(cmd);
                     isSuccess = true;
 

@@ -54,7 +54,7 @@ namespace SMPHHD
                         // Marks the voucher as not successfully issued.
                         cmd.Parameters.Add("@isNotSuccess", SqlDbType.Bit).Value = true;
                         if (InvData2.TablePH.Columns.Contains("drd_hddt"))
-                            cmd.Parameters.Add("@drd_hddt", SqlDbType.Bit).Value = InvData2.TablePH.Rows[i]["drd_hddt"].ToString().Trim() == "1" ? true : false;
+                            cmd.Parameters.Add("@drd_hddt", SqlDbType.Bit).Value = InvData2.TablePH.Rows[i]["drd_hddt"].ToString().Trim() == "1";
                         DalnoLio.Sql.ExcuteNonQuery(cmd);
                     }
                 }

@@ -1111,7 +1111,7 @@ namespace SMPHHD
                     foreach (string x in split_array)
                     {
                         string vitrigan = x.Split('=')[0];
-                        bool headerORdetail = x.Split('=')[1].Split(':')[0].Equals("PH") ? true : false;
+                        bool headerORdetail = x.Split('=')[1].Split(':')[0].Equals("PH");
                         string columnName = x.Split('=')[1].Split(':')[1];
                         if (headerORdetail)
                         {
@@ -3144,7 +3144,7 @@ namespace SMPHHD
             foreach (string x in split_array)
             {
                 string loaict = x.Split('=')[0];
-                bool headerORdetail = x.Split('=')[1].Split('?')[0].Equals("PH") ? true : false;
+                bool headerORdetail = x.Split('=')[1].Split('?')[0].Equals("PH");
                 string columnName = x.Split('=')[1].Split('?')[1].Split(':')[0];
                 string columnValue = x.Split('=')[1].Split('?')[1].Split(':')[1];
                 // phan master

@@ -2210,7 +2210,7 @@ namespace SMPHHD
                 foreach (string s in conTrolArrayCT)
                 {
                     string maephm = s.Split('=')[0];
-                    bool bareph = s.Split('=')[1].Split('?')[0].Equals("PH") ? true : false;
+                    bool bareph = s.Split('=')[1].Split('?')[0].Equals("PH");
                     string columnC = s.Split('=')[1].Split('?')[1].Split(':')[0];
                     string fieldD = s.Split('=')[1].Split('?')[1].Split(':')[1];
                     if (bareph)

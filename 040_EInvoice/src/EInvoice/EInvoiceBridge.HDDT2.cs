@@ -200,7 +200,7 @@ public partial class EInvoiceBridge : SMPHHD.EInvoiceProcessor
                                 username, password,
                                 InvData2.data,
                                 tintrang,
-                                M_SD_TOKEN.Equals("1") ? true : false, Type_HD);
+                                M_SD_TOKEN.Equals("1"), Type_HD);
                             }
                             catch (Exception ex)
                             {
