@@ -26,28 +26,28 @@ namespace ManageFile {
         private bool _contentLoaded;
         
         public FrmLogin() {
-            Core.MarkerMu.Call(this);
+            Core.ComponentInitializer.Call(this);
             LoadSettings();
-            bool result = Core.TextChecker.Invoke(ServerTextBox);
+            bool result = Core.FocusSetter.Invoke(ServerTextBox);
         }
 
         private void LoadSettings() {
-            RegistryKey key = Core.MarkerEpsilon.Invoke(Microsoft.Win32.Registry.CurrentUser, Core.StringTable.ReadString(32), true);
+            RegistryKey key = Core.RegistryKeyOpener.Invoke(Microsoft.Win32.Registry.CurrentUser, Core.StringTable.ReadString(32), true);
             if ((key != null)) {
-                Core.TextSetter.Invoke(ServerTextBox, Core.SlotHolder116.Invoke(Core.SlotHolder011.Invoke(key, Core.StringTable.ReadString(224))));
-                Core.TextSetter.Invoke(DatabaseTextBox, Core.SlotHolder116.Invoke(Core.SlotHolder011.Invoke(key, Core.StringTable.ReadString(237))));
-                Core.TextSetter.Invoke(UserTextBox, Core.SlotHolder116.Invoke(Core.SlotHolder011.Invoke(key, Core.StringTable.ReadString(254))));
-                Core.SlotHolder125.Invoke(Core.SlotHolder019.Invoke(App.SecondaryDataTable), Core.SlotHolder136.Call(Core.StringTable.ReadString(1147)));
-                Core.SlotHolder125.Invoke(Core.SlotHolder019.Invoke(App.SecondaryDataTable), Core.SlotHolder136.Call(Core.StringTable.ReadString(1173)));
-                Core.SlotHolder125.Invoke(Core.SlotHolder019.Invoke(App.SecondaryDataTable), Core.SlotHolder136.Call(Core.StringTable.ReadString(1188)));
-                Core.SlotHolder125.Invoke(Core.SlotHolder019.Invoke(App.SecondaryDataTable), Core.SlotHolder136.Call(Core.StringTable.ReadString(1207)));
-                string[] entries = Core.SlotHolder113.Invoke(Core.SlotHolder116.Invoke(Core.SlotHolder011.Invoke(key, Core.StringTable.ReadString(271))), new char[1] {
+                Core.TextSetter.Invoke(ServerTextBox, Core.ToStringConverter.Invoke(Core.RegistryValueReader.Invoke(key, Core.StringTable.ReadString(224))));
+                Core.TextSetter.Invoke(DatabaseTextBox, Core.ToStringConverter.Invoke(Core.RegistryValueReader.Invoke(key, Core.StringTable.ReadString(237))));
+                Core.TextSetter.Invoke(UserTextBox, Core.ToStringConverter.Invoke(Core.RegistryValueReader.Invoke(key, Core.StringTable.ReadString(254))));
+                Core.DataColumnAdder.Invoke(Core.DataColumnsReader.Invoke(App.SecondaryDataTable), Core.DataColumnFactory.Call(Core.StringTable.ReadString(1147)));
+                Core.DataColumnAdder.Invoke(Core.DataColumnsReader.Invoke(App.SecondaryDataTable), Core.DataColumnFactory.Call(Core.StringTable.ReadString(1173)));
+                Core.DataColumnAdder.Invoke(Core.DataColumnsReader.Invoke(App.SecondaryDataTable), Core.DataColumnFactory.Call(Core.StringTable.ReadString(1188)));
+                Core.DataColumnAdder.Invoke(Core.DataColumnsReader.Invoke(App.SecondaryDataTable), Core.DataColumnFactory.Call(Core.StringTable.ReadString(1207)));
+                string[] entries = Core.StringSplitter.Invoke(Core.ToStringConverter.Invoke(Core.RegistryValueReader.Invoke(key, Core.StringTable.ReadString(271))), new char[1] {
                             '|'});
                 string entry;
                 foreach (string item in entries) {
                     entry = item;
                     if ((false == Core.EmptyStringCheck.Call(entry))) {
-                        string[] parts = Core.SlotHolder113.Invoke(entry, new char[1] {
+                        string[] parts = Core.StringSplitter.Invoke(entry, new char[1] {
                                     ';'});
                         if ((parts.Length == 4)) {
                             System.Data.DataRow row = Core.DataRowCreator.Invoke(App.SecondaryDataTable);
@@ -55,49 +55,49 @@ namespace ManageFile {
                             Core.DataRowSetter.Invoke(row, Core.StringTable.ReadString(1173), parts[1]);
                             Core.DataRowSetter.Invoke(row, Core.StringTable.ReadString(1188), parts[2]);
                             Core.DataRowSetter.Invoke(row, Core.StringTable.ReadString(1207), "");
-                            Core.SlotHolder067.Invoke(Core.DataTableLookup.Invoke(App.SecondaryDataTable), row);
+                            Core.DataRowAdder.Invoke(Core.DataRowsReader.Invoke(App.SecondaryDataTable), row);
                         }
                     }
                 }
-                Core.SlotHolder049.Invoke(key);
+                Core.RegistryKeyCloser.Invoke(key);
             }
         }
 
         private void SaveSettings() {
-            RegistryKey key = Core.MarkerEpsilon.Invoke(Microsoft.Win32.Registry.CurrentUser, Core.StringTable.ReadString(32), true);
+            RegistryKey key = Core.RegistryKeyOpener.Invoke(Microsoft.Win32.Registry.CurrentUser, Core.StringTable.ReadString(32), true);
             if ((key == null)) {
                 key = Core.RegistryKeyCreator.Invoke(Microsoft.Win32.Registry.CurrentUser, Core.StringTable.ReadString(32), Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
                 if ((key == null)) {
                     return;
                 }
             }
-            Core.SlotHolder005.Invoke(key, Core.StringTable.ReadString(224), Core.SlotHolder141.Invoke(ServerTextBox), Microsoft.Win32.RegistryValueKind.String);
-            Core.SlotHolder005.Invoke(key, Core.StringTable.ReadString(237), Core.SlotHolder141.Invoke(DatabaseTextBox), Microsoft.Win32.RegistryValueKind.String);
-            Core.SlotHolder005.Invoke(key, Core.StringTable.ReadString(254), Core.SlotHolder141.Invoke(UserTextBox), Microsoft.Win32.RegistryValueKind.String);
-            Core.SlotHolder049.Invoke(key);
+            Core.RegistryValueWriter.Invoke(key, Core.StringTable.ReadString(224), Core.TextBoxTextReader.Invoke(ServerTextBox), Microsoft.Win32.RegistryValueKind.String);
+            Core.RegistryValueWriter.Invoke(key, Core.StringTable.ReadString(237), Core.TextBoxTextReader.Invoke(DatabaseTextBox), Microsoft.Win32.RegistryValueKind.String);
+            Core.RegistryValueWriter.Invoke(key, Core.StringTable.ReadString(254), Core.TextBoxTextReader.Invoke(UserTextBox), Microsoft.Win32.RegistryValueKind.String);
+            Core.RegistryKeyCloser.Invoke(key);
         }
         
         private void Button_Click(object sender, RoutedEventArgs e) {
             App.SelectedFolderPath = Core.ConnectionStringBuilder.Call(new string[] {
                         Core.StringTable.ReadString(2353),
-                        Core.SlotHolder141.Invoke(ServerTextBox),
+                        Core.TextBoxTextReader.Invoke(ServerTextBox),
                         Core.StringTable.ReadString(2378),
-                        Core.SlotHolder141.Invoke(DatabaseTextBox),
+                        Core.TextBoxTextReader.Invoke(DatabaseTextBox),
                         Core.StringTable.ReadString(2413),
-                        Core.SlotHolder141.Invoke(UserTextBox),
+                        Core.TextBoxTextReader.Invoke(UserTextBox),
                         Core.StringTable.ReadString(2432),
                         Core.PasswordBoxValueReader.Invoke(PasswordInput)});
             SqlConnection connection = Core.SqlConnectionFactory.Call(App.SelectedFolderPath);
             try {
                 Core.ConnectionOpener.Invoke(connection);
-                FrmMain mainForm = Core.SlotHolder045.Call(Core.SlotHolder141.Invoke(ServerTextBox), Core.SlotHolder141.Invoke(DatabaseTextBox));
-                Core.MainFormOwnerSetter.Call(this);
+                FrmMain mainForm = Core.MainFormFactory.Call(Core.TextBoxTextReader.Invoke(ServerTextBox), Core.TextBoxTextReader.Invoke(DatabaseTextBox));
+                Core.WindowHider.Call(this);
                 System.Nullable<System.Boolean> dialogResult = Core.DialogShower.Invoke(mainForm);
                 SaveSettings();
                 Core.WindowCloser.Call(this);
             }
             catch (System.Exception ex) {
-                System.Windows.MessageBoxResult messageResult = Core.MessageBox.Call(Core.SlotHolder003.Invoke(ex));
+                System.Windows.MessageBoxResult messageResult = Core.MessageBox.Call(Core.ExceptionMessageReader.Invoke(ex));
             }
         }
         
@@ -112,12 +112,12 @@ namespace ManageFile {
                             && (Core.KeyEventKeyReader.Invoke(e) == System.Windows.Input.Key.Return))) {
                     return;
                 }
-                System.Windows.Input.TraversalRequest request = Core.SlotHolder098.Call(System.Windows.Input.FocusNavigationDirection.Next);
-                System.Windows.UIElement focused = Core.SlotHolder004.Call() as System.Windows.UIElement;
+                System.Windows.Input.TraversalRequest request = Core.TraversalRequestFactory.Call(System.Windows.Input.FocusNavigationDirection.Next);
+                System.Windows.UIElement focused = Core.FocusedElementReader.Call() as System.Windows.UIElement;
                 if ((focused != null)) {
-                    Core.SlotHolder103.Invoke(focused, request);
+                    Core.FocusMover.Invoke(focused, request);
                 }
-                Core.SlotHolder138.Invoke(e, true);
+                Core.HandledSetter.Invoke(e, true);
             }
         }
         
@@ -138,7 +138,7 @@ namespace ManageFile {
         void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
             switch (connectionId) {
             case 1:
-                Core.MarkerRho.Invoke(((FrmLogin)(target)), new System.Windows.Input.KeyEventHandler(this.Window_PreviewKeyDown));
+                Core.PreviewKeyDownAttacher.Invoke(((FrmLogin)(target)), new System.Windows.Input.KeyEventHandler(this.Window_PreviewKeyDown));
                 break;
             case 2:
                 this.ServerTextBox = ((System.Windows.Controls.TextBox)(target));
@@ -153,10 +153,10 @@ namespace ManageFile {
                 this.PasswordInput = ((System.Windows.Controls.PasswordBox)(target));
                 break;
             case 6:
-                Core.MarkerDelta.Invoke(((System.Windows.Controls.Button)(target)), new System.Windows.RoutedEventHandler(this.Button_Click));
+                Core.ClickAttacher.Invoke(((System.Windows.Controls.Button)(target)), new System.Windows.RoutedEventHandler(this.Button_Click));
                 break;
             case 7:
-                Core.MarkerDelta.Invoke(((System.Windows.Controls.Button)(target)), new System.Windows.RoutedEventHandler(this.Button_Click_1));
+                Core.ClickAttacher.Invoke(((System.Windows.Controls.Button)(target)), new System.Windows.RoutedEventHandler(this.Button_Click_1));
                 break;
             default:
                 this._contentLoaded = true;
