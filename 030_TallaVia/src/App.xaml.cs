@@ -19,9 +19,9 @@ namespace TallaVia
             // next line reads from it.
             StartupBase.SysObj = SysOption.subInit();
 
-            ComInfo ci_lumaDVC = StartupBase.SysObj.getLumaDVC();
+            ComInfo unitInfo = StartupBase.SysObj.GetUnitInfo();
 
-            if (ci_lumaDVC == null)
+            if (unitInfo == null)
             {
                 MessageBoxResult dialogResult = MessageBox.Show("Bạn có cấu hình [4010] hay không ?", "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 // Only a user named ADMIN, compared case-insensitively and trimmed, skips the

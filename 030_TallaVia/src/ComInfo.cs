@@ -26,7 +26,7 @@ namespace TallaVia
     internal static class ComInfoExtensions
     {
         /// <summary>The session unit's ComInfo; null when the unit is not configured.</summary>
-        internal static ComInfo getLumaDVC(this SysObject sys)
+        internal static ComInfo GetUnitInfo(this SysObject sys)
         {
             return ComInfo.GetComInfo(sys.DvcsCode.Trim());
         }

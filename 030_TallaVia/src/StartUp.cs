@@ -26,7 +26,7 @@ namespace TallaVia
             }
             else
             {
-                frmFeedBack fb = frmFeedBack.ssfb;
+                frmFeedBack fb = frmFeedBack.NewInstance;
                 fb.ShowDialog();
                 if (StartUp.CachedUpdateLookup.Login.UserGrade != "9100")
                     new frmAlert().ShowDialog();

@@ -41,7 +41,7 @@ namespace TallaVia
         #endregion
 
         /// <summary>A new feedback window each time (a closed window cannot be shown again).</summary>
-        internal static frmFeedBack ssfb { get { return new frmFeedBack(); } }
+        internal static frmFeedBack NewInstance { get { return new frmFeedBack(); } }
 
         private SmtpClient smtpClient;
         private FrmWaiting waiting;
@@ -51,9 +51,9 @@ namespace TallaVia
         private string strFactory = string.Empty;
         private string strMa_mien = string.Empty;
         private readonly RandomNumberGenerator random = RandomNumberGenerator.Create();
-        private string strFAC_CD = string.Empty;
+        private string strFailureType = string.Empty;
         private string strDefaultDate = Constant.DefaultDate;
-        private string fileCongViec = string.Empty;
+        private string uploadedFileName = string.Empty;
         private string strDefaultEmail = string.Empty;
         private bool ESCWasDown = false;
 
@@ -234,17 +234,17 @@ namespace TallaVia
 
         private String BuildBody()
         {
-            // The first checked option in this order supplies the failure-type text; strFAC_CD
+            // The first checked option in this order supplies the failure-type text; strFailureType
             // keeps its previous value when none is checked.
-            if (OptionOne.IsChecked == true) strFAC_CD = OptionOne.Content.ToString();
-            else if (OptionTwo.IsChecked == true) strFAC_CD = OptionTwo.Content.ToString();
-            else if (OptionThree.IsChecked == true) strFAC_CD = OptionThree.Content.ToString();
-            else if (OptionFour.IsChecked == true) strFAC_CD = OptionFour.Content.ToString();
+            if (OptionOne.IsChecked == true) strFailureType = OptionOne.Content.ToString();
+            else if (OptionTwo.IsChecked == true) strFailureType = OptionTwo.Content.ToString();
+            else if (OptionThree.IsChecked == true) strFailureType = OptionThree.Content.ToString();
+            else if (OptionFour.IsChecked == true) strFailureType = OptionFour.Content.ToString();
             string CC = "";
 
             // Notes are filled only when a file path is given. The uploaded name is HTML-encoded
             // because the body is sent as HTML.
-            if (!string.IsNullOrEmpty(FilePathBox.Text)) CC = string.Concat("Mời bạn đồng ý để gửi mail cho những người nhận dưới đây!", WebUtility.HtmlEncode(fileCongViec), Constant.AttachmentSuffix);
+            if (!string.IsNullOrEmpty(FilePathBox.Text)) CC = string.Concat("Mời bạn đồng ý để gửi mail cho những người nhận dưới đây!", WebUtility.HtmlEncode(uploadedFileName), Constant.AttachmentSuffix);
 
             // Every user-typed value is HTML-encoded before it goes into the table, since
             // IsBodyHtml is true. CC is added as it is.
@@ -254,7 +254,7 @@ namespace TallaVia
                                            "</Label></td></tr><tr><td><Label>Name:</Label><Label>", WebUtility.HtmlEncode(TitleBox.Text.Trim()),
                                            "</Label></td></tr><tr><td><Label>Phone:</Label><Label>", WebUtility.HtmlEncode(NoteBox.Text.Trim()),
                                            "</Label></td></tr><tr><td><Label style=\"width: 52%;\">Send from:</Label><Label>", WebUtility.HtmlEncode(StartupBase.Menu_Id),
-                                           "</Label></td></tr><tr><td><Label style=\"width: 52%;\">Failure type: </Label><Label style=\"width: 48%;\">", WebUtility.HtmlEncode(strFAC_CD),
+                                           "</Label></td></tr><tr><td><Label style=\"width: 52%;\">Failure type: </Label><Label style=\"width: 48%;\">", WebUtility.HtmlEncode(strFailureType),
                                            "</Label></td></tr><tr><td><Label style=\"width: 52%;\">Subject:</Label><Label>", WebUtility.HtmlEncode(new TextRange(ContentEditor.Document.ContentStart, ContentEditor.Document.ContentEnd).Text.Trim()),
                                            "</Label></td></tr><tr><td><Label>Notes:</Label><Label>", CC, "</Label></td></tr></table>");
 
@@ -276,7 +276,7 @@ namespace TallaVia
                     // 600 when mail is done.
                     double p = 0;
                     // The transaction is logged, and any file uploaded, before any mail goes out.
-                    // This order matters because AddTransaction sets fileCongViec, which BuildBody
+                    // This order matters because AddTransaction sets uploadedFileName, which BuildBody
                     // later writes into each message. If logging or the upload throws, no mail is
                     // sent and the catch below reports the error.
                     AddTransaction();
@@ -394,40 +394,40 @@ namespace TallaVia
             string TitleText = TitleBox.Text.Trim();
             // The rating defaults to 1 when nothing is checked. CategoryOne maps to 1, CategoryTwo
             // to 2 and CategoryThree to 3.
-            int nIV = 1;
-            if (CategoryOne.IsChecked == true) nIV = 1;
-            else if (CategoryTwo.IsChecked == true) nIV = 2;
-            else if (CategoryThree.IsChecked == true) nIV = 3;
+            int rating = 1;
+            if (CategoryOne.IsChecked == true) rating = 1;
+            else if (CategoryTwo.IsChecked == true) rating = 2;
+            else if (CategoryThree.IsChecked == true) rating = 3;
 
             // The fault code maps OptionThree to 1, OptionTwo to 2, OptionOne to 3 and OptionFour
             // to 0. With nothing checked it defaults to 1, the same value as OptionThree.
-            int nIV2 = 1;
-            if (OptionThree.IsChecked == true) nIV2 = 1;
-            else if (OptionTwo.IsChecked == true) nIV2 = 2;
-            else if (OptionOne.IsChecked == true) nIV2 = 3;
-            else if (OptionFour.IsChecked == true) nIV2 = 0;
+            int faultCode = 1;
+            if (OptionThree.IsChecked == true) faultCode = 1;
+            else if (OptionTwo.IsChecked == true) faultCode = 2;
+            else if (OptionOne.IsChecked == true) faultCode = 3;
+            else if (OptionFour.IsChecked == true) faultCode = 0;
 
             string strContent = new TextRange(ContentEditor.Document.ContentStart, ContentEditor.Document.ContentEnd).Text.Trim();
             // Line breaks become <br> so the stored text keeps its lines when shown as HTML.
             strContent = strContent.Replace(Environment.NewLine, "<br>");
             string Version = StartupBase.SysObj.VersionInfo.DefaultView[0][Constant.VersionColumn].ToString();
             string MenuId = StartupBase.Menu_Id;
-            string ComputerCong = "";
+            string storedFileName = "";
             if (!string.IsNullOrEmpty(FilePathBox.Text))
             {
                 waiting.SetProgress(100);
                 // The stored name is five random characters, then "||", then the original file
                 // name, for example "aB3xZ||report.pdf". The same string becomes the FTP path, is
-                // saved in fileCongViec for the mail body, and is passed to InsertFeedback.
-                ComputerCong = string.Concat(PadString(5), "||", Path.GetFileName(FilePathBox.Text.Trim()));
-                fileCongViec = ComputerCong;
-                UploadFile(ComputerCong);
+                // saved in uploadedFileName for the mail body, and is passed to InsertFeedback.
+                storedFileName = string.Concat(PadString(5), "||", Path.GetFileName(FilePathBox.Text.Trim()));
+                uploadedFileName = storedFileName;
+                UploadFile(storedFileName);
                 waiting.SetProgress(150);
             }
             string CURRENTIP_ADDRESS = Clientinfo.GetIPAddress();
             string PermitSysId = Clientinfo.GetPermitSysId();
             string UserId = StartupBase.SysObj.UserInfo.Rows[0][Constant.UserColumn].ToString();
-            string strInsert = StartUp.CachedUpdateLookup.InsertFeedback(FactoryKey, Factory, MaMien, SenderText, TitleText, EMail, NoteText, nIV, nIV2, strContent, Version, MenuId, TrxDate, TransactionId, UserTag, ComputerCong, CURRENTIP_ADDRESS,
+            string strInsert = StartUp.CachedUpdateLookup.InsertFeedback(FactoryKey, Factory, MaMien, SenderText, TitleText, EMail, NoteText, rating, faultCode, strContent, Version, MenuId, TrxDate, TransactionId, UserTag, storedFileName, CURRENTIP_ADDRESS,
 PermitSysId, UserId);
         }
 
