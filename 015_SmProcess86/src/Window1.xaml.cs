@@ -77,8 +77,8 @@ namespace SmProcess86
                 object objForm= Activator.CreateInstance(typeFormFilter);
                 PropertyInfo piRebuildObject = typeFormFilter.GetProperty("M_NGAY_CT1");
                 object  RebuildObject = piRebuildObject.GetValue(objForm);
-                Assembly LorlaNorAssm = System.Reflection.Assembly.LoadFile(Path.Combine(Sys.Env.AppPath, "GarriLio.dll"));
-                Type typeFrmBrowse= LorlaNorAssm.GetType("GarriLio.SM.SMFormBrowse.FrmBrowse");
+                Assembly GarriLioAssm = System.Reflection.Assembly.LoadFile(Path.Combine(Sys.Env.AppPath, "GarriLio.dll"));
+                Type typeFrmBrowse= GarriLioAssm.GetType("GarriLio.SM.SMFormBrowse.FrmBrowse");
                 object objFrmBrowse= Activator.CreateInstance(typeFrmBrowse);
 
                 Assembly SmVcLibAssm = System.Reflection.Assembly.LoadFile(Path.Combine(Sys.Env.AppPath, "SmVcLib4.dll"));
@@ -123,10 +123,10 @@ namespace SmProcess86
                     }
                     if (str.Equals(this.EndString[1].ToString()) && this.PreEnd == true && this.Started == true)
                     {
-                        string[] vvs = this.ReceivedMess.Split('|');
-                        if (vvs.Length == 4)
+                        string[] parts = this.ReceivedMess.Split('|');
+                        if (parts.Length == 4)
                         {
-                            string dirExe= GetFullDirectory(vvs[0].Split(';')[0]);
+                            string dirExe= GetFullDirectory(parts[0].Split(';')[0]);
                             string dirApp = GetFullDirectory(Sys.Env.AppPath);
                             if (dirExe == null || dirApp == null || !string.Equals(dirExe, dirApp, StringComparison.OrdinalIgnoreCase))
                             {
@@ -135,7 +135,7 @@ namespace SmProcess86
                                 
                             }
                             else
-                                this.CallModule(vvs[0], vvs[1]);
+                                this.CallModule(parts[0], parts[1]);
                         }
                         this.ReceivedMess=string.Empty;
                         this.Started=false;this.PreStart=false;this.PreEnd=false;
@@ -169,10 +169,10 @@ namespace SmProcess86
                     if (StartupBase.SysObj != null)
                     {
                         Sys.Reset();
-                        string[] vvs = StrExecute.Split(';');
+                        string[] parts = StrExecute.Split(';');
                         try
                         {
-                            Assembly assm = Assembly.LoadFile(vvs[0]);
+                            Assembly assm = Assembly.LoadFile(parts[0]);
                             Type[] types = assm.GetTypes();
                             Type startupType = types.FirstOrDefault(x => x.Name == "StartUp");
                             MethodInfo mi = startupType.GetMethod("FastLoader");
@@ -196,7 +196,7 @@ namespace SmProcess86
                             try
                             {
                                 Process other = new Process();
-                                other.StartInfo.FileName = vvs[0];
+                                other.StartInfo.FileName = parts[0];
                                 other.StartInfo.Arguments = string.Join(" ", parameter.Split(';').Select(x => string.Format("\"{0}\"", x)).ToArray());
                                    other.Start();
                             }
