@@ -393,9 +393,9 @@ namespace DalnoLio.ControlLib
             {
                 // languagePair must look like "source|target", e.g. "vi|en"; a pair without '|'
                 // fails the index and the input comes back unchanged.
-                string[] inputLngRst = languagePair.Split('|');
+                string[] languages = languagePair.Split('|');
                 //Khởi tạo url và lấy ra kết quả
-                string url = String.Format("https://translate.googleapis.com/translate_a/single?client=gtx&sl={0}&tl={1}&dt=t&q={2}", inputLngRst[0], inputLngRst[1], System.Web.HttpUtility.UrlEncode(input));
+                string url = String.Format("https://translate.googleapis.com/translate_a/single?client=gtx&sl={0}&tl={1}&dt=t&q={2}", languages[0], languages[1], System.Web.HttpUtility.UrlEncode(input));
 
                 using (WebClient wc = new WebClient())
                 {
@@ -405,18 +405,18 @@ namespace DalnoLio.ControlLib
 
                     string rsp = wc.DownloadString(url);
                     //Trả về chuỗi dịch
-                    JArray jobject = JArray.Parse(rsp);
+                    JArray reply = JArray.Parse(rsp);
        
                     // The reply is nested arrays: the first element of the first element holds the
                     // translated text first. Longer input is split by the service into several
                     // segments, and the translated text of every segment is joined in order.
-                    var arr1 = JArray.Parse(jobject.First.ToString());
+                    var segments = JArray.Parse(reply.First.ToString());
 
-                    var arr2 = JArray.Parse(arr1.First.ToString());
+                    var firstSegment = JArray.Parse(segments.First.ToString());
 
-                    string[] res = arr1.ToArray().Select(x=>x.First.ToString()).ToArray();
+                    string[] segmentTexts = segments.ToArray().Select(x=>x.First.ToString()).ToArray();
 
-                    translation = string.Concat(res).Trim('"');
+                    translation = string.Concat(segmentTexts).Trim('"');
                 }
             }
             catch (Exception)
