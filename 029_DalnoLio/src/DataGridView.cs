@@ -608,13 +608,13 @@ namespace DalnoLio
                     e.Handled = true;
                     break;
                 case System.Windows.Input.Key.Up:
-                    var checkF = true;
+                    var canMoveUp = true;
                     var cell1 = CellValuePresenter.FromCell(cell);
                     if (Tag != null && (Tag is bool) && ((bool)Tag))
                     {
                         if (cell1 != null)
                         { 
-                            if (!cell1.IsInEditMode) checkF = false;
+                            if (!cell1.IsInEditMode) canMoveUp = false;
                             else
                             {
                                 /// Nếu đang trong autoCompleteTextBox cho bật grid hiển thị
@@ -629,23 +629,23 @@ namespace DalnoLio
                                         if (atc1.schGrid.ActiveRecord == null && atc1.schGrid.Records.Count > 0) atc1.schGrid.Records[0].IsActive = true;
                                         return;
                                     }
-                                    if (!atc1.CheckLostFocus()) checkF = false;
+                                    if (!atc1.CheckLostFocus()) canMoveUp = false;
                                 }
                             }
                         }
                     }
                     if (ActiveRecord != null && Tag != null)
-                        if (checkF && cell.Record.Index > 0)
+                        if (canMoveUp && cell.Record.Index > 0)
                         {
                             try
                             {
-                                int indics = cell.Field.Index;//Kiem tra truong hop dong cuoi cung chon cell ko the edit dc
+                                int columnIndex = cell.Field.Index;//Kiem tra truong hop dong cuoi cung chon cell ko the edit dc
                                 // Moves to the nearest line above whose cell in the same column is
                                 // editable. Lines with a non-editable cell in that column are
                                 // skipped.
                                 for (int i = cell.Record.Index - 1; i >= 0; i--)
                                 {
-                                    var drField = (cell.DataPresenter.Records[i] as DataRecord).Cells[indics];
+                                    var drField = (cell.DataPresenter.Records[i] as DataRecord).Cells[columnIndex];
                                     if (drField.Field.AllowEditResolved)
                                     {
                                         cell.DataPresenter.ExecuteCommand(DataPresenterCommands.StartEditMode);
@@ -662,12 +662,12 @@ namespace DalnoLio
                         } e.Handled = true;
                     break;
                 case Key.Down:
-                    var checkA = true;
+                    var canMoveDown = true;
                     var cell2 = CellValuePresenter.FromCell(cell);
                     if (cell2 != null && Tag != null && (Tag is bool) && ((bool)Tag))
                     { 
                             // cell2 is null-checked in the condition above, as in the Up branch.
-                            if (!cell2.IsInEditMode) checkA = false;
+                            if (!cell2.IsInEditMode) canMoveDown = false;
                             else
                             {
                                 /// Nếu đang trong autoCompleteTextBox cho bật grid hiển thị
@@ -679,21 +679,21 @@ namespace DalnoLio
                                         if (atc2.schGrid.ActiveRecord == null && atc2.schGrid.Records.Count > 0) atc2.schGrid.Records[0].IsActive = true;
                                         return;
                                     }
-                                    if (!atc2.CheckLostFocus()) checkA = false;
+                                    if (!atc2.CheckLostFocus()) canMoveDown = false;
                                 }
                             } 
                     }
                     if (ActiveRecord != null && Tag != null)
-                        if (checkA)
+                        if (canMoveDown)
                         {
                             try
                             {
-                                int indics = cell.Field.Index;//Kiem tra truong hop cot cuoi cung ko the edit dc
+                                int columnIndex = cell.Field.Index;//Kiem tra truong hop cot cuoi cung ko the edit dc
                                 // Moves to the nearest line below whose cell in the same column is
                                 // editable. If there is none, the grid stays where it is.
                                 for (int i = cell.Record.Index + 1; i < cell.DataPresenter.Records.Count; i++)
                                 {
-                                    var drField = (cell.DataPresenter.Records[i] as DataRecord).Cells[indics];
+                                    var drField = (cell.DataPresenter.Records[i] as DataRecord).Cells[columnIndex];
                                     if (drField.Field.AllowEditResolved)
                                     {
                                         cell.DataPresenter.ExecuteCommand(DataPresenterCommands.StartEditMode);
