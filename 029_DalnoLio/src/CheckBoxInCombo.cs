@@ -58,8 +58,8 @@ namespace DalnoLio
             {
                 if (!string.IsNullOrEmpty(ParentCombo.Text))
                 {
-                    string[] at = ParentCombo.Text.Split(new char[] { '|' });
-                    itm.Tag = at.Any(x => ((val == "\u00A0" || string.IsNullOrWhiteSpace(val)) && (x == "\u00A0" || string.IsNullOrWhiteSpace(x)))
+                    string[] tickedTexts = ParentCombo.Text.Split(new char[] { '|' });
+                    itm.Tag = tickedTexts.Any(x => ((val == "\u00A0" || string.IsNullOrWhiteSpace(val)) && (x == "\u00A0" || string.IsNullOrWhiteSpace(x)))
                         || x.Equals(val));
                 }
                 else
@@ -81,8 +81,8 @@ namespace DalnoLio
 
             // The first record in view is expected to be the filter row. Anything else makes the
             // handler do nothing.
-            FilterRecord rc = parent.GetRecordsInView(true)[0] as FilterRecord;
-            if (rc == null) return;
+            FilterRecord filterRecord = parent.GetRecordsInView(true)[0] as FilterRecord;
+            if (filterRecord == null) return;
 
             IsInternalCheck = true;
 
@@ -93,12 +93,12 @@ namespace DalnoLio
                 RecordFilter rf = null;
                 FilterCellValuePresenter fc = null;
 
-                Cell cactive = parent.ActiveCell;
-                Cell q = rc.Cells.FirstOrDefault(x => x.Field.Name == cactive.Field.Name);
-                rf = (q as FilterCell).RecordFilter;
+                Cell activeCell = parent.ActiveCell;
+                Cell filterCell = filterRecord.Cells.FirstOrDefault(x => x.Field.Name == activeCell.Field.Name);
+                rf = (filterCell as FilterCell).RecordFilter;
                 // Or, so a row passes when it matches any one of the ticked values.
                 rf.Conditions.LogicalOperator = LogicalOperator.Or;
-                fc = CellValuePresenter.FromCell(q) as FilterCellValuePresenter;
+                fc = CellValuePresenter.FromCell(filterCell) as FilterCellValuePresenter;
 
                 string str = "";
                 rf.Conditions.Clear();
@@ -124,15 +124,15 @@ namespace DalnoLio
             }
             else
             {
-                Cell cactive = parent.ActiveCell;
-                for (int i = 0; i < rc.Cells.Count; i++)
+                Cell activeCell = parent.ActiveCell;
+                for (int i = 0; i < filterRecord.Cells.Count; i++)
                 {
-                    if (rc.Cells[i].Field.Name != cactive.Field.Name) continue;
+                    if (filterRecord.Cells[i].Field.Name != activeCell.Field.Name) continue;
 
-                    var rf = rc.Cells[i].RecordFilter;
+                    var rf = filterRecord.Cells[i].RecordFilter;
                     rf.Conditions.LogicalOperator = LogicalOperator.Or;
 
-                    var fc = CellValuePresenter.FromCell(rc.Cells[i]) as FilterCellValuePresenter;
+                    var fc = CellValuePresenter.FromCell(filterRecord.Cells[i]) as FilterCellValuePresenter;
                     if (fc != null && fc.Operator.HasValue)
                     {
                         // The value matched is the checkbox's displayed content, not its
@@ -201,8 +201,8 @@ namespace DalnoLio
             BasicGridView parent = (BasicGridView)Utilities.GetAncestorFromType(ParentCombo, typeof(BasicGridView), false);
             if (parent == null) return;
 
-            FilterRecord rc = parent.GetRecordsInView(true)[0] as FilterRecord;
-            if (rc == null) return;
+            FilterRecord filterRecord = parent.GetRecordsInView(true)[0] as FilterRecord;
+            if (filterRecord == null) return;
 
             var text = this.DataContext.ToString();
 
@@ -210,12 +210,12 @@ namespace DalnoLio
 
             if (text.Equals(BasicGridView.SpecialFilterOperand_All_DisplayContent))
             {
-                Cell q = null;
+                Cell filterCell = null;
                 RecordFilter rf = null;
 
-                Cell cactive = parent.ActiveCell;
-                q = rc.Cells.FirstOrDefault(x => x.Field.Name == cactive.Field.Name);
-                rf = (q as FilterCell).RecordFilter;
+                Cell activeCell = parent.ActiveCell;
+                filterCell = filterRecord.Cells.FirstOrDefault(x => x.Field.Name == activeCell.Field.Name);
+                rf = (filterCell as FilterCell).RecordFilter;
                 rf.Conditions.LogicalOperator = LogicalOperator.Or;
 
                 string str = "";
@@ -233,16 +233,16 @@ namespace DalnoLio
             }
             else
             {
-                Cell cactive = parent.ActiveCell;
+                Cell activeCell = parent.ActiveCell;
 
-                for (int i = 0; i < rc.Cells.Count; i++)
+                for (int i = 0; i < filterRecord.Cells.Count; i++)
                 {
-                    if (rc.Cells[i].Field.Name != cactive.Field.Name) continue;
+                    if (filterRecord.Cells[i].Field.Name != activeCell.Field.Name) continue;
 
-                    var rf = rc.Cells[i].RecordFilter;
+                    var rf = filterRecord.Cells[i].RecordFilter;
                     rf.Conditions.LogicalOperator = LogicalOperator.Or;
 
-                    var fc = CellValuePresenter.FromCell(rc.Cells[i]) as FilterCellValuePresenter;
+                    var fc = CellValuePresenter.FromCell(filterRecord.Cells[i]) as FilterCellValuePresenter;
                     if (fc != null && fc.Operator.HasValue)
                     {
                         string s = (this.Content as ContentPresenter).Content.ToString();
