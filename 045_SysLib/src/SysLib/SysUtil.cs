@@ -24,21 +24,21 @@ namespace SysLib {
             public string TaxCode, Name, Address, Status;
         }
         public class TaxStatusService {
-            private static Dictionary<string, string> Mangs;
-            private static Dictionary<string, string> MangResults;
+            private static Dictionary<string, string> CompanyNames;
+            private static Dictionary<string, string> CachedResults;
             private static string MenuName;
             private static string AppName;
             /// <summary>
             /// Khởi tạo bắt đầu chương trình
             /// </summary>
             static TaxStatusService() {
-                Mangs = new Dictionary<string, string>();
-                MangResults = new Dictionary<string, string>();
+                CompanyNames = new Dictionary<string, string>();
+                CachedResults = new Dictionary<string, string>();
                 MenuName = Menu.Mst2023ws;
                 AppName = SysEnv.AppCode;
-                Mangs.Add("0304", "");
-                Mangs.Add("0315", "");
-                Mangs.Add("0316", "");
+                CompanyNames.Add("0304", "");
+                CompanyNames.Add("0315", "");
+                CompanyNames.Add("0316", "");
             }
             //KT thông tin tổ chức NNT thông qua MST
 
@@ -131,11 +131,11 @@ namespace SysLib {
                 if (list == null || list.Length == 0) return;
                 if (list.Length > 50) list = list.Take(50).ToArray();
                 var cmd = new SqlCommand();
-                cmd.CommandText = string.Join(";", list.Select((info, i) => fAddress(info, i, cmd)).ToArray());
+                cmd.CommandText = string.Join(";", list.Select((info, i) => InsertStatusSql(info, i, cmd)).ToArray());
                 SysEnv.Current.ExcuteNonQuery(cmd);
             }
 
-            private static string fAddress(TaxInfo info, int i, SqlCommand cmd) {
+            private static string InsertStatusSql(TaxInfo info, int i, SqlCommand cmd) {
                 cmd.Parameters.Add("MST" + i, SqlDbType.VarChar).Value = info.TaxCode ?? "";
                 cmd.Parameters.Add("NAME" + i, SqlDbType.NVarChar).Value = info.Name ?? "";
                 cmd.Parameters.Add("STATUS" + i, SqlDbType.NVarChar).Value = FormatStatus(info.Status) ?? "";
@@ -147,14 +147,14 @@ namespace SysLib {
                 if (string.IsNullOrWhiteSpace(m)) return null;
                 try {
                     m = m.Trim();
-                    if (MangResults.ContainsKey(m))
-                        return ParseNewKetQua(MangResults[m]);
+                    if (CachedResults.ContainsKey(m))
+                        return ParseResult(CachedResults[m]);
                     var resultsObject = Util.InvokeWebService(string.Format(SysApis.Svctaxinfo2023ws, AppName, MenuName), MenuName, name, new object[] { m });
                     if (resultsObject == null) return null;
                     var resultsString = resultsObject.ToString().Trim();
                     Save(JsonConvert.DeserializeObject<TaxInfo>(resultsString));
-                    var dt = ParseNewKetQua(resultsString);
-                    if (dt != null) MangResults.Add(m, resultsString);
+                    var dt = ParseResult(resultsString);
+                    if (dt != null) CachedResults.Add(m, resultsString);
                     return dt;
                 }
                 catch (Exception) {
@@ -163,11 +163,11 @@ namespace SysLib {
             }
 
             private static string FormatCompany(string mst) {
-                if (Mangs.Keys.Any(n => n == mst)) return Mangs[mst];
+                if (CompanyNames.Keys.Any(n => n == mst)) return CompanyNames[mst];
                 return mst;
             }
 
-            private static DataTable ParseNewKetQua(string json) {
+            private static DataTable ParseResult(string json) {
                 if (string.IsNullOrWhiteSpace(json)) return null;
                 var result = new DataTable("JSON DATA");
                 result.Columns.Add("TaxCode");
