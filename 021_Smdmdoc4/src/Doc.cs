@@ -122,7 +122,7 @@ namespace Smdmdoc4
 
             // Rows are grouped by stt_rec and only the first group is kept. doc_id and file_name
             // come from the same rows in the same order, so their positions line up.
-            var t = dt.Rows.Cast<DataRow>().GroupBy(x => x["stt_rec"].ToString()).Select(s => new c<int[], string[]>(s.Select(a => a["doc_id"].ToInt()).ToArray(), s.Select(a => a["file_name"].ToString()).ToArray())).ToArray().FirstOrDefault();
+            var t = dt.Rows.Cast<DataRow>().GroupBy(x => x["stt_rec"].ToString()).Select(s => new DocFileGroup<int[], string[]>(s.Select(a => a["doc_id"].ToInt()).ToArray(), s.Select(a => a["file_name"].ToString()).ToArray())).ToArray().FirstOrDefault();
             if (t == null) return null;
             return new Doc(t.Ids, t.FileNames);
         }
@@ -143,7 +143,7 @@ namespace Smdmdoc4
                 return null;
             // Grouping on a constant gathers every row into one group. Sorting by file_name first
             // fixes the order shared by the id and name arrays.
-            var t = dt.Rows.Cast<DataRow>().OrderBy(o => o["file_name"]).GroupBy(x => 1).Select(s => new c<int[], string[]>(s.Select(a => a["doc_id"].ToInt()).ToArray(), s.Select(a => a["file_name"].ToString()).ToArray())).ToArray().FirstOrDefault();
+            var t = dt.Rows.Cast<DataRow>().OrderBy(o => o["file_name"]).GroupBy(x => 1).Select(s => new DocFileGroup<int[], string[]>(s.Select(a => a["doc_id"].ToInt()).ToArray(), s.Select(a => a["file_name"].ToString()).ToArray())).ToArray().FirstOrDefault();
             if (t == null) return null;
             return new Doc(t.Ids, t.FileNames);
         }
@@ -179,7 +179,7 @@ namespace Smdmdoc4
 
             // Grouped by ma and only the first group is kept, with ids and names in matching
             // order.
-            var t = dt.Rows.Cast<DataRow>().GroupBy(x => x["ma"].ToString()).Select(s => new c<int[], string[]>(s.Select(a => a["doc_id"].ToInt()).ToArray(), s.Select(a => a["file_name"].ToString()).ToArray())).ToArray().FirstOrDefault();
+            var t = dt.Rows.Cast<DataRow>().GroupBy(x => x["ma"].ToString()).Select(s => new DocFileGroup<int[], string[]>(s.Select(a => a["doc_id"].ToInt()).ToArray(), s.Select(a => a["file_name"].ToString()).ToArray())).ToArray().FirstOrDefault();
             if (t == null) return null;
             return new Doc(t.Ids, t.FileNames);
         }

@@ -4,9 +4,9 @@ namespace Smdmdoc4
     /// The pair that Doc's GetFiles, UploadFiles and GetFiles2 build from the stored rows: the
     /// doc_id values and the file names of one group, in the same order.
     /// </summary>
-    internal sealed class c<TIds, TFileNames>
+    internal sealed class DocFileGroup<TIds, TFileNames>
     {
-        public c(TIds ids, TFileNames fileNames)
+        public DocFileGroup(TIds ids, TFileNames fileNames)
         {
             Ids = ids;
             FileNames = fileNames;
