@@ -502,7 +502,6 @@ namespace DataAnalysis
             if ((sender as XamDataGrid).Records.Count > 0)
             {
                 var record = RecordPresenter.FromRecord((sender as XamDataGrid).Records[0]) as DataRecordPresenter;
-                double i = record.ActualHeight;
                 (sender as XamDataGrid).Height = record.ActualHeight * 8 + 32;
             }
         }
