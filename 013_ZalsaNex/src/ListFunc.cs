@@ -15,7 +15,7 @@ namespace ZalsaNex
             try
             {
 
-                string valores = string.Empty;
+                string columnName = string.Empty;
                 // The table name is inserted now, while the literal "{0}" and "{1}" survive as
                 // placeholders for the column list and the parameter list filled in further down.
                 string campos = string.Format("INSERT INTO {0} ({1}) VALUES ({2})", SqlTableName, "{0}", "{1}");
@@ -38,58 +38,58 @@ namespace ZalsaNex
                 DataRow[] drsColumnInfo = tColumnInfo.AsEnumerable().ToArray();
                 for (int i = 0; i < newRow.ItemArray.Count(); i++)
                 {
-                    valores = newRow.Table.Columns[i].ColumnName;
+                    columnName = newRow.Table.Columns[i].ColumnName;
                     noUpdate = false;
                     for (int j = 0; ((noUpdate == false) && (j < arrNonUpdateColumns.Count())); j++)
-                        if (valores == arrNonUpdateColumns[j])
+                        if (columnName == arrNonUpdateColumns[j])
                             noUpdate = true;
                     if (noUpdate == false)
                     {
 
                         // A row column that is missing from the table metadata is left out of both
                         // the column list and the parameters.
-                        DataRow drArray = drsColumnInfo.FirstOrDefault(q => q["ColumnName"].ToString() == valores);
+                        DataRow drArray = drsColumnInfo.FirstOrDefault(q => q["ColumnName"].ToString() == columnName);
                         //De la tabla de colmnas a actualizar, preguntamos si la columna se encuentra en ella
                         if (drArray != null)
                         {
-                            String NULLABLE = drArray["SQLTYPE"].ToString().ToUpper();
-                            switch (NULLABLE)
+                            String sqlType = drArray["SQLTYPE"].ToString().ToUpper();
+                            switch (sqlType)
                             {
                                 // A null TIMESTAMP or DATE value jumps to the next column through
                                 // continue. This also skips the list building below, so the column
                                 // is left out of the INSERT entirely.
                                 case "TIMESTAMP":
-                                    if (newRow[valores] == DBNull.Value || newRow[valores] == null)
+                                    if (newRow[columnName] == DBNull.Value || newRow[columnName] == null)
                                         continue;
                                     // The value is sent as SmallDateTime after passing through
                                     // ConvertFunc.DateToDB.
-                                    SqlParameter paramSmallDateTime = command.Parameters.Add("@" + valores, System.Data.SqlDbType.SmallDateTime);
-                                    DateTime dateT = (DateTime)newRow[valores];
+                                    SqlParameter paramSmallDateTime = command.Parameters.Add("@" + columnName, System.Data.SqlDbType.SmallDateTime);
+                                    DateTime dateT = (DateTime)newRow[columnName];
                                     paramSmallDateTime.Value = ConvertFunc.DateToDB(ref dateT);
                                     break;
 
                                 case "DATE":
-                                    if (newRow[valores] == DBNull.Value || newRow[valores] == null)
+                                    if (newRow[columnName] == DBNull.Value || newRow[columnName] == null)
                                         continue;
-                                    command.Parameters.Add("@" + valores, System.Data.SqlDbType.DateTime).Value = (DateTime)newRow[valores];
+                                    command.Parameters.Add("@" + columnName, System.Data.SqlDbType.DateTime).Value = (DateTime)newRow[columnName];
                                     break;
 
                                 case "DECIMAL":
                                 case "NUMERIC":
-                                    command.Parameters.Add("@" + valores, System.Data.SqlDbType.Decimal).Value = newRow[valores];
+                                    command.Parameters.Add("@" + columnName, System.Data.SqlDbType.Decimal).Value = newRow[columnName];
                                     break;
 
                                 default:
                                     // Unlisted types are parsed from the SQLTYPE name and sent as
                                     // text. A DBNull value becomes an empty string in a text
                                     // column and is sent as DBNull in any other.
-                                    command.Parameters.Add("@" + valores, ListFunc.GetSqlDBType(drArray["SQLTYPE"].ToString())).Value = newRow[valores] == DBNull.Value && !NULLABLE.Contains("CHAR") && !NULLABLE.Contains("TEXT") ? (object)DBNull.Value : newRow[valores].ToString();
+                                    command.Parameters.Add("@" + columnName, ListFunc.GetSqlDBType(drArray["SQLTYPE"].ToString())).Value = newRow[columnName] == DBNull.Value && !sqlType.Contains("CHAR") && !sqlType.Contains("TEXT") ? (object)DBNull.Value : newRow[columnName].ToString();
                                     break;
                             }
                             // The bracketed column list and the parameter list are built in the
                             // same order, so each column lines up with its own parameter.
-                            camspoActual += (String.IsNullOrEmpty(camspoActual) ? "" : ", ") + "[" + valores + "]";
-                            valoresActuales += (String.IsNullOrEmpty(valoresActuales) ? "" : ", ") + "@" + valores;
+                            camspoActual += (String.IsNullOrEmpty(camspoActual) ? "" : ", ") + "[" + columnName + "]";
+                            valoresActuales += (String.IsNullOrEmpty(valoresActuales) ? "" : ", ") + "@" + columnName;
 
                         }
                     }
@@ -135,7 +135,7 @@ namespace ZalsaNex
             try
             {
 
-                string valores = string.Empty;
+                string columnName = string.Empty;
                 // The SET list is filled into "{0}" later, and the WHERE clause is appended after
                 // that.
                 string campos = string.Format("update {0} SET {1} ", SqlTableName, "{0}");
@@ -149,46 +149,46 @@ namespace ZalsaNex
                 SqlCommand command = new SqlCommand();
                 for (int i = 0; i < EditRow.ItemArray.Count(); i++)
                 {
-                    valores = EditRow.Table.Columns[i].ColumnName;
+                    columnName = EditRow.Table.Columns[i].ColumnName;
                     noUpdate = false;
                     for (int j = 0; ((noUpdate == false) && (j < arrNonUpdateColumns.Count())); j++)
-                        if (valores == arrNonUpdateColumns[j])
+                        if (columnName == arrNonUpdateColumns[j])
                             noUpdate = true;
                     if (noUpdate == false)
                     {
                         // The metadata is looked up here through Select on "Column_name". Columns
                         // with no metadata row get neither a SET entry nor a parameter.
-                        DataRow[] drArray = tColumnInfo.Select(String.Format("{0} = '{1}'", "Column_name", valores));
+                        DataRow[] drArray = tColumnInfo.Select(String.Format("{0} = '{1}'", "Column_name", columnName));
                         if (drArray.Count() > 0)
                         {
                             // Each entry becomes "[Col] = @Col", with a comma only after the first
                             // one; the extra spaces are harmless in SQL.
-                            camposActualizados = String.Format("{0} {1} [{2}] = @{3}", camposActualizados, (String.IsNullOrEmpty(camposActualizados) ? "" : ","), valores, valores);
-                            string NULLABLE = drArray[0]["SQLTYPE"].ToString().ToUpper();
-                            switch (NULLABLE)
+                            camposActualizados = String.Format("{0} {1} [{2}] = @{3}", camposActualizados, (String.IsNullOrEmpty(camposActualizados) ? "" : ","), columnName, columnName);
+                            string sqlType = drArray[0]["SQLTYPE"].ToString().ToUpper();
+                            switch (sqlType)
                             {
                                 case "TIMESTAMP":
                                     // A TIMESTAMP value is sent as an 8-character "yyyyMMdd"
                                     // string, with the time part dropped. DBNull stays DBNull.
-                                    command.Parameters.Add("@" + valores, System.Data.SqlDbType.VarChar, 8).Value = EditRow[valores] != DBNull.Value ? String.Format("{0:yyyyMMdd}", EditRow[valores]) : (object)DBNull.Value;
+                                    command.Parameters.Add("@" + columnName, System.Data.SqlDbType.VarChar, 8).Value = EditRow[columnName] != DBNull.Value ? String.Format("{0:yyyyMMdd}", EditRow[columnName]) : (object)DBNull.Value;
                                     break;
 
                                 case "DATE":
-                                    command.Parameters.Add("@" + valores, System.Data.SqlDbType.DateTime, 8).Value = EditRow[valores] == DBNull.Value ? DBNull.Value : (object)EditRow[valores];
+                                    command.Parameters.Add("@" + columnName, System.Data.SqlDbType.DateTime, 8).Value = EditRow[columnName] == DBNull.Value ? DBNull.Value : (object)EditRow[columnName];
                                     break;
 
                                 case "DECIMAL":
                                 case "NUMERIC":
-                                    command.Parameters.Add("@" + valores, System.Data.SqlDbType.Decimal).Value = EditRow[valores];
+                                    command.Parameters.Add("@" + columnName, System.Data.SqlDbType.Decimal).Value = EditRow[columnName];
                                     break;
                                 case "INT":
-                                    command.Parameters.Add("@" + valores, System.Data.SqlDbType.Int).Value = EditRow[valores];
+                                    command.Parameters.Add("@" + columnName, System.Data.SqlDbType.Int).Value = EditRow[columnName];
                                     break;
 
                                 default:
                                     // Unlisted types go as text. Unlike the insert, DBNull is not
                                     // skipped here and is sent as DBNull.
-                                    command.Parameters.Add("@" + valores, GetSqlDBType(drArray[0]["SQLTYPE"].ToString())).Value = EditRow[valores] == DBNull.Value ? (object)DBNull.Value : EditRow[valores].ToString();
+                                    command.Parameters.Add("@" + columnName, GetSqlDBType(drArray[0]["SQLTYPE"].ToString())).Value = EditRow[columnName] == DBNull.Value ? (object)DBNull.Value : EditRow[columnName].ToString();
                                     break;
                             }
                         }
