@@ -299,7 +299,7 @@ namespace CATGNT
             if (StartUp.currActionTask == ActionTask.View) return;
             if (txtma_nt.Text.Equals(StartupBase.M_MA_NT0))
             {
-                txtty_gia.Value = (object)1;
+                txtty_gia.Value = 1;
                 txtty_gia.IsReadOnly = true;
             }
             else
