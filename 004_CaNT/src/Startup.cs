@@ -381,7 +381,7 @@ namespace CaNT
         public static DataTable GetRow( string sqlTableName)
         {
             DataTable dt = null;
-            SqlCommand cmdSava = new SqlCommand();
+            SqlCommand cmdSelect = new SqlCommand();
             try
             {
                 string sqlSelect = "select *,@ma_nt0 as ma_nt0, @Type as read_num_type from " + sqlTableName + " where ";
@@ -409,16 +409,16 @@ namespace CaNT
                         // supplies its SQL type for the parameter.
                         DataRow[] rows = fieldList.Select("name='" + fieldName + "'");
                         sqlSelect += " " + fieldName + "=@" + fieldName;
-                        cmdSava.Parameters.Add("@" + fieldName, ListFunc.GetSqlDBType(rows[0]["datatype"].ToString())).Value = values[ii];
+                        cmdSelect.Parameters.Add("@" + fieldName, ListFunc.GetSqlDBType(rows[0]["datatype"].ToString())).Value = values[ii];
                     }
                 }
 
-                cmdSava.CommandText = sqlSelect;
+                cmdSelect.CommandText = sqlSelect;
                 // The base-currency option is passed as Char(3) and the number-reading option as
                 // Char(1). Longer values are truncated by the parameter size.
-                cmdSava.Parameters.Add("@ma_nt0", System.Data.SqlDbType.Char, 3).Value = StartupBase.SysObj.GetOption("M_MA_NT0");
-                cmdSava.Parameters.Add("@Type", System.Data.SqlDbType.Char, 1).Value = StartupBase.SysObj.GetOption("M_READ_NUM");
-                dt = Sql.ExcuteReader(cmdSava).Tables[0];
+                cmdSelect.Parameters.Add("@ma_nt0", System.Data.SqlDbType.Char, 3).Value = StartupBase.SysObj.GetOption("M_MA_NT0");
+                cmdSelect.Parameters.Add("@Type", System.Data.SqlDbType.Char, 1).Value = StartupBase.SysObj.GetOption("M_READ_NUM");
+                dt = Sql.ExcuteReader(cmdSelect).Tables[0];
 
                 // The default lets rows added to this table later get the number-reading type
                 // without setting it by hand.
