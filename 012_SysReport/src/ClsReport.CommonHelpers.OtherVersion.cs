@@ -1,4 +1,4 @@
-// Methods of ClsReport.3 from another version, kept out of the build (see SysReport.csproj): they read
+// Methods of ClsReport.CommonHelpers from another version, kept out of the build (see SysReport.csproj): they read
 // SysObject members of that version (DB: Access/Oracle connection strings, LCF: current language, WA: window
 // state, __CheckMark) that this version's SysObject does not have, and nothing in this version calls them.
 using System;
