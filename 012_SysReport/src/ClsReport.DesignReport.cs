@@ -24,7 +24,7 @@ namespace SysReport
                 {
                     // Runs before any path is handled, so every file starts from the same initial
                     // state.
-                    FrontDepot.Invoke(InitialStateProvider.Invoke());
+                    OverrideCursorSetter.Invoke(WaitCursorGetter.Invoke());
                     DataSet reportData = ReportDataSet;
                     Printer.PrepareReportData(reportData);
                     // Paths are split only on '|'. An empty ReportPaths gives no iterations unless
@@ -36,17 +36,17 @@ namespace SysReport
                         {
                             // A new action object per file, so each scheduled OpenDesigner call
                             // keeps its own form reference.
-                            DesignerShowAction showAction = InstanceHolder22.Invoke();
+                            DesignerShowAction showAction = DesignerShowActionCreator.Invoke();
                             // Resets to the system culture first so a culture swapped in for the
                             // previous file does not carry over.
-                            SelfReferenceHolder069.Call(FrontCabinet.Invoke(), DalnoLio.StartupBase.SysObj.SysCultureInfo);
+                            ThreadCultureSetter.Call(CurrentThreadGetter.Invoke(), DalnoLio.StartupBase.SysObj.SysCultureInfo);
                             bool useSystemFormat;
                             // System formatting applies when the first check on the culture name
                             // passes, or else when the second check on its derived value does. The
                             // same two-part test decides the restore below, so the two must stay
                             // in step.
-                            if (!SelfReferenceHolder029.Call(RightRegistry.Call(CultureName), ResourceStringReader.ReadCompressedString(125)))
-                                useSystemFormat = SelfReferenceHolder029.Call(SelfReferenceHolder059.Call(RightRegistry.Call(CultureName)), ResourceStringReader.ReadCompressedString(132));
+                            if (!TextEquality.Call(TextTrimmer.Call(CultureName), ResourceStringReader.ReadCompressedString(125)))
+                                useSystemFormat = TextEquality.Call(TextUpperCaser.Call(TextTrimmer.Call(CultureName)), ResourceStringReader.ReadCompressedString(132));
                             else
                                 useSystemFormat = true;
                             XtraReport report;
@@ -55,36 +55,36 @@ namespace SysReport
                                 // Works on a clone so the shared SysCultureInfo keeps its own date
                                 // and number patterns.
                                 CultureInfo culture = (CultureInfo)CultureCloner.Call(DalnoLio.StartupBase.SysObj.SysCultureInfo);
-                                DateTimeFormatAssigner.Call(culture, InstanceHolder31.Call(SideGallery.Invoke(ResourceStringReader.ReadCompressedString(153))));
+                                DateTimeFormatAssigner.Call(culture, DateFormatGetter.Call(CultureCreator.Invoke(ResourceStringReader.ReadCompressedString(153))));
                                 // The clone's number format takes its pattern from the system
                                 // culture, while its date format comes from the resource-named
                                 // source above.
-                                FormatPatternAssigner.Call(InstanceHolder31.Call(culture), InstanceHolder33.Call(InstanceHolder31.Call(DalnoLio.StartupBase.SysObj.SysCultureInfo)));
-                                SelfReferenceHolder069.Call(FrontCabinet.Invoke(), culture);
+                                FormatPatternAssigner.Call(DateFormatGetter.Call(culture), ShortDatePatternGetter.Call(DateFormatGetter.Call(DalnoLio.StartupBase.SysObj.SysCultureInfo)));
+                                ThreadCultureSetter.Call(CurrentThreadGetter.Invoke(), culture);
                             }
                             // The report is created after the culture is set, so it is built under
                             // the culture chosen for this file.
-                            report = SelfReferenceHolder017.Invoke();
-                            SelfReferenceHolder077.Call(report, reportData);
+                            report = ReportCreator.Invoke();
+                            ReportDataSourceAssigner.Call(report, reportData);
                             ClsReport.MergeSharedFilters(report);
                             // Clears attributes such as read-only so the save or load below does
                             // not fail on the file.
-                            SelfReferenceHolder061.Invoke(aaa[i], System.IO.FileAttributes.Normal);
+                            FileAttributeSetter.Invoke(aaa[i], System.IO.FileAttributes.Normal);
                             // With ShowPreview set, the existing file is overwritten by a freshly
                             // built report. Otherwise the stored layout is loaded into the report.
                             if (ShowPreview)
                                 LayoutSaver.Call(report, aaa[i]);
                             else
                                 LayoutLoader.Call(report, aaa[i]);
-                            showAction.designForm = InstanceHolder34.Invoke();
-                            InnerGallery.Call(showAction.designForm, new EventHandler(Printer.OnDesignerShown));
+                            showAction.designForm = DesignFormCreator.Invoke();
+                            DesignFormShownSubscriber.Call(showAction.designForm, new EventHandler(Printer.OnDesignerShown));
                             DesignerFileNameAssigner.Call(showAction.designForm, aaa[i]);
                             DesignerReportOpener.Call(showAction.designForm, report);
                             // Opening is queued on the application dispatcher at Background
                             // priority rather than called directly. The form must not be disposed
                             // before that action has run.
-                            SelfReferenceHolder110.Call(InstanceHolder12.Call(CurrentApplicationGetter.Invoke()), new Action(showAction.OpenDesigner), DispatcherPriority.Background, Array.Empty<object>());
-                            LowerDirectory.Call(showAction.designForm);
+                            DispatcherBeginInvoker.Call(ApplicationDispatcherGetter.Call(CurrentApplicationGetter.Invoke()), new Action(showAction.OpenDesigner), DispatcherPriority.Background, Array.Empty<object>());
+                            DesignFormDialogShower.Call(showAction.designForm);
                             // The form is disposed before the report it displays.
                             ObjectDisposer.Call(showAction.designForm);
                             showAction.designForm = null;
@@ -92,13 +92,13 @@ namespace SysReport
                             // References are dropped before the following calls so they can
                             // release the form and report.
                             report = null;
-                            SelfReferenceHolder064.Invoke();
+                            GarbageCollector.Invoke();
                             FinalizerWaiter.Invoke();
-                            SelfReferenceHolder064.Invoke();
+                            GarbageCollector.Invoke();
                             // Restores the system culture only when the test from the top of the
                             // iteration had swapped it.
-                            if (SelfReferenceHolder029.Call(RightRegistry.Call(CultureName), ResourceStringReader.ReadCompressedString(125)) || SelfReferenceHolder029.Call(SelfReferenceHolder059.Call(RightRegistry.Call(CultureName)), ResourceStringReader.ReadCompressedString(132)))
-                                SelfReferenceHolder069.Call(FrontCabinet.Invoke(), DalnoLio.StartupBase.SysObj.SysCultureInfo);
+                            if (TextEquality.Call(TextTrimmer.Call(CultureName), ResourceStringReader.ReadCompressedString(125)) || TextEquality.Call(TextUpperCaser.Call(TextTrimmer.Call(CultureName)), ResourceStringReader.ReadCompressedString(132)))
+                                ThreadCultureSetter.Call(CurrentThreadGetter.Invoke(), DalnoLio.StartupBase.SysObj.SysCultureInfo);
                         }
                         else
                         {
@@ -106,37 +106,37 @@ namespace SysReport
                             // step below may still run for it.
                             if (ShowPreview)
                             {
-                                DesignerReopenAction reopenAction = LeftLedger.Invoke();
-                                SelfReferenceHolder069.Call(FrontCabinet.Invoke(), DalnoLio.StartupBase.SysObj.SysCultureInfo);
+                                DesignerReopenAction reopenAction = DesignerReopenActionCreator.Invoke();
+                                ThreadCultureSetter.Call(CurrentThreadGetter.Invoke(), DalnoLio.StartupBase.SysObj.SysCultureInfo);
                                 XtraReport newReport;
-                                if (SelfReferenceHolder029.Call(RightRegistry.Call(CultureName), ResourceStringReader.ReadCompressedString(125)) || SelfReferenceHolder029.Call(SelfReferenceHolder059.Call(RightRegistry.Call(CultureName)), ResourceStringReader.ReadCompressedString(132)))
+                                if (TextEquality.Call(TextTrimmer.Call(CultureName), ResourceStringReader.ReadCompressedString(125)) || TextEquality.Call(TextUpperCaser.Call(TextTrimmer.Call(CultureName)), ResourceStringReader.ReadCompressedString(132)))
                                 {
                                     CultureInfo culture = (CultureInfo)CultureCloner.Call(DalnoLio.StartupBase.SysObj.SysCultureInfo);
-                                    DateTimeFormatAssigner.Call(culture, InstanceHolder31.Call(SideGallery.Invoke(ResourceStringReader.ReadCompressedString(153))));
-                                    FormatPatternAssigner.Call(InstanceHolder31.Call(culture), InstanceHolder33.Call(InstanceHolder31.Call(DalnoLio.StartupBase.SysObj.SysCultureInfo)));
-                                    SelfReferenceHolder069.Call(FrontCabinet.Invoke(), culture);
+                                    DateTimeFormatAssigner.Call(culture, DateFormatGetter.Call(CultureCreator.Invoke(ResourceStringReader.ReadCompressedString(153))));
+                                    FormatPatternAssigner.Call(DateFormatGetter.Call(culture), ShortDatePatternGetter.Call(DateFormatGetter.Call(DalnoLio.StartupBase.SysObj.SysCultureInfo)));
+                                    ThreadCultureSetter.Call(CurrentThreadGetter.Invoke(), culture);
                                 }
-                                newReport = SelfReferenceHolder017.Invoke();
-                                SelfReferenceHolder077.Call(newReport, reportData);
+                                newReport = ReportCreator.Invoke();
+                                ReportDataSourceAssigner.Call(newReport, reportData);
                                 ClsReport.MergeSharedFilters(newReport);
                                 // A new layout is written to the missing path first, so the
                                 // designer opens an existing file.
                                 LayoutSaver.Call(newReport, aaa[i]);
-                                reopenAction.designForm = InstanceHolder34.Invoke();
-                                InnerGallery.Call(reopenAction.designForm, new EventHandler(Printer.OnDesignerShown));
+                                reopenAction.designForm = DesignFormCreator.Invoke();
+                                DesignFormShownSubscriber.Call(reopenAction.designForm, new EventHandler(Printer.OnDesignerShown));
                                 DesignerFileNameAssigner.Call(reopenAction.designForm, aaa[i]);
                                 DesignerReportOpener.Call(reopenAction.designForm, newReport);
-                                SelfReferenceHolder110.Call(InstanceHolder12.Call(CurrentApplicationGetter.Invoke()), new Action(reopenAction.ReopenDesigner), DispatcherPriority.Background, Array.Empty<object>());
-                                LowerDirectory.Call(reopenAction.designForm);
+                                DispatcherBeginInvoker.Call(ApplicationDispatcherGetter.Call(CurrentApplicationGetter.Invoke()), new Action(reopenAction.ReopenDesigner), DispatcherPriority.Background, Array.Empty<object>());
+                                DesignFormDialogShower.Call(reopenAction.designForm);
                                 ObjectDisposer.Call(reopenAction.designForm);
                                 reopenAction.designForm = null;
                                 ObjectDisposer.Call(newReport);
                                 newReport = null;
-                                SelfReferenceHolder064.Invoke();
+                                GarbageCollector.Invoke();
                                 FinalizerWaiter.Invoke();
-                                SelfReferenceHolder064.Invoke();
-                                if (SelfReferenceHolder029.Call(RightRegistry.Call(CultureName), ResourceStringReader.ReadCompressedString(125)) || SelfReferenceHolder029.Call(SelfReferenceHolder059.Call(RightRegistry.Call(CultureName)), ResourceStringReader.ReadCompressedString(132)))
-                                    SelfReferenceHolder069.Call(FrontCabinet.Invoke(), DalnoLio.StartupBase.SysObj.SysCultureInfo);
+                                GarbageCollector.Invoke();
+                                if (TextEquality.Call(TextTrimmer.Call(CultureName), ResourceStringReader.ReadCompressedString(125)) || TextEquality.Call(TextUpperCaser.Call(TextTrimmer.Call(CultureName)), ResourceStringReader.ReadCompressedString(132)))
+                                    ThreadCultureSetter.Call(CurrentThreadGetter.Invoke(), DalnoLio.StartupBase.SysObj.SysCultureInfo);
                             }
                         }
                         // The database step runs for every path, except a missing one with KeepOpen
@@ -151,20 +151,20 @@ namespace SysReport
                                 // whatever is on disk at that point.
                                 byte[] content = FileBytesReader.Invoke(aaa[i]);
                                 string fileTitle = FileTitleGetter.Invoke(aaa[i]);
-                                SqlCommand command = SelfReferenceHolder106.Invoke();
+                                SqlCommand command = SqlCommandCreator.Invoke();
                                 CommandTextAssigner.Call(command, ResourceStringReader.ReadCompressedString(6187));
-                                ParameterValueAssigner.Call(ParameterAdder.Call(InstanceHolder29.Call(command), ResourceStringReader.ReadCompressedString(6367), SqlDbType.Image), content);
-                                ParameterValueAssigner.Call(ParameterAdder.Call(InstanceHolder29.Call(command), ResourceStringReader.ReadCompressedString(6386), SqlDbType.VarChar), fileTitle);
-                                ParameterValueAssigner.Call(ParameterAdder.Call(InstanceHolder29.Call(command), ResourceStringReader.ReadCompressedString(3793), SqlDbType.Int), PrinterName);
-                                ParameterValueAssigner.Call(ParameterAdder.Call(InstanceHolder29.Call(command), ResourceStringReader.ReadCompressedString(6407), SqlDbType.NVarChar), SelfReferenceHolder135.Invoke());
-                                MainAtlas.Invoke(command);
+                                ParameterValueAssigner.Call(ParameterAdder.Call(CommandParametersGetter.Call(command), ResourceStringReader.ReadCompressedString(6367), SqlDbType.Image), content);
+                                ParameterValueAssigner.Call(ParameterAdder.Call(CommandParametersGetter.Call(command), ResourceStringReader.ReadCompressedString(6386), SqlDbType.VarChar), fileTitle);
+                                ParameterValueAssigner.Call(ParameterAdder.Call(CommandParametersGetter.Call(command), ResourceStringReader.ReadCompressedString(3793), SqlDbType.Int), PrinterName);
+                                ParameterValueAssigner.Call(ParameterAdder.Call(CommandParametersGetter.Call(command), ResourceStringReader.ReadCompressedString(6407), SqlDbType.NVarChar), CurrentUserNameGetter.Invoke());
+                                NonQueryExecutor.Invoke(command);
                             }
                             else if (!KeepOpen)
                             {
-                                SqlCommand command = SelfReferenceHolder106.Invoke();
+                                SqlCommand command = SqlCommandCreator.Invoke();
                                 CommandTextAssigner.Call(command, ResourceStringReader.ReadCompressedString(6418));
-                                ParameterValueAssigner.Call(ParameterAdder.Call(InstanceHolder29.Call(command), ResourceStringReader.ReadCompressedString(3793), SqlDbType.Int), PrinterName);
-                                MainAtlas.Invoke(command);
+                                ParameterValueAssigner.Call(ParameterAdder.Call(CommandParametersGetter.Call(command), ResourceStringReader.ReadCompressedString(3793), SqlDbType.Int), PrinterName);
+                                NonQueryExecutor.Invoke(command);
                             }
                         }
                     }
@@ -184,15 +184,15 @@ namespace SysReport
 
             internal void OpenDesigner()
             {
-                MainCabinet.Call(designForm);
+                FormActivator.Call(designForm);
                 IntPtr foreground = ClsReport.GetForegroundWindow();
                 // Calls SetForegroundWindow only when the foreground check on the current
                 // foreground and form handles passes.
-                if (InstanceHolder26.Invoke(foreground, WindowHandleGetter.Call(designForm)))
+                if (HandleInequality.Invoke(foreground, WindowHandleGetter.Call(designForm)))
                 {
                     ClsReport.SetForegroundWindow(WindowHandleGetter.Call(designForm));
                 }
-                SelfReferenceHolder109.Call(designForm);
+                FormFocuser.Call(designForm);
             }
         }
 
@@ -204,15 +204,15 @@ namespace SysReport
             {
                 // Sets the flag true and then false before showing. DesignerShownJob repeats this
                 // exact sequence, so changes should be made in both places.
-                SelfReferenceHolder049.Call(designForm, true);
-                SelfReferenceHolder049.Call(designForm, false);
-                MainCabinet.Call(designForm);
+                FormTopMostSetter.Call(designForm, true);
+                FormTopMostSetter.Call(designForm, false);
+                FormActivator.Call(designForm);
                 IntPtr foreground = ClsReport.GetForegroundWindow();
-                if (InstanceHolder26.Invoke(foreground, WindowHandleGetter.Call(designForm)))
+                if (HandleInequality.Invoke(foreground, WindowHandleGetter.Call(designForm)))
                 {
                     ClsReport.SetForegroundWindow(WindowHandleGetter.Call(designForm));
                 }
-                SelfReferenceHolder109.Call(designForm);
+                FormFocuser.Call(designForm);
             }
         }
 
@@ -229,15 +229,15 @@ namespace SysReport
             {
                 try
                 {
-                    XtraReport report = SelfReferenceHolder017.Invoke();
+                    XtraReport report = ReportCreator.Invoke();
                     if (FileExistenceCheck.Invoke(exportPath))
                     {
                         LayoutLoader.Call(report, exportPath);
                     }
                     // Parent directories are created only when the check on the derived path
                     // fails, so the save below has a folder to write into.
-                    if (!RightCabinet.Invoke(InnerRoster.Invoke(settingsKey)))
-                        ClsReport.CreateParentDirectories(RightLedger.Invoke(InnerRoster.Invoke(settingsKey)));
+                    if (!DirectoryExistenceCheck.Invoke(DirectoryNameGetter.Invoke(settingsKey)))
+                        ClsReport.CreateParentDirectories(DirectoryInfoCreator.Invoke(DirectoryNameGetter.Invoke(settingsKey)));
                     // Saving overwrites any file already at settingsKey.
                     LayoutSaver.Call(report, settingsKey);
                 }
@@ -255,15 +255,15 @@ namespace SysReport
 
             internal void OpenDesignerView()
             {
-                SelfReferenceHolder049.Call(designForm, true);
-                SelfReferenceHolder049.Call(designForm, false);
-                MainCabinet.Call(designForm);
+                FormTopMostSetter.Call(designForm, true);
+                FormTopMostSetter.Call(designForm, false);
+                FormActivator.Call(designForm);
                 IntPtr foreground = ClsReport.GetForegroundWindow();
-                if (InstanceHolder26.Invoke(foreground, WindowHandleGetter.Call(designForm)))
+                if (HandleInequality.Invoke(foreground, WindowHandleGetter.Call(designForm)))
                 {
                     ClsReport.SetForegroundWindow(WindowHandleGetter.Call(designForm));
                 }
-                SelfReferenceHolder109.Call(designForm);
+                FormFocuser.Call(designForm);
             }
         }
 
