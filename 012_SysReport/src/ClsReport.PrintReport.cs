@@ -72,7 +72,7 @@ namespace SysReport {
                     worker.Report.Dispose();
                     worker.Report = null;
 
-                    ReportData2 data = worker.Loader.Data;
+                    PreviewQuery data = worker.Loader.Data;
                     ShowReportPreview(data.Owner, data.TableName, data.Data, data.FilterText,
                         data.SelectCommand, data.ShowPreview, data.SortText, data.Table,
                         data.ServerName, data.Title);
@@ -117,7 +117,7 @@ namespace SysReport {
             }
         }
 
-        internal sealed class PrintJob2 {
+        internal sealed class PrintReportJob {
             public DataSet reportData;
             public ClsReport owner;
             public string reportNames;
@@ -139,7 +139,7 @@ namespace SysReport {
 
         internal sealed class BatchPrinter {
             public ComInfo comInfo;
-            public PrintJob2 job;
+            public PrintReportJob job;
 
             internal void PrintBatch() {
                 try {

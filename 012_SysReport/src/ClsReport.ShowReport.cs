@@ -40,7 +40,7 @@ namespace SysReport {
             }
         }
 
-        internal sealed class PreviewContext2 {
+        internal sealed class ShowReportContext {
             public DataSet ReportData;
             public ClsReport Host;
             public string ReportNames;
@@ -236,7 +236,7 @@ namespace SysReport {
             }
 
             internal void HandlePreviewShown(object sender, EventArgs e) {
-                PreviewContext3 preview = new PreviewContext3();
+                ShowReportFormHandler preview = new ShowReportFormHandler();
                 preview.Context = this;
                 preview.PreviewForm = sender as PrintPreviewFormEx;
                 BarButtonItem button = new BarButtonItem(preview.PreviewForm.PrintBarManager, ResourceStringReader.ReadCompressedString(6053));
@@ -249,7 +249,7 @@ namespace SysReport {
 
         internal sealed class ReportContext {
             public DataSet Data;
-            public PreviewContext2 Builder;
+            public ShowReportContext Builder;
         }
 
         internal sealed partial class PrintPreviewState {

@@ -59,12 +59,12 @@ namespace SysReport
             }
         }
 
-        internal sealed class PreviewContext3
+        internal sealed class ShowReportFormHandler
         {
             public PrintPreviewFormEx PreviewForm;
-            public PreviewContext2 Context;
+            public ShowReportContext Context;
 
-            public PreviewContext3()
+            public ShowReportFormHandler()
             {
             }
 
@@ -156,7 +156,7 @@ namespace SysReport
             }
         }
 
-        internal sealed class ReportData2
+        internal sealed class PreviewQuery
         {
             public string ServerName;
             public DataSet Data;
@@ -169,7 +169,7 @@ namespace SysReport
             public DataTable Table;
             public bool ShowPreview;
 
-            public ReportData2()
+            public PreviewQuery()
             {
             }
 
@@ -183,7 +183,7 @@ namespace SysReport
         internal sealed class ReportLoader
         {
             public DalnoLio.ComInfo ComSettings;
-            public ReportData2 Data;
+            public PreviewQuery Data;
 
             public ReportLoader()
             {

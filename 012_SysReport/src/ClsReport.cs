@@ -86,10 +86,10 @@ namespace SysReport
             ownerWindow.Dispatcher.Invoke(DispatcherPriority.Background, new Action(context.PrintReports));
         }
 
-        /// <summary>Previews, or prints at once, each layout of the '|'-separated list (PreviewContext2.GenerateReports).</summary>
+        /// <summary>Previews, or prints at once, each layout of the '|'-separated list (ShowReportContext.GenerateReports).</summary>
         public void ShowReport(string filePath, DataSet dataSource, string titleReport, bool isPrint, bool isExport, DataTable dtReport, string lang, string printerName, string pre_show, string subReports, string columnWidths, string bandtypeforadd)
         {
-            PreviewContext2 context = new PreviewContext2();
+            ShowReportContext context = new ShowReportContext();
             context.Host = this;
             context.ReportNames = filePath;
             context.ReportData = dataSource;
@@ -111,7 +111,7 @@ namespace SysReport
         internal static void ShowReportPreview(ClsReport owner, string tableName, DataSet dataSource, string filterText, string selectCommand, bool showPreview, string sortText, DataTable dtReport, string lang, string printerName)
         {
             ReportLoader loader = new ReportLoader();
-            loader.Data = new ReportData2();
+            loader.Data = new PreviewQuery();
             loader.Data.Owner = owner;
             loader.Data.TableName = tableName;
             loader.Data.Data = dataSource;
@@ -318,7 +318,7 @@ namespace SysReport
 
         public void PrintReport(string filePath, DataSet dataSource, string titleReport, short numberCopy, bool isHDMau, string refReport, DataTable dtReport, bool save, string lang, string printerName, string pre_show, string ma_dvcs)
         {
-            PrintJob2 job = new PrintJob2();
+            PrintReportJob job = new PrintReportJob();
             job.reportData = dataSource;
             job.owner = this;
             job.reportNames = filePath;
