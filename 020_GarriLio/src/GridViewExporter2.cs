@@ -106,18 +106,18 @@ namespace GarriLio
 							worksheetRow.Worksheet.Columns[i].Width = Convert.ToInt32(Math.Floor(lstFieldVisible[i].CellWidthResolved)) * 35;
 						}
 					}
-					int num = 0;
+					int level = 0;
 					int j = 0;
 					// Detail columns start right after the last visible master column, e.g. 5
 					// master fields put the first detail field in column 5.
-					int num2 = lstFieldVisible.Count;
-					for (; j < lstFieldVisible2.Count; j++, num2++)
+					int column = lstFieldVisible.Count;
+					for (; j < lstFieldVisible2.Count; j++, column++)
 					{
 						if (!lstFieldVisible2[j].IsExpandableResolved)
 						{
-							worksheetRow = FormatHeaderCells(worksheetRow, num, num2);
-							worksheetRow.Cells[num2 + num].Value = ((FieldItem)lstFieldVisible2[j]).Label.ToString();
-							worksheetRow.Worksheet.Columns[num2 + num].Width = Convert.ToInt32(Math.Floor(lstFieldVisible2[j].CellWidthResolved)) * 35;
+							worksheetRow = FormatHeaderCells(worksheetRow, level, column);
+							worksheetRow.Cells[column + level].Value = ((FieldItem)lstFieldVisible2[j]).Label.ToString();
+							worksheetRow.Worksheet.Columns[column + level].Width = Convert.ToInt32(Math.Floor(lstFieldVisible2[j].CellWidthResolved)) * 35;
 						}
 					}
 				}
@@ -185,16 +185,16 @@ namespace GarriLio
 
 		private WorksheetRow MakeWorkSheetSummaryRow(RecordCollectionBase records, bool isShowAll)
 		{
-			int num = 0;
+			int level = 0;
 			if (records.Count > 0)
 			{
 				// The summary row takes the outline level of the last record in the collection.
-				num = GetHierarchichalLevel(records[records.Count - 1]);
+				level = GetHierarchichalLevel(records[records.Count - 1]);
 			}
 			WorksheetRow worksheetRow = excelWorksheet.Rows[excelWorksheetCounter];
 			if (records.GetType() == typeof(GroupByRecordCollection))
 			{
-				num++;
+				level++;
 			}
 			// Moves to a fresh row if the current one already holds data, so the summary never
 			// overwrites a record.
@@ -207,16 +207,16 @@ namespace GarriLio
 			{
 				worksheetRow.Hidden = !records.SummaryResults.Records.ParentRecord.IsExpanded;
 			}
-			worksheetRow.OutlineLevel = num;
+			worksheetRow.OutlineLevel = level;
 			// levelGroup keeps the deepest level seen so far; a shallower summary is shifted to
 			// that deeper column offset.
-			if (levelGroup < num)
+			if (levelGroup < level)
 			{
-				levelGroup = num;
+				levelGroup = level;
 			}
-			else if (levelGroup > num)
+			else if (levelGroup > level)
 			{
-				num = levelGroup;
+				level = levelGroup;
 			}
 			for (int i = 0; i < records.SummaryResults.Count; i++)
 			{
@@ -230,31 +230,31 @@ namespace GarriLio
 					{
 						if (!lstFieldVisible[j].IsExpandableResolved && ((FieldItem)lstFieldVisible[j]).Name.Equals(((FieldItem)records.SummaryResults[i].SourceField).Name))
 						{
-							worksheetRow = FormatSummaryCells(worksheetRow, num, j);
+							worksheetRow = FormatSummaryCells(worksheetRow, level, j);
 							// The raw value is written when the summary format is a plain
 							// placeholder like "{0:N2}", so Excel keeps a number; otherwise the
 							// display text is written.
-							worksheetRow.Cells[j + num].Value = ((records.SummaryResults[i].Value != null && records.SummaryResults[i].SummaryDefinition.StringFormat.StartsWith("{") && records.SummaryResults[i].SummaryDefinition.StringFormat.EndsWith("}")) ? records.SummaryResults[i].Value : records.SummaryResults[i].DisplayText);
+							worksheetRow.Cells[j + level].Value = ((records.SummaryResults[i].Value != null && records.SummaryResults[i].SummaryDefinition.StringFormat.StartsWith("{") && records.SummaryResults[i].SummaryDefinition.StringFormat.EndsWith("}")) ? records.SummaryResults[i].Value : records.SummaryResults[i].DisplayText);
 							if (!string.IsNullOrEmpty(fieldFormats[lstFieldVisible[j]]))
 							{
 								string value = fieldFormats[lstFieldVisible[j]];
 								if (value.Equals("HL"))
 								{
-									worksheetRow.Cells[j + num].CellFormat.Alignment = HorizontalCellAlignment.Left;
+									worksheetRow.Cells[j + level].CellFormat.Alignment = HorizontalCellAlignment.Left;
 								}
 								else if (value.Equals("HC"))
 								{
-									worksheetRow.Cells[j + num].CellFormat.Alignment = HorizontalCellAlignment.Center;
+									worksheetRow.Cells[j + level].CellFormat.Alignment = HorizontalCellAlignment.Center;
 								}
 								else if (value.Equals("HR"))
 								{
-									worksheetRow.Cells[j + num].CellFormat.Alignment = HorizontalCellAlignment.Right;
+									worksheetRow.Cells[j + level].CellFormat.Alignment = HorizontalCellAlignment.Right;
 								}
 								else if (lstFieldVisible[j].Settings.EditorStyle != null && lstFieldVisible[j].Settings.EditorStyle.TargetType.Name.Equals("XamNumericEditor"))
 								{
 									// Cuts the .NET pattern out of "{0:...}", e.g. "{0:#,##0.00}"
 									// gives "#,##0.00", which is used as the Excel number format.
-									worksheetRow.Cells[j + num].CellFormat.FormatString = value.Substring(value.IndexOf("{0:") + 3, value.Length - value.IndexOf("{0:") - 3 - 1);
+									worksheetRow.Cells[j + level].CellFormat.FormatString = value.Substring(value.IndexOf("{0:") + 3, value.Length - value.IndexOf("{0:") - 3 - 1);
 								}
 							}
 							break;
@@ -263,17 +263,17 @@ namespace GarriLio
 					continue;
 				}
 				DataView dataView = records.DataPresenter.DataSource as DataView;
-				int num2 = 0;
+				int column = 0;
 				// With isShowAll every data table column is written, so the summary is placed by
 				// the column's position in the table, not in the visible list.
-				while (num2 < dataView.Table.Columns.Count)
+				while (column < dataView.Table.Columns.Count)
 				{
-					if (dataView.Table.Columns[num2].ColumnName.Equals(((FieldItem)records.SummaryResults[i].SourceField).Name))
+					if (dataView.Table.Columns[column].ColumnName.Equals(((FieldItem)records.SummaryResults[i].SourceField).Name))
 					{
-						worksheetRow = FormatSummaryCells(worksheetRow, num, num2);
-						worksheetRow.Cells[num2 + num].Value = ((records.SummaryResults[i].Value != null && records.SummaryResults[i].SummaryDefinition.StringFormat.StartsWith("{") && records.SummaryResults[i].SummaryDefinition.StringFormat.EndsWith("}")) ? records.SummaryResults[i].Value : records.SummaryResults[i].DisplayText);
+						worksheetRow = FormatSummaryCells(worksheetRow, level, column);
+						worksheetRow.Cells[column + level].Value = ((records.SummaryResults[i].Value != null && records.SummaryResults[i].SummaryDefinition.StringFormat.StartsWith("{") && records.SummaryResults[i].SummaryDefinition.StringFormat.EndsWith("}")) ? records.SummaryResults[i].Value : records.SummaryResults[i].DisplayText);
 						IEnumerable<Field> enumerable = from p in lstFieldVisible
-						where ((FieldItem)p).Name == dataView.Table.Columns[num2].ColumnName
+						where ((FieldItem)p).Name == dataView.Table.Columns[column].ColumnName
 						select p;
 						if (enumerable.Count() == 1)
 						{
@@ -283,40 +283,39 @@ namespace GarriLio
 								string value2 = fieldFormats[field];
 								if (value2.Equals("HL"))
 								{
-									worksheetRow.Cells[num2 + num].CellFormat.Alignment = HorizontalCellAlignment.Left;
+									worksheetRow.Cells[column + level].CellFormat.Alignment = HorizontalCellAlignment.Left;
 								}
 								else if (value2.Equals("HC"))
 								{
-									worksheetRow.Cells[num2 + num].CellFormat.Alignment = HorizontalCellAlignment.Center;
+									worksheetRow.Cells[column + level].CellFormat.Alignment = HorizontalCellAlignment.Center;
 								}
 								else if (value2.Equals("HR"))
 								{
-									worksheetRow.Cells[num2 + num].CellFormat.Alignment = HorizontalCellAlignment.Right;
+									worksheetRow.Cells[column + level].CellFormat.Alignment = HorizontalCellAlignment.Right;
 								}
 								else if (field.Settings.EditorStyle != null && field.Settings.EditorStyle.TargetType.Name.Equals("XamNumericEditor"))
 								{
-									worksheetRow.Cells[num2 + num].CellFormat.FormatString = value2.Substring(value2.IndexOf("{0:") + 3, value2.Length - value2.IndexOf("{0:") - 3 - 1);
-									string text = worksheetRow.Cells[num2 + num].ToString();
+									worksheetRow.Cells[column + level].CellFormat.FormatString = value2.Substring(value2.IndexOf("{0:") + 3, value2.Length - value2.IndexOf("{0:") - 3 - 1);
+									string cellReference = worksheetRow.Cells[column + level].ToString();
 									// Takes the column letters between the first and last '$' of
 									// the cell's text, e.g. "$C$12" gives "C".
-									string text2 = text.Substring(text.IndexOf('$') + 1, text.LastIndexOf('$') - (text.IndexOf('$') + 1));
-									WorksheetCell worksheetCell = worksheetRow.Cells[num2 + num];
-									string[] obj = new string[6] { "=SUM(", text2, "1:", text2, null, null };
-									int index = worksheetRow.Index;
-									obj[4] = index.ToString();
-									obj[5] = ")";
+									string columnLetters = cellReference.Substring(cellReference.IndexOf('$') + 1, cellReference.LastIndexOf('$') - (cellReference.IndexOf('$') + 1));
+									WorksheetCell worksheetCell = worksheetRow.Cells[column + level];
+									string[] formulaParts = new string[6] { "=SUM(", columnLetters, "1:", columnLetters, null, null };
+									formulaParts[4] = worksheetRow.Index.ToString();
+									formulaParts[5] = ")";
 									// Unless master rows were repeated, replaces the summary value with a SUM from row 1 down to
 									// this row's 0-based index, e.g. "=SUM(C1:C12)" on index 12.
 									if (!masterRowsRepeated)
 									{
-										worksheetCell.ApplyFormula(string.Concat(obj));
+										worksheetCell.ApplyFormula(string.Concat(formulaParts));
 									}
 								}
 							}
 						}
 						break;
 					}
-					num2++;
+					column++;
 				}
 			}
 			return worksheetRow;
@@ -351,14 +350,14 @@ namespace GarriLio
 					}
 				}
 				int j = 0;
-				int num = lstFieldVisible.Count;
-				for (; j < lstFieldVisible2.Count; j++, num++)
+				int column = lstFieldVisible.Count;
+				for (; j < lstFieldVisible2.Count; j++, column++)
 				{
 					if (!lstFieldVisible2[j].IsExpandableResolved)
 					{
-						worksheetRow = FormatHeaderCells(worksheetRow, hierarchichalLevel, num);
-						worksheetRow.Cells[num + hierarchichalLevel].Value = ((FieldItem)lstFieldVisible2[j]).Label.ToString();
-						worksheetRow.Worksheet.Columns[num + hierarchichalLevel].Width = Convert.ToInt32(Math.Floor(lstFieldVisible2[j].CellWidthResolved)) * 35;
+						worksheetRow = FormatHeaderCells(worksheetRow, hierarchichalLevel, column);
+						worksheetRow.Cells[column + hierarchichalLevel].Value = ((FieldItem)lstFieldVisible2[j]).Label.ToString();
+						worksheetRow.Worksheet.Columns[column + hierarchichalLevel].Width = Convert.ToInt32(Math.Floor(lstFieldVisible2[j].CellWidthResolved)) * 35;
 					}
 				}
 			}
@@ -374,13 +373,13 @@ namespace GarriLio
 				}
 				if (record2 != null)
 				{
-					DataRowView dataRowView2 = (record2 as DataRecord).DataItem as DataRowView;
-					int num2 = 0;
-					int num3 = dataRowView.DataView.Table.Columns.Count;
-					for (; num2 < dataRowView2.DataView.Table.Columns.Count; num2++, num3++)
+					DataRowView detailRowView = (record2 as DataRecord).DataItem as DataRowView;
+					int detailIndex = 0;
+					int column = dataRowView.DataView.Table.Columns.Count;
+					for (; detailIndex < detailRowView.DataView.Table.Columns.Count; detailIndex++, column++)
 					{
-						worksheetRow = FormatHeaderCells(worksheetRow, hierarchichalLevel, num3);
-						worksheetRow.Cells[num3 + hierarchichalLevel].Value = dataRowView2.DataView.Table.Columns[num2].ColumnName.ToString();
+						worksheetRow = FormatHeaderCells(worksheetRow, hierarchichalLevel, column);
+						worksheetRow.Cells[column + hierarchichalLevel].Value = detailRowView.DataView.Table.Columns[detailIndex].ColumnName.ToString();
 					}
 				}
 			}
@@ -534,48 +533,48 @@ namespace GarriLio
 								}
 							}
 						}
-						int num = lstFieldVisible.Count;
-						int num2 = 0;
-						for (; num2 < lstFieldVisible2.Count; num++, num2++)
+						int column = lstFieldVisible.Count;
+						int detailIndex = 0;
+						for (; detailIndex < lstFieldVisible2.Count; column++, detailIndex++)
 						{
-							if (records2.DataPresenter.FieldLayouts[0].Fields[((FieldItem)lstFieldVisible2[num2]).Name].IsExpandableResolved)
+							if (records2.DataPresenter.FieldLayouts[0].Fields[((FieldItem)lstFieldVisible2[detailIndex]).Name].IsExpandableResolved)
 							{
 								continue;
 							}
-							if (detailRows[k].Table.Columns[((FieldItem)lstFieldVisible2[num2]).Name].DataType.Equals(typeof(string)))
+							if (detailRows[k].Table.Columns[((FieldItem)lstFieldVisible2[detailIndex]).Name].DataType.Equals(typeof(string)))
 							{
-								worksheetRow.Cells[num + hierarchichalLevel].Value = detailRows[k][((FieldItem)lstFieldVisible2[num2]).Name].ToString().Trim();
+								worksheetRow.Cells[column + hierarchichalLevel].Value = detailRows[k][((FieldItem)lstFieldVisible2[detailIndex]).Name].ToString().Trim();
 							}
 							else
 							{
-								worksheetRow.Cells[num + hierarchichalLevel].Value = detailRows[k][((FieldItem)lstFieldVisible2[num2]).Name];
+								worksheetRow.Cells[column + hierarchichalLevel].Value = detailRows[k][((FieldItem)lstFieldVisible2[detailIndex]).Name];
 							}
-							if (lstFieldVisible2[num2].Settings.EditorStyle != null && lstFieldVisible2[num2].Settings.EditorStyle.TargetType.Name.Equals("DateTextBox"))
+							if (lstFieldVisible2[detailIndex].Settings.EditorStyle != null && lstFieldVisible2[detailIndex].Settings.EditorStyle.TargetType.Name.Equals("DateTextBox"))
 							{
-								worksheetRow.Cells[num + hierarchichalLevel].CellFormat.FormatString = Thread.CurrentThread.CurrentCulture.DateTimeFormat.ShortDatePattern;
+								worksheetRow.Cells[column + hierarchichalLevel].CellFormat.FormatString = Thread.CurrentThread.CurrentCulture.DateTimeFormat.ShortDatePattern;
 							}
 							else
 							{
-								if (string.IsNullOrEmpty(fieldFormats[lstFieldVisible2[num2]]))
+								if (string.IsNullOrEmpty(fieldFormats[lstFieldVisible2[detailIndex]]))
 								{
 									continue;
 								}
-								string value3 = fieldFormats[lstFieldVisible2[num2]];
+								string value3 = fieldFormats[lstFieldVisible2[detailIndex]];
 								if (value3.Equals("HL"))
 								{
-									worksheetRow.Cells[num + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Left;
+									worksheetRow.Cells[column + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Left;
 								}
 								else if (value3.Equals("HC"))
 								{
-									worksheetRow.Cells[num + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Center;
+									worksheetRow.Cells[column + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Center;
 								}
 								else if (value3.Equals("HR"))
 								{
-									worksheetRow.Cells[num + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Right;
+									worksheetRow.Cells[column + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Right;
 								}
-								else if (lstFieldVisible2[num2].Settings.EditorStyle != null && lstFieldVisible2[num2].Settings.EditorStyle.TargetType.Name.Equals("XamNumericEditor"))
+								else if (lstFieldVisible2[detailIndex].Settings.EditorStyle != null && lstFieldVisible2[detailIndex].Settings.EditorStyle.TargetType.Name.Equals("XamNumericEditor"))
 								{
-									worksheetRow.Cells[num + hierarchichalLevel].CellFormat.FormatString = value3.Substring(value3.IndexOf("{0:") + 3, value3.Length - value3.IndexOf("{0:") - 3 - 1);
+									worksheetRow.Cells[column + hierarchichalLevel].CellFormat.FormatString = value3.Substring(value3.IndexOf("{0:") + 3, value3.Length - value3.IndexOf("{0:") - 3 - 1);
 								}
 							}
 						}
@@ -587,13 +586,13 @@ namespace GarriLio
 						{
 							worksheetRow.Cells[m + hierarchichalLevel].Value = dataRowView[dataRowView.DataView.Table.Columns[m].ColumnName];
 						}
-						int num3 = dataRowView.DataView.Table.Columns.Count;
-						int num4 = 0;
-						while (num4 < (records2.DataPresenter.DataSource as DataView).Table.Columns.Count)
+						int column = dataRowView.DataView.Table.Columns.Count;
+						int detailIndex = 0;
+						while (detailIndex < (records2.DataPresenter.DataSource as DataView).Table.Columns.Count)
 						{
-							worksheetRow.Cells[num3 + hierarchichalLevel].Value = detailRows[k][num4];
-							num3++;
-							num4++;
+							worksheetRow.Cells[column + hierarchichalLevel].Value = detailRows[k][detailIndex];
+							column++;
+							detailIndex++;
 						}
 					}
 					// The counter is not advanced after the last detail row; the advance at the
@@ -628,22 +627,22 @@ namespace GarriLio
 
 		private int GetHierarchichalLevel(Record record)
 		{
-			int num = 0;
+			int level = 0;
 			// Counts one level per group-by or parent data record on the way up to the root.
 			while (record.ParentDataRecord != null || record.ParentRecord != null)
 			{
 				if (record.ParentRecord.GetType() == typeof(GroupByRecord))
 				{
-					num++;
+					level++;
 					record = record.ParentRecord;
 				}
 				else
 				{
-					num++;
+					level++;
 					record = record.ParentDataRecord;
 				}
 			}
-			return num;
+			return level;
 		}
 	}
 }
