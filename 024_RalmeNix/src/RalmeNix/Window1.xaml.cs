@@ -27,31 +27,31 @@ namespace RalmeNix
 
         private void btnUpdate_Click(object sender, RoutedEventArgs e)
         {
-            string[] aa = { "ph81", "ph21" };
-            // {0} takes a table name from aa, not user input. Rows already in invdatalogs are
+            string[] invoiceTables = { "ph81", "ph21" };
+            // {0} takes a table name from invoiceTables, not user input. Rows already in invdatalogs are
             // skipped, so running Update twice inserts nothing new.
-            string aSql = @"SELECT stt_rec, ma_ct, ma_qs, ngay_ct, so_ct, xml_inv
+            string selectSql = @"SELECT stt_rec, ma_ct, ma_qs, ngay_ct, so_ct, xml_inv
 	                        FROM {0} a
 	                        WHERE ISNULL(xml_inv, '') != ''
 		                        AND NOT EXISTS(SELECT 1 FROM invdatalogs b WHERE a.stt_rec = b.stt_rec)";
-            string aInsert = @"INSERT INTO invdatalogs(stt_rec, ma_ct, ma_qs, ngay_ct, so_ct, inv_data) 
+            string insertSql = @"INSERT INTO invdatalogs(stt_rec, ma_ct, ma_qs, ngay_ct, so_ct, inv_data) 
                                     VALUES(@Stt_rec, @Ma_ct, @Ma_qs, @Ngay_ct, @So_ct, @Inv_data);";
 
             SqlCommand sqlCmdSelect = new SqlCommand("");
-            SqlCommand sqlCmdInsert = new SqlCommand(aInsert);
+            SqlCommand sqlCmdInsert = new SqlCommand(insertSql);
             System.Data.DataSet ds = new System.Data.DataSet();
             MemoryStream memstr = new MemoryStream();
             // One stream is reused for every row. BinaryWriter.Write(string) prefixes the text
             // with its UTF-8 byte length, so inv_data holds the length and then the text, not bare
             // XML.
-            BinaryWriter br = new BinaryWriter(memstr);
-            foreach (string ph in aa)
+            BinaryWriter writer = new BinaryWriter(memstr);
+            foreach (string table in invoiceTables)
             {
                 // An error skips the rest of that table and moves on to the next one. Rows
                 // inserted before the error stay in the log.
                 try
                 {
-					sqlCmdSelect.CommandText = string.Format(aSql, ph);
+					sqlCmdSelect.CommandText = string.Format(selectSql, table);
 					ds = App.SysObj.ExcuteReader(sqlCmdSelect);
                     foreach (DataRow r in ds.Tables[0].Rows)
                     {
@@ -59,7 +59,7 @@ namespace RalmeNix
 						// row's.
 						memstr.SetLength(0);
 						memstr.Position = 0;
-						br.Write(r["xml_inv"].ToString());						
+						writer.Write(r["xml_inv"].ToString());						
 						
 						sqlCmdInsert.Parameters.Clear();
 						sqlCmdInsert.Parameters.Add("@Stt_rec", SqlDbType.VarChar).Value = r["stt_rec"];
@@ -97,13 +97,13 @@ namespace RalmeNix
                 try
                 {
                     MemoryStream memstr = new MemoryStream();
-                    BinaryReader br = new BinaryReader(memstr);
+                    BinaryReader reader = new BinaryReader(memstr);
                     // This cast fails when inv_data is DBNull. The catch then leaves the previous
                     // text in place.
                     byte[] data = (byte[])r["inv_data"];
                     memstr.Write(data, 0, data.Length);
                     memstr.Position = 0;
-                    txtlog.Text = br.ReadString();
+                    txtlog.Text = reader.ReadString();
                 }
                 catch (Exception) { }
             }
