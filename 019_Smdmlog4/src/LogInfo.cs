@@ -196,7 +196,7 @@ namespace Smdmlog4
             {
                 // "NONE" is the not-yet-read marker; the system variable is read once, then cached
                 // for the process.
-                if (_writedmlog == "NONE") _writedmlog = ((object)StartupBase.SysObj.GetSysVar("M_WRITE_DMLOG")).ToString().Trim();
+                if (_writedmlog == "NONE") _writedmlog = StartupBase.SysObj.GetSysVar("M_WRITE_DMLOG").ToString().Trim();
 
                 // Any value other than "0" turns logging on, including an empty one.
                 return _writedmlog != "0";
