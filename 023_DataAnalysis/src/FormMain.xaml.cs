@@ -2003,7 +2003,7 @@ namespace DataAnalysis
             if (IsAzure) return;
             string ncc = "SELECT COUNT(ma_ncc) FROM dmncc WHERE ma_ncc = '4'";
             SqlCommand cmd = new SqlCommand(ncc);
-            string checkPartner = ((object)DalnoLio.Sql.ExcuteScalar(cmd)).ToString();
+            string checkPartner = DalnoLio.Sql.ExcuteScalar(cmd).ToString();
             DataSet ds = new DataSet();
             if (checkPartner == "1")
             {
