@@ -291,15 +291,14 @@ namespace ToolEditCommand
                 PrepareAndRaiseFoundEvent(p.X, p.Y, e);
             }
         }
-        #region event12
+        #region Hover
         protected HotSpotElement old_elem=null;
         /// <summary>
-        /// Callers pass (p.X, p.Y), so y receives the horizontal and x the vertical position.
-        /// GetUnderlyingHotSpot receives them in that order.
+        /// GetUnderlyingHotSpot receives the vertical position first.
         /// </summary>
-        private void PrepareAndRaiseFoundEvent(double y, double x, MouseEventArgs e)
+        private void PrepareAndRaiseFoundEvent(double horizontal, double vertical, MouseEventArgs e)
         {
-            HotSpotElement HotSpot = GetUnderlyingHotSpot(x, y);
+            HotSpotElement HotSpot = GetUnderlyingHotSpot(vertical, horizontal);
             // Clearing old_elem makes re-entering the same region reopen the tooltip and redraw
             // the highlight.
             if (HotSpot == null)
@@ -400,15 +399,15 @@ namespace ToolEditCommand
 
 
         #endregion
-        #region event_click12
+        #region Click
         /// <summary>
-        /// This uses the same swapped parameter order as the hover path. The highlight is drawn
+        /// This passes the positions on as the hover path does. The highlight is drawn
         /// only when HotSpotClicked has subscribers, and it is drawn before they run, so handlers
         /// see the highlighted Source. args.mouseArg is null when called from DoFloodFill.
         /// </summary>
-        private void PrepareAndRaiseClickEvent(double y, double x, MouseButtonEventArgs e)
+        private void PrepareAndRaiseClickEvent(double horizontal, double vertical, MouseButtonEventArgs e)
         {
-            HotSpotElement HotSpot = GetUnderlyingHotSpot(x, y);
+            HotSpotElement HotSpot = GetUnderlyingHotSpot(vertical, horizontal);
             if (HotSpot == null)
             {
                 this.HideTooltip();
@@ -431,7 +430,7 @@ namespace ToolEditCommand
                             floodFiller.Bitmap = new EditableBitmap(bitmap, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                             floodFiller.Filled_Bitmap = new EditableBitmap(filled_bitmap, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
-                            Point pt = e1 != null ? e1.GetPosition(this) : new Point(y, x);
+                            Point pt = e1 != null ? e1.GetPosition(this) : new Point(horizontal, vertical);
                             if (floodFiller.Bitmap != null)
                             {
                                 System.Drawing.Point pt1 = new System.Drawing.Point((int)pt.X, (int)pt.Y);
@@ -544,18 +543,17 @@ namespace ToolEditCommand
 
 
         /// <summary>
-        /// x is the vertical and y the horizontal position. Returns null before Loaded has built
-        /// m_bmp. l is the pixel row and o the column, and GetPixel takes column first. The lookup
+        /// Returns null before Loaded has built m_bmp. GetPixel takes column first. The lookup
         /// colour includes alpha.
         /// </summary>
-        private HotSpotElement GetUnderlyingHotSpot(double x, double y)
+        private HotSpotElement GetUnderlyingHotSpot(double vertical, double horizontal)
         {
             
             if (m_beSmart == false )
             {
                 return null;
             }
-            else if (x >= MapImage.Height || y >= MapImage.Width || m_bmp==null)
+            else if (vertical >= MapImage.Height || horizontal >= MapImage.Width || m_bmp==null)
             {
                 return null;
             }
@@ -564,13 +562,13 @@ namespace ToolEditCommand
                 int l1=Pixels_bmp.GetUpperBound(0);
                 int l2= Pixels_bmp.GetUpperBound(1);
 
-                int l = (int)(x * x_rate);
-                int o = (int)(y * y_rate);
-                if (l >= l1 | o >= l2)
+                int row = (int)(vertical * x_rate);
+                int column = (int)(horizontal * y_rate);
+                if (row >= l1 | column >= l2)
                 {
                     return null;
                 }
-                System.Drawing.Color cl = m_bmp.GetPixel(o, l);
+                System.Drawing.Color cl = m_bmp.GetPixel(column, row);
                 System.Windows.Media.Color sc = System.Windows.Media.Color.FromArgb(cl.A, cl.R, cl.G, cl.B);
                 HotSpotElement element = HotSpots.FindHotSpot(sc);
                 return element;
