@@ -7,42 +7,42 @@ namespace Norvinex
 {
     class Matrix
     {
-        ushort[][] matrix = null;
-        public Matrix(ushort[][] _matrix)
+        ushort[][] rows = null;
+        public Matrix(ushort[][] rows)
         {
-            matrix = _matrix;
+            this.rows = rows;
         }
 
         public int RowCount
         {
             get
             {
-                return matrix == null ? 0 : matrix.Length;
+                return rows == null ? 0 : rows.Length;
             }
         }
 
-        internal ResultInfo[] FindMatches(int seriusId, ushort[] inputDataCode)
+        internal ResultInfo[] FindMatches(int classId, ushort[] inputDataCode)
         {
             if (inputDataCode.Length == 0) return new ResultInfo[] { };
 
             List<ResultInfo> result = new List<ResultInfo>();
             for (int i = 0; i < RowCount; i++)
             {
-                ushort[] row = matrix[i];
-                int sameCount = 0;
-                int firstPoint = 0;
-                int secondPoint;
+                ushort[] row = rows[i];
+                int sharedCount = 0;
+                int pairCount = 0;
+                int score;
 
                 foreach (ushort code in inputDataCode)
                 {
                     // Repeated input codes each count again, so duplicates in the input raise
-                    // sameCount.
+                    // sharedCount.
                     if (row.Any(c => c == code))
                     {
-                        sameCount++;
+                        sharedCount++;
                     }
                 }
-                if (sameCount == 0)
+                if (sharedCount == 0)
                 {
                     continue;
                 }
@@ -55,21 +55,21 @@ namespace Norvinex
                         {
                             // The break counts each input pair at most once, however often it
                             // occurs in the row.
-                            firstPoint++;
+                            pairCount++;
                             break;
                         }
                     }
                 }
 
-                secondPoint = sameCount + (firstPoint * 2);
+                score = sharedCount + (pairCount * 2);
 
-                // Worked example: 3 shared codes and 1 matching pair give secondPoint 5; with a
+                // Worked example: 3 shared codes and 1 matching pair give score 5; with a
                 // row of length 10 and an input of length 4, the score is 5/10 * 5/4 = 0.625. The
                 // score can exceed 1.
-                float probability = (float)Math.Round((float)secondPoint / (float)(row.Length) * ((float)secondPoint / (float)inputDataCode.Length), 5);
+                float probability = (float)Math.Round((float)score / row.Length * ((float)score / inputDataCode.Length), 5);
 
-                // seriusId is truncated to a byte, so values above 255 wrap.
-                result.Add(new ResultInfo((byte)seriusId, i, probability));
+                // classId is truncated to a byte, so values above 255 wrap.
+                result.Add(new ResultInfo((byte)classId, i, probability));
             }
 
             // Ties in probability keep insertion order, because every entry in one call has the
@@ -81,15 +81,15 @@ namespace Norvinex
         /// 行符号系列検索
         /// </summary>
         /// <param name="inputDataCode">距離計算符号列</param>
-        internal ResultInfo[] FindNgramMatches(int seriusId, ushort[] inputDataCode, int sequenceLength)
+        internal ResultInfo[] FindNgramMatches(int classId, ushort[] inputDataCode, int sequenceLength)
         {
             if (inputDataCode.Length == 0) return new ResultInfo[] { };
 
             List<ResultInfo> result = new List<ResultInfo>();
             for (int i = 0; i < RowCount; i++)
             {
-                ushort[] row = matrix[i];
-                int getDifferenceRowSequence = 0;
+                ushort[] row = rows[i];
+                int matchCount = 0;
 
                 // Every aligned window pair is counted, so a run that repeats in the row or the
                 // input adds more than one. When the input is shorter than sequenceLength the loop
@@ -98,18 +98,18 @@ namespace Norvinex
                 {
                     for (int p = 0; p < (row.Length - (sequenceLength - 1)); p++)
                     {
-                        getDifferenceRowSequence += matchRowCode(inputDataCode, row, j, p, sequenceLength);
+                        matchCount += CountSequenceMatch(inputDataCode, row, j, p, sequenceLength);
                     }
                 }
 
-                if (getDifferenceRowSequence == 0)
+                if (matchCount == 0)
                 {
                     continue;
                 }
 
                 // The count is divided by the row length only, not by the input length.
-                float probability = (float)Math.Round((float)getDifferenceRowSequence / (float)(row.Length), 5);
-                result.Add(new ResultInfo((byte)seriusId, i, probability));
+                float probability = (float)Math.Round((float)matchCount / row.Length, 5);
+                result.Add(new ResultInfo((byte)classId, i, probability));
             }
 
             return result.OrderByDescending(c => c.Probability).ThenBy(c => c.Class).Take(30).ToArray();
@@ -118,11 +118,11 @@ namespace Norvinex
         /// <summary>
         /// Returns 1 when sequenceLength codes match from both start positions, else 0.
         /// </summary>
-        int matchRowCode(ushort[] row, ushort[] targetRow, int rowStart, int targetRowStart, int sequenceLength)
+        int CountSequenceMatch(ushort[] input, ushort[] row, int inputStart, int rowStart, int sequenceLength)
         {
             for (int i = 0; i < sequenceLength; i++)
             {
-                if (row[rowStart + i] != targetRow[targetRowStart + i])
+                if (input[inputStart + i] != row[rowStart + i])
                 {
                     return 0;
                 }
