@@ -13,8 +13,8 @@ namespace Norvinex
     {
         // datas
         string[] symbols_ = null;
-        Matrix befDiv_ = null;
-        Matrix aftDiv_ = null;
+        Matrix befFeatures_ = null;
+        Matrix aftFeatures_ = null;
         DataTable befTable_ = null;
         DataTable aftTable_ = null;
 
@@ -25,11 +25,11 @@ namespace Norvinex
         {
         }
 
-        internal Classifier(string[] symbols, Matrix befDiv, Matrix aftDiv)
+        internal Classifier(string[] symbols, Matrix befFeatures, Matrix aftFeatures)
         {
             symbols_ = symbols;
-            befDiv_ = befDiv;
-            aftDiv_ = aftDiv;
+            befFeatures_ = befFeatures;
+            aftFeatures_ = aftFeatures;
         }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace Norvinex
                             features.Add(tokens.Select(t => ushort.Parse(t)).ToArray());
                         }
                     }
-                    classifier.befDiv_ = new Matrix(features.ToArray());
+                    classifier.befFeatures_ = new Matrix(features.ToArray());
                 }
 
                 target = Path.Combine(classifier.dataPath_, "vaft_features.csv");
@@ -83,7 +83,7 @@ namespace Norvinex
                             features.Add(tokens.Select(t => ushort.Parse(t)).ToArray());
                         }
                     }
-                    classifier.aftDiv_ = new Matrix(features.ToArray());
+                    classifier.aftFeatures_ = new Matrix(features.ToArray());
                 }
             }
             catch (Exception) { }
@@ -100,29 +100,28 @@ namespace Norvinex
 
         public ResultSet Predict(string text)
         {
-            if (symbols_ == null || aftDiv_ == null || befDiv_ == null) return null;
+            if (symbols_ == null || aftFeatures_ == null || befFeatures_ == null) return null;
             if (string.IsNullOrEmpty(text)) return null;
             // Only single spaces separate words, so doubled spaces produce empty tokens, which are
             // then dropped unless the symbol list contains an empty entry.
-            string[] texts = text.ToLower().Split(new char[] { ' ' });
+            string[] tokens = text.ToLower().Split(new char[] { ' ' });
 
-            string[] tokens = texts;
-            List<ushort> indice = new List<ushort>();
+            List<ushort> indices = new List<ushort>();
             for (int i = 0; i < tokens.Length; i++)
             {
                 int index = FindSymbol(tokens[i]);
                 // Unknown words are dropped, so the indices keep only recognised words in their
                 // original order.
                 if (index < 0) continue;
-                indice.Add((ushort)index);
+                indices.Add((ushort)index);
             }
 
             List<ResultInfo> results = new List<ResultInfo>();
             // Tries the longest n-gram first and shrinks until either matrix reports a hit, e.g. 3
             // known words try lengths 3, 2, then 1.
-            for (int len = indice.Count; len > 0; len--)
+            for (int len = indices.Count; len > 0; len--)
             {
-                results = Instants_(indice.ToArray(), len);
+                results = FindNgramMatches(indices.ToArray(), len);
                 if (results.Count > 0)
                 {
                     break;
@@ -136,11 +135,11 @@ namespace Norvinex
             return (new ResultSet(result.Class, results.ToArray()));
         }
 
-        private List<ResultInfo> Instants_(ushort[] indices, int numIndices)
+        private List<ResultInfo> FindNgramMatches(ushort[] indices, int sequenceLength)
         {
             List<ResultInfo> results = new List<ResultInfo>();
-            results.AddRange(befDiv_.FindNgramMatches(0, indices, numIndices));
-            results.AddRange(aftDiv_.FindNgramMatches(1, indices, numIndices));
+            results.AddRange(befFeatures_.FindNgramMatches(0, indices, sequenceLength));
+            results.AddRange(aftFeatures_.FindNgramMatches(1, indices, sequenceLength));
             return results;
         }
 
@@ -218,11 +217,11 @@ namespace Norvinex
 
     public sealed class ResultInfo
     {
-        public ResultInfo(byte c, int i, float p)
+        public ResultInfo(byte classId, int index, float probability)
         {
-            Class = c;
-            Index = i;
-            Probability = p;
+            Class = classId;
+            Index = index;
+            Probability = probability;
         }
 
         public byte Class { get; set; }
