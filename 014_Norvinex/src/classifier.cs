@@ -152,7 +152,7 @@ namespace Norvinex
                 string target = Path.Combine(dataPath_, "vbef_tests.xml");
                 // A missing or unreadable file makes LoadSheet return null, so this line throws
                 // instead of yielding null.
-                befTable_ = Excel.LoadSheet(target).DataSet.Tables[0];
+                befTable_ = DataSetFile.LoadSheet(target).DataSet.Tables[0];
                 return befTable_;
             }
         }
@@ -164,7 +164,7 @@ namespace Norvinex
                 if (aftTable_ != null) return aftTable_;
 
                 string target = Path.Combine(dataPath_, "vaft_tests.xml");
-                aftTable_ = Excel.LoadSheet(target).DataSet.Tables[0];
+                aftTable_ = DataSetFile.LoadSheet(target).DataSet.Tables[0];
                 return aftTable_;
             }
         }

@@ -7,9 +7,9 @@ namespace Norvinex
     /// <summary>
     /// Reads an XML-serialized DataSet from disk and hands back its first table.
     /// </summary>
-    internal class Excel
+    internal class DataSetFile
     {
-        public Excel() { }
+        public DataSetFile() { }
 
         #region public functions
         /// <summary>
