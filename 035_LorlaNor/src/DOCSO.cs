@@ -427,7 +427,6 @@ namespace LorlaNor
             int tram = tmp / 100;
             int chuc = (tmp % 100) / 10;
             int donvi = tmp % 10;
-            bool IsNGT = tmp != 0;
             string strRet = "";
             if (nNum == 0) return "";
             else
@@ -592,7 +591,7 @@ namespace LorlaNor
                 // Each pass reads the lowest three digits. For example, 1234 gives 234 = "Two
                 // Hundred Thirty Four" and then 1 = "One Thousand".
                 int nNum3 = (int)(tmp % 1000);
-                bool IsNGT = nNum3 != 0;
+                bool groupHasDigits = nNum3 != 0;
                 tmp /= 1000;
                 int tram = nNum3 / 100;
                 int chuc = nNum3 % 100;
@@ -617,7 +616,7 @@ namespace LorlaNor
                 {
                     // A group that is all zeros gets no scale word, so 1 000 000 does not read
                     // "Thousand".
-                    if (IsNGT)
+                    if (groupHasDigits)
                         strRet = (streng.Trim() + " " + cScale.Substring(nScaleIndex * 9, 9).Trim() + " " + strRet).Trim();
                     else
                         strRet = (streng.Trim() + " " + strRet).Trim();
