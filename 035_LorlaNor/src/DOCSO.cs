@@ -356,11 +356,11 @@ namespace LorlaNor
                 if (Setting.Read == 0)
                 {
 				    string s = nDecimal.ToString().Trim();
-                    Boolean bExit = true;
-                    while (s.Length > 0 & bExit)
+                    Boolean trimming = true;
+                    while (s.Length > 0 & trimming)
                     {
                         if (s[s.Length - 1].ToString() == "0") s = s.Substring(0, s.Length - 1);
-                        else bExit = false;
+                        else trimming = false;
                     }
                     nDecimal = Convert.ToDouble(s);
                 }
@@ -552,11 +552,11 @@ namespace LorlaNor
                 if (Setting.Read == 0)
                 {
                     string s = nDecimal.ToString().Trim();
-                    Boolean bExit = true;
-                    while (s.Length > 0 & bExit)
+                    Boolean trimming = true;
+                    while (s.Length > 0 & trimming)
                     {
                         if (s[s.Length - 1].ToString() == "0") s = s.Substring(0, s.Length - 1);
-                        else bExit = false;
+                        else trimming = false;
                     }
                     nDecimal = Convert.ToDouble(s);
                 }
