@@ -55,20 +55,20 @@ namespace LorlaNor
                                 mendpoint1 = "";
                             }
                         }
-                        VietnameseNumberReader vdn;
+                        VietnameseNumberReader reader;
                         // A whole amount (for example 12.5 * 100 % 100 = 50, so it is not whole,
                         // while 12 gives 0) is built with an empty point text, so no separator
                         // word appears.
                         if (number * 100 % 100 == 0)
-                            vdn = new VietnameseNumberReader(mbegin1, "", mend1, mendpoint1, inum, true, monly1);
+                            reader = new VietnameseNumberReader(mbegin1, "", mend1, mendpoint1, inum, true, monly1);
                         else
-                            vdn = new VietnameseNumberReader(mbegin1, mpoint1, mend1, mendpoint1, inum, true, monly1);
-                        vdn.ReadNumType = mReadNumType;
+                            reader = new VietnameseNumberReader(mbegin1, mpoint1, mend1, mendpoint1, inum, true, monly1);
+                        reader.ReadNumType = mReadNumType;
                         // Option value "2" makes a final 4 in tens read as " tư" instead of "
                         // bốn".
                         if (DalnoLio.Sys.Option["M_READ_NUM_4"].ToString() == "2")
-                            vdn.ReadFourAs = " tư";
-                        strRet = vdn.Read(number);
+                            reader.ReadFourAs = " tư";
+                        strRet = reader.Read(number);
                     }
                     break;
                 }
@@ -93,12 +93,12 @@ namespace LorlaNor
                         string mendpoint2 = infoEng["endpoint2"].ToString();
                         int.TryParse( infoEng["doc_eng"].ToString(), out inum);
                         string monly2 = infoEng["only2"].ToString();
-                        EnglishNumberReader edn;
+                        EnglishNumberReader reader;
                         if (number * 100 % 100 == 0)
-                            edn = new EnglishNumberReader(mbegin2, "", mend2, mendpoint2, inum, true, monly2);
+                            reader = new EnglishNumberReader(mbegin2, "", mend2, mendpoint2, inum, true, monly2);
                         else
-                            edn = new EnglishNumberReader(mbegin2, mpoint2, mend2, mendpoint2, inum, true, monly2);
-                        strRet = edn.Read(number);
+                            reader = new EnglishNumberReader(mbegin2, mpoint2, mend2, mendpoint2, inum, true, monly2);
+                        strRet = reader.Read(number);
                     }
                     break;
                 }
@@ -107,8 +107,8 @@ namespace LorlaNor
             // leading space leaves the result starting with the next character.
             if (strRet.Length > 0)
             {
-                string cc = strRet.Substring(0, 1);
-                strRet = cc.Trim().ToUpper() + strRet.Trim().Substring(1);
+                string firstChar = strRet.Substring(0, 1);
+                strRet = firstChar.Trim().ToUpper() + strRet.Trim().Substring(1);
             }
             // When this option is "0", the comma separators between digit groups are removed from
             // the final text.
@@ -118,8 +118,8 @@ namespace LorlaNor
         }
         public static string ReadEng(double number)
         {
-            EnglishNumberReader edn = new EnglishNumberReader("", "", " Dollar ", "Cent", 1, true, " Only");
-            return edn.Read(number);
+            EnglishNumberReader reader = new EnglishNumberReader("", "", " Dollar ", "Cent", 1, true, " Only");
+            return reader.Read(number);
         }
         /// <summary>
         /// For whole amounts, sPoint is passed in the end-text position and the point text is
@@ -127,12 +127,12 @@ namespace LorlaNor
         /// </summary>
         public static string ReadEng2(double number, string sBegin, string sPoint, string sEnd, string sEndPoint, int sRead, bool bDiv100, string sOnly)
         {
-            EnglishNumberReader edn;
+            EnglishNumberReader reader;
             if (number * 100 % 100 == 0)
-                edn = new EnglishNumberReader(sBegin, "", sPoint, sEndPoint, sRead, bDiv100, sOnly);
+                reader = new EnglishNumberReader(sBegin, "", sPoint, sEndPoint, sRead, bDiv100, sOnly);
             else
-                edn = new EnglishNumberReader(sBegin, sPoint, sEnd, sEndPoint, sRead, bDiv100, sOnly);
-            return edn.Read(number);
+                reader = new EnglishNumberReader(sBegin, sPoint, sEnd, sEndPoint, sRead, bDiv100, sOnly);
+            return reader.Read(number);
         }
         public DocSo()
         {
@@ -584,7 +584,7 @@ namespace LorlaNor
         {
             double tmp = nNum;
             string strRet = "";
-            string streng = "";
+            string groupText = "";
             int nScaleIndex = 0;
             while (tmp > 0)
             {
@@ -595,21 +595,21 @@ namespace LorlaNor
                 tmp /= 1000;
                 int tram = nNum3 / 100;
                 int chuc = nNum3 % 100;
-                streng = "";
+                groupText = "";
                 if (tram > 0)
-                    streng = cDigits.Substring(tram * 9, 9).Trim() + " Hundred ";
+                    groupText = cDigits.Substring(tram * 9, 9).Trim() + " Hundred ";
                 if (chuc != 0)
                 {
                     // Values under 20 come straight from the digits table. Larger values combine a
                     // tens word with a unit word.
                     if (chuc < 20)
-                        streng += cDigits.Substring(chuc * 9, 9).Trim();
+                        groupText += cDigits.Substring(chuc * 9, 9).Trim();
                     else
                     {
-                        int ntmp = chuc % 10;
+                        int unit = chuc % 10;
                         chuc = chuc / 10 - 1;
-                        streng += cTens.Substring(chuc * 9, 9).Trim();
-                        if (ntmp > 0) streng = streng + " " + cDigits.Substring(ntmp * 9, 9);
+                        groupText += cTens.Substring(chuc * 9, 9).Trim();
+                        if (unit > 0) groupText = groupText + " " + cDigits.Substring(unit * 9, 9);
                     }
                 }
                 if (nScaleIndex > 0)
@@ -617,12 +617,12 @@ namespace LorlaNor
                     // A group that is all zeros gets no scale word, so 1 000 000 does not read
                     // "Thousand".
                     if (groupHasDigits)
-                        strRet = (streng.Trim() + " " + cScale.Substring(nScaleIndex * 9, 9).Trim() + " " + strRet).Trim();
+                        strRet = (groupText.Trim() + " " + cScale.Substring(nScaleIndex * 9, 9).Trim() + " " + strRet).Trim();
                     else
-                        strRet = (streng.Trim() + " " + strRet).Trim();
+                        strRet = (groupText.Trim() + " " + strRet).Trim();
                 }
                 else
-                    strRet = streng.Trim();
+                    strRet = groupText.Trim();
                 nScaleIndex++;
             }
             // A zero input yields "Zero" padded to the slot width; callers trim it.
@@ -745,9 +745,9 @@ namespace LorlaNor
             }
             // The culture name must be one that CreateSpecificCulture accepts; an unknown name
             // throws. That culture sets the month and day names in the output.
-            System.Globalization.CultureInfo currentc2 = System.Globalization.CultureInfo.CreateSpecificCulture(culture);
+            System.Globalization.CultureInfo cultureInfo = System.Globalization.CultureInfo.CreateSpecificCulture(culture);
 
-            return substr1 + date.ToString(finalformat, currentc2).Replace("x", suffix) + substr2;
+            return substr1 + date.ToString(finalformat, cultureInfo).Replace("x", suffix) + substr2;
         }
     }
 }
