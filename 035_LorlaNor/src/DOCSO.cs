@@ -47,7 +47,7 @@ namespace LorlaNor
                         // end word. The prefix, separator and decimal ending are cleared.
                         if (number == 0)
                         {
-                            if (KindNT && ma_nt.ToString().Trim() == DalnoLio.Sys.Option.M_MA_NT0)
+                            if (KindNT && ma_nt.Trim() == DalnoLio.Sys.Option.M_MA_NT0)
                             {
                                 mbegin1 = "";
                                 mpoint1 = "";
