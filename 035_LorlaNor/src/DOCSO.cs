@@ -173,10 +173,10 @@ namespace LorlaNor
         /// <summary>
         /// Đọc phần nguyên và phần thập phân
         /// </summary>
-        /// <param name="nIntger"></param>
+        /// <param name="nInteger"></param>
         /// <param name="nDecimal"></param>
         /// <returns></returns>
-        public virtual string Read(double nIntger, double nDecimal)
+        public virtual string Read(double nInteger, double nDecimal)
         {
             return "";
         }
@@ -319,7 +319,7 @@ namespace LorlaNor
         }
         /// <summary>
         ///<P>Đọc số</P>
-        ///<P>nIntger: Phần nguyên cần đọc</P>
+        ///<P>nInteger: Phần nguyên cần đọc</P>
         ///<P>nDecimal: Phần thập phân cần đọc</P>
         ///<P>sBegin: Chuỗi nối trước chuỗi đọc trường phần nguyên</P>
         ///<P>sPoint: Chuỗi nối làm dấu phân tách phần nguyên và phần thập phân</P>
@@ -328,10 +328,10 @@ namespace LorlaNor
         ///<P>sRead: Cách đọc {0: Đọc theo giá trị, 1: Đọc theo định dạng}</P>
         ///<P>sOnly: Chuỗi nối, phân cách sau chuỗi đọc trường phần nguyên và phần thập phân</P>
         /// </summary>
-        /// <param name="nIntger"></param>
+        /// <param name="nInteger"></param>
         /// <param name="nDecimal"></param>
         /// <returns></returns>
-        public override string Read(double nIntger, double nDecimal)
+        public override string Read(double nInteger, double nDecimal)
         {
             string strRet = string.Empty;
             string strPhanThapPhan = string.Empty;
@@ -343,11 +343,11 @@ namespace LorlaNor
             Setting.EndPointText = string.IsNullOrEmpty(Setting.EndPointText) ? "" : " " + Setting.EndPointText.Trim();
             Setting.EndText = string.IsNullOrEmpty(Setting.EndText) ? "" : " " + Setting.EndText.Trim();
             Setting.Only = string.IsNullOrEmpty(Setting.Only) ? "" : " " + Setting.Only.Trim();
-            if (nIntger < 0)
+            if (nInteger < 0)
             {
-                nIntger = Math.Abs(nIntger);
+                nInteger = Math.Abs(nInteger);
             }
-            strRet += ReadNum(nIntger).Trim();
+            strRet += ReadNum(nInteger).Trim();
             // A zero decimal part adds nothing and lets the Only word be used.
             if (nDecimal > 0)
             {
@@ -531,7 +531,7 @@ namespace LorlaNor
         public EnglishNumberReader(string sBegin, string sPoint, string sEnd, string sEndPoint, int sRead, bool bDiv100, string sOnly)
             : base(sBegin, sPoint, sEnd, sEndPoint, sRead, bDiv100, sOnly) { }
 
-        public override string Read(double nIntger, double nDecimal)
+        public override string Read(double nInteger, double nDecimal)
         {
             // English normalisation differs from Vietnamese: here the "," check is applied to the
             // decimal ending after PointText has already gained a leading space.
@@ -541,11 +541,11 @@ namespace LorlaNor
             Setting.EndText = string.IsNullOrEmpty(Setting.EndText) ? "" : " " + Setting.EndText.Trim();
             Setting.Only = string.IsNullOrEmpty(Setting.Only) ? "" : " " + Setting.Only.Trim();
             string strRet = "";
-            if (nIntger < 0)
+            if (nInteger < 0)
             {
-                nIntger = Math.Abs(nIntger);
+                nInteger = Math.Abs(nInteger);
             }
-            strRet += ReadNum(nIntger).Trim();
+            strRet += ReadNum(nInteger).Trim();
             string strPhanThapPhan = string.Empty;
             if (nDecimal > 0)
             {
