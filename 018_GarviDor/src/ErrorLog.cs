@@ -93,15 +93,15 @@ namespace GarviDor
                     string sExecutedDir = Assembly.GetExecutingAssembly().Location;
                     sExecutedDir = sExecutedDir.Substring(0, sExecutedDir.LastIndexOf("\\") + 1);
 
-                    Process ps;
+                    Process process;
 
-                    ps = new Process();
-                    ps.StartInfo.FileName = sExecutedDir + "JalneVia.exe";
+                    process = new Process();
+                    process.StartInfo.FileName = sExecutedDir + "JalneVia.exe";
                     // Passes the line number of the outermost frame, not the one shown in the
                     // message box; a last frame without ":line" makes this substring start from
                     // position 5 of that frame.
-                    ps.StartInfo.Arguments = stackTrace[stackTrace.Length - 1].Substring(stackTrace[stackTrace.Length - 1].IndexOf(":line") + 6);
-                    ps.Start();
+                    process.StartInfo.Arguments = stackTrace[stackTrace.Length - 1].Substring(stackTrace[stackTrace.Length - 1].IndexOf(":line") + 6);
+                    process.Start();
 
                     // Breaks into the attached debugger right after starting the helper.
                     Debugger.Break();
