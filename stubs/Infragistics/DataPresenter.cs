@@ -415,12 +415,12 @@ namespace Infragistics.Windows.DataPresenter
     /// <summary>Commands the grid carries out through ExecuteCommand.</summary>
     public static class DataPresenterCommands
     {
-        static RoutedCommand C(string name) { return new RoutedCommand(name, typeof(DataPresenterCommands)); }
-        public static readonly RoutedCommand StartEditMode = C("StartEditMode");
-        public static readonly RoutedCommand EndEditModeAndAcceptChanges = C("EndEditModeAndAcceptChanges");
-        public static readonly RoutedCommand EndEditModeAndDiscardChanges = C("EndEditModeAndDiscardChanges");
-        public static readonly RoutedCommand RecordLastOverall = C("RecordLastOverall");
-        public static readonly RoutedCommand DeleteSelectedDataRecords = C("DeleteSelectedDataRecords");
+        static RoutedCommand Command(string name) { return new RoutedCommand(name, typeof(DataPresenterCommands)); }
+        public static readonly RoutedCommand StartEditMode = Command("StartEditMode");
+        public static readonly RoutedCommand EndEditModeAndAcceptChanges = Command("EndEditModeAndAcceptChanges");
+        public static readonly RoutedCommand EndEditModeAndDiscardChanges = Command("EndEditModeAndDiscardChanges");
+        public static readonly RoutedCommand RecordLastOverall = Command("RecordLastOverall");
+        public static readonly RoutedCommand DeleteSelectedDataRecords = Command("DeleteSelectedDataRecords");
     }
 
     public class RecordManager
