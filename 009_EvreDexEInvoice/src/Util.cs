@@ -17,7 +17,7 @@ namespace EvreDex.EInvoice
         {
             try
             {
-                AcceptAllTlsConnection();
+                UseTls12WithCertificateCheck();
 
                 WebProxy proxy = null;
                 if (!string.IsNullOrEmpty(proxyServer))
@@ -47,8 +47,8 @@ namespace EvreDex.EInvoice
                 if (sdiw == 0)
                 {
                     CodeDomProvider cdp = CodeDomProvider.CreateProvider("C#");
-                    string[] urlReferences = new string[] { "System.dll", "System.Web.Services.dll", "System.Web.dll", "System.Xml.dll", "System.Data.dll" };
-                    CompilerParameters cpar = new CompilerParameters(urlReferences);
+                    string[] assemblyReferences = new string[] { "System.dll", "System.Web.Services.dll", "System.Web.dll", "System.Xml.dll", "System.Data.dll" };
+                    CompilerParameters cpar = new CompilerParameters(assemblyReferences);
                     cpar.GenerateInMemory = true;
                     CompilerResults cr = cdp.CompileAssemblyFromDom(cpar, ccu);
                     if (cr.Errors.Count > 0) return null;
@@ -88,15 +88,15 @@ namespace EvreDex.EInvoice
             }
         }
 
-        internal static void AcceptAllTlsConnection()
+        internal static void UseTls12WithCertificateCheck()
         {
-            try { ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CustomizeAcceptAllCertifications); } catch (Exception ex) { }
+            try { ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptValidCertificate); } catch (Exception ex) { }
             // This replaces the process-wide protocol setting with TLS 1.2 alone, affecting every
             // later connection in the process.
             try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch (Exception ex) { }
         }
 
-        private static bool CustomizeAcceptAllCertifications(object sender, X509Certificate certification, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        private static bool AcceptValidCertificate(object sender, X509Certificate certification, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             // The certificate is accepted only when validation reports no policy errors, so an
             // untrusted or mismatched certificate still fails the call.
