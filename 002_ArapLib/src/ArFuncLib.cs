@@ -88,14 +88,14 @@ namespace ArapLib
                         // The sign is reversed only when both lists match. For example, PN1 with
                         // account 331 and a du13 of 500 returns -500. The default ma_ct "@" never
                         // matches, so callers omitting ma_ct get the stored sign.
-                        var maCT = new string[] { "PN3", "PNA", "PNB", "PNC", "PXF", "PNG", "PN1", "PN2", "BN1", "PC1" };
-                        var matk = new string[] { "3", "4", "5", "7" };
+                        var signFlipVoucherCodes = new string[] { "PN3", "PNA", "PNB", "PNC", "PXF", "PNG", "PN1", "PN2", "BN1", "PC1" };
+                        var signFlipAccountPrefixes = new string[] { "3", "4", "5", "7" };
                         // ma_ct and tk are trimmed so that padded codes still match. A null ma_ct
                         // throws here.
                         ma_ct = ma_ct.Trim();
                         tk = tk.Trim();
-                        if (maCT.Any(x => x.Equals(ma_ct)) && matk.Any(x => tk.StartsWith(x))) return -du13;
-                        return (double)(decimal)value;
+                        if (signFlipVoucherCodes.Any(x => x.Equals(ma_ct)) && signFlipAccountPrefixes.Any(x => tk.StartsWith(x))) return -du13;
+                        return du13;
 
                     }
                     return 0;
