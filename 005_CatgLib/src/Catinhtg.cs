@@ -83,28 +83,28 @@ namespace CatgLib
             // Only transaction type 2 has its lines recalculated.
             if (Ph.Ma_gd != "2") return; // xu ly chenh lech cho CT thu
 
-            decimal _tgg_ct, _tg_ha, _tgf_ha;           
-            string _tk_i;
+            decimal storedRate, lineRate, displayRate;           
+            string lineAccount;
             int loai_cl = -1;
             FieldCollection fCol = Ct.FieldLayout.Fields;
             foreach (DataRecord row in Ct)
             {
                 // Any line with an empty account ends the whole pass, so lines after it keep their
                 // old rate and amount.
-                _tk_i = row.Cells["tk_i"].Value.ToString().Trim();
-                if (_tk_i == "") return;
+                lineAccount = row.Cells["tk_i"].Value.ToString().Trim();
+                if (lineAccount == "") return;
 
                 // The stored line rate is read from the bound row, and GetTggs returns it
                 // unchanged when no lookup rule applies.
-                _tgg_ct = Sys.Data.ToDec((row.Cells.Record.DataItem as DataRowView)["ty_gia_ht2"]);
+                storedRate = Sys.Data.ToDec((row.Cells.Record.DataItem as DataRowView)["ty_gia_ht2"]);
                 if (Ph.Ma_ct == "PT1" || Ph.Ma_ct == "BC1")
                 {
-                    _tg_ha = GetTggs(_tk_i, _tgg_ct, "CO");
-                    loai_cl = GetLoaicl_no_co(_tk_i, "CO");
+                    lineRate = GetTggs(lineAccount, storedRate, "CO");
+                    loai_cl = GetLoaicl_no_co(lineAccount, "CO");
                 }
                 else {
-                    _tg_ha = GetTggs(_tk_i, _tgg_ct, "NO");
-                    loai_cl = GetLoaicl_no_co(_tk_i, "NO");
+                    lineRate = GetTggs(lineAccount, storedRate, "NO");
+                    loai_cl = GetLoaicl_no_co(lineAccount, "NO");
                 }
                 // A debit/credit difference type of 2 skips the line entirely, leaving its rate
                 // and local amount as they were.
@@ -112,24 +112,24 @@ namespace CatgLib
                 DataRowView drv = row.DataItem as DataRowView;
                 // When mLoai_tg is not 1 the display rate is the inverse of the rate, rounded to
                 // M_ROUND_TY_GIA; a rate of 0 gives 0 instead of dividing by zero.
-                _tgf_ha = Ph.mLoai_tg == 1 ? _tg_ha : _tg_ha == 0 ? 0 : SysFunc.Round(1 / _tg_ha, Ph.M_ROUND_TY_GIA);
+                displayRate = Ph.mLoai_tg == 1 ? lineRate : lineRate == 0 ? 0 : SysFunc.Round(1 / lineRate, Ph.M_ROUND_TY_GIA);
                 // The column may not be in the grid layout, so the value is then written straight
                 // to the underlying DataRowView.
                 if (row.FieldLayout.Fields.Any(x => x.Name == "ty_giahtf2"))
-                    row.Cells["ty_giahtf2"].Value = _tgf_ha;
+                    row.Cells["ty_giahtf2"].Value = displayRate;
                 else
-                    drv["ty_giahtf2"] = _tgf_ha;
+                    drv["ty_giahtf2"] = displayRate;
                 if (row.FieldLayout.Fields.Any(x => x.Name == "ty_gia_ht2"))
-                    row.Cells["ty_gia_ht2"].Value = _tg_ha;
+                    row.Cells["ty_gia_ht2"].Value = lineRate;
                 else
-                    drv["ty_gia_ht2"] = _tg_ha;
+                    drv["ty_gia_ht2"] = lineRate;
                 if (Ph.Sua_tien != 1)
                 {
                     decimal tien_nt = Sys.Data.ToDec(row.Cells["tien_nt"].Value);                     
 
                     // Local amount is the foreign amount times the rate, rounded to M_Round; for
                     // example 100 at 23000 gives 2300000.
-                    row.Cells["tien"].Value = SysFunc.Round(tien_nt * _tg_ha, Ph.M_Round);
+                    row.Cells["tien"].Value = SysFunc.Round(tien_nt * lineRate, Ph.M_Round);
                 }
             }
         }
@@ -209,14 +209,14 @@ namespace CatgLib
         public int GetLoaicl_no_co(string tk, string sloai_cl)
         {
             int return_value = -1;
-            SqlCommand sql = new SqlCommand();
-            sql.CommandType = System.Data.CommandType.Text;
+            SqlCommand command = new SqlCommand();
+            command.CommandType = System.Data.CommandType.Text;
             if (sloai_cl.Equals("NO"))
-                sql.CommandText = "Select loai_cl_no From dmtk Where tk like @tk";
+                command.CommandText = "Select loai_cl_no From dmtk Where tk like @tk";
             else
-                sql.CommandText = "Select loai_cl_co From dmtk Where tk like @tk";
-            sql.Parameters.Add("@tk", SqlDbType.VarChar).Value = tk.Trim();
-            object value = Sql.ExcuteScalar(sql);
+                command.CommandText = "Select loai_cl_co From dmtk Where tk like @tk";
+            command.Parameters.Add("@tk", SqlDbType.VarChar).Value = tk.Trim();
+            object value = Sql.ExcuteScalar(command);
             if (value == null || value is DBNull)
                 return return_value;
 
