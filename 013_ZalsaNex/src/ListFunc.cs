@@ -19,8 +19,8 @@ namespace ZalsaNex
                 // The table name is inserted now, while the literal "{0}" and "{1}" survive as
                 // placeholders for the column list and the parameter list filled in further down.
                 string campos = string.Format("INSERT INTO {0} ({1}) VALUES ({2})", SqlTableName, "{0}", "{1}");
-                string camspoActual = String.Empty;
-                string valoresActuales = string.Empty;
+                string columnList = String.Empty;
+                string parameterList = string.Empty;
                 // An empty NonUpdateColumns splits into one empty entry, which matches no column
                 // name, so every column is considered.
                 string[] arrNonUpdateColumns = NonUpdateColumns.Split(new char[] { ';' });
@@ -48,11 +48,11 @@ namespace ZalsaNex
 
                         // A row column that is missing from the table metadata is left out of both
                         // the column list and the parameters.
-                        DataRow drArray = drsColumnInfo.FirstOrDefault(q => q["ColumnName"].ToString() == columnName);
+                        DataRow columnInfo = drsColumnInfo.FirstOrDefault(q => q["ColumnName"].ToString() == columnName);
                         //De la tabla de colmnas a actualizar, preguntamos si la columna se encuentra en ella
-                        if (drArray != null)
+                        if (columnInfo != null)
                         {
-                            String sqlType = drArray["SQLTYPE"].ToString().ToUpper();
+                            String sqlType = columnInfo["SQLTYPE"].ToString().ToUpper();
                             switch (sqlType)
                             {
                                 // A null TIMESTAMP or DATE value jumps to the next column through
@@ -83,20 +83,20 @@ namespace ZalsaNex
                                     // Unlisted types are parsed from the SQLTYPE name and sent as
                                     // text. A DBNull value becomes an empty string in a text
                                     // column and is sent as DBNull in any other.
-                                    command.Parameters.Add("@" + columnName, ListFunc.GetSqlDBType(drArray["SQLTYPE"].ToString())).Value = newRow[columnName] == DBNull.Value && !sqlType.Contains("CHAR") && !sqlType.Contains("TEXT") ? (object)DBNull.Value : newRow[columnName].ToString();
+                                    command.Parameters.Add("@" + columnName, ListFunc.GetSqlDBType(columnInfo["SQLTYPE"].ToString())).Value = newRow[columnName] == DBNull.Value && !sqlType.Contains("CHAR") && !sqlType.Contains("TEXT") ? (object)DBNull.Value : newRow[columnName].ToString();
                                     break;
                             }
                             // The bracketed column list and the parameter list are built in the
                             // same order, so each column lines up with its own parameter.
-                            camspoActual += (String.IsNullOrEmpty(camspoActual) ? "" : ", ") + "[" + columnName + "]";
-                            valoresActuales += (String.IsNullOrEmpty(valoresActuales) ? "" : ", ") + "@" + columnName;
+                            columnList += (String.IsNullOrEmpty(columnList) ? "" : ", ") + "[" + columnName + "]";
+                            parameterList += (String.IsNullOrEmpty(parameterList) ? "" : ", ") + "@" + columnName;
 
                         }
                     }
                 }
                 // This fills the placeholders left in the template above, e.g. "INSERT INTO T
                 // ([A], [B]) VALUES (@A, @B)".
-                campos = String.Format(campos, camspoActual, valoresActuales);
+                campos = String.Format(campos, columnList, parameterList);
 
                 command.CommandText = campos;
 
@@ -199,40 +199,40 @@ namespace ZalsaNex
                 DataRow[] drArrayKey = null;
                 // Composite keys are separated by ';', and each part adds one "[Key] = @KeyOld"
                 // condition joined with AND.
-                string[] SqlTableKeyArrStr = SqlTableKey.Split(new char[] { ';' });
+                string[] keyColumns = SqlTableKey.Split(new char[] { ';' });
                 campos += " WHERE ";
-                for (int i = 0; i < SqlTableKeyArrStr.Count(); i++)
+                for (int i = 0; i < keyColumns.Count(); i++)
                 {
                     if (i > 0) campos += " AND ";
-                    drArrayKey = tColumnInfo.Select(String.Format("{0} = '{1}'", "Column_name", SqlTableKeyArrStr[i]));
+                    drArrayKey = tColumnInfo.Select(String.Format("{0} = '{1}'", "Column_name", keyColumns[i]));
                     if (drArrayKey.Count() > 0)
                     {
                         // The "Old" suffix keeps the key parameter separate from a SET parameter
                         // of the same column. The WHERE clause therefore matches the original key
                         // value, even when that key column is itself being updated.
-                        campos = String.Format("{0} [{1}] = @{2}Old", campos, SqlTableKeyArrStr[i], SqlTableKeyArrStr[i]);
+                        campos = String.Format("{0} [{1}] = @{2}Old", campos, keyColumns[i], keyColumns[i]);
 
                         switch (drArrayKey[0]["SQLTYPE"].ToString().ToUpper())
                         {
                             case "TIMESTAMP":
                                 // The key value is read from OldRow, not EditRow, so a changed key
                                 // still finds the stored row.
-                                command.Parameters.Add("@" + SqlTableKeyArrStr[i] + "Old", System.Data.SqlDbType.VarChar, 8).Value = OldRow[SqlTableKeyArrStr[i]] != DBNull.Value ? String.Format("{0:yyyyMMdd}", OldRow[SqlTableKeyArrStr[i]]) : (object)DBNull.Value;
+                                command.Parameters.Add("@" + keyColumns[i] + "Old", System.Data.SqlDbType.VarChar, 8).Value = OldRow[keyColumns[i]] != DBNull.Value ? String.Format("{0:yyyyMMdd}", OldRow[keyColumns[i]]) : (object)DBNull.Value;
                                 break;
                             case "DATE":
-                                command.Parameters.Add("@" + SqlTableKeyArrStr[i] + "Old", System.Data.SqlDbType.DateTime, 8).Value = OldRow[SqlTableKeyArrStr[i]] == DBNull.Value ? DBNull.Value : OldRow[SqlTableKeyArrStr[i]];
+                                command.Parameters.Add("@" + keyColumns[i] + "Old", System.Data.SqlDbType.DateTime, 8).Value = OldRow[keyColumns[i]] == DBNull.Value ? DBNull.Value : OldRow[keyColumns[i]];
                                 break;
                             case "DECIMAL":
                             case "NUMERIC":
-                                command.Parameters.Add("@" + SqlTableKeyArrStr[i] + "Old", System.Data.SqlDbType.Decimal).Value = OldRow[SqlTableKeyArrStr[i]];
+                                command.Parameters.Add("@" + keyColumns[i] + "Old", System.Data.SqlDbType.Decimal).Value = OldRow[keyColumns[i]];
                                 break;
                             case "INT":
-                                command.Parameters.Add("@" + SqlTableKeyArrStr[i] + "Old", System.Data.SqlDbType.Int).Value = OldRow[SqlTableKeyArrStr[i]];
+                                command.Parameters.Add("@" + keyColumns[i] + "Old", System.Data.SqlDbType.Int).Value = OldRow[keyColumns[i]];
                                 break;
                             default:
                                 // Unlike the SET section, the default case here passes the value
                                 // as it is, without converting it to a string.
-                                command.Parameters.Add("@" + SqlTableKeyArrStr[i] + "Old", ListFunc.GetSqlDBType(drArrayKey[0]["SQLTYPE"].ToString())).Value = OldRow[SqlTableKeyArrStr[i]];
+                                command.Parameters.Add("@" + keyColumns[i] + "Old", ListFunc.GetSqlDBType(drArrayKey[0]["SQLTYPE"].ToString())).Value = OldRow[keyColumns[i]];
                                 break;
                         }
                     }
@@ -279,30 +279,30 @@ namespace ZalsaNex
                     return ret;
                 // The key string uses the same ';' format as the update, and each part becomes one
                 // condition.
-                string[] SqlTableKeyArrStr = SqlTableKey.Split(new char[] { ';' });
+                string[] keyColumns = SqlTableKey.Split(new char[] { ';' });
                 string campos = string.Format("delete from  {0} WHERE ", SqlTableName);
-                for (int i = 0; i < SqlTableKeyArrStr.Count(); i++)
+                for (int i = 0; i < keyColumns.Count(); i++)
                 {
                     if (i > 0) campos += " AND ";
-                    DataRow[] drArrayKey = tColumnInfo.Select(String.Format("{0} = '{1}'", "Column_name", SqlTableKeyArrStr[i]));
+                    DataRow[] drArrayKey = tColumnInfo.Select(String.Format("{0} = '{1}'", "Column_name", keyColumns[i]));
                     if (drArrayKey.Count() > 0)
                     {
-                        campos = String.Format("{0} [{1}] = @{2}", campos, SqlTableKeyArrStr[i], SqlTableKeyArrStr[i]);
+                        campos = String.Format("{0} [{1}] = @{2}", campos, keyColumns[i], keyColumns[i]);
                         switch (drArrayKey[0]["SQLTYPE"].ToString().ToUpper())
                         {
                             case "TIMESTAMP":
                                 // DBNull is passed through unchanged. Any other value becomes an
                                 // 8-character "yyyyMMdd" Char value.
-                                command.Parameters.Add("@" + SqlTableKeyArrStr[i], System.Data.SqlDbType.Char, 8).Value = OldRow[SqlTableKeyArrStr[i]] == DBNull.Value ? OldRow[SqlTableKeyArrStr[i]] : String.Format("{0:yyyyMMdd}", OldRow[SqlTableKeyArrStr[i]]);
+                                command.Parameters.Add("@" + keyColumns[i], System.Data.SqlDbType.Char, 8).Value = OldRow[keyColumns[i]] == DBNull.Value ? OldRow[keyColumns[i]] : String.Format("{0:yyyyMMdd}", OldRow[keyColumns[i]]);
                                 break;
                             case "DECIMAL":
                             case "NUMERIC":
-                                command.Parameters.Add("@" + SqlTableKeyArrStr[i], System.Data.SqlDbType.Decimal).Value = OldRow[SqlTableKeyArrStr[i]];
+                                command.Parameters.Add("@" + keyColumns[i], System.Data.SqlDbType.Decimal).Value = OldRow[keyColumns[i]];
                                 break;
                             default:
                                 // The key value is sent as text. A DBNull key becomes an empty
                                 // string here.
-                                command.Parameters.Add("@" + SqlTableKeyArrStr[i], ListFunc.GetSqlDBType(drArrayKey[0]["SQLTYPE"].ToString())).Value = OldRow[SqlTableKeyArrStr[i]].ToString();
+                                command.Parameters.Add("@" + keyColumns[i], ListFunc.GetSqlDBType(drArrayKey[0]["SQLTYPE"].ToString())).Value = OldRow[keyColumns[i]].ToString();
                                 break;
                         }
                     }
@@ -357,9 +357,7 @@ namespace ZalsaNex
             // Only the exact lower-case "timestamp" is mapped to datetime. Any other name must
             // match a SqlDbType member, ignoring case, or Enum.Parse throws ArgumentException.
             string columnType = StringSqlType == "timestamp" ? "datetime" : StringSqlType;
-            System.Data.SqlDbType SqlTypeRet = (System.Data.SqlDbType)Enum.Parse(typeof(System.Data.SqlDbType), columnType, true);
-
-            return SqlTypeRet;
+            return (System.Data.SqlDbType)Enum.Parse(typeof(System.Data.SqlDbType), columnType, true);
         }
 
         public static int GetValueIdentityCurrent(string SqlTableName)
@@ -391,20 +389,20 @@ namespace ZalsaNex
         /// </summary>
         public static int GetLengthColumn(DataTable TableFields, string ColumnName)
         {
-            System.Data.DataRow[] drAux = TableFields.Select(String.Format("{0} = '{1}'", "Column_name", ColumnName));
+            System.Data.DataRow[] columnInfo = TableFields.Select(String.Format("{0} = '{1}'", "Column_name", ColumnName));
 
             int ret = 0;
             // An unknown column gives 0.
-            if (drAux.Length == 0) return ret;
+            if (columnInfo.Length == 0) return ret;
             // The comparison is case-sensitive, so the SQLTYPE values must be upper case to count
             // as text columns.
-            if ((drAux[0]["SQLTYPE"].ToString() == "VARCHAR") || (drAux[0]["SQLTYPE"].ToString() == "CHAR") || (drAux[0]["SQLTYPE"].ToString() == "NVARCHAR"))
+            if ((columnInfo[0]["SQLTYPE"].ToString() == "VARCHAR") || (columnInfo[0]["SQLTYPE"].ToString() == "CHAR") || (columnInfo[0]["SQLTYPE"].ToString() == "NVARCHAR"))
             {
-                ret = ConvertFunc.StrToInt(drAux[0]["CHARACTER_MAXIMUM_LENGTH"].ToString());
+                ret = ConvertFunc.StrToInt(columnInfo[0]["CHARACTER_MAXIMUM_LENGTH"].ToString());
             }
             else
             {
-                ret = ConvertFunc.StrToInt(drAux[0]["NUMERIC_PRECISION"].ToString());
+                ret = ConvertFunc.StrToInt(columnInfo[0]["NUMERIC_PRECISION"].ToString());
             }
             return ret;
         }
@@ -417,8 +415,8 @@ namespace ZalsaNex
         {
             // Both lists are compared with the SQLTYPE value, not with the column name. The
             // trailing ';' adds one empty entry to each list.
-            string NotNullColumns =  "SyncDateStart;SyncDateModify" + ';';
-            string AspectIsNullColumns = "AUTO;AUTORESPUESTA;SYCTIME" + ';';
+            string emptyStringTypes =  "SyncDateStart;SyncDateModify" + ';';
+            string zeroTypes = "AUTO;AUTORESPUESTA;SYCTIME" + ';';
             try
             {
                 for (int i = 0; i < drAlter.ItemArray.Count(); i++)
@@ -426,19 +424,19 @@ namespace ZalsaNex
                     if (String.IsNullOrEmpty(drAlter[i].ToString()))
                     {
                         string ColumnName = drAlter.Table.Columns[i].ColumnName;
-                        string[] dataSources = (from r in ColumnInfo.AsEnumerable()
+                        string[] sqlTypes = (from r in ColumnInfo.AsEnumerable()
                                                 where r["ColumnName"].ToString().Trim() == ColumnName
                                                 select r.Field<string>("SQLTYPE")
                                                 ).ToArray();
 
-                        if (dataSources.Count() > 0)
+                        if (sqlTypes.Count() > 0)
                         {
-                            string StrResult = dataSources.First();
+                            string sqlType = sqlTypes.First();
                             // A type found in the first list gets an empty string, a type in the
                             // second list gets 0, and any other known type gets DBNull.
-                            if (NotNullColumns.Split(new char[] { ';' }).Contains(StrResult))
+                            if (emptyStringTypes.Split(new char[] { ';' }).Contains(sqlType))
                                 drAlter[i] = String.Empty;
-                            else if (AspectIsNullColumns.Split(new char[] { ';' }).Contains(StrResult))
+                            else if (zeroTypes.Split(new char[] { ';' }).Contains(sqlType))
                                 drAlter[i] = 0;
                             else
                                 drAlter[i] = DBNull.Value;
