@@ -12,7 +12,7 @@ namespace ZalsaNex
     {
 
         private string tableName;
-        private object[] ovalue;
+        private object[] oldValue;
         private string[] fieldKeyList;
 
         public BrowseDataEditor(string tablename, string fieldkey)
@@ -29,8 +29,8 @@ namespace ZalsaNex
         }
         public object[] OldValue
         {
-            get { return ovalue; }
-            set { ovalue = value; }
+            get { return oldValue; }
+            set { oldValue = value; }
         }
 
         public string[] FieldKeyList

@@ -100,7 +100,7 @@ namespace ZalsaNex
          SqlCmd.Parameters["@SqlFilter"].Value = String.Equals(CurFilter1.Trim(), "") ? "1=1" : CurFilter1;
          if (!SqlCmd.Parameters.Contains("@tmpSqlFilter"))
          {
-            SqlParameter param = SqlCmd.Parameters.Add("@tmpSqlFilter", SqlDbType.NVarChar);
+            SqlCmd.Parameters.Add("@tmpSqlFilter", SqlDbType.NVarChar);
          }
          SqlCmd.Parameters["@tmpSqlFilter"].Value = String.Equals(CurFilter2.Trim(), "") ? "1=1" : CurFilter2;
          return GetFrame(nBeginRecord, nRecordCount);
