@@ -38,19 +38,19 @@ namespace GLMauBCLib4
 
         public FrmListTemplate _frm;
         private static string strFormBrowse = "stt:n:45:h=Stt;ma_so:100:h=Mã số;chi_tieu:225:h=Chỉ tiêu abc;th_minh:100:h=Thuyết minh;cach_tinh:180:h=Cách tính;tk:100:h=Tk;chi_tieu2:225:h=Chỉ tiêu 2";
-        private static event Command CM;
-        private static event Command CI;
-        private static event Command CV;
-        private static event Command CC;
-        private static event Command CImport;
-        private static event Command2 CExit;
-        private static event Command2 CMauBInsert;
-        private static event Command2 CMauBModify;
-        private static event Command2 CMauBDelete;
-        private static event Command2 CMauShowDetail;
-        private static event Command2 CMauEInsert;
-        private static event Command2 CMauEModify;
-        private static event Command2 CMauEDelete;
+        private static event Command modifyHandler;
+        private static event Command insertHandler;
+        private static event Command viewHandler;
+        private static event Command copyHandler;
+        private static event Command importHandler;
+        private static event Command2 exitHandler;
+        private static event Command2 mauInsertingHandler;
+        private static event Command2 mauModifyingHandler;
+        private static event Command2 mauDeletingHandler;
+        private static event Command2 showDetailHandler;
+        private static event Command2 mauInsertedHandler;
+        private static event Command2 mauModifiedHandler;
+        private static event Command2 mauDeletedHandler;
 
         public event Command CommandModify;
         public event Command CommandInsert;
@@ -174,21 +174,21 @@ namespace GLMauBCLib4
         {
             // The instance events are copied into static fields because the static ShowDetail and
             // Insert/Modify/DeleteMauBc use them; a later Show replaces them for every caller.
-            CM = CommandModify;
-            CI = CommandInsert;
-            CV = CommandView;
-            CC = CommandCopy;
-            CImport = CommandImport;
-            CExit = CommandExit;
+            modifyHandler = CommandModify;
+            insertHandler = CommandInsert;
+            viewHandler = CommandView;
+            copyHandler = CommandCopy;
+            importHandler = CommandImport;
+            exitHandler = CommandExit;
 
-            CMauBInsert = CommandMauInserting;
-            CMauBModify = CommandMauModifing;
-            CMauBDelete = CommandMauDeleting;
-            CMauShowDetail = CommandMauShowDetail;
+            mauInsertingHandler = CommandMauInserting;
+            mauModifyingHandler = CommandMauModifing;
+            mauDeletingHandler = CommandMauDeleting;
+            showDetailHandler = CommandMauShowDetail;
 
-            CMauEInsert = CommandMauInserted;
-            CMauEModify = CommandMauModified;
-            CMauEDelete = CommandMauDeleted;
+            mauInsertedHandler = CommandMauInserted;
+            mauModifiedHandler = CommandMauModified;
+            mauDeletedHandler = CommandMauDeleted;
 
             _frm = new FrmListTemplate();
             if (DalnoLio.StartupBase.M_LAN != "V")
@@ -206,9 +206,9 @@ namespace GLMauBCLib4
             {
                 // A caller-supplied handler fully replaces the built-in detail grid, including all
                 // the key and toolbar wiring below.
-                if (CMauShowDetail != null)
+                if (showDetailHandler != null)
                 {
-                    CMauShowDetail(parent, new MauEventArgs(drv, ""));
+                    showDetailHandler(parent, new MauEventArgs(drv, ""));
                     return;
                 }
 
@@ -241,7 +241,7 @@ namespace GLMauBCLib4
                 else
                     _form.frmBrw.Title = GarriLio.SysFunc.Cat_Dau(drv["ten_maubc2"].ToString().Trim() + " - " + drv["file_maubc"].ToString());
 
-                if (CImport != null)
+                if (importHandler != null)
                 {
                     ToolBarButton btnNewRowCopy = new ToolBarButton();
                     btnNewRowCopy.Text = DalnoLio.StartupBase.M_LAN.Equals("V") ? "Lấy dữ liệu" : "Get data";
@@ -253,7 +253,7 @@ namespace GLMauBCLib4
                     {
                         // The import handler writes the lines to the database; the same command is
                         // rerun and the grid is rebound to show them.
-                        CImport(drv);
+                        importHandler(drv);
 
                         dsListMenuFrom = Sql.ExcuteReader(cmd);
 
@@ -270,7 +270,7 @@ namespace GLMauBCLib4
                         tbList.Items.Insert(4, btnNewRowCopy);
                 }
                 //Function F2 view
-                if (CV != null)
+                if (viewHandler != null)
                 {
                     _form.F2 += (s, e) =>
                     {
@@ -280,7 +280,7 @@ namespace GLMauBCLib4
 
                             Record aRecord = _form.frmBrw.oBrowse.ActiveRecord;
 
-                            CV(drv1);
+                            viewHandler(drv1);
 
                             // The view handler may move the grid's selection; the record captured
                             // before the call is made active again once the dispatcher is idle.
@@ -299,7 +299,7 @@ namespace GLMauBCLib4
 
                             Record aRecord = _form.frmBrw.oBrowse.ActiveRecord;
 
-                            CV(drv1);
+                            viewHandler(drv1);
 
                             _form.frmBrw.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, (Action)(() =>
                             {
@@ -310,7 +310,7 @@ namespace GLMauBCLib4
                 }
 
                 //Function F3 sua
-                if (CM != null)
+                if (modifyHandler != null)
                 {
                     _form.F3 += (s, e) =>
                     {
@@ -320,7 +320,7 @@ namespace GLMauBCLib4
 
                             Record aRecord = _form.frmBrw.oBrowse.ActiveRecord;
 
-                            CM(rowInfo);
+                            modifyHandler(rowInfo);
 
                             //Sau khi sửa lưu lại dữ liệu xuống máy chủ.
                             ListFunc.updateRowInDatabaseByKey(sqlTableNameCT, SqlTableKey, rowInfo.Row, rowInfo.Row, SqlTableKey);
@@ -346,7 +346,7 @@ namespace GLMauBCLib4
 
                             Record aRecord = _form.frmBrw.oBrowse.ActiveRecord;
 
-                            CM(rowInfo);
+                            modifyHandler(rowInfo);
 
                             ListFunc.updateRowInDatabaseByKey(sqlTableNameCT, SqlTableKey, rowInfo.Row, rowInfo.Row, SqlTableKey);
 
@@ -362,13 +362,13 @@ namespace GLMauBCLib4
                 }
 
                 //Function F4 them moi
-                if (CI != null)
+                if (insertHandler != null)
                 {
                     _form.F4 += (s, e) =>
                     {
                         DataRowView rowInfo = dtDetail.DefaultView.AddNew();
 
-                        CI(rowInfo);
+                        insertHandler(rowInfo);
 
                         // The handler may cancel the new row; IsNew is read before EndEdit so a
                         // cancelled row is neither stamped nor saved.
@@ -434,7 +434,7 @@ namespace GLMauBCLib4
                     {
                         DataRowView rowInfo = dtDetail.DefaultView.AddNew();
 
-                        CI(rowInfo);
+                        insertHandler(rowInfo);
 
                         bool isNew = rowInfo.IsNew;
 
@@ -481,7 +481,7 @@ namespace GLMauBCLib4
                 }
 
                 //Function Ctrl+F4 copy
-                if (CC != null)
+                if (copyHandler != null)
                 {
                     _form.frmBrw.PreviewKeyDown += (s, e) =>
                        {
@@ -491,7 +491,7 @@ namespace GLMauBCLib4
                            {
                                DataRowView rowInfo = dtDetail.DefaultView.AddNew();
 
-                               CC(rowInfo);
+                               copyHandler(rowInfo);
 
                                bool isNew = rowInfo.IsNew;
 
@@ -552,7 +552,7 @@ namespace GLMauBCLib4
                     {
                         DataRowView rowInfo = dtDetail.DefaultView.AddNew();
 
-                        CC(rowInfo);
+                        copyHandler(rowInfo);
 
                         bool isNew = rowInfo.IsNew;
 
@@ -641,13 +641,13 @@ namespace GLMauBCLib4
                 //Function esc close
                 _form.Esc += (s, e) => _form.frmBrw.Close();
 
-                if (CExit != null)
+                if (exitHandler != null)
                     _form.frmBrw.Closing += (s, e) =>
                     {
                         // The parent is activated before the exit handler runs so focus returns to
                         // the template list when the detail window closes.
                         parent.Activate();
-                        CExit(s, e);
+                        exitHandler(s, e);
                     };
 
                 // Grid editing is off; all changes go through the view, modify, insert, copy and
@@ -730,11 +730,11 @@ namespace GLMauBCLib4
         {
             try
             {
-                if (CMauBInsert != null)
+                if (mauInsertingHandler != null)
                 {
                     // A "before" handler replaces the stored procedure entirely, and the "after"
                     // handler then does not run either.
-                    CMauBInsert(null, new MauEventArgs(drv, ma_bccopy));
+                    mauInsertingHandler(null, new MauEventArgs(drv, ma_bccopy));
                     return;
                 }
 
@@ -761,9 +761,9 @@ namespace GLMauBCLib4
 
                 // The "after" handler only runs once the stored procedure has completed without
                 // throwing.
-                if (CMauEInsert != null)
+                if (mauInsertedHandler != null)
                 {
-                    CMauEInsert(null, new MauEventArgs(drv, ma_bccopy));
+                    mauInsertedHandler(null, new MauEventArgs(drv, ma_bccopy));
                     return;
                 }
             }
@@ -780,9 +780,9 @@ namespace GLMauBCLib4
         {
             try
             {
-                if (CMauBModify != null)
+                if (mauModifyingHandler != null)
                 {
-                    CMauBModify(null, new MauEventArgs(drv, ""));
+                    mauModifyingHandler(null, new MauEventArgs(drv, ""));
                     return;
                 }
 
@@ -801,9 +801,9 @@ namespace GLMauBCLib4
                 cmd.Parameters.Add(new SqlParameter("@nh_dh", drv["nh_dh"]));
                 Sql.ExcuteNonQuery(cmd);
 
-                if (CMauEModify != null)
+                if (mauModifiedHandler != null)
                 {
-                    CMauEModify(null, new MauEventArgs(drv, ""));
+                    mauModifiedHandler(null, new MauEventArgs(drv, ""));
                     return;
                 }
             }
@@ -817,9 +817,9 @@ namespace GLMauBCLib4
         {
             try
             {
-                if (CMauBDelete != null)
+                if (mauDeletingHandler != null)
                 {
-                    CMauBDelete(null, new MauEventArgs(drv, ""));
+                    mauDeletingHandler(null, new MauEventArgs(drv, ""));
                     return;
                 }
 
@@ -829,9 +829,9 @@ namespace GLMauBCLib4
                 cmd.Parameters.Add(new SqlParameter("@file_maubc", drv["file_maubc"]));
                 Sql.ExcuteNonQuery(cmd);
 
-                if (CMauEDelete != null)
+                if (mauDeletedHandler != null)
                 {
-                    CMauEDelete(null, new MauEventArgs(drv, ""));
+                    mauDeletedHandler(null, new MauEventArgs(drv, ""));
                     return;
                 }
             }
