@@ -153,13 +153,13 @@ namespace GLMauBCLib4
             cmdDanhMucBaoCao.Parameters.AddWithValue("@ma_maubc", SqlTableObjectMa_File ?? string.Empty);
             cmdDanhMucBaoCao.Parameters.AddWithValue("@mau_ttqd", arrMau[0]);
 
-            DataSet dsListMenuFrom = Sql.ExcuteReader(cmdDanhMucBaoCao);
+            DataSet result = Sql.ExcuteReader(cmdDanhMucBaoCao);
 
-            dtListTemplate = dsListMenuFrom.Tables[0];
+            dtListTemplate = result.Tables[0];
 
             // The table is detached from its DataSet so it can be held by itself in the static
             // field.
-            dsListMenuFrom.Tables.Remove(dtListTemplate);
+            result.Tables.Remove(dtListTemplate);
         }
 
 
@@ -220,11 +220,11 @@ namespace GLMauBCLib4
 
 
                 //Code thu tuc
-                DataSet dsListMenuFrom = Sql.ExcuteReader(cmd);
+                DataSet result = Sql.ExcuteReader(cmd);
 
-                dtDetail = dsListMenuFrom.Tables[0];
+                dtDetail = result.Tables[0];
 
-                dsListMenuFrom.Tables.Remove(dtDetail);
+                result.Tables.Remove(dtDetail);
 
                 _form = new FormBrowse1(dtDetail.DefaultView, strFormBrowse);
                 if (!string.IsNullOrEmpty(Sorts))
@@ -243,23 +243,23 @@ namespace GLMauBCLib4
 
                 if (importHandler != null)
                 {
-                    ToolBarButton btnNewRowCopy = new ToolBarButton();
-                    btnNewRowCopy.Text = DalnoLio.StartupBase.M_LAN.Equals("V") ? "Lấy dữ liệu" : "Get data";
-                    btnNewRowCopy.Name = "btnGetData";
-                    btnNewRowCopy.ImagePath = "Images\\PreView.png";
-                    btnNewRowCopy.BorderBrush = null;
+                    ToolBarButton btnGetData = new ToolBarButton();
+                    btnGetData.Text = DalnoLio.StartupBase.M_LAN.Equals("V") ? "Lấy dữ liệu" : "Get data";
+                    btnGetData.Name = "btnGetData";
+                    btnGetData.ImagePath = "Images\\PreView.png";
+                    btnGetData.BorderBrush = null;
 
-                    btnNewRowCopy.Click += (s, e) =>
+                    btnGetData.Click += (s, e) =>
                     {
                         // The import handler writes the lines to the database; the same command is
                         // rerun and the grid is rebound to show them.
                         importHandler(drv);
 
-                        dsListMenuFrom = Sql.ExcuteReader(cmd);
+                        result = Sql.ExcuteReader(cmd);
 
-                        dtDetail = dsListMenuFrom.Tables[0];
+                        dtDetail = result.Tables[0];
 
-                        dsListMenuFrom.Tables.Remove(dtDetail);
+                        result.Tables.Remove(dtDetail);
 
                         _form.DataGrid.DataSource = dtDetail.DefaultView;
                     };
@@ -267,7 +267,7 @@ namespace GLMauBCLib4
                     var tbList = _form.frmBrw.ToolBar.FindName("tbList") as ToolBar;
 
                     if (tbList != null)
-                        tbList.Items.Insert(4, btnNewRowCopy);
+                        tbList.Items.Insert(4, btnGetData);
                 }
                 //Function F2 view
                 if (viewHandler != null)
@@ -278,7 +278,7 @@ namespace GLMauBCLib4
                         {
                             DataRowView drv1 = _form.ActiveRecord.DataItem as DataRowView;
 
-                            Record aRecord = _form.frmBrw.oBrowse.ActiveRecord;
+                            Record activeRecord = _form.frmBrw.oBrowse.ActiveRecord;
 
                             viewHandler(drv1);
 
@@ -286,7 +286,7 @@ namespace GLMauBCLib4
                             // before the call is made active again once the dispatcher is idle.
                             _form.frmBrw.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, (Action)(() =>
                             {
-                                _form.frmBrw.oBrowse.ActiveRecord = aRecord;
+                                _form.frmBrw.oBrowse.ActiveRecord = activeRecord;
                             }));
                         }
                     };
@@ -297,13 +297,13 @@ namespace GLMauBCLib4
                         {
                             DataRowView drv1 = _form.ActiveRecord.DataItem as DataRowView;
 
-                            Record aRecord = _form.frmBrw.oBrowse.ActiveRecord;
+                            Record activeRecord = _form.frmBrw.oBrowse.ActiveRecord;
 
                             viewHandler(drv1);
 
                             _form.frmBrw.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, (Action)(() =>
                             {
-                                _form.frmBrw.oBrowse.ActiveRecord = aRecord;
+                                _form.frmBrw.oBrowse.ActiveRecord = activeRecord;
                             }));
                         }
                     };
@@ -318,7 +318,7 @@ namespace GLMauBCLib4
                         {
                             DataRowView rowInfo = _form.ActiveRecord.DataItem as DataRowView;
 
-                            Record aRecord = _form.frmBrw.oBrowse.ActiveRecord;
+                            Record activeRecord = _form.frmBrw.oBrowse.ActiveRecord;
 
                             modifyHandler(rowInfo);
 
@@ -333,7 +333,7 @@ namespace GLMauBCLib4
                             {
                                 //Tại vì đang sửa vào từng mã báo cáo nên file_maubc phải giống từng mã báo cáo.
                                 rowInfo["mau_bc"] = drv["file_maubc"];
-                                _form.frmBrw.oBrowse.ActiveRecord = aRecord;
+                                _form.frmBrw.oBrowse.ActiveRecord = activeRecord;
                             }));
                         }
                     };
@@ -344,7 +344,7 @@ namespace GLMauBCLib4
                         {
                             DataRowView rowInfo = _form.ActiveRecord.DataItem as DataRowView;
 
-                            Record aRecord = _form.frmBrw.oBrowse.ActiveRecord;
+                            Record activeRecord = _form.frmBrw.oBrowse.ActiveRecord;
 
                             modifyHandler(rowInfo);
 
@@ -355,7 +355,7 @@ namespace GLMauBCLib4
                             {
                                 //Tại vì đang sửa vào từng mã báo cáo nên file_maubc phải giống từng mã báo cáo.
                                 rowInfo["mau_bc"] = drv["file_maubc"];
-                                _form.frmBrw.oBrowse.ActiveRecord = aRecord;
+                                _form.frmBrw.oBrowse.ActiveRecord = activeRecord;
                             }));
                         }
                     };
@@ -387,11 +387,11 @@ namespace GLMauBCLib4
                             // The row is reread from the database after the insert so values
                             // filled in by the server (such as the key) appear in the grid; cmd is
                             // the same stored-procedure command built when the form opened.
-                            dsListMenuFrom = Sql.ExcuteReader(cmd);
+                            result = Sql.ExcuteReader(cmd);
 
-                            dtDetail = dsListMenuFrom.Tables[0];
+                            dtDetail = result.Tables[0];
 
-                            dsListMenuFrom.Tables.Remove(dtDetail);
+                            result.Tables.Remove(dtDetail);
                         }
                         
                         // Runs on both paths; when the handler cancelled, this clears any leftover
@@ -403,7 +403,7 @@ namespace GLMauBCLib4
                         if (isNew)
                             _form.frmBrw.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.DataBind, (Action)(() =>
                             {
-                                int indexOld = -1;
+                                int lastMatchIndex = -1;
                                 for (int i = 0; i < _form.DataGrid.Records.Count; i++)
                                 {
                                     // Reload replaced dtDetail, so rowInfo is a detached row from
@@ -414,7 +414,7 @@ namespace GLMauBCLib4
 
                                     if (drv1["ma_so"].ToString().Trim() == rowInfo["ma_so"].ToString().Trim())
                                     {
-                                        indexOld = i;
+                                        lastMatchIndex = i;
 
                                         if (drv1["user_id0"].ToString() == rowInfo["user_id0"].ToString() && drv1["date0"].ToString() == rowInfo["date0"].ToString() && drv1["time0"].ToString() == rowInfo["time0"].ToString())
                                             _form.frmBrw.oBrowse.ActiveRecord = _form.frmBrw.oBrowse.Records[i];
@@ -424,8 +424,8 @@ namespace GLMauBCLib4
                                 // If no record matched on the audit fields, the last record with
                                 // the same ma_so is made active; if none matched at all, the
                                 // active record is left as it was.
-                                if (_form.frmBrw.oBrowse.ActiveRecord == null && indexOld >= 0)
-                                    _form.frmBrw.oBrowse.ActiveRecord = _form.frmBrw.oBrowse.Records[indexOld];
+                                if (_form.frmBrw.oBrowse.ActiveRecord == null && lastMatchIndex >= 0)
+                                    _form.frmBrw.oBrowse.ActiveRecord = _form.frmBrw.oBrowse.Records[lastMatchIndex];
                             }));
                     };
 
@@ -446,11 +446,11 @@ namespace GLMauBCLib4
 
                             ListFunc.inserRowInDataBase(sqlTableNameCT, rowInfo.Row, SqlTableKey);
 
-                            dsListMenuFrom = Sql.ExcuteReader(cmd);
+                            result = Sql.ExcuteReader(cmd);
 
-                            dtDetail = dsListMenuFrom.Tables[0];
+                            dtDetail = result.Tables[0];
 
-                            dsListMenuFrom.Tables.Remove(dtDetail);
+                            result.Tables.Remove(dtDetail);
                         }
 
                         dtDetail.AcceptChanges();
@@ -460,22 +460,22 @@ namespace GLMauBCLib4
                         if (isNew)
                             _form.frmBrw.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.DataBind, (Action)(() =>
                             {
-                                int indexOld = -1;
+                                int lastMatchIndex = -1;
                                 for (int i = 0; i < _form.DataGrid.Records.Count; i++)
                                 {
                                     DataRowView drv1 = (_form.DataGrid.Records[i] as DataRecord).DataItem as DataRowView;
 
                                     if (drv1["ma_so"].ToString().Trim() == rowInfo["ma_so"].ToString().Trim())
                                     {
-                                        indexOld = i;
+                                        lastMatchIndex = i;
 
                                         if (drv1["user_id0"].ToString() == rowInfo["user_id0"].ToString() && drv1["date0"].ToString() == rowInfo["date0"].ToString() && drv1["time0"].ToString() == rowInfo["time0"].ToString())
                                             _form.frmBrw.oBrowse.ActiveRecord = _form.frmBrw.oBrowse.Records[i];
                                     }
                                 }
 
-                                if (_form.frmBrw.oBrowse.ActiveRecord == null && indexOld >= 0)
-                                    _form.frmBrw.oBrowse.ActiveRecord = _form.frmBrw.oBrowse.Records[indexOld];
+                                if (_form.frmBrw.oBrowse.ActiveRecord == null && lastMatchIndex >= 0)
+                                    _form.frmBrw.oBrowse.ActiveRecord = _form.frmBrw.oBrowse.Records[lastMatchIndex];
                             }));
                     };
                 }
@@ -503,11 +503,11 @@ namespace GLMauBCLib4
 
                                    ListFunc.inserRowInDataBase(sqlTableNameCT, rowInfo.Row, SqlTableKey);
 
-                                   dsListMenuFrom = Sql.ExcuteReader(cmd);
+                                   result = Sql.ExcuteReader(cmd);
 
-                                   dtDetail = dsListMenuFrom.Tables[0];
+                                   dtDetail = result.Tables[0];
 
-                                   dsListMenuFrom.Tables.Remove(dtDetail);
+                                   result.Tables.Remove(dtDetail);
                                }
                                
                                dtDetail.AcceptChanges();
@@ -517,25 +517,23 @@ namespace GLMauBCLib4
                                if (isNew)
                                    _form.frmBrw.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.DataBind, (Action)(() =>
                                    {
-                                       int indexOld = -1;
+                                       int lastMatchIndex = -1;
                                        for (int i = 0; i < _form.DataGrid.Records.Count; i++)
                                        {
                                            DataRowView drv1 = (_form.DataGrid.Records[i] as DataRecord).DataItem as DataRowView;
 
                                            if (drv1["ma_so"].ToString().Trim() == rowInfo["ma_so"].ToString().Trim())
                                            {
-                                               DataRowView drvTemp = (_form.DataGrid.Records[i] as DataRecord).DataItem as DataRowView;
+                                               lastMatchIndex = i;
 
-                                               indexOld = i;
-
-                                               if (drvTemp["user_id0"].ToString() == rowInfo["user_id0"].ToString() && drvTemp["date0"].ToString() == rowInfo["date0"].ToString() && drvTemp["time0"].ToString() == rowInfo["time0"].ToString())
+                                               if (drv1["user_id0"].ToString() == rowInfo["user_id0"].ToString() && drv1["date0"].ToString() == rowInfo["date0"].ToString() && drv1["time0"].ToString() == rowInfo["time0"].ToString())
                                                    _form.frmBrw.oBrowse.ActiveRecord = _form.frmBrw.oBrowse.Records[i];
                                            }
                                        }
 
-                                       if (_form.frmBrw.oBrowse.ActiveRecord == null && indexOld >= 0)
+                                       if (_form.frmBrw.oBrowse.ActiveRecord == null && lastMatchIndex >= 0)
                                        {
-                                           _form.frmBrw.oBrowse.ActiveRecord = _form.frmBrw.oBrowse.Records[indexOld];
+                                           _form.frmBrw.oBrowse.ActiveRecord = _form.frmBrw.oBrowse.Records[lastMatchIndex];
                                        }
                                    }));
 
@@ -564,11 +562,11 @@ namespace GLMauBCLib4
 
                             ListFunc.inserRowInDataBase(sqlTableNameCT, rowInfo.Row, SqlTableKey);
 
-                            dsListMenuFrom = Sql.ExcuteReader(cmd);
+                            result = Sql.ExcuteReader(cmd);
 
-                            dtDetail = dsListMenuFrom.Tables[0];
+                            dtDetail = result.Tables[0];
 
-                            dsListMenuFrom.Tables.Remove(dtDetail);
+                            result.Tables.Remove(dtDetail);
                         }
 
                         dtDetail.AcceptChanges();
@@ -578,20 +576,20 @@ namespace GLMauBCLib4
                         if (isNew)
                             _form.frmBrw.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.DataBind, (Action)(() =>
                             {
-                                int indexOld = -1;
+                                int lastMatchIndex = -1;
                                 for (int i = 0; i < _form.DataGrid.Records.Count; i++)
                                 {
                                     if (((_form.DataGrid.Records[i] as DataRecord).DataItem as DataRowView)["ma_so"].ToString().Trim() == rowInfo["ma_so"].ToString().Trim())
                                     {
-                                        indexOld = i;
+                                        lastMatchIndex = i;
 
                                         if (((_form.DataGrid.Records[i] as DataRecord).DataItem as DataRowView)["user_id0"].ToString() == rowInfo["user_id0"].ToString() && ((_form.DataGrid.Records[i] as DataRecord).DataItem as DataRowView)["date0"].ToString() == rowInfo["date0"].ToString() && ((_form.DataGrid.Records[i] as DataRecord).DataItem as DataRowView)["time0"].ToString() == rowInfo["time0"].ToString())
                                             _form.frmBrw.oBrowse.ActiveRecord = _form.frmBrw.oBrowse.Records[i];
                                     }
                                 }
 
-                                if (_form.frmBrw.oBrowse.ActiveRecord == null && indexOld >= 0)
-                                    _form.frmBrw.oBrowse.ActiveRecord = _form.frmBrw.oBrowse.Records[indexOld];
+                                if (_form.frmBrw.oBrowse.ActiveRecord == null && lastMatchIndex >= 0)
+                                    _form.frmBrw.oBrowse.ActiveRecord = _form.frmBrw.oBrowse.Records[lastMatchIndex];
                             }));
                     };
                 }
@@ -705,11 +703,11 @@ namespace GLMauBCLib4
                 SqlCommand cmd = new SqlCommand("Select * from dmmaubcct where mau_bc like @mau_bc");
                 cmd.Parameters.Add("@mau_bc", SqlDbType.VarChar, 12).Value = fileReport;
 
-                DataSet dsListMenuFrom = Sql.ExcuteReader(cmd);
+                DataSet result = Sql.ExcuteReader(cmd);
 
-                dtDetail = dsListMenuFrom.Tables[0];
+                dtDetail = result.Tables[0];
 
-                dsListMenuFrom.Tables.Remove(dtDetail);
+                result.Tables.Remove(dtDetail);
 
                 return dtDetail;
             }
@@ -869,8 +867,7 @@ namespace GLMauBCLib4
         {
             //insert the rows of LocalTable into database
             SqlCommand cmd = new SqlCommand();
-            // This buffer is overwritten below before being used.
-            string sqlStr = new string(' ', 32000);
+            string sqlStr;
 
             //get structure of update table
             DataTable dtTable = ListFunc.GetSqlTableFieldList(SqlTableName);
