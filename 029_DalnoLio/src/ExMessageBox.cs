@@ -504,7 +504,7 @@ namespace DalnoLio
             private static string LangPath = Sys.Env.AppPath + @"\Lang\Message\";
             private DataSet ds = null;
             private string FileName = "";
-            private static Dictionary<string, DataSet> dic = new Dictionary<string, DataSet>();
+            private static Dictionary<string, DataSet> loadedFiles = new Dictionary<string, DataSet>();
 
             #endregion [ field ]
 
@@ -512,8 +512,6 @@ namespace DalnoLio
 
             public LangDic(string langid)
             {
-                string str_check = string.Format(@"{0}.xml", langid);
-
                 FileName = Path.Combine(LangPath, string.Format(@"{0}.xml", langid));
             }
 
@@ -526,39 +524,39 @@ namespace DalnoLio
             internal string GetText(int messageId, string lang, string text)
             {
 
-                List<string> array = new List<string>();
+                List<string> bracketValues = new List<string>();
                 if (text.Contains("[") && text.Contains("]"))
                 {
-                    string folder = "";
-                    bool flag = false;
+                    string bracketText = "";
+                    bool inBracket = false;
                     for (int i = 0; i < text.Length; i++)
                     {
                         if (text[i].Equals(']'))
                         {
-                            array.Add(folder);
-                            flag = false;
-                            folder = "";
+                            bracketValues.Add(bracketText);
+                            inBracket = false;
+                            bracketText = "";
                         }
                         // The check comes before the '[' test, so the bracket itself is never
                         // added. The test for ']' runs first, so the closing bracket is never
                         // added either.
-                        if (flag) folder += text[i].ToString();
-                        if (text[i].Equals('[')) flag = true;
+                        if (inBracket) bracketText += text[i].ToString();
+                        if (text[i].Equals('[')) inBracket = true;
                     }
                 }
 
-                string re = GetText(messageId.ToString(), lang, text);
+                string result = GetText(messageId.ToString(), lang, text);
 
-                if (array.Count > 0)
+                if (bracketValues.Count > 0)
                 {
-                    for (int i = 0; i < array.Count; i++)
-                        re = re.Replace("[" + i.ToString() + "]", array[i]);
+                    for (int i = 0; i < bracketValues.Count; i++)
+                        result = result.Replace("[" + i.ToString() + "]", bracketValues[i]);
                 }
 
-                if (string.IsNullOrEmpty(re))
-                    return re;
+                if (string.IsNullOrEmpty(result))
+                    return result;
                 else
-                    return re.Replace("\\n", Environment.NewLine);
+                    return result.Replace("\\n", Environment.NewLine);
 
             }
 
@@ -570,17 +568,17 @@ namespace DalnoLio
 
                     // Ids are compared after trimming the stored value. The first matching row
                     // wins.
-                    DataRow dr1 = dt.AsEnumerable().FirstOrDefault(x => x.Field<string>("id").Trim() == id);
-                    if (dr1 == null)
+                    DataRow row = dt.AsEnumerable().FirstOrDefault(x => x.Field<string>("id").Trim() == id);
+                    if (row == null)
                     {
                         // For an unknown id, the numbered template is stored in both caption
                         // columns with a Vietnamese-to-English machine translation beside it. The
                         // file is then rewritten, and any write error is ignored so the message
                         // still shows.
-                        string _tmp = ExMessageBox.ConvertToFormatString(text);
+                        string template = ExMessageBox.ConvertToFormatString(text);
 
-                        string dataEn = ControlFunction.TranslateText(_tmp, "vi|en", Encoding.UTF8);
-                        ds.Tables[0].Rows.Add(new string[4] { id, _tmp, _tmp, dataEn });
+                        string englishText = ControlFunction.TranslateText(template, "vi|en", Encoding.UTF8);
+                        ds.Tables[0].Rows.Add(new string[4] { id, template, template, englishText });
 
                         try
                         {
@@ -592,11 +590,11 @@ namespace DalnoLio
 
                         // Only lang "V" gets the Vietnamese text; any other language gets the
                         // translation.
-                        return (lang.Equals("V") ? _tmp : dataEn);
+                        return (lang.Equals("V") ? template : englishText);
                     }
 
-                    string vcaption = dr1["vcaption"].ToString().Trim();
-                    string ecaption = dr1["ecaption"].ToString().Trim();
+                    string vcaption = row["vcaption"].ToString().Trim();
+                    string ecaption = row["ecaption"].ToString().Trim();
 
                     // 입력에 사용하는 언어와 Message.xml에 설정된 언어가 일치시키자
                     if (lang.Equals("V") && vcaption != "")
@@ -641,12 +639,12 @@ namespace DalnoLio
 
                 langid = langid.ToLower();
 
-                if (dic.Keys.Any(x => x == langid))
-                    ds = dic[langid];
+                if (loadedFiles.Keys.Any(x => x == langid))
+                    ds = loadedFiles[langid];
                 else
                 {
                     ds = Read(langid);
-                    dic.Add(langid, ds);
+                    loadedFiles.Add(langid, ds);
                 }
             }
 
@@ -654,12 +652,12 @@ namespace DalnoLio
             {
                 try
                 {
-                    string str_check = string.Format(@"{0}.xml", langid);
+                    string xmlName = string.Format(@"{0}.xml", langid);
                     FileName = Path.Combine(LangPath, string.Format(@"{0}.xml", langid));
 
                     //기본언어가 없으면 다운로드 받자
                     if (!File.Exists(FileName))
-                        StartupBase.SysObj.SynchroFile(@".\Lang\Message", str_check);
+                        StartupBase.SysObj.SynchroFile(@".\Lang\Message", xmlName);
 
                     if (!File.Exists(FileName))
                         return EmptyDataSet;
