@@ -14,8 +14,8 @@ namespace DalnoLio
         
 
         private bool isInternalChanged = false;
-        private PasswordBox pb = null;
-        private TextBox tb = null;
+        private PasswordBox passwordBox = null;
+        private TextBox plainTextBox = null;
         public PassBox()
         {
             InitializeComponent();
@@ -26,7 +26,7 @@ namespace DalnoLio
             set
             {
                 _pass = value;
-                if (pb != null) pb.Password = _pass;
+                if (passwordBox != null) passwordBox.Password = _pass;
             }
             get
             {
@@ -65,32 +65,32 @@ namespace DalnoLio
             base.OnApplyTemplate();
             if (DesignerProperties.GetIsInDesignMode(this)) return;
 
-            pb = this.GetTemplateChild("txtPass") as PasswordBox;
-            tb = this.GetTemplateChild("txtText") as TextBox;
+            passwordBox = this.GetTemplateChild("txtPass") as PasswordBox;
+            plainTextBox = this.GetTemplateChild("txtText") as TextBox;
             isInternalChanged = true;
-            pb.Password = tb.Text = _pass;
+            passwordBox.Password = plainTextBox.Text = _pass;
             isInternalChanged = false;
         }
 
         private void txtText_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (DesignerProperties.GetIsInDesignMode(this)) return;
-            if (isInternalChanged || pb == null) return;
-            if (pb.Visibility == Visibility.Visible) return;
+            if (isInternalChanged || passwordBox == null) return;
+            if (passwordBox.Visibility == Visibility.Visible) return;
 
             isInternalChanged = true;
-            pb.Password = _pass = tb.Text;
+            passwordBox.Password = _pass = plainTextBox.Text;
             isInternalChanged = false;
         }
 
         private void txtPass_PasswordChanged(object sender, RoutedEventArgs e)
         {
             if (DesignerProperties.GetIsInDesignMode(this)) return;
-            if (isInternalChanged || tb == null) return;
-            if (tb.Visibility == Visibility.Visible) return;
+            if (isInternalChanged || plainTextBox == null) return;
+            if (plainTextBox.Visibility == Visibility.Visible) return;
 
             isInternalChanged = true;
-            tb.Text = _pass = pb.Password;
+            plainTextBox.Text = _pass = passwordBox.Password;
             isInternalChanged = false;
         }
 
@@ -98,7 +98,7 @@ namespace DalnoLio
         {
             if (DesignerProperties.GetIsInDesignMode(this)) return;
             base.OnPreviewGotKeyboardFocus(e);
-            if (e.NewFocus == pb || e.NewFocus == tb) return;
+            if (e.NewFocus == passwordBox || e.NewFocus == plainTextBox) return;
             if (isInternalChanged) return;
             if (this.IsKeyboardFocusWithin) return;
             
