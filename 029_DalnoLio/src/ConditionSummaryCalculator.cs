@@ -55,7 +55,7 @@ namespace DalnoLio
         public override void Aggregate(object dataValue, SummaryResult summaryResult, Record record)
         {
             if (dataValue == null || dataValue == DBNull.Value) return;
-            if (!IsCanSum(record)) return;
+            if (!CanSum(record)) return;
             sum += (decimal)dataValue;
         }
 
@@ -67,14 +67,14 @@ namespace DalnoLio
             }
         }
 
-        private bool IsCanSum(Record rec)
+        private bool CanSum(Record rec)
         {
             // Records that are not data records have no row to test, so they are always summed.
             if (!(rec is DataRecord)) return true;
             DataRowView r = ((DataRecord)rec).DataItem as DataRowView;
-            return IsCanSum(r);
+            return CanSum(r);
         }
-        private bool IsCanSum(DataRowView r)
+        private bool CanSum(DataRowView r)
         {
             if (Condition == null) return true;
 
@@ -114,13 +114,13 @@ namespace DalnoLio
 
                 foreach (SummaryDefinition def in arr)
                 {
-                    object v1 = r[def.SourceFieldName];
-                    if (v1 == null || v1 == DBNull.Value) continue;
+                    object cellValue = r[def.SourceFieldName];
+                    if (cellValue == null || cellValue == DBNull.Value) continue;
 
                     ConditionSummaryCalculator calculator = def.Calculator as ConditionSummaryCalculator;
-                    if (!calculator.IsCanSum(r)) continue;
+                    if (!calculator.CanSum(r)) continue;
 
-                    rw[def.SourceFieldName] = (decimal)rw[def.SourceFieldName] + (decimal)v1;
+                    rw[def.SourceFieldName] = (decimal)rw[def.SourceFieldName] + (decimal)cellValue;
                 }
             }
             return tblResult;
