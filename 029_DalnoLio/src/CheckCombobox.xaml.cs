@@ -92,7 +92,7 @@ namespace DalnoLio
 
                 if (cbo != null && itm != null && cb != null)
                 {
-                    itm._checkinThis = cb;
+                    itm._checkBox = cb;
                     int idx = -1;
                     // Items are matched by DisplayText, so items with the same text all get the
                     // index of the first one.

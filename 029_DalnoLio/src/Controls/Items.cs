@@ -8,12 +8,12 @@ namespace DalnoLio
     /// <summary>Combo item that can be ticked (CheckCombobox keeps the CheckBox that shows it).</summary>
     public class ExComboBoxDataItem : ComboBoxDataItem
     {
-        internal CheckBox _checkinThis;
+        internal CheckBox _checkBox;
 
         public bool? IsChecked
         {
-            get { return _checkinThis == null ? false : _checkinThis.IsChecked; }
-            set { if (_checkinThis != null) _checkinThis.IsChecked = value; }
+            get { return _checkBox == null ? false : _checkBox.IsChecked; }
+            set { if (_checkBox != null) _checkBox.IsChecked = value; }
         }
     }
 
