@@ -37,8 +37,8 @@ namespace SeldaVia
 
             // HTML files are views of an invoice and are only attached, not parsed. Attachments
             // below still use the full list.
-            var finveices = filenames.Where(x => Path.GetExtension(x.ToLower()) != ".html").ToArray();
-            if (finveices.Length == 0) return null;
+            var files = filenames.Where(x => Path.GetExtension(x.ToLower()) != ".html").ToArray();
+            if (files.Length == 0) return null;
 
             var dsinv = new DataSet();
             // Columns are added to the caller's tables first, then the schema is cloned. Rows are
@@ -52,22 +52,22 @@ namespace SeldaVia
             if (ds.Tables.Count > 2) ds.Tables[2].PrimaryKey = null;
 
             var det = new Detector(ds);
-            var fhash = finveices.Select(x => Ult.GetInvHash(x)).ToArray();
+            var hashes = files.Select(x => Ult.GetInvHash(x)).ToArray();
 
             // The hash check is done up front, so no file is parsed if any invoice is rejected.
-            if (det.CheckHash(fhash) == false) return null;
+            if (det.CheckHash(hashes) == false) return null;
 
-            foreach (var f in finveices)
+            foreach (var f in files)
             {
                 var dsin = ds.Clone();
                 // A path that does not exist on disk is treated as an invoice id and looked up on
                 // the server.
                 if (System.IO.File.Exists(f))
                 {
-                    var dswsInns = Ult.ReadXml(f);
-                    if (dswsInns == null) return null;
+                    var fileDataSet = Ult.ReadXml(f);
+                    if (fileDataSet == null) return null;
 
-                    var map = new Mapping(stt_rec, ma_ct, dswsInns, dsin);
+                    var map = new Mapping(stt_rec, ma_ct, fileDataSet, dsin);
                     map.Map(); // Ánh xạ dữ liệu lên bảng tạm.
 
                     if (dsin.Tables[0].Rows.Count == 0)
@@ -78,13 +78,13 @@ namespace SeldaVia
 
                     // Fees from all invoices are collected into one LPhi table. The first invoice
                     // supplies the schema, and later ones merge into it, ignoring extra columns.
-                    if (dswsInns.Tables.Contains("LPhi"))
+                    if (fileDataSet.Tables.Contains("LPhi"))
                     {
                         Imex.HasFee = true;
                         if (dsinv.Tables.Count == 0)
-                            dsinv.Tables.Add(dswsInns.Tables["LPhi"].Copy());
+                            dsinv.Tables.Add(fileDataSet.Tables["LPhi"].Copy());
                         else
-                            dsinv.Tables["LPhi"].Merge(dswsInns.Tables["LPhi"], true, MissingSchemaAction.Ignore);
+                            dsinv.Tables["LPhi"].Merge(fileDataSet.Tables["LPhi"], true, MissingSchemaAction.Ignore);
                     }
                 }
                 else // Truy vấn từ ws
@@ -94,23 +94,23 @@ namespace SeldaVia
                     SqlCommand sc = new SqlCommand("EXEC [Hddv_GetImexData] @Id_hd, @Ma_ct");
                     sc.Parameters.Add("@Id_hd", SqlDbType.VarChar).Value = f;
                     sc.Parameters.Add("@Ma_ct", SqlDbType.VarChar).Value = Imex.Ma_ct;
-                    DataSet ws1 = DalnoLio.Sql.ExcuteReader(sc);
-                    if (ws1 == null || ws1.Tables.Count < 2 || ws1.Tables[0].Rows.Count == 0) return null;
+                    DataSet serverData = DalnoLio.Sql.ExcuteReader(sc);
+                    if (serverData == null || serverData.Tables.Count < 2 || serverData.Tables[0].Rows.Count == 0) return null;
 
-                    ws1.Tables[0].Columns.Add("stt_rec");
-                    ws1.Tables[0].Columns.Add("ma_ct");
-                    ws1.Tables[1].Columns.Add("stt_rec");
-                    ws1.Tables[1].Columns.Add("stt_rec0");
-                    ws1.Tables[1].Columns.Add("ma_ct");
+                    serverData.Tables[0].Columns.Add("stt_rec");
+                    serverData.Tables[0].Columns.Add("ma_ct");
+                    serverData.Tables[1].Columns.Add("stt_rec");
+                    serverData.Tables[1].Columns.Add("stt_rec0");
+                    serverData.Tables[1].Columns.Add("ma_ct");
 
-                    foreach (DataRow r in ws1.Tables[0].Rows)
+                    foreach (DataRow r in serverData.Tables[0].Rows)
                     {
                         r["stt_rec"] = stt_rec;
                         r["ma_ct"] = Imex.Ma_ct;
                     }
 
                     int i = 1;
-                    foreach (DataRow r in ws1.Tables[1].Rows)
+                    foreach (DataRow r in serverData.Tables[1].Rows)
                     {
                         r["stt_rec"] = stt_rec;
                         // For example, with a format of three digits the lines get 001, 002 and so
@@ -119,22 +119,22 @@ namespace SeldaVia
                         r["ma_ct"] = Imex.Ma_ct;
                     }
 
-                    dsin.Tables[0].Merge(ws1.Tables[0]);
-                    dsin.Tables[1].Merge(ws1.Tables[1]);
+                    dsin.Tables[0].Merge(serverData.Tables[0]);
+                    dsin.Tables[1].Merge(serverData.Tables[1]);
                 }
 
                 // The same hash tags master and details so every later step can match details to
                 // their own invoice.
-                string fash = Ult.GetInvHash(f);
+                string hash = Ult.GetInvHash(f);
 
                 // Only the first master row of each invoice supplies the seller and invoice fields
                 // copied onto its detail lines.
                 var v = dsin.Tables[0].Rows[0];
-                v["hash_inv"] = fash;
+                v["hash_inv"] = hash;
 
                 foreach (DataRow r in dsin.Tables[1].Rows)
                 {
-                    r["hash_inv"] = fash;
+                    r["hash_inv"] = hash;
                     r["mst_inv"] = v["mst_inv"];
                     r["ten_kh_inv"] = v["ten_kh_inv"];
                     r["dia_chi_t"] = v["dia_chi"];
