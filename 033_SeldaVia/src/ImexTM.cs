@@ -633,7 +633,7 @@ namespace SeldaVia
 
             // One tax line is built per invoice, per seller and per tax code and rate. Lines with
             // different rates never share a tax line.
-            var topt = dt1.DefaultView.Cast<DataRowView>().GroupBy(a => new { hash_inv = a["hash_inv"], mst_inv = a["mst_inv"], kh_mau_hd = a["kh_mau_hd"], ngay_ct0 = a["ngay_ct0"], so_seri0 = a["so_seri0"], so_ct0 = a["so_ct0"], ma_thue = a["ma_thue_i"].ToString().Trim(), thue_suat = a["thue_suati"] })
+            var taxLines = dt1.DefaultView.Cast<DataRowView>().GroupBy(a => new { hash_inv = a["hash_inv"], mst_inv = a["mst_inv"], kh_mau_hd = a["kh_mau_hd"], ngay_ct0 = a["ngay_ct0"], so_seri0 = a["so_seri0"], so_ct0 = a["so_ct0"], ma_thue = a["ma_thue_i"].ToString().Trim(), thue_suat = a["thue_suati"] })
                             .Select(b => new
                             {
                                 stt_rec0 = b.First()["stt_rec0"],
@@ -663,7 +663,7 @@ namespace SeldaVia
                             .ToArray();
 
             if (ds.Tables.Count > 2)
-            foreach (var v in topt)
+            foreach (var v in taxLines)
             {
                 var r = ds.Tables[2].NewRow();
 
@@ -990,7 +990,7 @@ namespace SeldaVia
             Mst_count = dt1.DefaultView.Cast<DataRowView>().GroupBy(a => a["mst_inv"]).Count();
             if (ds.Tables.Count < 3) return;
 
-            var topt = dt1.DefaultView.Cast<DataRowView>().GroupBy(a => new { hash_inv = a["hash_inv"], mst_inv = a["mst_inv"], kh_mau_hd = a["kh_mau_hd"], ngay_ct0 = a["ngay_ct0"], so_seri0 = a["so_seri0"], so_ct0 = a["so_ct0"], ma_thue = a["ma_thue_i"].ToString().Trim(), thue_suat = a["thue_suati"] })
+            var taxLines = dt1.DefaultView.Cast<DataRowView>().GroupBy(a => new { hash_inv = a["hash_inv"], mst_inv = a["mst_inv"], kh_mau_hd = a["kh_mau_hd"], ngay_ct0 = a["ngay_ct0"], so_seri0 = a["so_seri0"], so_ct0 = a["so_ct0"], ma_thue = a["ma_thue_i"].ToString().Trim(), thue_suat = a["thue_suati"] })
                             .Select(b => new
                             {
                                 stt_rec0 = b.First()["stt_rec0"],
@@ -1019,7 +1019,7 @@ namespace SeldaVia
                             .OrderBy(c => c.stt_rec0)
                             .ToArray();
 
-            foreach (var v in topt)
+            foreach (var v in taxLines)
             {
                 var r = ds.Tables[2].NewRow();
 
@@ -1356,7 +1356,7 @@ namespace SeldaVia
 
             Mst_count = dt1.DefaultView.Cast<DataRowView>().GroupBy(a => a["mst_inv"]).Count();
 
-            var topt = dt1.DefaultView.Cast<DataRowView>().GroupBy(a => new { hash_inv = a["hash_inv"], mst_inv = a["mst_inv"], kh_mau_hd = a["kh_mau_hd"], ngay_ct0 = a["ngay_ct0"], so_seri0 = a["so_seri0"], so_ct0 = a["so_ct0"], ma_thue = a["ma_thue_i"].ToString().Trim(), thue_suat = a["thue_suati"] })
+            var taxLines = dt1.DefaultView.Cast<DataRowView>().GroupBy(a => new { hash_inv = a["hash_inv"], mst_inv = a["mst_inv"], kh_mau_hd = a["kh_mau_hd"], ngay_ct0 = a["ngay_ct0"], so_seri0 = a["so_seri0"], so_ct0 = a["so_ct0"], ma_thue = a["ma_thue_i"].ToString().Trim(), thue_suat = a["thue_suati"] })
                             .Select(b => new
                             {
                                 stt_rec0 = b.First()["stt_rec0"],
@@ -1386,7 +1386,7 @@ namespace SeldaVia
                             .ToArray();
 
             if (ds.Tables.Count > 2)
-            foreach (var v in topt)
+            foreach (var v in taxLines)
             {
                 var r = ds.Tables[2].NewRow();
 
@@ -1739,25 +1739,25 @@ namespace SeldaVia
             if (ds.Tables.Count < 3) return;
             var tfee = ds.Tables[2];
 
-            var mpfee = new Dictionary<string, string>();
-            if (tfee.Columns.Contains("tk_du")) mpfee.Add("tk_du", "ma_nx");
+            var feeColumns = new Dictionary<string, string>();
+            if (tfee.Columns.Contains("tk_du")) feeColumns.Add("tk_du", "ma_nx");
 
             // PN2 and PC1/BN1 both copy ma_kh. If both conditions could match, Dictionary.Add
             // would throw on the duplicate key. With a single Ma_ct they cannot both match.
             if(Mst_count == 1 && Imex.Ma_ct == "PN2")
             {
-                if (tfee.Columns.Contains("ma_kh")) mpfee.Add("ma_kh", "ma_kh");
+                if (tfee.Columns.Contains("ma_kh")) feeColumns.Add("ma_kh", "ma_kh");
             }
 
             if (Imex.Ma_ct == "PC1" || Imex.Ma_ct == "BN1")
             {
-                if ( Mst_count == 1 && tfee.Columns.Contains("ma_kh")) mpfee.Add("ma_kh", "ma_kh");
+                if ( Mst_count == 1 && tfee.Columns.Contains("ma_kh")) feeColumns.Add("ma_kh", "ma_kh");
             }
   
             foreach (DataRow r in tfee.Rows)
             {
                 // Each entry maps a fee column to the master column it is copied from.
-                foreach (var m in mpfee) r[m.Key] = r0[m.Value];
+                foreach (var m in feeColumns) r[m.Key] = r0[m.Value];
             }
         }
 
@@ -1781,17 +1781,17 @@ namespace SeldaVia
             if (ds.Tables.Count < 3) return;
             var tfee = ds.Tables[2];
 
-            var mpfee = new Dictionary<string, string>();
-            if (tfee.Columns.Contains("tk_du")) mpfee.Add("tk_du", "ma_nx");
+            var feeColumns = new Dictionary<string, string>();
+            if (tfee.Columns.Contains("tk_du")) feeColumns.Add("tk_du", "ma_nx");
 
             if (Mst_count == 1 && Imex.Ma_cts_PKT.Any(x => x.Equals(Imex.Ma_ct)))
             {
-                if (tfee.Columns.Contains("ma_kh")) mpfee.Add("ma_kh", "ma_kh");
+                if (tfee.Columns.Contains("ma_kh")) feeColumns.Add("ma_kh", "ma_kh");
             }
 
             foreach (DataRow r in tfee.Rows)
             {
-                foreach (var m in mpfee) r[m.Key] = r0[m.Value];
+                foreach (var m in feeColumns) r[m.Key] = r0[m.Value];
             }
         }
 
@@ -1824,12 +1824,12 @@ namespace SeldaVia
 
             if (tLPhi.Columns.Contains("TLPhi") == false || tLPhi.Columns.Contains("TPhi") == false) return;
 
-            var hasNN1 = false;
+            var hasThuHo = false;
 
-            if (t2.Columns.Contains("thu_ho") && t2.Columns.Contains("thu_ho_nt"))  hasNN1 = true;
+            if (t2.Columns.Contains("thu_ho") && t2.Columns.Contains("thu_ho_nt"))  hasThuHo = true;
 
-            var rm0 = t1.Rows[0];
-            var stt_rec = rm0["stt_rec"].ToString();
+            var master = t1.Rows[0];
+            var stt_rec = master["stt_rec"].ToString();
 
             // stt_rec0 values are compared as strings. Max is correct only while
             // Var.M_FORMAT_STT_REC0 pads to a fixed width. With no rows, Max gives null, and the
@@ -1839,7 +1839,7 @@ namespace SeldaVia
 
             foreach (DataRow r in tLPhi.Rows)
             {
-                // Thông tư 134 - thu hộ các khoản phí neego39i mua tro3ng háo đơn trị giá gia tăng.
+                // Thông tư 134 - thu hộ các khoản phí người mua trong hóa đơn trị giá gia tăng.
                 var fee = r["TPhi"];
                 // Fees with no amount are skipped. The cast assumes TPhi holds text.
                 if (fee == null || fee == DBNull.Value || ((string)fee) == string.Empty) continue;
@@ -1859,7 +1859,7 @@ namespace SeldaVia
                 m["gia"] = m["gia_nt"] = m["tien"];
                 m["so_luong"] = 1;
 
-                if (hasNN1)
+                if (hasThuHo)
                 {
                     // Collected-on-behalf columns are filled only if the detail table has both of
                     // them.
