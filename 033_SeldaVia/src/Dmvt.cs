@@ -13,7 +13,7 @@ namespace SeldaVia
         /// <summary>
         /// Item types 71 and 81 never get the default warehouse set.
         /// </summary>
-        public static readonly string[] list7181 = new[] {"71", "81"};
+        public static readonly string[] NoDefaultWarehouseTypes = new[] {"71", "81"};
 
         private DataTable tbldmvt = null;
 
@@ -73,7 +73,7 @@ namespace SeldaVia
 
             // ma_kho_i is set only when a default warehouse exists and the item type is not 71 or
             // 81.
-            if (rowResult["ma_kho_def"].ToString().Trim() != "" && !list7181.Any(x=>x == loai_vt))
+            if (rowResult["ma_kho_def"].ToString().Trim() != "" && !NoDefaultWarehouseTypes.Any(x=>x == loai_vt))
                 row["ma_kho_i"] = rowResult["ma_kho_def"];
 
             row["chi_co_kho_nay"] = rowResult["chi_co_kho_nay"];
