@@ -148,13 +148,13 @@ namespace SeldaVia
         /// With no ids to keep, nothing is deleted; otherwise every file of the invoice whose id is
         /// not listed is removed.
         /// </summary>
-        public static void CleanFiles(string id_hd, params int[] kipIds)
+        public static void CleanFiles(string id_hd, params int[] keepIds)
         {
-            if (kipIds == null || kipIds.Length == 0)
+            if (keepIds == null || keepIds.Length == 0)
                 return;
             SqlCommand cmd = new SqlCommand("DELETE ct92files WHERE Id_hd = @Id_hd AND dbo.InList(id, @Id, ',') = 0");
             cmd.Parameters.Add("@Id_hd", SqlDbType.VarChar).Value = id_hd;
-            cmd.Parameters.Add("@Id", SqlDbType.VarChar).Value = string.Join(",", kipIds);
+            cmd.Parameters.Add("@Id", SqlDbType.VarChar).Value = string.Join(",", keepIds);
             Sql.ExcuteNonQuery(cmd);
         }
 
