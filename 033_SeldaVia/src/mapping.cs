@@ -102,10 +102,10 @@ public sealed class Mapping
 			DataRow r1 = dtbl.Rows[0];
 			for (int i = 1; i < dtbl.Rows.Count; i++)
 			{
-				var rri = dtbl.Rows[i];
+				var laterRow = dtbl.Rows[i];
 				foreach (DataColumn dc in dtbl.Columns)
 				{
-					if (r1[dc] == DBNull.Value) r1[dc] = rri[dc];
+					if (r1[dc] == DBNull.Value) r1[dc] = laterRow[dc];
 				}
 			}
 		}
