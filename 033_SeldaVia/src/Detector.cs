@@ -277,8 +277,8 @@ namespace SeldaVia
                     bulkData.WriteToServer(tbl);
                 }
 
-                var cmdst = new SqlCommand("EXEC [dbo].[GetDetectInvCode]", conn);
-                var da = new SqlDataAdapter(cmdst);
+                var detectCommand = new SqlCommand("EXEC [dbo].[GetDetectInvCode]", conn);
+                var da = new SqlDataAdapter(detectCommand);
                 var ds = new DataSet();
                 da.Fill(ds);
                 conn.Close();
@@ -347,8 +347,8 @@ namespace SeldaVia
                     bulkData.WriteToServer(tbl);
                 }
 
-                var cmdst = new SqlCommand("EXEC [dbo].[GetDetectInvDescription]", conn);
-                var da = new SqlDataAdapter(cmdst);
+                var detectCommand = new SqlCommand("EXEC [dbo].[GetDetectInvDescription]", conn);
+                var da = new SqlDataAdapter(detectCommand);
                 var ds = new DataSet();
                 da.Fill(ds);
                 conn.Close();
