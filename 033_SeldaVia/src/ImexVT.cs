@@ -50,11 +50,11 @@ namespace SeldaVia
                 // through the stored procedure instead.
                 if (File.Exists(x))
                 {
-                    DataSet itrans = Ult.ReadXml(x);
+                    DataSet fileDataSet = Ult.ReadXml(x);
                     // One unreadable file aborts the whole batch, not just that invoice.
-                    if (itrans == null) return null;
+                    if (fileDataSet == null) return null;
 
-                    Mapping map = new Mapping(stt_rec, ma_ct, itrans, ds_clone);
+                    Mapping map = new Mapping(stt_rec, ma_ct, fileDataSet, ds_clone);
                     map.Map();
                     // An empty header after mapping means the file did not match the expected
                     // layout.
@@ -64,15 +64,15 @@ namespace SeldaVia
                         return null;
                     }
 
-                    if (itrans.Tables.Contains("LPhi"))
+                    if (fileDataSet.Tables.Contains("LPhi"))
                     {
                         Imex.HasFee = true;
                         // The first fee table is copied to fix the schema; later ones merge into
                         // it and ignore columns it lacks.
                         if (dsinv.Tables.Count == 0)
-                            dsinv.Tables.Add(itrans.Tables["LPhi"].Copy());
+                            dsinv.Tables.Add(fileDataSet.Tables["LPhi"].Copy());
                         else
-                            dsinv.Tables["LPhi"].Merge(itrans.Tables["LPhi"], true, MissingSchemaAction.Ignore);
+                            dsinv.Tables["LPhi"].Merge(fileDataSet.Tables["LPhi"], true, MissingSchemaAction.Ignore);
                     }
                 }
                 else
