@@ -243,7 +243,6 @@ namespace TT133gltctm1
         private static string GetUpdateCommandString(string tableName, DataColumnCollection columns, DataRow row)
         {
             string list1 = "", list2 = "";
-            var com = new System.Data.SqlClient.SqlCommand();
             var ds = Sql.ExcuteReader(new System.Data.SqlClient.SqlCommand("SELECT c.Name FROM sys.identity_columns c JOIN sys.Objects o ON c.object_id = o.object_id WHERE o.Name = '" + tableName + "'"));
             if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
                 ds.Tables[0].PrimaryKey = new[] { ds.Tables[0].Columns[0] };
@@ -273,7 +272,6 @@ namespace TT133gltctm1
         private static string GetInsertCommandString(string tableName, DataColumnCollection columns, DataRow row)
         {
             string list1 = "", list2 = "";
-            var com = new System.Data.SqlClient.SqlCommand();
             var ds = Sql.ExcuteReader(new System.Data.SqlClient.SqlCommand("SELECT c.Name FROM sys.identity_columns c JOIN sys.Objects o ON c.object_id = o.object_id WHERE o.Name = '" + tableName + "'"));
             if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
                 ds.Tables[0].PrimaryKey = new[] { ds.Tables[0].Columns[0] };

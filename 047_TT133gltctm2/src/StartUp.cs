@@ -149,7 +149,6 @@ namespace TT133gltctm2
         {
             string strColumn, strValue;
             strColumn = strValue = "";
-            SqlCommand cmd = new SqlCommand();
             DataSet ds = Sql.ExcuteReader(new SqlCommand("SELECT c.Name FROM sys.identity_columns c JOIN sys.Objects o ON c.object_id = o.object_id WHERE o.Name = '" + tableName + "'"));
             // A key on the name column lets Rows.Find test each column name.
             if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0) ds.Tables[0].PrimaryKey = new DataColumn[] { ds.Tables[0].Columns[0] };
@@ -167,7 +166,6 @@ namespace TT133gltctm2
         {
             string strColumn, strValue;
             strColumn = strValue = "";
-            SqlCommand cmd = new SqlCommand();
             DataSet ds = Sql.ExcuteReader(new SqlCommand("SELECT c.Name FROM sys.identity_columns c JOIN sys.Objects o ON c.object_id = o.object_id WHERE o.Name = '" + tableName + "'"));
             if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0) ds.Tables[0].PrimaryKey = new DataColumn[] { ds.Tables[0].Columns[0] };
 
