@@ -25,7 +25,7 @@ namespace TT133gltctm1
             InitializeComponent();
         }
 
-        private bool bResult = false;
+        private bool confirmed = false;
 
         private void FrmQd15gltctm01F_Loaded(object sender, RoutedEventArgs e)
         {
@@ -52,7 +52,7 @@ namespace TT133gltctm1
             }
             // Only a confirmed save sets this, so closing any other way makes ShowDialog return
             // false.
-            bResult = true;
+            confirmed = true;
             Close();
         }
 
@@ -63,7 +63,7 @@ namespace TT133gltctm1
         new public bool ShowDialog()
         {
             base.ShowDialog();
-            return bResult;
+            return confirmed;
         }
 
     }

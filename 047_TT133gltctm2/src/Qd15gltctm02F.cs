@@ -16,7 +16,7 @@ namespace TT133gltctm2
             InitializeComponent();
         }
 
-        private bool bResult = false;
+        private bool confirmed = false;
 
         private void FrmQd15gltctm02F_Loaded(object sender, RoutedEventArgs e)
         {
@@ -39,7 +39,7 @@ namespace TT133gltctm2
                 ExMessageBox.Show(15001, "Mã số bị trùng, không lưu được!", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            bResult = true;
+            confirmed = true;
             Close();
         }
 
@@ -47,7 +47,7 @@ namespace TT133gltctm2
         new public bool ShowDialog()
         {
             base.ShowDialog();
-            return bResult;
+            return confirmed;
         }
     }
 }
