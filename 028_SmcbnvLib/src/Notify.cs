@@ -76,43 +76,43 @@ namespace SmcbnvLib
                 SetMa_dvcs();
                 var list = LoadNotify();
                 var pnl = new Components.NotifyPanel();
-                foreach (var nsl in list)
+                foreach (var notifyList in list)
                 {
                     var groupItem = new Components.NotifyGroupItem();
-                    groupItem.Loai = nsl.Loai;
-                    StackPanel gr = new StackPanel();
-                    foreach (var item in nsl.Items)
+                    groupItem.Loai = notifyList.Loai;
+                    StackPanel buttons = new StackPanel();
+                    foreach (var item in notifyList.Items)
                     {
                         Button btn = new Button();
                         btn.Content = item.NotifyDisplayText;
                         btn.DataContext = item;
-                        gr.Children.Add(btn);
+                        buttons.Children.Add(btn);
                     }
 
-                    switch (nsl.Loai)
+                    switch (notifyList.Loai)
                     {
                         case "CB":
-                            if (gr.Children.Count > 0)
+                            if (buttons.Children.Count > 0)
                             {
-                                groupItem.Content = gr;
+                                groupItem.Content = buttons;
                                 pnl.Cb.Children.Add(groupItem);
                             }
                             break;
                         case "NV":
-                            if (gr.Children.Count > 0)
+                            if (buttons.Children.Count > 0)
                             {
                                 groupItem.Header = DalnoLio.StartupBase.IsVie ? "Việc định kỳ" : "Periodic";
-                                groupItem.Content = gr;
+                                groupItem.Content = buttons;
                                 pnl.Nv.Children.Add(groupItem);
                             }
                             break;
                         // Voucher groups share the Nv tab with periodic reminders, under a
                         // separate header.
                         case "CT":
-                            if (gr.Children.Count > 0)
+                            if (buttons.Children.Count > 0)
                             {
                                 groupItem.Header = DalnoLio.StartupBase.IsVie ? "Việc sự vụ" : "Affairs";
-                                groupItem.Content = gr;
+                                groupItem.Content = buttons;
                                 pnl.Nv.Children.Add(groupItem);
                             }
                             break;
@@ -284,8 +284,8 @@ namespace SmcbnvLib
                     // takes the row.
                     if (count0 == 0 && count1 == 0) continue;
                     //Lặp qua danh sách items để lấy dữ liệu
-                    Canhbao row = items.FirstOrDefault(x => x.Name == name);
-                    if (row == null)
+                    Canhbao alert = items.FirstOrDefault(x => x.Name == name);
+                    if (alert == null)
                     {
                         continue;
                     }
@@ -296,23 +296,23 @@ namespace SmcbnvLib
                         case "POHDQH":
                             // Overdue alerts carry two templates split by ';', one per count, so
                             // one alert can yield two buttons; the second uses a copy.
-                            textShows = row[DalnoLio.StartupBase.IsVie ? "notify_text" : "notify_text2"].Split(new char[] { ';' });
+                            textShows = alert[DalnoLio.StartupBase.IsVie ? "notify_text" : "notify_text2"].Split(new char[] { ';' });
                             if (count0 != 0)
                             {
-                                row.NotifyDisplayText = string.Format(textShows[0], count0);
-                                _result.Items.Add(row);
+                                alert.NotifyDisplayText = string.Format(textShows[0], count0);
+                                _result.Items.Add(alert);
                             }
                             if (count1 != 0)
                             {
-                                var row1 = row.Copy();
-                                row1.NotifyDisplayText = string.Format(textShows[1], count1);
-                                _result.Items.Add(row1);
+                                var secondAlert = alert.Copy();
+                                secondAlert.NotifyDisplayText = string.Format(textShows[1], count1);
+                                _result.Items.Add(secondAlert);
                             }
                             break;
                         default:
                             if (count0 == 0) continue;
-                            row.NotifyDisplayText = string.Format(row[DalnoLio.StartupBase.IsVie ? "notify_text" : "notify_text2"], count0);
-                            _result.Items.Add(row);
+                            alert.NotifyDisplayText = string.Format(alert[DalnoLio.StartupBase.IsVie ? "notify_text" : "notify_text2"], count0);
+                            _result.Items.Add(alert);
                             break;
                     }
                 }
