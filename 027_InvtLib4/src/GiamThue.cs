@@ -14,16 +14,16 @@ namespace InvtLib4
         /// </summary>
         public static string CheckGiamTs(int giam_ck, string ma_thue, string ma_vt)
         {
-            string tmp = CheckTs(giam_ck, ma_thue);
-            if (tmp != "" && tmp != "#NO" && !string.IsNullOrEmpty(ma_vt))
+            string newMaThue = CheckTs(giam_ck, ma_thue);
+            if (newMaThue != "" && newMaThue != "#NO" && !string.IsNullOrEmpty(ma_vt))
             {
                 SqlCommand cmd = new SqlCommand("UPDATE dmvt SET giam_thue = @Giam_thue, ma_thue = @Ma_thue WHERE ma_vt = @Ma_vt");
                 cmd.Parameters.Add("@Giam_thue", SqlDbType.VarChar).Value = giam_ck.ToString();
-                cmd.Parameters.Add("@Ma_thue", SqlDbType.VarChar).Value = tmp;
+                cmd.Parameters.Add("@Ma_thue", SqlDbType.VarChar).Value = newMaThue;
                 cmd.Parameters.Add("@Ma_vt", SqlDbType.VarChar).Value = ma_vt;
                 DalnoLio.Sql.ExcuteNonQuery(cmd);
             }
-            return tmp;
+            return newMaThue;
         }
 
         /// <summary>
@@ -34,14 +34,14 @@ namespace InvtLib4
         public static string CheckTs(int giam_ck, string ma_thue)
         {
             string message = "";
-            string tmp = "";
+            string newMaThue = "";
             if (giam_ck == 0)
             {
                 if (ma_thue != "08")
                 {
                     return "";
                 }
-                tmp = "10";
+                newMaThue = "10";
 
                 message = "Mã vật tư đang được chọn là Không giảm thuế gtgt theo NQ142/2023/QH15 " +
                     "\nnhưng t.suất thuế gtgt đang là 8%. " +
@@ -52,8 +52,8 @@ namespace InvtLib4
                     message = "The selected material code is No VAT reduction according to NQ142/2023/QH15 but the VAT rate is 8%. " +
                     "\nIs the default VAT rate 10% updated?";
                 }
-                var k = Show(message, 440, 50);
-                if (k != MessageBoxResult.Yes)
+                var answer = Show(message, 440, 50);
+                if (answer != MessageBoxResult.Yes)
                 {
                     return "#NO";
                 }
@@ -64,7 +64,7 @@ namespace InvtLib4
                 {
                     return "";
                 }
-                tmp = "08";
+                newMaThue = "08";
 
                 message = "Mã vật tư đang được chọn có giảm thuế gtgt theo NQ142/2023/QH15. " +
                     "\nCó cập nhật mã t.suất thuế gtgt ngầm định là 8% hay không?";
@@ -73,13 +73,13 @@ namespace InvtLib4
                     message = "Code of materials being selected has VAT reduction according to NQ142/2023/QH15. " +
                     "\nIs there a code to update the default VAT rate of 8%?";
                 }
-                var k = Show(message,400,50);
-                if (k != MessageBoxResult.Yes)
+                var answer = Show(message,400,50);
+                if (answer != MessageBoxResult.Yes)
                 {
                     return "#NO";
                 }
             }
-            return tmp;
+            return newMaThue;
         }
 
 		private static MessageBoxResult Show(string msg, double width, double height)
