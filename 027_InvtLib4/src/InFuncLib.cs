@@ -72,7 +72,7 @@ namespace InvtLib4
         public static object GetTon13_2DVT(string ma_kho, string ma_vt, string ma_vv, string dvt, string dvt2)
         {
             string type = Sys.Option.M_TON_KHO13_2DVT;
-            DataTable tbB = new();
+            DataTable emptyTable = new();
             // Unlike the single-unit methods, SqlExceptions are not caught here and reach the
             // caller.
             SqlCommand cmd = new("exec [GetTon13-2DVT] @Ma_kho, @Ma_vt, @Ma_vv, @Dvt, @Dvt2, @Type");
@@ -84,12 +84,12 @@ namespace InvtLib4
             cmd.Parameters.Add("@Type", SqlDbType.Char).Value = type;
             DataSet ds = Sql.ExcuteReader(cmd);
             // An empty DataTable, never null, is returned when no result set comes back.
-            if (ds.Tables.Count > 0) return ds.Tables[0]; else return tbB;
+            if (ds.Tables.Count > 0) return ds.Tables[0]; else return emptyTable;
         }
         public static object GetListTon13_2DVT(string ma_kho, string ma_vt, string ma_vv, string dvt, string dvt2)
         {
             string type = Sys.Option.M_TON_KHO13_2DVT;
-            DataTable tbB = new();
+            DataTable emptyTable = new();
             // Procedure 2 of the GetTon13-2DVT group; the same parameters and @Type option as
             // GetTon13_2DVT are sent.
             SqlCommand cmd = new("exec [GetTon13-2DVT];2 @Ma_kho, @Ma_vt, @Ma_vv, @Dvt, @Dvt2, @Type");
@@ -100,7 +100,7 @@ namespace InvtLib4
             cmd.Parameters.Add("@Dvt2", SqlDbType.NVarChar).Value = dvt2;
             cmd.Parameters.Add("@Type", SqlDbType.Char).Value = type;
             DataSet ds = Sql.ExcuteReader(cmd);
-            if (ds.Tables.Count > 0) return ds.Tables[0]; else return tbB;
+            if (ds.Tables.Count > 0) return ds.Tables[0]; else return emptyTable;
         }
     }
 }
