@@ -20,19 +20,19 @@ namespace InvtLib4
 
         public static Data13 Backup(DataView dataview)
         {
-            var o = new Data13();
+            var snapshot = new Data13();
             // If the view lacks any of the four columns, an empty snapshot is returned, and
             // Restore then changes nothing.
-            if (!o.Data.Columns.Cast<DataColumn>().All(a => dataview.Table.Columns.Contains(a.ColumnName))) return o;
+            if (!snapshot.Data.Columns.Cast<DataColumn>().All(a => dataview.Table.Columns.Contains(a.ColumnName))) return snapshot;
             try
             {
                 // Rows copied before an exception are kept, so a failing view can yield a partial
                 // snapshot.
                 foreach (DataRowView dr in dataview)
-                    o.Data.Rows.Add(dr["ma_kho_i"], dr["ma_vt"], dr["ton13"], dr["ton13_dvt_hai"]);
+                    snapshot.Data.Rows.Add(dr["ma_kho_i"], dr["ma_vt"], dr["ton13"], dr["ton13_dvt_hai"]);
             }
             catch (Exception) { }
-            return o;
+            return snapshot;
         }
         public void Restore(DataView dataview)
         {
@@ -43,10 +43,10 @@ namespace InvtLib4
                 {
                     // Rows with no saved match keep their refreshed values; with duplicate keys,
                     // only the first match is used.
-                    var x = Data.DefaultView.FindRows(new object[] { r["ma_kho_i"], r["ma_vt"] });
-                    if (!x.Any()) continue;
-                    r["ton13"] = x[0]["ton13"];
-                    r["ton13_dvt_hai"] = x[0]["ton13_dvt_hai"];
+                    var matches = Data.DefaultView.FindRows(new object[] { r["ma_kho_i"], r["ma_vt"] });
+                    if (!matches.Any()) continue;
+                    r["ton13"] = matches[0]["ton13"];
+                    r["ton13_dvt_hai"] = matches[0]["ton13_dvt_hai"];
                 }
             }
             catch (Exception) { }
