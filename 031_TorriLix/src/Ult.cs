@@ -19,13 +19,13 @@ namespace TorriLix
         /// </summary>
         internal static void SaveTo(string filename, string[] contents)
         {
-            string tempfile = Path.GetTempPath();
+            string tempFolder = Path.GetTempPath();
             string temp = Path.GetTempFileName();
             File.WriteAllLines(temp, contents, Encoding.UTF8);
 
             // Every call reuses the same copy.bat in the temp folder, so concurrent saves
             // overwrite each other's script.
-            string tempbat = Path.Combine(tempfile, "copy.bat");
+            string tempbat = Path.Combine(tempFolder, "copy.bat");
             StreamWriter sw = new StreamWriter(tempbat);
             sw.WriteLine("chcp 65001 >nul");
             sw.WriteLine("copy \"" + EscapeBatchPath(temp) + "\" \"" + EscapeBatchPath(filename) + "\"");
@@ -45,8 +45,8 @@ namespace TorriLix
         }
         internal static void CopyTo(string tempfile, string filename, bool deltempfile)
         {
-            string temp = Path.GetTempPath();
-            string tempbat = Path.Combine(temp, "copy.bat");
+            string tempFolder = Path.GetTempPath();
+            string tempbat = Path.Combine(tempFolder, "copy.bat");
             StreamWriter sw = new StreamWriter(tempbat);
             sw.WriteLine("chcp 65001 >nul");
             sw.WriteLine("copy \"" + EscapeBatchPath(tempfile) + "\" \"" + EscapeBatchPath(filename) + "\"");
