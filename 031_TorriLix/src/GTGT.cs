@@ -68,13 +68,13 @@ namespace TorriLix
                 ma_so.Equals(x["ma_so01"].ToString().Trim(), StringComparison.OrdinalIgnoreCase) ||
                 ma_so.Equals(x["ma_so02"].ToString().Trim(), StringComparison.OrdinalIgnoreCase));
             if (row == null) return "0";
-            var x01 = row["ma_so01"].ToString().Trim();
-            decimal dselect = 0;
+            var maSo01 = row["ma_so01"].ToString().Trim();
+            decimal amount = 0;
             // A match on ma_so01 yields ds and a match on ma_so02 yields thue. When both columns
             // hold the code, ma_so01 takes precedence.
-            if (ma_so.Equals(x01, StringComparison.OrdinalIgnoreCase)) dselect = Data.ToDec(row["ds"]);
-            else dselect = Data.ToDec(row["thue"]);
-            return dselect.ToString("G29");
+            if (ma_so.Equals(maSo01, StringComparison.OrdinalIgnoreCase)) amount = Data.ToDec(row["ds"]);
+            else amount = Data.ToDec(row["thue"]);
+            return amount.ToString("G29");
         }
 
         public class PL
@@ -102,9 +102,9 @@ namespace TorriLix
                         string content = "";
                         // The output is built in the temp folder under the template's file name
                         // and then copied to the target, possibly with elevation.
-                        string tempfile = Path.GetTempPath();
-                        string temp2 = Path.Combine(tempfile, Path.GetFileName(template_path));
-                        using (StreamWriter sw = File.CreateText(temp2))
+                        string tempFolder = Path.GetTempPath();
+                        string tempOutput = Path.Combine(tempFolder, Path.GetFileName(template_path));
+                        using (StreamWriter sw = File.CreateText(tempOutput))
                         {
                             string[] lines = File.ReadAllLines(template_path);
                             foreach (var line in lines)
@@ -134,7 +134,7 @@ namespace TorriLix
                                 }
                             }
                         }
-                        Ult.CopyTo(temp2, filename, true);
+                        Ult.CopyTo(tempOutput, filename, true);
                     }
                     catch (Exception ex)
                     {
@@ -161,15 +161,15 @@ namespace TorriLix
                         int rowCount = tbl.Rows.Count;
                         // The template spans a single data row, rows 19/18. With 3 rows the range
                         // ends at D_21 and O_20.
-                        var lRow = GetNewCellIdXml(start: 19, rowCount: rowCount);
-                        var eCol = GetNewCellIdXml(start: 18, rowCount: rowCount);
-                        (string, string) xml2 = ("CellID=\"D_" + lRow + "\" CellID2=\"O_" + eCol + "\""
-                         , "CellID=\"G_" + lRow + "\" CellID2=\"AF_" + eCol + "\"");
+                        var cellIdEnd = GetNewCellIdXml(start: 19, rowCount: rowCount);
+                        var cellId2End = GetNewCellIdXml(start: 18, rowCount: rowCount);
+                        (string, string) xml2 = ("CellID=\"D_" + cellIdEnd + "\" CellID2=\"O_" + cellId2End + "\""
+                         , "CellID=\"G_" + cellIdEnd + "\" CellID2=\"AF_" + cellId2End + "\"");
 
                         string content = "";
-                        string tempfile = Path.GetTempPath();
-                        string temp2 = Path.Combine(tempfile, Path.GetFileName(template_path));
-                        using (StreamWriter sw = File.CreateText(temp2))
+                        string tempFolder = Path.GetTempPath();
+                        string tempOutput = Path.Combine(tempFolder, Path.GetFileName(template_path));
+                        using (StreamWriter sw = File.CreateText(tempOutput))
                         {
                             string[] lines = File.ReadAllLines(template_path);
                             foreach (var line in lines)
@@ -179,8 +179,8 @@ namespace TorriLix
                                 {
                                     // The cell-ID strings must match the template exactly, or the
                                     // total lines are left unchanged.
-                                    var l = line.Replace(xml1.Item1, xml2.Item1).Replace(xml1.Item2, xml2.Item2);
-                                    sw.WriteLine(l);
+                                    var totalLine = line.Replace(xml1.Item1, xml2.Item1).Replace(xml1.Item2, xml2.Item2);
+                                    sw.WriteLine(totalLine);
                                     continue;
                                 }
                                 else if (!line.Contains("[ten_vt]"))
@@ -206,7 +206,7 @@ namespace TorriLix
                                 }
                             }
                         }
-                        Ult.CopyTo(temp2, filename, true);
+                        Ult.CopyTo(tempOutput, filename, true);
                     }
                     catch (Exception ex)
                     {
@@ -230,15 +230,15 @@ namespace TorriLix
                         var xml_source1 = "CellID=\"D_19\" CellID2=\"O_18\"";
                         var xml_source2 = "CellID=\"G_19\" CellID2=\"AF_18\"";
                         int rowCount = tbl.Rows.Count;
-                        var lRow = GetNewCellIdXml(start: 19, rowCount: rowCount);
-                        var eCol = GetNewCellIdXml(start: 18, rowCount: rowCount);
-                        string xml_target1 = "CellID=\"D_" + lRow + "\" CellID2=\"O_" + eCol + "\"";
-                        string xml_target2 = "CellID=\"G_" + lRow + "\" CellID2=\"AF_" + eCol + "\"";
+                        var cellIdEnd = GetNewCellIdXml(start: 19, rowCount: rowCount);
+                        var cellId2End = GetNewCellIdXml(start: 18, rowCount: rowCount);
+                        string xml_target1 = "CellID=\"D_" + cellIdEnd + "\" CellID2=\"O_" + cellId2End + "\"";
+                        string xml_target2 = "CellID=\"G_" + cellIdEnd + "\" CellID2=\"AF_" + cellId2End + "\"";
 
                         string content = "";
-                        string tempfile = Path.GetTempPath();
-                        string temp2 = Path.Combine(tempfile, Path.GetFileName(template_path));
-                        using (StreamWriter sw = File.CreateText(temp2))
+                        string tempFolder = Path.GetTempPath();
+                        string tempOutput = Path.Combine(tempFolder, Path.GetFileName(template_path));
+                        using (StreamWriter sw = File.CreateText(tempOutput))
                         {
                             string[] lines = File.ReadAllLines(template_path);
                             foreach (var line in lines)
@@ -279,7 +279,7 @@ namespace TorriLix
                                 }
                             }
                         }
-                        Ult.CopyTo(temp2, filename, true);
+                        Ult.CopyTo(tempOutput, filename, true);
                     }
                     catch (Exception ex)
                     {
@@ -323,11 +323,11 @@ namespace TorriLix
                         ma_so.Equals(x["ma_so01"].ToString().Trim(), StringComparison.OrdinalIgnoreCase) ||
                         ma_so.Equals(x["ma_so02"].ToString().Trim(), StringComparison.OrdinalIgnoreCase));
                     if (row == null) return "0";
-                    var x01 = row["ma_so01"].ToString().Trim();
-                    decimal dselect = 0;
-                    if (ma_so.Equals(x01, StringComparison.OrdinalIgnoreCase)) dselect = Data.ToDec(row["ds"]);
-                    else dselect = Data.ToDec(row["thue"]);
-                    return dselect.ToString("G29");
+                    var maSo01 = row["ma_so01"].ToString().Trim();
+                    decimal amount = 0;
+                    if (ma_so.Equals(maSo01, StringComparison.OrdinalIgnoreCase)) amount = Data.ToDec(row["ds"]);
+                    else amount = Data.ToDec(row["thue"]);
+                    return amount.ToString("G29");
                 }
             }
         }

@@ -67,9 +67,9 @@ namespace TorriLix
                 return ma_so.Equals(val, StringComparison.OrdinalIgnoreCase);
             });
             if (row == null) return "0";
-            decimal dselect = 0;
-            dselect = Data.ToDec(row["tien"]);
-            return dselect.ToString("G29");
+            decimal amount = 0;
+            amount = Data.ToDec(row["tien"]);
+            return amount.ToString("G29");
         }
     }
 }
