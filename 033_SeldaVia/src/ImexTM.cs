@@ -1477,14 +1477,14 @@ namespace SeldaVia
         {
             // First() needs at least one detail row. Both callers return before this when
             // Tables[1] is empty.
-            DataRow mx = ds.Tables[1].Rows.Cast<DataRow>().OrderByDescending(x => x["tien"]).First();
+            DataRow largestLine = ds.Tables[1].Rows.Cast<DataRow>().OrderByDescending(x => x["tien"]).First();
 
             // The values are captured as an array before the table is cleared, so the template row
             // survives Clear().
-            object[] mn = mx.ItemArray;
-            string dvt_inv = mx["dvt_inv"].ToString();
+            object[] largestValues = largestLine.ItemArray;
+            string dvt_inv = largestLine["dvt_inv"].ToString();
 
-            bool they_thesame = true;
+            bool same_dvt = true;
 
             decimal so_luong = 0;
             decimal tien_nt = 0;
@@ -1498,7 +1498,7 @@ namespace SeldaVia
 
             foreach (DataRow r in ds.Tables[1].Rows)
             {
-                if (dvt_inv.Equals(r["dvt_inv"].ToString(), StringComparison.OrdinalIgnoreCase) == false) they_thesame = false;
+                if (dvt_inv.Equals(r["dvt_inv"].ToString(), StringComparison.OrdinalIgnoreCase) == false) same_dvt = false;
 
                 so_luong += Sys.Data.ToDec(r["so_luong"]);
                 tien_nt += Sys.Data.ToDec(r["tien_nt"]);
@@ -1516,7 +1516,7 @@ namespace SeldaVia
 
             ds.Tables[1].Clear();
 
-            ds.Tables[1].Rows.Add(mn);
+            ds.Tables[1].Rows.Add(largestValues);
 
             var l_row = ds.Tables[1].Rows[0];
             l_row["loai_hd"] = "0";
@@ -1536,7 +1536,7 @@ namespace SeldaVia
             // Quantities in different units cannot be added meaningfully, so the summed quantity
             // is dropped. For example, 2 "kg" plus 3 "Kg" keeps 5, but 2 "kg" plus 3 "box" gives
             // 0.
-            if (they_thesame == false) so_luong = 0;
+            if (same_dvt == false) so_luong = 0;
 
             var m_first = ds.Tables[0].Rows[0];
             var ma_nt = m_first["ma_nt"].ToString().Trim();
@@ -1545,7 +1545,7 @@ namespace SeldaVia
             l_row["tien_nt"] = tien_nt;
             l_row["tien"] = tien;
 
-            if (they_thesame)
+            if (same_dvt)
             {
                 if (ma_nt == StartupBase.M_MA_NT0)
                 {
@@ -1616,12 +1616,12 @@ namespace SeldaVia
 
             foreach (var g in group_fields)
             {
-                DataRow mx = g.OrderByDescending(x => x["tien"]).First();
+                DataRow largestLine = g.OrderByDescending(x => x["tien"]).First();
 
-                object[] mn = mx.ItemArray;
-                string dvt_inv = mx["dvt_inv"].ToString();
+                object[] largestValues = largestLine.ItemArray;
+                string dvt_inv = largestLine["dvt_inv"].ToString();
 
-                bool they_thesame = true;
+                bool same_dvt = true;
 
                 decimal so_luong = 0;
                 decimal tien_nt = 0;
@@ -1635,7 +1635,7 @@ namespace SeldaVia
 
                 foreach (DataRow r in g)
                 {
-                    if (dvt_inv.Equals(r["dvt_inv"].ToString(), StringComparison.OrdinalIgnoreCase) == false) they_thesame = false;
+                    if (dvt_inv.Equals(r["dvt_inv"].ToString(), StringComparison.OrdinalIgnoreCase) == false) same_dvt = false;
 
                     so_luong += Sys.Data.ToDec(r["so_luong"]);
                     tien_nt += Sys.Data.ToDec(r["tien_nt"]);
@@ -1654,10 +1654,10 @@ namespace SeldaVia
                 var l_row = ds.Tables[1].NewRow();
                 // Only the values are taken. The copied rows belong to another table and cannot be
                 // added here directly.
-                l_row.ItemArray = mn;
+                l_row.ItemArray = largestValues;
                 ds.Tables[1].Rows.Add(l_row);
 
-                if (they_thesame == false) so_luong = 0;
+                if (same_dvt == false) so_luong = 0;
 
                 // Only the first master row decides the currency for every group.
                 var m_first = ds.Tables[0].Rows[0];
@@ -1669,7 +1669,7 @@ namespace SeldaVia
                 l_row["tien_nt"] = tien_nt;
                 l_row["tien"] = tien;
 
-                if (they_thesame)
+                if (same_dvt)
                 {
                     if (ma_nt == StartupBase.M_MA_NT0)
                     {
