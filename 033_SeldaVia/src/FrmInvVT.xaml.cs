@@ -129,7 +129,7 @@ namespace SeldaVia
                     // Runs the lookup on the typed code so RowResult matches the committed text
                     // rather than the last dropdown state.
                     txt.SearchInit();
-                    DataRow ROW0 = txt.RowResult;
+                    DataRow itemRow = txt.RowResult;
 
                     // An unknown code leaves the line's name, unit, account and warehouse as they
                     // were. checkValid still blocks OK only when the code is empty.
@@ -152,7 +152,7 @@ namespace SeldaVia
                     drv["vt_ton_kho"] = txt.RowResult["vt_ton_kho"];
                     drv["gia_ton"] = txt.RowResult["gia_ton"];
                     // The warehouse comes from the item's default warehouse (ma_kho_def).
-                    drv["ma_kho_i"] = ROW0["ma_kho_def"];
+                    drv["ma_kho_i"] = itemRow["ma_kho_def"];
                     drv["sua_tk_vt"] = txt.RowResult["sua_tk_vt"];
                     if (tb.Columns.Contains("dmvt_dvt"))
                         drv["dmvt_dvt"] = txt.RowResult["dvt"];
