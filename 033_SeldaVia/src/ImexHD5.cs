@@ -240,12 +240,12 @@ namespace SeldaVia
                 return;
 
             // Nhóm chiết khấu
-            var dr_ck_ = dtd.Rows.Cast<DataRow>().Where(x => Detector.ds_tchat_ck.Any(a => a == x["tchat"].ToString().Trim())).ToArray();
-            var Ck = dr_ck_.Any();
-            if (Ck)
+            var ck_rms = dtd.Rows.Cast<DataRow>().Where(x => Detector.ds_tchat_ck.Any(a => a == x["tchat"].ToString().Trim())).ToArray();
+            var has_ck_rms = ck_rms.Any();
+            if (has_ck_rms)
             {
                 rM["co_ck"] = 1;
-                foreach (var row in dr_ck_)
+                foreach (var row in ck_rms)
                     dtd.Rows.Remove(row);
                 dtd.AcceptChanges();
             }
