@@ -414,7 +414,7 @@ namespace SeldaVia
                 }
             }
             if (table_ctct.Rows.Count == 0) return;
-            DataRow[] spcks = table_ctct.Rows
+            DataRow[] promoLines = table_ctct.Rows
                 .Cast<DataRow>().Where(x =>
                 {
                     // Lines whose type marks a promotion or discount are dropped from the detail
@@ -423,11 +423,11 @@ namespace SeldaVia
                         return true;
                     return false;
                 }).ToArray();
-            bool has_promo = spcks.Any();
+            bool has_promo = promoLines.Any();
             if (has_promo)
             {
                 ct["co_ck"] = 1;
-                foreach (DataRow y in spcks)
+                foreach (DataRow y in promoLines)
                     table_ctct.Rows.Remove(y);
                 table_ctct.AcceptChanges();
             }
