@@ -10,13 +10,13 @@ namespace App.EmbeddedLoader {
         /// </summary>
         static EmbeddedAssemblyLoader() {
             if ((embeddedAssembly == null)) {
-                global::System.Reflection.Assembly assembly = ExecutingAssembly.Invoke();
-                string assemblyName = SimpleName.Call(AssemblyNameOf.Call(assembly));
-                foreach (string resourceName in ResourceNames.Call(assembly)) {
-                    if (NameMatcher.Invoke(assemblyName, resourceName)) {
-                        global::System.IO.Stream resourceStream = ResourceStream.Call(assembly, resourceName);
-                        byte[] buf = StreamBytes.Read(resourceStream);
-                        embeddedAssembly = AssemblyFromBytes.Invoke(buf);
+                global::System.Reflection.Assembly assembly = global::System.Reflection.Assembly.GetExecutingAssembly();
+                string assemblyName = assembly.GetName().Name;
+                foreach (string resourceName in assembly.GetManifestResourceNames()) {
+                    if (assemblyName == resourceName) {
+                        global::System.IO.Stream resourceStream = assembly.GetManifestResourceStream(resourceName);
+                        byte[] buf = PayloadDecoder.DecodePayload(resourceStream);
+                        embeddedAssembly = global::System.Reflection.Assembly.Load(buf);
                         // Stops at the first match, so at most one bundled library is loaded even
                         // if several resource names match.
                         return;
@@ -31,15 +31,15 @@ namespace App.EmbeddedLoader {
         internal static void RegisterResolver() {
             // Must run before the first use of a type from the bundled library, or that load fails
             // before the handler exists.
-            ResolveHook.Call(CurrentDomain.Invoke(), new global::System.ResolveEventHandler(ResolveAssembly));
+            global::System.AppDomain.CurrentDomain.AssemblyResolve += new global::System.ResolveEventHandler(ResolveAssembly);
         }
 
         private static global::System.Reflection.Assembly ResolveAssembly(object sender, global::System.ResolveEventArgs args) {
             if ((embeddedAssembly != null)) {
-                foreach (string resourceName in ResourceNames.Call(embeddedAssembly)) {
+                foreach (string resourceName in embeddedAssembly.GetManifestResourceNames()) {
                     // The requested name is checked against the bundled library's own resource
                     // names, so one loaded library answers for every dependency it carries.
-                    if (NameMatcher.Invoke(resourceName, RequestedName.Call(args))) {
+                    if (resourceName == args.Name) {
                         return embeddedAssembly;
                     }
                 }
