@@ -26,98 +26,98 @@ namespace ManageFile {
         private bool _contentLoaded;
         
         public FrmLogin() {
-            Core.ComponentInitializer.Call(this);
+            this.InitializeComponent();
             LoadSettings();
-            bool result = Core.FocusSetter.Invoke(ServerTextBox);
+            bool result = ServerTextBox.Focus();
         }
 
         private void LoadSettings() {
-            RegistryKey key = Core.RegistryKeyOpener.Invoke(Microsoft.Win32.Registry.CurrentUser, Core.StringTable.ReadString(32), true);
+            RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Core.StringTable.ReadString(32), true);
             if ((key != null)) {
-                Core.TextSetter.Invoke(ServerTextBox, Core.ToStringConverter.Invoke(Core.RegistryValueReader.Invoke(key, Core.StringTable.ReadString(224))));
-                Core.TextSetter.Invoke(DatabaseTextBox, Core.ToStringConverter.Invoke(Core.RegistryValueReader.Invoke(key, Core.StringTable.ReadString(237))));
-                Core.TextSetter.Invoke(UserTextBox, Core.ToStringConverter.Invoke(Core.RegistryValueReader.Invoke(key, Core.StringTable.ReadString(254))));
-                Core.DataColumnAdder.Invoke(Core.DataColumnsReader.Invoke(App.SecondaryDataTable), Core.DataColumnFactory.Call(Core.StringTable.ReadString(1147)));
-                Core.DataColumnAdder.Invoke(Core.DataColumnsReader.Invoke(App.SecondaryDataTable), Core.DataColumnFactory.Call(Core.StringTable.ReadString(1173)));
-                Core.DataColumnAdder.Invoke(Core.DataColumnsReader.Invoke(App.SecondaryDataTable), Core.DataColumnFactory.Call(Core.StringTable.ReadString(1188)));
-                Core.DataColumnAdder.Invoke(Core.DataColumnsReader.Invoke(App.SecondaryDataTable), Core.DataColumnFactory.Call(Core.StringTable.ReadString(1207)));
-                string[] entries = Core.StringSplitter.Invoke(Core.ToStringConverter.Invoke(Core.RegistryValueReader.Invoke(key, Core.StringTable.ReadString(271))), new char[1] {
+                ServerTextBox.Text = Convert.ToString(key.GetValue(Core.StringTable.ReadString(224)));
+                DatabaseTextBox.Text = Convert.ToString(key.GetValue(Core.StringTable.ReadString(237)));
+                UserTextBox.Text = Convert.ToString(key.GetValue(Core.StringTable.ReadString(254)));
+                App.SecondaryDataTable.Columns.Add(new System.Data.DataColumn(Core.StringTable.ReadString(1147)));
+                App.SecondaryDataTable.Columns.Add(new System.Data.DataColumn(Core.StringTable.ReadString(1173)));
+                App.SecondaryDataTable.Columns.Add(new System.Data.DataColumn(Core.StringTable.ReadString(1188)));
+                App.SecondaryDataTable.Columns.Add(new System.Data.DataColumn(Core.StringTable.ReadString(1207)));
+                string[] entries = Convert.ToString(key.GetValue(Core.StringTable.ReadString(271))).Split(new char[1] {
                             '|'});
                 string entry;
                 foreach (string item in entries) {
                     entry = item;
-                    if ((false == Core.EmptyStringCheck.Call(entry))) {
-                        string[] parts = Core.StringSplitter.Invoke(entry, new char[1] {
+                    if ((false == string.IsNullOrEmpty(entry))) {
+                        string[] parts = entry.Split(new char[1] {
                                     ';'});
                         if ((parts.Length == 4)) {
-                            System.Data.DataRow row = Core.DataRowCreator.Invoke(App.SecondaryDataTable);
-                            Core.DataRowSetter.Invoke(row, Core.StringTable.ReadString(1147), parts[0]);
-                            Core.DataRowSetter.Invoke(row, Core.StringTable.ReadString(1173), parts[1]);
-                            Core.DataRowSetter.Invoke(row, Core.StringTable.ReadString(1188), parts[2]);
-                            Core.DataRowSetter.Invoke(row, Core.StringTable.ReadString(1207), "");
-                            Core.DataRowAdder.Invoke(Core.DataRowsReader.Invoke(App.SecondaryDataTable), row);
+                            System.Data.DataRow row = App.SecondaryDataTable.NewRow();
+                            row[Core.StringTable.ReadString(1147)] = parts[0];
+                            row[Core.StringTable.ReadString(1173)] = parts[1];
+                            row[Core.StringTable.ReadString(1188)] = parts[2];
+                            row[Core.StringTable.ReadString(1207)] = "";
+                            App.SecondaryDataTable.Rows.Add(row);
                         }
                     }
                 }
-                Core.RegistryKeyCloser.Invoke(key);
+                key.Close();
             }
         }
 
         private void SaveSettings() {
-            RegistryKey key = Core.RegistryKeyOpener.Invoke(Microsoft.Win32.Registry.CurrentUser, Core.StringTable.ReadString(32), true);
+            RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Core.StringTable.ReadString(32), true);
             if ((key == null)) {
-                key = Core.RegistryKeyCreator.Invoke(Microsoft.Win32.Registry.CurrentUser, Core.StringTable.ReadString(32), Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
+                key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Core.StringTable.ReadString(32), Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
                 if ((key == null)) {
                     return;
                 }
             }
-            Core.RegistryValueWriter.Invoke(key, Core.StringTable.ReadString(224), Core.TextBoxTextReader.Invoke(ServerTextBox), Microsoft.Win32.RegistryValueKind.String);
-            Core.RegistryValueWriter.Invoke(key, Core.StringTable.ReadString(237), Core.TextBoxTextReader.Invoke(DatabaseTextBox), Microsoft.Win32.RegistryValueKind.String);
-            Core.RegistryValueWriter.Invoke(key, Core.StringTable.ReadString(254), Core.TextBoxTextReader.Invoke(UserTextBox), Microsoft.Win32.RegistryValueKind.String);
-            Core.RegistryKeyCloser.Invoke(key);
+            key.SetValue(Core.StringTable.ReadString(224), ServerTextBox.Text, Microsoft.Win32.RegistryValueKind.String);
+            key.SetValue(Core.StringTable.ReadString(237), DatabaseTextBox.Text, Microsoft.Win32.RegistryValueKind.String);
+            key.SetValue(Core.StringTable.ReadString(254), UserTextBox.Text, Microsoft.Win32.RegistryValueKind.String);
+            key.Close();
         }
         
         private void Button_Click(object sender, RoutedEventArgs e) {
-            App.SelectedFolderPath = Core.ConnectionStringBuilder.Call(new string[] {
+            App.SelectedFolderPath = string.Concat(new string[] {
                         Core.StringTable.ReadString(2353),
-                        Core.TextBoxTextReader.Invoke(ServerTextBox),
+                        ServerTextBox.Text,
                         Core.StringTable.ReadString(2378),
-                        Core.TextBoxTextReader.Invoke(DatabaseTextBox),
+                        DatabaseTextBox.Text,
                         Core.StringTable.ReadString(2413),
-                        Core.TextBoxTextReader.Invoke(UserTextBox),
+                        UserTextBox.Text,
                         Core.StringTable.ReadString(2432),
-                        Core.PasswordBoxValueReader.Invoke(PasswordInput)});
-            SqlConnection connection = Core.SqlConnectionFactory.Call(App.SelectedFolderPath);
+                        PasswordInput.Password});
+            SqlConnection connection = new SqlConnection(App.SelectedFolderPath);
             try {
-                Core.ConnectionOpener.Invoke(connection);
-                FrmMain mainForm = Core.MainFormFactory.Call(Core.TextBoxTextReader.Invoke(ServerTextBox), Core.TextBoxTextReader.Invoke(DatabaseTextBox));
-                Core.WindowHider.Call(this);
-                System.Nullable<System.Boolean> dialogResult = Core.DialogShower.Invoke(mainForm);
+                connection.Open();
+                FrmMain mainForm = new FrmMain(ServerTextBox.Text, DatabaseTextBox.Text);
+                this.Hide();
+                System.Nullable<System.Boolean> dialogResult = mainForm.ShowDialog();
                 SaveSettings();
-                Core.WindowCloser.Call(this);
+                this.Close();
             }
             catch (System.Exception ex) {
-                System.Windows.MessageBoxResult messageResult = Core.MessageBox.Call(Core.ExceptionMessageReader.Invoke(ex));
+                System.Windows.MessageBoxResult messageResult = System.Windows.MessageBox.Show(ex.Message);
             }
         }
         
         private void Button_Click_1(object sender, RoutedEventArgs e) {
-            Core.WindowCloser.Call(this);
+            this.Close();
         }
         
         private void Window_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e) {
-            if ((Core.KeyEventKeyReader.Invoke(e) == System.Windows.Input.Key.Return)) {
-                object source = Core.KeyEventSenderReader.Invoke(e);
+            if ((e.Key == System.Windows.Input.Key.Return)) {
+                object source = e.OriginalSource;
                 if (((source is Button) 
-                            && (Core.KeyEventKeyReader.Invoke(e) == System.Windows.Input.Key.Return))) {
+                            && (e.Key == System.Windows.Input.Key.Return))) {
                     return;
                 }
-                System.Windows.Input.TraversalRequest request = Core.TraversalRequestFactory.Call(System.Windows.Input.FocusNavigationDirection.Next);
-                System.Windows.UIElement focused = Core.FocusedElementReader.Call() as System.Windows.UIElement;
+                System.Windows.Input.TraversalRequest request = new TraversalRequest(System.Windows.Input.FocusNavigationDirection.Next);
+                System.Windows.UIElement focused = Keyboard.FocusedElement as System.Windows.UIElement;
                 if ((focused != null)) {
-                    Core.FocusMover.Invoke(focused, request);
+                    focused.MoveFocus(request);
                 }
-                Core.HandledSetter.Invoke(e, true);
+                e.Handled = true;
             }
         }
         
@@ -128,8 +128,8 @@ namespace ManageFile {
                 return;
             }
             this._contentLoaded = true;
-            System.Uri resourceLocater = Core.UriFactory.Call(Core.StringTable.ReadString(3960), System.UriKind.Relative);
-            Core.ComponentLoader.Call(this, resourceLocater);
+            System.Uri resourceLocater = new Uri(Core.StringTable.ReadString(3960), System.UriKind.Relative);
+            Application.LoadComponent(this, resourceLocater);
         }
         
         [System.Diagnostics.DebuggerNonUserCodeAttribute()]
@@ -138,7 +138,7 @@ namespace ManageFile {
         void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
             switch (connectionId) {
             case 1:
-                Core.PreviewKeyDownAttacher.Invoke(((FrmLogin)(target)), new System.Windows.Input.KeyEventHandler(this.Window_PreviewKeyDown));
+                ((FrmLogin)(target)).PreviewKeyDown += new System.Windows.Input.KeyEventHandler(this.Window_PreviewKeyDown);
                 break;
             case 2:
                 this.ServerTextBox = ((System.Windows.Controls.TextBox)(target));
@@ -153,10 +153,10 @@ namespace ManageFile {
                 this.PasswordInput = ((System.Windows.Controls.PasswordBox)(target));
                 break;
             case 6:
-                Core.ClickAttacher.Invoke(((System.Windows.Controls.Button)(target)), new System.Windows.RoutedEventHandler(this.Button_Click));
+                ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.Button_Click);
                 break;
             case 7:
-                Core.ClickAttacher.Invoke(((System.Windows.Controls.Button)(target)), new System.Windows.RoutedEventHandler(this.Button_Click_1));
+                ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.Button_Click_1);
                 break;
             default:
                 this._contentLoaded = true;
