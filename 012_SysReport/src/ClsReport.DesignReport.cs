@@ -2,6 +2,10 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
+using System.IO;
+using System.Threading;
+using System.Windows;
+using System.Windows.Input;
 using System.Windows.Threading;
 using DevExpress.XtraReports.UI;
 using DevExpress.XtraReports.UserDesigner;
@@ -24,29 +28,29 @@ namespace SysReport
                 {
                     // Runs before any path is handled, so every file starts from the same initial
                     // state.
-                    OverrideCursorSetter.Invoke(WaitCursorGetter.Invoke());
+                    Mouse.OverrideCursor = Cursors.Wait;
                     DataSet reportData = ReportDataSet;
                     Printer.PrepareReportData(reportData);
                     // Paths are split only on '|'. An empty ReportPaths gives no iterations unless
                     // the splitter returns empty entries.
-                    string[] aaa = PathListSplitter.Call(ReportPaths, new char[] { '|' });
+                    string[] aaa = ReportPaths.Split(new char[] { '|' });
                     for (int i = 0; i < aaa.Length; i++)
                     {
-                        if (FileExistenceCheck.Invoke(aaa[i]))
+                        if (File.Exists(aaa[i]))
                         {
                             // A new action object per file, so each scheduled OpenDesigner call
                             // keeps its own form reference.
-                            DesignerShowAction showAction = DesignerShowActionCreator.Invoke();
+                            DesignerShowAction showAction = new DesignerShowAction();
                             // Resets to the system culture first so a culture swapped in for the
                             // previous file does not carry over.
-                            ThreadCultureSetter.Call(CurrentThreadGetter.Invoke(), DalnoLio.StartupBase.SysObj.SysCultureInfo);
+                            Thread.CurrentThread.CurrentCulture = DalnoLio.StartupBase.SysObj.SysCultureInfo;
                             bool useSystemFormat;
                             // System formatting applies when the first check on the culture name
                             // passes, or else when the second check on its derived value does. The
                             // same two-part test decides the restore below, so the two must stay
                             // in step.
-                            if (!TextEquality.Call(TextTrimmer.Call(CultureName), ResourceStringReader.ReadCompressedString(125)))
-                                useSystemFormat = TextEquality.Call(TextUpperCaser.Call(TextTrimmer.Call(CultureName)), ResourceStringReader.ReadCompressedString(132));
+                            if (!(CultureName.Trim() == ResourceStringReader.ReadCompressedString(125)))
+                                useSystemFormat = CultureName.Trim().ToUpper() == ResourceStringReader.ReadCompressedString(132);
                             else
                                 useSystemFormat = true;
                             XtraReport report;
@@ -54,51 +58,51 @@ namespace SysReport
                             {
                                 // Works on a clone so the shared SysCultureInfo keeps its own date
                                 // and number patterns.
-                                CultureInfo culture = (CultureInfo)CultureCloner.Call(DalnoLio.StartupBase.SysObj.SysCultureInfo);
-                                DateTimeFormatAssigner.Call(culture, DateFormatGetter.Call(CultureCreator.Invoke(ResourceStringReader.ReadCompressedString(153))));
+                                CultureInfo culture = (CultureInfo)DalnoLio.StartupBase.SysObj.SysCultureInfo.Clone();
+                                culture.DateTimeFormat = new CultureInfo(ResourceStringReader.ReadCompressedString(153)).DateTimeFormat;
                                 // The clone's number format takes its pattern from the system
                                 // culture, while its date format comes from the resource-named
                                 // source above.
-                                FormatPatternAssigner.Call(DateFormatGetter.Call(culture), ShortDatePatternGetter.Call(DateFormatGetter.Call(DalnoLio.StartupBase.SysObj.SysCultureInfo)));
-                                ThreadCultureSetter.Call(CurrentThreadGetter.Invoke(), culture);
+                                culture.DateTimeFormat.ShortDatePattern = DalnoLio.StartupBase.SysObj.SysCultureInfo.DateTimeFormat.ShortDatePattern;
+                                Thread.CurrentThread.CurrentCulture = culture;
                             }
                             // The report is created after the culture is set, so it is built under
                             // the culture chosen for this file.
-                            report = ReportCreator.Invoke();
-                            ReportDataSourceAssigner.Call(report, reportData);
+                            report = new XtraReport();
+                            report.DataSource = reportData;
                             ClsReport.MergeSharedFilters(report);
                             // Clears attributes such as read-only so the save or load below does
                             // not fail on the file.
-                            FileAttributeSetter.Invoke(aaa[i], System.IO.FileAttributes.Normal);
+                            File.SetAttributes(aaa[i], System.IO.FileAttributes.Normal);
                             // With ShowPreview set, the existing file is overwritten by a freshly
                             // built report. Otherwise the stored layout is loaded into the report.
                             if (ShowPreview)
-                                LayoutSaver.Call(report, aaa[i]);
+                                report.SaveLayout(aaa[i]);
                             else
-                                LayoutLoader.Call(report, aaa[i]);
-                            showAction.designForm = DesignFormCreator.Invoke();
-                            DesignFormShownSubscriber.Call(showAction.designForm, new EventHandler(Printer.OnDesignerShown));
-                            DesignerFileNameAssigner.Call(showAction.designForm, aaa[i]);
-                            DesignerReportOpener.Call(showAction.designForm, report);
+                                report.LoadLayout(aaa[i]);
+                            showAction.designForm = new XRDesignFormEx();
+                            showAction.designForm.Shown += new EventHandler(Printer.OnDesignerShown);
+                            showAction.designForm.FileName = aaa[i];
+                            showAction.designForm.OpenReport(report);
                             // Opening is queued on the application dispatcher at Background
                             // priority rather than called directly. The form must not be disposed
                             // before that action has run.
-                            DispatcherBeginInvoker.Call(ApplicationDispatcherGetter.Call(CurrentApplicationGetter.Invoke()), new Action(showAction.OpenDesigner), DispatcherPriority.Background, Array.Empty<object>());
-                            DesignFormDialogShower.Call(showAction.designForm);
+                            Application.Current.Dispatcher.BeginInvoke(new Action(showAction.OpenDesigner), DispatcherPriority.Background, Array.Empty<object>());
+                            showAction.designForm.ShowDialog();
                             // The form is disposed before the report it displays.
-                            ObjectDisposer.Call(showAction.designForm);
+                            showAction.designForm.Dispose();
                             showAction.designForm = null;
-                            ObjectDisposer.Call(report);
+                            report.Dispose();
                             // References are dropped before the following calls so they can
                             // release the form and report.
                             report = null;
-                            GarbageCollector.Invoke();
-                            FinalizerWaiter.Invoke();
-                            GarbageCollector.Invoke();
+                            GC.Collect();
+                            GC.WaitForPendingFinalizers();
+                            GC.Collect();
                             // Restores the system culture only when the test from the top of the
                             // iteration had swapped it.
-                            if (TextEquality.Call(TextTrimmer.Call(CultureName), ResourceStringReader.ReadCompressedString(125)) || TextEquality.Call(TextUpperCaser.Call(TextTrimmer.Call(CultureName)), ResourceStringReader.ReadCompressedString(132)))
-                                ThreadCultureSetter.Call(CurrentThreadGetter.Invoke(), DalnoLio.StartupBase.SysObj.SysCultureInfo);
+                            if (CultureName.Trim() == ResourceStringReader.ReadCompressedString(125) || CultureName.Trim().ToUpper() == ResourceStringReader.ReadCompressedString(132))
+                                Thread.CurrentThread.CurrentCulture = DalnoLio.StartupBase.SysObj.SysCultureInfo;
                         }
                         else
                         {
@@ -106,65 +110,65 @@ namespace SysReport
                             // step below may still run for it.
                             if (ShowPreview)
                             {
-                                DesignerReopenAction reopenAction = DesignerReopenActionCreator.Invoke();
-                                ThreadCultureSetter.Call(CurrentThreadGetter.Invoke(), DalnoLio.StartupBase.SysObj.SysCultureInfo);
+                                DesignerReopenAction reopenAction = new DesignerReopenAction();
+                                Thread.CurrentThread.CurrentCulture = DalnoLio.StartupBase.SysObj.SysCultureInfo;
                                 XtraReport newReport;
-                                if (TextEquality.Call(TextTrimmer.Call(CultureName), ResourceStringReader.ReadCompressedString(125)) || TextEquality.Call(TextUpperCaser.Call(TextTrimmer.Call(CultureName)), ResourceStringReader.ReadCompressedString(132)))
+                                if (CultureName.Trim() == ResourceStringReader.ReadCompressedString(125) || CultureName.Trim().ToUpper() == ResourceStringReader.ReadCompressedString(132))
                                 {
-                                    CultureInfo culture = (CultureInfo)CultureCloner.Call(DalnoLio.StartupBase.SysObj.SysCultureInfo);
-                                    DateTimeFormatAssigner.Call(culture, DateFormatGetter.Call(CultureCreator.Invoke(ResourceStringReader.ReadCompressedString(153))));
-                                    FormatPatternAssigner.Call(DateFormatGetter.Call(culture), ShortDatePatternGetter.Call(DateFormatGetter.Call(DalnoLio.StartupBase.SysObj.SysCultureInfo)));
-                                    ThreadCultureSetter.Call(CurrentThreadGetter.Invoke(), culture);
+                                    CultureInfo culture = (CultureInfo)DalnoLio.StartupBase.SysObj.SysCultureInfo.Clone();
+                                    culture.DateTimeFormat = new CultureInfo(ResourceStringReader.ReadCompressedString(153)).DateTimeFormat;
+                                    culture.DateTimeFormat.ShortDatePattern = DalnoLio.StartupBase.SysObj.SysCultureInfo.DateTimeFormat.ShortDatePattern;
+                                    Thread.CurrentThread.CurrentCulture = culture;
                                 }
-                                newReport = ReportCreator.Invoke();
-                                ReportDataSourceAssigner.Call(newReport, reportData);
+                                newReport = new XtraReport();
+                                newReport.DataSource = reportData;
                                 ClsReport.MergeSharedFilters(newReport);
                                 // A new layout is written to the missing path first, so the
                                 // designer opens an existing file.
-                                LayoutSaver.Call(newReport, aaa[i]);
-                                reopenAction.designForm = DesignFormCreator.Invoke();
-                                DesignFormShownSubscriber.Call(reopenAction.designForm, new EventHandler(Printer.OnDesignerShown));
-                                DesignerFileNameAssigner.Call(reopenAction.designForm, aaa[i]);
-                                DesignerReportOpener.Call(reopenAction.designForm, newReport);
-                                DispatcherBeginInvoker.Call(ApplicationDispatcherGetter.Call(CurrentApplicationGetter.Invoke()), new Action(reopenAction.ReopenDesigner), DispatcherPriority.Background, Array.Empty<object>());
-                                DesignFormDialogShower.Call(reopenAction.designForm);
-                                ObjectDisposer.Call(reopenAction.designForm);
+                                newReport.SaveLayout(aaa[i]);
+                                reopenAction.designForm = new XRDesignFormEx();
+                                reopenAction.designForm.Shown += new EventHandler(Printer.OnDesignerShown);
+                                reopenAction.designForm.FileName = aaa[i];
+                                reopenAction.designForm.OpenReport(newReport);
+                                Application.Current.Dispatcher.BeginInvoke(new Action(reopenAction.ReopenDesigner), DispatcherPriority.Background, Array.Empty<object>());
+                                reopenAction.designForm.ShowDialog();
+                                reopenAction.designForm.Dispose();
                                 reopenAction.designForm = null;
-                                ObjectDisposer.Call(newReport);
+                                newReport.Dispose();
                                 newReport = null;
-                                GarbageCollector.Invoke();
-                                FinalizerWaiter.Invoke();
-                                GarbageCollector.Invoke();
-                                if (TextEquality.Call(TextTrimmer.Call(CultureName), ResourceStringReader.ReadCompressedString(125)) || TextEquality.Call(TextUpperCaser.Call(TextTrimmer.Call(CultureName)), ResourceStringReader.ReadCompressedString(132)))
-                                    ThreadCultureSetter.Call(CurrentThreadGetter.Invoke(), DalnoLio.StartupBase.SysObj.SysCultureInfo);
+                                GC.Collect();
+                                GC.WaitForPendingFinalizers();
+                                GC.Collect();
+                                if (CultureName.Trim() == ResourceStringReader.ReadCompressedString(125) || CultureName.Trim().ToUpper() == ResourceStringReader.ReadCompressedString(132))
+                                    Thread.CurrentThread.CurrentCulture = DalnoLio.StartupBase.SysObj.SysCultureInfo;
                             }
                         }
                         // The database step runs for every path, except a missing one with KeepOpen
                         // set. It is otherwise skipped only when PrinterName is blank.
-                        if (!BlankTextCheck.Invoke(PrinterName))
+                        if (!string.IsNullOrEmpty(PrinterName))
                         {
                             // With KeepOpen set, the whole file content and its title are stored
                             // when the file exists. Otherwise only the PrinterName reference is sent.
-                            if (KeepOpen && FileExistenceCheck.Invoke(aaa[i]))
+                            if (KeepOpen && File.Exists(aaa[i]))
                             {
                                 // Reads the file after the designer is disposed, so the bytes are
                                 // whatever is on disk at that point.
-                                byte[] content = FileBytesReader.Invoke(aaa[i]);
-                                string fileTitle = FileTitleGetter.Invoke(aaa[i]);
-                                SqlCommand command = SqlCommandCreator.Invoke();
-                                CommandTextAssigner.Call(command, ResourceStringReader.ReadCompressedString(6187));
-                                ParameterValueAssigner.Call(ParameterAdder.Call(CommandParametersGetter.Call(command), ResourceStringReader.ReadCompressedString(6367), SqlDbType.Image), content);
-                                ParameterValueAssigner.Call(ParameterAdder.Call(CommandParametersGetter.Call(command), ResourceStringReader.ReadCompressedString(6386), SqlDbType.VarChar), fileTitle);
-                                ParameterValueAssigner.Call(ParameterAdder.Call(CommandParametersGetter.Call(command), ResourceStringReader.ReadCompressedString(3793), SqlDbType.Int), PrinterName);
-                                ParameterValueAssigner.Call(ParameterAdder.Call(CommandParametersGetter.Call(command), ResourceStringReader.ReadCompressedString(6407), SqlDbType.NVarChar), CurrentUserNameGetter.Invoke());
-                                NonQueryExecutor.Invoke(command);
+                                byte[] content = File.ReadAllBytes(aaa[i]);
+                                string fileTitle = Path.GetFileName(aaa[i]);
+                                SqlCommand command = new SqlCommand();
+                                command.CommandText = ResourceStringReader.ReadCompressedString(6187);
+                                command.Parameters.Add(ResourceStringReader.ReadCompressedString(6367), SqlDbType.Image).Value = content;
+                                command.Parameters.Add(ResourceStringReader.ReadCompressedString(6386), SqlDbType.VarChar).Value = fileTitle;
+                                command.Parameters.Add(ResourceStringReader.ReadCompressedString(3793), SqlDbType.Int).Value = PrinterName;
+                                command.Parameters.Add(ResourceStringReader.ReadCompressedString(6407), SqlDbType.NVarChar).Value = DalnoLio.Sys.User.M_User_Name;
+                                DalnoLio.StartupBase.SysObj.ExcuteNonQuery(command);
                             }
                             else if (!KeepOpen)
                             {
-                                SqlCommand command = SqlCommandCreator.Invoke();
-                                CommandTextAssigner.Call(command, ResourceStringReader.ReadCompressedString(6418));
-                                ParameterValueAssigner.Call(ParameterAdder.Call(CommandParametersGetter.Call(command), ResourceStringReader.ReadCompressedString(3793), SqlDbType.Int), PrinterName);
-                                NonQueryExecutor.Invoke(command);
+                                SqlCommand command = new SqlCommand();
+                                command.CommandText = ResourceStringReader.ReadCompressedString(6418);
+                                command.Parameters.Add(ResourceStringReader.ReadCompressedString(3793), SqlDbType.Int).Value = PrinterName;
+                                DalnoLio.StartupBase.SysObj.ExcuteNonQuery(command);
                             }
                         }
                     }
@@ -173,7 +177,7 @@ namespace SysReport
                 {
                     // Errors are only logged. The caller gets no exception and no indication of
                     // which path failed.
-                    LogWriter.Invoke(ExceptionTextBuilder.Call(ex));
+                    System.Diagnostics.Trace.WriteLine(ex.ToString());
                 }
             }
         }
@@ -184,15 +188,15 @@ namespace SysReport
 
             internal void OpenDesigner()
             {
-                FormActivator.Call(designForm);
+                designForm.Activate();
                 IntPtr foreground = ClsReport.GetForegroundWindow();
                 // Calls SetForegroundWindow only when the foreground check on the current
                 // foreground and form handles passes.
-                if (HandleInequality.Invoke(foreground, WindowHandleGetter.Call(designForm)))
+                if (foreground != designForm.Handle)
                 {
-                    ClsReport.SetForegroundWindow(WindowHandleGetter.Call(designForm));
+                    ClsReport.SetForegroundWindow(designForm.Handle);
                 }
-                FormFocuser.Call(designForm);
+                designForm.Focus();
             }
         }
 
@@ -204,15 +208,15 @@ namespace SysReport
             {
                 // Sets the flag true and then false before showing. DesignerShownJob repeats this
                 // exact sequence, so changes should be made in both places.
-                FormTopMostSetter.Call(designForm, true);
-                FormTopMostSetter.Call(designForm, false);
-                FormActivator.Call(designForm);
+                designForm.TopMost = true;
+                designForm.TopMost = false;
+                designForm.Activate();
                 IntPtr foreground = ClsReport.GetForegroundWindow();
-                if (HandleInequality.Invoke(foreground, WindowHandleGetter.Call(designForm)))
+                if (foreground != designForm.Handle)
                 {
-                    ClsReport.SetForegroundWindow(WindowHandleGetter.Call(designForm));
+                    ClsReport.SetForegroundWindow(designForm.Handle);
                 }
-                FormFocuser.Call(designForm);
+                designForm.Focus();
             }
         }
 
@@ -229,22 +233,22 @@ namespace SysReport
             {
                 try
                 {
-                    XtraReport report = ReportCreator.Invoke();
-                    if (FileExistenceCheck.Invoke(exportPath))
+                    XtraReport report = new XtraReport();
+                    if (File.Exists(exportPath))
                     {
-                        LayoutLoader.Call(report, exportPath);
+                        report.LoadLayout(exportPath);
                     }
                     // Parent directories are created only when the check on the derived path
                     // fails, so the save below has a folder to write into.
-                    if (!DirectoryExistenceCheck.Invoke(DirectoryNameGetter.Invoke(settingsKey)))
-                        ClsReport.CreateParentDirectories(DirectoryInfoCreator.Invoke(DirectoryNameGetter.Invoke(settingsKey)));
+                    if (!Directory.Exists(Path.GetDirectoryName(settingsKey)))
+                        ClsReport.CreateParentDirectories(new DirectoryInfo(Path.GetDirectoryName(settingsKey)));
                     // Saving overwrites any file already at settingsKey.
-                    LayoutSaver.Call(report, settingsKey);
+                    report.SaveLayout(settingsKey);
                 }
                 catch (Exception ex)
                 {
                     // Failures are logged and swallowed, the same as in ExecuteJob.
-                    LogWriter.Invoke(ExceptionTextBuilder.Call(ex));
+                    System.Diagnostics.Trace.WriteLine(ex.ToString());
                 }
             }
         }
@@ -255,15 +259,15 @@ namespace SysReport
 
             internal void OpenDesignerView()
             {
-                FormTopMostSetter.Call(designForm, true);
-                FormTopMostSetter.Call(designForm, false);
-                FormActivator.Call(designForm);
+                designForm.TopMost = true;
+                designForm.TopMost = false;
+                designForm.Activate();
                 IntPtr foreground = ClsReport.GetForegroundWindow();
-                if (HandleInequality.Invoke(foreground, WindowHandleGetter.Call(designForm)))
+                if (foreground != designForm.Handle)
                 {
-                    ClsReport.SetForegroundWindow(WindowHandleGetter.Call(designForm));
+                    ClsReport.SetForegroundWindow(designForm.Handle);
                 }
-                FormFocuser.Call(designForm);
+                designForm.Focus();
             }
         }
 

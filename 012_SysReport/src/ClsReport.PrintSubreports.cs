@@ -28,7 +28,7 @@ namespace SysReport
             {
                 try
                 {
-                    OverrideCursorSetter.Invoke(WaitCursorSource.Invoke());
+                    System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
                     Session.owner.PrintSuccess = false;
                     string[] reportFiles = Session.reportNames.Split(new char[] { '|' });
                     for (int index = 0; index < reportFiles.Length; index++)
@@ -41,8 +41,8 @@ namespace SysReport
                             Thread.CurrentThread.CurrentCulture = DalnoLio.StartupBase.SysObj.SysCultureInfo;
 
                             bool useCustomCulture;
-                            if (TextTrimmer.Invoke(Session.sourcePath) != ResourceStringReader.ReadCompressedString(125))
-                                useCustomCulture = TextUpperCaser.Invoke(TextTrimmer.Invoke(Session.sourcePath)) == ResourceStringReader.ReadCompressedString(132);
+                            if (Session.sourcePath.Trim() != ResourceStringReader.ReadCompressedString(125))
+                                useCustomCulture = Session.sourcePath.Trim().ToUpper() == ResourceStringReader.ReadCompressedString(132);
                             else
                                 useCustomCulture = true;
 
@@ -51,8 +51,8 @@ namespace SysReport
                                 // The system culture is cloned so the number or date format can be
                                 // changed without altering the shared culture object.
                                 CultureInfo culture = (CultureInfo)DalnoLio.StartupBase.SysObj.SysCultureInfo.Clone();
-                                CultureFormatSetter.Invoke(culture, DateFormatGetter.Invoke(new CultureInfo(ResourceStringReader.ReadCompressedString(153))));
-                                FormatValueSetter.Invoke(DateFormatGetter.Invoke(culture), ShortDatePatternGetter.Invoke(DateFormatGetter.Invoke(DalnoLio.StartupBase.SysObj.SysCultureInfo)));
+                                culture.DateTimeFormat = new CultureInfo(ResourceStringReader.ReadCompressedString(153)).DateTimeFormat;
+                                culture.DateTimeFormat.ShortDatePattern = DalnoLio.StartupBase.SysObj.SysCultureInfo.DateTimeFormat.ShortDatePattern;
                                 Thread.CurrentThread.CurrentCulture = culture;
                             }
 
@@ -66,7 +66,7 @@ namespace SysReport
                             // is prepared again for each layout.
                             reportData.Data = Session.reportData;
                             Session.owner.PrepareReportData(reportData.Data);
-                            if (WatermarkOptionReader.Invoke(PrintOptionSource.Invoke()))
+                            if (SysReport.Properties.Settings.Default.ShowWatermark)
                                 Session.owner.AddWatermark(report.PrintingSystem, ResourceStringReader.ReadCompressedString(86));
                             report.DataSource = reportData.Data;
                             ClsReport.MergeSharedFilters(report);
@@ -79,7 +79,7 @@ namespace SysReport
                             for (int i = 0; i < fieldNames.Length; i++)
                                 fieldNames[i] = fieldNames[i].Split(new char[] { ':' })[0];
 
-                            SetReportParameters(report, Session.exportFolder, TextJoiner.Invoke(ResourceStringReader.ReadCompressedString(3650), fieldNames),
+                            SetReportParameters(report, Session.exportFolder, string.Join(ResourceStringReader.ReadCompressedString(3650), fieldNames),
                                 Session.reportNames, Session.reportTable, true, Session.sourcePath, ComInfoRef);
 
                             DevExpress.XtraReports.UI.Band targetBand = null;
@@ -153,8 +153,8 @@ namespace SysReport
                                 ClsReport.MergeSharedFilters(layoutCopy);
                                 layoutCopy.LoadLayout(ResourceStringReader.ReadCompressedString(4638));
                                 layoutCopy.CreateDocument(false);
-                                ReportPrinter.Invoke(layoutCopy);
-                                ReportDisposer.Invoke(layoutCopy);
+                                layoutCopy.Print();
+                                layoutCopy.Dispose();
                                 File.Delete(ResourceStringReader.ReadCompressedString(4638));
                                 // The status row is updated only after the copy has been rendered.
                                 // This needs the status table to hold at least one row, or it
@@ -182,8 +182,8 @@ namespace SysReport
 
                             // This mirrors the earlier culture test and puts the system culture
                             // back after a custom format was used.
-                            if (TextTrimmer.Invoke(Session.sourcePath) == ResourceStringReader.ReadCompressedString(125)
-                                || TextUpperCaser.Invoke(TextTrimmer.Invoke(Session.sourcePath)) == ResourceStringReader.ReadCompressedString(132))
+                            if (Session.sourcePath.Trim() == ResourceStringReader.ReadCompressedString(125)
+                                || Session.sourcePath.Trim().ToUpper() == ResourceStringReader.ReadCompressedString(132))
                                 Thread.CurrentThread.CurrentCulture = DalnoLio.StartupBase.SysObj.SysCultureInfo;
                         }
                     }
