@@ -17,15 +17,15 @@ namespace App
             {
                 // Runs once per AppDomain, so the resource is unpacked at most once; if no
                 // resource name matches, embeddedAssembly stays null.
-                global::System.Reflection.Assembly value = SingletonHolder1092.Invoke();
-                string name = DeltaTracker.Call(SingletonHolder099.Call(value));
-                foreach (string text in SingletonHolder26.Call(value))
+                global::System.Reflection.Assembly value = global::System.Reflection.Assembly.GetExecutingAssembly();
+                string name = value.GetName().Name;
+                foreach (string text in value.GetManifestResourceNames())
                 {
-                    if (InstanceHolder0152.Invoke(name, text))
+                    if (name == text)
                     {
-                        global::System.IO.Stream manifestResourceStream = InstanceHolder095.Call(value, name);
-                        byte[] array = SettingsUnpacker.UnpackSettings(manifestResourceStream);
-                        embeddedAssembly = InstanceHolder0282.Invoke(array);
+                        global::System.IO.Stream manifestResourceStream = value.GetManifestResourceStream(name);
+                        byte[] array = PayloadDecoder.DecodePayload(manifestResourceStream);
+                        embeddedAssembly = global::System.Reflection.Assembly.Load(array);
                         // Only the first matching resource is loaded.
                         break;
                     }
@@ -41,18 +41,18 @@ namespace App
         {
             // Must run before any type from the embedded assembly is touched, or the load fails
             // before this handler is attached.
-            InstanceHolder014.Call(SingletonHolder132.Invoke(), new global::System.ResolveEventHandler(OnAssemblyResolve));
+            global::System.AppDomain.CurrentDomain.AssemblyResolve += new global::System.ResolveEventHandler(OnAssemblyResolve);
         }
     
         private static global::System.Reflection.Assembly OnAssemblyResolve(object sender, global::System.ResolveEventArgs args)
         {
             if (embeddedAssembly != null)
             {
-                foreach (string text in SingletonHolder26.Call(embeddedAssembly))
+                foreach (string text in embeddedAssembly.GetManifestResourceNames())
                 {
                     // Returns the assembly only for a matching requested name; any other name gets
                     // null, so other resolvers can still try.
-                    if (InstanceHolder0152.Invoke(text, SingletonHolder090.Call(args)))
+                    if (text == args.Name)
                     {
                         return embeddedAssembly;
                     }

@@ -2,6 +2,7 @@ using System;
 using System.Data.SqlClient;
 using System.Windows;
 using System.Windows.Controls;
+using DalnoLio;
 
 namespace App
 {
@@ -12,15 +13,15 @@ namespace App
     {
         public SqlPasswordWindow()
         {
-            PathBuilder.Invoke(this);
+            this.InitializeComponent();
             // Row 5 is declared with height 0, so GridRowHost stays hidden unless this branch
             // gives its row a height of 30.
-            if (!InstanceHolder087.Invoke(this))
+            if (!this.IsVie)
             {
-                var wpfIndex = PolicyEvaluator.Invoke(GridRowHost);
-                var grid = (Grid)(object)SingletonHolder127.Call(GridRowHost);
-                SingletonHolder1132.Call(SingletonHolder051.Call(InstanceHolder0132.Call(grid), wpfIndex), new GridLength(30.0));
-                InstanceHolder010.Invoke(this, 299.0);
+                var wpfIndex = Grid.GetRow(GridRowHost);
+                var grid = (Grid)GridRowHost.Parent;
+                grid.RowDefinitions[wpfIndex].Height = new GridLength(30.0);
+                this.Height = 299.0;
             }
         }
 
@@ -28,7 +29,7 @@ namespace App
         {
             // Background priority defers the focus move until loading and layout have finished, so
             // the focus is not lost again.
-            var operation = SingletonHolder1272.Call(YAxisScaler.Invoke(this), new Action(PassFocusToEditText), System.Windows.Threading.DispatcherPriority.Background, Array.Empty<object>());
+            var operation = this.Dispatcher.BeginInvoke(new Action(PassFocusToEditText), System.Windows.Threading.DispatcherPriority.Background, Array.Empty<object>());
         }
 
         /// <summary>
@@ -43,15 +44,15 @@ namespace App
             // whatever they held before.
             try
             {
-                SqlConnectionStringBuilder builder = SingletonHolder133.Invoke(App2.ConnectionString);
-                SingletonHolder70.Call(ServerBox, SingletonHolder60.Call(builder));        //当前服务器地址
-                SingletonHolder70.Call(UserBox, SingletonHolder112.Call(builder));
+                SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(App2.ConnectionString);
+                ServerBox.Text = builder.DataSource;        //当前服务器地址
+                UserBox.Text = builder.UserID;
                 // Only logon mode 1 fills in the old password and makes it display-only; other
                 // modes leave it for the user to type.
                 if (logonMode == 1)
                 {
-                    InstanceHolder092.Call(OldPassBox, InkSmoother.Call(builder));                //原SQL密码
-                    SingletonHolder28.Call(OldPassBox, false);    //不可以编辑（只显示）
+                    OldPassBox.Password = builder.Password;                //原SQL密码
+                    OldPassBox.IsEnabled = false;    //不可以编辑（只显示）
                 }
             }
             catch (Exception excp)
@@ -70,8 +71,8 @@ namespace App
         {
             try
             {
-                SqlConnectionStringBuilder sqlBuilder = SingletonHolder133.Invoke(App2.ConnectionString);        //获得连接字符串的Builder
-                return !InstanceHolder0152.Invoke(PassBoxValueReader.Call(OldPassBox), InkSmoother.Call(sqlBuilder));   //确认输入旧密码是否匹配
+                SqlConnectionStringBuilder sqlBuilder = new SqlConnectionStringBuilder(App2.ConnectionString);        //获得连接字符串的Builder
+                return !(OldPassBox.Password == sqlBuilder.Password);   //确认输入旧密码是否匹配
             }
             catch (Exception ex)
             {
@@ -85,48 +86,47 @@ namespace App
         /// </summary>
         private void ConfirmGridView_OnOk(object sender, RoutedEventArgs e)
         {
-            if (WrapLayout.Invoke(PassBoxValueReader.Call(OldPassBox)))             //如果原SQL密码为空
+            if (string.IsNullOrEmpty(OldPassBox.Password))             //如果原SQL密码为空
             {
-                ZoomLimiter.Invoke(2211, StringTable.GetString(526), MessageBoxButton.OK, MessageBoxImage.Information);
-                SingletonHolder48.Call(OldPassBox);             //原SQL密码框被设置为焦点
+                StartupBase.ShowMessage(2211, StringTable.GetString(526), MessageBoxButton.OK, MessageBoxImage.Information);
+                OldPassBox.Focus();             //原SQL密码框被设置为焦点
             }
             else if (ErrInChangeOldPassOrConfirmNewPass())      //如果输入的原SQL密码确认输入错误
             {
-                ZoomLimiter.Invoke(2113, StringTable.GetString(607), MessageBoxButton.OK, MessageBoxImage.Information);
-                SingletonHolder48.Call(OldPassBox);             //原SQL密码框被设置为焦点
+                StartupBase.ShowMessage(2113, StringTable.GetString(607), MessageBoxButton.OK, MessageBoxImage.Information);
+                OldPassBox.Focus();             //原SQL密码框被设置为焦点
             }
-            else if (WrapLayout.Invoke(PassBoxValueReader.Call(NewPassBox)))      //新SQL密码为空
+            else if (string.IsNullOrEmpty(NewPassBox.Password))      //新SQL密码为空
             {
-                ZoomLimiter.Invoke(1117, StringTable.GetString(759), MessageBoxButton.OK, MessageBoxImage.Information);
-                SingletonHolder48.Call(NewPassBox);          //设置新SQL密码框的焦点
+                StartupBase.ShowMessage(1117, StringTable.GetString(759), MessageBoxButton.OK, MessageBoxImage.Information);
+                NewPassBox.Focus();          //设置新SQL密码框的焦点
             }
-            else if (!PasswordPolicyChecker.IsValidPassword(PassBoxValueReader.Call(NewPassBox)))      //需符合密码安全规则
+            else if (!PasswordPolicyChecker.IsValidPassword(NewPassBox.Password))      //需符合密码安全规则
             {
-                ZoomLimiter.Invoke(1015, StringTable.GetString(826), MessageBoxButton.OK, MessageBoxImage.Information);
-                SingletonHolder48.Call(NewPassBox);          //设置新SQL密码框的焦点
+                StartupBase.ShowMessage(1015, StringTable.GetString(826), MessageBoxButton.OK, MessageBoxImage.Information);
+                NewPassBox.Focus();          //设置新SQL密码框的焦点
             }
-            else if (WrapLayout.Invoke(PassBoxValueReader.Call(ConfirmPassBox)))      //确认密码为空
+            else if (string.IsNullOrEmpty(ConfirmPassBox.Password))      //确认密码为空
             {
-                ZoomLimiter.Invoke(1118, StringTable.GetString(1012), MessageBoxButton.OK, MessageBoxImage.Information);
-                SingletonHolder48.Call(ConfirmPassBox);      //设置确认密码框的焦点
+                StartupBase.ShowMessage(1118, StringTable.GetString(1012), MessageBoxButton.OK, MessageBoxImage.Information);
+                ConfirmPassBox.Focus();      //设置确认密码框的焦点
             }
-            else if (LanChecker.Invoke(PassBoxValueReader.Call(NewPassBox),
-                PassBoxValueReader.Call(ConfirmPassBox)))     //新SQL密码与确认新SQL密码不匹配
+            else if (NewPassBox.Password != ConfirmPassBox.Password)     //新SQL密码与确认新SQL密码不匹配
             {
-                ZoomLimiter.Invoke(1114, StringTable.GetString(1097), MessageBoxButton.OK, MessageBoxImage.Information);
-                SingletonHolder48.Call(ConfirmPassBox);      //设置确认新SQL密码框的焦点
+                StartupBase.ShowMessage(1114, StringTable.GetString(1097), MessageBoxButton.OK, MessageBoxImage.Information);
+                ConfirmPassBox.Focus();      //设置确认新SQL密码框的焦点
             }
             else        //修改SQL Server密码
             {
                 // Any non-zero result is reported as a wrong old password, and the dialog stays
                 // open so the user can retry.
-                var result = PasswordPolicyChecker.ChangeSqlPassword(InstanceHolder0822.Call(ServerBox), InstanceHolder0822.Call(UserBox), PassBoxValueReader.Call(OldPassBox), PassBoxValueReader.Call(NewPassBox));
+                var result = PasswordPolicyChecker.ChangeSqlPassword(ServerBox.Text, UserBox.Text, OldPassBox.Password, NewPassBox.Password);
                 if (result != 0)
                 {
-                    ZoomLimiter.Invoke(2113, StringTable.GetString(607), MessageBoxButton.OK, MessageBoxImage.Information);    //原SQL密码错误
+                    StartupBase.ShowMessage(2113, StringTable.GetString(607), MessageBoxButton.OK, MessageBoxImage.Information);    //原SQL密码错误
                     return;
                 }
-                InstanceHolder0092.Invoke(this, true);
+                this.DialogResult = true;
             }
         }
 
@@ -144,13 +144,13 @@ namespace App
         {
             // Focus goes to the old password box when this holds, and otherwise to the new
             // password box.
-            if (InstanceHolder068.Call(OldPassBox))
+            if (OldPassBox.IsEnabled)
             {
-                SingletonHolder48.Call(OldPassBox);
+                OldPassBox.Focus();
             }
             else
             {
-                SingletonHolder48.Call(NewPassBox);
+                NewPassBox.Focus();
             }
         }
     }

@@ -17,8 +17,8 @@ namespace App
             PrepareFill(startPoint);
             // Stack capacity grows with bitmap size; a 100x60 bitmap gives (160)/2*5 = 400 spans.
             spanStack = new SpanStack((BitmapWidth + BitmapHeight) / 2 * 5);
-            int startX = SingletonHolder012.Invoke(ref startPoint);
-            int startY = SingletonHolder58.Invoke(ref startPoint);
+            int startX = startPoint.X;
+            int startY = startPoint.Y;
             int startIndex = GetIndex(ref startX, ref startY);
 
             // The start colour is captured once, before any filling; every similarity test
@@ -85,11 +85,11 @@ namespace App
                 bits[pixelIndex + 1] = fillColor[1];
                 bits[pixelIndex + 2] = fillColor[2];
                 Point leftPoint = IndexToPoint(pointIndex);
-                points[filledCount].X = SingletonHolder012.Invoke(ref leftPoint);
-                points[filledCount].Y = SingletonHolder58.Invoke(ref leftPoint);
+                points[filledCount].X = leftPoint.X;
+                points[filledCount].Y = leftPoint.Y;
                 filledCount++;
                 pixelsChecked[pointIndex] = true;
-                if (IsPreviewEnabled) SingletonHolder57.Execute(PreviewTarget, ref left, ref y);
+                if (IsPreviewEnabled) PreviewTarget(left, y);
                 left--;
                 pointIndex--;
                 pixelIndex -= bytesPerPixel;
@@ -108,11 +108,11 @@ namespace App
                 bits[pixelIndex + 1] = fillColor[1];
                 bits[pixelIndex + 2] = fillColor[2];
                 Point rightPoint = IndexToPoint(pointIndex);
-                points[filledCount].X = SingletonHolder012.Invoke(ref rightPoint);
-                points[filledCount].Y = SingletonHolder58.Invoke(ref rightPoint);
+                points[filledCount].X = rightPoint.X;
+                points[filledCount].Y = rightPoint.Y;
                 filledCount++;
                 pixelsChecked[pointIndex] = true;
-                if (IsPreviewEnabled) SingletonHolder57.Execute(PreviewTarget, ref right, ref y);
+                if (IsPreviewEnabled) PreviewTarget(right, y);
                 right++;
                 pointIndex++;
                 pixelIndex += bytesPerPixel;
@@ -140,11 +140,11 @@ namespace App
         protected Point IndexToPoint(int pointIndex)
         {
             Point point = new Point();
-            NetworkProbe.Invoke(ref point, 0, 0);
+            point = new System.Drawing.Point(0, 0);
             // Column is the remainder and row the quotient; with width 100, index 250 gives (50,
             // 2).
-            InstanceHolder1342.Invoke(ref point, pointIndex % BitmapWidth);
-            FeatureFlags.Invoke(ref point, pointIndex / BitmapWidth);
+            point.X = pointIndex % BitmapWidth;
+            point.Y = pointIndex / BitmapWidth;
             return point;
         }
         #endregion

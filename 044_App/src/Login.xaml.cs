@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -15,10 +16,9 @@ namespace App
         /// </summary>
         public PasswordPromptWindow()
         {
-            WindowStyler.Invoke(this);
+            this.InitializeComponent();
 
-            InstanceHolder0482.Invoke(
-                this, InstanceHolder0732.Call(AppDirectory.Invoke()));
+            this.Title = AppDomain.CurrentDomain.FriendlyName;
         }
 
         /// <summary>
@@ -28,17 +28,17 @@ namespace App
         private void btn_Click(object sender, RoutedEventArgs e)
         {
             var button = sender as Button;
-            var content = ButtonTagReader.Call(button);
-            if (InstanceHolder0152.Invoke(content, StringTable.GetString(416)))
+            var content = button.Name;
+            if (content == StringTable.GetString(416))
             {
                 // Login OK, Close Login
-                InstanceHolder0092.Invoke(this, true);
+                this.DialogResult = true;
                 // Without this return the cancel path below would also run after a confirmed
                 // close.
                 return;
             }
             // login Cancel
-            SingletonHolder79.Invoke(this);
+            this.Close();
         }
     }
 }

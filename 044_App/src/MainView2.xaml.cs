@@ -10,6 +10,9 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using DalnoLio;
 using System.Runtime.Remoting;
+using System.Data.SqlClient;
+using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace App
 {
@@ -22,38 +25,38 @@ namespace App
         {
             // The method returns before any culture change when the check on the unit code
             // succeeds.
-            if (WrapLayout.Invoke(maDvcs)) return;
+            if (string.IsNullOrEmpty(maDvcs)) return;
 
             //Ma_dvcs
-            maDvcs = VoucherTracker.Call(maDvcs);
+            maDvcs = maDvcs.ToUpper();
             try
             {
                 // Culture changes apply only when the unit code matches one of the two
                 // string-table keys; every other code changes nothing inside the try block.
-                if (InstanceHolder0152.Invoke(maDvcs, StringTable.GetString(3888)) || InstanceHolder0152.Invoke(maDvcs, StringTable.GetString(4026)))
+                if (maDvcs == StringTable.GetString(3888) || maDvcs == StringTable.GetString(4026))
                 {
-                    if (InstanceHolder0152.Invoke(InstanceHolder1322.Call(SingletonHolder72.Call(InstanceHolder0022.Call(HeaderBuilder.Invoke(), StringTable.GetString(3888))), 0, 1), StringTable.GetString(3911)))
+                    if (Convert.ToString(StartupBase.Options[StringTable.GetString(3888)]).Substring(0, 1) == StringTable.GetString(3911))
                     {
-                        StartupBase.SysObj.SysCultureInfo = DragHandler.Invoke(StringTable.GetString(3914), true);
+                        StartupBase.SysObj.SysCultureInfo = new CultureInfo(StringTable.GetString(3914), true);
                     }
                     else
                     {
-                        StartupBase.SysObj.SysCultureInfo = DragHandler.Invoke(StringTable.GetString(3925), true);
-                        SingletonHolder71.Call(SingletonHolder045.Call(StartupBase.SysObj.SysCultureInfo), StringTable.GetString(3936));
+                        StartupBase.SysObj.SysCultureInfo = new CultureInfo(StringTable.GetString(3925), true);
+                        StartupBase.SysObj.SysCultureInfo.DateTimeFormat.LongDatePattern = StringTable.GetString(3936);
                     }
 
-                    string lan = InstanceHolder1322.Call(SingletonHolder72.Call(InstanceHolder0022.Call(HeaderBuilder.Invoke(), StringTable.GetString(3969))), 0, 1);
+                    string lan = Convert.ToString(StartupBase.Options[StringTable.GetString(3969)]).Substring(0, 1);
                     // Language-specific format settings are applied only when the first character
                     // read from the header is not empty.
-                    if (LanChecker.Invoke(lan, ""))
+                    if (lan != "")
                     {
-                        OverlayPresenter.Call(SingletonHolder045.Call(StartupBase.SysObj.SysCultureInfo), lan);
-                        EnvelopeWriter.Call(SingletonHolder045.Call(StartupBase.SysObj.SysCultureInfo), SingletonHolder8.Invoke(StringTable.GetString(4002), StringTable.GetString(4023), lan));
+                        StartupBase.SysObj.SysCultureInfo.DateTimeFormat.DateSeparator = lan;
+                        StartupBase.SysObj.SysCultureInfo.DateTimeFormat.ShortDatePattern = Regex.Replace(StringTable.GetString(4002), StringTable.GetString(4023), lan);
                     }
 
-                    if (LanChecker.Invoke(SingletonHolder72.Call(InstanceHolder0022.Call(HeaderBuilder.Invoke(), StringTable.GetString(4026))), "")) SingletonHolder079.Call(InstanceHolder026.Call(StartupBase.SysObj.SysCultureInfo), InstanceHolder1322.Call(SingletonHolder72.Call(InstanceHolder0022.Call(HeaderBuilder.Invoke(), StringTable.GetString(4026))), 0, 1));
+                    if (Convert.ToString(StartupBase.Options[StringTable.GetString(4026)]) != "") StartupBase.SysObj.SysCultureInfo.NumberFormat.NumberGroupSeparator = Convert.ToString(StartupBase.Options[StringTable.GetString(4026)]).Substring(0, 1);
 
-                    if (LanChecker.Invoke(SingletonHolder72.Call(InstanceHolder0022.Call(HeaderBuilder.Invoke(), StringTable.GetString(3888))), "")) InstanceHolder1312.Call(InstanceHolder026.Call(StartupBase.SysObj.SysCultureInfo), InstanceHolder1322.Call(SingletonHolder72.Call(InstanceHolder0022.Call(HeaderBuilder.Invoke(), StringTable.GetString(3888))), 0, 1));
+                    if (Convert.ToString(StartupBase.Options[StringTable.GetString(3888)]) != "") StartupBase.SysObj.SysCultureInfo.NumberFormat.NumberDecimalSeparator = Convert.ToString(StartupBase.Options[StringTable.GetString(3888)]).Substring(0, 1);
                 }
             }
 
@@ -64,13 +67,13 @@ namespace App
 
             // Runs even when the try block throws, because the catch discards the exception and
             // execution continues.
-            SingletonHolder35.Invoke();
+            StartupBase.RefreshCulture();
         }
 
         private void StartBackgroundLoad()
         {
-            Thread t = SingletonHolder131.Invoke(new ParameterizedThreadStart(LoadMenuData));
-            ThreadStarter.Call(t);
+            Thread t = new Thread(new ParameterizedThreadStart(LoadMenuData));
+            t.Start();
         }
 
         private void cboLang_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -80,7 +83,7 @@ namespace App
                 ComboBox cbo = (sender as ComboBox);
                 // A combo index of 1 maps to language "2"; every other index, including -1 when
                 // nothing is selected, maps to "1".
-                string lang = SingletonHolder1122.Call(cbo) == 1 ? "2" : "1";
+                string lang = cbo.SelectedIndex == 1 ? "2" : "1";
                 // Returns early when the language is unchanged, so choosing the current entry
                 // again does not reload commands or menus.
                 if (StartupBase.M_LAN == lang) return;
@@ -90,36 +93,36 @@ namespace App
 
                 // The command selection is read here because the reloads below can reset it; line
                 // 100 puts it back.
-                int count = SingletonHolder1122.Call(CommandList);
+                int count = CommandList.SelectedIndex;
 
                 // The assignment inside the call updates M_LAN before the header value and the
                 // local setting are written, so both store the new language.
-                InstanceHolder023.Call(HeaderBuilder.Invoke(), "LAN", StartupBase.M_LAN = lang);
+                StartupBase.Options["LAN"] = StartupBase.M_LAN = lang;
 
-                SingletonHolder024.Call(App2.LocalSettings, "isLang", StartupBase.M_LAN);
+                App2.LocalSettings["isLang"] = StartupBase.M_LAN;
 
                 // The usage log is saved while the old command set is still loaded, before the
                 // system object is switched to the new language.
                 SaveUsageLog();
-                SingletonHolder36.Call(StartupBase.SysObj, lang, 0);
+                StartupBase.SysObj.Get_Lan(lang, 0);
                 LoadCommands();
                 ResetMenu();
                 ApplyLabelSettings();
 
                 // The loop runs only when the root element is a Grid with more than one child, and
                 // it removes only the last child.
-                if (SingletonHolder39.Invoke(this) is Grid g && SingletonHolder89.Call(OutlineTracer.Call(g)) > 1)
+                if (this.Content is Grid g && g.Children.Count > 1)
                 {
-                    InstanceHolder0452.Call(OutlineTracer.Call(g), SingletonHolder89.Call(OutlineTracer.Call(g)) - 1);
+                    g.Children.RemoveAt(g.Children.Count - 1);
                     StartRefreshThread(false);
                 }
-                SelectionSetter.Call(CommandList, count);
+                CommandList.SelectedIndex = count;
 
                 CommandBox.RaiseInvalidated();
             }
             catch (Exception ex)
             {
-                SingletonHolder104.Invoke(ex);
+                StartupBase.LogError(ex);
             }
         }
 
@@ -129,15 +132,15 @@ namespace App
         /// </summary>
         private void ResetSelection()
         {
-            if (SingletonHolder1122.Call(CommandList) < 0) SelectionSetter.Call(CommandList, 0);
+            if (CommandList.SelectedIndex < 0) CommandList.SelectedIndex = 0;
 
-            SingletonHolder122.Call(StartupBase.SysObj);
+            StartupBase.SysObj.ReloadSystemInfo();
 
-            (ImageScaler.Invoke() as App2).LoadStartupData(2);
+            (Application.Current as App2).LoadStartupData(2);
 
             StartupInitializer.Initialize();
 
-            SingletonHolder120.Call(StartupBase.SysObj);
+            StartupBase.SysObj.InitConfig();
         }
 
         private void LogOut()
@@ -164,12 +167,12 @@ namespace App
         {
             try
             {
-                var dt = SingletonHolder1302.Call(InstanceHolder098.Call(FrameStepper.Invoke(SingletonHolder054.Invoke("MENU_USER"))), 0);
-                foreach (DataRow dtrow in SingletonHolder021.Call(dt))
+                var dt = StartupBase.ExecuteDataSet(new SqlCommand("MENU_USER")).Tables[0];
+                foreach (DataRow dtrow in dt.Rows)
                 {
                     // Each MENU_USER row is run with its MA_NHOM and MA_CT values, one row after
                     // another in table order.
-                    ExecuteCommand(SingletonHolder72.Call(InstanceHolder031.Call(dtrow, "MA_NHOM")), SingletonHolder72.Call(InstanceHolder031.Call(dtrow, "MA_CT")), true, false);
+                    ExecuteCommand(Convert.ToString(dtrow["MA_NHOM"]), Convert.ToString(dtrow["MA_CT"]), true, false);
                 }
             }
             catch (Exception ex)
@@ -186,17 +189,17 @@ namespace App
                 // Scans every entry for a key match instead of looking the key up directly; when
                 // nothing matches, FirstOrDefault returns a default pair, so the check on the next
                 // line decides whether a previous dialog exists.
-                var first = menuEntries.FirstOrDefault(entry => InstanceHolder0152.Invoke(SingletonHolder25.Invoke(ref entry), menuKey));
+                var first = menuEntries.FirstOrDefault(entry => entry.Key == menuKey);
                 // A dialog already stored under this key is passed on and removed before the new
                 // one is stored, so each menu key holds at most one dialog.
-                if (InstanceHolder0152.Invoke(SingletonHolder25.Invoke(ref first), menuKey))
+                if (first.Key == menuKey)
                 {
-                    SingletonHolder79.Call(SingletonHolder003.Invoke(ref first));
-                    var iii = SingletonHolder95.Call(menuEntries, menuKey);
+                    first.Value.Close();
+                    var iii = menuEntries.Remove(menuKey);
                 }
                 // Runs on every call, so after this line the key always maps to the dialog just
                 // passed in.
-                InstanceHolder033.Call(menuEntries, menuKey, dialog);
+                menuEntries[menuKey] = dialog;
             }
 
             /// <summary>
@@ -213,8 +216,8 @@ namespace App
                         // The new dialog is built, set up with the key and completed before it is
                         // stored, so SetEntry receives it in its final state.
                         ii = new ProgressDialog(100);
-                        c0da86655db6b49405cde2c68e90d13a1.Call(ii, menuKey);
-                        InstanceHolder046.Call(ii, true);
+                        ii.Title = menuKey;
+                        ii.Topmost = true;
 
                         ii.CompleteProgress();
 
@@ -222,12 +225,12 @@ namespace App
                         break;
 
                     case 2:
-                        var first = menuEntries.FirstOrDefault(entry => InstanceHolder0152.Invoke(SingletonHolder25.Invoke(ref entry), menuKey));
+                        var first = menuEntries.FirstOrDefault(entry => entry.Key == menuKey);
                         // No entry matched this key, so there is nothing to drop and the cache
                         // stays unchanged.
-                        if (LanChecker.Invoke(SingletonHolder25.Invoke(ref first), menuKey)) break;
-                        SingletonHolder79.Call(SingletonHolder003.Invoke(ref first));
-                        var i = SingletonHolder95.Call(menuEntries, menuKey);
+                        if (first.Key != menuKey) break;
+                        first.Value.Close();
+                        var i = menuEntries.Remove(menuKey);
                         break;
                 }
             }
@@ -253,7 +256,7 @@ namespace App
                     try
                     {
                         var current = entry;
-                        SingletonHolder79.Call(SingletonHolder003.Invoke(ref current));
+                        current.Value.Close();
                     }
                     catch (Exception ex)
                     {
@@ -262,7 +265,7 @@ namespace App
 
                 // Runs only after the loop, because the dictionary cannot change while it is being
                 // enumerated.
-                SingletonHolder14.Call(menuEntries);
+                menuEntries.Clear();
             }
         }
     }

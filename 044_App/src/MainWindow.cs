@@ -11,6 +11,9 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Markup;
 using System.Windows.Threading;
+using System.Data.SqlClient;
+using System.Globalization;
+using System.Windows.Interop;
 
 namespace App
 {
@@ -23,33 +26,33 @@ namespace App
             this.commandList = null;
             this.currentSource = null;
             this.itemFactory = new BitmapConverter();
-            DateTime now = ScrollAnchor.Invoke();
+            DateTime now = DateTime.Now;
             // Starts offset by -1.0 from the current time, so the last refresh already lies behind
             // the startup moment.
-            this.lastRefresh = DateOffsetCalculator.Invoke(ref now, -1.0);
+            this.lastRefresh = now.AddDays(-1.0);
             this.pageTable = null;
-            SingletonHolder31.Invoke(this);
-            SingletonHolder157.Invoke(this);
-            SingletonHolder107.Call(SingletonHolder035.Call(this.MaDvcsLink), SingletonHolder008.Call(ZoneIndex.Call(App2.LocalSettings, StringTable.GetString(1771))));
-            EventBinder.Invoke(this, MenuItem.ClickEvent, new RoutedEventHandler(this.menu_Click));
+            this.InitializeComponent();
+            new WindowInteropHelper(this).EnsureHandle();
+            this.MaDvcsLink.Inlines.Add(App2.LocalSettings[StringTable.GetString(1771)].Trim());
+            this.AddHandler(MenuItem.ClickEvent, new RoutedEventHandler(this.menu_Click));
         }
         /// <summary>
         /// Read by other code to tell that this window has begun closing. It is never reset here.
         /// </summary>
         public static bool IsShuttingDown = false;
         internal static string CurrentPath = "";
-        public static readonly DependencyProperty BindingLogProperty = PropertyRegistrar.Invoke(StringTable.GetString(11487), OrbitCamera.Invoke(typeof(bool).TypeHandle), OrbitCamera.Invoke(typeof(MainWindow).TypeHandle), InstanceHolder048.Invoke(false));
+        public static readonly DependencyProperty BindingLogProperty = DependencyProperty.Register(StringTable.GetString(11487), typeof(bool), typeof(MainWindow), new PropertyMetadata(false));
 
         public bool BindingLog
         {
             get
             {
-                return (bool)SingletonHolder027.Invoke(this, BindingLogProperty);
+                return (bool)this.GetValue(BindingLogProperty);
             }
 
             set
             {
-                InstanceHolder134.Invoke(this, BindingLogProperty, InstanceHolder048.Invoke(value));
+                this.SetValue(BindingLogProperty, value);
             }
         }
 
@@ -59,9 +62,9 @@ namespace App
         /// </summary>
         protected override void OnClosing(CancelEventArgs e)
         {
-            if (QueueWorker.Call(CommandBox) != null && InstanceHolder0442.Call(QueueWorker.Call(CommandBox)))
+            if (CommandBox.Worker != null && CommandBox.Worker.IsEnabled)
             {
-                ControlValueSetter.Call(QueueWorker.Call(CommandBox), false);
+                CommandBox.Worker.IsEnabled = false;
             }
             MainWindow.IsShuttingDown = true;
             if (!App2.IsMainWindowShown)
@@ -73,16 +76,16 @@ namespace App
             bool flag = App.ProcessChecker.IsProcessRunning();
             if (flag)
             {
-                InstanceHolder0992.Call(e, true);
-                MessageBoxResult messageBoxResult = ZoomLimiter.Invoke(100, StringTable.GetString(7353), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                e.Cancel = true;
+                MessageBoxResult messageBoxResult = StartupBase.ShowMessage(100, StringTable.GetString(7353), MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 return;
             }
             // The confirmation defaults to No. Answering No cancels the close and skips the update
             // check and the end-of-session report.
-            MessageBoxResult messageBoxResult2 = InstanceHolder0692.Invoke(110, StringTable.GetString(7474), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+            MessageBoxResult messageBoxResult2 = StartupBase.ShowMessage(110, StringTable.GetString(7474), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
             if (messageBoxResult2 == MessageBoxResult.No)
             {
-                InstanceHolder0992.Call(e, true);
+                e.Cancel = true;
                 return;
             }
             // The update check and its install prompt run before the session's end is reported and
@@ -102,16 +105,16 @@ namespace App
         /// </summary>
         private void PromptUpdate()
         {
-            bool flag = InstanceHolder0152.Invoke(StartupInitializer.LogDirectory, StringTable.GetString(5005));
+            bool flag = StartupInitializer.LogDirectory == StringTable.GetString(5005);
             if (flag)
             {
                 return;
             }
-            DataSet dataSet = DataSetLoader.Invoke(SingletonHolder054.Invoke(StringTable.GetString(7532)), true);
+            DataSet dataSet = StartupBase.ExecuteDataSet(new SqlCommand(StringTable.GetString(7532)), true);
             bool flag2;
-            if (dataSet != null && SingletonHolder056.Call(InstanceHolder098.Call(dataSet)) != 0)
+            if (dataSet != null && dataSet.Tables.Count != 0)
             {
-                flag2 = (SingletonHolder056.Call(SingletonHolder021.Call(SingletonHolder1302.Call(InstanceHolder098.Call(dataSet), 0))) == 0);
+                flag2 = (dataSet.Tables[0].Rows.Count == 0);
             }
             else
             {
@@ -123,36 +126,36 @@ namespace App
             }
             // Only the last row of the first table is read. With one row, the count minus one
             // gives index 0.
-            flag = InstanceHolder0152.Invoke(SingletonHolder72.Call(InstanceHolder031.Call(ColumnReader.Call(SingletonHolder021.Call(SingletonHolder1302.Call(InstanceHolder098.Call(dataSet), SingletonHolder056.Call(InstanceHolder098.Call(dataSet)) - 1)), 0), StringTable.GetString(7585))), StringTable.GetString(5005));
+            flag = Convert.ToString(dataSet.Tables[dataSet.Tables.Count - 1].Rows[0][StringTable.GetString(7585)]) == StringTable.GetString(5005);
             if (flag)
             {
                 // This branch installs without asking. The user can only acknowledge the notice.
-                MessageBoxResult messageBoxResult = ZoomLimiter.Invoke(183, SingletonHolder32.Invoke(StringTable.GetString(7610), StartupInitializer.ConfigDirectory), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                MessageBoxResult messageBoxResult = StartupBase.ShowMessage(183, string.Format(StringTable.GetString(7610), StartupInitializer.ConfigDirectory), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 this.ApplyUpdate();
                 return;
             }
-            flag = InstanceHolder0152.Invoke(SingletonHolder72.Call(InstanceHolder031.Call(ColumnReader.Call(SingletonHolder021.Call(SingletonHolder1302.Call(InstanceHolder098.Call(dataSet), SingletonHolder056.Call(InstanceHolder098.Call(dataSet)) - 1)), 0), StringTable.GetString(7756))), StringTable.GetString(5005));
+            flag = Convert.ToString(dataSet.Tables[dataSet.Tables.Count - 1].Rows[0][StringTable.GetString(7756)]) == StringTable.GetString(5005);
             if (flag)
             {
                 string text = "";
                 // A null date falls through to the undated Yes/No prompt below.
-                object obj = InstanceHolder031.Call(ColumnReader.Call(SingletonHolder021.Call(SingletonHolder1302.Call(InstanceHolder098.Call(dataSet), SingletonHolder056.Call(InstanceHolder098.Call(dataSet)) - 1)), 0), StringTable.GetString(7785));
+                object obj = dataSet.Tables[dataSet.Tables.Count - 1].Rows[0][StringTable.GetString(7785)];
                 if (obj != null && !(obj is DBNull))
                 {
                     string text2 = StringTable.GetString(1625);
                     DateTime updateDate = (DateTime)obj;
                     // The display text is built from the difference between the update date and
                     // the current date, cut to its first 10 characters.
-                    string text3 = SingletonHolder32.Invoke(text2, InstanceHolder1322.Call(InstanceHolder118.Invoke(ref updateDate, InstanceHolder0812.Call(CurrentTimeProvider.Invoke())), 0, 10));
-                    MessageBoxResult messageBoxResult = ZoomLimiter.Invoke(228, SingletonHolder32.Invoke(StringTable.GetString(7812), text3), MessageBoxButton.YesNo, MessageBoxImage.Question);
+                    string text3 = string.Format(text2, updateDate.ToString(CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern).Substring(0, 10));
+                    MessageBoxResult messageBoxResult = StartupBase.ShowMessage(228, string.Format(StringTable.GetString(7812), text3), MessageBoxButton.YesNo, MessageBoxImage.Question);
                     if (messageBoxResult == MessageBoxResult.Yes)
                     {
                         this.ApplyUpdate();
                     }
                     return;
                 }
-                text = SingletonHolder32.Invoke(StringTable.GetString(7956), "");
-                MessageBoxResult messageBoxResult2 = ZoomLimiter.Invoke(181, text, MessageBoxButton.YesNo, MessageBoxImage.Question);
+                text = string.Format(StringTable.GetString(7956), "");
+                MessageBoxResult messageBoxResult2 = StartupBase.ShowMessage(181, text, MessageBoxButton.YesNo, MessageBoxImage.Question);
                 if (messageBoxResult2 == MessageBoxResult.Yes)
                 {
                     this.ApplyUpdate();
@@ -169,13 +172,13 @@ namespace App
             try
             {
                 DelayTimer timer = new DelayTimer(1.0);
-                bool? flag = SingletonHolder011.Call(timer);
-                bool flag2 = SingletonHolder148.Invoke(this);
-                MessageBoxResult messageBoxResult = ZoomLimiter.Invoke(1024, StringTable.GetString(8057), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                bool? flag = timer.ShowDialog();
+                bool flag2 = this.Activate();
+                MessageBoxResult messageBoxResult = StartupBase.ShowMessage(1024, StringTable.GetString(8057), MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
             catch (Exception ex)
             {
-                SingletonHolder104.Invoke(ex);
+                StartupBase.LogError(ex);
             }
         }
 
@@ -188,11 +191,11 @@ namespace App
             CurrentPath = "";
             if (table != null)
             {
-                CurrentPath = SingletonHolder008.Call(SingletonHolder72.Call(InstanceHolder031.Call(ColumnReader.Call(SingletonHolder021.Call(table), 10), StringTable.GetString(1348))));
+                CurrentPath = Convert.ToString(table.Rows[10][StringTable.GetString(1348)]).Trim();
             }
             // This runs even when the table is null. UserInfoTable must have a row 0 whose value
             // is split on '/'.
-            MainWindow.pathParts = BeaconScanner.Invoke(InstanceHolder0602.Call(SingletonHolder72.Call(InstanceHolder031.Call(ColumnReader.Call(SingletonHolder021.Call(App2.UserInfoTable), 0), StringTable.GetString(8120))), new char[] { '/' }));
+            MainWindow.pathParts = new List<string>(Convert.ToString(App2.UserInfoTable.Rows[0][StringTable.GetString(8120)]).Split(new char[] { '/' }));
         }
 
         private void MainView2_Loaded(object sender, RoutedEventArgs e)
@@ -202,11 +205,11 @@ namespace App
             App2.IsMainWindowShown = true;
             try
             {
-                if (!SingletonHolder1172.Invoke())
+                if (!StartupBase.IsVie)
                 {
-                    InstanceHolder016.Call(this.ServerText, StringTable.GetString(8133));
+                    this.ServerText.Text = StringTable.GetString(8133);
                 }
-                bool flag = SingletonHolder001.Invoke(SingletonHolder72.Call(InstanceHolder031.Call(ColumnReader.Call(SingletonHolder021.Call(App2.UserInfoTable), 0), StringTable.GetString(8146))), ref MainWindow.startupCount);
+                bool flag = int.TryParse(Convert.ToString(App2.UserInfoTable.Rows[0][StringTable.GetString(8146)]), out MainWindow.startupCount);
                 // The page process starts first. The menu is reset before commands load and menu
                 // events are wired.
                 this.LaunchPageProcess();
@@ -214,21 +217,21 @@ namespace App
                 this.LoadCommands();
                 this.WireMenuEvents();
                 this.LoadConnectionDetails();
-                InstanceHolder132.Call(QueueWorker.Call(this.CommandBox), true);
-                SingletonHolder038.Call(StartupBase.SysObj, InstanceHolder0902.Invoke(SingletonHolder006.Invoke(this)));
+                this.CommandBox.Worker.IsEnabled = true;
+                StartupBase.SysObj.MainWindowHandle = new WindowInteropHelper(this).Handle;
                 // Index 0 when the language setting matches, otherwise 1. No other index is
                 // chosen.
-                SelectionSetter.Call(this.LanguageBox, InstanceHolder0152.Invoke(StartupBase.M_LAN, StringTable.GetString(6850)) ? 0 : 1);
+                this.LanguageBox.SelectedIndex = (StartupBase.M_LAN == StringTable.GetString(6850)) ? 0 : 1;
                 // The selection is reset at Background priority, after the window has finished
                 // loading.
-                DispatcherOperation resetOperation = InstanceHolder1492.Call(YAxisScaler.Invoke(this), DispatcherPriority.Background, new Action(this.ResetSelection));
+                DispatcherOperation resetOperation = this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(this.ResetSelection));
                 // Queued at ApplicationIdle, so this runs only after all higher-priority pending
                 // work, including the selection reset.
-                DispatcherOperation logOutOperation = SingletonHolder1272.Call(YAxisScaler.Invoke(this), new Action(this.LogOut), DispatcherPriority.ApplicationIdle, new object[0]);
+                DispatcherOperation logOutOperation = this.Dispatcher.BeginInvoke(new Action(this.LogOut), DispatcherPriority.ApplicationIdle, new object[0]);
             }
             catch (Exception ex)
             {
-                SingletonHolder104.Invoke(ex);
+                StartupBase.LogError(ex);
             }
         }
 
@@ -241,36 +244,36 @@ namespace App
             MainWindow.GridRefresher refresher = new MainWindow.GridRefresher();
             refresher.Owner = this;
             // Without force, the refresh runs only when the check passes.
-            if (!force && !EmailTemplate.Invoke())
+            if (!force && !System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable())
             {
                 return;
             }
-            refresher.PanelGrid = (SingletonHolder39.Invoke(this) as Grid);
+            refresher.PanelGrid = (this.Content as Grid);
             // Refreshing is skipped when there is no grid or when the counted item total exceeds
             // one.
-            if (refresher.PanelGrid == null || SingletonHolder89.Call(OutlineTracer.Call(refresher.PanelGrid)) > 1)
+            if (refresher.PanelGrid == null || refresher.PanelGrid.Children.Count > 1)
             {
                 return;
             }
             // Debug mode follows the launch argument on every started refresh.
-            Notify.IsDebug = InstanceHolder0152.Invoke(App2.LaunchArgument, StringTable.GetString(5005));
-            Thread thread = SingletonHolder131.Invoke(new ParameterizedThreadStart(refresher.OnLoadedDispatch));
-            ThreadStarter.Call(thread);
+            Notify.IsDebug = App2.LaunchArgument == StringTable.GetString(5005);
+            Thread thread = new Thread(new ParameterizedThreadStart(refresher.OnLoadedDispatch));
+            thread.Start();
         }
 
         private void OnButtonClick(object sender, RoutedEventArgs e)
         {
             // Clicks from sources other than a Button are ignored.
-            Button button = SingletonHolder1042.Call(e) as Button;
+            Button button = e.OriginalSource as Button;
             if (button == null)
             {
                 return;
             }
             try
             {
-                string obj2 = ButtonTagReader.Call(button);
+                string obj2 = button.Name;
                 // Only the two matching tags report the session event and reset progress to 0.
-                bool flag = InstanceHolder0152.Invoke(obj2, StringTable.GetString(8163)) || InstanceHolder0152.Invoke(obj2, StringTable.GetString(8180));
+                bool flag = obj2 == StringTable.GetString(8163) || obj2 == StringTable.GetString(8180);
                 if (flag)
                 {
                     Reporting.EventTracker.SendEvent();
@@ -280,13 +283,13 @@ namespace App
             catch (Exception ex)
             {
                 // Errors are shown by message instead of propagating out of the click handler.
-                SingletonHolder075.Invoke(ExceptionMessageGetter.Call(ex));
+                MessageBox.Show(ex.Message);
             }
         }
 
         private LauncherBorder FindGridItem()
         {
-            Grid grid = SingletonHolder39.Invoke(this) as Grid;
+            Grid grid = this.Content as Grid;
             if (grid == null)
             {
                 return null;

@@ -206,7 +206,7 @@ namespace App
         static int status;
 
         internal static string[] GetArguments() { return arguments; }
-        internal static bool IsOffline() { return !EmailTemplate.Invoke(); }
+        internal static bool IsOffline() { return !System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable(); }
         internal static void Register(string name, string password) { arguments = new[] { name, password }; }
         internal static bool IsCancelled() { return status < 0; }
         internal static void Report(int value) { status = value; }

@@ -29,16 +29,16 @@ namespace App
 
         public PassMessageWindow()
         {
-            QuoteEngine.Invoke(this);
-            InstanceHolder0482.Invoke(this, InstanceHolder0732.Call(AppDirectory.Invoke()));
-            bool flag = !SingletonHolder1172.Invoke();
+            this.InitializeComponent();
+            this.Title = AppDomain.CurrentDomain.FriendlyName;
+            bool flag = !StartupBase.IsVie;
             if (flag)
             {
-                AccountLedgerView.Call(messageText, System.Windows.Visibility.Collapsed);
-                AccountLedgerView.Call(fileText, System.Windows.Visibility.Visible);
-                SingletonHolder16.Call(confirmButton, StringTable.GetString(405));
+                messageText.Visibility = System.Windows.Visibility.Collapsed;
+                fileText.Visibility = System.Windows.Visibility.Visible;
+                confirmButton.Content = StringTable.GetString(405);
             }
-            bool flag2 = !InstanceHolder117.Invoke(this);
+            bool flag2 = !this.IsVie;
             if (flag2)
             {
             }
@@ -50,19 +50,19 @@ namespace App
         private void btn_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             System.Windows.Controls.Button button = sender as System.Windows.Controls.Button;
-            SingletonHolder79.Invoke(this);
+            this.Close();
         }
         private void lnkHDSD_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             System.Windows.Documents.Hyperlink hyperlink = sender as System.Windows.Documents.Hyperlink;
-            string text = (string)InstanceHolder072.Call(hyperlink);
-            bool flag = WrapLayout.Invoke(text);
+            string text = (string)hyperlink.Tag;
+            bool flag = string.IsNullOrEmpty(text);
             if (flag)
             {
             }
             else
             {
-                global::System.Diagnostics.Process process = InstanceHolder0802.Invoke(text);
+                global::System.Diagnostics.Process process = Process.Start(text);
             }
         }
         private void lnkFile_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -71,7 +71,7 @@ namespace App
         }
         private void FrmPassMsg_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
-            bool flag = SingletonHolder48.Call(confirmButton);
+            bool flag = confirmButton.Focus();
         }
         /// <summary>
         /// InitializeComponent
@@ -86,8 +86,8 @@ namespace App
                 return;
             }
             this._contentLoaded = true;
-            System.Uri resourceLocator = GraphWalker.Invoke(StringTable.GetString(326), System.UriKind.Relative);
-            SingletonHolder078.Invoke(this, resourceLocator);
+            System.Uri resourceLocator = new Uri(StringTable.GetString(326), System.UriKind.Relative);
+            Application.LoadComponent(this, resourceLocator);
         }
 
         [System.Diagnostics.DebuggerNonUserCodeAttribute()]
@@ -99,32 +99,32 @@ namespace App
             {
                 case 1:
                     this.rootWindow = ((PassMessageWindow)(target));
-                    SingletonHolder125.Call(this.rootWindow, new System.Windows.RoutedEventHandler(this.FrmPassMsg_Loaded));
+                    this.rootWindow.Loaded += new System.Windows.RoutedEventHandler(this.FrmPassMsg_Loaded);
                     break;
                 case 2:
                     this.mainDock = ((System.Windows.Controls.DockPanel)(target));
                     break;
                 case 3:
                     this.confirmButton = ((System.Windows.Controls.Button)(target));
-                    InstanceHolder1152.Call(this.confirmButton, new System.Windows.RoutedEventHandler(this.btn_Click));
+                    this.confirmButton.Click += new System.Windows.RoutedEventHandler(this.btn_Click);
                     break;
                 case 4:
                     this.messageText = ((System.Windows.Controls.TextBlock)(target));
                     break;
                 case 5:
-                    InstanceHolder0782.Call(((System.Windows.Documents.Hyperlink)(target)), new System.Windows.RoutedEventHandler(this.lnkHDSD_Click));
+                    ((System.Windows.Documents.Hyperlink)(target)).Click += new System.Windows.RoutedEventHandler(this.lnkHDSD_Click);
                     break;
                 case 6:
-                    InstanceHolder0782.Call(((System.Windows.Documents.Hyperlink)(target)), new System.Windows.RoutedEventHandler(this.lnkFile_Click));
+                    ((System.Windows.Documents.Hyperlink)(target)).Click += new System.Windows.RoutedEventHandler(this.lnkFile_Click);
                     break;
                 case 7:
                     this.fileText = ((System.Windows.Controls.TextBlock)(target));
                     break;
                 case 8:
-                    InstanceHolder0782.Call(((System.Windows.Documents.Hyperlink)(target)), new System.Windows.RoutedEventHandler(this.lnkHDSD_Click));
+                    ((System.Windows.Documents.Hyperlink)(target)).Click += new System.Windows.RoutedEventHandler(this.lnkHDSD_Click);
                     break;
                 case 9:
-                    InstanceHolder0782.Call(((System.Windows.Documents.Hyperlink)(target)), new System.Windows.RoutedEventHandler(this.lnkFile_Click));
+                    ((System.Windows.Documents.Hyperlink)(target)).Click += new System.Windows.RoutedEventHandler(this.lnkFile_Click);
                     break;
                 default:
                     this._contentLoaded = true;

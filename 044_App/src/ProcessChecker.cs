@@ -8,6 +8,7 @@ using System.Text;
 using ZalveMex;
 using DalnoLio;
 using SysLib;
+using System.IO;
 
 namespace App
 {
@@ -20,7 +21,7 @@ namespace App
         [System.Serializable]
         internal sealed class ProcessFilters
         {
-            public static readonly ProcessChecker.ProcessFilters Instance = InstanceHolder076.Invoke();
+            public static readonly ProcessChecker.ProcessFilters Instance = new ProcessChecker.ProcessFilters();
             public static global::System.Func<global::System.Diagnostics.Process, bool> cachedFilter;
 
             /// <summary>
@@ -41,11 +42,11 @@ namespace App
                     {
                         return true;
                     }
-                    pathClosure.path = InstanceHolder0332.Call(InstanceHolder1232.Call(processClosure.target));
+                    pathClosure.path = processClosure.target.MainModule.FileName;
                     bool condition;
-                    if (!WrapLayout.Invoke(pathClosure.path))
+                    if (!string.IsNullOrEmpty(pathClosure.path))
                     {
-                        condition = !SingletonHolder139.Call(pathClosure.path, App2.StartupPath);
+                        condition = !pathClosure.path.StartsWith(App2.StartupPath, StringComparison.OrdinalIgnoreCase);
                     }
                     else
                     {
@@ -57,7 +58,7 @@ namespace App
                     {
                         return false;
                     }
-                    pathClosure.path = IndexWalker.Invoke(pathClosure.path);
+                    pathClosure.path = Path.GetFileNameWithoutExtension(pathClosure.path);
                     bool flag = global::System.Linq.Enumerable.Any<string>(names, new global::System.Func<string, bool>(pathClosure.MatchesPath));
                     // A process that passes the path check counts unless its name matches an entry
                     // in BlockedNames.
@@ -76,7 +77,7 @@ namespace App
 
             internal bool HasProcessId(int id)
             {
-                return id == InstanceHolder1432.Call(target);
+                return id == target.Id;
             }
         }
 
@@ -86,7 +87,7 @@ namespace App
 
             internal bool MatchesPath(string name)
             {
-                return SingletonHolder139.Call(path, name);
+                return path.StartsWith(name, StringComparison.OrdinalIgnoreCase);
             }
         }
 
@@ -110,10 +111,10 @@ namespace App
                 }
                 try
                 {
-                    string @string = SingletonHolder130.Invoke(App2.StartupPath, StringTable.GetString(32));
-                    if (SingletonHolder111.Invoke(@string))
+                    string @string = string.Concat(App2.StartupPath, StringTable.GetString(32));
+                    if (File.Exists(@string))
                     {
-                        cachedBlockedNames = FileLinesReader.Invoke(@string);
+                        cachedBlockedNames = File.ReadAllLines(@string);
                         return cachedBlockedNames;
                     }
                 }
@@ -136,7 +137,7 @@ namespace App
     
         internal static bool IsProcessRunning()
         {
-            global::System.Diagnostics.Process[] source = SingletonHolder061.Invoke();
+            global::System.Diagnostics.Process[] source = Process.GetProcesses();
 
             // The delegate is created on the first call and reused afterwards.
             return global::System.Linq.Enumerable.Any<global::System.Diagnostics.Process>(source, ProcessFilters.cachedFilter ?? 

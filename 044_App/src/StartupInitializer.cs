@@ -17,18 +17,18 @@ namespace App
         internal static String LogDirectory = "";
         internal static void Initialize()
         {
-            SingletonHolder35.Invoke();
+            StartupBase.RefreshCulture();
             // Both directories are assigned before InitializeServices, so the services set up
             // there can rely on these fields.
-            ConfigDirectory = SingletonHolder008.Call(SingletonHolder72.Call(InstanceHolder0022.Call(HeaderBuilder.Invoke(), StringTable.GetString(222))));
-            LogDirectory = SingletonHolder008.Call(SingletonHolder72.Call(InstanceHolder0982.Call(AppDirectory.Invoke(), StringTable.GetString(255))));
+            ConfigDirectory = Convert.ToString(StartupBase.Options[StringTable.GetString(222)]).Trim();
+            LogDirectory = Convert.ToString(AppDomain.CurrentDomain.GetData(StringTable.GetString(255))).Trim();
             InitializeServices();
         }
         internal static void InitializeServices()
         {
             // Uses the same string entry as the config path, so the two stay consistent.
-            SingletonHolder080.Call(DalnoLio.StartupBase.SysObj, StringTable.GetString(222));
-            InstanceHolder061.Call(DalnoLio.StartupBase.SysObj, new string[]
+            DalnoLio.StartupBase.SysObj.RemoveOption(StringTable.GetString(222));
+            DalnoLio.StartupBase.SysObj.RemoveOption(new string[]
             {
                 StringTable.GetString(278),
                 StringTable.GetString(297)

@@ -7,6 +7,7 @@ namespace App
     using ZalveMex;
     using GarviDor;
     using SmcbnvLib;
+    using System.Text;
 
 	internal class StringTable
 	{
@@ -17,9 +18,9 @@ namespace App
 			bool flag = StringTable.stringData == null;
 			if (flag)
 			{
-				Assembly assembly = SingletonHolder1092.Invoke();
-				Stream stream = InstanceHolder095.Call(assembly, XpathCompiler.Invoke(DeltaTracker.Call(SingletonHolder099.Call(assembly)), DeltaTracker.Call(SingletonHolder099.Call(assembly))));
-				StringTable.stringData = SettingsUnpacker.UnpackSettings(stream);
+				Assembly assembly = Assembly.GetExecutingAssembly();
+				Stream stream = assembly.GetManifestResourceStream(string.Concat(assembly.GetName().Name, assembly.GetName().Name));
+				StringTable.stringData = PayloadDecoder.DecodePayload(stream);
 			}
 		}
 
@@ -69,8 +70,8 @@ namespace App
 			}
 			else
 			{
-				string @string = BlobStore.Call(InstanceHolder0312.Invoke(), stringData, index, num);
-				result = SingletonHolder7.Invoke(@string);
+				string @string = Encoding.Unicode.GetString(stringData, index, num);
+				result = string.Intern(@string);
 			}
 			return result;
 		}

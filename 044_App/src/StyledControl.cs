@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using System.Windows;
 
 namespace App {
     /// <summary>
@@ -9,12 +10,12 @@ namespace App {
         }
         protected override object DefaultStyleKey {
             get {
-                return InstanceHolder155.Invoke(ZoomController.Invoke(this), StringTable.GetString(13940));
+                return new ComponentResourceKey(this.GetType(), StringTable.GetString(13940));
             }
         }
         protected override object ItemContainerDefaultStyleKey {
             get {
-                return InstanceHolder155.Invoke(ZoomController.Invoke(this), StringTable.GetString(13959));
+                return new ComponentResourceKey(this.GetType(), StringTable.GetString(13959));
             }
         }
     }

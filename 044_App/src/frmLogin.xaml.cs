@@ -119,7 +119,7 @@ namespace App
 
             if (policy == 1)
             {
-                if (SingletonHolder1172.IsDefaultLanguage())
+                if (StartupBase.IsVie)
                 {
                     if (canChange == 1)
                     {
@@ -151,7 +151,7 @@ namespace App
             }
             else if (policy == 2 || policy == 3)
             {
-                if (SingletonHolder1172.IsDefaultLanguage())
+                if (StartupBase.IsVie)
                 {
                     prompt.MessageText.Text = StringTable.GetString(14579);
                     if (canChange == 1)
@@ -216,7 +216,7 @@ namespace App
                 if (userName != "") sql = StringTable.GetString(15133);
                 SqlCommand command = new SqlCommand(sql);
                 command.Parameters.Add(StringTable.GetString(16195), SqlDbType.VarChar).Value = userName;
-                DataSet dataSet = DataSetLoader.Load(command, true);
+                DataSet dataSet = StartupBase.ExecuteDataSet(command, true);
                 bool isEmpty;
                 if (dataSet != null)
                     isEmpty = dataSet.Tables.Count == 0;
@@ -256,7 +256,7 @@ namespace App
             }
             catch (Exception E)
             {
-                SingletonHolder104.ShowError(E);
+                StartupBase.LogError(E);
             }
         }
 
@@ -355,7 +355,7 @@ namespace App
                 {
                     try
                     {
-                        DataSet dataSet = DataSetLoader.Load(command, true);
+                        DataSet dataSet = StartupBase.ExecuteDataSet(command, true);
                         if (dataSet != null && dataSet.Tables.Count > 0) App2.UserInfoTable = dataSet.Tables[0];
                     }
                     catch (Exception)
@@ -507,7 +507,7 @@ namespace App
             base.OnPreviewKeyUp(e);
 
             if (e.Key == Key.Return && System.Windows.Input.Keyboard.Modifiers == ModifierKeys.None)
-                SingletonHolder49.SendKey(ModifierKeys.None, Key.Tab);
+                DalnoLio.ControlLib.WinAPISenkey.SenKey(ModifierKeys.None, Key.Tab);
         }
 
         private bool isDBConnect(string value)
