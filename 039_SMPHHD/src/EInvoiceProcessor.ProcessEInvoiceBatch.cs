@@ -58,10 +58,10 @@ namespace SMPHHD
 				string so_ct = InvData2.TablePH.DefaultView[0]["so_ct"].ToString().Trim();
 				int ds = st;
 				int dt = 1;
-				// num holds the current e-invoice state and num2 the voucher status. Both are used
-				// to restore the rows when the provider rejects the invoice.
-				int num = Convert.ToInt32(InvData2.TablePH.Rows[0]["tinh_trang_hddt"].ToString().Trim());
-				int num2 = Convert.ToInt32(InvData2.TablePH.Rows[0]["status"].ToString().Trim());
+				// tinh_trang_hddt_old holds the current e-invoice state and status_old the voucher
+				// status. Both are used to restore the rows when the provider rejects the invoice.
+				int tinh_trang_hddt_old = Convert.ToInt32(InvData2.TablePH.Rows[0]["tinh_trang_hddt"].ToString().Trim());
+				int status_old = Convert.ToInt32(InvData2.TablePH.Rows[0]["status"].ToString().Trim());
 				InvData2.data = GetDataFromPartner(EInfo.Partner, st, InvData2.data);
 				if (Type_HD.Equals("ISSUE") && 
 					InvData2.data.Tables["option"].Rows.Count > 0 &&
@@ -82,18 +82,17 @@ namespace SMPHHD
 					{
 						// The voucher is put into state 1 before the provider call. If the call
 						// throws, state 1 is written again along with the original status.
-						updateCho2(InvData2.TablePH, 1, num2);
+						updateCho2(InvData2.TablePH, 1, status_old);
 						try
 						{
 							int newstatus = 0;
-							string text11 = string.Empty;
 							dataSet = EInvoice.EIImportAndPublish(EInfo.Partner, EInfo.proxyServer, EInfo.urlService, EInfo.urlVNPT_Business, EInfo.urlPortalService, EInfo.serviceUser, EInfo.servicePass, EInfo.username, EInfo.password, pattern, serial, chung_thuc, InvData2.data, newstatus, statusCode, !M_SD_TOKEN.Equals("0"), EInfo.urlFastService, EInfo.CustomerID, EInfo.networkKey, M_LAN, Type_HD);
 						}
 						catch (Exception ex11)
 						{
 							Msg.Show(ex11.Message, MessageBoxButton.OK, MessageBoxImage.Asterisk);
-							num = 1;
-							updateCho2(InvData2.TablePH, num, num2);
+							tinh_trang_hddt_old = 1;
+							updateCho2(InvData2.TablePH, tinh_trang_hddt_old, status_old);
 							chekacc = false;
 							Unlock_Released(getTagHDDT);
 							_is_error = true;
@@ -102,19 +101,19 @@ namespace SMPHHD
 						if (dataSet.Tables[0].Rows.Count > 0)
 						{
 							Msg.Show(dataSet.Tables[0].Rows[0][1].ToString(), MessageBoxButton.OK, MessageBoxImage.Asterisk);
-							string text12 = dataSet.Tables[0].Rows[0][0].ToString().Trim();
+							string errCode = dataSet.Tables[0].Rows[0][0].ToString().Trim();
 							// A code found in errCodeNotInList keeps the voucher's original
-							// tinh_trang_hddt in num. Any other code resets it to 1.
-							if (!errCodeNotInList.Any((string x) => x == text12))
+							// state in tinh_trang_hddt_old. Any other code resets it to 1.
+							if (!errCodeNotInList.Any((string x) => x == errCode))
 							{
-								num = 1;
+								tinh_trang_hddt_old = 1;
 							}
-							updateCho2(InvData2.TablePH, num, num2);
+							updateCho2(InvData2.TablePH, tinh_trang_hddt_old, status_old);
 							chekacc = false;
 						}
 						else if (EInfo.IsPreview == 1)
 						{
-							updateCho2(InvData2.TablePH, num, num2);
+							updateCho2(InvData2.TablePH, tinh_trang_hddt_old, status_old);
 							chekacc = false;
 						}
 						else
@@ -128,19 +127,19 @@ namespace SMPHHD
 								// spaces followed by "123".
 								UpdateXML("", dataTable.Rows[0]["xml_inv"].ToString(), hashcode6, InvData2.TablePH.Rows[0]["ma_ct"].ToString().Trim(), InvData2.TablePH.Rows[0]["ma_qs"].ToString().Trim(), dataTable.Rows[0]["so_ct_hddt"].ToString().Trim().PadLeft(SysObj.GetDatabaseFieldLength("so_ct")), InvData2.TablePH.Rows[0]["ngay_ct"].ToString().Trim(), so_ct);
 							}
-							for (int num12 = 0; num12 < dataTable.Rows.Count; num12++)
+							for (int i = 0; i < dataTable.Rows.Count; i++)
 							{
 								if (dataTable.Columns.Contains("ma_hddt"))
 								{
-									string text13 = $"update {InvData2.TablePH.Rows[num12]["m_phdbf"].ToString().Trim()} set ma_hddt = @ma_hddt where stt_rec = @stt_rec";
-									SqlCommand updateCommand = new SqlCommand(text13);
-									updateCommand.Parameters.Add("@ma_hddt", SqlDbType.VarChar).Value = dataTable.Rows[num12]["ma_hddt"].ToString().Trim();
-									updateCommand.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = InvData2.TablePH.Rows[num12]["stt_rec"].ToString().Trim();
+									string updateSql = $"update {InvData2.TablePH.Rows[i]["m_phdbf"].ToString().Trim()} set ma_hddt = @ma_hddt where stt_rec = @stt_rec";
+									SqlCommand updateCommand = new SqlCommand(updateSql);
+									updateCommand.Parameters.Add("@ma_hddt", SqlDbType.VarChar).Value = dataTable.Rows[i]["ma_hddt"].ToString().Trim();
+									updateCommand.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = InvData2.TablePH.Rows[i]["stt_rec"].ToString().Trim();
 									Sql.ExcuteNonQuery(updateCommand);
 								}
 								// The hash is always taken from the XML of row 0, whichever row is
 								// being logged.
-								UpdateDmDataLogs(InvData2.TablePH.Rows[num12]["stt_rec"].ToString().Trim(), GetHashFromString(dataTable.Rows[0]["xml_inv"].ToString()));
+								UpdateDmDataLogs(InvData2.TablePH.Rows[i]["stt_rec"].ToString().Trim(), GetHashFromString(dataTable.Rows[0]["xml_inv"].ToString()));
 							}
 							chekacc = true;
 						}
@@ -159,8 +158,8 @@ namespace SMPHHD
 						catch (Exception ex10)
 						{
 							Msg.Show(ex10.Message, MessageBoxButton.OK, MessageBoxImage.Asterisk);
-							num = 1;
-							updateCho2(InvData2.TablePH, num, num2);
+							tinh_trang_hddt_old = 1;
+							updateCho2(InvData2.TablePH, tinh_trang_hddt_old, status_old);
 							chekacc = false;
 							Unlock_Released(getTagHDDT);
 							_is_error = true;
@@ -171,12 +170,12 @@ namespace SMPHHD
 							try
 							{
 								Msg.Show(dataSet.Tables[0].Rows[0][1].ToString(), MessageBoxButton.OK, MessageBoxImage.Asterisk);
-								string text8 = dataSet.Tables[0].Rows[0][0].ToString().Trim();
-								if (!errCodeNotInList.Any((string x) => x == text8))
+								string errCode = dataSet.Tables[0].Rows[0][0].ToString().Trim();
+								if (!errCodeNotInList.Any((string x) => x == errCode))
 								{
-									num = 1;
+									tinh_trang_hddt_old = 1;
 								}
-								updateCho2(InvData2.TablePH, num, num2);
+								updateCho2(InvData2.TablePH, tinh_trang_hddt_old, status_old);
 								chekacc = false;
 							}
 							catch
@@ -192,17 +191,17 @@ namespace SMPHHD
 								string hashcode5 = GetHashFromString(dataTable.Rows[0]["xml_inv"].ToString());
 								UpdateXML("", dataTable.Rows[0]["xml_inv"].ToString(), hashcode5, InvData2.TablePH.Rows[0]["ma_ct"].ToString().Trim(), InvData2.TablePH.Rows[0]["ma_qs"].ToString().Trim(), dataTable.Rows[0]["so_ct_hddt"].ToString().Trim().PadLeft(SysObj.GetDatabaseFieldLength("so_ct")), InvData2.TablePH.Rows[0]["ngay_ct"].ToString().Trim(), so_ct);
 							}
-							for (int num9 = 0; num9 < dataTable.Rows.Count; num9++)
+							for (int i = 0; i < dataTable.Rows.Count; i++)
 							{
-								UpdateDmDataLogs(InvData2.TablePH.Rows[num9]["stt_rec"].ToString().Trim(), GetHashFromString(dataTable.Rows[0]["xml_inv"].ToString()));
+								UpdateDmDataLogs(InvData2.TablePH.Rows[i]["stt_rec"].ToString().Trim(), GetHashFromString(dataTable.Rows[0]["xml_inv"].ToString()));
 								if (dataTable.Columns.Contains("ma_hddt"))
 								{
-									// In the import path, each pass updates voucher num9 with
-									// row num9's ma_hddt.
-									string text6 = $"update {InvData2.TablePH.Rows[num9]["m_phdbf"].ToString().Trim()} set ma_hddt = @ma_hddt where stt_rec = @stt_rec";
-									SqlCommand updateCommand = new SqlCommand(text6);
-									updateCommand.Parameters.Add("@ma_hddt", SqlDbType.VarChar).Value = dataTable.Rows[num9]["ma_hddt"].ToString().Trim();
-									updateCommand.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = InvData2.TablePH.Rows[num9]["stt_rec"].ToString().Trim();
+									// In the import path, each pass updates voucher i with
+									// row i's ma_hddt.
+									string updateSql = $"update {InvData2.TablePH.Rows[i]["m_phdbf"].ToString().Trim()} set ma_hddt = @ma_hddt where stt_rec = @stt_rec";
+									SqlCommand updateCommand = new SqlCommand(updateSql);
+									updateCommand.Parameters.Add("@ma_hddt", SqlDbType.VarChar).Value = dataTable.Rows[i]["ma_hddt"].ToString().Trim();
+									updateCommand.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = InvData2.TablePH.Rows[i]["stt_rec"].ToString().Trim();
 									Sql.ExcuteNonQuery(updateCommand);
 								}
 							}
@@ -291,23 +290,23 @@ namespace SMPHHD
 						string hashcode4 = GetHashFromString(dataTable.Rows[0]["xml_inv"].ToString());
 						UpdateXML("", dataTable.Rows[0]["xml_inv"].ToString(), hashcode4, InvData2.TablePH.Rows[0]["ma_ct"].ToString().Trim(), InvData2.TablePH.Rows[0]["ma_qs"].ToString().Trim(), dataTable.Rows[0]["so_ct_hddt"].ToString().Trim().PadLeft(SysObj.GetDatabaseFieldLength("so_ct")), InvData2.TablePH.Rows[0]["ngay_ct"].ToString().Trim(), so_ct);
 					}
-					for (int num6 = 0; num6 < dataTable.Rows.Count; num6++)
+					for (int i = 0; i < dataTable.Rows.Count; i++)
 					{
-						mauHD_HDDT = dataTable.Rows[num6]["mau_hddt"].ToString().Trim();
-						seriHD_HDDT = dataTable.Rows[num6]["so_seri_hddt"].ToString().Trim();
-						soHD_HDDT = dataTable.Rows[num6]["so_ct_hddt"].ToString().Trim().PadLeft(SysObj.GetDatabaseFieldLength("so_ct"));
-						stt_rec = InvData2.TablePH.DefaultView[num6]["stt_rec"].ToString().Trim();
+						mauHD_HDDT = dataTable.Rows[i]["mau_hddt"].ToString().Trim();
+						seriHD_HDDT = dataTable.Rows[i]["so_seri_hddt"].ToString().Trim();
+						soHD_HDDT = dataTable.Rows[i]["so_ct_hddt"].ToString().Trim().PadLeft(SysObj.GetDatabaseFieldLength("so_ct"));
+						stt_rec = InvData2.TablePH.DefaultView[i]["stt_rec"].ToString().Trim();
 						ds = st;
 						dt = 1;
 						if (dataTable.Columns.Contains("ma_hddt"))
 						{
-							string text7 = $"update {InvData2.TablePH.Rows[num6]["m_phdbf"].ToString().Trim()} set ma_hddt = @ma_hddt where stt_rec = @stt_rec";
-							SqlCommand updateCommand = new SqlCommand(text7);
-							updateCommand.Parameters.Add("@ma_hddt", SqlDbType.VarChar).Value = dataTable.Rows[num6]["ma_hddt"].ToString().Trim();
-							updateCommand.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = InvData2.TablePH.Rows[num6]["stt_rec"].ToString().Trim();
+							string updateSql = $"update {InvData2.TablePH.Rows[i]["m_phdbf"].ToString().Trim()} set ma_hddt = @ma_hddt where stt_rec = @stt_rec";
+							SqlCommand updateCommand = new SqlCommand(updateSql);
+							updateCommand.Parameters.Add("@ma_hddt", SqlDbType.VarChar).Value = dataTable.Rows[i]["ma_hddt"].ToString().Trim();
+							updateCommand.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = InvData2.TablePH.Rows[i]["stt_rec"].ToString().Trim();
 							Sql.ExcuteNonQuery(updateCommand);
 						}
-						UpdateDmDataLogs(InvData2.TablePH.Rows[num6]["stt_rec"].ToString().Trim(), GetHashFromString(dataTable.Rows[0]["xml_inv"].ToString()));
+						UpdateDmDataLogs(InvData2.TablePH.Rows[i]["stt_rec"].ToString().Trim(), GetHashFromString(dataTable.Rows[0]["xml_inv"].ToString()));
 					}
 					chekacc = true;
 					break;
@@ -324,9 +323,9 @@ namespace SMPHHD
 					VoucherTable = ReplaceInfo_OLD;
 					// If any replaced voucher already has an allocated payment, the whole batch
 					// stops before the provider is called. Nothing has been written at that point.
-					foreach (DataRowView item in ReplaceInfo_OLD.DefaultView)
+					foreach (DataRowView oldRow in ReplaceInfo_OLD.DefaultView)
 					{
-						if (CheckPhanBo(item["stt_rec0"].ToString().Trim()) == 1)
+						if (CheckPhanBo(oldRow["stt_rec0"].ToString().Trim()) == 1)
 						{
 							Unlock_Released(getTagHDDT);
 							Msg.Show(1124, "Không thể thay thế, đã có chứng từ thanh toán cho hoá đơn này!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
@@ -335,22 +334,22 @@ namespace SMPHHD
 							return;
 						}
 					}
-					for (int num5 = 0; num5 < InvData2.data.Tables["Master"].Rows.Count; num5++)
+					for (int i = 0; i < InvData2.data.Tables["Master"].Rows.Count; i++)
 					{
 						// The old invoice's serial, pattern, number and date are copied into each
 						// new Master row whose stt_rec matches stt_rec1.
-						DataRow[] array2 = (from x in ReplaceInfo_OLD.Rows.Cast<DataRow>()
-							where x["stt_rec1"].ToString().Trim() == InvData2.data.Tables["Master"].Rows[num5]["stt_rec"].ToString().Trim()
+						DataRow[] oldRows = (from x in ReplaceInfo_OLD.Rows.Cast<DataRow>()
+							where x["stt_rec1"].ToString().Trim() == InvData2.data.Tables["Master"].Rows[i]["stt_rec"].ToString().Trim()
 							select x).ToArray();
-						if (array2.Length != 0)
+						if (oldRows.Length != 0)
 						{
-							InvData2.data.Tables["Master"].Rows[num5]["so_seri_hddt00"] = array2[0]["so_seri_hddt"].ToString().Trim();
-							InvData2.data.Tables["Master"].Rows[num5]["mau_hddt00"] = array2[0]["mau_hddt"].ToString().Trim();
-							InvData2.data.Tables["Master"].Rows[num5]["so_ct_hddt00"] = array2[0]["so_ct_hddt"].ToString().Trim();
+							InvData2.data.Tables["Master"].Rows[i]["so_seri_hddt00"] = oldRows[0]["so_seri_hddt"].ToString().Trim();
+							InvData2.data.Tables["Master"].Rows[i]["mau_hddt00"] = oldRows[0]["mau_hddt"].ToString().Trim();
+							InvData2.data.Tables["Master"].Rows[i]["so_ct_hddt00"] = oldRows[0]["so_ct_hddt"].ToString().Trim();
 							// The "/" in a .NET format string is the culture's date separator. The
 							// Replace forces "/" for cultures that use "-". For example, day 5 of
 							// month 3 becomes "05/03/" followed by the year.
-							InvData2.data.Tables["Master"].Rows[num5]["ngay_hddt00"] = DateTime.Parse(array2[0]["ngay_ct"].ToString().Trim()).ToString("dd/MM/yyyy").Replace('-', '/');
+							InvData2.data.Tables["Master"].Rows[i]["ngay_hddt00"] = DateTime.Parse(oldRows[0]["ngay_ct"].ToString().Trim()).ToString("dd/MM/yyyy").Replace('-', '/');
 						}
 					}
 					if (EInfo.Partner == 4)
@@ -375,18 +374,18 @@ namespace SMPHHD
 					{
 						Unlock_Released(getTagHDDT);
 						Msg.Show(dataSet.Tables[0].Rows[0][1].ToString(), MessageBoxButton.OK, MessageBoxImage.Asterisk);
-						string text = string.Empty;
+						string errCode = string.Empty;
 						// Only partner 4 can reset the state to 1 after a rejected replacement.
-						// Other partners restore num unchanged.
+						// Other partners restore tinh_trang_hddt_old unchanged.
 						if (EInfo.Partner.Equals(4))
 						{
-							text = dataSet.Tables[0].Rows[0][0].ToString().Trim();
-							if (!errCodeNotInList.Any((string x) => x == text))
+							errCode = dataSet.Tables[0].Rows[0][0].ToString().Trim();
+							if (!errCodeNotInList.Any((string x) => x == errCode))
 							{
-								num = 1;
+								tinh_trang_hddt_old = 1;
 							}
 						}
-						updateCho2(InvData2.TablePH, num, num2);
+						updateCho2(InvData2.TablePH, tinh_trang_hddt_old, status_old);
 						chekacc = false;
 						_is_error = true;
 						return;
@@ -402,14 +401,14 @@ namespace SMPHHD
 					{
 						UpdateXML("", dataTable.Rows[0]["xml_inv"].ToString(), GetHashFromString(dataTable.Rows[0]["xml_inv"].ToString()), InvData2.TablePH.Rows[0]["ma_ct"].ToString().Trim(), InvData2.TablePH.Rows[0]["ma_qs"].ToString().Trim(), dataTable.Rows[0]["so_ct_hddt"].ToString().Trim().PadLeft(SysObj.GetDatabaseFieldLength("so_ct")), InvData2.TablePH.Rows[0]["ngay_ct"].ToString().Trim(), so_ct);
 					}
-					for (int num7 = 0; num7 < dataTable.Rows.Count; num7++)
+					for (int i = 0; i < dataTable.Rows.Count; i++)
 					{
 						if (dataTable.Columns.Contains("ma_hddt"))
 						{
 							// This updates ma_hddt from the first returned row onto the first
 							// voucher row, on every pass.
-							string text9 = $"update {InvData2.TablePH.Rows[0]["m_phdbf"].ToString().Trim()} set ma_hddt = @ma_hddt where stt_rec = @stt_rec";
-							SqlCommand updateCommand = new SqlCommand(text9);
+							string updateSql = $"update {InvData2.TablePH.Rows[0]["m_phdbf"].ToString().Trim()} set ma_hddt = @ma_hddt where stt_rec = @stt_rec";
+							SqlCommand updateCommand = new SqlCommand(updateSql);
 							updateCommand.Parameters.Add("@ma_hddt", SqlDbType.VarChar).Value = dataTable.Rows[0]["ma_hddt"].ToString().Trim();
 							updateCommand.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = InvData2.TablePH.Rows[0]["stt_rec"].ToString().Trim();
 							Sql.ExcuteNonQuery(updateCommand);
@@ -419,31 +418,31 @@ namespace SMPHHD
 					// After a successful replacement, each old voucher gets status 3 and is
 					// reposted. When isdelete_voucher exists, only old vouchers whose new row has
 					// that flag set are changed.
-					foreach (DataRowView item2 in ReplaceInfo_OLD.DefaultView)
+					foreach (DataRowView oldRow in ReplaceInfo_OLD.DefaultView)
 					{
 						if (InvData2.TablePH.Columns.Contains("isdelete_voucher"))
 						{
-							if (InvData2.TablePH.Rows.Cast<DataRow>().Any((DataRow x) => x["stt_rec"].ToString().Trim() == item2["stt_rec1"].ToString().Trim() && DalnoLio.Sys.Data.ToBool(x["isdelete_voucher"])))
+							if (InvData2.TablePH.Rows.Cast<DataRow>().Any((DataRow x) => x["stt_rec"].ToString().Trim() == oldRow["stt_rec1"].ToString().Trim() && DalnoLio.Sys.Data.ToBool(x["isdelete_voucher"])))
 							{
-								sqlCommand = new SqlCommand("UPDATE  " + item2["m_phdbf"].ToString().Trim() + " set [status] = 3 WHERE stt_rec = @stt_rec");
-								sqlCommand.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = item2["stt_rec0"].ToString().Trim();
+								sqlCommand = new SqlCommand("UPDATE  " + oldRow["m_phdbf"].ToString().Trim() + " set [status] = 3 WHERE stt_rec = @stt_rec");
+								sqlCommand.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = oldRow["stt_rec0"].ToString().Trim();
 								Sql.ExcuteNonQuery(sqlCommand);
-								Post(0, item2["ma_ct"].ToString().Trim(), item2["stt_rec0"].ToString().Trim());
+								Post(0, oldRow["ma_ct"].ToString().Trim(), oldRow["stt_rec0"].ToString().Trim());
 							}
 						}
 						else
 						{
-							sqlCommand = new SqlCommand("UPDATE  " + item2["m_phdbf"].ToString().Trim() + " set [status] = 3 WHERE stt_rec = @stt_rec");
-							sqlCommand.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = item2["stt_rec0"].ToString().Trim();
+							sqlCommand = new SqlCommand("UPDATE  " + oldRow["m_phdbf"].ToString().Trim() + " set [status] = 3 WHERE stt_rec = @stt_rec");
+							sqlCommand.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = oldRow["stt_rec0"].ToString().Trim();
 							Sql.ExcuteNonQuery(sqlCommand);
-							Post(0, item2["ma_ct"].ToString().Trim(), item2["stt_rec0"].ToString().Trim());
+							Post(0, oldRow["ma_ct"].ToString().Trim(), oldRow["stt_rec0"].ToString().Trim());
 						}
 					}
 					break;
 				}
 				case 9:
 				{
-					bool flag = false;
+					bool qsInvalid = false;
 					isHuyHDDT = true;
 					// Voucher-book permission is checked on the earliest voucher date first. The
 					// latest date is checked only if the earliest one passed and the two differ.
@@ -452,30 +451,30 @@ namespace SMPHHD
 					if (CheckND51(InvData2.TablePH.Rows[0]["ma_qs"].ToString().Trim()) && InvData2.TablePH.Rows[0]["ma_qs"].ToString() != null && InvData2.TablePH.Rows[0]["ngay_ct"].ToString() != null)
 					{
 						string pMin = InvData2.TablePH.Rows.Cast<DataRow>().Min((DataRow x) => DateTime.Parse(x["ngay_ct"].ToString()).ToString("yyyyMMdd"));
-						int num11 = CheckQS(InvData2.TablePH.Rows[0]["ma_qs"].ToString(), pMin, Convert.ToInt16(SysObj.UserInfo.Rows[0]["user_id"].ToString()));
-						if (num11 != 1 && num11 != 2)
+						int qsCheck = CheckQS(InvData2.TablePH.Rows[0]["ma_qs"].ToString(), pMin, Convert.ToInt16(SysObj.UserInfo.Rows[0]["user_id"].ToString()));
+						if (qsCheck != 1 && qsCheck != 2)
 						{
 							string pMax = InvData2.TablePH.Rows.Cast<DataRow>().Max((DataRow x) => DateTime.Parse(x["ngay_ct"].ToString()).ToString("yyyyMMdd"));
 							if (pMin != pMax)
 							{
-								num11 = CheckQS(InvData2.TablePH.Rows[0]["ma_qs"].ToString(), pMax, Convert.ToInt16(SysObj.UserInfo.Rows[0]["user_id"].ToString()));
+								qsCheck = CheckQS(InvData2.TablePH.Rows[0]["ma_qs"].ToString(), pMax, Convert.ToInt16(SysObj.UserInfo.Rows[0]["user_id"].ToString()));
 							}
 						}
 						// Result 1 means the book's start date is invalid and 2 means the user has
 						// no right to use it. Either one stops the cancellation before any row is
 						// changed.
-						if (num11 == 1)
+						if (qsCheck == 1)
 						{
 							Msg.Show(460, "Ngày bắt đầu sử dụng quyển sổ không hợp lệ!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
-							flag = true;
+							qsInvalid = true;
 						}
-						else if (num11 == 2)
+						else if (qsCheck == 2)
 						{
 							Msg.Show(465, "Quyền sử dụng quyển sổ không hợp lệ!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
-							flag = true;
+							qsInvalid = true;
 						}
 					}
-					if (flag)
+					if (qsInvalid)
 					{
 						chekacc = false;
 						break;
@@ -553,23 +552,23 @@ namespace SMPHHD
 						if (dataSet.Tables[0].Rows.Count > 0)
 						{
 							Msg.Show(dataSet.Tables[0].Rows[0][1].ToString(), MessageBoxButton.OK, MessageBoxImage.Asterisk);
-							string text = string.Empty;
-							bool flag2 = false;
+							string errCode = string.Empty;
+							bool toState8 = false;
 							if (EInfo.Partner.Equals(4))
 							{
-								text = dataSet.Tables[0].Rows[0][0].ToString().Trim();
+								errCode = dataSet.Tables[0].Rows[0][0].ToString().Trim();
 								// Only partner 4 can move the rows to state 8 after a provider
 								// error, and only for codes outside errCodeNotInList. Every other
 								// error restores the snapshot unchanged.
-								if (!errCodeNotInList.Any((string x) => x == text))
+								if (!errCodeNotInList.Any((string x) => x == errCode))
 								{
-									num = 8;
-									flag2 = true;
+									tinh_trang_hddt_old = 8;
+									toState8 = true;
 								}
 							}
-							if (flag2)
+							if (toState8)
 							{
-								updateCho3(tagSttRecList, num);
+								updateCho3(tagSttRecList, tinh_trang_hddt_old);
 							}
 							else
 							{
@@ -603,8 +602,8 @@ namespace SMPHHD
 				}
 				if (chekacc)
 				{
-					DataTable dataTable2 = dataTable.Copy();
-					int rowCount = dataTable2.Rows.Count;
+					DataTable resultTable = dataTable.Copy();
+					int rowCount = resultTable.Rows.Count;
 					// In a cancellation, dataTable is still the empty table created at the start.
 					// The rows to write back therefore come from TablePH.
 					if (st == 9)
@@ -618,20 +617,20 @@ namespace SMPHHD
 						string mauHD;
 						string seriHD;
 						string soHD;
-						string text7;
+						string ngayHD;
 						if (st == 9)
 						{
 							mauHD = InvData2.TablePH.Rows[i]["mau_hd"].ToString().Trim();
 							seriHD = InvData2.TablePH.Rows[i]["so_seri_hddt"].ToString().Trim();
 							soHD = InvData2.TablePH.Rows[i]["so_ct_hddt"].ToString().Trim();
-							text7 = InvData2.TablePH.Rows[i]["ngay_hddt"].ToString().Trim();
+							ngayHD = InvData2.TablePH.Rows[i]["ngay_hddt"].ToString().Trim();
 						}
 						else
 						{
-							mauHD = dataTable2.Rows[i]["mau_hddt"].ToString().Trim();
-							seriHD = dataTable2.Rows[i]["so_seri_hddt"].ToString().Trim();
-							soHD = dataTable2.Rows[i]["so_ct_hddt"].ToString().Trim();
-							text7 = dataTable2.Rows[i]["ngay_hddt"].ToString().Trim();
+							mauHD = resultTable.Rows[i]["mau_hddt"].ToString().Trim();
+							seriHD = resultTable.Rows[i]["so_seri_hddt"].ToString().Trim();
+							soHD = resultTable.Rows[i]["so_ct_hddt"].ToString().Trim();
+							ngayHD = resultTable.Rows[i]["ngay_hddt"].ToString().Trim();
 						}
 						sqlCommand = new SqlCommand
 						{
@@ -657,7 +656,7 @@ namespace SMPHHD
 						{
 							sqlCommand.Parameters.Add("@isUpdate_dmqs", SqlDbType.Int).Value = 0;
 						}
-						sqlCommand.Parameters.Add("@ngay_hddt", SqlDbType.VarChar).Value = text7;
+						sqlCommand.Parameters.Add("@ngay_hddt", SqlDbType.VarChar).Value = ngayHD;
 						sqlCommand.Parameters.Add("@isNotSuccess", SqlDbType.Bit).Value = false;
 						if (InvData2.TablePH.Columns.Contains("drd_hddt"))
 						{
@@ -674,22 +673,22 @@ namespace SMPHHD
 									where y["ma_ct_hd"].ToString().Trim() == VoucherCode && !UpdatedMactList.Contains(VoucherCode)
 									select y["stt_rec_dc"].ToString()).ToArray()
 							};
-							IEnumerable<string[]> source2 = from x in VoucherTable.Rows.Cast<DataRow>().Where(recordFilter.ContainsRecord).GroupBy((DataRow x) => x["m_phdbf"].ToString())
+							IEnumerable<string[]> phGroups = from x in VoucherTable.Rows.Cast<DataRow>().Where(recordFilter.ContainsRecord).GroupBy((DataRow x) => x["m_phdbf"].ToString())
 								select new string[2]
 								{
 									x.Key,
 									string.Join(",", x.Select((DataRow y) => y["stt_rec"].ToString()).Distinct().ToArray())
 								};
-							string text9 = "";
+							string updateSql = "";
 							List<string> recLists = new List<string>();
 							if (!UpdatedMactList.Contains(VoucherCode))
 							{
 								UpdatedMactList.Add(VoucherCode);
 							}
-							foreach (string[] item3 in source2)
+							foreach (string[] phGroup in phGroups)
 							{
-								phDieuChinh = item3[0].ToString().Trim();
-								sttDieuChinh = item3[1].ToString().Trim();
+								phDieuChinh = phGroup[0].ToString().Trim();
+								sttDieuChinh = phGroup[1].ToString().Trim();
 								if (!string.IsNullOrEmpty(sttDieuChinh))
 								{
 									// The SQL text keeps growing across groups, and every list
@@ -702,27 +701,27 @@ namespace SMPHHD
 									{
 									case "HD7":
 									case "PX7":
-										text9 = text9 + "UPDATE  " + phDieuChinh + " set tinh_trang_hddt = LTRIM(STR(" + ds + ")),[date]=CONVERT(varchar(8), getdate(), 112),[time]=CONVERT(VARCHAR(8),GETDATE(),108),[user_id]=CONVERT(varchar(10)," + M_USER_ID + ") WHERE stt_rec IN(SELECT items FROM dbo.Split(" + recParam + ", ','));";
+										updateSql = updateSql + "UPDATE  " + phDieuChinh + " set tinh_trang_hddt = LTRIM(STR(" + ds + ")),[date]=CONVERT(varchar(8), getdate(), 112),[time]=CONVERT(VARCHAR(8),GETDATE(),108),[user_id]=CONVERT(varchar(10)," + M_USER_ID + ") WHERE stt_rec IN(SELECT items FROM dbo.Split(" + recParam + ", ','));";
 										break;
 									case "HD3":
 									case "HD8":
 									case "PNF":
 										// For these codes, the linked vouchers always live in
 										// PH81, whatever m_phdbf holds.
-										text9 = text9 + "UPDATE  PH81 set tinh_trang_hddt = LTRIM(STR(" + ds + ")),[date]=CONVERT(varchar(8), getdate(), 112),[time]=CONVERT(VARCHAR(8),GETDATE(),108),[user_id]=CONVERT(varchar(10)," + M_USER_ID + ") WHERE stt_rec IN(SELECT items FROM dbo.Split(" + recParam + ", ','));";
+										updateSql = updateSql + "UPDATE  PH81 set tinh_trang_hddt = LTRIM(STR(" + ds + ")),[date]=CONVERT(varchar(8), getdate(), 112),[time]=CONVERT(VARCHAR(8),GETDATE(),108),[user_id]=CONVERT(varchar(10)," + M_USER_ID + ") WHERE stt_rec IN(SELECT items FROM dbo.Split(" + recParam + ", ','));";
 										break;
 									case "HD4":
 									case "HD5":
 									case "HDR":
 										// For these codes and any unlisted code, the linked
 										// vouchers always live in PH21.
-										text9 = text9 + "UPDATE  PH21 set tinh_trang_hddt = LTRIM(STR(" + ds + ")),[date]=CONVERT(varchar(8), getdate(), 112),[time]=CONVERT(VARCHAR(8),GETDATE(),108),[user_id]=CONVERT(varchar(10)," + M_USER_ID + ") WHERE stt_rec IN(SELECT items FROM dbo.Split(" + recParam + ", ','));";
+										updateSql = updateSql + "UPDATE  PH21 set tinh_trang_hddt = LTRIM(STR(" + ds + ")),[date]=CONVERT(varchar(8), getdate(), 112),[time]=CONVERT(VARCHAR(8),GETDATE(),108),[user_id]=CONVERT(varchar(10)," + M_USER_ID + ") WHERE stt_rec IN(SELECT items FROM dbo.Split(" + recParam + ", ','));";
 										break;
 									default:
-										text9 = text9 + "UPDATE  PH21 set tinh_trang_hddt = LTRIM(STR(" + ds + ")),[date]=CONVERT(varchar(8), getdate(), 112),[time]=CONVERT(VARCHAR(8),GETDATE(),108),[user_id]=CONVERT(varchar(10)," + M_USER_ID + ") WHERE stt_rec IN(SELECT items FROM dbo.Split(" + recParam + ", ','));";
+										updateSql = updateSql + "UPDATE  PH21 set tinh_trang_hddt = LTRIM(STR(" + ds + ")),[date]=CONVERT(varchar(8), getdate(), 112),[time]=CONVERT(VARCHAR(8),GETDATE(),108),[user_id]=CONVERT(varchar(10)," + M_USER_ID + ") WHERE stt_rec IN(SELECT items FROM dbo.Split(" + recParam + ", ','));";
 										break;
 									}
-									sqlCommand = new SqlCommand(text9);
+									sqlCommand = new SqlCommand(updateSql);
 									for (int k = 0; k < recLists.Count; k++)
 									{
 										sqlCommand.Parameters.Add("@rec_list" + k, SqlDbType.VarChar).Value = recLists[k];
@@ -734,28 +733,27 @@ namespace SMPHHD
 						}
 						case 4:
 						{
-							string[][] array3 = (from x in VoucherTable.Rows.Cast<DataRow>().Where((DataRow x) => x["ma_ct_hd"].ToString().Trim() == VoucherCode && !UpdatedMactList.Contains(VoucherCode)).GroupBy((DataRow x) => x["m_phdbf"].ToString())
+							string[][] phGroups = (from x in VoucherTable.Rows.Cast<DataRow>().Where((DataRow x) => x["ma_ct_hd"].ToString().Trim() == VoucherCode && !UpdatedMactList.Contains(VoucherCode)).GroupBy((DataRow x) => x["m_phdbf"].ToString())
 								select new string[2]
 								{
 									x.Key,
 									string.Join(",", x.Select((DataRow y) => y["stt_rec0"].ToString()).Distinct().ToArray())
 								}).ToArray();
-							string text8 = "";
+							string updateSql = "";
 							List<string> recLists = new List<string>();
 							if (!UpdatedMactList.Contains(VoucherCode))
 							{
 								UpdatedMactList.Add(VoucherCode);
 							}
-							string[][] array2 = array3;
-							foreach (string[] array4 in array2)
+							foreach (string[] phGroup in phGroups)
 							{
 								// Each m_phdbf table gets its own statement and its own
 								// comma-separated stt_rec0 list. For example, lists "A,B" and "C"
 								// go into @rec_list0 and @rec_list1.
-								text8 = text8 + "UPDATE  " + array4[0] + " set tinh_trang_hddt = LTRIM(STR(" + ds + ")),[date]=CONVERT(varchar(8), getdate(), 112),[time]=CONVERT(VARCHAR(8),GETDATE(),108),[user_id]=CONVERT(varchar(10)," + M_USER_ID + ") WHERE stt_rec IN(SELECT items FROM dbo.Split(@rec_list" + recLists.Count + ", ','));";
-								recLists.Add(array4[1]);
+								updateSql = updateSql + "UPDATE  " + phGroup[0] + " set tinh_trang_hddt = LTRIM(STR(" + ds + ")),[date]=CONVERT(varchar(8), getdate(), 112),[time]=CONVERT(VARCHAR(8),GETDATE(),108),[user_id]=CONVERT(varchar(10)," + M_USER_ID + ") WHERE stt_rec IN(SELECT items FROM dbo.Split(@rec_list" + recLists.Count + ", ','));";
+								recLists.Add(phGroup[1]);
 							}
-							sqlCommand = new SqlCommand(text8);
+							sqlCommand = new SqlCommand(updateSql);
 							for (int k = 0; k < recLists.Count; k++)
 							{
 								sqlCommand.Parameters.Add("@rec_list" + k, SqlDbType.VarChar).Value = recLists[k];
@@ -816,7 +814,7 @@ namespace SMPHHD
 						// other actions.
 						if (st != 9)
 						{
-							Post2(dataTable2.Rows[i]["so_ct_hddt"].ToString().Trim().PadLeft(SysObj.GetDatabaseFieldLength("so_ct")), InvData2.TablePH.Rows[i]["ma_ct"].ToString().Trim(), InvData2.TablePH.Rows[i]["stt_rec"].ToString().Trim());
+							Post2(resultTable.Rows[i]["so_ct_hddt"].ToString().Trim().PadLeft(SysObj.GetDatabaseFieldLength("so_ct")), InvData2.TablePH.Rows[i]["ma_ct"].ToString().Trim(), InvData2.TablePH.Rows[i]["stt_rec"].ToString().Trim());
 						}
 					}
 				}
