@@ -153,29 +153,29 @@ namespace SMPHHD
                 string stt_rec = ds.Tables[0].Rows[k]["stt_rec"].ToString().Trim();
                 if (!IsNhieuts(ma_ct))
                 {
-                    decimal num = Sys.Data.ToDec(ds.Tables[0].Rows[k]["thue_suat"]);
+                    decimal thue_suat = Sys.Data.ToDec(ds.Tables[0].Rows[k]["thue_suat"]);
                     // M_TACHGOP_3507 == 0 merges rate 3.5 into the 5 bucket. A nonzero value gives
                     // 3.5 and 7 their own t_thue35 and t_thue07 buckets.
                     if (M_TACHGOP_3507 == 0)
                     {
-                        if (num == decimal.Zero)
+                        if (thue_suat == decimal.Zero)
                         {
                             ds.Tables[0].Rows[k]["t_thue0"] = ds.Tables[0].Rows[k]["t_thue"];
                             ds.Tables[0].Rows[k]["t_tien0"] = ds.Tables[0].Rows[k]["t_tien"];
                         }
-                        else if (num == 5 || num == 3.5m)
+                        else if (thue_suat == 5 || thue_suat == 3.5m)
                         {
                             ds.Tables[0].Rows[k]["t_thue5"] = ds.Tables[0].Rows[k]["t_thue"];
                             ds.Tables[0].Rows[k]["t_tien5"] = ds.Tables[0].Rows[k]["t_tien"];
                         }
-                        else if (num == 8)
+                        else if (thue_suat == 8)
                         {
                             ds.Tables[0].Rows[k]["t_thue8"] = ds.Tables[0].Rows[k]["t_thue"];
                             ds.Tables[0].Rows[k]["t_tien8"] = ds.Tables[0].Rows[k]["t_tien"];
                             ds.Tables[0].Rows[k]["t_thue8_vnpt"] = ds.Tables[0].Rows[k]["t_thue"];
                             ds.Tables[0].Rows[k]["t_tien8_vnpt"] = ds.Tables[0].Rows[k]["t_tien"];
                         }
-                        else if (num == 10 || num == 7)
+                        else if (thue_suat == 10 || thue_suat == 7)
                         {
                             ds.Tables[0].Rows[k]["t_thue8"] = ds.Tables[0].Rows[k]["t_thue"];
                             ds.Tables[0].Rows[k]["t_tien8"] = ds.Tables[0].Rows[k]["t_tien"];
@@ -191,34 +191,34 @@ namespace SMPHHD
                     }
                     else
                     {
-                        if (num == decimal.Zero)
+                        if (thue_suat == decimal.Zero)
                         {
                             ds.Tables[0].Rows[k]["t_thue0"] = ds.Tables[0].Rows[k]["t_thue"];
                             ds.Tables[0].Rows[k]["t_tien0"] = ds.Tables[0].Rows[k]["t_tien"];
                         }
-                        else if (num == 3.5m)
+                        else if (thue_suat == 3.5m)
                         {
                             ds.Tables[0].Rows[k]["t_thue35"] = ds.Tables[0].Rows[k]["t_thue"];
                             ds.Tables[0].Rows[k]["t_tien35"] = ds.Tables[0].Rows[k]["t_tien"];
                         }
-                        else if (num == 5)
+                        else if (thue_suat == 5)
                         {
                             ds.Tables[0].Rows[k]["t_thue5"] = ds.Tables[0].Rows[k]["t_thue"];
                             ds.Tables[0].Rows[k]["t_tien5"] = ds.Tables[0].Rows[k]["t_tien"];
                         }
-                        else if (num == 7)
+                        else if (thue_suat == 7)
                         {
                             ds.Tables[0].Rows[k]["t_thue07"] = ds.Tables[0].Rows[k]["t_thue"];
                             ds.Tables[0].Rows[k]["t_tien07"] = ds.Tables[0].Rows[k]["t_tien"];
                         }
-                        else if (num == 8)
+                        else if (thue_suat == 8)
                         {
                             ds.Tables[0].Rows[k]["t_thue8"] = ds.Tables[0].Rows[k]["t_thue"];
                             ds.Tables[0].Rows[k]["t_tien8"] = ds.Tables[0].Rows[k]["t_tien"];
                             ds.Tables[0].Rows[k]["t_thue8_vnpt"] = ds.Tables[0].Rows[k]["t_thue"];
                             ds.Tables[0].Rows[k]["t_tien8_vnpt"] = ds.Tables[0].Rows[k]["t_tien"];
                         }
-                        else if (num == 10 || num == 7)
+                        else if (thue_suat == 10 || thue_suat == 7)
                         {
                             ds.Tables[0].Rows[k]["t_thue8"] = ds.Tables[0].Rows[k]["t_thue"];
                             ds.Tables[0].Rows[k]["t_tien8"] = ds.Tables[0].Rows[k]["t_tien"];
@@ -232,20 +232,20 @@ namespace SMPHHD
                         }
                     }
 
-                    int num2 = 0;
+                    int j = 0;
                     // Walks every detail row of Tables[1] whose "key" equals this invoice's
                     // stt_rec; rows for other invoices are skipped without being modified.
-                    while (num2 < ds.Tables[1].Rows.Count)
+                    while (j < ds.Tables[1].Rows.Count)
                     {
-                        if (!stt_rec.Equals(ds.Tables[1].Rows[num2]["key"].ToString().Trim()))
+                        if (!stt_rec.Equals(ds.Tables[1].Rows[j]["key"].ToString().Trim()))
                         {
-                            num2++;
+                            j++;
                             continue;
                         }
 
                         if (ds.Tables[1].Columns.Contains("thue_suati"))
                         {
-                            ds.Tables[1].Rows[num2]["thue_suati"] = num;
+                            ds.Tables[1].Rows[j]["thue_suati"] = thue_suat;
                         }
 
                         if (ds.Tables[1].Columns.Contains("thue"))
@@ -259,16 +259,16 @@ namespace SMPHHD
                             int round = int.Parse(SysObj.GetSysVar("M_ROUND").ToString().Trim());
                             if ((BaseCurrencyCode != ma_nt) && M_RELEASED_FC == "1") round = int.Parse(SysObj.GetSysVar("M_ROUND_NT").ToString().Trim());
                             if (ds.Tables[1].Columns.Contains("tien"))
-                                decimal.TryParse(ds.Tables[1].Rows[num2]["tien"].ToString(), out value);
+                                decimal.TryParse(ds.Tables[1].Rows[j]["tien"].ToString(), out value);
                             if (ds.Tables[1].Columns.Contains("ck"))
-                                decimal.TryParse(ds.Tables[1].Rows[num2]["ck"].ToString(), out value2);
+                                decimal.TryParse(ds.Tables[1].Rows[j]["ck"].ToString(), out value2);
                             // Line tax is (tien - ck) * rate / 100, rounded to the chosen
                             // precision. Example: tien 1,000,000, ck 100,000, rate 8, round 0
                             // gives 900,000 * 0.08 = 72,000.
-                            d = SysFunc.Round((value - value2) * (num / 100), round);
+                            d = SysFunc.Round((value - value2) * (thue_suat / 100), round);
                             // Rates -1 and -2 are not percentages, so lines with them carry zero
                             // tax instead of a negative amount.
-                            if (num == -1m || num == -2m) d = decimal.Zero;
+                            if (thue_suat == -1m || thue_suat == -2m) d = decimal.Zero;
                             // For Partner 5 a nonzero km_ck makes the line tax zero and sets its
                             // thue_suati to 0, so the rate sent with the line agrees with the
                             // zeroed tax.
@@ -277,19 +277,19 @@ namespace SMPHHD
                                 if (ds.Tables[1].Columns.Contains("km_ck"))
                                 {
                                     decimal kmck = 0m;
-                                    decimal.TryParse(ds.Tables[1].Rows[num2]["km_ck"].ToString().Trim(), out kmck);
+                                    decimal.TryParse(ds.Tables[1].Rows[j]["km_ck"].ToString().Trim(), out kmck);
                                     if (kmck != decimal.Zero)
                                     {
                                         d = decimal.Zero;
-                                        ds.Tables[1].Rows[num2]["thue_suati"] = 0;
+                                        ds.Tables[1].Rows[j]["thue_suati"] = 0;
                                     }
                                 }
                             }
 
-                            ds.Tables[1].Rows[num2]["thue"] = d;
+                            ds.Tables[1].Rows[j]["thue"] = d;
                         }
 
-                        num2++;
+                        j++;
                     }
 
                     ds.Tables[1].AcceptChanges();
@@ -303,26 +303,26 @@ namespace SMPHHD
                         (from x in ds.Tables[1].AsEnumerable()
                          where x["key"].ToString().Trim() == stt_rec
                          select x).CopyToDataTable(dataTable, LoadOption.PreserveChanges);
-                        // num3 is the header tax total and num4 the sum of the recalculated line
-                        // taxes. Any gap between them comes from rounding each line separately.
-                        decimal num3 = Sys.Data.ToDec(ds.Tables[0].Rows[k]["t_thue"]);
-                        decimal num4 = decimal.Zero;
+                        // headerTax is the header tax total and lineTaxSum the sum of the recalculated
+                        // line taxes. Any gap between them comes from rounding each line separately.
+                        decimal headerTax = Sys.Data.ToDec(ds.Tables[0].Rows[k]["t_thue"]);
+                        decimal lineTaxSum = decimal.Zero;
                         for (int l = 0; l < dataTable.Rows.Count; l++)
                         {
                             decimal value3 = 0m;
                             decimal.TryParse(dataTable.Rows[l]["thue"].ToString(), out value3);
-                            num4 += value3;
+                            lineTaxSum += value3;
                         }
 
                         // The whole difference goes onto the last detail line, so the line taxes
                         // add up exactly to t_thue. Example: header 100, lines 33 + 33 + 33 = 99,
                         // so the last line becomes 34. An invoice without detail lines is left
                         // as it is.
-                        if (num3 != num4 && dataTable.Rows.Count > 0)
+                        if (headerTax != lineTaxSum && dataTable.Rows.Count > 0)
                         {
                             decimal value4 = 0m;
                             decimal.TryParse(dataTable.Rows[dataTable.Rows.Count - 1]["thue"].ToString(), out value4);
-                            dataTable.Rows[dataTable.Rows.Count - 1]["thue"] = value4 + (num3 - num4);
+                            dataTable.Rows[dataTable.Rows.Count - 1]["thue"] = value4 + (headerTax - lineTaxSum);
                         }
 
                         dataTable.AcceptChanges();
@@ -342,123 +342,123 @@ namespace SMPHHD
                 }
                 else
                 {
-                    decimal num = Sys.Data.ToDec(ds.Tables[0].Rows[k]["thue_suat"]);
-                    DataTable dataTable2 = ds.Tables[1].Clone();
+                    decimal thue_suat = Sys.Data.ToDec(ds.Tables[0].Rows[k]["thue_suat"]);
+                    DataTable invLines = ds.Tables[1].Clone();
                     (from x in ds.Tables[1].AsEnumerable()
                      where x["key"].ToString().Trim() == stt_rec
-                     select x).CopyToDataTable(dataTable2, LoadOption.PreserveChanges);
-                    // flag stays true only when every detail line has the header's rate. In that
+                     select x).CopyToDataTable(invLines, LoadOption.PreserveChanges);
+                    // sameRate stays true only when every detail line has the header's rate. In that
                     // case a single bucket is filled from line sums. Otherwise each line is spread
                     // by its own rate.
-                    bool flag = true;
-                    for (int n = 0; n < dataTable2.Rows.Count; n++)
+                    bool sameRate = true;
+                    for (int n = 0; n < invLines.Rows.Count; n++)
                     {
-                        if (dataTable2.Columns.Contains("thue_suati"))
+                        if (invLines.Columns.Contains("thue_suati"))
                         {
                             decimal value5 = 0m;
-                            decimal.TryParse(dataTable2.Rows[n]["thue_suati"].ToString().Trim(), out value5);
-                            if (num != value5)
+                            decimal.TryParse(invLines.Rows[n]["thue_suati"].ToString().Trim(), out value5);
+                            if (thue_suat != value5)
                             {
-                                flag = false;
+                                sameRate = false;
                                 break;
                             }
                         }
                     }
 
-                    if (flag)
+                    if (sameRate)
                     {
-                        ds.Tables[0].Rows[k]["thue_suat"] = num;
+                        ds.Tables[0].Rows[k]["thue_suat"] = thue_suat;
                         // Sum over decimal? skips nulls and returns 0 when nothing matches, so
                         // .Value does not throw.
-                        decimal? num5 = (from p in ds.Tables[1].AsEnumerable()
+                        decimal? sumThue = (from p in ds.Tables[1].AsEnumerable()
                                          where p["key"].ToString().Trim() == stt_rec
                                          select p).Sum((DataRow p) => p.Field<decimal?>("thue"));
-                        decimal? num6 = (from p in ds.Tables[1].AsEnumerable()
+                        decimal? sumTien = (from p in ds.Tables[1].AsEnumerable()
                                          where p["key"].ToString().Trim() == stt_rec
                                          select p).Sum((DataRow p) => p.Field<decimal?>("tien"));
                         decimal value6 = 0m;
                         // Header t_tien becomes the line tien minus ck. ck is subtracted only when
                         // M_IN_TIEN_HANG is "1" and Partner is not 4. The per-rate t_tien buckets
-                        // below still use the gross sum num6.
+                        // below still use the gross sum sumTien.
                         if (EInfo.Partner != 4 && SysObj.GetOption("M_IN_TIEN_HANG").ToString().Trim()
                             .Equals("1"))
                             value6 = (from p in ds.Tables[1].AsEnumerable()
                                       where p["key"].ToString().Trim() == stt_rec
                                       select p).Sum((DataRow p) => p.Field<decimal?>("ck")).Value;
-                        ds.Tables[0].Rows[k]["t_thue"] = num5.Value;
-                        ds.Tables[0].Rows[k]["t_tien"] = num6.Value - value6;
+                        ds.Tables[0].Rows[k]["t_thue"] = sumThue.Value;
+                        ds.Tables[0].Rows[k]["t_tien"] = sumTien.Value - value6;
                         if (M_TACHGOP_3507 == 0)
                         {
-                            if (num == decimal.Zero)
+                            if (thue_suat == decimal.Zero)
                             {
-                                ds.Tables[0].Rows[k]["t_thue0"] = num5.Value;
-                                ds.Tables[0].Rows[k]["t_tien0"] = num6.Value;
+                                ds.Tables[0].Rows[k]["t_thue0"] = sumThue.Value;
+                                ds.Tables[0].Rows[k]["t_tien0"] = sumTien.Value;
                             }
-                            else if (num == 5 || num == 3.5m)
+                            else if (thue_suat == 5 || thue_suat == 3.5m)
                             {
-                                ds.Tables[0].Rows[k]["t_thue5"] = num5.Value;
-                                ds.Tables[0].Rows[k]["t_tien5"] = num6.Value;
+                                ds.Tables[0].Rows[k]["t_thue5"] = sumThue.Value;
+                                ds.Tables[0].Rows[k]["t_tien5"] = sumTien.Value;
                             }
-                            else if (num == 8)
+                            else if (thue_suat == 8)
                             {
-                                ds.Tables[0].Rows[k]["t_thue8"] = num5.Value;
-                                ds.Tables[0].Rows[k]["t_tien8"] = num6.Value;
-                                ds.Tables[0].Rows[k]["t_thue8_vnpt"] = num5.Value;
-                                ds.Tables[0].Rows[k]["t_tien8_vnpt"] = num6.Value;
+                                ds.Tables[0].Rows[k]["t_thue8"] = sumThue.Value;
+                                ds.Tables[0].Rows[k]["t_tien8"] = sumTien.Value;
+                                ds.Tables[0].Rows[k]["t_thue8_vnpt"] = sumThue.Value;
+                                ds.Tables[0].Rows[k]["t_tien8_vnpt"] = sumTien.Value;
                             }
-                            else if (num == 10 || num == 7)
+                            else if (thue_suat == 10 || thue_suat == 7)
                             {
-                                ds.Tables[0].Rows[k]["t_thue8"] = num5.Value;
-                                ds.Tables[0].Rows[k]["t_tien8"] = num6.Value;
-                                ds.Tables[0].Rows[k]["t_thue10_vnpt"] = num5.Value;
-                                ds.Tables[0].Rows[k]["t_tien10_vnpt"] = num6.Value;
+                                ds.Tables[0].Rows[k]["t_thue8"] = sumThue.Value;
+                                ds.Tables[0].Rows[k]["t_tien8"] = sumTien.Value;
+                                ds.Tables[0].Rows[k]["t_thue10_vnpt"] = sumThue.Value;
+                                ds.Tables[0].Rows[k]["t_tien10_vnpt"] = sumTien.Value;
                             }
                             else
                             {
-                                ds.Tables[0].Rows[k]["t_thuefree"] = num5.Value;
-                                ds.Tables[0].Rows[k]["t_tienfree"] = num6.Value;
+                                ds.Tables[0].Rows[k]["t_thuefree"] = sumThue.Value;
+                                ds.Tables[0].Rows[k]["t_tienfree"] = sumTien.Value;
                             }
                         }
                         else
                         {
-                            if (num == decimal.Zero)
+                            if (thue_suat == decimal.Zero)
                             {
-                                ds.Tables[0].Rows[k]["t_thue0"] = num5.Value;
-                                ds.Tables[0].Rows[k]["t_tien0"] = num6.Value;
+                                ds.Tables[0].Rows[k]["t_thue0"] = sumThue.Value;
+                                ds.Tables[0].Rows[k]["t_tien0"] = sumTien.Value;
                             }
-                            else if (num == 3.5m)
+                            else if (thue_suat == 3.5m)
                             {
-                                ds.Tables[0].Rows[k]["t_thue35"] = num5.Value;
-                                ds.Tables[0].Rows[k]["t_tien35"] = num6.Value;
+                                ds.Tables[0].Rows[k]["t_thue35"] = sumThue.Value;
+                                ds.Tables[0].Rows[k]["t_tien35"] = sumTien.Value;
                             }
-                            else if (num == 5)
+                            else if (thue_suat == 5)
                             {
-                                ds.Tables[0].Rows[k]["t_thue5"] = num5.Value;
-                                ds.Tables[0].Rows[k]["t_tien5"] = num6.Value;
+                                ds.Tables[0].Rows[k]["t_thue5"] = sumThue.Value;
+                                ds.Tables[0].Rows[k]["t_tien5"] = sumTien.Value;
                             }
-                            else if (num == 7)
+                            else if (thue_suat == 7)
                             {
-                                ds.Tables[0].Rows[k]["t_thue07"] = num5.Value;
-                                ds.Tables[0].Rows[k]["t_tien07"] = num6.Value;
+                                ds.Tables[0].Rows[k]["t_thue07"] = sumThue.Value;
+                                ds.Tables[0].Rows[k]["t_tien07"] = sumTien.Value;
                             }
-                            else if (num == 8)
+                            else if (thue_suat == 8)
                             {
-                                ds.Tables[0].Rows[k]["t_thue8"] = num5.Value;
-                                ds.Tables[0].Rows[k]["t_tien8"] = num6.Value;
-                                ds.Tables[0].Rows[k]["t_thue8_vnpt"] = num5.Value;
-                                ds.Tables[0].Rows[k]["t_tien8_vnpt"] = num6.Value;
+                                ds.Tables[0].Rows[k]["t_thue8"] = sumThue.Value;
+                                ds.Tables[0].Rows[k]["t_tien8"] = sumTien.Value;
+                                ds.Tables[0].Rows[k]["t_thue8_vnpt"] = sumThue.Value;
+                                ds.Tables[0].Rows[k]["t_tien8_vnpt"] = sumTien.Value;
                             }
-                            else if (num == 10)
+                            else if (thue_suat == 10)
                             {
-                                ds.Tables[0].Rows[k]["t_thue8"] = num5.Value;
-                                ds.Tables[0].Rows[k]["t_tien8"] = num6.Value;
-                                ds.Tables[0].Rows[k]["t_thue10_vnpt"] = num5.Value;
-                                ds.Tables[0].Rows[k]["t_tien10_vnpt"] = num6.Value;
+                                ds.Tables[0].Rows[k]["t_thue8"] = sumThue.Value;
+                                ds.Tables[0].Rows[k]["t_tien8"] = sumTien.Value;
+                                ds.Tables[0].Rows[k]["t_thue10_vnpt"] = sumThue.Value;
+                                ds.Tables[0].Rows[k]["t_tien10_vnpt"] = sumTien.Value;
                             }
                             else
                             {
-                                ds.Tables[0].Rows[k]["t_thuefree"] = num5.Value;
-                                ds.Tables[0].Rows[k]["t_tienfree"] = num6.Value;
+                                ds.Tables[0].Rows[k]["t_thuefree"] = sumThue.Value;
+                                ds.Tables[0].Rows[k]["t_tienfree"] = sumTien.Value;
                             }
                         }
                     }
@@ -480,19 +480,19 @@ namespace SMPHHD
                         decimal t_tien6 = decimal.Zero;
                         decimal t_tien7 = decimal.Zero;
                         decimal t_tien8 = decimal.Zero;
-                        for (int num7 = 0; num7 < dataTable2.Rows.Count; num7++)
+                        for (int n = 0; n < invLines.Rows.Count; n++)
                         {
                             decimal value7 = 0m;
-                            decimal.TryParse(dataTable2.Rows[num7]["thue_suati"].ToString().Trim(), out value7);
+                            decimal.TryParse(invLines.Rows[n]["thue_suati"].ToString().Trim(), out value7);
                             decimal value8 = 0m;
-                            decimal.TryParse(dataTable2.Rows[num7]["thue"].ToString().Trim(), out value8);
+                            decimal.TryParse(invLines.Rows[n]["thue"].ToString().Trim(), out value8);
                             decimal value9 = 0m;
-                            decimal.TryParse(dataTable2.Rows[num7]["tien"].ToString().Trim(), out value9);
+                            decimal.TryParse(invLines.Rows[n]["tien"].ToString().Trim(), out value9);
                             decimal value10 = 0m;
                             // In the mixed-rate path, ck is subtracted from each line amount only
                             // for Partner 1.
                             if (EInfo.Partner == 1)
-                                decimal.TryParse(dataTable2.Rows[num7]["ck"].ToString().Trim(), out value10);
+                                decimal.TryParse(invLines.Rows[n]["ck"].ToString().Trim(), out value10);
                             if (M_TACHGOP_3507 == 0)
                             {
                                 if (value7 == decimal.Zero)
@@ -645,12 +645,12 @@ namespace SMPHHD
                 ds.Tables[1].Columns.Add(dataColumn);
             }
 
-            foreach (DataRow item in ds.Tables[0].Rows)
+            foreach (DataRow headerRow in ds.Tables[0].Rows)
             {
                 // Characters 1–3 of stt_rec are used as the voucher code. Substring throws if the
                 // trimmed stt_rec is shorter than 4 characters.
-                string tmps = item["stt_rec"].ToString().Trim().Substring(1, 3);
-                string key = item["stt_rec"].ToString().Trim();
+                string tmps = headerRow["stt_rec"].ToString().Trim().Substring(1, 3);
+                string key = headerRow["stt_rec"].ToString().Trim();
                 // Vouchers IsNhieuts accepts are skipped only when M_THEM_CK_HDDT is "1"; their
                 // thue is left as the after-discount value.
                 if (IsNhieuts(tmps) && M_THEM_CK_HDDT.Equals("1"))
@@ -658,33 +658,33 @@ namespace SMPHHD
                     continue;
                 }
 
-                foreach (DataRow item2 in ds.Tables[1].Rows)
+                foreach (DataRow lineRow in ds.Tables[1].Rows)
                 {
-                    if (!item2["key"].ToString().Trim().Equals(key))
+                    if (!lineRow["key"].ToString().Trim().Equals(key))
                     {
                         continue;
                     }
 
                     string name = "M_ROUND";
-                    if (BaseCurrencyCode != item["ma_nt"].ToString().Trim() && M_RELEASED_FC == "1")
+                    if (BaseCurrencyCode != headerRow["ma_nt"].ToString().Trim() && M_RELEASED_FC == "1")
                         name = "M_ROUND_NT";
                     int round = int.Parse(SysObj.GetSysVar(name).ToString().Trim());
                     // This direct cast needs thue_suati to hold a decimal. A DBNull or any other
                     // type throws InvalidCastException, which is why PrepareDataTax is expected to
                     // run first.
-                    decimal num = (decimal)item2["thue_suati"];
+                    decimal thue_suati = (decimal)lineRow["thue_suati"];
                     // Rates -1 and -2 count as zero tax when recomputing.
-                    if (num == -1m || num == -2m) num = decimal.Zero;
+                    if (thue_suati == -1m || thue_suati == -2m) thue_suati = decimal.Zero;
                     decimal value = 0m;
-                    decimal.TryParse(item2["ck"].ToString(), out value);
+                    decimal.TryParse(lineRow["ck"].ToString(), out value);
                     // The original tax is saved before any overwrite, whether or not the line has
                     // a discount.
-                    item2["thue_sau_ck_tmp"] = item2["thue"];
+                    lineRow["thue_sau_ck_tmp"] = lineRow["thue"];
                     // Only discounted lines get new tax: tien * rate / 100, rounded. Example: tien
                     // 500,000 at rate 10, round 0 gives 50,000. Lines with no ck keep their
                     // existing thue.
                     if (value != decimal.Zero)
-                        item2["thue"] = SysFunc.Round((decimal)item2["tien"] * (num / 100), round);
+                        lineRow["thue"] = SysFunc.Round((decimal)lineRow["tien"] * (thue_suati / 100), round);
                 }
             }
 
