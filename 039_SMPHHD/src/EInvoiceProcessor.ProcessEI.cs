@@ -370,10 +370,10 @@ namespace SMPHHD
             {
                 for (int i = 0; i < DsTrans.Tables[0].Rows.Count; i++)
                 {
-                    string str1 = DsTrans.Tables[0].Rows[i]["e_mail"].ToString().Trim();
-                    string str2 = DsTrans.Tables[0].Rows[i]["e_mail_hddt"].ToString().Trim();
-                    str1 = JoinMail(str1, str2);
-                    DsTrans.Tables[0].Rows[i]["e_mail"] = str1;
+                    string e_mail = DsTrans.Tables[0].Rows[i]["e_mail"].ToString().Trim();
+                    string e_mail_hddt = DsTrans.Tables[0].Rows[i]["e_mail_hddt"].ToString().Trim();
+                    e_mail = JoinMail(e_mail, e_mail_hddt);
+                    DsTrans.Tables[0].Rows[i]["e_mail"] = e_mail;
                 }
                 DsTrans.Tables[0].AcceptChanges();
             }
