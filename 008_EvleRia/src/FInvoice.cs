@@ -199,14 +199,14 @@ namespace EvleRia
                 }
                 else
                 {
-                    var obj1 = rs.ReadData();
+                    var hashData = rs.ReadData();
                     MessageData ep = new MessageData();
-                    ep.sessionKey = obj1.sessionKey;
+                    ep.sessionKey = hashData.sessionKey;
                     DataTable dtSignValue = new DataTable("data");
                     dtSignValue.Columns.Add("key");
                     dtSignValue.Columns.Add("signValue");
                     ep.data = dtSignValue;
-                    foreach (DataRow row in obj1.data.Rows)
+                    foreach (DataRow row in hashData.data.Rows)
                     {
                         // Each hash returned by the portal is signed with the certificate, and the
                         // signature is stored before the publish step so it is kept even if that
@@ -535,29 +535,29 @@ namespace EvleRia
             }
             else
             {
-                var obj1 = rs.ReadData();
+                var hashData = rs.ReadData();
                 MessageData2 ep = new MessageData2();
-                ep.sessionKey = obj1.sessionKey;
+                ep.sessionKey = hashData.sessionKey;
                 DataTable dtSignValue = new DataTable("data");
                 dtSignValue.Columns.Add("key");
                 dtSignValue.Columns.Add("signValue");
                 ep.data = dtSignValue;
-                foreach (DataRow row in obj1.data.Rows)
+                foreach (DataRow row in hashData.data.Rows)
                 {
                     string signValue = VNPT.SignHashCert(chung_thuc, row["hashvalue"].ToString());
                     ep.data.Rows.Add(new object[] { row["key"], signValue });
                     InsertKeySearch(row["key"].ToString(), "", signValue);
                 }
-                if (obj1 is MessageData2)
+                if (hashData is MessageData2)
                 {
                     // When the portal also returns data2, its first row's hashValue is signed as
                     // well and the message is sent as MessageData2; otherwise it is converted back
                     // to the older shape.
-                    DataTable dt = (DataTable)JsonConvert.DeserializeObject(((MessageData2)obj1).data2, typeof(DataTable));
+                    DataTable dt = (DataTable)JsonConvert.DeserializeObject(((MessageData2)hashData).data2, typeof(DataTable));
                     ep.data2 = VNPT.SignHashCert(chung_thuc, dt.Rows[0]["hashValue"].ToString());
                 }
                 // 3. Publish
-                string signJson = JSon.ToJSon(obj1 is MessageData2 ? ep : ResultSet.Convert(ep));
+                string signJson = JSon.ToJSon(hashData is MessageData2 ? ep : ResultSet.Convert(ep));
                 hash = CryptoDES.GetHashCode(signJson);
                 signJson = Crypto.AESEncrypt(signJson, netKey);
                 switch (EInvoice.Type_HD)
@@ -715,26 +715,26 @@ namespace EvleRia
             }
             else
             {
-                var obj1 = rs.ReadData();
+                var hashData = rs.ReadData();
                 MessageData2 ep = new MessageData2();
-                ep.sessionKey = obj1.sessionKey;
+                ep.sessionKey = hashData.sessionKey;
                 DataTable dtSignValue = new DataTable("data");
                 dtSignValue.Columns.Add("key");
                 dtSignValue.Columns.Add("signValue");
                 ep.data = dtSignValue;
-                foreach (DataRow row in obj1.data.Rows)
+                foreach (DataRow row in hashData.data.Rows)
                 {
                     string signValue = VNPT.SignHashCert(chung_thuc, row["hashvalue"].ToString());
                     ep.data.Rows.Add(new object[] { row["key"], signValue });
                     InsertKeySearch(row["key"].ToString(), "", signValue);
                 }
-                if (obj1 is MessageData2)
+                if (hashData is MessageData2)
                 {
-                    DataTable dt = (DataTable)JsonConvert.DeserializeObject(((MessageData2)obj1).data2, typeof(DataTable));
+                    DataTable dt = (DataTable)JsonConvert.DeserializeObject(((MessageData2)hashData).data2, typeof(DataTable));
                     ep.data2 = VNPT.SignHashCert(chung_thuc, dt.Rows[0]["hashValue"].ToString());
                 }
                 // 3. Publish
-                string signJson = JSon.ToJSon(obj1 is MessageData2 ? ep : ResultSet.Convert(ep));
+                string signJson = JSon.ToJSon(hashData is MessageData2 ? ep : ResultSet.Convert(ep));
                 hash = CryptoDES.GetHashCode(signJson);
                 signJson = Crypto.AESEncrypt(signJson, netKey);
                 switch (EInvoice.Type_HD)
@@ -1027,26 +1027,26 @@ namespace EvleRia
             }
             else
             {
-                var obj1 = rs.ReadData();
+                var hashData = rs.ReadData();
                 MessageData2 ep = new MessageData2();
-                ep.sessionKey = obj1.sessionKey;
+                ep.sessionKey = hashData.sessionKey;
                 DataTable dtSignValue = new DataTable("data");
                 dtSignValue.Columns.Add("key");
                 dtSignValue.Columns.Add("signValue");
                 ep.data = dtSignValue;
-                foreach (DataRow row in obj1.data.Rows)
+                foreach (DataRow row in hashData.data.Rows)
                 {
                     string signValue = VNPT.SignHashCert(chung_thuc, row["hashvalue"].ToString());
                     ep.data.Rows.Add(new object[] { row["key"], signValue });
                     InsertKeySearch(row["key"].ToString(), "", signValue);
                 }
-                if (obj1 is MessageData2)
+                if (hashData is MessageData2)
                 {
-                    DataTable dt = (DataTable)JsonConvert.DeserializeObject(((MessageData2)obj1).data2, typeof(DataTable));
+                    DataTable dt = (DataTable)JsonConvert.DeserializeObject(((MessageData2)hashData).data2, typeof(DataTable));
                     ep.data2 = VNPT.SignHashCert(chung_thuc, dt.Rows[0]["hashValue"].ToString());
                 }
                 // 3. Publish
-                string signJson = JSon.ToJSon(obj1 is MessageData2 ? ep : ResultSet.Convert(ep));
+                string signJson = JSon.ToJSon(hashData is MessageData2 ? ep : ResultSet.Convert(ep));
                 hash = CryptoDES.GetHashCode(signJson);
                 signJson = Crypto.AESEncrypt(signJson, netKey);
                 switch (EInvoice.Type_HD)
@@ -1203,26 +1203,26 @@ namespace EvleRia
             }
             else
             {
-                var obj1 = rs.ReadData();
+                var hashData = rs.ReadData();
                 MessageData2 ep = new MessageData2();
-                ep.sessionKey = obj1.sessionKey;
+                ep.sessionKey = hashData.sessionKey;
                 DataTable dtSignValue = new DataTable("data");
                 dtSignValue.Columns.Add("key");
                 dtSignValue.Columns.Add("signValue");
                 ep.data = dtSignValue;
-                foreach (DataRow row in obj1.data.Rows)
+                foreach (DataRow row in hashData.data.Rows)
                 {
                     string signValue = VNPT.SignHashCert(chung_thuc, row["hashvalue"].ToString());
                     ep.data.Rows.Add(new object[] { row["key"], signValue });
                     InsertKeySearch(row["key"].ToString(), "", signValue);
                 }
-                if (obj1 is MessageData2)
+                if (hashData is MessageData2)
                 {
-                    DataTable dt = (DataTable)JsonConvert.DeserializeObject(((MessageData2)obj1).data2, typeof(DataTable));
+                    DataTable dt = (DataTable)JsonConvert.DeserializeObject(((MessageData2)hashData).data2, typeof(DataTable));
                     ep.data2 = VNPT.SignHashCert(chung_thuc, dt.Rows[0]["hashValue"].ToString());
                 }
                 // 3. Publish
-                string signJson = JSon.ToJSon(obj1 is MessageData2 ? ep : ResultSet.Convert(ep));
+                string signJson = JSon.ToJSon(hashData is MessageData2 ? ep : ResultSet.Convert(ep));
                 hash = CryptoDES.GetHashCode(signJson);
                 signJson = Crypto.AESEncrypt(signJson, netKey);
                 switch (EInvoice.Type_HD)
