@@ -32,13 +32,13 @@ namespace SysReport
 					Res.InitializeStrings();
 					state.Data = this.ReportData;
 					this.Owner.BindReportData(state.Data);
-					string[] array = this.ReportKeys.Split(new char[]
+					string[] reportFiles = this.ReportKeys.Split(new char[]
 					{
 						'|'
 					});
-					for (int i = 0; i < array.Length; i++)
+					for (int i = 0; i < reportFiles.Length; i++)
 					{
-						if (File.Exists(array[i]))
+						if (File.Exists(reportFiles[i]))
 						{
 							ClsReport.PreviewHandler handler = new ClsReport.PreviewHandler();
 							handler.State = state;
@@ -65,8 +65,8 @@ namespace SysReport
 							// layout gets its own handler.
 							handler.PrintTool.PreviewForm.FormClosed += new FormClosedEventHandler(handler.OnPreviewClosed);
 							handler.PrintTool.PreviewForm.KeyPreview = true;
-							handler.Report.LoadLayout(array[i]);
-							string[] array2 = this.BandLayout.Split(new char[]
+							handler.Report.LoadLayout(reportFiles[i]);
+							string[] layoutEntries = this.BandLayout.Split(new char[]
 							{
 								'|'
 							});
@@ -87,38 +87,38 @@ namespace SysReport
 								}
 								if (band != null)
 								{
-									string directory = Path.GetDirectoryName(array[i]);
-									float num = 0f;
-									float num2 = 40f;
-									for (int k = 0; k < array2.Length; k++)
+									string directory = Path.GetDirectoryName(reportFiles[i]);
+									float offset = 0f;
+									float height = 40f;
+									for (int k = 0; k < layoutEntries.Length; k++)
 									{
 										ClsReport.SubreportPrinter2 subreportPrinter = new ClsReport.SubreportPrinter2();
 										// Each sub-layout entry is "name" or "name:offset"; the
 										// optional offset accumulates, so every later subreport is
 										// pushed down by the sum of all earlier offsets.
 										subreportPrinter.Owner = handler;
-										string[] array4 = array2[k].Split(new char[]
+										string[] entry = layoutEntries[k].Split(new char[]
 										{
 											':'
 										});
 										subreportPrinter.Subreport = new XRSubreport();
 										subreportPrinter.Subreport.Name = "Name" + k.ToString();
-										string sourceUrl = directory + ResourceStringReader.ReadCompressedString(4126) + array4[0] + ResourceStringReader.ReadCompressedString(3639);
+										string sourceUrl = directory + ResourceStringReader.ReadCompressedString(4126) + entry[0] + ResourceStringReader.ReadCompressedString(3639);
 										// A missing sub-layout file is skipped, but k still
 										// advances, so its 40-unit slot stays empty in the band.
 										if (File.Exists(sourceUrl))
 										{
 											subreportPrinter.Subreport.ReportSourceUrl = sourceUrl;
 											subreportPrinter.Subreport.BeforePrint += new PrintEventHandler(subreportPrinter.OnPrint);
-											subreportPrinter.Subreport.HeightF = num2;
-											if (array4.Length > 1)
+											subreportPrinter.Subreport.HeightF = height;
+											if (entry.Length > 1)
 											{
-												num += ClsMain.NTWithTryCatchReturn(array4[1]);
+												offset += ClsMain.NTWithTryCatchReturn(entry[1]);
 											}
 											// Rows are 40 units apart plus the running offset. For
 											// example, entries "a:10|b|c:5" give Y positions 10,
 											// 50 and 95.
-											subreportPrinter.Subreport.LocationF = new PointF(0f, num2 * (float)k + num);
+											subreportPrinter.Subreport.LocationF = new PointF(0f, height * (float)k + offset);
 											band.Controls.Add(subreportPrinter.Subreport);
 										}
 									}
@@ -175,34 +175,33 @@ namespace SysReport
 									x509CertificateParser.ReadCertificate(x509Certificate.RawData)
 								};
 								iTextSharp.text.pdf.security.IExternalSignature externalSignature = new iTextSharp.text.pdf.security.X509Certificate2Signature(x509Certificate, "SHA-256");
-								string text2 = pdfFileName;
 								string fileName = this.FooterNote;
-								iTextSharp.text.pdf.PdfReader reader = new iTextSharp.text.pdf.PdfReader(text2);
+								iTextSharp.text.pdf.PdfReader reader = new iTextSharp.text.pdf.PdfReader(pdfFileName);
 								FileStream os = new FileStream(fileName, FileMode.Create);
 								// A '\0' version keeps the PDF version of the exported file.
 								iTextSharp.text.pdf.PdfStamper pdfStamper = iTextSharp.text.pdf.PdfStamper.CreateSignature(reader, os, '\0');
 								iTextSharp.text.pdf.PdfSignatureAppearance signatureAppearance = pdfStamper.SignatureAppearance;
-								int num3 = 140;
-								string text3 = ConfigurationManager.AppSettings["CryptoText"].ToUpper();
-								if (string.Equals(text3, ResourceStringReader.ReadCompressedString(807)))
+								int boxShift = 140;
+								string cryptoText = ConfigurationManager.AppSettings["CryptoText"].ToUpper();
+								if (string.Equals(cryptoText, ResourceStringReader.ReadCompressedString(807)))
 								{
 									signatureAppearance.SetVisibleSignature(new iTextSharp.text.Rectangle(20f, 10f, 170f, 60f), 1, "簽章欄位");
 								}
-								else if (string.Equals(text3, ResourceStringReader.ReadCompressedString(810)))
+								else if (string.Equals(cryptoText, ResourceStringReader.ReadCompressedString(810)))
 								{
 									// This option puts the box 140 units further right and on the
 									// last page, while the other option uses page 1. Any other
 									// setting leaves no visible rectangle.
-									signatureAppearance.SetVisibleSignature(new iTextSharp.text.Rectangle((float)(20 + num3), 5f, (float)(170 + num3), 50f), reader.NumberOfPages, "簽章欄位");
+									signatureAppearance.SetVisibleSignature(new iTextSharp.text.Rectangle((float)(20 + boxShift), 5f, (float)(170 + boxShift), 50f), reader.NumberOfPages, "簽章欄位");
 								}
 								signatureAppearance.SignatureRenderingMode = iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.DESCRIPTION;
-								string text4 = AppDomain.CurrentDomain.BaseDirectory + ResourceStringReader.ReadCompressedString(5982);
-								if (File.Exists(text4))
+								string fontPath = AppDomain.CurrentDomain.BaseDirectory + ResourceStringReader.ReadCompressedString(5982);
+								if (File.Exists(fontPath))
 								{
 									// Identity-H with embedding lets the signature text use
 									// characters that the standard fonts cannot show. Without the
 									// font file, the default font is used.
-									iTextSharp.text.pdf.BaseFont font = iTextSharp.text.pdf.BaseFont.CreateFont(text4, "Identity-H", true);
+									iTextSharp.text.pdf.BaseFont font = iTextSharp.text.pdf.BaseFont.CreateFont(fontPath, "Identity-H", true);
 									signatureAppearance.Layer2Font = new iTextSharp.text.Font(font);
 								}
 								iTextSharp.text.pdf.security.MakeSignature.SignDetached(signatureAppearance, externalSignature, chain, null, null, null, 0, iTextSharp.text.pdf.security.CryptoStandard.CMS);
