@@ -97,7 +97,7 @@ namespace App.Instances
                 Stream stream2 = stream;
                 MemoryStream memoryStream = null;
                 byte b = (byte)stream.ReadByte();
-                int num2;
+                int bytesRead;
                 if ((b & 1) != 0)
                 {
                     DESCryptoServiceProvider _DESCryptoService = new DESCryptoServiceProvider();
@@ -106,17 +106,17 @@ namespace App.Instances
                     _DESCryptoService.Key = rgbkey;
                     byte[] bytes = new byte[8];
                     stream.Read(bytes, 0, 8);
-                    bool flag = true;
+                    bool zeroIv = true;
                     for (int j = 0; j < bytes.Length; j++)
                     {
                         if (bytes[j] != 0)
                         {
-                            flag = false;
+                            zeroIv = false;
                             break;
                         }
                     }
                     // An all-zero IV is replaced by this assembly's public key token.
-                    if (flag)
+                    if (zeroIv)
                     {
                         bytes = Assembly.GetExecutingAssembly().GetName().GetPublicKeyToken();
                     }
@@ -138,13 +138,13 @@ namespace App.Instances
                     while (i + inputBlockSize < stream.Length)
                     {
                         stream.Read(inputText, 0, inputBlockSize);
-                        int num3 = cryptoTransform.TransformBlock(inputText, 0, inputBlockSize, outputTextBlock, 0);
-                        memoryStream1.Write(outputTextBlock, 0, num3);
+                        int blockLength = cryptoTransform.TransformBlock(inputText, 0, inputBlockSize, outputTextBlock, 0);
+                        memoryStream1.Write(outputTextBlock, 0, blockLength);
                         i += inputBlockSize;
                     }
                     stream.Read(inputText, 0, (int)(stream.Length - i));
-                    byte[] array3 = cryptoTransform.TransformFinalBlock(inputText, 0, (int)(stream.Length - i));
-                    memoryStream1.Write(array3, 0, array3.Length);
+                    byte[] finalBlock = cryptoTransform.TransformFinalBlock(inputText, 0, (int)(stream.Length - i));
+                    memoryStream1.Write(finalBlock, 0, finalBlock.Length);
                     stream2 = memoryStream1;
                     stream2.Position = 0L;
                     memoryStream = memoryStream1;
@@ -166,10 +166,10 @@ namespace App.Instances
                         byte[] buffer = new byte[buffersize];
                         do
                         {
-                            num2 = deflateStream.Read(buffer, 0, buffersize);
-                            if (num2 > 0)
-                                memoryStream2.Write(buffer, 0, num2);
-                        } while (num2 > 0);
+                            bytesRead = deflateStream.Read(buffer, 0, buffersize);
+                            if (bytesRead > 0)
+                                memoryStream2.Write(buffer, 0, bytesRead);
+                        } while (bytesRead > 0);
                         // On a decompression error this is skipped, so the decrypted data or the
                         // raw rest is returned instead.
                         memoryStream = memoryStream2;
@@ -184,9 +184,9 @@ namespace App.Instances
                 }
                 // Reached only when neither flag is set; it reads from the current position, just
                 // after the flag byte.
-                byte[] array4 = new byte[stream.Length - stream.Position];
-                stream.Read(array4, 0, array4.Length);
-                return array4;
+                byte[] rest = new byte[stream.Length - stream.Position];
+                stream.Read(rest, 0, rest.Length);
+                return rest;
             }
         }
     }
