@@ -416,7 +416,7 @@ namespace ToolEditCommand {
         /// (numbered placeholders), vcaption (Vietnamese) and ecaption (English). The file is
         /// reread and rewritten on every call, so the cost grows with the number of messages.
         /// </summary>
-        public string GetMessage(string winForm, string messageId, string text, string text2) {
+        public string GetMessage(string winForm, string messageId, string caption, string viContent) {
             if (winForm == "" || messageId == "")
                 return string.Empty;
 
@@ -453,19 +453,19 @@ namespace ToolEditCommand {
                     // "[" is escaped as "[[]" and quotes are doubled so the text matches literally
                     // in the DataTable filter. If the filter fails, tbResult stays null and the
                     // text is sent to the translation service.
-                    tbResult = tbDictionary.Select("vcaption like '" + text2.Replace("[", "[[]").Replace("'", "''") + "'");
+                    tbResult = tbDictionary.Select("vcaption like '" + viContent.Replace("[", "[[]").Replace("'", "''") + "'");
                 }
                 catch { }
                 if (tbResult == null)
-                    enContent = ControlFunction.TranslateText(text2, "vi|en", Encoding.UTF8);
+                    enContent = ControlFunction.TranslateText(viContent, "vi|en", Encoding.UTF8);
                 else {
                     if (tbResult.Length > 0)
                         enContent = tbResult[0]["ecaption"].ToString();
                     else
-                        enContent = ControlFunction.TranslateText(text2, "vi|en", Encoding.UTF8);
+                        enContent = ControlFunction.TranslateText(viContent, "vi|en", Encoding.UTF8);
                 }
 
-                ds.Tables[0].Rows.Add(new object[4] { messageId, text, text2, enContent });
+                ds.Tables[0].Rows.Add(new object[4] { messageId, caption, viContent, enContent });
             }
 
             ds.WriteXml(stream);
