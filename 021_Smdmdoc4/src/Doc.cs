@@ -80,13 +80,13 @@ namespace Smdmdoc4
         /// When either side is null or empty, the other is returned unchanged, so no leading or
         /// trailing '\r' is added.
         /// </summary>
-        public static string Concat(string str1, string str2)
+        public static string Concat(string first, string second)
         {
-            if (string.IsNullOrEmpty(str1))
-                return str2;
-            if (string.IsNullOrEmpty(str2))
-                return str1;
-            return String.Join("\r", new string[] { str1, str2 });
+            if (string.IsNullOrEmpty(first))
+                return second;
+            if (string.IsNullOrEmpty(second))
+                return first;
+            return String.Join("\r", new string[] { first, second });
         }
         #region Delegate - GetFiles
         public static Doc GetFiles(string stt_rec, string ma_ct)
