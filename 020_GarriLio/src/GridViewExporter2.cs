@@ -52,27 +52,27 @@ namespace GarriLio
 				lstFieldVisible = xamDataGrid.FieldLayouts[0].Fields.Where((Field b) => b.Visibility == Visibility.Visible).ToList();
 				lstFieldVisible2 = xamDataGrid2.FieldLayouts[0].Fields.Where((Field b) => b.Visibility == Visibility.Visible).ToList();
 				fieldFormats.Clear();
-				foreach (Field item in lstFieldVisible)
+				foreach (Field masterField in lstFieldVisible)
 				{
-					if (item.Tag == null)
+					if (masterField.Tag == null)
 					{
-						fieldFormats.Add(item, null);
+						fieldFormats.Add(masterField, null);
 					}
 					else
 					{
 						// A null entry means no alignment or number format for that field.
-						fieldFormats.Add(item, BrowseHelper.GetExcelFormatString(item.Tag.ToString()));
+						fieldFormats.Add(masterField, BrowseHelper.GetExcelFormatString(masterField.Tag.ToString()));
 					}
 				}
-				foreach (Field item2 in lstFieldVisible2)
+				foreach (Field detailField in lstFieldVisible2)
 				{
-					if (item2.Tag == null)
+					if (detailField.Tag == null)
 					{
-						fieldFormats.Add(item2, null);
+						fieldFormats.Add(detailField, null);
 					}
 					else
 					{
-						fieldFormats.Add(item2, BrowseHelper.GetExcelFormatString(item2.Tag.ToString()));
+						fieldFormats.Add(detailField, BrowseHelper.GetExcelFormatString(detailField.Tag.ToString()));
 					}
 				}
 				// Row index of the next worksheet row; every Make method reads it and advances it.
