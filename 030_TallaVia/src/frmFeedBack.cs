@@ -316,13 +316,13 @@ namespace TallaVia
             // differ only in accented letters produce the same hash. The result is 32 lowercase
             // hex characters.
             byte[] inputBytes = Encoding.ASCII.GetBytes(input);
-            byte[] array = md5.ComputeHash(inputBytes);
+            byte[] hashBytes = md5.ComputeHash(inputBytes);
 
             StringBuilder stringBuilder = new StringBuilder();
 
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < hashBytes.Length; i++)
             {
-                stringBuilder.Append(array[i].ToString("x2"));
+                stringBuilder.Append(hashBytes[i].ToString("x2"));
             }
             return stringBuilder.ToString();
         }
@@ -334,10 +334,9 @@ namespace TallaVia
             {
                 // Unlike GetMd5Hash, this hashes UTF-8 bytes. The result is 40 lowercase hex
                 // characters.
-                byte[] array = sHA1Managed.ComputeHash(Encoding.UTF8.GetBytes(input));
-                StringBuilder stringBuilder = new StringBuilder(array.Length * 2);
-                byte[] array2 = array;
-                foreach (byte b in array2)
+                byte[] hashBytes = sHA1Managed.ComputeHash(Encoding.UTF8.GetBytes(input));
+                StringBuilder stringBuilder = new StringBuilder(hashBytes.Length * 2);
+                foreach (byte b in hashBytes)
                 {
                     stringBuilder.Append(b.ToString("x2"));
                 }
