@@ -242,7 +242,7 @@ namespace TT133gltctm1
         /// </summary>
         private static string GetUpdateCommandString(string tableName, DataColumnCollection columns, DataRow row)
         {
-            string list1 = "", list2 = "";
+            string columnList = "", setList = "";
             var ds = Sql.ExcuteReader(new System.Data.SqlClient.SqlCommand("SELECT c.Name FROM sys.identity_columns c JOIN sys.Objects o ON c.object_id = o.object_id WHERE o.Name = '" + tableName + "'"));
             if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
                 ds.Tables[0].PrimaryKey = new[] { ds.Tables[0].Columns[0] };
@@ -255,13 +255,13 @@ namespace TT133gltctm1
                 if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 && ds.Tables[0].Rows.Find(col.ColumnName) != null) continue;
                 if (!fields.Any(x => x == col.ColumnName)) continue;
 
-                list1 = list1 + "," + col.ColumnName;
+                columnList = columnList + "," + col.ColumnName;
                 // Parameter names use the column ordinal, for example @c4, to match
                 // AddRowParameters.
-                list2 = list2 + "," + col.ColumnName + "=@c" + col.Ordinal;
+                setList = setList + "," + col.ColumnName + "=@c" + col.Ordinal;
             }
             // Substring(1) drops the leading comma and throws if no column qualifies.
-            string commandString = string.Format("\nUPDATE {0} SET {1}", tableName, list2.Substring(1));
+            string commandString = string.Format("\nUPDATE {0} SET {1}", tableName, setList.Substring(1));
             return commandString;
         } 
 
@@ -271,7 +271,7 @@ namespace TT133gltctm1
         /// </summary>
         private static string GetInsertCommandString(string tableName, DataColumnCollection columns, DataRow row)
         {
-            string list1 = "", list2 = "";
+            string columnList = "", paramList = "";
             var ds = Sql.ExcuteReader(new System.Data.SqlClient.SqlCommand("SELECT c.Name FROM sys.identity_columns c JOIN sys.Objects o ON c.object_id = o.object_id WHERE o.Name = '" + tableName + "'"));
             if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
                 ds.Tables[0].PrimaryKey = new[] { ds.Tables[0].Columns[0] };
@@ -284,10 +284,10 @@ namespace TT133gltctm1
                 if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0 && ds.Tables[0].Rows.Find(col.ColumnName) != null) continue;
                 if (!fields.Any(x => x == col.ColumnName)) continue;
 
-                list1 = list1 + "," + col.ColumnName;
-                list2 = list2 + ",@c" + col.Ordinal;
+                columnList = columnList + "," + col.ColumnName;
+                paramList = paramList + ",@c" + col.Ordinal;
             }
-            string commandString = string.Format("\nINSERT INTO {0} ({1}) VALUES ({2})", tableName, list1.Substring(1), list2.Substring(1));
+            string commandString = string.Format("\nINSERT INTO {0} ({1}) VALUES ({2})", tableName, columnList.Substring(1), paramList.Substring(1));
             return commandString;
         }
 
