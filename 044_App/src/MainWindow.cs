@@ -73,17 +73,17 @@ namespace App
             }
             // While the checked process runs, closing is always cancelled with a notice, and no
             // confirmation is asked.
-            bool flag = App.ProcessChecker.IsProcessRunning();
-            if (flag)
+            bool processRunning = App.ProcessChecker.IsProcessRunning();
+            if (processRunning)
             {
                 e.Cancel = true;
-                MessageBoxResult messageBoxResult = StartupBase.ShowMessage(100, StringTable.GetString(7353), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                StartupBase.ShowMessage(100, StringTable.GetString(7353), MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 return;
             }
             // The confirmation defaults to No. Answering No cancels the close and skips the update
             // check and the end-of-session report.
-            MessageBoxResult messageBoxResult2 = StartupBase.ShowMessage(110, StringTable.GetString(7474), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
-            if (messageBoxResult2 == MessageBoxResult.No)
+            MessageBoxResult answer = StartupBase.ShowMessage(110, StringTable.GetString(7474), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+            if (answer == MessageBoxResult.No)
             {
                 e.Cancel = true;
                 return;
@@ -105,58 +105,58 @@ namespace App
         /// </summary>
         private void PromptUpdate()
         {
-            bool flag = StartupInitializer.LogDirectory == StringTable.GetString(5005);
-            if (flag)
+            bool matches = StartupInitializer.LogDirectory == StringTable.GetString(5005);
+            if (matches)
             {
                 return;
             }
             DataSet dataSet = StartupBase.ExecuteDataSet(new SqlCommand(StringTable.GetString(7532)), true);
-            bool flag2;
+            bool noRows;
             if (dataSet != null && dataSet.Tables.Count != 0)
             {
-                flag2 = (dataSet.Tables[0].Rows.Count == 0);
+                noRows = (dataSet.Tables[0].Rows.Count == 0);
             }
             else
             {
-                flag2 = true;
+                noRows = true;
             }
-            if (flag2)
+            if (noRows)
             {
                 return;
             }
             // Only the last row of the first table is read. With one row, the count minus one
             // gives index 0.
-            flag = Convert.ToString(dataSet.Tables[dataSet.Tables.Count - 1].Rows[0][StringTable.GetString(7585)]) == StringTable.GetString(5005);
-            if (flag)
+            matches = Convert.ToString(dataSet.Tables[dataSet.Tables.Count - 1].Rows[0][StringTable.GetString(7585)]) == StringTable.GetString(5005);
+            if (matches)
             {
                 // This branch installs without asking. The user can only acknowledge the notice.
-                MessageBoxResult messageBoxResult = StartupBase.ShowMessage(183, string.Format(StringTable.GetString(7610), StartupInitializer.ConfigDirectory), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                StartupBase.ShowMessage(183, string.Format(StringTable.GetString(7610), StartupInitializer.ConfigDirectory), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 this.ApplyUpdate();
                 return;
             }
-            flag = Convert.ToString(dataSet.Tables[dataSet.Tables.Count - 1].Rows[0][StringTable.GetString(7756)]) == StringTable.GetString(5005);
-            if (flag)
+            matches = Convert.ToString(dataSet.Tables[dataSet.Tables.Count - 1].Rows[0][StringTable.GetString(7756)]) == StringTable.GetString(5005);
+            if (matches)
             {
-                string text = "";
+                string message = "";
                 // A null date falls through to the undated Yes/No prompt below.
-                object obj = dataSet.Tables[dataSet.Tables.Count - 1].Rows[0][StringTable.GetString(7785)];
-                if (obj != null && !(obj is DBNull))
+                object updateDateValue = dataSet.Tables[dataSet.Tables.Count - 1].Rows[0][StringTable.GetString(7785)];
+                if (updateDateValue != null && !(updateDateValue is DBNull))
                 {
-                    string text2 = StringTable.GetString(1625);
-                    DateTime updateDate = (DateTime)obj;
+                    string dateFormat = StringTable.GetString(1625);
+                    DateTime updateDate = (DateTime)updateDateValue;
                     // The display text is built from the difference between the update date and
                     // the current date, cut to its first 10 characters.
-                    string text3 = string.Format(text2, updateDate.ToString(CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern).Substring(0, 10));
-                    MessageBoxResult messageBoxResult = StartupBase.ShowMessage(228, string.Format(StringTable.GetString(7812), text3), MessageBoxButton.YesNo, MessageBoxImage.Question);
-                    if (messageBoxResult == MessageBoxResult.Yes)
+                    string dateText = string.Format(dateFormat, updateDate.ToString(CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern).Substring(0, 10));
+                    MessageBoxResult datedAnswer = StartupBase.ShowMessage(228, string.Format(StringTable.GetString(7812), dateText), MessageBoxButton.YesNo, MessageBoxImage.Question);
+                    if (datedAnswer == MessageBoxResult.Yes)
                     {
                         this.ApplyUpdate();
                     }
                     return;
                 }
-                text = string.Format(StringTable.GetString(7956), "");
-                MessageBoxResult messageBoxResult2 = StartupBase.ShowMessage(181, text, MessageBoxButton.YesNo, MessageBoxImage.Question);
-                if (messageBoxResult2 == MessageBoxResult.Yes)
+                message = string.Format(StringTable.GetString(7956), "");
+                MessageBoxResult answer = StartupBase.ShowMessage(181, message, MessageBoxButton.YesNo, MessageBoxImage.Question);
+                if (answer == MessageBoxResult.Yes)
                 {
                     this.ApplyUpdate();
                 }
@@ -172,9 +172,9 @@ namespace App
             try
             {
                 DelayTimer timer = new DelayTimer(1.0);
-                bool? flag = timer.ShowDialog();
-                bool flag2 = this.Activate();
-                MessageBoxResult messageBoxResult = StartupBase.ShowMessage(1024, StringTable.GetString(8057), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                timer.ShowDialog();
+                this.Activate();
+                StartupBase.ShowMessage(1024, StringTable.GetString(8057), MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
             catch (Exception ex)
             {
@@ -209,7 +209,7 @@ namespace App
                 {
                     this.ServerText.Text = StringTable.GetString(8133);
                 }
-                bool flag = int.TryParse(Convert.ToString(App2.UserInfoTable.Rows[0][StringTable.GetString(8146)]), out MainWindow.startupCount);
+                int.TryParse(Convert.ToString(App2.UserInfoTable.Rows[0][StringTable.GetString(8146)]), out MainWindow.startupCount);
                 // The page process starts first. The menu is reset before commands load and menu
                 // events are wired.
                 this.LaunchPageProcess();
@@ -224,10 +224,10 @@ namespace App
                 this.LanguageBox.SelectedIndex = (StartupBase.M_LAN == StringTable.GetString(6850)) ? 0 : 1;
                 // The selection is reset at Background priority, after the window has finished
                 // loading.
-                DispatcherOperation resetOperation = this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(this.ResetSelection));
+                this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(this.ResetSelection));
                 // Queued at ApplicationIdle, so this runs only after all higher-priority pending
                 // work, including the selection reset.
-                DispatcherOperation logOutOperation = this.Dispatcher.BeginInvoke(new Action(this.LogOut), DispatcherPriority.ApplicationIdle, new object[0]);
+                this.Dispatcher.BeginInvoke(new Action(this.LogOut), DispatcherPriority.ApplicationIdle, new object[0]);
             }
             catch (Exception ex)
             {
@@ -271,10 +271,10 @@ namespace App
             }
             try
             {
-                string obj2 = button.Name;
+                string buttonName = button.Name;
                 // Only the two matching tags report the session event and reset progress to 0.
-                bool flag = obj2 == StringTable.GetString(8163) || obj2 == StringTable.GetString(8180);
-                if (flag)
+                bool reportsSession = buttonName == StringTable.GetString(8163) || buttonName == StringTable.GetString(8180);
+                if (reportsSession)
                 {
                     Reporting.EventTracker.SendEvent();
                     ProgressReporter.Report(0);
