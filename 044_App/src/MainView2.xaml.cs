@@ -91,9 +91,9 @@ namespace App
                 // Nothing is stored or reloaded before a user is logged in.
                 if (StartupBase.SysObj.UserInfo == null) return;
 
-                // The command selection is read here because the reloads below can reset it; line
-                // 100 puts it back.
-                int count = CommandList.SelectedIndex;
+                // The command selection is read here because the reloads below can reset it; it is
+                // put back after them.
+                int selectedIndex = CommandList.SelectedIndex;
 
                 // The assignment inside the call updates M_LAN before the header value and the
                 // local setting are written, so both store the new language.
@@ -116,7 +116,7 @@ namespace App
                     g.Children.RemoveAt(g.Children.Count - 1);
                     StartRefreshThread(false);
                 }
-                CommandList.SelectedIndex = count;
+                CommandList.SelectedIndex = selectedIndex;
 
                 CommandBox.RaiseInvalidated();
             }
@@ -195,7 +195,7 @@ namespace App
                 if (first.Key == menuKey)
                 {
                     first.Value.Close();
-                    var iii = menuEntries.Remove(menuKey);
+                    menuEntries.Remove(menuKey);
                 }
                 // Runs on every call, so after this line the key always maps to the dialog just
                 // passed in.
@@ -208,20 +208,20 @@ namespace App
             /// </summary>
             public static void UpdateMenuEntry(string menuKey, int mode)
             {
-                ProgressDialog ii = null;
+                ProgressDialog dialog = null;
 
                 switch (mode)
                 {
                     case 1:
                         // The new dialog is built, set up with the key and completed before it is
                         // stored, so SetEntry receives it in its final state.
-                        ii = new ProgressDialog(100);
-                        ii.Title = menuKey;
-                        ii.Topmost = true;
+                        dialog = new ProgressDialog(100);
+                        dialog.Title = menuKey;
+                        dialog.Topmost = true;
 
-                        ii.CompleteProgress();
+                        dialog.CompleteProgress();
 
-                        SetEntry(menuKey, ii);
+                        SetEntry(menuKey, dialog);
                         break;
 
                     case 2:
@@ -230,7 +230,7 @@ namespace App
                         // stays unchanged.
                         if (first.Key != menuKey) break;
                         first.Value.Close();
-                        var i = menuEntries.Remove(menuKey);
+                        menuEntries.Remove(menuKey);
                         break;
                 }
             }
