@@ -31,15 +31,15 @@ namespace App
         {
             this.InitializeComponent();
             this.Title = AppDomain.CurrentDomain.FriendlyName;
-            bool flag = !StartupBase.IsVie;
-            if (flag)
+            bool notVie = !StartupBase.IsVie;
+            if (notVie)
             {
                 messageText.Visibility = System.Windows.Visibility.Collapsed;
                 fileText.Visibility = System.Windows.Visibility.Visible;
                 confirmButton.Content = StringTable.GetString(405);
             }
-            bool flag2 = !this.IsVie;
-            if (flag2)
+            bool formNotVie = !this.IsVie;
+            if (formNotVie)
             {
             }
         }
@@ -55,14 +55,14 @@ namespace App
         private void lnkHDSD_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             System.Windows.Documents.Hyperlink hyperlink = sender as System.Windows.Documents.Hyperlink;
-            string text = (string)hyperlink.Tag;
-            bool flag = string.IsNullOrEmpty(text);
-            if (flag)
+            string link = (string)hyperlink.Tag;
+            bool noLink = string.IsNullOrEmpty(link);
+            if (noLink)
             {
             }
             else
             {
-                global::System.Diagnostics.Process process = Process.Start(text);
+                Process.Start(link);
             }
         }
         private void lnkFile_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -71,7 +71,7 @@ namespace App
         }
         private void FrmPassMsg_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
-            bool flag = confirmButton.Focus();
+            confirmButton.Focus();
         }
         /// <summary>
         /// InitializeComponent
@@ -80,8 +80,8 @@ namespace App
         [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
         public void InitializeComponent()
         {
-            bool flag = this._contentLoaded;
-            if (flag)
+            bool alreadyLoaded = this._contentLoaded;
+            if (alreadyLoaded)
             {
                 return;
             }
