@@ -29,7 +29,7 @@ namespace App
         {
             // Background priority defers the focus move until loading and layout have finished, so
             // the focus is not lost again.
-            var operation = this.Dispatcher.BeginInvoke(new Action(PassFocusToEditText), System.Windows.Threading.DispatcherPriority.Background, Array.Empty<object>());
+            this.Dispatcher.BeginInvoke(new Action(PassFocusToEditText), System.Windows.Threading.DispatcherPriority.Background, Array.Empty<object>());
         }
 
         /// <summary>
