@@ -28,8 +28,8 @@ namespace App
         private void btn_Click(object sender, RoutedEventArgs e)
         {
             var button = sender as Button;
-            var content = button.Name;
-            if (content == StringTable.GetString(416))
+            var buttonName = button.Name;
+            if (buttonName == StringTable.GetString(416))
             {
                 // Login OK, Close Login
                 this.DialogResult = true;
