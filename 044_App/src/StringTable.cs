@@ -15,8 +15,8 @@ namespace App
 
 		static StringTable()
 		{
-			bool flag = StringTable.stringData == null;
-			if (flag)
+			bool notLoaded = StringTable.stringData == null;
+			if (notLoaded)
 			{
 				Assembly assembly = Assembly.GetExecutingAssembly();
 				Stream stream = assembly.GetManifestResourceStream(string.Concat(assembly.GetName().Name, assembly.GetName().Name));
@@ -30,48 +30,48 @@ namespace App
 		/// </summary>
 		internal static string GetString(int index)
 		{
-			int num = 0;
+			int length = 0;
 
             // When the top bit is clear, a single byte holds the length, from 0 to 127.
-            bool flag = (stringData[index] & 128) == 0;
-			if (flag)
+            bool oneByte = (stringData[index] & 128) == 0;
+			if (oneByte)
 			{
-				num = (int)StringTable.stringData[index];
+				length = (int)StringTable.stringData[index];
 				index++;
 			}
 			else
 			{
 				// A 10 prefix gives a 14-bit length in two bytes. For example, 0x81 0x02 gives
 				// (0x01 << 8) | 0x02 = 258.
-				bool flag2 = (stringData[index] & 64) == 0;
-				if (flag2)
+				bool twoBytes = (stringData[index] & 64) == 0;
+				if (twoBytes)
 				{
-					num = ((int)stringData[index] & -129) << 8;
-					num |= (int)stringData[index + 1];
+					length = ((int)stringData[index] & -129) << 8;
+					length |= (int)stringData[index + 1];
 					index += 2;
 				}
 				else
 				{
 					// An 11 prefix gives a 30-bit length in four bytes. The mask -193 clears the
 					// two flag bits.
-					num = ((int)stringData[index] & -193) << 24;
-					num |= (int)stringData[index + 1] << 16;
-					num |= (int)stringData[index + 2] << 8;
-					num |= (int)stringData[index + 3];
+					length = ((int)stringData[index] & -193) << 24;
+					length |= (int)stringData[index + 1] << 16;
+					length |= (int)stringData[index + 2] << 8;
+					length |= (int)stringData[index + 3];
 					index += 4;
 				}
 			}
 			// A length of zero returns the empty string without decoding.
-			bool flag3 = num < 1;
+			bool isEmpty = length < 1;
 			string result;
-			if (flag3)
+			if (isEmpty)
 			{
 				result = string.Empty;
 			}
 			else
 			{
-				string @string = Encoding.Unicode.GetString(stringData, index, num);
-				result = string.Intern(@string);
+				string decoded = Encoding.Unicode.GetString(stringData, index, length);
+				result = string.Intern(decoded);
 			}
 			return result;
 		}
