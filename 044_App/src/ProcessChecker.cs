@@ -43,26 +43,26 @@ namespace App
                         return true;
                     }
                     pathClosure.path = processClosure.target.MainModule.FileName;
-                    bool condition;
+                    bool outsideSuite;
                     if (!string.IsNullOrEmpty(pathClosure.path))
                     {
-                        condition = !pathClosure.path.StartsWith(App2.StartupPath, StringComparison.OrdinalIgnoreCase);
+                        outsideSuite = !pathClosure.path.StartsWith(App2.StartupPath, StringComparison.OrdinalIgnoreCase);
                     }
                     else
                     {
-                        condition = true;
+                        outsideSuite = true;
                     }
                     // An empty path, or one that fails the check against StartupPath, means the
                     // process is not a suite program.
-                    if (condition)
+                    if (outsideSuite)
                     {
                         return false;
                     }
                     pathClosure.path = Path.GetFileNameWithoutExtension(pathClosure.path);
-                    bool flag = global::System.Linq.Enumerable.Any<string>(names, new global::System.Func<string, bool>(pathClosure.MatchesPath));
+                    bool isBlocked = global::System.Linq.Enumerable.Any<string>(names, new global::System.Func<string, bool>(pathClosure.MatchesPath));
                     // A process that passes the path check counts unless its name matches an entry
                     // in BlockedNames.
-                    return (flag ? false : true);
+                    return (isBlocked ? false : true);
                 }
                 catch (global::System.Exception)
                 {
@@ -111,10 +111,10 @@ namespace App
                 }
                 try
                 {
-                    string @string = string.Concat(App2.StartupPath, StringTable.GetString(32));
-                    if (File.Exists(@string))
+                    string listPath = string.Concat(App2.StartupPath, StringTable.GetString(32));
+                    if (File.Exists(listPath))
                     {
-                        cachedBlockedNames = File.ReadAllLines(@string);
+                        cachedBlockedNames = File.ReadAllLines(listPath);
                         return cachedBlockedNames;
                     }
                 }
@@ -137,10 +137,10 @@ namespace App
     
         internal static bool IsProcessRunning()
         {
-            global::System.Diagnostics.Process[] source = Process.GetProcesses();
+            global::System.Diagnostics.Process[] processes = Process.GetProcesses();
 
             // The delegate is created on the first call and reused afterwards.
-            return global::System.Linq.Enumerable.Any<global::System.Diagnostics.Process>(source, ProcessFilters.cachedFilter ?? 
+            return global::System.Linq.Enumerable.Any<global::System.Diagnostics.Process>(processes, ProcessFilters.cachedFilter ?? 
                 (ProcessFilters.cachedFilter = 
                         new global::System.Func<global::System.Diagnostics.Process, bool>(
                             ProcessFilters.Instance.MatchesProcess)));
