@@ -17,15 +17,15 @@ namespace App
             {
                 // Runs once per AppDomain, so the resource is unpacked at most once; if no
                 // resource name matches, embeddedAssembly stays null.
-                global::System.Reflection.Assembly value = global::System.Reflection.Assembly.GetExecutingAssembly();
-                string name = value.GetName().Name;
-                foreach (string text in value.GetManifestResourceNames())
+                global::System.Reflection.Assembly executingAssembly = global::System.Reflection.Assembly.GetExecutingAssembly();
+                string name = executingAssembly.GetName().Name;
+                foreach (string resourceName in executingAssembly.GetManifestResourceNames())
                 {
-                    if (name == text)
+                    if (name == resourceName)
                     {
-                        global::System.IO.Stream manifestResourceStream = value.GetManifestResourceStream(name);
-                        byte[] array = PayloadDecoder.DecodePayload(manifestResourceStream);
-                        embeddedAssembly = global::System.Reflection.Assembly.Load(array);
+                        global::System.IO.Stream manifestResourceStream = executingAssembly.GetManifestResourceStream(name);
+                        byte[] assemblyBytes = PayloadDecoder.DecodePayload(manifestResourceStream);
+                        embeddedAssembly = global::System.Reflection.Assembly.Load(assemblyBytes);
                         // Only the first matching resource is loaded.
                         break;
                     }
@@ -48,11 +48,11 @@ namespace App
         {
             if (embeddedAssembly != null)
             {
-                foreach (string text in embeddedAssembly.GetManifestResourceNames())
+                foreach (string resourceName in embeddedAssembly.GetManifestResourceNames())
                 {
                     // Returns the assembly only for a matching requested name; any other name gets
                     // null, so other resolvers can still try.
-                    if (text == args.Name)
+                    if (resourceName == args.Name)
                     {
                         return embeddedAssembly;
                     }
