@@ -28,7 +28,7 @@ namespace ManageFile {
         public FrmLogin() {
             this.InitializeComponent();
             LoadSettings();
-            bool result = ServerTextBox.Focus();
+            ServerTextBox.Focus();
         }
 
         private void LoadSettings() {
@@ -92,12 +92,12 @@ namespace ManageFile {
                 connection.Open();
                 FrmMain mainForm = new FrmMain(ServerTextBox.Text, DatabaseTextBox.Text);
                 this.Hide();
-                System.Nullable<System.Boolean> dialogResult = mainForm.ShowDialog();
+                mainForm.ShowDialog();
                 SaveSettings();
                 this.Close();
             }
             catch (System.Exception ex) {
-                System.Windows.MessageBoxResult messageResult = System.Windows.MessageBox.Show(ex.Message);
+                System.Windows.MessageBox.Show(ex.Message);
             }
         }
         
