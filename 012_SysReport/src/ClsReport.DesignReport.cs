@@ -33,10 +33,10 @@ namespace SysReport
                     Printer.PrepareReportData(reportData);
                     // Paths are split only on '|'. An empty ReportPaths gives no iterations unless
                     // the splitter returns empty entries.
-                    string[] aaa = ReportPaths.Split(new char[] { '|' });
-                    for (int i = 0; i < aaa.Length; i++)
+                    string[] layoutPaths = ReportPaths.Split(new char[] { '|' });
+                    for (int i = 0; i < layoutPaths.Length; i++)
                     {
-                        if (File.Exists(aaa[i]))
+                        if (File.Exists(layoutPaths[i]))
                         {
                             // A new action object per file, so each scheduled OpenDesigner call
                             // keeps its own form reference.
@@ -73,16 +73,16 @@ namespace SysReport
                             ClsReport.MergeSharedFilters(report);
                             // Clears attributes such as read-only so the save or load below does
                             // not fail on the file.
-                            File.SetAttributes(aaa[i], System.IO.FileAttributes.Normal);
+                            File.SetAttributes(layoutPaths[i], System.IO.FileAttributes.Normal);
                             // With ShowPreview set, the existing file is overwritten by a freshly
                             // built report. Otherwise the stored layout is loaded into the report.
                             if (ShowPreview)
-                                report.SaveLayout(aaa[i]);
+                                report.SaveLayout(layoutPaths[i]);
                             else
-                                report.LoadLayout(aaa[i]);
+                                report.LoadLayout(layoutPaths[i]);
                             showAction.designForm = new XRDesignFormEx();
                             showAction.designForm.Shown += new EventHandler(Printer.OnDesignerShown);
-                            showAction.designForm.FileName = aaa[i];
+                            showAction.designForm.FileName = layoutPaths[i];
                             showAction.designForm.OpenReport(report);
                             // Opening is queued on the application dispatcher at Background
                             // priority rather than called directly. The form must not be disposed
@@ -125,10 +125,10 @@ namespace SysReport
                                 ClsReport.MergeSharedFilters(newReport);
                                 // A new layout is written to the missing path first, so the
                                 // designer opens an existing file.
-                                newReport.SaveLayout(aaa[i]);
+                                newReport.SaveLayout(layoutPaths[i]);
                                 reopenAction.designForm = new XRDesignFormEx();
                                 reopenAction.designForm.Shown += new EventHandler(Printer.OnDesignerShown);
-                                reopenAction.designForm.FileName = aaa[i];
+                                reopenAction.designForm.FileName = layoutPaths[i];
                                 reopenAction.designForm.OpenReport(newReport);
                                 Application.Current.Dispatcher.BeginInvoke(new Action(reopenAction.ReopenDesigner), DispatcherPriority.Background, Array.Empty<object>());
                                 reopenAction.designForm.ShowDialog();
@@ -149,12 +149,12 @@ namespace SysReport
                         {
                             // With KeepOpen set, the whole file content and its title are stored
                             // when the file exists. Otherwise only the PrinterName reference is sent.
-                            if (KeepOpen && File.Exists(aaa[i]))
+                            if (KeepOpen && File.Exists(layoutPaths[i]))
                             {
                                 // Reads the file after the designer is disposed, so the bytes are
                                 // whatever is on disk at that point.
-                                byte[] content = File.ReadAllBytes(aaa[i]);
-                                string fileTitle = Path.GetFileName(aaa[i]);
+                                byte[] content = File.ReadAllBytes(layoutPaths[i]);
+                                string fileTitle = Path.GetFileName(layoutPaths[i]);
                                 SqlCommand command = new SqlCommand();
                                 command.CommandText = ResourceStringReader.ReadCompressedString(6187);
                                 command.Parameters.Add(ResourceStringReader.ReadCompressedString(6367), SqlDbType.Image).Value = content;
