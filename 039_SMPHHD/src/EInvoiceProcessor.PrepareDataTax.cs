@@ -19,7 +19,7 @@ namespace SMPHHD
         {
             // dsSource0 supplies ma_ct for each stt_rec. The nested loop is O(headers × source
             // rows) and keeps the first match. Headers with no match keep a DBNull ma_ct.
-            DataSet ds2 = dsSource0;
+            DataSet dsSource = dsSource0;
             if (!ds.Tables[0].Columns.Contains("ma_ct"))
             {
                 DataColumn dataColumn = new DataColumn("ma_ct", typeof(string));
@@ -27,11 +27,11 @@ namespace SMPHHD
             }
             for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
             {
-                for (int j = 0; j < ds2.Tables[0].Rows.Count; j++)
+                for (int j = 0; j < dsSource.Tables[0].Rows.Count; j++)
                 {
-                    if (ds.Tables[0].Rows[i]["stt_rec"].ToString().Trim().Equals(ds2.Tables[0].Rows[j]["stt_rec"].ToString().Trim()))
+                    if (ds.Tables[0].Rows[i]["stt_rec"].ToString().Trim().Equals(dsSource.Tables[0].Rows[j]["stt_rec"].ToString().Trim()))
                     {
-                        ds.Tables[0].Rows[i]["ma_ct"] = ds2.Tables[0].Rows[j]["ma_ct"];
+                        ds.Tables[0].Rows[i]["ma_ct"] = dsSource.Tables[0].Rows[j]["ma_ct"];
                         break;
                     }
                 }
@@ -43,105 +43,105 @@ namespace SMPHHD
             // use stay 0 rather than DBNull.
             if (!ds.Tables[0].Columns.Contains("t_thuefree"))
             {
-                DataColumn dataColumn2 = new DataColumn("t_thuefree", typeof(decimal));
-                dataColumn2.DefaultValue = 0;
-                ds.Tables[0].Columns.Add(dataColumn2);
+                DataColumn dataColumn = new DataColumn("t_thuefree", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn);
             }
             if (!ds.Tables[0].Columns.Contains("t_thue0"))
             {
-                DataColumn dataColumn3 = new DataColumn("t_thue0", typeof(decimal));
-                dataColumn3.DefaultValue = 0;
-                ds.Tables[0].Columns.Add(dataColumn3);
+                DataColumn dataColumn = new DataColumn("t_thue0", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn);
             }
             if (!ds.Tables[0].Columns.Contains("t_thue5"))
             {
-                DataColumn dataColumn4 = new DataColumn("t_thue5", typeof(decimal));
-                dataColumn4.DefaultValue = 0;
-                ds.Tables[0].Columns.Add(dataColumn4);
+                DataColumn dataColumn = new DataColumn("t_thue5", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn);
             }
             if (!ds.Tables[0].Columns.Contains("t_thue35"))
             {
-                DataColumn dataColumn5 = new DataColumn("t_thue35", typeof(decimal));
-                dataColumn5.DefaultValue = 0;
-                ds.Tables[0].Columns.Add(dataColumn5);
+                DataColumn dataColumn = new DataColumn("t_thue35", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn);
             }
             if (!ds.Tables[0].Columns.Contains("t_thue07"))
             {
-                DataColumn dataColumn6 = new DataColumn("t_thue07", typeof(decimal));
-                dataColumn6.DefaultValue = 0;
-                ds.Tables[0].Columns.Add(dataColumn6);
+                DataColumn dataColumn = new DataColumn("t_thue07", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn);
             }
             if (!ds.Tables[0].Columns.Contains("t_thue8"))
             {
-                DataColumn dataColumn7 = new DataColumn("t_thue8", typeof(decimal));
-                dataColumn7.DefaultValue = 0;
-                ds.Tables[0].Columns.Add(dataColumn7);
+                DataColumn dataColumn = new DataColumn("t_thue8", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn);
             }
             if (!ds.Tables[0].Columns.Contains("t_thue8_vnpt"))
             {
-                DataColumn dataColumn8 = new DataColumn("t_thue8_vnpt", typeof(decimal));
-                dataColumn8.DefaultValue = 0;
-                ds.Tables[0].Columns.Add(dataColumn8);
+                DataColumn dataColumn = new DataColumn("t_thue8_vnpt", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn);
             }
             if (!ds.Tables[0].Columns.Contains("t_thue10_vnpt"))
             {
-                DataColumn dataColumn9 = new DataColumn("t_thue10_vnpt", typeof(decimal));
-                dataColumn9.DefaultValue = 0;
-                ds.Tables[0].Columns.Add(dataColumn9);
+                DataColumn dataColumn = new DataColumn("t_thue10_vnpt", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn);
             }
             if (!ds.Tables[1].Columns.Contains("thue_suati"))
             {
-                DataColumn dataColumn10 = new DataColumn("thue_suati", typeof(decimal));
-                dataColumn10.DefaultValue = 0;
-                ds.Tables[1].Columns.Add(dataColumn10);
+                DataColumn dataColumn = new DataColumn("thue_suati", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[1].Columns.Add(dataColumn);
             }
             if (!ds.Tables[0].Columns.Contains("t_tienfree"))
             {
-                DataColumn dataColumn11 = new DataColumn("t_tienfree", typeof(decimal));
-                dataColumn11.DefaultValue = 0;
-                ds.Tables[0].Columns.Add(dataColumn11);
+                DataColumn dataColumn = new DataColumn("t_tienfree", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn);
             }
             if (!ds.Tables[0].Columns.Contains("t_tien0"))
             {
-                DataColumn dataColumn12 = new DataColumn("t_tien0", typeof(decimal));
-                dataColumn12.DefaultValue = 0;
-                ds.Tables[0].Columns.Add(dataColumn12);
+                DataColumn dataColumn = new DataColumn("t_tien0", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn);
             }
             if (!ds.Tables[0].Columns.Contains("t_tien5"))
             {
-                DataColumn dataColumn13 = new DataColumn("t_tien5", typeof(decimal));
-                dataColumn13.DefaultValue = 0;
-                ds.Tables[0].Columns.Add(dataColumn13);
+                DataColumn dataColumn = new DataColumn("t_tien5", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn);
             }
             if (!ds.Tables[0].Columns.Contains("t_tien35"))
             {
-                DataColumn dataColumn14 = new DataColumn("t_tien35", typeof(decimal));
-                dataColumn14.DefaultValue = 0;
-                ds.Tables[0].Columns.Add(dataColumn14);
+                DataColumn dataColumn = new DataColumn("t_tien35", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn);
             }
             if (!ds.Tables[0].Columns.Contains("t_tien07"))
             {
-                DataColumn dataColumn15 = new DataColumn("t_tien07", typeof(decimal));
-                dataColumn15.DefaultValue = 0;
-                ds.Tables[0].Columns.Add(dataColumn15);
+                DataColumn dataColumn = new DataColumn("t_tien07", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn);
             }
             if (!ds.Tables[0].Columns.Contains("t_tien8"))
             {
-                DataColumn dataColumn16 = new DataColumn("t_tien8", typeof(decimal));
-                dataColumn16.DefaultValue = 0;
-                ds.Tables[0].Columns.Add(dataColumn16);
+                DataColumn dataColumn = new DataColumn("t_tien8", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn);
             }
             if (!ds.Tables[0].Columns.Contains("t_tien8_vnpt"))
             {
-                DataColumn dataColumn17 = new DataColumn("t_tien8_vnpt", typeof(decimal));
-                dataColumn17.DefaultValue = 0;
-                ds.Tables[0].Columns.Add(dataColumn17);
+                DataColumn dataColumn = new DataColumn("t_tien8_vnpt", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn);
             }
             if (!ds.Tables[0].Columns.Contains("t_tien10_vnpt"))
             {
-                DataColumn dataColumn18 = new DataColumn("t_tien10_vnpt", typeof(decimal));
-                dataColumn18.DefaultValue = 0;
-                ds.Tables[0].Columns.Add(dataColumn18);
+                DataColumn dataColumn = new DataColumn("t_tien10_vnpt", typeof(decimal));
+                dataColumn.DefaultValue = 0;
+                ds.Tables[0].Columns.Add(dataColumn);
             }
 
             // For each invoice header, either the whole header total goes into one rate bucket,
@@ -250,25 +250,25 @@ namespace SMPHHD
 
                         if (ds.Tables[1].Columns.Contains("thue"))
                         {
-                            decimal value = 0m;
-                            decimal value2 = 0m;
-                            decimal d = 0m;
+                            decimal tien = 0m;
+                            decimal ck = 0m;
+                            decimal thue = 0m;
                             // Uses M_ROUND by default. M_ROUND_NT is used only when the invoice
                             // currency differs from BaseCurrencyCode and M_RELEASED_FC is "1".
                             // int.Parse throws if the setting is not an integer.
                             int round = int.Parse(SysObj.GetSysVar("M_ROUND").ToString().Trim());
                             if ((BaseCurrencyCode != ma_nt) && M_RELEASED_FC == "1") round = int.Parse(SysObj.GetSysVar("M_ROUND_NT").ToString().Trim());
                             if (ds.Tables[1].Columns.Contains("tien"))
-                                decimal.TryParse(ds.Tables[1].Rows[j]["tien"].ToString(), out value);
+                                decimal.TryParse(ds.Tables[1].Rows[j]["tien"].ToString(), out tien);
                             if (ds.Tables[1].Columns.Contains("ck"))
-                                decimal.TryParse(ds.Tables[1].Rows[j]["ck"].ToString(), out value2);
+                                decimal.TryParse(ds.Tables[1].Rows[j]["ck"].ToString(), out ck);
                             // Line tax is (tien - ck) * rate / 100, rounded to the chosen
                             // precision. Example: tien 1,000,000, ck 100,000, rate 8, round 0
                             // gives 900,000 * 0.08 = 72,000.
-                            d = SysFunc.Round((value - value2) * (thue_suat / 100), round);
+                            thue = SysFunc.Round((tien - ck) * (thue_suat / 100), round);
                             // Rates -1 and -2 are not percentages, so lines with them carry zero
                             // tax instead of a negative amount.
-                            if (thue_suat == -1m || thue_suat == -2m) d = decimal.Zero;
+                            if (thue_suat == -1m || thue_suat == -2m) thue = decimal.Zero;
                             // For Partner 5 a nonzero km_ck makes the line tax zero and sets its
                             // thue_suati to 0, so the rate sent with the line agrees with the
                             // zeroed tax.
@@ -280,13 +280,13 @@ namespace SMPHHD
                                     decimal.TryParse(ds.Tables[1].Rows[j]["km_ck"].ToString().Trim(), out kmck);
                                     if (kmck != decimal.Zero)
                                     {
-                                        d = decimal.Zero;
+                                        thue = decimal.Zero;
                                         ds.Tables[1].Rows[j]["thue_suati"] = 0;
                                     }
                                 }
                             }
 
-                            ds.Tables[1].Rows[j]["thue"] = d;
+                            ds.Tables[1].Rows[j]["thue"] = thue;
                         }
 
                         j++;
@@ -299,42 +299,42 @@ namespace SMPHHD
                     {
                         // key is trimmed here as in the loop above, so every row recalculated
                         // above is included in the copy.
-                        DataTable dataTable = ds.Tables[1].Clone();
+                        DataTable invLines = ds.Tables[1].Clone();
                         (from x in ds.Tables[1].AsEnumerable()
                          where x["key"].ToString().Trim() == stt_rec
-                         select x).CopyToDataTable(dataTable, LoadOption.PreserveChanges);
+                         select x).CopyToDataTable(invLines, LoadOption.PreserveChanges);
                         // headerTax is the header tax total and lineTaxSum the sum of the recalculated
                         // line taxes. Any gap between them comes from rounding each line separately.
                         decimal headerTax = Sys.Data.ToDec(ds.Tables[0].Rows[k]["t_thue"]);
                         decimal lineTaxSum = decimal.Zero;
-                        for (int l = 0; l < dataTable.Rows.Count; l++)
+                        for (int l = 0; l < invLines.Rows.Count; l++)
                         {
-                            decimal value3 = 0m;
-                            decimal.TryParse(dataTable.Rows[l]["thue"].ToString(), out value3);
-                            lineTaxSum += value3;
+                            decimal lineTax = 0m;
+                            decimal.TryParse(invLines.Rows[l]["thue"].ToString(), out lineTax);
+                            lineTaxSum += lineTax;
                         }
 
                         // The whole difference goes onto the last detail line, so the line taxes
                         // add up exactly to t_thue. Example: header 100, lines 33 + 33 + 33 = 99,
                         // so the last line becomes 34. An invoice without detail lines is left
                         // as it is.
-                        if (headerTax != lineTaxSum && dataTable.Rows.Count > 0)
+                        if (headerTax != lineTaxSum && invLines.Rows.Count > 0)
                         {
-                            decimal value4 = 0m;
-                            decimal.TryParse(dataTable.Rows[dataTable.Rows.Count - 1]["thue"].ToString(), out value4);
-                            dataTable.Rows[dataTable.Rows.Count - 1]["thue"] = value4 + (headerTax - lineTaxSum);
+                            decimal lastLineTax = 0m;
+                            decimal.TryParse(invLines.Rows[invLines.Rows.Count - 1]["thue"].ToString(), out lastLineTax);
+                            invLines.Rows[invLines.Rows.Count - 1]["thue"] = lastLineTax + (headerTax - lineTaxSum);
                         }
 
-                        dataTable.AcceptChanges();
+                        invLines.AcceptChanges();
                         // The write-back depends on the rows keeping the same order. The copy was
                         // filtered from Tables[1] in row order, so the m-th matching row in
                         // Tables[1] receives the m-th copied value.
                         int m = 0;
-                        for (int r = 0; r < ds.Tables[1].Rows.Count && m < dataTable.Rows.Count; r++)
+                        for (int r = 0; r < ds.Tables[1].Rows.Count && m < invLines.Rows.Count; r++)
                         {
                             if (stt_rec.Equals(ds.Tables[1].Rows[r]["key"].ToString().Trim()))
                             {
-                                ds.Tables[1].Rows[r]["thue"] = dataTable.Rows[m]["thue"];
+                                ds.Tables[1].Rows[r]["thue"] = invLines.Rows[m]["thue"];
                                 m++;
                             }
                         }
@@ -355,9 +355,9 @@ namespace SMPHHD
                     {
                         if (invLines.Columns.Contains("thue_suati"))
                         {
-                            decimal value5 = 0m;
-                            decimal.TryParse(invLines.Rows[n]["thue_suati"].ToString().Trim(), out value5);
-                            if (thue_suat != value5)
+                            decimal thue_suati = 0m;
+                            decimal.TryParse(invLines.Rows[n]["thue_suati"].ToString().Trim(), out thue_suati);
+                            if (thue_suat != thue_suati)
                             {
                                 sameRate = false;
                                 break;
@@ -376,17 +376,17 @@ namespace SMPHHD
                         decimal? sumTien = (from p in ds.Tables[1].AsEnumerable()
                                          where p["key"].ToString().Trim() == stt_rec
                                          select p).Sum((DataRow p) => p.Field<decimal?>("tien"));
-                        decimal value6 = 0m;
+                        decimal sumCk = 0m;
                         // Header t_tien becomes the line tien minus ck. ck is subtracted only when
                         // M_IN_TIEN_HANG is "1" and Partner is not 4. The per-rate t_tien buckets
                         // below still use the gross sum sumTien.
                         if (EInfo.Partner != 4 && SysObj.GetOption("M_IN_TIEN_HANG").ToString().Trim()
                             .Equals("1"))
-                            value6 = (from p in ds.Tables[1].AsEnumerable()
+                            sumCk = (from p in ds.Tables[1].AsEnumerable()
                                       where p["key"].ToString().Trim() == stt_rec
                                       select p).Sum((DataRow p) => p.Field<decimal?>("ck")).Value;
                         ds.Tables[0].Rows[k]["t_thue"] = sumThue.Value;
-                        ds.Tables[0].Rows[k]["t_tien"] = sumTien.Value - value6;
+                        ds.Tables[0].Rows[k]["t_tien"] = sumTien.Value - sumCk;
                         if (M_TACHGOP_3507 == 0)
                         {
                             if (thue_suat == decimal.Zero)
@@ -464,65 +464,65 @@ namespace SMPHHD
                     }
                     else
                     {
-                        decimal t_thue = decimal.Zero;
-                        decimal t_thue2 = decimal.Zero;
-                        decimal t_thue3 = decimal.Zero;
-                        decimal t_thue4 = decimal.Zero;
+                        decimal t_thue0 = decimal.Zero;
                         decimal t_thue5 = decimal.Zero;
-                        decimal t_thue6 = decimal.Zero;
-                        decimal t_thue7 = decimal.Zero;
+                        decimal t_thue35 = decimal.Zero;
+                        decimal t_thue07 = decimal.Zero;
                         decimal t_thue8 = decimal.Zero;
-                        decimal t_tien = decimal.Zero;
-                        decimal t_tien2 = decimal.Zero;
-                        decimal t_tien3 = decimal.Zero;
-                        decimal t_tien4 = decimal.Zero;
+                        decimal t_thue8_vnpt = decimal.Zero;
+                        decimal t_thue10_vnpt = decimal.Zero;
+                        decimal t_thuefree = decimal.Zero;
+                        decimal t_tien0 = decimal.Zero;
                         decimal t_tien5 = decimal.Zero;
-                        decimal t_tien6 = decimal.Zero;
-                        decimal t_tien7 = decimal.Zero;
+                        decimal t_tien35 = decimal.Zero;
+                        decimal t_tien07 = decimal.Zero;
                         decimal t_tien8 = decimal.Zero;
+                        decimal t_tien8_vnpt = decimal.Zero;
+                        decimal t_tien10_vnpt = decimal.Zero;
+                        decimal t_tienfree = decimal.Zero;
                         for (int n = 0; n < invLines.Rows.Count; n++)
                         {
-                            decimal value7 = 0m;
-                            decimal.TryParse(invLines.Rows[n]["thue_suati"].ToString().Trim(), out value7);
-                            decimal value8 = 0m;
-                            decimal.TryParse(invLines.Rows[n]["thue"].ToString().Trim(), out value8);
-                            decimal value9 = 0m;
-                            decimal.TryParse(invLines.Rows[n]["tien"].ToString().Trim(), out value9);
-                            decimal value10 = 0m;
+                            decimal thue_suati = 0m;
+                            decimal.TryParse(invLines.Rows[n]["thue_suati"].ToString().Trim(), out thue_suati);
+                            decimal thue = 0m;
+                            decimal.TryParse(invLines.Rows[n]["thue"].ToString().Trim(), out thue);
+                            decimal tien = 0m;
+                            decimal.TryParse(invLines.Rows[n]["tien"].ToString().Trim(), out tien);
+                            decimal ck = 0m;
                             // In the mixed-rate path, ck is subtracted from each line amount only
                             // for Partner 1.
                             if (EInfo.Partner == 1)
-                                decimal.TryParse(invLines.Rows[n]["ck"].ToString().Trim(), out value10);
+                                decimal.TryParse(invLines.Rows[n]["ck"].ToString().Trim(), out ck);
                             if (M_TACHGOP_3507 == 0)
                             {
-                                if (value7 == decimal.Zero)
+                                if (thue_suati == decimal.Zero)
                                 {
-                                    t_thue += value8;
-                                    t_tien += value9 - value10;
+                                    t_thue0 += thue;
+                                    t_tien0 += tien - ck;
                                 }
-                                else if (value7 == 5 || value7 == 3.5m)
+                                else if (thue_suati == 5 || thue_suati == 3.5m)
                                 {
-                                    t_thue2 += value8;
-                                    t_tien2 += value9 - value10;
+                                    t_thue5 += thue;
+                                    t_tien5 += tien - ck;
                                 }
-                                else if (value7 == 8)
+                                else if (thue_suati == 8)
                                 {
-                                    t_thue5 += value8;
-                                    t_tien5 += value9 - value10;
-                                    t_thue6 += value8;
-                                    t_tien6 += value9 - value10;
+                                    t_thue8 += thue;
+                                    t_tien8 += tien - ck;
+                                    t_thue8_vnpt += thue;
+                                    t_tien8_vnpt += tien - ck;
                                 }
-                                else if (value7 == 10 || value7 == 7)
+                                else if (thue_suati == 10 || thue_suati == 7)
                                 {
-                                    t_thue5 += value8;
-                                    t_tien5 += value9 - value10;
-                                    t_thue7 += value8;
-                                    t_tien7 += value9 - value10;
+                                    t_thue8 += thue;
+                                    t_tien8 += tien - ck;
+                                    t_thue10_vnpt += thue;
+                                    t_tien10_vnpt += tien - ck;
                                 }
                                 else
                                 {
-                                    t_thue8 += value8;
-                                    t_tien8 += value9 - value10;
+                                    t_thuefree += thue;
+                                    t_tienfree += tien - ck;
                                 }
 
                                 // Merged mode handles the line and skips the split-mode mapping
@@ -530,65 +530,65 @@ namespace SMPHHD
                                 continue;
                             }
 
-                            if (value7 == decimal.Zero)
+                            if (thue_suati == decimal.Zero)
                             {
-                                t_thue += value8;
-                                t_tien += value9 - value10;
+                                t_thue0 += thue;
+                                t_tien0 += tien - ck;
                             }
-                            else if (value7 == 3.5m)
+                            else if (thue_suati == 3.5m)
                             {
-                                t_thue3 += value8;
-                                t_tien3 += value9 - value10;
+                                t_thue35 += thue;
+                                t_tien35 += tien - ck;
                             }
-                            else if (value7 == 5)
+                            else if (thue_suati == 5)
                             {
-                                t_thue2 += value8;
-                                t_tien2 += value9 - value10;
+                                t_thue5 += thue;
+                                t_tien5 += tien - ck;
                             }
-                            else if (value7 == 7)
+                            else if (thue_suati == 7)
                             {
-                                t_thue4 += value8;
-                                t_tien4 += value9 - value10;
+                                t_thue07 += thue;
+                                t_tien07 += tien - ck;
                             }
-                            else if (value7 == 8)
+                            else if (thue_suati == 8)
                             {
-                                t_thue5 += value8;
-                                t_tien5 += value9 - value10;
-                                t_thue6 += value8;
-                                t_tien6 += value9 - value10;
+                                t_thue8 += thue;
+                                t_tien8 += tien - ck;
+                                t_thue8_vnpt += thue;
+                                t_tien8_vnpt += tien - ck;
                             }
-                            else if (value7 == 10)
+                            else if (thue_suati == 10)
                             {
-                                t_thue5 += value8;
-                                t_tien5 += value9 - value10;
-                                t_thue7 += value8;
-                                t_tien7 += value9 - value10;
+                                t_thue8 += thue;
+                                t_tien8 += tien - ck;
+                                t_thue10_vnpt += thue;
+                                t_tien10_vnpt += tien - ck;
                             }
                             else
                             {
-                                t_thue8 += value8;
-                                t_tien8 += value9 - value10;
+                                t_thuefree += thue;
+                                t_tienfree += tien - ck;
                             }
                         }
 
                         // Every bucket is overwritten here, including ones this invoice doesn't
                         // use, which are set to 0.
-                        ds.Tables[0].Rows[k]["t_thue0"] = t_thue;
-                        ds.Tables[0].Rows[k]["t_thue5"] = t_thue2;
-                        ds.Tables[0].Rows[k]["t_thue35"] = t_thue3;
-                        ds.Tables[0].Rows[k]["t_thue07"] = t_thue4;
-                        ds.Tables[0].Rows[k]["t_thue8"] = t_thue5;
-                        ds.Tables[0].Rows[k]["t_thue8_vnpt"] = t_thue6;
-                        ds.Tables[0].Rows[k]["t_thue10_vnpt"] = t_thue7;
-                        ds.Tables[0].Rows[k]["t_thuefree"] = t_thue8;
-                        ds.Tables[0].Rows[k]["t_tien0"] = t_tien;
-                        ds.Tables[0].Rows[k]["t_tien5"] = t_tien2;
-                        ds.Tables[0].Rows[k]["t_tien35"] = t_tien3;
-                        ds.Tables[0].Rows[k]["t_tien07"] = t_tien4;
-                        ds.Tables[0].Rows[k]["t_tien8"] = t_tien5;
-                        ds.Tables[0].Rows[k]["t_tien8_vnpt"] = t_tien6;
-                        ds.Tables[0].Rows[k]["t_tien10_vnpt"] = t_tien7;
-                        ds.Tables[0].Rows[k]["t_tienfree"] = t_tien8;
+                        ds.Tables[0].Rows[k]["t_thue0"] = t_thue0;
+                        ds.Tables[0].Rows[k]["t_thue5"] = t_thue5;
+                        ds.Tables[0].Rows[k]["t_thue35"] = t_thue35;
+                        ds.Tables[0].Rows[k]["t_thue07"] = t_thue07;
+                        ds.Tables[0].Rows[k]["t_thue8"] = t_thue8;
+                        ds.Tables[0].Rows[k]["t_thue8_vnpt"] = t_thue8_vnpt;
+                        ds.Tables[0].Rows[k]["t_thue10_vnpt"] = t_thue10_vnpt;
+                        ds.Tables[0].Rows[k]["t_thuefree"] = t_thuefree;
+                        ds.Tables[0].Rows[k]["t_tien0"] = t_tien0;
+                        ds.Tables[0].Rows[k]["t_tien5"] = t_tien5;
+                        ds.Tables[0].Rows[k]["t_tien35"] = t_tien35;
+                        ds.Tables[0].Rows[k]["t_tien07"] = t_tien07;
+                        ds.Tables[0].Rows[k]["t_tien8"] = t_tien8;
+                        ds.Tables[0].Rows[k]["t_tien8_vnpt"] = t_tien8_vnpt;
+                        ds.Tables[0].Rows[k]["t_tien10_vnpt"] = t_tien10_vnpt;
+                        ds.Tables[0].Rows[k]["t_tienfree"] = t_tienfree;
                     }
                 }
             }
@@ -675,15 +675,15 @@ namespace SMPHHD
                     decimal thue_suati = (decimal)lineRow["thue_suati"];
                     // Rates -1 and -2 count as zero tax when recomputing.
                     if (thue_suati == -1m || thue_suati == -2m) thue_suati = decimal.Zero;
-                    decimal value = 0m;
-                    decimal.TryParse(lineRow["ck"].ToString(), out value);
+                    decimal ck = 0m;
+                    decimal.TryParse(lineRow["ck"].ToString(), out ck);
                     // The original tax is saved before any overwrite, whether or not the line has
                     // a discount.
                     lineRow["thue_sau_ck_tmp"] = lineRow["thue"];
                     // Only discounted lines get new tax: tien * rate / 100, rounded. Example: tien
                     // 500,000 at rate 10, round 0 gives 50,000. Lines with no ck keep their
                     // existing thue.
-                    if (value != decimal.Zero)
+                    if (ck != decimal.Zero)
                         lineRow["thue"] = SysFunc.Round((decimal)lineRow["tien"] * (thue_suati / 100), round);
                 }
             }
