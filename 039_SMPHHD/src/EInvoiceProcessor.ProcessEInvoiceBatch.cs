@@ -88,9 +88,9 @@ namespace SMPHHD
 							int newstatus = 0;
 							dataSet = EInvoice.EIImportAndPublish(EInfo.Partner, EInfo.proxyServer, EInfo.urlService, EInfo.urlVNPT_Business, EInfo.urlPortalService, EInfo.serviceUser, EInfo.servicePass, EInfo.username, EInfo.password, pattern, serial, chung_thuc, InvData2.data, newstatus, statusCode, !M_SD_TOKEN.Equals("0"), EInfo.urlFastService, EInfo.CustomerID, EInfo.networkKey, M_LAN, Type_HD);
 						}
-						catch (Exception ex11)
+						catch (Exception ex)
 						{
-							Msg.Show(ex11.Message, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+							Msg.Show(ex.Message, MessageBoxButton.OK, MessageBoxImage.Asterisk);
 							tinh_trang_hddt_old = 1;
 							updateCho2(InvData2.TablePH, tinh_trang_hddt_old, status_old);
 							chekacc = false;
@@ -121,11 +121,11 @@ namespace SMPHHD
 							dataTable = dataSet.Tables[1];
 							if (dataTable.Columns.Contains("xml_inv"))
 							{
-								string hashcode6 = GetHashFromString(dataTable.Rows[0]["xml_inv"].ToString());
+								string hash_code = GetHashFromString(dataTable.Rows[0]["xml_inv"].ToString());
 								// The provider's invoice number is left-padded to the so_ct column
 								// width. For example, with a width of 12, "123" becomes nine
 								// spaces followed by "123".
-								UpdateXML("", dataTable.Rows[0]["xml_inv"].ToString(), hashcode6, InvData2.TablePH.Rows[0]["ma_ct"].ToString().Trim(), InvData2.TablePH.Rows[0]["ma_qs"].ToString().Trim(), dataTable.Rows[0]["so_ct_hddt"].ToString().Trim().PadLeft(SysObj.GetDatabaseFieldLength("so_ct")), InvData2.TablePH.Rows[0]["ngay_ct"].ToString().Trim(), so_ct);
+								UpdateXML("", dataTable.Rows[0]["xml_inv"].ToString(), hash_code, InvData2.TablePH.Rows[0]["ma_ct"].ToString().Trim(), InvData2.TablePH.Rows[0]["ma_qs"].ToString().Trim(), dataTable.Rows[0]["so_ct_hddt"].ToString().Trim().PadLeft(SysObj.GetDatabaseFieldLength("so_ct")), InvData2.TablePH.Rows[0]["ngay_ct"].ToString().Trim(), so_ct);
 							}
 							for (int i = 0; i < dataTable.Rows.Count; i++)
 							{
@@ -155,9 +155,9 @@ namespace SMPHHD
 						{
 							dataSet = EInvoice.EIImportInv(EInfo.Partner, EInfo.proxyServer, EInfo.urlService, EInfo.serviceUser, EInfo.servicePass, userName, password, InvData2.data, statusCode, M_SD_TOKEN.Equals("1"), Type_HD);
 						}
-						catch (Exception ex10)
+						catch (Exception ex)
 						{
-							Msg.Show(ex10.Message, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+							Msg.Show(ex.Message, MessageBoxButton.OK, MessageBoxImage.Asterisk);
 							tinh_trang_hddt_old = 1;
 							updateCho2(InvData2.TablePH, tinh_trang_hddt_old, status_old);
 							chekacc = false;
@@ -188,8 +188,8 @@ namespace SMPHHD
 							dataTable = dataSet.Tables[1];
 							if (dataTable.Columns.Contains("xml_inv"))
 							{
-								string hashcode5 = GetHashFromString(dataTable.Rows[0]["xml_inv"].ToString());
-								UpdateXML("", dataTable.Rows[0]["xml_inv"].ToString(), hashcode5, InvData2.TablePH.Rows[0]["ma_ct"].ToString().Trim(), InvData2.TablePH.Rows[0]["ma_qs"].ToString().Trim(), dataTable.Rows[0]["so_ct_hddt"].ToString().Trim().PadLeft(SysObj.GetDatabaseFieldLength("so_ct")), InvData2.TablePH.Rows[0]["ngay_ct"].ToString().Trim(), so_ct);
+								string hash_code = GetHashFromString(dataTable.Rows[0]["xml_inv"].ToString());
+								UpdateXML("", dataTable.Rows[0]["xml_inv"].ToString(), hash_code, InvData2.TablePH.Rows[0]["ma_ct"].ToString().Trim(), InvData2.TablePH.Rows[0]["ma_qs"].ToString().Trim(), dataTable.Rows[0]["so_ct_hddt"].ToString().Trim().PadLeft(SysObj.GetDatabaseFieldLength("so_ct")), InvData2.TablePH.Rows[0]["ngay_ct"].ToString().Trim(), so_ct);
 							}
 							for (int i = 0; i < dataTable.Rows.Count; i++)
 							{
@@ -262,9 +262,9 @@ namespace SMPHHD
 						}
 						dataSet = EInvoice.EIAdjustment(EInfo.Partner, EInfo.proxyServer, EInfo.urlService, EInfo.urlVNPT_Business, EInfo.urlPortalService, EInfo.serviceUser, EInfo.servicePass, EInfo.username, EInfo.password, pattern, serial, "", chung_thuc, InvData2.data, 0, statusCode, !M_SD_TOKEN.Equals("0"), EInfo.urlFastService, EInfo.CustomerID, EInfo.networkKey, M_LAN, "", true);
 					}
-					catch (Exception ex8)
+					catch (Exception ex)
 					{
-						Msg.Show(ex8.Message, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+						Msg.Show(ex.Message, MessageBoxButton.OK, MessageBoxImage.Asterisk);
 						chekacc = false;
 						Unlock_Released(getTagHDDT);
 						_is_error = true;
@@ -287,8 +287,8 @@ namespace SMPHHD
 					dataTable = dataSet.Tables[1];
 					if (dataTable.Columns.Contains("xml_inv"))
 					{
-						string hashcode4 = GetHashFromString(dataTable.Rows[0]["xml_inv"].ToString());
-						UpdateXML("", dataTable.Rows[0]["xml_inv"].ToString(), hashcode4, InvData2.TablePH.Rows[0]["ma_ct"].ToString().Trim(), InvData2.TablePH.Rows[0]["ma_qs"].ToString().Trim(), dataTable.Rows[0]["so_ct_hddt"].ToString().Trim().PadLeft(SysObj.GetDatabaseFieldLength("so_ct")), InvData2.TablePH.Rows[0]["ngay_ct"].ToString().Trim(), so_ct);
+						string hash_code = GetHashFromString(dataTable.Rows[0]["xml_inv"].ToString());
+						UpdateXML("", dataTable.Rows[0]["xml_inv"].ToString(), hash_code, InvData2.TablePH.Rows[0]["ma_ct"].ToString().Trim(), InvData2.TablePH.Rows[0]["ma_qs"].ToString().Trim(), dataTable.Rows[0]["so_ct_hddt"].ToString().Trim().PadLeft(SysObj.GetDatabaseFieldLength("so_ct")), InvData2.TablePH.Rows[0]["ngay_ct"].ToString().Trim(), so_ct);
 					}
 					for (int i = 0; i < dataTable.Rows.Count; i++)
 					{
@@ -315,11 +315,11 @@ namespace SMPHHD
 					int isTT = 1;
 					value = string.Empty;
 					DataTable ReplaceInfo_OLD = new DataTable();
-					SqlCommand sqlCommand2 = new SqlCommand("GetHdInforTT @RecList");
+					SqlCommand cmdOldInfo = new SqlCommand("GetHdInforTT @RecList");
 					// The RecList is the distinct stt_rec values of the tagged rows joined with
 					// commas, for example "A1,B2".
-					sqlCommand2.Parameters.Add("@RecList", SqlDbType.VarChar).Value = string.Join(",", DsTrans.Tables[0].DefaultView.Cast<DataRowView>().Where((DataRowView x) => DalnoLio.Sys.Data.ToBool(x["tag"])).Select((DataRowView x) => x["stt_rec"].ToString().Trim()).Distinct().ToArray());
-					ReplaceInfo_OLD = Sql.ExcuteReader(sqlCommand2).Tables[0];
+					cmdOldInfo.Parameters.Add("@RecList", SqlDbType.VarChar).Value = string.Join(",", DsTrans.Tables[0].DefaultView.Cast<DataRowView>().Where((DataRowView x) => DalnoLio.Sys.Data.ToBool(x["tag"])).Select((DataRowView x) => x["stt_rec"].ToString().Trim()).Distinct().ToArray());
+					ReplaceInfo_OLD = Sql.ExcuteReader(cmdOldInfo).Tables[0];
 					VoucherTable = ReplaceInfo_OLD;
 					// If any replaced voucher already has an allocated payment, the whole batch
 					// stops before the provider is called. Nothing has been written at that point.
@@ -362,9 +362,9 @@ namespace SMPHHD
 					{
 						dataSet = EInvoice.EIReplace(EInfo.Partner, EInfo.proxyServer, EInfo.urlService, EInfo.urlVNPT_Business, EInfo.urlPortalService, EInfo.serviceUser, EInfo.servicePass, EInfo.username, EInfo.password, pattern, serial, "", chung_thuc, InvData2.data, isTT, statusCode, !M_SD_TOKEN.Equals("0"), EInfo.urlFastService, EInfo.CustomerID, EInfo.networkKey, M_LAN, value, "", Type_HD, true);
 					}
-					catch (Exception ex6)
+					catch (Exception ex)
 					{
-						Msg.Show(ex6.Message, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+						Msg.Show(ex.Message, MessageBoxButton.OK, MessageBoxImage.Asterisk);
 						chekacc = false;
 						Unlock_Released(getTagHDDT);
 						_is_error = true;
@@ -538,9 +538,9 @@ namespace SMPHHD
 						{
 							dataSet = EInvoice.EIDestroy(EInfo.Partner, EInfo.proxyServer, EInfo.urlService, EInfo.urlVNPT_Business, EInfo.urlPortalService, EInfo.serviceUser, EInfo.servicePass, EInfo.username, EInfo.password, InvData2.data, 9, !M_SD_TOKEN.Equals("0"), EInfo.urlFastService, EInfo.CustomerID, EInfo.networkKey, M_LAN, "", Type_HD, chung_thuc);
 						}
-						catch (Exception ex2)
+						catch (Exception ex)
 						{
-							Msg.Show(ex2.Message, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+							Msg.Show(ex.Message, MessageBoxButton.OK, MessageBoxImage.Asterisk);
 							chekacc = false;
 							updateCho3(tagSttRecList);
 							foreach (DataRow row in InvData2.TablePH.Rows) Post(0, row["ma_ct"].ToString().Trim(), row["stt_rec"].ToString().Trim());
@@ -582,12 +582,12 @@ namespace SMPHHD
 						}
 						if (dataSet.Tables[1].Columns.Contains("xml_inv"))
 						{
-							foreach (DataRow row2 in dataSet.Tables[1].Rows)
+							foreach (DataRow xmlRow in dataSet.Tables[1].Rows)
 							{
 								// The cancel response can carry one XML per invoice, keyed by
-								// row2["key"]. Each one is stored against the first voucher's
+								// xmlRow["key"]. Each one is stored against the first voucher's
 								// code, book and date.
-								UpdateXML(row2["key"].ToString(), row2["xml_inv"].ToString(), GetHashFromString(row2["xml_inv"].ToString()), InvData2.TablePH.Rows[0]["ma_ct"].ToString().Trim(), InvData2.TablePH.Rows[0]["ma_qs"].ToString().Trim(), row2["so_ct_hddt"].ToString().Trim().PadLeft(SysObj.GetDatabaseFieldLength("so_ct")), InvData2.TablePH.Rows[0]["ngay_ct"].ToString().Trim(), so_ct);
+								UpdateXML(xmlRow["key"].ToString(), xmlRow["xml_inv"].ToString(), GetHashFromString(xmlRow["xml_inv"].ToString()), InvData2.TablePH.Rows[0]["ma_ct"].ToString().Trim(), InvData2.TablePH.Rows[0]["ma_qs"].ToString().Trim(), xmlRow["so_ct_hddt"].ToString().Trim().PadLeft(SysObj.GetDatabaseFieldLength("so_ct")), InvData2.TablePH.Rows[0]["ngay_ct"].ToString().Trim(), so_ct);
 							}
 						}
 						chekacc = true;
@@ -781,13 +781,13 @@ namespace SMPHHD
 									refType = InvData2.TablePH.Rows[i]["ma_ct_dc"].ToString().Trim();
 									VoucherTable = new DataTable();
 									{
-										SqlCommand sqlCommand2 = new SqlCommand("exec GetHdInfor @ma_ct, @stt_rec");
-										sqlCommand2.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = refType;
-										sqlCommand2.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = refID;
-										DataSet dataSet3 = Sql.ExcuteReader(sqlCommand2);
-										if (dataSet3.Tables[0].Rows.Count > 0)
+										SqlCommand cmdInfo = new SqlCommand("exec GetHdInfor @ma_ct, @stt_rec");
+										cmdInfo.Parameters.Add("@ma_ct", SqlDbType.VarChar).Value = refType;
+										cmdInfo.Parameters.Add("@stt_rec", SqlDbType.VarChar).Value = refID;
+										DataSet dsInfo = Sql.ExcuteReader(cmdInfo);
+										if (dsInfo.Tables[0].Rows.Count > 0)
 										{
-											tableMaster = dataSet3.Tables[0].Rows[0]["ph"].ToString();
+											tableMaster = dsInfo.Tables[0].Rows[0]["ph"].ToString();
 										}
 										break;
 									}
@@ -823,12 +823,12 @@ namespace SMPHHD
 					_is_error = true;
 				}
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
 				chekacc = false;
 				_is_error = true;
 				Unlock_Released(getTagHDDT);
-				ErrorLog.CatchMessage(ex3);
+				ErrorLog.CatchMessage(ex);
 			}
 		}
 	}
