@@ -29,7 +29,7 @@ namespace GarriLio
 
 		private List<Field> lstFieldVisible;
 
-		private List<Field> lstFieldVisible2;
+		private List<Field> lstFieldVisibleDetail;
 
 		private bool masterRowsRepeated;
 
@@ -43,14 +43,14 @@ namespace GarriLio
 			fieldFormats = new Dictionary<Field, string>();
 		}
 
-		public void Export(XamDataGrid xamDataGrid, XamDataGrid xamDataGrid2, string sRelationKey, string FileName, bool isShowAll)
+		public void Export(XamDataGrid xamDataGrid, XamDataGrid xamDataGridDetail, string sRelationKey, string FileName, bool isShowAll)
 		{
 			try
 			{
 				// Only the first field layout of each grid is read, and hidden fields are left out
 				// of every column count below.
 				lstFieldVisible = xamDataGrid.FieldLayouts[0].Fields.Where((Field b) => b.Visibility == Visibility.Visible).ToList();
-				lstFieldVisible2 = xamDataGrid2.FieldLayouts[0].Fields.Where((Field b) => b.Visibility == Visibility.Visible).ToList();
+				lstFieldVisibleDetail = xamDataGridDetail.FieldLayouts[0].Fields.Where((Field b) => b.Visibility == Visibility.Visible).ToList();
 				fieldFormats.Clear();
 				foreach (Field masterField in lstFieldVisible)
 				{
@@ -64,7 +64,7 @@ namespace GarriLio
 						fieldFormats.Add(masterField, BrowseHelper.GetExcelFormatString(masterField.Tag.ToString()));
 					}
 				}
-				foreach (Field detailField in lstFieldVisible2)
+				foreach (Field detailField in lstFieldVisibleDetail)
 				{
 					if (detailField.Tag == null)
 					{
@@ -111,17 +111,17 @@ namespace GarriLio
 					// Detail columns start right after the last visible master column, e.g. 5
 					// master fields put the first detail field in column 5.
 					int column = lstFieldVisible.Count;
-					for (; j < lstFieldVisible2.Count; j++, column++)
+					for (; j < lstFieldVisibleDetail.Count; j++, column++)
 					{
-						if (!lstFieldVisible2[j].IsExpandableResolved)
+						if (!lstFieldVisibleDetail[j].IsExpandableResolved)
 						{
 							worksheetRow = FormatHeaderCells(worksheetRow, level, column);
-							worksheetRow.Cells[column + level].Value = ((FieldItem)lstFieldVisible2[j]).Label.ToString();
-							worksheetRow.Worksheet.Columns[column + level].Width = Convert.ToInt32(Math.Floor(lstFieldVisible2[j].CellWidthResolved)) * 35;
+							worksheetRow.Cells[column + level].Value = ((FieldItem)lstFieldVisibleDetail[j]).Label.ToString();
+							worksheetRow.Worksheet.Columns[column + level].Width = Convert.ToInt32(Math.Floor(lstFieldVisibleDetail[j].CellWidthResolved)) * 35;
 						}
 					}
 				}
-				ExportXamDataGridRecords(xamDataGrid.Records, xamDataGrid2.Records, sRelationKey, isShowAll);
+				ExportXamDataGridRecords(xamDataGrid.Records, xamDataGridDetail.Records, sRelationKey, isShowAll);
 				excelWorkbook.Save(FileName);
 				// The file is opened with its associated program only if the save produced it.
 				if (File.Exists(FileName))
@@ -138,22 +138,22 @@ namespace GarriLio
 			}
 		}
 
-		private void ExportXamDataGridRecords(RecordCollectionBase records, RecordCollectionBase records2, string sRelationKey, bool isShowAll)
+		private void ExportXamDataGridRecords(RecordCollectionBase records, RecordCollectionBase detailRecords, string sRelationKey, bool isShowAll)
 		{
-			foreach (Record item in records)
+			foreach (Record record in records)
 			{
-				DataRecord dataRecord = item as DataRecord;
+				DataRecord dataRecord = record as DataRecord;
 				// The header row is written once, before the first master record, using the first
 				// detail record for its column names when there is one.
-				if (dataRecord != null && item.Index == 0)
+				if (dataRecord != null && record.Index == 0)
 				{
-					if (records2.Count > 0)
+					if (detailRecords.Count > 0)
 					{
-						MakeWorkSheetHeaderRow(item, records2[0], isShowAll);
+						MakeWorkSheetHeaderRow(record, detailRecords[0], isShowAll);
 					}
 					else
 					{
-						MakeWorkSheetHeaderRow(item, null, isShowAll);
+						MakeWorkSheetHeaderRow(record, null, isShowAll);
 					}
 				}
 				// Filtered-out records are exported only when isShowAll is set; non-data records
@@ -162,7 +162,7 @@ namespace GarriLio
 				{
 					continue;
 				}
-				MakeWorkSheetRow(item, records2, sRelationKey, isShowAll);
+				MakeWorkSheetRow(record, detailRecords, sRelationKey, isShowAll);
 			}
 			MakeWorkSheetSummaryRow(records, isShowAll);
 		}
@@ -237,16 +237,16 @@ namespace GarriLio
 							worksheetRow.Cells[j + level].Value = ((records.SummaryResults[i].Value != null && records.SummaryResults[i].SummaryDefinition.StringFormat.StartsWith("{") && records.SummaryResults[i].SummaryDefinition.StringFormat.EndsWith("}")) ? records.SummaryResults[i].Value : records.SummaryResults[i].DisplayText);
 							if (!string.IsNullOrEmpty(fieldFormats[lstFieldVisible[j]]))
 							{
-								string value = fieldFormats[lstFieldVisible[j]];
-								if (value.Equals("HL"))
+								string fieldFormat = fieldFormats[lstFieldVisible[j]];
+								if (fieldFormat.Equals("HL"))
 								{
 									worksheetRow.Cells[j + level].CellFormat.Alignment = HorizontalCellAlignment.Left;
 								}
-								else if (value.Equals("HC"))
+								else if (fieldFormat.Equals("HC"))
 								{
 									worksheetRow.Cells[j + level].CellFormat.Alignment = HorizontalCellAlignment.Center;
 								}
-								else if (value.Equals("HR"))
+								else if (fieldFormat.Equals("HR"))
 								{
 									worksheetRow.Cells[j + level].CellFormat.Alignment = HorizontalCellAlignment.Right;
 								}
@@ -254,7 +254,7 @@ namespace GarriLio
 								{
 									// Cuts the .NET pattern out of "{0:...}", e.g. "{0:#,##0.00}"
 									// gives "#,##0.00", which is used as the Excel number format.
-									worksheetRow.Cells[j + level].CellFormat.FormatString = value.Substring(value.IndexOf("{0:") + 3, value.Length - value.IndexOf("{0:") - 3 - 1);
+									worksheetRow.Cells[j + level].CellFormat.FormatString = fieldFormat.Substring(fieldFormat.IndexOf("{0:") + 3, fieldFormat.Length - fieldFormat.IndexOf("{0:") - 3 - 1);
 								}
 							}
 							break;
@@ -272,30 +272,30 @@ namespace GarriLio
 					{
 						worksheetRow = FormatSummaryCells(worksheetRow, level, column);
 						worksheetRow.Cells[column + level].Value = ((records.SummaryResults[i].Value != null && records.SummaryResults[i].SummaryDefinition.StringFormat.StartsWith("{") && records.SummaryResults[i].SummaryDefinition.StringFormat.EndsWith("}")) ? records.SummaryResults[i].Value : records.SummaryResults[i].DisplayText);
-						IEnumerable<Field> enumerable = from p in lstFieldVisible
+						IEnumerable<Field> matchingFields = from p in lstFieldVisible
 						where ((FieldItem)p).Name == dataView.Table.Columns[column].ColumnName
 						select p;
-						if (enumerable.Count() == 1)
+						if (matchingFields.Count() == 1)
 						{
-							Field field = enumerable.First();
+							Field field = matchingFields.First();
 							if (!string.IsNullOrEmpty(fieldFormats[field]))
 							{
-								string value2 = fieldFormats[field];
-								if (value2.Equals("HL"))
+								string fieldFormat = fieldFormats[field];
+								if (fieldFormat.Equals("HL"))
 								{
 									worksheetRow.Cells[column + level].CellFormat.Alignment = HorizontalCellAlignment.Left;
 								}
-								else if (value2.Equals("HC"))
+								else if (fieldFormat.Equals("HC"))
 								{
 									worksheetRow.Cells[column + level].CellFormat.Alignment = HorizontalCellAlignment.Center;
 								}
-								else if (value2.Equals("HR"))
+								else if (fieldFormat.Equals("HR"))
 								{
 									worksheetRow.Cells[column + level].CellFormat.Alignment = HorizontalCellAlignment.Right;
 								}
 								else if (field.Settings.EditorStyle != null && field.Settings.EditorStyle.TargetType.Name.Equals("XamNumericEditor"))
 								{
-									worksheetRow.Cells[column + level].CellFormat.FormatString = value2.Substring(value2.IndexOf("{0:") + 3, value2.Length - value2.IndexOf("{0:") - 3 - 1);
+									worksheetRow.Cells[column + level].CellFormat.FormatString = fieldFormat.Substring(fieldFormat.IndexOf("{0:") + 3, fieldFormat.Length - fieldFormat.IndexOf("{0:") - 3 - 1);
 									string cellReference = worksheetRow.Cells[column + level].ToString();
 									// Takes the column letters between the first and last '$' of
 									// the cell's text, e.g. "$C$12" gives "C".
@@ -321,7 +321,7 @@ namespace GarriLio
 			return worksheetRow;
 		}
 
-		private WorksheetRow MakeWorkSheetHeaderRow(Record record, Record record2, bool isShowAll)
+		private WorksheetRow MakeWorkSheetHeaderRow(Record record, Record detailRecord, bool isShowAll)
 		{
 			int hierarchichalLevel = GetHierarchichalLevel(record);
 			WorksheetRow worksheetRow = excelWorksheet.Rows[excelWorksheetCounter];
@@ -351,13 +351,13 @@ namespace GarriLio
 				}
 				int j = 0;
 				int column = lstFieldVisible.Count;
-				for (; j < lstFieldVisible2.Count; j++, column++)
+				for (; j < lstFieldVisibleDetail.Count; j++, column++)
 				{
-					if (!lstFieldVisible2[j].IsExpandableResolved)
+					if (!lstFieldVisibleDetail[j].IsExpandableResolved)
 					{
 						worksheetRow = FormatHeaderCells(worksheetRow, hierarchichalLevel, column);
-						worksheetRow.Cells[column + hierarchichalLevel].Value = ((FieldItem)lstFieldVisible2[j]).Label.ToString();
-						worksheetRow.Worksheet.Columns[column + hierarchichalLevel].Width = Convert.ToInt32(Math.Floor(lstFieldVisible2[j].CellWidthResolved)) * 35;
+						worksheetRow.Cells[column + hierarchichalLevel].Value = ((FieldItem)lstFieldVisibleDetail[j]).Label.ToString();
+						worksheetRow.Worksheet.Columns[column + hierarchichalLevel].Width = Convert.ToInt32(Math.Floor(lstFieldVisibleDetail[j].CellWidthResolved)) * 35;
 					}
 				}
 			}
@@ -371,9 +371,9 @@ namespace GarriLio
 					worksheetRow = FormatHeaderCells(worksheetRow, hierarchichalLevel, k);
 					worksheetRow.Cells[k + hierarchichalLevel].Value = dataRowView.DataView.Table.Columns[k].ColumnName.ToString();
 				}
-				if (record2 != null)
+				if (detailRecord != null)
 				{
-					DataRowView detailRowView = (record2 as DataRecord).DataItem as DataRowView;
+					DataRowView detailRowView = (detailRecord as DataRecord).DataItem as DataRowView;
 					int detailIndex = 0;
 					int column = dataRowView.DataView.Table.Columns.Count;
 					for (; detailIndex < detailRowView.DataView.Table.Columns.Count; detailIndex++, column++)
@@ -400,7 +400,7 @@ namespace GarriLio
 			return excelWorkSheetRow;
 		}
 
-		private WorksheetRow MakeWorkSheetRow(Record record, RecordCollectionBase records2, string sRelationKey, bool isShowAll)
+		private WorksheetRow MakeWorkSheetRow(Record record, RecordCollectionBase detailRecords, string sRelationKey, bool isShowAll)
 		{
 			int hierarchichalLevel = GetHierarchichalLevel(record);
 			DataRecord dataRecord = record as DataRecord;
@@ -431,7 +431,7 @@ namespace GarriLio
 					}
 					filter += $" AND {key} = '{((record as DataRecord).DataItem as DataRowView)[key].ToString().Replace("'", "''")}'";
 				}
-				DataRow[] detailRows = (records2.DataPresenter.DataSource as DataView).Table.Select(filter);
+				DataRow[] detailRows = (detailRecords.DataPresenter.DataSource as DataView).Table.Select(filter);
 				if (detailRows.Length > 1)
 				{
 					masterRowsRepeated = true;
@@ -464,22 +464,22 @@ namespace GarriLio
 							{
 								continue;
 							}
-							string value = fieldFormats[lstFieldVisible[j]];
-							if (value.Equals("HL"))
+							string fieldFormat = fieldFormats[lstFieldVisible[j]];
+							if (fieldFormat.Equals("HL"))
 							{
 								worksheetRow.Cells[j + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Left;
 							}
-							else if (value.Equals("HC"))
+							else if (fieldFormat.Equals("HC"))
 							{
 								worksheetRow.Cells[j + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Center;
 							}
-							else if (value.Equals("HR"))
+							else if (fieldFormat.Equals("HR"))
 							{
 								worksheetRow.Cells[j + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Right;
 							}
 							else if (lstFieldVisible[j].Settings.EditorStyle != null && lstFieldVisible[j].Settings.EditorStyle.TargetType.Name.Equals("XamNumericEditor"))
 							{
-								worksheetRow.Cells[j + hierarchichalLevel].CellFormat.FormatString = value.Substring(value.IndexOf("{0:") + 3, value.Length - value.IndexOf("{0:") - 3 - 1);
+								worksheetRow.Cells[j + hierarchichalLevel].CellFormat.FormatString = fieldFormat.Substring(fieldFormat.IndexOf("{0:") + 3, fieldFormat.Length - fieldFormat.IndexOf("{0:") - 3 - 1);
 							}
 						}
 					}
@@ -514,67 +514,67 @@ namespace GarriLio
 								{
 									continue;
 								}
-								string value2 = fieldFormats[lstFieldVisible[l]];
-								if (value2.Equals("HL"))
+								string fieldFormat = fieldFormats[lstFieldVisible[l]];
+								if (fieldFormat.Equals("HL"))
 								{
 									worksheetRow.Cells[l + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Left;
 								}
-								else if (value2.Equals("HC"))
+								else if (fieldFormat.Equals("HC"))
 								{
 									worksheetRow.Cells[l + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Center;
 								}
-								else if (value2.Equals("HR"))
+								else if (fieldFormat.Equals("HR"))
 								{
 									worksheetRow.Cells[l + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Right;
 								}
 								else if (lstFieldVisible[l].Settings.EditorStyle != null && lstFieldVisible[l].Settings.EditorStyle.TargetType.Name.Equals("XamNumericEditor"))
 								{
-									worksheetRow.Cells[l + hierarchichalLevel].CellFormat.FormatString = value2.Substring(value2.IndexOf("{0:") + 3, value2.Length - value2.IndexOf("{0:") - 3 - 1);
+									worksheetRow.Cells[l + hierarchichalLevel].CellFormat.FormatString = fieldFormat.Substring(fieldFormat.IndexOf("{0:") + 3, fieldFormat.Length - fieldFormat.IndexOf("{0:") - 3 - 1);
 								}
 							}
 						}
 						int column = lstFieldVisible.Count;
 						int detailIndex = 0;
-						for (; detailIndex < lstFieldVisible2.Count; column++, detailIndex++)
+						for (; detailIndex < lstFieldVisibleDetail.Count; column++, detailIndex++)
 						{
-							if (records2.DataPresenter.FieldLayouts[0].Fields[((FieldItem)lstFieldVisible2[detailIndex]).Name].IsExpandableResolved)
+							if (detailRecords.DataPresenter.FieldLayouts[0].Fields[((FieldItem)lstFieldVisibleDetail[detailIndex]).Name].IsExpandableResolved)
 							{
 								continue;
 							}
-							if (detailRows[k].Table.Columns[((FieldItem)lstFieldVisible2[detailIndex]).Name].DataType.Equals(typeof(string)))
+							if (detailRows[k].Table.Columns[((FieldItem)lstFieldVisibleDetail[detailIndex]).Name].DataType.Equals(typeof(string)))
 							{
-								worksheetRow.Cells[column + hierarchichalLevel].Value = detailRows[k][((FieldItem)lstFieldVisible2[detailIndex]).Name].ToString().Trim();
+								worksheetRow.Cells[column + hierarchichalLevel].Value = detailRows[k][((FieldItem)lstFieldVisibleDetail[detailIndex]).Name].ToString().Trim();
 							}
 							else
 							{
-								worksheetRow.Cells[column + hierarchichalLevel].Value = detailRows[k][((FieldItem)lstFieldVisible2[detailIndex]).Name];
+								worksheetRow.Cells[column + hierarchichalLevel].Value = detailRows[k][((FieldItem)lstFieldVisibleDetail[detailIndex]).Name];
 							}
-							if (lstFieldVisible2[detailIndex].Settings.EditorStyle != null && lstFieldVisible2[detailIndex].Settings.EditorStyle.TargetType.Name.Equals("DateTextBox"))
+							if (lstFieldVisibleDetail[detailIndex].Settings.EditorStyle != null && lstFieldVisibleDetail[detailIndex].Settings.EditorStyle.TargetType.Name.Equals("DateTextBox"))
 							{
 								worksheetRow.Cells[column + hierarchichalLevel].CellFormat.FormatString = Thread.CurrentThread.CurrentCulture.DateTimeFormat.ShortDatePattern;
 							}
 							else
 							{
-								if (string.IsNullOrEmpty(fieldFormats[lstFieldVisible2[detailIndex]]))
+								if (string.IsNullOrEmpty(fieldFormats[lstFieldVisibleDetail[detailIndex]]))
 								{
 									continue;
 								}
-								string value3 = fieldFormats[lstFieldVisible2[detailIndex]];
-								if (value3.Equals("HL"))
+								string fieldFormat = fieldFormats[lstFieldVisibleDetail[detailIndex]];
+								if (fieldFormat.Equals("HL"))
 								{
 									worksheetRow.Cells[column + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Left;
 								}
-								else if (value3.Equals("HC"))
+								else if (fieldFormat.Equals("HC"))
 								{
 									worksheetRow.Cells[column + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Center;
 								}
-								else if (value3.Equals("HR"))
+								else if (fieldFormat.Equals("HR"))
 								{
 									worksheetRow.Cells[column + hierarchichalLevel].CellFormat.Alignment = HorizontalCellAlignment.Right;
 								}
-								else if (lstFieldVisible2[detailIndex].Settings.EditorStyle != null && lstFieldVisible2[detailIndex].Settings.EditorStyle.TargetType.Name.Equals("XamNumericEditor"))
+								else if (lstFieldVisibleDetail[detailIndex].Settings.EditorStyle != null && lstFieldVisibleDetail[detailIndex].Settings.EditorStyle.TargetType.Name.Equals("XamNumericEditor"))
 								{
-									worksheetRow.Cells[column + hierarchichalLevel].CellFormat.FormatString = value3.Substring(value3.IndexOf("{0:") + 3, value3.Length - value3.IndexOf("{0:") - 3 - 1);
+									worksheetRow.Cells[column + hierarchichalLevel].CellFormat.FormatString = fieldFormat.Substring(fieldFormat.IndexOf("{0:") + 3, fieldFormat.Length - fieldFormat.IndexOf("{0:") - 3 - 1);
 								}
 							}
 						}
@@ -588,7 +588,7 @@ namespace GarriLio
 						}
 						int column = dataRowView.DataView.Table.Columns.Count;
 						int detailIndex = 0;
-						while (detailIndex < (records2.DataPresenter.DataSource as DataView).Table.Columns.Count)
+						while (detailIndex < (detailRecords.DataPresenter.DataSource as DataView).Table.Columns.Count)
 						{
 							worksheetRow.Cells[column + hierarchichalLevel].Value = detailRows[k][detailIndex];
 							column++;
