@@ -408,12 +408,12 @@ namespace DataAnalysis
                         Grid gridResult = new Grid();
                         gridResult.Name = "GridResult" + i.ToString();
                         gridResult.Margin = new Thickness(0, 0, 0, 12);
-                        RowDefinition row1 = new RowDefinition();
-                        row1.Height = new GridLength();
-                        RowDefinition row2 = new RowDefinition();
-                        row2.Height = new GridLength(25);
-                        gridResult.RowDefinitions.Add(row1);
-                        gridResult.RowDefinitions.Add(row2);
+                        RowDefinition gridRow = new RowDefinition();
+                        gridRow.Height = new GridLength();
+                        RowDefinition buttonRow = new RowDefinition();
+                        buttonRow.Height = new GridLength(25);
+                        gridResult.RowDefinitions.Add(gridRow);
+                        gridResult.RowDefinitions.Add(buttonRow);
 
 
                         XamDataGrid xamDataGrid = new XamDataGrid();
@@ -1536,13 +1536,13 @@ namespace DataAnalysis
             }
         }
 
-        private void count_process(DataTable dt, string s1, string s2)
+        private void count_process(DataTable dt, string _udt_o, string _udt_n)
         {
             try
             {
                 Application.Current.Dispatcher.BeginInvoke(new System.Action(() =>
                 {
-                    dt = rsc.layQuery(s1, s2);
+                    dt = rsc.layQuery(_udt_o, _udt_n);
                 }), DispatcherPriority.Background);
 
             }
@@ -1954,10 +1954,10 @@ namespace DataAnalysis
             txttrang_thai.ItemsProvider.Items.Clear();
             foreach (DataRow dr in dttt.Rows)
             {
-                ExComboBoxDataItem item1 = new ExComboBoxDataItem();
-                item1.DisplayText = dr["ten_tinh_trang"].ToString();
-                item1.Value = dr["tinh_trang_hddt"].ToString();
-                txttrang_thai.ItemsProvider.Items.Add(item1);
+                ExComboBoxDataItem item = new ExComboBoxDataItem();
+                item.DisplayText = dr["ten_tinh_trang"].ToString();
+                item.Value = dr["tinh_trang_hddt"].ToString();
+                txttrang_thai.ItemsProvider.Items.Add(item);
                 if (dttt.Rows.Count > 0) txttrang_thai.SelectedIndex = 0;
             }
         }
@@ -2181,9 +2181,9 @@ namespace DataAnalysis
             cbDataType2.ItemsSource = ds.Tables[0].DefaultView;
 
             cmd = new SqlCommand("Select name From sys.procedures order by name");
-            DataSet ds2 = Startup.ExcuteReaderDataSet(cmd, out getMessage);
+            DataSet dsProc = Startup.ExcuteReaderDataSet(cmd, out getMessage);
             cbProc.DisplayMemberPath = "name";
-            cbProc.ItemsSource = ds2.Tables[0].DefaultView;
+            cbProc.ItemsSource = dsProc.Tables[0].DefaultView;
         }
 
         #region Nâng cấp cổng hddt
