@@ -94,22 +94,22 @@ namespace App.Instances
             // The lock guards the two static buffers reused across calls.
             lock (_readerLock)
             {
-                Stream stream2 = stream;
+                Stream dataStream = stream;
                 MemoryStream memoryStream = null;
-                byte b = (byte)stream.ReadByte();
+                byte flags = (byte)stream.ReadByte();
                 int bytesRead;
-                if ((b & 1) != 0)
+                if ((flags & 1) != 0)
                 {
                     DESCryptoServiceProvider _DESCryptoService = new DESCryptoServiceProvider();
                     byte[] rgbkey = new byte[8];
                     stream.Read(rgbkey, 0, 8);
                     _DESCryptoService.Key = rgbkey;
-                    byte[] bytes = new byte[8];
-                    stream.Read(bytes, 0, 8);
+                    byte[] iv = new byte[8];
+                    stream.Read(iv, 0, 8);
                     bool zeroIv = true;
-                    for (int j = 0; j < bytes.Length; j++)
+                    for (int j = 0; j < iv.Length; j++)
                     {
-                        if (bytes[j] != 0)
+                        if (iv[j] != 0)
                         {
                             zeroIv = false;
                             break;
@@ -118,9 +118,9 @@ namespace App.Instances
                     // An all-zero IV is replaced by this assembly's public key token.
                     if (zeroIv)
                     {
-                        bytes = Assembly.GetExecutingAssembly().GetName().GetPublicKeyToken();
+                        iv = Assembly.GetExecutingAssembly().GetName().GetPublicKeyToken();
                     }
-                    _DESCryptoService.IV = bytes;
+                    _DESCryptoService.IV = iv;
                     if (memoryStream1 == null)
                         if (_readerWriterSize == int.MaxValue)
                             memoryStream1 = new MemoryStream((int)stream.Length);
@@ -145,11 +145,11 @@ namespace App.Instances
                     stream.Read(inputText, 0, (int)(stream.Length - i));
                     byte[] finalBlock = cryptoTransform.TransformFinalBlock(inputText, 0, (int)(stream.Length - i));
                     memoryStream1.Write(finalBlock, 0, finalBlock.Length);
-                    stream2 = memoryStream1;
-                    stream2.Position = 0L;
+                    dataStream = memoryStream1;
+                    dataStream.Position = 0L;
                     memoryStream = memoryStream1;
                 }
-                if ((b & 2) != 0)
+                if ((flags & 2) != 0)
                 {
                     try
                     {
@@ -157,11 +157,11 @@ namespace App.Instances
                         // if needed.
                         if (memoryStream2 == null)
                             if (_RWbuffersize == int.MinValue)
-                                memoryStream2 = new MemoryStream((int)stream2.Length * 2);
+                                memoryStream2 = new MemoryStream((int)dataStream.Length * 2);
                             else
                                 memoryStream2 = new MemoryStream(_RWbuffersize);
                         memoryStream2.Position = 0L;
-                        DeflateStream deflateStream = new DeflateStream(stream2, CompressionMode.Decompress);
+                        DeflateStream deflateStream = new DeflateStream(dataStream, CompressionMode.Decompress);
                         int buffersize = 1000;
                         byte[] buffer = new byte[buffersize];
                         do
