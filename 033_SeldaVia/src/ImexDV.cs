@@ -706,11 +706,11 @@ namespace SeldaVia
                 row["t_tt_nt"] = item.tien + item.thue;
                 row["t_tt"] = item.tien_sau_ck + item.thue1;
                 // For a foreign currency, the base-currency tax on the tax row is the rate applied
-                // to the group's foreign after-discount amount, rounded, and not the sum of the
+                // to the group's base-currency after-discount amount, rounded, and not the sum of the
                 // converted line taxes.
                 if (ma_nt != StartupBase.M_MA_NT0)
                 {
-                    var thue2 = SysFunc.Round(item.thue_suati * item.tien / 100, Var.M_ROUND);
+                    var thue2 = SysFunc.Round(item.thue_suati * item.tien_sau_ck / 100, Var.M_ROUND);
                     row["t_thue"] = thue2;
                     row["t_tt"] = item.tien_sau_ck + thue2;
                 }
