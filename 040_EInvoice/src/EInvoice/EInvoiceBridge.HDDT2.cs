@@ -716,7 +716,11 @@ public partial class EInvoiceBridge : SMPHHD.EInvoiceProcessor
                             tinh_trang_hddt = st;
                         }
                     }
-                    else chekacc = false;
+                    else
+                    {
+                        chekacc = false;
+                        Unlock_Released(getTagHDDT);
+                    }
                     break;
             }
             // The shared finish runs only after a successful, non-preview call. It writes the
