@@ -228,6 +228,6 @@ namespace TordaZo
         /// <summary>
         /// Read once when the class is first used; a missing M_MA_MS option throws at that point.
         /// </summary>
-        internal static readonly string M_MA_MS = Option["M_MA_MS"].ToString().Trim();
+        internal static readonly string M_MA_MS = Sys.Option["M_MA_MS"].ToString().Trim();
     }
 }
