@@ -130,13 +130,15 @@ namespace DataAnalysis
             // command failed.
             try
             {
-                SqlConnection conn = new SqlConnection(M_Connect_String);
-                if (conn.State == ConnectionState.Closed) conn.Open();
-                cmd.Connection = conn;
-                cmd.CommandTimeout = 60000;
+                using (SqlConnection conn = new SqlConnection(M_Connect_String))
+                {
+                    if (conn.State == ConnectionState.Closed) conn.Open();
+                    cmd.Connection = conn;
+                    cmd.CommandTimeout = 60000;
 
-                cmd.ExecuteNonQuery();
-                conn.Close();
+                    cmd.ExecuteNonQuery();
+                    conn.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -149,13 +151,15 @@ namespace DataAnalysis
         public static System.Data.DataTable ExcuteReader(SqlCommand cmd)
         {
             System.Data.DataTable dt = new System.Data.DataTable();
-            SqlConnection cnn = new SqlConnection(M_Connect_String);
-            if (cnn.State == ConnectionState.Closed) cnn.Open();
-            cmd.Connection = cnn;
-            cmd.CommandTimeout = 60000;
-            SqlDataAdapter da = new SqlDataAdapter(cmd);
-            da.Fill(dt);
-            cnn.Close();
+            using (SqlConnection cnn = new SqlConnection(M_Connect_String))
+            {
+                if (cnn.State == ConnectionState.Closed) cnn.Open();
+                cmd.Connection = cnn;
+                cmd.CommandTimeout = 60000;
+                SqlDataAdapter da = new SqlDataAdapter(cmd);
+                da.Fill(dt);
+                cnn.Close();
+            }
             return dt;
         }
         public static void ExportToExcel(XamDataGrid grid)
@@ -314,22 +318,24 @@ namespace DataAnalysis
             try
             {
                 string _mess = "";
-                SqlConnection cnn = new SqlConnection(M_Connect_String);
-                // Server PRINT and informational messages are gathered one per line. They are
-                // handed back in message only when the fill succeeds. On error the set is returned
-                // empty and message stays empty.
-                cnn.InfoMessage += new SqlInfoMessageEventHandler(
-                    (s, e) =>
-                    {
-                        _mess = _mess + e.Message + Environment.NewLine;
-                    });
-                cmd.CommandTimeout = 60000;
-                if (cnn.State == ConnectionState.Closed) cnn.Open();
-                cmd.Connection = cnn;
+                using (SqlConnection cnn = new SqlConnection(M_Connect_String))
+                {
+                    // Server PRINT and informational messages are gathered one per line. They are
+                    // handed back in message only when the fill succeeds. On error the set is returned
+                    // empty and message stays empty.
+                    cnn.InfoMessage += new SqlInfoMessageEventHandler(
+                        (s, e) =>
+                        {
+                            _mess = _mess + e.Message + Environment.NewLine;
+                        });
+                    cmd.CommandTimeout = 60000;
+                    if (cnn.State == ConnectionState.Closed) cnn.Open();
+                    cmd.Connection = cnn;
 
-                SqlDataAdapter da = new SqlDataAdapter(cmd);
-                da.Fill(ds);
-                cnn.Close();
+                    SqlDataAdapter da = new SqlDataAdapter(cmd);
+                    da.Fill(ds);
+                    cnn.Close();
+                }
                 message = _mess;
             }
             catch (Exception ex) { System.Windows.MessageBox.Show(ex.ToString()); }

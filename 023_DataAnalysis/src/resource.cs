@@ -123,13 +123,15 @@ namespace DataAnalysis
         {
             try
             {
-                SqlConnection _cnn = new SqlConnection(Startup.M_Connect_String);
-                if (_cnn.State == ConnectionState.Closed)
-                    _cnn.Open();
-                cmd.Connection = _cnn;
-                cmd.CommandTimeout = 60000;
-                cmd.ExecuteNonQuery();
-                _cnn.Close();
+                using (SqlConnection _cnn = new SqlConnection(Startup.M_Connect_String))
+                {
+                    if (_cnn.State == ConnectionState.Closed)
+                        _cnn.Open();
+                    cmd.Connection = _cnn;
+                    cmd.CommandTimeout = 60000;
+                    cmd.ExecuteNonQuery();
+                    _cnn.Close();
+                }
                 message = "";
             }
             catch (Exception ex)
