@@ -785,7 +785,7 @@ namespace DataAnalysis
                                     proc = proc + dr["Pro_content"].ToString() + "\n";
                             }
                             proc = proc.Replace("ALTER PROCEDURE", "GO ALTER PROCEDURE");
-                            string[] lProc = proc.Split(new string[] { "GO" }, StringSplitOptions.None);
+                            string[] lProc = Regex.Split(proc, @"GO (?=ALTER PROCEDURE)|^\s*GO\s*$", RegexOptions.Multiline);
                             for (int j = 1; j < lProc.Length; j++)
                             {
                                 SqlCommand command = new SqlCommand(lProc[j]);
@@ -1046,7 +1046,7 @@ namespace DataAnalysis
             try
             {
                 string store = txtProc.Text.Replace("ALTER PROCEDURE", "GO ALTER PROCEDURE");
-                string[] lStore = store.Split(new string[] { "GO" }, StringSplitOptions.None);
+                string[] lStore = Regex.Split(store, @"GO (?=ALTER PROCEDURE)|^\s*GO\s*$", RegexOptions.Multiline);
                 for (int i = 1; i < lStore.Length; i++)
                 {
                     SqlCommand command = new SqlCommand(lStore[i]);

@@ -5,6 +5,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Timers;
 using System.Windows.Controls;
 using System.Xml.Serialization;
@@ -97,10 +98,10 @@ namespace DataAnalysis
 
         {
             string _er = "";
-            // Split uses the first separator in array order that matches at each position, so
-            // "\nGO" always wins over "\nGO\n". Example: "SELECT 1\nGO\nSELECT 2" gives "SELECT 1"
-            // and "\nSELECT 2". A GO at the very start of the text is not split off.
-            string[] lCommands = cmd.CommandText.Split(new string[] { "\nGO", "\n\rGO", "\nGO\n", "\ngo", "\n\rgo", "\ngo\n" }, StringSplitOptions.RemoveEmptyEntries);
+            // The text is split only at lines holding GO alone (any case, surrounding spaces
+            // ignored), so a GOTO or a name starting with GO stays in its batch. Example:
+            // "SELECT 1\nGO\nSELECT 2" gives "SELECT 1\n" and "\nSELECT 2". Blank batches are dropped.
+            string[] lCommands = Array.FindAll(Regex.Split(cmd.CommandText, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase), s => !string.IsNullOrWhiteSpace(s));
             foreach (var cm in lCommands)
             {
                 var _cmd = new SqlCommand(cm);
