@@ -65,7 +65,7 @@ namespace SysLib
                     properties["domain"] = Environment.UserDomainName;
                     properties["username"] = Environment.UserName;
                 }
-                BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full };
+                BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Low };
                 ChannelServices.RegisterChannel(new TcpChannel(properties, new BinaryClientFormatterSinkProvider(), serverProvider), !string.IsNullOrEmpty(s.Secret));
             }
         }
