@@ -57,6 +57,7 @@ namespace Enterprise.Tests
         {
             Assert.Equal("Mười hai đồng và năm mươi xu", Vie(12.5));
             Assert.Equal("Mười hai và năm xu đồng", Vie(12.5, doc: "0"));
+            Assert.Equal("Mười hai và không năm xu đồng", Vie(12.05, doc: "0"));
         }
 
         [Fact]

@@ -216,6 +216,9 @@ namespace LorlaNor
                 // example, 0.5 gives "5", which becomes "50", so 50 is returned; 0.129 gives "12".
                 if (Setting.Read == 1)
                     tmp = tmp.PadRight(2, '0').Substring(0, 2);
+                // The returned number drops leading zeros, so value mode counts them here: 0.05
+                // gives 5 with one zero, read before it.
+                DecimalZeros = Setting.Read == 1 ? 0 : tmp.Length - tmp.TrimStart('0').Length;
                 // A digit string that does not parse counts as no decimal part.
                 try
                 {
@@ -229,6 +232,10 @@ namespace LorlaNor
             else
                 return 0;
         }
+        /// <summary>
+        /// Zeros before the first nonzero decimal digit, as GetDecimal last found them in value mode.
+        /// </summary>
+        protected int DecimalZeros;
         public ReadNumber()
         {
             // Setting is a struct field, so its members can be assigned directly. This constructor
@@ -364,7 +371,7 @@ namespace LorlaNor
                     }
                     nDecimal = Convert.ToDouble(s);
                 }
-                strPhanThapPhan = ReadNum(nDecimal).Trim();
+                strPhanThapPhan = (new string('0', DecimalZeros).Replace("0", Digits[0]) + " " + ReadNum(nDecimal).Trim()).Trim();
             }
             // In format mode the end word comes before the decimal part. In value mode it comes
             // after the whole number, and Only is dropped when there are decimals.
@@ -560,7 +567,7 @@ namespace LorlaNor
                     }
                     nDecimal = Convert.ToDouble(s);
                 }
-                strPhanThapPhan = ReadNum(nDecimal).Trim();
+                strPhanThapPhan = (new string('0', DecimalZeros).Replace("0", " " + cDigits.Substring(0, 9).Trim()) + " " + ReadNum(nDecimal).Trim()).Trim();
             }
             if (Setting.Read == 1)
             {
