@@ -149,7 +149,11 @@ namespace Enterprise.Tests
             using (var down = new SoapServer("PortalService")
                 .On("CheckKey", new[] { "proxy", "client", "user", "key" }, p => seal("Ok," + challenge))
                 .On("GetKey", new[] { "proxy", "client", "user", "hash" }, p => { throw new InvalidOperationException("down"); }).Start())
+            {
                 Assert.Equal("ERROR!", FastProxy.getNetworkKey("u1", "pw1", down.Url));
+                // A command the portal does not answer gives a failure, not an exception.
+                Assert.StartsWith("{\"Success\":0", FastProxy.ExcuteCommand(300, 310, "u1", "DV01", "", "0", down.Url));
+            }
         }
     }
 }

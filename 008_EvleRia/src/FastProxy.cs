@@ -178,6 +178,9 @@ namespace EvleRia
                 checkSum
             };
             object obj = EvreDex.EInvoice.Util.Invoke(proxyServer, urlPortal, serviceName, "ExcuteCommand", para);
+            // A call that gets no answer fails like a portal error, with code -1.
+            if (obj == null)
+                return "{\"Success\":0,\"Code\":\"-1\"}";
             if (obj.ToString ().Contains ("{\"Success\":0"))
                 return obj.ToString();
 
