@@ -539,13 +539,12 @@ namespace GarriLio.SM.FormBrowse1
 
         void GrdBrowse_KeyUp(object sender, KeyEventArgs e)
         {
-            // While anything is subscribed to KeyUp_All, it gets the key and no F-key event is
-            // raised from the grid's KeyUp. The window's PreviewKeyDown dispatch is unaffected.
+            // Only KeyUp_All is raised here. The window's PreviewKeyDown has already raised the
+            // F-key event for the same key, and Ctrl+F4 as Ctrl_F4 alone, so the dispatch below is
+            // not reached.
             if (KeyUp_All != null)
-            {
                 KeyUp_All(this, e);
-                return;
-            }
+            return;
             #region
             switch (e.Key)
             {
