@@ -747,7 +747,7 @@ namespace EvbeVel
             switch (datatype)
             {
                 case "text":
-                    data = string.Format("N'{0}'", (value as string).Replace("'","''"));
+                    data = string.Format("N'{0}'", Convert.ToString(value).Replace("'","''"));
                     break;
                 case "datetime":
                     CellValuePresenter cellpresenter = CellValuePresenter.FromCell(cell);
