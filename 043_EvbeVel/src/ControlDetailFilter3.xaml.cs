@@ -197,8 +197,9 @@ namespace EvbeVel
                 strFilter = "";
                 arrStrFilter = GetFilter();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorLog.CatchMessage(ex);
             }
         }
 
