@@ -150,9 +150,9 @@ namespace DalnoLio
         #region Ctrl + V
 
         /// <summary>
-        /// Pastes a one-line number into the focused numeric editor. Returns false only when there
-        /// is no text, more than one line, or no editable XamNumericEditor. After that it returns
-        /// true even if parsing gives 0 or an exception occurs.
+        /// Pastes a one-line number into the focused numeric editor. Returns false when there is
+        /// no text, more than one line, no editable XamNumericEditor, text that is not a number
+        /// (the editor's value is left as it was) or an exception.
         /// </summary>
         internal static bool CtrlV()
         {
@@ -216,12 +216,12 @@ namespace DalnoLio
                             value = value.Replace(seps1, sep1);
                         break;
                 }
-                // Remaining group separators are dropped before parsing, and a failed parse leaves
-                // 0.
+                // Remaining group separators are dropped before parsing, and a failed parse pastes
+                // nothing.
                 value = value.Replace(sep2, "");
 
                 decimal val = 0;
-                decimal.TryParse(value, System.Globalization.NumberStyles.Number, n, out val);
+                if (!decimal.TryParse(value, System.Globalization.NumberStyles.Number, n, out val)) return false;
 
                 txt.StartEditMode();
                 // ExRateTextBox takes the pasted number through RateF rather than Value.
@@ -234,6 +234,7 @@ namespace DalnoLio
             }
             catch
             {
+                return false;
             }
             return true;
         }
